@@ -17,21 +17,21 @@ public static class FrameEncoder
     {
         switch (e.Kind)
         {
-            case WorldEventKind.Placed:
+            case WorldEventKind.BuildingPlaced:
                 // Buildings, not events, hold the state, so the frame carries the building's
                 // current values rather than those at the moment the event was raised.
                 WriteBuilding(w, world.Buildings[e.Entity], placed: true);
                 break;
-            case WorldEventKind.Stock:
+            case WorldEventKind.BuildingChanged:
                 WriteBuildingStock(w, world.Buildings[e.Entity]);
                 break;
-            case WorldEventKind.Forgot:
+            case WorldEventKind.BuildingRemoved:
                 TickFrameWriter.ForgetBuilding(w, e.Entity);
                 break;
-            case WorldEventKind.Assigned:
+            case WorldEventKind.SettlerAssigned:
                 TickFrameWriter.SettlerAssigned(w, e.Entity, e.SettlerKind, e.Home, e.Rank);
                 break;
-            case WorldEventKind.Spawned:
+            case WorldEventKind.SettlerSpawned:
                 TickFrameWriter.SettlerSpawned(
                     w,
                     e.Entity,
@@ -50,16 +50,17 @@ public static class FrameEncoder
             case WorldEventKind.Work:
                 TickFrameWriter.Work(w, e.Entity, e.Task, e.Duration);
                 break;
-            case WorldEventKind.PickedUp:
+            case WorldEventKind.PickUp:
                 TickFrameWriter.PickUp(w, e.Entity, (Good)e.Good);
                 break;
-            case WorldEventKind.Dropped:
+            case WorldEventKind.Drop:
                 TickFrameWriter.Drop(w, e.Entity, (Good)e.Good);
                 break;
             case WorldEventKind.TreePlanted:
                 TickFrameWriter.TreePlanted(w, e.Tile, e.MatureTick);
                 break;
             case WorldEventKind.TreeRemoved:
+            case WorldEventKind.TreeFelled:
                 TickFrameWriter.TreeRemoved(w, e.Tile);
                 break;
             case WorldEventKind.CropPlanted:
@@ -68,10 +69,10 @@ public static class FrameEncoder
             case WorldEventKind.CropRemoved:
                 TickFrameWriter.CropRemoved(w, e.Tile);
                 break;
-            case WorldEventKind.Marker:
-                TickFrameWriter.Marker(w, e.Tile, (DepositKind)e.Deposit, e.Amount);
+            case WorldEventKind.MarkerPlaced:
+                TickFrameWriter.Marker(w, e.Tile, e.Deposit, e.Amount);
                 break;
-            case WorldEventKind.Orders:
+            case WorldEventKind.OrdersChanged:
                 WriteOrders(w, world, e.Player, (BuildingType)e.BuildingType);
                 break;
             case WorldEventKind.AltitudeChanged:
@@ -86,10 +87,10 @@ public static class FrameEncoder
                 // Same packing as terrain: only Amount's low byte is the wear value.
                 TickFrameWriter.WearChanged(w, e.Tile, (Wear)(byte)e.Amount);
                 break;
-            case WorldEventKind.Hit:
+            case WorldEventKind.SettlerHit:
                 TickFrameWriter.SettlerHit(w, e.Entity, e.Amount);
                 break;
-            case WorldEventKind.Died:
+            case WorldEventKind.SettlerDied:
                 TickFrameWriter.SettlerDied(w, e.Entity);
                 break;
             case WorldEventKind.Shot:
@@ -98,33 +99,33 @@ public static class FrameEncoder
             case WorldEventKind.BoatLoad:
                 TickFrameWriter.BoatLoad(w, e.Entity, e.Amount, e.Initial);
                 break;
-            case WorldEventKind.Strength:
+            case WorldEventKind.StrengthChanged:
                 TickFrameWriter.Strength(w, e.Player, e.Amount);
                 break;
-            case WorldEventKind.ScoutReady:
+            case WorldEventKind.ScoutSent:
                 TickFrameWriter.ScoutReady(w, e.Player, e.Amount);
                 break;
             case WorldEventKind.EnemySighted:
                 TickFrameWriter.EnemySighted(w, e.Player, e.Entity, e.Tile);
                 break;
-            case WorldEventKind.Captured:
+            case WorldEventKind.BuildingCaptured:
                 TickFrameWriter.BuildingCaptured(w, e.Entity, e.Player);
                 break;
-            case WorldEventKind.PlayerStatus:
+            case WorldEventKind.PlayerChanged:
                 WritePlayerStatus(w, world, e.Player);
                 break;
-            case WorldEventKind.Mana:
+            case WorldEventKind.ManaChanged:
                 WriteMana(w, world, e.Player);
                 break;
-            case WorldEventKind.Relations:
+            case WorldEventKind.DiplomacyChanged:
                 // Relations carry no single player, so the whole diplomacy table goes out each
                 // time.
                 WriteDiplomacy(w, world);
                 break;
-            case WorldEventKind.Agreements:
+            case WorldEventKind.AgreementsChanged:
                 WriteAgreements(w, world, e.Player);
                 break;
-            case WorldEventKind.Spell:
+            case WorldEventKind.SpellCast:
                 // For spells, Amount holds the Spell value rather than a quantity.
                 TickFrameWriter.SpellCast(w, e.Player, (Spell)e.Amount, e.Tile, e.Duration);
                 break;
@@ -135,8 +136,8 @@ public static class FrameEncoder
                 // The tile's whole sector is resent.
                 WriteSectorTerritory(w, world, Sectors.Of(e.Tile));
                 break;
-            case WorldEventKind.StoneDeposit:
-                // Nothing to send.
+            case WorldEventKind.SectorCrossed:
+                // Nothing to send: the walk already carries the settler across.
                 break;
             default:
                 throw new InvalidOperationException($"No encoding for world event {e.Kind}.");
@@ -240,7 +241,7 @@ public static class FrameEncoder
         {
             // Bare is the default wear and is skipped; a client is expected to treat unsent tiles
             // as bare.
-            if (map.WearAt(i) != Wear.Bare)
+            if (map.WearAt(i) != Wear.None)
             {
                 TickFrameWriter.WearChanged(w, map.CoordOf(i), map.WearAt(i));
             }
@@ -257,6 +258,18 @@ public static class FrameEncoder
     /// </summary>
     public static void WriteBuildingSnapshot(ProtocolWriter w, Building building) =>
         WriteBuilding(w, building, placed: false);
+
+    /// <summary>
+    /// Catch-up form of a settler: where it stands, what it does and carries, and the rest of its
+    /// walk. A walk is sent from the tick its current step began, a piece of work up to its end.
+    /// </summary>
+    public static void WriteSettlerSnapshot(ProtocolWriter w, World world, int id)
+    {
+        Settler settler = world.GetSettler(id);
+        int atTick = settler.State == SettlerState.Walking ? settler.WakeTick - settler.RemainingCosts[0] : settler.WakeTick;
+        TickFrameWriter.SettlerSnapshot(w, id, settler.Player, settler.Kind, settler.Home, settler.Tile, settler.State, settler.Task,
+            settler.Carrying, atTick, settler.RemainingPath, settler.RemainingCosts, settler.Rank, settler.Hp, settler.Pace);
+    }
 
     private static void WriteBuilding(ProtocolWriter w, Building building, bool placed)
     {
@@ -280,7 +293,7 @@ public static class FrameEncoder
                 building.Stopped,
                 building.Problem,
                 building.LevelTarget,
-                building.Type == BuildingType.Tower ? building.RecruitRank : 0,
+                building.Type == BuildingType.Barracks ? building.RecruitRank : 0,
                 inputs,
                 building.OutputStock,
                 building.Expansions,
@@ -308,7 +321,7 @@ public static class FrameEncoder
                 building.Stopped,
                 building.Problem,
                 building.LevelTarget,
-                building.Type == BuildingType.Tower ? building.RecruitRank : 0,
+                building.Type == BuildingType.Barracks ? building.RecruitRank : 0,
                 inputs,
                 building.OutputStock,
                 building.Expansions,
@@ -340,7 +353,7 @@ public static class FrameEncoder
             building.Stopped,
             building.Problem,
             building.LevelTarget,
-            building.Type == BuildingType.Tower ? building.RecruitRank : 0,
+            building.Type == BuildingType.Barracks ? building.RecruitRank : 0,
             inputs,
             building.OutputStock,
             building.Expansions,

@@ -312,7 +312,7 @@ public sealed class GameServer : IServerTransportHandler
         // This must match the version sent in WelcomeMessage.
         if (hello.ProtocolVersion != 43)
         {
-            Reject(session, RejectReason.IncompatibleProtocol);
+            Reject(session, RejectReason.VersionMismatch);
             return;
         }
 
@@ -364,7 +364,7 @@ public sealed class GameServer : IServerTransportHandler
             // A recorded game has nothing left to play, so whoever opens it can only ever watch.
             if (SpectatorCount >= _options.MaxSpectators)
             {
-                Reject(session, RejectReason.ServerFull);
+                Reject(session, RejectReason.SpectatorsFull);
                 return;
             }
 
@@ -381,7 +381,7 @@ public sealed class GameServer : IServerTransportHandler
             // theirs, whether or not a connection still holds it.
             if (_resumeTokens[player] != 0 && resumeToken != _resumeTokens[player])
             {
-                Reject(session, RejectReason.NameTaken);
+                Reject(session, RejectReason.NameInUse);
                 return;
             }
 
@@ -407,7 +407,7 @@ public sealed class GameServer : IServerTransportHandler
             }
             else
             {
-                Reject(session, RejectReason.GameFull);
+                Reject(session, RejectReason.ServerFull);
                 return;
             }
         }

@@ -187,7 +187,7 @@ public sealed class LobbyServer : IServerTransportHandler
         if (_members.Values.Any(m => m.Greeted && string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))
             || Enumerable.Range(0, Settings.Slots.Length).Any(slot => Settings.Slots[slot].Kind == SlotKind.Ai && string.Equals(AiName(slot, Settings.Slots[slot].Level), name, StringComparison.OrdinalIgnoreCase)))
         {
-            Reject(member, RejectReason.NameTaken);
+            Reject(member, RejectReason.NameInUse);
             return;
         }
 
@@ -209,7 +209,7 @@ public sealed class LobbyServer : IServerTransportHandler
         var slot = FreeSlot();
         if (slot < 0)
         {
-            Reject(member, RejectReason.Full);
+            Reject(member, RejectReason.ServerFull);
             return;
         }
         Admit(member, name, slot);
@@ -237,7 +237,7 @@ public sealed class LobbyServer : IServerTransportHandler
         _changed = true;
 
         // Refused if anyone would be left in a slot that is gone or no longer human.
-        if (_members.Values.Any(m => m.Slot >= settings.Slots.Length || m.Slot >= 0 && settings.Slots[m.Slot].Kind != SlotKind.Human))
+        if (_members.Values.Any(m => m.Slot >= settings.Slots.Length || m.Slot >= 0 && settings.Slots[m.Slot].Kind != SlotKind.Open))
             return;
 
         // Everyone but the host keeps their current faction. The host's faction comes from the new
@@ -255,7 +255,7 @@ public sealed class LobbyServer : IServerTransportHandler
     private int FreeSlot()
     {
         for (var slot = 0; slot < Settings.Slots.Length; slot++)
-            if (Settings.Slots[slot].Kind == SlotKind.Human && Seated(slot) is null) return slot;
+            if (Settings.Slots[slot].Kind == SlotKind.Open && Seated(slot) is null) return slot;
         return -1;
     }
 

@@ -19,7 +19,7 @@ public static class BuildMenu
         {
             // Construction sites and other players' buildings are skipped; only finished
             // storehouses and flags of this player add to the stock.
-            if (building.Player != world.PlayerId || building.IsSite || building.Type is not (BuildingType.Storehouse or BuildingType.Flag))
+            if (building.Player != world.PlayerId || building.IsSite || building.Type is not (BuildingType.Storage or BuildingType.Pile))
                 continue;
             for (var j = 0; j < stock.Length; j++)
                 stock[j] += building.Input((Good)j);
@@ -39,7 +39,7 @@ public static class BuildMenu
 
     /// <summary>Whether the stock holds all of what building costs.</summary>
     public static bool Affordable(BuildingCost cost, int[] stock) =>
-        stock[(int)Good.Planks] >= cost.Planks && stock[(int)Good.Stone] >= cost.Stone && stock[(int)Good.Hides] >= cost.Hides;
+        stock[(int)Good.Plank] >= cost.Planks && stock[(int)Good.Stone] >= cost.Stone && stock[(int)Good.Hide] >= cost.Hides;
 
     /// <summary>
     /// Empty parts are left out; a building costing nothing at all reads "free". Example: 2 planks

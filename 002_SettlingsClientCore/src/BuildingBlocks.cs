@@ -94,9 +94,9 @@ namespace Settlings.Client.Core
         public static float HeightOf(BuildingType type)
         {
             if (type == BuildingType.Castle) return 80f;
-            if (type == BuildingType.LargeStronghold) return 60f;
-            if (type == BuildingType.SmallStronghold) return 48f;
-            if (type == BuildingType.ArrowTower) return 46f;
+            if (type == BuildingType.LargeTower) return 60f;
+            if (type == BuildingType.SmallTower) return 48f;
+            if (type == BuildingType.Watchtower) return 46f;
             // Mines are checked before the size table, so their height never depends on their
             // size.
             if (BuildingRules.IsMine(type)) return 24f;
@@ -156,7 +156,7 @@ namespace Settlings.Client.Core
                 IReadOnlyList<Block> parts;
                 // Placeholders and expansions never use the growing shell; they are always tested
                 // with their finished parts, even while they are sites.
-                if (!building.IsSite || building.Type == BuildingType.Placeholder
+                if (!building.IsSite || building.Type == BuildingType.Pile
                     || BuildingRules.IsExpansion(building.Type))
                     parts = Finished(building.Type, building.Faction);
                 else
@@ -294,7 +294,7 @@ namespace Settlings.Client.Core
         /// <summary>The arrow tower's lookout: a point on top of its watch deck.</summary>
         public static Vector3 WatchPost(Faction faction)
         {
-            var parts = Finished(BuildingType.ArrowTower, faction);
+            var parts = Finished(BuildingType.Watchtower, faction);
             // This takes the first part in trim paint. The watch deck is the first trim the arrow
             // tower yields after its ground slabs, so reordering the tower's parts moves the
             // lookout.
@@ -461,9 +461,9 @@ namespace Settlings.Client.Core
         private static IEnumerable<Block> Stronghold(BuildingType type, Faction faction,
             float x, float z, float width, float depth, float height)
         {
-            var player = faction == Faction.Player;
-            var enemy = faction == Faction.Enemy;
-            var small = type == BuildingType.SmallStronghold;
+            var player = faction == Faction.Forest;
+            var enemy = faction == Faction.Steppe;
+            var small = type == BuildingType.SmallTower;
             var front = z + depth / 2f;
             var top = Slab + height;
             // The keep is sized a little in from the footprint and set back.
@@ -635,9 +635,9 @@ namespace Settlings.Client.Core
 
             var (x, z, width, depth) = Body(type, faction);
             var height = HeightOf(type);
-            bool player = faction == Faction.Player, enemy = faction == Faction.Enemy;
+            bool player = faction == Faction.Forest, enemy = faction == Faction.Steppe;
 
-            if (type == BuildingType.Placeholder)
+            if (type == BuildingType.Pile)
             {
                 // A small pile of posts marking the plot.
                 yield return new Block(-3f, 0f, 0f, 6f, 4.5f, 6f, BlockPaint.Pole, BlockShape.Box);
@@ -652,10 +652,10 @@ namespace Settlings.Client.Core
             {
                 // Expansions ignore the body entirely. They are authored at fixed positions ±16
                 // from the centre and based at 0, so they get no slab either.
-                var slot = type == BuildingType.SecondExpansion ? 16f : -16f;
-                yield return new Block(slot, -4, 0, 11, type == BuildingType.SecondExpansion ? 9f : 6f, 9f,
+                var slot = type == BuildingType.Stables ? 16f : -16f;
+                yield return new Block(slot, -4, 0, 11, type == BuildingType.Stables ? 9f : 6f, 9f,
                     BlockPaint.Wall, BlockShape.Box);
-                yield return new Block(slot, -4, type == BuildingType.SecondExpansion ? 9f : 6f, 12, 2, 10,
+                yield return new Block(slot, -4, type == BuildingType.Stables ? 9f : 6f, 12, 2, 10,
                     BlockPaint.Roof, BlockShape.Box);
                 yield break;
             }
@@ -664,7 +664,7 @@ namespace Settlings.Client.Core
 
             if (MilitaryRules.IsMilitary(type))
             {
-                if (type == BuildingType.LargeStronghold)
+                if (type == BuildingType.LargeTower)
                 {
                     // The large stronghold is drawn in a narrower box, pushed
                     // towards the front of its footprint.
@@ -677,7 +677,7 @@ namespace Settlings.Client.Core
                 yield break;
             }
 
-            if (type == BuildingType.ArrowTower)
+            if (type == BuildingType.Watchtower)
             {
                 // A square shaft under a wide watch deck, with corner posts
                 // carrying a faction-shaped cap, a banner and a door.
@@ -692,7 +692,7 @@ namespace Settlings.Client.Core
                     yield return new Block(x + (corner % 2 == 0 ? -6.6f : 6.6f), z + (corner < 2 ? -6.6f : 6.6f),
                         deck + 1.6f, 1f, 21f, 1f, BlockPaint.Pole, BlockShape.Box);
                 // The cap sits on the 21-high posts, plus the deck's 1.6 thickness.
-                yield return new Block(x, z, deck + 22.6f, 18f, 7f, 18f, BlockPaint.Thatch,
+                yield return new Block(x, z, deck + 22.6f, 18f, 7f, 18f, BlockPaint.Roof,
                     player ? BlockShape.Cone : enemy ? BlockShape.Dome : BlockShape.Pyramid);
                 yield return new Block(x + 5.2f, z, deck + 29f, 0.8f, 9f, 0.8f, BlockPaint.Pole, BlockShape.Box);
                 yield return new Block(x + 8.4f, z, deck + 34f, 6f, 3.6f, 0.7f, BlockPaint.Owner, BlockShape.Box);
@@ -737,7 +737,7 @@ namespace Settlings.Client.Core
                     }
                     else
                         yield return new Block(mineX, z, Slab + mineHeight, mineWidth + SlabMargin,
-                            Math.Min(mineWidth, mineDepth) * 0.5f, mineDepth + SlabMargin, BlockPaint.Thatch,
+                            Math.Min(mineWidth, mineDepth) * 0.5f, mineDepth + SlabMargin, BlockPaint.Roof,
                             mineWidth >= mineDepth ? BlockShape.GableX : BlockShape.GableZ);
                 }
                 var shaftX = x + width * 0.3f;
@@ -770,7 +770,7 @@ namespace Settlings.Client.Core
             var sideHeight = mainHeight * (0.45f + 0.25f * Hm(5));
             var sideZ = z + (Hm(6) < 0.5f ? -1 : 1) * (depth * 0.47f - sideDepth / 2f);
             var recipe = ProductionRules.For(type);
-            var chimney = recipe is { Style: WorkStyle.Furnace };
+            var chimney = recipe is { Style: WorkStyle.Workshop };
             // Math.Clamp(value, min, max): the door is placed as close to x = 0 as it can be while
             // staying within the main wing, with 1 unit of margin. A wing narrower than DoorWidth
             // + 2 makes min exceed max, and Math.Clamp throws on that.
@@ -868,10 +868,10 @@ namespace Settlings.Client.Core
                 var alongX = mainWidth >= mainDepth;
                 var roofHeight = Math.Min(mainWidth, mainDepth) * (0.74f + 0.14f * Hm(9));
                 yield return new Block(mainX, z, top, mainWidth + 3f, roofHeight, mainDepth + 3f,
-                    BlockPaint.Thatch, alongX ? BlockShape.GableX : BlockShape.GableZ);
+                    BlockPaint.Roof, alongX ? BlockShape.GableX : BlockShape.GableZ);
                 yield return new Block(sideX, sideZ, Slab + sideHeight, sideWidth + SlabMargin,
                     Math.Min(sideWidth, sideDepth) * 0.68f, sideDepth + SlabMargin,
-                    BlockPaint.Thatch, alongX ? BlockShape.GableZ : BlockShape.GableX);
+                    BlockPaint.Roof, alongX ? BlockShape.GableZ : BlockShape.GableX);
                 // Buttresses along the long walls, skipping the inner bays of the
                 // far wall when the roof runs along X.
                 var length = alongX ? mainWidth : mainDepth;

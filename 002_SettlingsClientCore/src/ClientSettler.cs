@@ -91,7 +91,7 @@ public sealed class ClientSettler
         if (tick < _arrivalTick) return SettlerState.Walking;
         // Walking wins over working: work started during a walk only counts once the walk has
         // ended.
-        return tick < _workEndTick ? SettlerState.Working : SettlerState.Standing;
+        return tick < _workEndTick ? SettlerState.Working : SettlerState.Idle;
     }
 
     /// <summary>Why the settler is walking or working at <paramref name="tick"/>;
@@ -106,8 +106,8 @@ public sealed class ClientSettler
 
         // A standing soldier with a home is on duty, and a boat crosser with a home is on a
         // voyage; everyone else without a walk or work is idle.
-        if (MilitaryRules.IsSoldier(Kind) && Home >= 0) return SettlerTask.World;
-        return Boats.Crosses(Kind) && Home >= 0 ? SettlerTask.Voyage : SettlerTask.Idle;
+        if (MilitaryRules.IsSoldier(Kind) && Home >= 0) return SettlerTask.Garrisoned;
+        return Boats.Crosses(Kind) && Home >= 0 ? SettlerTask.Sail : SettlerTask.None;
     }
 
     internal void StartWalk(HexMap map, HexCoord tile, int tick, HexDirection[] path, SettlerTask task, WalkPace pace = default,

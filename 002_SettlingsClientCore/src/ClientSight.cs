@@ -55,7 +55,7 @@ public sealed class ClientSight
             BuildingSize.Small => SmallRadius,
             BuildingSize.Medium => MediumRadius,
             BuildingSize.Large => LargeRadius,
-            _ => type == BuildingType.Flag ? 0 : SmallRadius
+            _ => type == BuildingType.Pile ? 0 : SmallRadius
         };
     }
 
@@ -263,7 +263,7 @@ public sealed class ClientSight
             // The castle counts as manned only when a plain soldier has arrived on its tile; a
             // military building is manned by any soldier whose home it is.
             var serving = building.Type == BuildingType.Castle
-                ? man.Kind == SettlerKind.Soldier &&
+                ? man.Kind == SettlerKind.Swordsman &&
                   man.PositionAt(_map, _world.Tick) is { Arrived: true } at &&
                   at.Tile == building.Tile
                 : MilitaryRules.IsSoldier(man.Kind) && MilitaryRules.IsMilitary(building.Type);

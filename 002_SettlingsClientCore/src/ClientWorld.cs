@@ -210,7 +210,7 @@ public sealed class ClientWorld
         => _orders.TryGetValue((player, workshop), out var orders) ? orders : ([], false);
 
     public (IReadOnlyList<Good> Steps, bool Auto) ToolOrders(int player)
-        => Orders(player, BuildingType.ToolWorkshop);
+        => Orders(player, BuildingType.Toolsmith);
 
     public int StrengthAbroad(int player) => _strength.GetValueOrDefault(player);
     public int ScoutReadyTick(int player) => _scoutReady.GetValueOrDefault(player);
@@ -245,7 +245,7 @@ public sealed class ClientWorld
 
     public int SpellsCast { get; private set; }
 
-    public Faction FactionOf(int player) => player >= 0 && player < _factions.Length ? _factions[player] : Faction.Neutral;
+    public Faction FactionOf(int player) => player >= 0 && player < _factions.Length ? _factions[player] : Faction.Forest;
     public Faction Faction => FactionOf(PlayerId);
 
     public BuildingCost CostOf(BuildingType type) => FactionRules.Cost(type, Faction);
@@ -343,14 +343,14 @@ public sealed class ClientWorld
                 Hear(Happening.Placed, e.Tile, e.Player);
                 break;
 
-            case WireEventKind.BuildingChanged:
+            case WireEventKind.BuildingStock:
                 // The version only bumps on the fields drawn in the building's look; priority,
                 // orders or stock changes alone leave BuildingsVersion as it was.
                 var current = Building(e.Id);
                 if (current.Stage != e.Stage || current.Progress != e.Progress
                     || current.Demolishing != e.Demolishing || current.Stopped != e.Stopped
                     || current.Expansions != e.Expansions) BuildingsVersion++;
-                if (current.Stage == BuildingStage.Constructing && e.Stage == BuildingStage.Finished)
+                if (current.Stage == BuildingStage.Site && e.Stage == BuildingStage.Finished)
                     Hear(Happening.Finished, current.Tile, current.Player);
                 // Output is read before SetStock so a rise can be told from the new value; a mine
                 // that is still a site never counts as carting.
@@ -360,7 +360,7 @@ public sealed class ClientWorld
                     Hear(Happening.Carted, current.Tile, current.Player);
                 break;
 
-            case WireEventKind.SettlerChanged:
+            case WireEventKind.SettlerAssigned:
                 var changed = Settler(e.Id);
                 // Moving from one soldier kind to another keeps the current hit points; any other
                 // change of kind starts them afresh at the new kind's full health.
@@ -388,21 +388,21 @@ public sealed class ClientWorld
                 });
                 break;
 
-            case WireEventKind.SettlerWalking:
+            case WireEventKind.Walk:
                 // A null path is taken as no steps; the walk starts at this frame's tick, not at a
                 // tick given on the wire.
                 Settler(e.Id).StartWalk(Map, e.Tile, Tick, e.Path ?? Array.Empty<HexDirection>(), e.Task, e.Pace, null);
                 break;
 
-            case WireEventKind.SettlerWorking:
+            case WireEventKind.Work:
                 Settler(e.Id).StartWork(Map, Tick, Tick + e.Duration, e.Task);
                 break;
 
-            case WireEventKind.PickedUp:
+            case WireEventKind.PickUp:
                 Settler(e.Id).Carrying = e.Good;
                 break;
 
-            case WireEventKind.Dropped:
+            case WireEventKind.Drop:
                 Settler(e.Id).Carrying = null;
                 break;
 
@@ -411,28 +411,28 @@ public sealed class ClientWorld
                 TreesVersion++;
                 break;
 
-            case WireEventKind.TerritoryChanged:
+            case WireEventKind.SectorTerritory:
                 SetSectorOwners((e.SectorX, e.SectorY), e.Owners);
                 break;
 
-            case WireEventKind.MarkerChanged:
+            case WireEventKind.Marker:
                 _markers[e.Tile] = (e.Deposit, e.Amount);
                 MarkersVersion++;
                 break;
 
-            case WireEventKind.SettlerHp:
+            case WireEventKind.SettlerHit:
                 var hurt = Settler(e.Id);
                 if (e.Amount < hurt.Hp) Hear(Happening.Hit, hurt.TileAt(Map, Tick), hurt.Player, hurt.Kind);
                 hurt.Hp = e.Amount;
                 break;
 
-            case WireEventKind.ShotFired:
+            case WireEventKind.Shot:
                 var shooter = Settler(e.Id);
                 _shots.Add(new Shot(e.Id, e.Tile, e.Amount == 1, Tick));
                 Hear(Happening.Shot, shooter.TileAt(Map, Tick), shooter.Player, shooter.Kind);
                 break;
 
-            case WireEventKind.AmmunitionChanged:
+            case WireEventKind.BoatLoad:
                 var archer = Settler(e.Id);
                 archer.Ammunition = e.Amount;
                 archer.Bowmen = e.Initial;
@@ -456,26 +456,26 @@ public sealed class ClientWorld
                 Hear(Happening.Captured, Building(e.Id).Tile, e.Player);
                 break;
 
-            case WireEventKind.PlayerStrength:
+            case WireEventKind.Strength:
                 _strength[e.Player] = e.Amount;
                 break;
 
-            case WireEventKind.ScoutTransit:
+            case WireEventKind.ScoutReady:
                 _scoutReady[e.Player] = e.AtTick;
                 break;
 
-            case WireEventKind.AlarmRaised:
+            case WireEventKind.EnemySighted:
                 LastAlarm = new Alarm(Tick, e.Player, e.Id, e.Tile);
                 AlarmsVersion++;
                 Hear(Happening.Alarm, e.Tile, e.Player);
                 break;
 
-            case WireEventKind.AgreementsChanged:
+            case WireEventKind.Agreements:
                 _agreements = e.Agreements;
                 AgreementsVersion++;
                 break;
 
-            case WireEventKind.DiplomacyChanged:
+            case WireEventKind.Diplomacy:
                 // The relation table is n×n for this game's n; a snapshot sized for any other
                 // count would index out of place, so it is refused.
                 if (e.Amount != PlayerCount)
@@ -486,7 +486,7 @@ public sealed class ClientWorld
                 DiplomacyVersion++;
                 break;
 
-            case WireEventKind.ManaChanged:
+            case WireEventKind.Mana:
                 _mana[e.Player] = e.Amount;
                 _spellCosts[e.Player] = e.Costs;
                 break;
@@ -497,13 +497,13 @@ public sealed class ClientWorld
                 _effects.RemoveAll(x => x.Until <= Tick);
                 if (e.Duration > 0) _effects.Add((e.Player, e.Spell, e.Tile, Tick + e.Duration));
                 SpellsCast++;
-                Hear(e.Spell == Spell.Fire ? Happening.Burning : Happening.Spell, e.Tile, e.Player);
+                Hear(e.Spell == Spell.Burning ? Happening.Burning : Happening.Spell, e.Tile, e.Player);
                 break;
 
-            case WireEventKind.PlayerStanding:
+            case WireEventKind.PlayerStatus:
                 // Only this player's own change into a non-normal status is heard, placed at the
                 // start tile; repeats of the same status stay silent.
-                if (e.Player == PlayerId && StatusOf(e.Player) != e.Status && e.Status != PlayerStatus.Normal)
+                if (e.Player == PlayerId && StatusOf(e.Player) != e.Status && e.Status != PlayerStatus.Playing)
                     Hear(e.Status == PlayerStatus.Won ? Happening.Won : Happening.Lost, StartTile, e.Player);
                 _standing[e.Player] = (e.Status, e.Amount);
                 StandingVersion++;
@@ -513,7 +513,7 @@ public sealed class ClientWorld
                 Map.SetWearAt(Map.IndexOf(e.Tile), (Wear)(byte)e.Amount);
                 break;
 
-            case WireEventKind.GroundChanged:
+            case WireEventKind.TerrainChanged:
                 // A cosmetic ground type never changes the base terrain, only what is drawn over
                 // it, handled by ShowGround below.
                 var ground = (Terrain)(byte)e.Amount;
@@ -546,7 +546,7 @@ public sealed class ClientWorld
                 }
                 break;
 
-            case WireEventKind.OrderChanged:
+            case WireEventKind.WorkshopOrders:
                 _orders[(e.Player, e.BuildingType)] = (e.Orders, e.Auto);
                 OrdersVersion++;
                 break;
@@ -556,7 +556,7 @@ public sealed class ClientWorld
                 TreesVersion++;
                 break;
 
-            case WireEventKind.CropHarvested:
+            case WireEventKind.CropRemoved:
                 if (_crops.Remove(e.Tile))
                 {
                     TreesVersion++;
@@ -578,7 +578,7 @@ public sealed class ClientWorld
                 TreesVersion++;
                 break;
 
-            case WireEventKind.TreeFelled:
+            case WireEventKind.TreeRemoved:
                 if (_trees.Remove(e.Tile))
                 {
                     TreesVersion++;
@@ -590,12 +590,12 @@ public sealed class ClientWorld
                 ApplySettlerSnapshot(e);
                 break;
 
-            case WireEventKind.SettlerHidden:
+            case WireEventKind.ForgetSettler:
                 _settlers.Remove(e.Id);
                 _scoutIds.Remove(e.Id);
                 break;
 
-            case WireEventKind.BuildingDemolished:
+            case WireEventKind.ForgetBuilding:
                 if (RemoveBuilding(e.Id)) BuildingsVersion++;
                 break;
 

@@ -19,7 +19,7 @@ public sealed class CommandTracker
     /// table until its result arrives or DropPending clears it.
     /// </summary>
     public CommandMessage PlaceBuilding(BuildingType type, HexCoord tile, int turn = 0) => Issue(new CommandMessage(_nextSequence++, CommandKind.PlaceBuilding, tile, type, turn, null));
-    public CommandMessage SpawnCarriers(HexCoord tile, int count) => Issue(new CommandMessage(_nextSequence++, CommandKind.SpawnCarrier, tile, 0, count, null));
+    public CommandMessage SpawnCarriers(HexCoord tile, int count) => Issue(new CommandMessage(_nextSequence++, CommandKind.SpawnCarriers, tile, 0, count, null));
     public CommandMessage Survey(HexCoord tile) => Issue(new CommandMessage(_nextSequence++, CommandKind.Survey, tile, 0, 0, null));
     public CommandMessage Demolish(HexCoord tile) => Issue(new CommandMessage(_nextSequence++, CommandKind.Demolish, tile, 0, 0, null));
     /// <summary>

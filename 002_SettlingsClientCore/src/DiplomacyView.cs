@@ -17,7 +17,7 @@ public static class DiplomacyView
         int me = world.PlayerId;
         for (int other = 0; other < world.PlayerCount; other++)
         {
-            if (other == me || world.StatusOf(other) == PlayerStatus.Left)
+            if (other == me || world.StatusOf(other) == PlayerStatus.Defeated)
                 continue;
             Relation relation = world.RelationOf(me, other);
             // Notices are stored with the lower player id as A, so the pair is normalized before

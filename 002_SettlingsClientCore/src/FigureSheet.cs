@@ -134,24 +134,24 @@ public sealed class FigureSheet
         var body = faction switch { Faction.Steppe => "fur", Faction.Desert => "turban", _ => "cap" };
         var (wearing, apron, backing) = kind switch
         {
-            SettlerKind.Woodcutter or SettlerKind.Forager or SettlerKind.Sawyer => ("woods", false, false),
-            SettlerKind.Hunter or SettlerKind.Ranger => ("woods", false, true),
-            SettlerKind.Builder or SettlerKind.Miner or SettlerKind.StoneCutter or
-                SettlerKind.Carpenter or SettlerKind.Digger or SettlerKind.Sapper => ("labour", false, false),
-            SettlerKind.Smelter or SettlerKind.Blacksmith or SettlerKind.Armorer =>
+            SettlerKind.Woodcutter or SettlerKind.Sawyer => ("woods", false, false),
+            SettlerKind.Hunter or SettlerKind.Trapper => ("woods", false, true),
+            SettlerKind.Builder or SettlerKind.Miner or SettlerKind.Stonecutter or
+                SettlerKind.Digger or SettlerKind.Pioneer => ("labour", false, false),
+            SettlerKind.Smelter or SettlerKind.Toolsmith or SettlerKind.Weaponsmith =>
                 ("forge", true, false),
             SettlerKind.Baker or SettlerKind.Cook or SettlerKind.Butcher or SettlerKind.Brewer or
-                SettlerKind.Tanner or SettlerKind.Cheesemaker or SettlerKind.Candlemaker =>
+                SettlerKind.Fermenter =>
                 ("kitchen", true, false),
-            SettlerKind.Farmer or SettlerKind.Gatherer or SettlerKind.Fisherman or SettlerKind.Forester or
-                SettlerKind.Herder or SettlerKind.Beekeeper =>
+            SettlerKind.Farmer or SettlerKind.Fisher or SettlerKind.Forester or
+                SettlerKind.Rancher or SettlerKind.Beekeeper =>
                 ("field", false, false),
-            SettlerKind.Soldier or SettlerKind.Guard or SettlerKind.Recruit or SettlerKind.Knight =>
+            SettlerKind.Swordsman or SettlerKind.CaravanSwordsman =>
                 ("soldier", false, false),
-            SettlerKind.Bowman or SettlerKind.ArcherOnHorse or SettlerKind.Sentry =>
+            SettlerKind.Bowman or SettlerKind.HorseArcher or SettlerKind.CaravanArcher =>
                 ("archer", false, true),
-            SettlerKind.Priest or SettlerKind.Druid => ("temple", false, false),
-            SettlerKind.Trader or SettlerKind.Courier => ("travel", false, false),
+            SettlerKind.Priest or SettlerKind.TempleServant => ("temple", false, false),
+            SettlerKind.Trader or SettlerKind.Scout => ("travel", false, false),
             _ => ("plain", false, false),
         };
         // Soldiers, field hands and temple folk override the faction headwear. Only soldiers keep
@@ -202,39 +202,39 @@ public sealed class FigureSheet
     {
         var tool = kind switch
         {
-            SettlerKind.Soldier or SettlerKind.Guard or SettlerKind.Knight => FigureTool.Sword,
-            SettlerKind.Bowman or SettlerKind.Hunter or SettlerKind.ArcherOnHorse or
-                SettlerKind.Sentry or SettlerKind.Ranger => FigureTool.Bow,
+            SettlerKind.Swordsman or SettlerKind.CaravanSwordsman => FigureTool.Sword,
+            SettlerKind.Bowman or SettlerKind.Hunter or SettlerKind.HorseArcher or
+                SettlerKind.CaravanArcher or SettlerKind.Trapper => FigureTool.Bow,
             _ => FigureTool.None,
         };
         // The horse archer is handled before walking, so it rides whether moving or not.
-        if (kind == SettlerKind.ArcherOnHorse) return (working ? "ride-shoot" : "ride", tool);
+        if (kind == SettlerKind.HorseArcher) return (working ? "ride-shoot" : "ride", tool);
         // Walking takes precedence over work, so a working flag is ignored while moving.
         if (walking) return (carrying ? "carry" : "walk", tool);
         if (!working) return ("idle", tool);
         return kind switch
         {
             SettlerKind.Woodcutter or SettlerKind.Butcher => ("chop", FigureTool.Axe),
-            SettlerKind.Miner or SettlerKind.StoneCutter => ("swing", FigureTool.Pickaxe),
+            SettlerKind.Miner or SettlerKind.Stonecutter => ("swing", FigureTool.Pickaxe),
             SettlerKind.Sawyer => ("saw", FigureTool.Saw),
             SettlerKind.Builder when task == SettlerTask.Build => ("build", FigureTool.Hammer),
-            SettlerKind.Builder or SettlerKind.Blacksmith or SettlerKind.Carpenter or
-                SettlerKind.Armorer => ("hammer", FigureTool.Hammer),
-            SettlerKind.Digger or SettlerKind.Sapper => ("dig", FigureTool.Shovel),
-            SettlerKind.Farmer => task == SettlerTask.Sow
+            SettlerKind.Builder or SettlerKind.Toolsmith or
+                SettlerKind.Weaponsmith => ("hammer", FigureTool.Hammer),
+            SettlerKind.Digger or SettlerKind.Pioneer => ("dig", FigureTool.Shovel),
+            SettlerKind.Farmer => task == SettlerTask.Plant
                 ? ("sow", FigureTool.None)
                 : ("reap", FigureTool.Scythe),
             SettlerKind.Forester => ("sow", FigureTool.None),
-            SettlerKind.Fisherman => ("fish", FigureTool.Rod),
+            SettlerKind.Fisher => ("fish", FigureTool.Rod),
             SettlerKind.Baker or SettlerKind.Cook or SettlerKind.Smelter or
-                SettlerKind.Brewer or SettlerKind.Tanner or
-                SettlerKind.Cheesemaker or SettlerKind.Candlemaker => ("stir", FigureTool.Paddle),
-            SettlerKind.Forager or SettlerKind.Gatherer or SettlerKind.Herder or SettlerKind.Beekeeper
+                SettlerKind.Brewer or
+                SettlerKind.Fermenter => ("stir", FigureTool.Paddle),
+            SettlerKind.Rancher or SettlerKind.Beekeeper
                 => ("pickup", FigureTool.None),
-            SettlerKind.Priest or SettlerKind.Druid => ("cast", FigureTool.None),
-            SettlerKind.Soldier or SettlerKind.Guard or SettlerKind.Knight => ("slash", FigureTool.Sword),
-            SettlerKind.Bowman or SettlerKind.Hunter or SettlerKind.ArcherOnHorse or
-                SettlerKind.Sentry or SettlerKind.Ranger => ("shoot", FigureTool.Bow),
+            SettlerKind.Priest or SettlerKind.TempleServant => ("cast", FigureTool.None),
+            SettlerKind.Swordsman or SettlerKind.CaravanSwordsman => ("slash", FigureTool.Sword),
+            SettlerKind.Bowman or SettlerKind.Hunter or SettlerKind.HorseArcher or
+                SettlerKind.CaravanArcher or SettlerKind.Trapper => ("shoot", FigureTool.Bow),
             _ => ("pickup", FigureTool.None),
         };
     }

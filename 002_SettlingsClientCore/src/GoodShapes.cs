@@ -84,7 +84,7 @@ public static class GoodShapes
     // An edged piece lying along X, spread across Z from `from` to `to`, its edge turned toward `to`.
     private static GoodPart Edge(float x, float y, float from, float to, float length, float thick,
         (float R, float G, float B) colour) => new(
-        BlockShape.EdgeX,
+        BlockShape.GableX,
         new Vector3(x, y, (from + to) / 2),
         new Vector3(length, MathF.Abs(to - from), thick),
         colour,
@@ -110,7 +110,7 @@ public static class GoodShapes
     /// </summary>
     private static GoodPart Spike(float x, float y, float from, float to, float thick,
         (float R, float G, float B) colour) => new(
-        BlockShape.GablePrism,
+        BlockShape.GableZ,
         new Vector3(x, y, (from + to) / 2),
         new Vector3(thick, MathF.Abs(to - from), thick),
         colour,
@@ -312,81 +312,74 @@ public static class GoodShapes
         => good switch
         {
             // A length of timber lying along X, bark round it and the pale cut wood at both ends.
-            Good.Wood => [
+            Good.Log => [
                 Part(BlockShape.CylinderX, 0f, 0.2f, 0f, 1f, 0.4f, 0.4f, Bark),
                 Part(BlockShape.CylinderX, 0f, 0.2f, 0f, 1.02f, 0.28f, 0.28f, PaleWood),
             ],
             // A flat board lying along X, the paler inner wood showing at its ends.
-            Good.WoodSplint => [
+            Good.Plank => [
                 Box(0, 0.045f, 0, 1f, 0.09f, 0.4f, PaleWood),
                 Box(0, 0.045f, 0, 1.006f, 0.07f, 0.36f, (0.94f, 0.84f, 0.62f)),
             ],
-            Good.Rough => RoughBlock(),
+            Good.Stone => RoughBlock(),
             // A hatchet: the steel head at the end of the haft.
-            Good.Hatchet => Tool(Box(0.36f, 0.14f, 0, 0.22f, 0.28f, 0.44f, Steel)),
+            Good.Axe => Tool(Box(0.36f, 0.14f, 0, 0.22f, 0.28f, 0.44f, Steel)),
             // A hoe: a socket at the haft's end and a blade edged out from it along Z.
-            Good.Hoe => Tool(
+            Good.Scythe => Tool(
                 Box(0.36f, 0.1f, 0.03f, 0.2f, 0.11f, 0.14f, DarkGrey),
                 Edge(0.36f, 0.1f, 0.08f, 0.42f, 0.34f, 0.1f, Steel)),
             // A steel bar with a wooden grip at one end and ten teeth standing out along it.
-            Good.Spade => [
+            Good.Saw => [
                 Box(0.08f, 0.04f, -0.05f, 0.8f, 0.025f, 0.2f, Steel),
                 Box(-0.4f, 0.07f, 0, 0.16f, 0.12f, 0.34f, Wood),
                 .. Enumerable.Range(0, 10)
                     .Select(i => Spike(-0.28f + i * 0.08f, 0.04f, 0.05f, 0.14f, 0.07f, Steel)),
             ],
             // A pick: a socket at the haft's end and a spike out from it to each side.
-            Good.Handspike => Tool(
+            Good.Pickaxe => Tool(
                 Box(0.4f, 0.1f, 0, 0.12f, 0.12f, 0.16f, DarkGrey),
                 Spike(0.4f, 0.1f, 0.06f, 0.48f, 0.11f, Steel),
                 Spike(0.4f, 0.1f, -0.06f, -0.48f, 0.11f, Steel)),
             // A haft with a small wooden peg through it and a steel blade out along Z at its end.
-            Good.Mallet => Tool(
+            Good.Hammer => Tool(
                 Box(-0.1f, 0.1f, 0.07f, 0.05f, 0.05f, 0.14f, Wood),
                 new GoodPart(BlockShape.Pyramid, new Vector3(0.42f, 0.1f, 0.26f), new Vector3(0.14f, 0.52f, 0.03f),
                     Steel, PointSouth)),
             // A pale rod along X, a white line off its end and a red bob on the line.
-            Good.Bellows => [
+            Good.FishingPole => [
                 Box(0, 0.06f, 0, 1f, 0.05f, 0.05f, PaleWood),
                 Box(0.46f, 0.06f, 0.2f, 0.02f, 0.02f, 0.4f, White),
                 Box(0.46f, 0.08f, 0.4f, 0.1f, 0.1f, 0.1f, (0.85f, 0.2f, 0.15f)),
             ],
-            // A spear lying along X: the shaft, a flat steel head and its point.
-            Good.Spear => [
-                Part(BlockShape.CylinderX, -0.1f, 0.1f, 0, 0.72f, 0.08f, 0.08f, Wood),
-                Box(0.3f, 0.1f, 0, 0.18f, 0.035f, 0.28f, Steel),
-                // The point out along X from the head's end.
-                Tip(0.39f, 0.52f, 0.1f, 0, 0.035f, 0.28f, Steel),
-            ],
-            Good.KnollFruit => SackOf(Sack, (0.93f, 0.8f, 0.28f)),
-            Good.GroveNut => SackOf(White, (1f, 1f, 0.97f)),
-            Good.WaterVessel => Pail(Wood, (0.3f, 0.56f, 0.92f)),
+            Good.Grain => SackOf(Sack, (0.93f, 0.8f, 0.28f)),
+            Good.Flour => SackOf(White, (1f, 1f, 0.97f)),
+            Good.Water => Pail(Wood, (0.3f, 0.56f, 0.92f)),
             // A loaf, three scores across its top.
-            Good.Provisions => [
+            Good.Bread => [
                 Part(BlockShape.Dome, 0f, 0.19f, 0f, 0.9f, 0.38f, 0.5f, (0.78f, 0.52f, 0.26f)),
                 Box(-0.18f, 0.37f, 0f, 0.05f, 0.03f, 0.3f, (0.93f, 0.8f, 0.55f)),
                 Box(0.02f, 0.38f, 0f, 0.05f, 0.03f, 0.32f, (0.93f, 0.8f, 0.55f)),
                 Box(0.22f, 0.37f, 0f, 0.05f, 0.03f, 0.3f, (0.93f, 0.8f, 0.55f)),
             ],
             // A blue-grey body along X, a fin at one end and a dark spot near the other.
-            Good.IronOre => [
+            Good.Fish => [
                 Part(BlockShape.CylinderX, -0.06f, 0.14f, 0, 0.7f, 0.26f, 0.14f, (0.56f, 0.7f, 0.8f)),
                 Part(BlockShape.Pyramid, 0.4f, 0.14f, 0, 0.2f, 0.28f, 0.06f, (0.4f, 0.54f, 0.66f)),
                 Box(-0.3f, 0.18f, 0.07f, 0.05f, 0.05f, 0.02f, Black),
             ],
-            Good.SpottedBeast => Animal(Beast.SpottedBuck),
-            Good.StripedBeast => Animal(Beast.RavineStriper),
-            Good.KnollBeetle => Animal(Beast.KnollBeetle),
-            Good.SpottedHide => Joint((0.82f, 0.3f, 0.3f)),
-            Good.StripedHide => Joint((0.52f, 0.27f, 0.13f)),
-            Good.CoalSeam => Lumps(Black, (0.22f, 0.22f, 0.24f)),
-            Good.IronSeam => Lumps(DarkGrey, (0.72f, 0.36f, 0.22f)),
-            Good.GoldSeam => Lumps(DarkGrey, GoldColor),
-            Good.IronIngot => Bars(Steel),
-            Good.GoldIngot => Bars(GoldColor),
+            Good.Cattle => Animal(Beast.Cattle),
+            Good.Horse => Animal(Beast.Horse),
+            Good.Goat => Animal(Beast.Goat),
+            Good.Meat => Joint((0.82f, 0.3f, 0.3f)),
+            Good.CookedMeat => Joint((0.52f, 0.27f, 0.13f)),
+            Good.Coal => Lumps(Black, (0.22f, 0.22f, 0.24f)),
+            Good.IronOre => Lumps(DarkGrey, (0.72f, 0.36f, 0.22f)),
+            Good.GoldOre => Lumps(DarkGrey, GoldColor),
+            Good.Iron => Bars(Steel),
+            Good.Gold => Bars(GoldColor),
             // A blade lying along X: two edged halves, the point, a gold guard, a leather grip and
             // a gold pommel.
-            Good.FalchionBlade => [
+            Good.Sword => [
                 Edge(0.07f, 0.05f, 0f, 0.065f, 0.62f, 0.035f, Steel),
                 Edge(0.07f, 0.05f, 0f, -0.065f, 0.62f, 0.035f, Steel),
                 Tip(0.38f, 0.5f, 0.05f, 0, 0.035f, 0.13f, Steel),
@@ -394,46 +387,46 @@ public static class GoodShapes
                 Part(BlockShape.CylinderX, -0.37f, 0.05f, 0, 0.18f, 0.06f, 0.06f, Leather),
                 Box(-0.47f, 0.05f, 0, 0.05f, 0.08f, 0.08f, GoldColor),
             ],
-            Good.LongBow => BowShape(),
+            Good.Bow => BowShape(),
             // A flat mat, a paler piece laid on it.
-            Good.GreenSpot => [
+            Good.Hide => [
                 Box(0, 0.04f, 0, 0.92f, 0.07f, 0.7f, (0.72f, 0.55f, 0.38f)),
                 Box(0, 0.09f, 0, 0.66f, 0.04f, 0.46f, (0.86f, 0.76f, 0.62f)),
             ],
             // A round with a golden domed top.
-            Good.ClayPinch => [
+            Good.Honey => [
                 Part(BlockShape.Cylinder, 0, 0.24f, 0, 0.56f, 0.48f, 0.56f, (0.8f, 0.62f, 0.3f)),
                 Part(BlockShape.Dome, 0, 0.54f, 0, 0.6f, 0.14f, 0.6f, (0.96f, 0.72f, 0.12f)),
             ],
             // A log lying along X, two bands of bark round it.
-            Good.WoodLog => [
+            Good.Mead => [
                 Part(BlockShape.CylinderX, 0, 0.33f, 0, 0.84f, 0.6f, 0.6f, Wood),
                 Part(BlockShape.CylinderX, -0.24f, 0.33f, 0, 0.07f, 0.64f, 0.64f, Bark),
                 Part(BlockShape.CylinderX, 0.24f, 0.33f, 0, 0.07f, 0.64f, 0.64f, Bark),
             ],
             // A pale wooden keg, white near the top.
-            Good.WoodKeg => Pail(PaleWood, White),
+            Good.MaresMilk => Pail(PaleWood, White),
             // A leather pouch, its neck tied shut with a white string.
-            Good.Pouch => [
+            Good.FermentedMilk => [
                 Part(BlockShape.Dome, 0, 0.25f, 0, 0.62f, 0.5f, 0.56f, Leather),
                 Part(BlockShape.Cylinder, 0, 0.58f, 0, 0.16f, 0.18f, 0.16f, Leather),
                 Part(BlockShape.Cylinder, 0, 0.69f, 0, 0.2f, 0.05f, 0.2f, White),
             ],
             // A flat dish, its darker hollow in the middle and a wooden stick standing at its side.
-            Good.WoodDish => [
+            Good.Snare => [
                 Part(BlockShape.Cylinder, 0, 0.05f, 0, 0.7f, 0.09f, 0.7f, (0.76f, 0.66f, 0.42f)),
                 Part(BlockShape.Cylinder, 0, 0.06f, 0, 0.44f, 0.1f, 0.44f, (0.5f, 0.42f, 0.26f)),
                 Box(0.3f, 0.2f, 0, 0.07f, 0.4f, 0.07f, Wood),
             ],
-            Good.Flower => Flower(),
+            Good.Sunflower => Flower(),
             // A clay jar with a pointed lid and a golden knob on it.
-            Good.ClayJar => [
+            Good.Oil => [
                 Part(BlockShape.Cylinder, 0, 0.24f, 0, 0.5f, 0.48f, 0.5f, Clay),
                 Part(BlockShape.Cone, 0, 0.58f, 0, 0.5f, 0.22f, 0.5f, Clay),
                 Part(BlockShape.Cylinder, 0, 0.72f, 0, 0.18f, 0.12f, 0.18f, (0.86f, 0.76f, 0.16f)),
             ],
             // A fired clay pot with a flame burning out of its top.
-            Good.SackBundle => [
+            Good.FirePot => [
                 Part(BlockShape.Dome, 0f, 0.36f, 0f, 0.56f, 0.3f, 0.56f, Clay),
                 Part(BlockShape.Cylinder, 0f, 0.11f, 0f, 0.56f, 0.22f, 0.56f, Clay),
                 Box(0f, 0.58f, 0f, 0.07f, 0.16f, 0.07f, (1f, 0.62f, 0.12f)),

@@ -45,13 +45,13 @@ public static class GroundLook
     /// </summary>
     public static int Wear(Terrain drawn) => drawn switch
     {
-        Terrain.Trail => 1,
-        Terrain.InfertileLand => 2,
+        Terrain.Path => 1,
+        Terrain.Road => 2,
         _ => 0
     };
 
     /// <summary>The surface a worn tile shows instead of its own — a trail below wear 2, worn-out land from there.</summary>
-    public static Terrain Surface(int wear) => wear < 2 ? Terrain.Trail : Terrain.InfertileLand;
+    public static Terrain Surface(int wear) => wear < 2 ? Terrain.Path : Terrain.Road;
 
     /// <summary>
     /// Everything a tile's texel carries — the channels' meaning is defined here and nowhere else, so
@@ -85,8 +85,7 @@ public static class GroundLook
     /// </summary>
     public static byte[] Paint(Terrain terrain, int variant, int size)
     {
-        // Pillar paints over a mountain bed but keeps its own cell and roughness style.
-        var (red, green, blue) = TerrainRules.Info(BedOf(terrain)).Color;
+        var (red, green, blue) = TerrainRules.Info(terrain).Color;
         var (cells, roughness) = Style(terrain);
 
         // Seeded by identity, never by local coordinates: the same layer must paint the same forever.
@@ -131,21 +130,19 @@ public static class GroundLook
         return pixels;
     }
 
-    private static Terrain BedOf(Terrain terrain) => terrain == Terrain.Pillar ? Terrain.Mountain : terrain;
-
     /// <summary>
     /// How each type paints: its noise cells (how many drifts cross a tile) and how far the noise may
     /// push the colour around. Bright beds get low roughness.
     /// </summary>
     private static (int Cells, float Roughness) Style(Terrain terrain) => terrain switch
     {
-        Terrain.Sea or Terrain.RiverSea or Terrain.Lava => (8, 0.18f),
-        Terrain.RiversideLand => (6, 0.16f),
-        Terrain.Mountain or Terrain.Qualifiable or Terrain.Pillar => (10, 0.10f),
-        Terrain.Uplands or Terrain.BrokenRock => (5, 0.30f),
-        Terrain.Forest or Terrain.Swamp => (6, 0.20f),
-        Terrain.GrassLand => (4, 0.08f),
-        Terrain.FertileLand => (3, 0.06f),
+        Terrain.Water or Terrain.Shallows => (8, 0.18f),
+        Terrain.Beach => (6, 0.16f),
+        Terrain.Mountain => (10, 0.10f),
+        Terrain.RoughGrass or Terrain.Scree => (5, 0.30f),
+        Terrain.Swamp => (6, 0.20f),
+        Terrain.Grass => (4, 0.08f),
+        Terrain.Meadow => (3, 0.06f),
         _ => (10, 0.14f),
     };
 

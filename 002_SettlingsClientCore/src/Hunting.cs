@@ -36,8 +36,8 @@ public static class Hunting
     public static string Describe(ClientWorld world, HexCoord center)
     {
         // Value assumes the hunter's production rules name a beast; if they don't, this throws.
-        var beast = ProductionRules.For(BuildingType.Hunter).Beast.Value;
-        var count = GameInReach(world, center, WorkAreas.Radius(BuildingType.Hunter), beast);
+        var beast = ProductionRules.For(BuildingType.HunterHut).Beast.Value;
+        var count = GameInReach(world, center, WorkAreas.Radius(BuildingType.HunterHut), beast);
         return count == 0
             ? "No game in sight within reach"
             : $"Game in reach: {count} {BeastRules.Of(beast).Name.ToLowerInvariant()} in sight";

@@ -40,15 +40,15 @@ public static class LobbyChoices
     public static IReadOnlyList<(string Label, GameMode Mode)> Modes { get; } = new[]
     {
         ("Conquest", GameMode.Conquest),
-        ("Economy race", GameMode.EconomyRace),
+        ("Economy race", GameMode.Economy),
         ("Free play", GameMode.Free),
     };
 
     /// <summary>The map shapes offered.</summary>
     public static IReadOnlyList<(string Label, MapKind Kind)> MapKinds { get; } = new[]
     {
-        ("Continent", MapKind.Island),
-        ("Islands", MapKind.Scatter),
+        ("Continent", MapKind.Continent),
+        ("Islands", MapKind.Islands),
         ("Archipelago", MapKind.Archipelago),
     };
 
@@ -113,7 +113,7 @@ public static class LobbyChoices
     /// <summary>The goods an economy race can be won at.</summary>
     public static IReadOnlyList<Good> TargetGoods { get; } = new[]
     {
-        Good.Gold, Good.Wood, Good.Grain, Good.Mana, Good.Faith,
+        Good.Gold, Good.Log, Good.Grain,
     };
 
     /// <summary>Changes one slot's state, saying how it is set and not what to.</summary>
@@ -149,13 +149,13 @@ public static class LobbyChoices
     public static GameSettings WithMode(GameSettings settings, GameMode mode) =>
         settings with
         {
-            Match = mode != GameMode.EconomyRace
+            Match = mode != GameMode.Economy
                 ? new MatchRules(mode, Good.Gold, 0)
                 : MatchRules.Economy(
-                    settings.Match.Mode == GameMode.EconomyRace
+                    settings.Match.Mode == GameMode.Economy
                         ? settings.Match.TargetGood
                         : Good.Gold,
-                    settings.Match.Mode == GameMode.EconomyRace ? settings.Match.TargetCount : 100),
+                    settings.Match.Mode == GameMode.Economy ? settings.Match.TargetCount : 100),
         };
 
     /// <summary>Whether a slot may be changed: an AI's always, any other only while nobody sits in it.</summary>
@@ -166,7 +166,7 @@ public static class LobbyChoices
     public static bool CanStart(LobbyStateMessage lobby) =>
         Enumerable.Range(0, lobby.Seats.Length).All(slot =>
             slot == lobby.HostSlot ||
-            lobby.Settings.Slots[slot].Kind != SlotKind.Human ||
+            lobby.Settings.Slots[slot].Kind != SlotKind.Open ||
             lobby.Seats[slot].Name.Length == 0 ||
             lobby.Seats[slot].Ready);
 

@@ -107,7 +107,7 @@ public static class MinimapImage
         {
             // Flags and expansion buildings get no dot; each dot covers every tile within two hex
             // steps of the building.
-            if (building.Type == BuildingType.Flag ||
+            if (building.Type == BuildingType.Pile ||
                 BuildingRules.IsExpansion(building.Type) ||
                 !world.Shows(building))
             {

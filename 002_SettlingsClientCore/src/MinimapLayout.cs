@@ -12,13 +12,13 @@ public readonly record struct MinimapLayout(
     int MapHeight,
     float SlotWidth,
     float SlotHeight,
-    MapShape Shape = MapShape.Deck)
+    MapShape Shape = MapShape.Slanted)
 {
     /// <summary>The height of a row of tiles over the width of a tile.</summary>
     private const float Rise = 0.8f;
 
     /// <summary>Whether the tiles go down rather than across.</summary>
-    private bool Rows => Shape == MapShape.Quarter;
+    private bool Rows => Shape == MapShape.Rows;
 
     /// <summary>
     /// How far the drawing is pushed right, in tiles, so the rows' slant

@@ -10,13 +10,11 @@ public static class Names
     // hump their words together.
     public static string Building(BuildingType type) => type switch
     {
-        BuildingType.SmallHouse => "Small house",
-        BuildingType.MediumHouse => "Medium house",
-        BuildingType.LargeHouse => "Large house",
-        BuildingType.FishermansHut => "Fisherman's hut",
-        BuildingType.HuntersHut => "Hunter's hut",
-        BuildingType.GroveTemple => "Grove temple",
-        BuildingType.SkyTemple => "Sky temple",
+        BuildingType.ResidenceSmall => "Small house",
+        BuildingType.ResidenceMedium => "Medium house",
+        BuildingType.ResidenceLarge => "Large house",
+        BuildingType.Fisher => "Fisherman's hut",
+        BuildingType.HunterHut => "Hunter's hut",
         _ => Words(type.ToString()),
     };
 

@@ -2,15 +2,6 @@ using System.Collections.Immutable;
 
 namespace Settlings.Client.Core;
 
-// ─── Enums ────────────────────────────────────────────────────────────────────
-
-public enum BlockPaint { Tire, Rim, Body, Accent }
-/// <summary>
-/// Box must stay first: it is value zero, so default(BlockShape) and Block's omitted Shape argument
-/// both mean Box; reordering changes existing blocks.
-/// </summary>
-public enum BlockShape { Box, Wedge, Sphere }
-
 // ─── Blocks ───────────────────────────────────────────────────────────────────
 
 /// <summary>A single voxel block in a vehicle.</summary>

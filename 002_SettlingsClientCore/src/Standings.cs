@@ -12,7 +12,7 @@ public static class Standings
     public static string Describe(ClientWorld world)
     {
         MatchRules m = world.Match;
-        if (m.Mode == GameMode.None)
+        if (m.Mode == GameMode.Free)
             return "";
 
         // Only players still playing count as standing; won and defeated players are left out.
@@ -47,7 +47,7 @@ public static class Standings
     public static string? Outcome(ClientWorld world)
     {
         MatchRules m = world.Match;
-        if (m.Mode == GameMode.None)
+        if (m.Mode == GameMode.Free)
             return null;
 
         // The first player to have won, or -1 when nobody has; FirstOrDefault takes -1 as the

@@ -109,8 +109,8 @@ public static class TradeView
 
     public static string Hint(Fairness fairness) => fairness switch
     {
-        Fairness.GiveMore => "you give more by value",
-        Fairness.GetMore => "you get more by value",
+        Fairness.Generous => "you give more by value",
+        Fairness.Steep => "you get more by value",
         _ => "fair by value",
     };
 
@@ -129,7 +129,7 @@ public static class TradeView
     // Posts an offer to a player or to anyone: just once, five batches, standing until
     // cancelled with a stockpile to keep topped up, or returned for another good when a
     // return amount is set.
-    public static void Offer(GameClient client, int receiver, Good good, int amount, GiftRepeat repeat, int keepAbove = 0, int intervalSeconds = 0, Good returnGood = Good.Food, int returnAmount = 0)
+    public static void Offer(GameClient client, int receiver, Good good, int amount, GiftRepeat repeat, int keepAbove = 0, int intervalSeconds = 0, Good returnGood = default, int returnAmount = 0)
     {
         // Once gives 1 batch, FiveTimes 5, and anything else 0, which stands until cancelled.
         int batches = repeat == GiftRepeat.Once ? 1 : repeat == GiftRepeat.FiveTimes ? 5 : 0;
@@ -194,9 +194,9 @@ public static class TradeView
         {
             if (s.Home != post.Id)
                 continue;
-            if (s.Kind == SettlerKind.Swordsman)
+            if (s.Kind == SettlerKind.CaravanSwordsman)
                 swords++;
-            else if (s.Kind == SettlerKind.Archer)
+            else if (s.Kind == SettlerKind.CaravanArcher)
                 archers++;
         }
         string line = $"Guards per caravan: {post.GuardsWanted}";

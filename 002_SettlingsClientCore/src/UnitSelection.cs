@@ -76,15 +76,14 @@ public sealed class UnitSelection
         !world.IsSpectator &&
         world.Settlers.TryGetValue(id, out var settler) &&
         settler.Player == world.PlayerId &&
-        Orderable(settler.Kind, settler.Home) &&
-        settler.TaskAt(world.Tick) != SettlerTask.Dead;
+        Orderable(settler.Kind, settler.Home);
 
     /// <summary>A kind the selection may command — a soldier away from his post, a priest, a scout, or a boat.</summary>
     public static bool Orderable(SettlerKind kind, int home) =>
         MilitaryRules.IsSoldier(kind) && home < 0
-        || kind is SettlerKind.Priest or SettlerKind.Scout or SettlerKind.Boat
-            or SettlerKind.Warship or SettlerKind.TransportShip
-            or SettlerKind.FerryBoat;
+        || kind is SettlerKind.Priest or SettlerKind.Scout
+            or SettlerKind.Warship or SettlerKind.CargoBoat
+            or SettlerKind.Ferry;
 
     /// <summary>The rival unit nearest a point and within <paramref name="reach"/>, if any.</summary>
     public static int? NearestRival(
@@ -117,9 +116,8 @@ public sealed class UnitSelection
             }
 
             // Only boats, or fighters away from a home post (Home below zero), count as targets;
-            // dead or unseen ones never do.
+            // unseen ones never do.
             if ((!Boats.IsBoat(s.Kind) && !(MilitaryRules.Fights(s.Kind) && s.Home < 0)) ||
-                s.TaskAt(world.Tick) == SettlerTask.Dead ||
                 !world.IsSeen(s.TileAt(world.Map, world.Tick)))
             {
                 continue;

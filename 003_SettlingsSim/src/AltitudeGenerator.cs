@@ -13,7 +13,7 @@ public static partial class AltitudeGenerator
     /// <summary>The same, for mountainous ground.</summary>
     public const int MaxMountainStep = 3;
 
-    internal static bool Mountainous(Terrain terrain) => terrain is Terrain.DarkForest or Terrain.Rock or Terrain.Mountains;
+    internal static bool Mountainous(Terrain terrain) => terrain is Terrain.Snow or Terrain.Scree or Terrain.Mountain;
 
     internal static int[] Steps(HexMap map)
     {
@@ -54,8 +54,8 @@ public static partial class AltitudeGenerator
             var shape = 0.6 * broad.At(tile) + 0.4 * detail.At(tile);
             altitude[i] = map.TerrainAt(i) switch
             {
-                Terrain.ShallowWater => WaterAltitude,
-                Terrain.Ocean => ShallowsAltitude,
+                Terrain.Water => WaterAltitude,
+                Terrain.Shallows => ShallowsAltitude,
                 _ => GroundLow + (int)Math.Round(shape * GroundRelief) + (mountain[i] * MountainRise),
             };
         }
@@ -90,7 +90,7 @@ public static partial class AltitudeGenerator
                 for (var q = -YardRadius; q <= YardRadius; q++)
                 {
                     var tile = start + new HexCoord(q, r);
-                    if (map.Contains(tile) && HexCoord.Distance(start, tile) <= YardRadius && map[tile] is not (Terrain.ShallowWater or Terrain.Ocean) && !Mountainous(map[tile]))
+                    if (map.Contains(tile) && HexCoord.Distance(start, tile) <= YardRadius && map[tile] is not (Terrain.Water or Terrain.Shallows) && !Mountainous(map[tile]))
                         yard.Add(map.IndexOf(tile));
                 }
             // Min throws on an empty yard, so each start needs a dry, non-mountainous tile within
@@ -103,6 +103,67 @@ public static partial class AltitudeGenerator
         LimitSlopes(map, altitude, Steps(map));
         for (var i = 0; i < map.TileCount; i++)
             map.SetAltitudeAt(i, Math.Clamp(altitude[i], 0, 63));
+    }
+
+    /// <summary>How many steps each mountainous tile lies inside its mountain: 1 at its edge, 0 for
+    /// any other ground.</summary>
+    private static int[] MountainDepth(HexMap map)
+    {
+        var depth = new int[map.TileCount];
+        var queue = new Queue<int>();
+        Span<HexCoord> neighbors = stackalloc HexCoord[6];
+        // Every tile of other ground starts the flood, so a mountain tile's depth is its distance
+        // from the nearest of them; a range filling the whole map never meets one and stays 0.
+        for (var i = 0; i < map.TileCount; i++)
+            if (!Mountainous(map.TerrainAt(i)))
+                queue.Enqueue(i);
+        while (queue.TryDequeue(out var at))
+        {
+            var count = map.Neighbors(map.CoordOf(at), neighbors);
+            foreach (var neighbor in neighbors[..count])
+            {
+                var index = map.IndexOf(neighbor);
+                if (depth[index] != 0 || !Mountainous(map.TerrainAt(index)))
+                    continue;
+                depth[index] = depth[at] + 1;
+                queue.Enqueue(index);
+            }
+        }
+        return depth;
+    }
+
+    /// <summary>Lays a shelf along the water: dry ground within ShoreReach of water stands no higher
+    /// than the shallows and one level for every ShoreRun tiles inland. Mountains keep their height.</summary>
+    private static void Shelve(HexMap map, int[] altitude)
+    {
+        var distance = new int[map.TileCount];
+        Array.Fill(distance, -1);
+        var queue = new Queue<int>();
+        Span<HexCoord> neighbors = stackalloc HexCoord[6];
+        for (var i = 0; i < map.TileCount; i++)
+            if (map.TerrainAt(i) is Terrain.Water or Terrain.Shallows)
+            {
+                distance[i] = 0;
+                queue.Enqueue(i);
+            }
+        while (queue.TryDequeue(out var at))
+        {
+            if (distance[at] == ShoreReach)
+                continue;
+            var count = map.Neighbors(map.CoordOf(at), neighbors);
+            foreach (var neighbor in neighbors[..count])
+            {
+                var index = map.IndexOf(neighbor);
+                if (distance[index] >= 0)
+                    continue;
+                distance[index] = distance[at] + 1;
+                queue.Enqueue(index);
+                // A shore tile one in from the water stands a level above the shallows; with
+                // ShoreRun 2 a tile 5 in stands no higher than 2 + 3 = 5.
+                if (!Mountainous(map.TerrainAt(index)))
+                    altitude[index] = Math.Min(altitude[index], ShallowsAltitude + (distance[index] + ShoreRun - 1) / ShoreRun);
+            }
+        }
     }
 
     /// <summary>Lowers every tile that stands more than its step above a neighbour until none does, and

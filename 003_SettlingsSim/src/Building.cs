@@ -114,11 +114,27 @@ public sealed class Building
     /// &amp;&amp; binds before ||, so other military buildings see only once built and garrisoned;
     /// non-military ones always see, unless removed or a ruin.
     /// </summary>
-    public bool Sees => !Removed && Type != BuildingType.Ruin && (Type == BuildingType.WatchTower ? Watching : !MilitaryRules.IsMilitary(Type) || !IsSite && GarrisonIds.Count > 0);
+    public bool Sees => !Removed && Type != BuildingType.Pile && (Type == BuildingType.Watchtower ? Watching : !MilitaryRules.IsMilitary(Type) || !IsSite && GarrisonIds.Count > 0);
     internal int IncomingSwordsmen { get; set; }
     internal int IncomingBowmen { get; set; }
     public (int, int)? GarrisonTarget { get; internal set; }
     public bool Claiming { get; internal set; }
+
+    /// <summary>
+    /// Takes one of the garrison's free places for a soldier sent to stand at <paramref name="spot"/>,
+    /// false once none is left, so no more are sent than the building can take in. The spots start at
+    /// the building's own tile, which begins a fresh count.
+    /// </summary>
+    internal bool ClaimFree(HexCoord spot)
+    {
+        if (spot == Tile) _claimed = 0;
+        var (swordsmen, bowmen) = GarrisonTarget ?? MilitaryRules.Garrison(Type);
+        if (GarrisonIds.Count + IncomingSwordsmen + IncomingBowmen + _claimed >= swordsmen + bowmen) return false;
+        _claimed++;
+        return true;
+    }
+
+    private int _claimed;
 
     public int BoatProgress { get; internal set; }
     public bool Crewing { get; internal set; }
@@ -133,7 +149,7 @@ public sealed class Building
     /// <summary>
     /// Gone when no expedition is set.
     /// </summary>
-    public ExpeditionPhase ExpeditionPhase => Expedition?.Phase ?? ExpeditionPhase.Gone;
+    public ExpeditionPhase ExpeditionPhase => Expedition?.Phase ?? ExpeditionPhase.None;
 
     public HexCoord? WorkCenter { get; internal set; }
 
@@ -152,7 +168,7 @@ public sealed class Building
     private readonly int[] _input = new int[36];
     public int Input(Good good) => _input[(int)good];
 
-    public bool IsStorage => Stage == BuildingStage.Built && Rules.IsStorage(Type);
+    public bool IsStorage => Stage == BuildingStage.Finished && Rules.IsStorage(Type);
     private readonly int[] _promised = new int[36];
     public int Promised(Good good) => _promised[(int)good];
     /// <summary>
@@ -276,7 +292,7 @@ internal sealed class Expedition
 
     public HexCoord Target { get; }
     public HexCoord Landing { get; }
-    public ExpeditionPhase Phase { get; set; } = ExpeditionPhase.Embarking;
+    public ExpeditionPhase Phase { get; set; } = ExpeditionPhase.Gathering;
     public int[] Called { get; } = new int[3];
     public List<int> Crew { get; } = new();
 }

@@ -179,11 +179,11 @@ public readonly record struct PlayerCommand(
     /// Tool orders are ordinary workshop orders aimed at the toolmaker.
     /// </summary>
     public static PlayerCommand QueueTool(int player, uint sequence, Good tool)
-        => QueueOrder(player, sequence, BuildingType.Toolmaker, tool);
+        => QueueOrder(player, sequence, BuildingType.Toolsmith, tool);
 
     public static PlayerCommand CancelToolOrder(int player, uint sequence, int index)
-        => CancelOrder(player, sequence, BuildingType.Toolmaker, index);
+        => CancelOrder(player, sequence, BuildingType.Toolsmith, index);
 
     public static PlayerCommand SetToolMode(int player, uint sequence, bool auto)
-        => SetOrderMode(player, sequence, BuildingType.Toolmaker, auto);
+        => SetOrderMode(player, sequence, BuildingType.Toolsmith, auto);
 }

@@ -115,7 +115,7 @@ public static class RiverGenerator
                 // On the open map, tiles 14, 42, 70 and so on are fords, which sets them half a
                 // spacing away from the source.
                 map[river[i]] = i % FordSpacing == FordSpacing / 2 || runAtHome % HomeFordSpacing == HomeFordSpacing / 2
-                    ? Terrain.Shallow : Terrain.River;
+                    ? Terrain.Shallows : Terrain.Water;
             }
 
             rivers.Add(river);
@@ -155,7 +155,7 @@ public static class RiverGenerator
         return true;
     }
 
-    static bool IsWater(HexMap map, HexCoord tile) => map[tile] is Terrain.Shallow or Terrain.River;
+    static bool IsWater(HexMap map, HexCoord tile) => map[tile] is Terrain.Shallows or Terrain.Water;
 
     /// <summary>Follow a source downhill, always to the lowest lower neighbour, until it reaches water or can go no further.</summary>
     static HexCoord[] Descent(HexMap map, HexCoord source, Func<HexCoord, bool> nearStart)
@@ -307,7 +307,7 @@ public static class RiverGenerator
             for (var step = turnIndex; step < distance; step++) tile = tile.Neighbor(sideways);
 
             // After 40 failed attempts the city gets no river.
-            if (map.Contains(tile) && map[tile] is Terrain.Land or Terrain.Forest && !nearStart(tile)) return tile;
+            if (map.Contains(tile) && map[tile] is Terrain.Meadow or Terrain.Grass && !nearStart(tile)) return tile;
         }
         return null;
     }

@@ -62,13 +62,13 @@ public static class Rules
     public const int RecruitCheckTicks = 7;  // a formed soldier notices new orders or patrol status within this long
 
     public static bool IsStorage(BuildingType type) =>
-        type is BuildingType.Headquarters or BuildingType.Storehouse;
+        type is BuildingType.Storage or BuildingType.Storehouse;
 
     /// <summary>
     /// Market and Dock hand out every good; a type with no production rule hands out nothing.
     /// </summary>
     public static IReadOnlyList<Good> Outputs(BuildingType type) =>
-        type is BuildingType.Market or BuildingType.Dock
+        type is BuildingType.TradePost or BuildingType.Dock
             ? AllGoods
             : ProductionRules.For(type)?.Outputs ?? Array.Empty<Good>();
 
@@ -78,10 +78,10 @@ public static class Rules
     /// </summary>
     public static IReadOnlyList<Good> Inputs(BuildingType type) => type switch
     {
-        BuildingType.Headquarters => AllGoods,
+        BuildingType.Storage => AllGoods,
         BuildingType.Barracks => BarracksInputs,
         BuildingType.LargeTemple => LargeTempleInputs,
-        BuildingType.Market => AllGoods,
+        BuildingType.TradePost => AllGoods,
         BuildingType.Dock => DockInputs,
         _ => RecipeInputs.GetValueOrDefault(type, Array.Empty<Good>()),
     };
@@ -92,16 +92,16 @@ public static class Rules
         // derives from its inputs.
         switch (type)
         {
-            case BuildingType.Headquarters:
+            case BuildingType.Storage:
                 return 512;
-            case BuildingType.Market:
+            case BuildingType.TradePost:
                 return 8;
             case BuildingType.Dock:
                 return 48;
         }
         // A building fed by any one of several goods (Choice style) holds 4 in total, not 8 per
         // good.
-        if (ProductionRules.For(type) is { Style: WorkStyle.Choice })
+        if (ProductionRules.For(type) is { Style: WorkStyle.Mine })
             return 4;
         // Eight of each good taken in, so a building with three inputs holds 24; a building with
         // no inputs holds 0.
@@ -114,8 +114,8 @@ public static class Rules
     /// </summary>
     public static SettlerKind? Worker(BuildingType type) => type switch
     {
-        BuildingType.Market => SettlerKind.Trader,
-        BuildingType.LookoutTower => SettlerKind.Scout,
+        BuildingType.TradePost => SettlerKind.Trader,
+        BuildingType.Watchtower => SettlerKind.Scout,
         _ => ProductionRules.For(type)?.Worker,
     };
 
@@ -124,9 +124,9 @@ public static class Rules
     /// </summary>
     public static readonly (Good, int)[] StartingStock =
     {
-        (Good.Wood, 50), (Good.Stone, 30), (Good.Iron, 4),
+        (Good.Plank, 50), (Good.Stone, 30), (Good.Iron, 4),
         (Good.Hammer, 2), (Good.Shovel, 4), (Good.Pickaxe, 2), (Good.Saw, 3),
-        (Good.Axe, 3), (Good.Scythe, 2), (Good.Rope, 2), (Good.Bow, 2),
+        (Good.Axe, 3), (Good.Scythe, 2), (Good.FishingPole, 2), (Good.Bow, 2),
     };
 
     /// <summary>
@@ -140,10 +140,10 @@ public static class Rules
     private static readonly Good[] AllGoods = Goods.All.ToArray();
 
     private static readonly Good[] DockInputs =
-        { Good.Wood, Good.Stone, Good.Gold, Good.Rope, Good.Cloth };
+        { Good.Plank, Good.Stone, Good.Gold, Good.FishingPole, Good.Hide };
 
     private static readonly Good[] BarracksInputs =
-        { Good.Sword, Good.Bow, Good.Iron, Good.Spear, Good.Shield, Good.Gold, Good.Horse };
+        { Good.Sword, Good.Bow, Good.Iron, Good.Snare, Good.FirePot, Good.Gold, Good.Horse };
 
     private static readonly Good[] LargeTempleInputs = { Good.Iron };
 

@@ -13,7 +13,7 @@ namespace Settlings.Sim;
 /// Absent = no overrides.</param>
 /// <param name="Teams">Player slot → team id: -1 hostile, equal ids allied. Absent =
 /// every player hostile to every other.</param>
-/// <param name="Map">Which kind of map is generated. Omitted = terrain.</param>
+/// <param name="Map">Which kind of map is generated. Omitted = open land.</param>
 public sealed record ScenarioSpec(
     int Width, int Height, int Players, ulong Seed,
     double ForestDensity = ScenarioSpec.DefaultForestDensity, bool Sandbox = false,
@@ -21,7 +21,7 @@ public sealed record ScenarioSpec(
     ImmutableArray<Faction> Factions = default,
     ImmutableArray<bool> Edges = default,
     ImmutableArray<int> Teams = default,
-    MapKind Map = Settlings.Shared.Game.MapKind.Terrain)
+    MapKind Map = Settlings.Shared.Game.MapKind.Open)
 {
     public const double DefaultForestDensity = 0.01;
 
@@ -34,7 +34,7 @@ public sealed record ScenarioSpec(
             settings.Edges, settings.Teams, settings.Map);
 
     /// <summary>Absent/empty = every player Egyptian (matches the other optional arrays' idiom).</summary>
-    public Faction FactionOf(int player) => Factions.IsDefaultOrEmpty ? Faction.Egyptian : Factions[player];
+    public Faction FactionOf(int player) => Factions.IsDefaultOrEmpty ? Faction.Forest : Factions[player];
 
     /// <summary>
     /// Absent or empty means no slot swaps corners.

@@ -3,28 +3,6 @@ using Settlings.Shared.Grid;
 
 namespace Settlings.Sim;
 
-/// <summary>How the map should start out, plus what wins the match.</summary>
-/// <param name="Factions">One per player, or empty for the default faction.</param>
-/// <param name="Edges">One per player, or empty for the default.</param>
-public readonly record struct ScenarioSpec(
-    int Width, int Height, int Players, ulong Seed,
-    double ForestDensity = 0.01, bool Sandbox = false, MatchRules Rules = default,
-    System.Collections.Immutable.ImmutableArray<Faction> Factions = default,
-    System.Collections.Immutable.ImmutableArray<bool> Edges = default,
-    System.Collections.Immutable.ImmutableArray<int> Teams = default,
-    MapKind Map = default)
-{
-    /// <summary>Which faction a player leads, the default one when there isn't a pick.</summary>
-    public Faction FactionOf(int player) =>
-        Factions.IsDefaultOrEmpty ? Faction.Neutral : Factions[player];
-
-    /// <summary>Which edge setting a player has.</summary>
-    public bool EdgeOf(int player) => Edges.IsDefaultOrEmpty || Edges[player];
-
-    /// <summary>The team each player leads, or -1 for a player on their own.</summary>
-    public int TeamOf(int player) => Teams.IsDefaultOrEmpty ? -1 : Teams[player];
-}
-
 /// <summary>
 /// The generator: paints the terrain, raises the mountain ranges, lakes and rivers, scatters forest,
 /// stone and ore over the map, and lays out each player's start. Fully determined by the seed.
@@ -129,7 +107,7 @@ public static class Scenarios
             wood = next;
         }
         for (var i = 0; i < map.TileCount; i++)
-            if (wood[i]) map[map.CoordOf(i)] = Terrain.Woodland;
+            if (wood[i]) map[map.CoordOf(i)] = Terrain.Grass;
 
         // Scattered patches on treeless meadow away from the starts, more likely near water.
         var fields = map.TileCount / MeadowTiles;
@@ -195,7 +173,7 @@ public static class Scenarios
             for (var dx = -radius; dx <= radius; dx += 2)
             {
                 var spot = tile + new HexCoord(dx, dy);
-                if (map.Contains(spot) && map[spot] is Terrain.Water or Terrain.Ford) return true;
+                if (map.Contains(spot) && map[spot] is Terrain.Water or Terrain.Shallows) return true;
             }
             return false;
         }
@@ -212,7 +190,7 @@ public static class Scenarios
                 if (map.Contains(tile) && d <= radius && map[tile] == Terrain.Meadow
                 && (start || !NearAStart(tile, clearRadius))
                 && (d < radius - 1 || random.Next(2) == 0))
-                    map[tile] = Terrain.LushMeadow;
+                    map[tile] = Terrain.Grass;
             }
         }
     }
@@ -251,7 +229,7 @@ public static class Scenarios
 
         // Broad moorland first, then a scatter of smaller lakes, moor, fields and bogs.
         for (var i = 0; i < area / 24000; i++)
-            PaintPatch(RandomTile(), random.Next(16, 40), Terrain.Moor);
+            PaintPatch(RandomTile(), random.Next(16, 40), Terrain.RoughGrass);
         for (var i = 0; i < area / 4800; i++)
         {
             var center = RandomTile();
@@ -259,16 +237,16 @@ public static class Scenarios
             switch (random.Next(4))
             {
                 case 0:
-                    PaintPatch(center, radius, Terrain.Water, random.Next(2) == 0 ? Terrain.Floodplain : Terrain.Marsh);
+                    PaintPatch(center, radius, Terrain.Water, random.Next(2) == 0 ? Terrain.Grass : Terrain.Mud);
                     break;
                 case 1:
-                    PaintPatch(center, radius + 4, Terrain.Moor);
+                    PaintPatch(center, radius + 4, Terrain.RoughGrass);
                     break;
                 case 2:
-                    PaintPatch(center, radius, Terrain.FertileField);
+                    PaintPatch(center, radius, Terrain.Grass);
                     break;
                 default:
-                    PaintPatch(center, radius, Terrain.Bog, Terrain.Marsh);
+                    PaintPatch(center, radius, Terrain.Swamp, Terrain.Mud);
                     break;
             }
         }
@@ -308,7 +286,7 @@ public static class Scenarios
             // Passed the same ThenBy draws as it was sorted with, this search recovers the index
             // of the chosen direction. It assumes the sort drew its own random numbers for each
             // candidate, so ties are settled by those draws.
-            PaintPatch(center, StartMountainRadius, Terrain.Mountain, Terrain.Foothills, 4);
+            PaintPatch(center, StartMountainRadius, Terrain.Mountain, Terrain.Scree, 4);
             // Two more strips running off the mountain to either side.
             var way = Array.FindIndex(HexDirections.All.ToArray(), d =>
                 center == start + new HexCoord(HexDirections.Offset(d).X * StartMountainDistance, HexDirections.Offset(d).Y * StartMountainDistance));
@@ -321,7 +299,7 @@ public static class Scenarios
             // The start's lake lies opposite its mountain.
             var lake = HexDirections.Offset(HexDirections.All[(way + 3) % 6]);
             var lakeSpot = start + new HexCoord(lake.X * StartLakeDistance, lake.Y * StartLakeDistance);
-            PaintPatch(lakeSpot, StartLakeRadius, Terrain.Water, Terrain.Floodplain);
+            PaintPatch(lakeSpot, StartLakeRadius, Terrain.Water, Terrain.Grass);
             startGround.Add(new(start, center, lakeSpot));
         }
         // The sea goes in after the patches and ranges and before altitude, so altitude and rivers
@@ -335,7 +313,7 @@ public static class Scenarios
         // Water on the way from a start to its mountain becomes a ford.
         foreach (var (start, way) in ranges)
             foreach (var tile in WayToRange(start, way))
-                if (map[tile] == Terrain.Water) map[tile] = Terrain.Ford;
+                if (map[tile] == Terrain.Water) map[tile] = Terrain.Shallows;
         FishGenerator.Generate(map, riverBanks, seed);
 
         // The world is built only once the terrain is final, and every tree, rock and deposit
@@ -353,7 +331,7 @@ public static class Scenarios
         for (var i = 0; i < map.TileCount; i++)
         {
             var tile = map.CoordOf(i);
-            var forest = map[tile].Info().TreeGrowthPercent;
+            var forest = TerrainRules.Info(map[tile]).TreeGrowthPercent;
             // The chance per tile is forestDensity times the ground's growth percent, in percent.
             // For example, a density of 0.01 and 50% growth gives 5000 in a million, which is
             // 0.5%.
@@ -367,7 +345,7 @@ public static class Scenarios
         for (int made = 0, tries = 0; made < map.TileCount / WoodTiles && tries < 4 * Math.Max(1, map.TileCount / WoodTiles); tries++)
         {
             var tile = map.At(woodGen.Next(width), woodGen.Next(height));
-            if (map[tile].Info().TreeGrowthPercent == 0 || NearAStart(tile, 36)) continue;
+            if (TerrainRules.Info(map[tile]).TreeGrowthPercent == 0 || NearAStart(tile, 36)) continue;
             made++;
             var clusters = woodGen.Next(1, 4);
             for (var c = 0; c < clusters; c++)
@@ -379,7 +357,7 @@ public static class Scenarios
                     // dist scales the distance to 0 through just under 100 for that radius, so the
                     // chance of a tree falls from 85% at the centre to just over 60% at the edge.
                     var dist = 100 * HexCoord.Distance(center, spot) / (radius + 1);
-                    if (map[spot].Info().TreeGrowthPercent > 0 && !NearAStart(spot, 24) && !BordersWater(spot)
+                    if (TerrainRules.Info(map[spot]).TreeGrowthPercent > 0 && !NearAStart(spot, 24) && !BordersWater(spot)
                     && woodGen.Next(100) < 85 - dist / 4) world.TryPlantTree(spot, true);
                 }
             }
@@ -389,10 +367,10 @@ public static class Scenarios
         {
             var tile = map.At(woodGen.Next(width), woodGen.Next(height));
             // Stone fields also keep StartLakeDistance clear of every start.
-            if (map[tile] is not (Terrain.Meadow or Terrain.FertileField or Terrain.Moor) || NearAStart(tile, StartLakeDistance)) continue;
+            if (map[tile] is not (Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass) || NearAStart(tile, StartLakeDistance)) continue;
             made++;
             var many = woodGen.Next(12, 23);
-            var spots = TilesWithin(tile, many).Where(t => map[t] is Terrain.Meadow or Terrain.FertileField or Terrain.Moor
+            var spots = TilesWithin(tile, many).Where(t => map[t] is Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass
             && !BordersWater(t)).ToList();
             // Aims for 4 to 6 percent of the open spots. If that comes to 0, the loop below never
             // runs.
@@ -444,7 +422,7 @@ public static class Scenarios
         for (var i = 0; i < map.TileCount; i++)
         {
             var tile = map.CoordOf(i);
-            if (map[tile].Info().StoneDeposits && random.Next(100) < ScreeRockPercent)
+            if (TerrainRules.Info(map[tile]).StoneDeposits && random.Next(100) < ScreeRockPercent)
             {
                 if (random.Next(3) == 0) world.TryPlaceRock(tile, random.Next(16, 29), RockSize.Large);
                 else world.TryPlaceRock(tile, random.Next(3, 9), RockSize.Small);
@@ -458,7 +436,7 @@ public static class Scenarios
             if (map[tile] != Terrain.Mountain) continue;
             var roll = random.Next(100);
             // The rolls give 35% coal, 30% iron, 20% copper and 15% gold.
-            var resource = roll < 35 ? Resource.Coal : roll < 65 ? Resource.Iron : roll < 85 ? Resource.Copper : Resource.Gold;
+            var resource = roll < 35 ? Resource.Coal : roll < 65 ? Resource.Iron : roll < 85 ? Resource.Stone : Resource.Gold;
             var radius = random.Next(2, 8);
             for (int dy = -radius; dy <= radius; dy++)
             for (int dx = -radius; dx <= radius; dx++)
@@ -482,7 +460,7 @@ public static class Scenarios
             // row and then column so the pick does not depend on enumeration order.
             var sites = Enumerable.Range(0, map.TileCount).Select(map.CoordOf)
                 .Where(t => HexCoord.Distance(start, t) > 25 && Enum.GetValues<Faction>().All(people =>
-                    BuildingRules.Footprint(BuildingType.Mine, people, t, 0).All(f => map.Contains(f) && map[f] == Terrain.Mountain)))
+                    BuildingRules.Footprint(BuildingType.CoalMine, people, t, 0).All(f => map.Contains(f) && map[f] == Terrain.Mountain)))
                 .OrderBy(t => HexCoord.Distance(start, t)).ThenBy(t => t.Y).ThenBy(t => t.X)
                 .Take(240).ToList();
             if (sites.Count == 0) continue;
@@ -493,7 +471,7 @@ public static class Scenarios
                 .FirstOrDefault(t => HexCoord.Distance(t, coal) >= 12, sites.FirstOrDefault(t => HexCoord.Distance(t, coal) >= 12, coal));
             // Copper needs 12 tiles from both coal and iron, or it shares iron's site.
             var copper = sites.FirstOrDefault(t => HexCoord.Distance(t, coal) >= 12 && HexCoord.Distance(t, iron) >= 12, iron);
-            foreach (var (s, r) in new[] { (copper, Resource.Copper), (coal, Resource.Coal), (iron, Resource.Iron) })
+            foreach (var (s, r) in new[] { (copper, Resource.Stone), (coal, Resource.Coal), (iron, Resource.Iron) })
                 for (var dy = -4; dy <= 4; dy++)
                 for (var dx = -4; dx <= 4; dx++)
                 {
@@ -607,7 +585,7 @@ public static class Scenarios
                 }
                 if (dist > outer) continue;
                 if (dist <= radius) map[tile] = terrain;
-                else if (map[tile] is Terrain.Meadow or Terrain.Moor) map[tile] = rim!.Value;
+                else if (map[tile] is Terrain.Meadow or Terrain.RoughGrass) map[tile] = rim!.Value;
             }
         }
 
@@ -620,7 +598,7 @@ public static class Scenarios
                 // One patch in StartMountainRadius is full size and gets scree on top. The others
                 // range from 4 to one under full size.
                 var side = mountainRandom.Next(StartMountainRadius) == 0 ? StartMountainRadius : mountainRandom.Next(4, StartMountainRadius);
-                PaintPatch(at, side, Terrain.Mountain, Terrain.Foothills, 4);
+                PaintPatch(at, side, Terrain.Mountain, Terrain.Scree, 4);
                 if (side >= StartMountainRadius) PaintPatch(at, 2, Terrain.Scree);
                 // Turns one step either way with chance 1/6 each, and otherwise keeps the heading.
                 heading = (heading + mountainRandom.Next(6) switch { 0 => 1, 1 => 5, _ => 0 }) % 6;
@@ -633,7 +611,7 @@ public static class Scenarios
         bool BordersWater(HexCoord tile)
         {
             foreach (var d in HexDirections.All)
-                if (map.Contains(tile.Neighbor(d)) && map[tile.Neighbor(d)] is Terrain.Water or Terrain.Ford)
+                if (map.Contains(tile.Neighbor(d)) && map[tile.Neighbor(d)] is Terrain.Water or Terrain.Shallows)
                     return true;
             return false;
         }

@@ -45,7 +45,7 @@ internal static class SeaGenerator
     public static int StartIslandRadius(MapKind kind, IReadOnlyList<StartGround> grounds)
     {
         // An atoll's starts get a fixed size whatever their distance apart.
-        if (kind == MapKind.Atoll) return 38;
+        if (kind == MapKind.Archipelago) return 38;
 
         var closest = int.MaxValue;
         for (var i = 0; i < grounds.Count; i++)
@@ -60,7 +60,7 @@ internal static class SeaGenerator
     public static void Apply(
         HexMap map, MapKind kind, IReadOnlyList<StartGround> grounds, ulong seed)
     {
-        if (kind == MapKind.Square) return;
+        if (kind == MapKind.Open) return;
 
         // The scatter and the shore noise all come from the seed, so the same seed gives the same
         // sea.
@@ -74,7 +74,7 @@ internal static class SeaGenerator
         {
             MapKind.Islands => Scattered(map, grounds, radius, random,
                 BetweenStarts(map, grounds, radius), tilesPerTry: 600, minSize: 8, maxSize: 15),
-            MapKind.Atoll =>
+            MapKind.Archipelago =>
                 Scattered(map, grounds, radius, random, [], 200, minSize: 6, maxSize: 16),
             _ => []
         };
@@ -120,10 +120,10 @@ internal static class SeaGenerator
             // Water next to land becomes shallows and the rest deep ocean. Land next to water that
             // would look wrong as a shore becomes sand.
             if (!land[index])
-                map[coord] = onBank ? Terrain.Shallow : Terrain.DeepOcean;
-            else if (onBank && map[coord] is Terrain.Grass or Terrain.Snow or Terrain.Dune or
-                    Terrain.StoneFloor or Terrain.Cliff or Terrain.SnowPeak)
-                map[coord] = Terrain.Sand;
+                map[coord] = onBank ? Terrain.Shallows : Terrain.Water;
+            else if (onBank && map[coord] is Terrain.Grass or Terrain.Snow or Terrain.Desert or
+                    Terrain.Scree or Terrain.Mountain or Terrain.Snow)
+                map[coord] = Terrain.Beach;
         }
     }
 

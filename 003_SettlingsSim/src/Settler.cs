@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
 
@@ -191,5 +192,13 @@ public struct Settler
     /// <summary>
     /// Pace is a set of flags, so Rushing can be combined with others.
     /// </summary>
-    public readonly bool Swift => (Pace & WalkPace.Rushing) != 0;
+    public readonly bool Swift => (Pace & WalkPace.Swift) != 0;
+
+    /// <summary>
+    /// The steps of the walk not yet finished, the one under way first; empty unless walking.
+    /// </summary>
+    public readonly ReadOnlySpan<HexDirection> RemainingPath => State == SettlerState.Walking ? CollectionsMarshal.AsSpan(Path)[PathStep..] : default;
+
+    /// <summary>What each step of <see cref="RemainingPath"/> costs, in ticks.</summary>
+    public readonly ReadOnlySpan<byte> RemainingCosts => State == SettlerState.Walking ? CollectionsMarshal.AsSpan(StepCosts)[PathStep..] : default;
 }

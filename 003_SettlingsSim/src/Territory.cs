@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Settlings.Shared.Core;
 using Settlings.Shared.Grid;
 
 namespace Settlings.Sim;

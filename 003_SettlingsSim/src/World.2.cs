@@ -19,26 +19,26 @@ public sealed partial class World
             return checkPlayer;
         if (IsOver)
             return CommandOutcome.GameOver;
-        if (_status[command.Player] == PlayerStatus.Conceded)
-            return CommandOutcome.Conceded;
+        if (_status[command.Player] == PlayerStatus.Defeated)
+            return CommandOutcome.Defeated;
 
         switch (command.Kind)
         {
             case CommandKind.PlaceBuilding:
             {
                 if (!Enum.IsDefined(command.BuildingType))
-                    return CommandOutcome.InvalidCommand;
+                    return CommandOutcome.UnknownCommand;
                 if (!BuildingRules.IsPlaceable(command.BuildingType) ||
                     !FactionRules.CanBuild(command.BuildingType, _factions[command.Player]))
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 // The count is the building's turn or variant and must be 0 to 5.
                 if (command.Count is < 0 or >= 6)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 var outcome = CheckBuildSite(command.Tile, command.BuildingType,
                     _factions[command.Player], command.Count);
-                // Rebuilding still gets the ownership check, so a rebuild outside own territory
+                // An accepted site still gets the ownership check, so one outside own territory
                 // reports OutsideTerritory; only Accepted actually places anything.
-                if (outcome is CommandOutcome.Accepted or CommandOutcome.Rebuilding)
+                if (outcome is CommandOutcome.Accepted)
                 {
                     if (!OwnsFootprint(command.Player, command.BuildingType, command.Tile, command.Count))
                         outcome = CommandOutcome.OutsideTerritory;
@@ -54,18 +54,18 @@ public sealed partial class World
                 }
                 return outcome;
             }
-            case CommandKind.SpawnSettler:
+            case CommandKind.SpawnCarriers:
             {
                 // Only the sandbox hands out settlers.
                 if (!Sandbox)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 // Between 1 and 50 settlers per command.
                 if (command.Count is < 1 or > 50)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 if (!_map.Contains(command.Tile))
-                    return CommandOutcome.OutOfRange;
+                    return CommandOutcome.OutOfBounds;
                 if (!_map.IsPassable(command.Tile))
-                    return CommandOutcome.Blocked;
+                    return CommandOutcome.BlockedTile;
                 for (var i = 0; i < command.Count; i++)
                     SpawnCarrier(command.Player, command.Tile);
                 return CommandOutcome.Accepted;
@@ -74,36 +74,36 @@ public sealed partial class World
             {
                 var building = OwnBuildingAt(command.Player, command.Tile);
                 if (building is null)
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 if (!BuildingRules.IsDemolishable(building.Type))
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 // Demolishing twice is accepted without starting a second demolition.
                 if (!building.Demolishing)
                     StartDemolition(building);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.SendGeologist:
+            case CommandKind.Survey:
             {
                 var from = command.Tile;
                 if (!_map.Contains(from))
-                    return CommandOutcome.OutOfRange;
+                    return CommandOutcome.OutOfBounds;
                 return TrySendGeologist(command.Player, from)
                     ? CommandOutcome.Accepted
-                    : CommandOutcome.NotPath;
+                    : CommandOutcome.NoGeologist;
             }
             case CommandKind.SetPriority:
             {
                 var building = OwnBuildingAt(command.Player, command.Tile);
                 if (building is not { IsSite: true })
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 // Count 1 marks the site as priority, 0 clears it.
                 if (command.Count is not (0 or 1))
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 building.Priority = command.Count == 1;
                 MarkChanged(building);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.StopBuilding:
+            case CommandKind.SetActive:
             {
                 // A site being demolished cannot be paused.
                 var building = OwnBuildingAt(command.Player, command.Tile);
@@ -112,23 +112,23 @@ public sealed partial class World
                 if (building is null || !(building.IsSite
                         ? BuildingRules.IsDemolishable(building.Type) && !building.Demolishing
                         : BuildingRules.CanBeStopped(building.Type)))
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 if (command.Count is not (0 or 1))
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 // Count 0 stops, count 1 resumes, the reverse of SetPriority.
                 building.Stopped = command.Count == 0;
                 MarkChanged(building);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.SendSoldiers:
+            case CommandKind.MoveSoldiers:
             {
                 var tile = command.Tile;
                 if (!_map.Contains(tile))
-                    return CommandOutcome.OutOfRange;
+                    return CommandOutcome.OutOfBounds;
                 var soldiers = OrderableSoldiers(command.Player, command.SettlerIds);
                 var others = OrderableOthers(command.Player, command.SettlerIds);
                 if (soldiers.Count == 0 && others.Count == 0)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 // The tower the marker stands on, if that is what they were sent to.
                 Building? tower;
                 {
@@ -166,7 +166,7 @@ public sealed partial class World
                         StepOut(index);
                         _settlers[index].Assault = -1;
                         Order(index, ref _settlers[index], places.Current,
-                            SettlerTask.ToGo);
+                            SettlerTask.ToPosition);
                         // Going to an own tower clears Field and LeftTower again, after Order has
                         // run.
                         if (tower is not null)
@@ -180,15 +180,15 @@ public sealed partial class World
                         ref var s = ref _settlers[index];
                         if (s.Kind == SettlerKind.Pioneer && SendPioneer(index, ref s, command.Tile))
                             continue;
-                        if (s.Kind is SettlerKind.Ship or SettlerKind.Warship)
+                        if (s.Kind is SettlerKind.Ferry or SettlerKind.Warship)
                         {
                             ClearWarshipOrders(ref s);
                             SailFerry(index, tile);
                             continue;
                         }
                         // A scout spying where he was sent to is called back to where he started.
-                        if (s.Kind == SettlerKind.Scout && s.Task == SettlerTask.OnSpy &&
-                            s.State == SettlerState.AtTarget && tile == s.Tile)
+                        if (s.Kind == SettlerKind.Scout && s.Task == SettlerTask.Outpost &&
+                            s.State == SettlerState.Working && tile == s.Tile)
                         {
                             s.Spying = false;
                             s.HasPendingWalk = true;
@@ -200,7 +200,7 @@ public sealed partial class World
                         // spots the soldiers left over.
                         if (!places.MoveNext())
                             break;
-                        var task = s.Kind == SettlerKind.Scout ? SettlerTask.ToScout : SettlerTask.ToGo;
+                        var task = s.Kind == SettlerKind.Scout ? SettlerTask.ToScout : SettlerTask.ToPosition;
                         s.Surveying = false;
                         s.Pioneering = false;
                         // A walking settler, or a geologist, scout or pioneer standing at its
@@ -208,7 +208,7 @@ public sealed partial class World
                         // when the current step ends.
                         if (s.State == SettlerState.Walking ||
                             (s.Kind is SettlerKind.Geologist or SettlerKind.Scout or SettlerKind.Pioneer
-                             && s.State == SettlerState.AtTarget))
+                             && s.State == SettlerState.Working))
                         {
                             s.HasPendingWalk = true;
                             s.PendingGoal = places.Current;
@@ -223,17 +223,17 @@ public sealed partial class World
                 }
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.AttackTower:
+            case CommandKind.AttackBuilding:
             {
                 var tile = command.Tile;
                 // _buildingAt also stores index plus one, so values of zero or less mean no
                 // building.
                 if (!_map.Contains(tile) || _buildingAt[_map.IndexOf(tile)] <= 0)
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 var target = _buildings[_buildingAt[_map.IndexOf(tile)] - 1];
                 if (target.Player == command.Player || target.IsSite ||
                     !MilitaryRules.IsMilitary(target.Type))
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 if (!AtWar(command.Player, target.Player))
                     return CommandOutcome.NotAtWar;
 
@@ -241,7 +241,7 @@ public sealed partial class World
                 // Bombard runs first and always, so ranged units in the selection fire even when
                 // there are no soldiers; the command fails only if neither applies.
                 if (!Bombard(command.Player, command.SettlerIds, target) && soldiers.Count == 0)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 using (var spots = FormationSpots(target.Tile).GetEnumerator())
                     foreach (var index in soldiers)
                     {
@@ -253,59 +253,59 @@ public sealed partial class World
                         // picks a fresh opponent at the target.
                         s.Assault = target.Id;
                         s.Foe = -1;
-                        Order(index, ref s, spots.Current, SettlerTask.ToAttack);
+                        Order(index, ref s, spots.Current, SettlerTask.ToAssault);
                     }
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.MoveSpell:
+            case CommandKind.CastSpell:
             {
                 // Spell numbers are 0 to 6; anything else is rejected as a malformed command, not
                 // as unavailable.
                 if (command.Count is < 0 or >= 7)
-                    return CommandOutcome.InvalidCommand;
+                    return CommandOutcome.UnknownCommand;
                 var spell = (Spell)(byte)command.Count;
                 if (!SpellRules.IsCast(spell) ||
                     SpellRules.FactionOf(spell) != _factions[command.Player])
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 if (!_map.Contains(command.Tile))
-                    return CommandOutcome.OutOfRange;
+                    return CommandOutcome.OutOfBounds;
                 var selected = command.SettlerIds;
                 int pilar;
                 // Only the first selected id is used as the caster; it must be a valid settler
                 // index.
                 if (selected is not [>= 0 and var index0] || index0 >= _settlerCount)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 {
                     pilar = index0;
                     ref var p = ref _settlers[pilar];
-                    if (p.Player != command.Player || p.Kind != SettlerKind.Pilar ||
+                    if (p.Player != command.Player || p.Kind != SettlerKind.Priest ||
                         p.State != SettlerState.Idle)
-                        return CommandOutcome.NotAvailable;
+                        return CommandOutcome.NotAllowed;
                     // Mana is only compared here, not taken; casting starts once the pilar reaches
                     // the spot within 12.
                     if (_mana[command.Player] < SpellCost(command.Player, spell))
-                        return CommandOutcome.NotEnoughResources;
+                        return CommandOutcome.NotEnoughMana;
                     p.Casting = spell;
                     p.CastAt = command.Tile;
-                    return TryStartWalk(pilar, ref p, command.Tile, SettlerTask.ToMagic, 12)
+                    return TryStartWalk(pilar, ref p, command.Tile, SettlerTask.ToCast, 12)
                         ? CommandOutcome.Accepted
-                        : CommandOutcome.Blocked;
+                        : CommandOutcome.BlockedTile;
                 }
             }
-            case CommandKind.Scout:
+            case CommandKind.SendScout:
             {
                 // An idle carrier nearest the goal becomes the scout; one scout at a time.
                 var to = command.Tile;
                 if (!_map.Contains(to))
-                    return CommandOutcome.OutOfRange;
+                    return CommandOutcome.OutOfBounds;
                 var region = _regions.RegionOf(to);
                 // Region 0 marks tiles no walker can reach.
                 if (region == 0)
-                    return CommandOutcome.Blocked;
+                    return CommandOutcome.BlockedTile;
                 // One scout per 2520 ticks per player; the ready tick is sent out with ScoutSent
                 // so clients can show the cooldown.
                 if (Tick < _scoutReady[command.Player])
-                    return CommandOutcome.OnCooldown;
+                    return CommandOutcome.NotReady;
                 var spyer = _idleCarriers[command.Player]
                     .FindNearest(to, int.MaxValue, _regions, region);
                 if (spyer < 0)
@@ -358,23 +358,23 @@ public sealed partial class World
                     DismissPioneer(index, ref _settlers[index]);
                     any = true;
                 }
-                return any ? CommandOutcome.Accepted : CommandOutcome.NotAvailable;
+                return any ? CommandOutcome.Accepted : CommandOutcome.NotAllowed;
             }
-            case CommandKind.ProposeRelation:
+            case CommandKind.ProposeDiplomacy:
             {
                 // The relation asked for rides in the first id.
                 if (!IsOtherPlayer(command.Player, command.Count) ||
                     command.SettlerIds is not [var relation, ..] ||
                     !Enum.IsDefined((Relation)(byte)relation) || (byte)relation == 0)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 return Propose(command.Player, command.Count, (Relation)(byte)relation);
             }
-            case CommandKind.AnswerProposal:
+            case CommandKind.AnswerDiplomacy:
             {
                 // The answer rides in the first id: 1 accepts, 0 declines.
                 if (!IsOtherPlayer(command.Player, command.Count) ||
                     command.SettlerIds is not [(0 or 1) and var answer, ..])
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 var from = command.Count;
                 var to = command.Player;
                 // The proposal is looked up from the other player to this one, so only its
@@ -390,11 +390,11 @@ public sealed partial class World
                 DiplomacyChanged();
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.EndRelation:
+            case CommandKind.DeclareWar:
             {
                 if (!IsOtherPlayer(command.Player, command.Count))
-                    return CommandOutcome.InvalidArgument;
-                return Propose(command.Player, command.Count, Relation.None);
+                    return CommandOutcome.InvalidCount;
+                return Propose(command.Player, command.Count, Relation.War);
             }
             case CommandKind.PostOffer:
                 return PostOffer(in command);
@@ -406,27 +406,27 @@ public sealed partial class World
                 return ExpandPost(command.Player, command.Tile, command.BuildingType);
             case CommandKind.SetGuards:
                 return SetGuards(command.Player, command.Tile, command.Count);
-            case CommandKind.MoveWorkArea:
+            case CommandKind.SetWorkArea:
             {
                 // The new centre rides in the ids as (q, r); none resets it.
                 var building = OwnBuildingAt(command.Player, command.Tile);
                 // Requires the building's own anchor tile, not any tile of its footprint.
                 if (building is null || building.Tile != command.Tile)
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 if (!WorkAreas.Movable(building.Type))
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 HexCoord? center = null;
                 if (command.SettlerIds is [var q, var r])
                 {
                     center = new HexCoord(q, r);
                     if (!_map.Contains(center.Value))
-                        return CommandOutcome.OutOfRange;
+                        return CommandOutcome.OutOfBounds;
                     // The work centre may lie at most 20 tiles from the building.
                     if (HexCoord.Distance(center.Value, building.Tile) > 20)
-                        return CommandOutcome.InvalidArgument;
+                        return CommandOutcome.InvalidCount;
                 }
                 else if (command.SettlerIds.Length != 0)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 var defaultCenter = WorkAreas.Center(building.Type, building.Faction,
                     building.Tile, null, building.Turn);
                 // A centre equal to the default is stored as null, so it keeps following the
@@ -440,7 +440,7 @@ public sealed partial class World
                 var building = OwnBuildingAt(command.Player, command.Tile);
                 if (building is null || building.Tile != command.Tile ||
                     !MilitaryRules.IsMilitary(building.Type) || building.Demolishing)
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 var garrison = MilitaryRules.Garrison(building.Type);
                 // The two ids are the wanted counts of each soldier kind, each capped by the
                 // building's garrison, with at least one soldier in total.
@@ -448,7 +448,7 @@ public sealed partial class World
                     first < 0 || second < 0 ||
                     first > garrison.Item1 || second > garrison.Item2 ||
                     first + second < 1)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 // Asking for the full garrison clears the target rather than storing it.
                 building.GarrisonTarget = first == garrison.Item1 && second == garrison.Item2
                     ? null
@@ -458,7 +458,7 @@ public sealed partial class World
                 MarkChanged(building);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.OrderBoat:
+            case CommandKind.BuildBoat:
                 return OrderBoat(command);
             case CommandKind.AttackUnit:
                 return AttackUnit(command);
@@ -474,18 +474,18 @@ public sealed partial class World
             {
                 var building = OwnBuildingAt(command.Player, command.Tile);
                 if (building is not { IsSite: false, Type: BuildingType.Barracks })
-                    return CommandOutcome.NotOwned;
+                    return CommandOutcome.NoBuilding;
                 // Recruit rank 1 to 3.
                 if (command.Count is < 1 or > 3)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 building.RecruitRank = command.Count;
                 MarkChanged(building);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.AddOrder:
+            case CommandKind.QueueOrder:
             {
                 if (OrderSlot(command.Player, command.BuildingType) is not { } slot)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 var orders = _orders[slot];
                 // Goods are numbered below 36; the good must be an output of that building type
                 // and makeable by the faction, and a queue holds at most 32 orders.
@@ -493,29 +493,29 @@ public sealed partial class World
                     !ProductionRules.For(command.BuildingType).Outputs.Contains((Good)(byte)command.Count) ||
                     !FactionRules.CanMake((Good)(byte)command.Count, _factions[command.Player]) ||
                     orders.Count >= 32)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 orders.Add((Good)(byte)command.Count);
                 OrdersChanged(command.Player, command.BuildingType);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.RemoveOrder:
+            case CommandKind.CancelOrder:
             {
                 if (OrderSlot(command.Player, command.BuildingType) is not { } slot)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 var orders = _orders[slot];
                 // Count is the index in the queue to remove.
                 if (command.Count < 0 || command.Count >= orders.Count)
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 orders.RemoveAt(command.Count);
                 OrdersChanged(command.Player, command.BuildingType);
                 return CommandOutcome.Accepted;
             }
-            case CommandKind.SetOrdersAuto:
+            case CommandKind.SetOrderMode:
             {
                 if (OrderSlot(command.Player, command.BuildingType) is not { } slot)
-                    return CommandOutcome.NotAvailable;
+                    return CommandOutcome.NotAllowed;
                 if (command.Count is not (0 or 1))
-                    return CommandOutcome.InvalidArgument;
+                    return CommandOutcome.InvalidCount;
                 // OrdersChanged fires only when the flag actually flips.
                 if (_ordersAuto[slot] != (command.Count == 1))
                 {
@@ -526,7 +526,7 @@ public sealed partial class World
             }
         }
         // Reached for command kinds without a case.
-        return CommandOutcome.InvalidCommand;
+        return CommandOutcome.UnknownCommand;
     }
 
     private Building? OwnBuildingAt(int player, HexCoord tile)
@@ -545,5 +545,5 @@ public sealed partial class World
     /// bounds.
     /// </summary>
     private CommandOutcome CheckPlayer(int player) =>
-        (uint)player < (uint)PlayerCount ? CommandOutcome.Accepted : CommandOutcome.InvalidPlayer;
+        (uint)player < (uint)PlayerCount ? CommandOutcome.Accepted : CommandOutcome.UnknownPlayer;
 }

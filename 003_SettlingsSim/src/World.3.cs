@@ -11,18 +11,18 @@ public sealed partial class World {
     /// <summary>Whether a building may be raised at a tile, and why not.</summary>
     CommandOutcome CheckBuildSite(HexCoord tile, BuildingType type, Faction faction, int turn = 0) {
         if (!_map.Contains(tile))
-            return CommandOutcome.Unreachable;
+            return CommandOutcome.OutOfBounds;
         // The footprint is made a set so a tile listed twice is checked only once.
         var wanted = BuildingRules.Footprint(type, faction, tile, turn).ToHashSet();
         foreach (var t in wanted) {
-            if (!_map.Contains(t)) return CommandOutcome.BlockedByTerrain;
+            if (!_map.Contains(t)) return CommandOutcome.BlockedTile;
             var i = _map.IndexOf(t);
             // Any building, tree, rock, ripe crop or reservation on a footprint tile blocks the
             // site; a zero tick or zero id means the tile is empty of that thing.
             if (!BuildingRules.CanStandOn(type, _map.TerrainAt(i)) || _footprintAt[i] != 0
                 || _treeMatureTick[i] != 0
                 || _rockAt[i] != 0 || _cropRipeTick[i] != 0 || _reserved[i])
-                return CommandOutcome.BlockedByTerrain;
+                return CommandOutcome.BlockedTile;
         }
         // A fishing shop works out of the water, so its door must be on land at
         // a berth it can put off from.
@@ -37,11 +37,11 @@ public sealed partial class World {
         bool BodyBlocked(HexCoord t)
             => _bodyAt[_map.IndexOf(t)] || body.Contains(t);
         if (!BuildingRules.HasWayOut(_map, tile, BodyBlocked))
-            return CommandOutcome.BlockedByTerrain;
+            return CommandOutcome.BlockedTile;
         // Ground fixed by paths is compared here with -1, so no building is exempt while the slope
         // is weighed.
         return Levelling.IsGentleEnough(_map, type, faction, tile, turn,
-            t => FixedGround(t, -1)) ? CommandOutcome.OK : CommandOutcome.TooSteep;
+            t => FixedGround(t, -1)) ? CommandOutcome.Accepted : CommandOutcome.TooSteep;
     }
 
     /// <summary>Whether the player's own ground would be under every tile the
@@ -53,7 +53,7 @@ public sealed partial class World {
     /// <summary>Put down a finished building, levelling the ground it stands on
     /// where no path runs and providing its worker.</summary>
     int PlaceFinished(int player, BuildingType type, HexCoord tile, int turn = 0) {
-        var building = AddBuilding(player, type, tile, BuildingStage.Complete, turn);
+        var building = AddBuilding(player, type, tile, BuildingStage.Finished, turn);
         var footprint = building.Footprint.ToList();
         // Ground is only levelled when no path crosses the footprint, so a path's altitude is
         // never changed by a building placed on it.
@@ -123,12 +123,12 @@ public sealed partial class World {
                 // tile.
                 _footprintAt[_map.IndexOf(t)] = building.Id + 1;
                 // A G-Well's ground is never cleared.
-                if (type != BuildingType.GWell) ClearGround(t);
+                if (type != BuildingType.Waterworks) ClearGround(t);
             }
             foreach (var t in Body(building)) _bodyAt[_map.IndexOf(t)] = true;
             // A site is not solidified here; that waits until Complete, so people can still walk
             // across it while it is built.
-            if (stage == BuildingStage.Complete) Solidify(building);
+            if (stage == BuildingStage.Finished) Solidify(building);
         }
         _events.Add(new WorldEvent {
             Kind = WorldEventKind.BuildingPlaced,
@@ -143,7 +143,7 @@ public sealed partial class World {
     void Activate(Building building) {
         var recipe = ProductionRules.For(building.Type);
         // Buildings that dig to the surface start with ten tries.
-        if (recipe is { Style: WorkStyle.ExtractToSurface }) building.MineAttempts = 10;
+        if (recipe is { Style: WorkStyle.Mine }) building.MineAttempts = 10;
         if (MilitaryRules.IsMilitary(building.Type)) _military.Add(building);
         if (building.IsStorage) _storages.Add(building);
         else if (Rules.InputCapacity(building.Type) > 0) _consumers.Add(building);
@@ -167,7 +167,7 @@ public sealed partial class World {
             ref var s = ref _settlers[i];
             // Only idle settlers are moved, and panicking ones are left alone; walkers are assumed
             // to route around the new block by themselves.
-            if (s.Dead || s.State != SettlerState.Idle || s.Task == SettlerTask.Panicking) continue;
+            if (s.Dead || s.State != SettlerState.Idle || s.Task == SettlerTask.Aboard) continue;
             if (onBody.Contains(_map.IndexOf(s.Tile))) StepOut(i, ref s);
         }
     }
@@ -202,7 +202,7 @@ public sealed partial class World {
         }
         // Whatever the settler was about to do is abandoned; if no walk can be
         // started, they sort themselves out where they are.
-        if (TryStartWalk(id, ref s, best, SettlerTask.GettingOut)) return true;
+        if (TryStartWalk(id, ref s, best, SettlerTask.StepOut)) return true;
         // If the walk could not start, the settler is put back on the right list again.
         AfterStepOut(id, ref s);
         return false;
@@ -219,14 +219,14 @@ public sealed partial class World {
         } else if (MilitaryRules.IsSoldier(s.Kind)) {
             BecomeFreeSoldier(id, ref s);
         } else {
-            BecomeIdle(id, ref s, settle: false);
+            BecomeIdle(id, ref s, rest: false);
         }
     }
 
     void Complete(Building site) {
         // An expansion completes on its own path and never goes through the steps below.
         if (site.Expands >= 0) { FinishExpansion(site); return; }
-        site.Stage = BuildingStage.Complete;
+        site.Stage = BuildingStage.Finished;
         // The site is taken off the site list before Solidify and Activate, so it is never a site
         // and active at once.
         _sites.Remove(site);
@@ -300,12 +300,12 @@ public sealed partial class World {
             UpdateSupplier(source);
             s.Source = source.Id;
             s.JobGood = recipe.Tool!.Value;
-            if (TryStartWalk(worker, ref s, source.Tile, SettlerTask.FetchingTool)) return true;
+            if (TryStartWalk(worker, ref s, source.Tile, SettlerTask.ToTool)) return true;
             source.Unpromise(recipe.Tool.Value);
             UpdateSupplier(source);
         }
         // Staffing counts even when no walk starts, since the worker already has this home.
-        if (!TryStartWalk(worker, ref s, building.Tile, SettlerTask.GoingToWork)) BecomeIdle(worker, ref s, settle: false);
+        if (!TryStartWalk(worker, ref s, building.Tile, SettlerTask.ToHome)) BecomeIdle(worker, ref s, rest: false);
         return true;
     }
 
@@ -338,9 +338,9 @@ public sealed partial class World {
     }
 
     static bool StandsAbout(in Settler s) => !s.Dead && s.Home < 0 && s.Destination < 0
-        && s.State == SettlerState.Idle && s.Task == SettlerTask.WaitingForWork
-        && (s.Kind is SettlerKind.Carrier or SettlerKind.Scout or SettlerKind.Surveyor
-            or SettlerKind.Digger or SettlerKind.Lookout or SettlerKind.Explorer
+        && s.State == SettlerState.Idle && s.Task == SettlerTask.None
+        && (s.Kind is SettlerKind.Carrier or SettlerKind.Scout or SettlerKind.Geologist
+            or SettlerKind.Digger or SettlerKind.Lookout or SettlerKind.Pioneer
             || MilitaryRules.IsSoldier(s.Kind) && !s.Field && s.Assault < 0 && s.Hp > 0);
 
     int Stands(int index) {
@@ -351,8 +351,8 @@ public sealed partial class World {
         // A claim holds only while its holder stands idle on it, or is walking
         // there to make way; otherwise it is dropped.
         var standing = StandsAbout(in s) ? s.Tile == tile
-            : !s.Dead && s.State == SettlerState.Moving
-                && s.Task == SettlerTask.MakingWay && s.Aside == tile;
+            : !s.Dead && s.State == SettlerState.Walking
+                && s.Task == SettlerTask.MakeWay && s.Aside == tile;
         if (standing) return i;
         // A stale claim is cleared on the spot, so reading a claim also tidies it.
         _standing[index] = 0;
@@ -396,8 +396,8 @@ public sealed partial class World {
                 if (soldier) _freeSoldiers[FreeIndex(s.Player, s.Kind)].RemoveIfPresent(id);
                 // The walk counts only if it leaves the settler moving; a walk that ends at once
                 // does not claim the aside tile.
-                if (TryStartWalk(id, ref s, tile, SettlerTask.MakingWay)
-                    && s.State == SettlerState.Moving) {
+                if (TryStartWalk(id, ref s, tile, SettlerTask.MakeWay)
+                    && s.State == SettlerState.Walking) {
                     s.Aside = tile;
                     _standing[i] = id + 1;
                     return true;
@@ -428,12 +428,12 @@ public sealed partial class World {
 
     static bool WalksRound(SettlerKind kind)
         => !Wildlife.IsWild(kind) && !Boats.IsBoat(kind)
-            && kind != SettlerKind.Tower && !MilitaryRules.IsGuard(kind);
+            && kind != SettlerKind.Trader && !MilitaryRules.IsGuard(kind);
 
     /// <summary>The tile a settler's feet are on, or the one they are walking
     /// into.</summary>
     static HexCoord Heading(in Settler s)
-        => s.State == SettlerState.Moving && s.PathStep < s.Path.Count
+        => s.State == SettlerState.Walking && s.PathStep < s.Path.Count
             ? s.Tile.Neighbor(s.Path[s.PathStep]) : s.Tile;
 
     /// <summary>Who a settler would have to wait on to step onto a tile:
@@ -473,34 +473,67 @@ public sealed partial class World {
         return null;
     }
 
+    /// <summary>Step round whoever is in the way of the next step: the step into
+    /// their tile and the one out of it become a step through a free tile beside
+    /// both, or one straight step where the two ends touch. With recompute the
+    /// walk is under way, so the path it holds is let go, for the caller to begin
+    /// it again from here.</summary>
+    bool StepRound(int id, ref Settler s, bool recompute) {
+        // The last step has nothing beyond it to go round to.
+        if (!WalksRound(s.Kind) || s.PathStep + 1 >= s.Path.Count) return false;
+        var blocked = s.Tile.Neighbor(s.Path[s.PathStep]);
+        if (InTheWay(_map.IndexOf(blocked), id) < 0) return false;
+        var beyond = blocked.Neighbor(s.Path[s.PathStep + 1]);
+        int confined = ConfinedTo(in s);
+        HexCoord? side = null;
+        if (HexCoord.Distance(s.Tile, beyond) == 1) {
+            if (CanStepRound(s.Tile, beyond, confined) && FreeToStepOn(beyond, id)) side = beyond;
+        } else {
+            // Directions are tried in their fixed order, so every peer goes round the same side.
+            foreach (var direction in HexDirections.All) {
+                var t = s.Tile.Neighbor(direction);
+                if (t == blocked || HexCoord.Distance(t, beyond) != 1 || !CanStepRound(s.Tile, t, confined)
+                    || !CanStepRound(t, beyond, confined) || !FreeToStepOn(t, id)) continue;
+                side = t;
+                break;
+            }
+        }
+        if (side is not { } aside) return false;
+        if (recompute) HoldPath(s.WalkFrom, s.Path, -1);
+        s.Path[s.PathStep] = DirectionBetween(s.Tile, aside)!.Value;
+        if (aside == beyond) s.Path.RemoveAt(s.PathStep + 1);
+        else s.Path[s.PathStep + 1] = DirectionBetween(aside, beyond)!.Value;
+        return true;
+    }
+
     void LookForWorkOfItsOwn(int id, ref Settler s) {
         // A wall may have grown around a waiting settler: get it off the spot first.
-        if (s.Task != SettlerTask.Panicking && StepOut(id, ref s)) return;
+        if (s.Task != SettlerTask.Aboard && StepOut(id, ref s)) return;
         if (Wildlife.IsWild(s.Kind)) {
-            LiveWild(id, ref s, secondHalf: false);
+            LiveWild(id, ref s, wander: false);
         } else if (s.Kind == SettlerKind.Carrier) {
             // Idle carriers wait to be asked in specific places (dumping, storage, ferrying).
             s.WakeTick = int.MaxValue;
         } else if (s.Kind == SettlerKind.Scout) {
             LookForSite(id, ref s);
-        } else if (s.Kind == SettlerKind.Surveyor) {
+        } else if (s.Kind == SettlerKind.Geologist) {
             ContinueSurvey(id, ref s);
-        } else if (s.Kind == SettlerKind.Explorer) {
+        } else if (s.Kind == SettlerKind.Pioneer) {
             ContinuePioneering(id, ref s);
         } else if (s.Kind == SettlerKind.Digger) {
             LookForDigging(id, ref s);
-        } else if (Boats.IsBoat(s.Kind) || s.Task == SettlerTask.Lading) {
+        } else if (Boats.IsBoat(s.Kind) || s.Task == SettlerTask.Aboard) {
             // Boats and lading settlers are woken by their dock.
             s.WakeTick = int.MaxValue;
         } else if (s.Kind == SettlerKind.Lookout) {
             s.WakeTick = int.MaxValue;
-        } else if (s.Kind == SettlerKind.Wanderer) {
+        } else if (s.Kind == SettlerKind.Scout) {
             ScoutGoHome(id, ref s);
-        } else if (s.Kind == SettlerKind.Arrow) {
+        } else if (s.Kind == SettlerKind.Phantom) {
             Kill(id, ref s);
         } else if (MilitaryRules.IsGuard(s.Kind)) {
             GuardLookAbout(id, ref s);
-        } else if (s.Kind == SettlerKind.Tower && s.Halted) {
+        } else if (s.Kind == SettlerKind.Trader && s.Halted) {
             CheckHalt(id, ref s);
         } else if (MilitaryRules.IsSoldier(s.Kind)) {
             // Mustered soldiers wait; freed ones fight by themselves.
@@ -512,8 +545,8 @@ public sealed partial class World {
             var building = _buildings[s.Home];
             // A worker whose building is being demolished is let go before any other work.
             if (building.Demolishing) { ReleaseWorker(id, ref s, building); return; }
-            if (building.Type == BuildingType.Market) { Trade(id, ref s, building); return; }
-            if (building.Type == BuildingType.Lookout) {
+            if (building.Type == BuildingType.TradePost) { Trade(id, ref s, building); return; }
+            if (building.Type == BuildingType.Watchtower) {
                 if (s.Tile == building.Tile && !building.Watching) { building.Watching = true; MarkChanged(building); }
                 if (!building.Stopped && s.Tile == building.Tile) KeepWatch(building);
                 // A lookout checks again every 14 ticks.
@@ -535,15 +568,15 @@ public sealed partial class World {
 
     void FinishWork(int id, ref Settler s) {
         switch (s.Task) {
-            case SettlerTask.Mining: {
+            case SettlerTask.Gather: {
                 var recipe = ProductionRules.For(_buildings[s.Home].Type)!;
                 Harvest(recipe.Resource, s.Target);
                 PickUp(id, ref s, recipe.Output!.Value);
-                if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.Delivering))
-                    BecomeIdle(id, ref s, settle: false);
+                if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.CarryHome))
+                    BecomeIdle(id, ref s, rest: false);
                 break;
             }
-            case SettlerTask.Surveying: {
+            case SettlerTask.Survey: {
                 int tile = _map.IndexOf(s.Tile);
                 var marker = ((Resource)_deposit[tile], (int)_depositAmount[tile]);
                 _markers[s.Player][tile] = marker;
@@ -561,52 +594,52 @@ public sealed partial class World {
                 else ContinueSurvey(id, ref s);
                 break;
             }
-            case SettlerTask.Planting: {
+            case SettlerTask.Plant: {
                 var recipe = ProductionRules.For(_buildings[s.Home].Type)!;
                 PlantAt(recipe.Resource, s.Target);
-                if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.GoingToWork))
-                    BecomeIdle(id, ref s, settle: false);
+                if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.ToHome))
+                    BecomeIdle(id, ref s, rest: false);
                 break;
             }
-            case SettlerTask.Loitering:
-                BecomeIdle(id, ref s, settle: false);
+            case SettlerTask.Rest:
+                BecomeIdle(id, ref s, rest: false);
                 break;
-            case SettlerTask.Exploring:
-                LiveWild(id, ref s, secondHalf: true);
+            case SettlerTask.Graze:
+                LiveWild(id, ref s, wander: true);
                 break;
-            case SettlerTask.HuntingTarget:
+            case SettlerTask.Aim:
                 Shoot(id, ref s);
                 break;
-            case SettlerTask.LookingForEnemies:
+            case SettlerTask.ScoutLook:
                 ScoutGoHome(id, ref s);
                 break;
-            case SettlerTask.Marching:
+            case SettlerTask.Outpost:
                 if (Found(in s)) Kill(id, ref s);
                 else if (s.HasPendingWalk) {
                     s.HasPendingWalk = false;
                     if (!TryStartWalk(id, ref s, s.PendingGoal, s.PendingTask)) {
                         // A failed return walk ends the scouting; any other failure marches in
                         // place for 28 ticks.
-                        if (s.PendingTask == SettlerTask.Returning) ScoutDone(id, ref s);
-                        else StartWork(id, ref s, 28, SettlerTask.Marching);
+                        if (s.PendingTask == SettlerTask.ScoutHome) ScoutDone(id, ref s);
+                        else StartWork(id, ref s, 28, SettlerTask.Outpost);
                     }
-                } else StartWork(id, ref s, 28, SettlerTask.Marching);
+                } else StartWork(id, ref s, 28, SettlerTask.Outpost);
                 break;
-            case SettlerTask.WaitingForDoor:
+            case SettlerTask.TradeWait:
                 WaitAtDoor(id, ref s);
                 break;
-            case SettlerTask.Digging:
+            case SettlerTask.Dig:
                 FinishDig(id, ref s);
                 break;
-            case SettlerTask.PlantingStakes:
+            case SettlerTask.Stake:
                 FinishStake(id, ref s);
                 break;
-            case SettlerTask.Attacking:
+            case SettlerTask.Fight:
                 s.State = SettlerState.Idle;
                 Strike(id, ref s);
                 if (!s.Dead) LookForFight(id, ref s);
                 break;
-            case SettlerTask.Building:
+            case SettlerTask.Build:
                 var site = _buildings[s.Destination];
                 site.BuildProgress++;
                 MarkChanged(site);
@@ -619,18 +652,18 @@ public sealed partial class World {
                 }
                 else BuildOrLeave(id, ref s);
                 break;
-            case SettlerTask.Working: {
+            case SettlerTask.Produce: {
                 var b = _buildings[s.Home];
                 var recipe = ProductionRules.For(b.Type)!;
                 // A dig that yields nothing ends the cycle empty-handed.
-                if (recipe.Style == WorkStyle.ExtractToSurface && !Dig(b.Tile, recipe)) {
-                    BecomeIdle(id, ref s, settle: false);
+                if (recipe.Style == WorkStyle.Mine && !Dig(b.Tile, recipe)) {
+                    BecomeIdle(id, ref s, rest: false);
                     break;
                 }
                 // Mana workshops generate mana instead of producing goods.
                 if (recipe.Mana > 0) {
                     AddMana(b.Player, recipe.Mana);
-                    BecomeIdle(id, ref s, settle: false);
+                    BecomeIdle(id, ref s, rest: false);
                     break;
                 }
                 // A recipe with no fixed output makes whatever the building is set to make.
@@ -638,11 +671,11 @@ public sealed partial class World {
                 for (int i = 0; i < recipe.OutputCount; i++) { b.AddOutput(made); AddProduced(b, made); }
                 if (recipe.Byproduct is { } byproduct) { b.AddOutput(byproduct); AddProduced(b, byproduct); }
                 MarkChanged(b); UpdateSupplier(b);
-                BecomeIdle(id, ref s, settle: false);
+                BecomeIdle(id, ref s, rest: false);
                 break;
             }
-            case SettlerTask.Unlading:
-                BecomeIdle(id, ref s, settle: false);
+            case SettlerTask.Cast:
+                BecomeIdle(id, ref s, rest: false);
                 break;
             default:
                 throw new InvalidOperationException($"Settler {id} finished unexpected work {s.Task}.");

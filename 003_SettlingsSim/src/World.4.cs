@@ -20,42 +20,42 @@ public sealed partial class World
     private void Arrive(int id, ref Settler s)
     {
         // Arriving ends any halt a caravan was holding.
-        if (s.Kind == SettlerKind.Caravan) s.Halted = false;
+        if (s.Kind == SettlerKind.Trader) s.Halted = false;
         // This copy is taken after the caravan's halt is cleared, so the ferry check sees that
         // change. Every later change still goes through s by reference.
         var settler = s;
 
         // A ferry boat that was dismissed becomes an idle carrier again.
-        if (settler.Kind == SettlerKind.FerryBoat && settler.Dismissed)
+        if (settler.Kind == SettlerKind.Pioneer && settler.Dismissed)
         {
             BecomeCarrierAgain(id, ref s);
             return;
         }
         switch (s.Task)
         {
-            case SettlerTask.GoingToFelling:
+            case SettlerTask.ToShovel:
                 TakeShovel(id, ref s);
                 break;
-            case SettlerTask.Staking:
+            case SettlerTask.ToStake:
                 FindStakesTaken(id, s.Player);
                 if (CanStake(s.Player, s.Target, s.PioneerAt))
-                    StartWork(id, ref s, 28, SettlerTask.DoingStaking);
+                    StartWork(id, ref s, 28, SettlerTask.Stake);
                 else
                     ContinuePioneering(id, ref s);
                 break;
-            case SettlerTask.GoingToGuard:
+            case SettlerTask.ToGuardPost:
                 GuardHome(id, ref s);
                 break;
-            case SettlerTask.GoingToMuster:
+            case SettlerTask.Escort:
                 GuardArrive(id, ref s);
                 break;
-            case SettlerTask.GoingToGather:
-                StartWork(id, ref s, WorkTicks(_buildings[s.Home]), SettlerTask.Gathering);
+            case SettlerTask.ToResource:
+                StartWork(id, ref s, WorkTicks(_buildings[s.Home]), SettlerTask.Gather);
                 break;
-            case SettlerTask.GoingToPlant:
-                StartWork(id, ref s, WorkTicks(_buildings[s.Home]), SettlerTask.Planting);
+            case SettlerTask.ToPlantSite:
+                StartWork(id, ref s, WorkTicks(_buildings[s.Home]), SettlerTask.Plant);
                 break;
-            case SettlerTask.GoingToDrop:
+            case SettlerTask.CarryHome:
                 {
                     var home = _buildings[s.Home];
                     // The good has to be read before Drop, because Drop clears Carrying and throws
@@ -66,7 +66,7 @@ public sealed partial class World
                     var recipe = ProductionRules.For(home.Type);
                     // A hunting home sends the worker straight back to work and books no output
                     // for the drop.
-                    if (recipe is { Style: WorkStyle.Hunt }) StartWork(id, ref s, WorkTicks(home), SettlerTask.Working);
+                    if (recipe is { Style: WorkStyle.Hunt }) StartWork(id, ref s, WorkTicks(home), SettlerTask.Produce);
                     else
                     {
                         home.AddOutput(dropped);
@@ -74,92 +74,92 @@ public sealed partial class World
                         MarkChanged(home);
                         UpdateSupplier(home);
                         // The recipe is looked up again after the output, produced count and
-                        // supplier updates. Only gathering of wood or brush is followed by
+                        // supplier updates. Only gathering of wood is followed by
                         // assembling for 56 ticks.
                         var afterDrop = ProductionRules.For(home.Type);
-                        if (afterDrop is { Style: WorkStyle.Gather, Resource: Resource.Wood or Resource.Brush })
-                            StartWork(id, ref s, 56, SettlerTask.Assembling);
+                        if (afterDrop is { Style: WorkStyle.Gather, Resource: Resource.Tree })
+                            StartWork(id, ref s, 56, SettlerTask.Rest);
                         else BecomeIdle(id, ref s, rest: true);
                     }
 
                     break;
                 }
-            case SettlerTask.AtAim:
-                if (s.Kind == SettlerKind.Caravan) _caravansAt[s.Player].RemoveIfPresent(id);
+            case SettlerTask.ToHome:
+                if (s.Kind == SettlerKind.Trader) _caravansAt[s.Player].RemoveIfPresent(id);
                 BecomeIdle(id, ref s, rest: true);
                 break;
-            case SettlerTask.GoingToEmpty:
+            case SettlerTask.ToSite:
                 BuildOrLeave(id, ref s);
                 break;
-            case SettlerTask.GoingToFill:
-                StartWork(id, ref s, 42, SettlerTask.Filling);
+            case SettlerTask.ToDig:
+                StartWork(id, ref s, 42, SettlerTask.Dig);
                 break;
-            case SettlerTask.GoingHome:
+            case SettlerTask.ToOwnLand:
                 BecomeIdleCarrier(id, ref s);
                 break;
-            case SettlerTask.Grazing:
+            case SettlerTask.StepOut:
                 AfterStepOut(id, ref s);
                 break;
-            case SettlerTask.GoingToMete:
+            case SettlerTask.MakeWay:
                 AfterStepOut(id, ref s);
                 break;
-            case SettlerTask.Feeding:
-                LiveWild(id, ref s, checkFood: false);
+            case SettlerTask.Wander:
+                LiveWild(id, ref s, wander: false);
                 break;
-            case SettlerTask.GoingToShoot:
+            case SettlerTask.ToHunt:
                 ArriveToHunt(id, ref s);
                 break;
-            case SettlerTask.GoingToKill:
+            case SettlerTask.ToKill:
                 TakeKill(id, ref s, _buildings[s.Home]);
                 break;
-            case SettlerTask.GoingToAmbush:
+            case SettlerTask.ToScout:
                 if (s.Spying)
-                    StartWork(id, ref s, 28, SettlerTask.Watching);
+                    StartWork(id, ref s, 28, SettlerTask.Outpost);
                 else
-                    StartWork(id, ref s, 70, SettlerTask.Waiting);
+                    StartWork(id, ref s, 70, SettlerTask.ScoutLook);
                 break;
-            case SettlerTask.GoingToTrade:
+            case SettlerTask.ToTrade:
                 ArriveToTrade(id, ref s);
                 break;
-            case SettlerTask.Carting:
+            case SettlerTask.TradeHome:
                 ArriveTradeHome(id, ref s);
                 break;
-            case SettlerTask.GoingToScout:
+            case SettlerTask.ScoutHome:
                 ScoutDone(id, ref s);
                 break;
-            case SettlerTask.GoingToEnlist:
+            case SettlerTask.ToBarracks:
                 Enlist(id, ref s);
                 break;
-            case SettlerTask.GoingToBoard:
+            case SettlerTask.ToDock:
                 Crew(id, ref s);
                 break;
-            case SettlerTask.GoingToLoad:
+            case SettlerTask.ToLoad:
                 Load(id, ref s);
                 break;
-            case SettlerTask.GoingToDeliver:
+            case SettlerTask.Ship:
                 Deliver(id, ref s);
                 break;
-            case SettlerTask.GoingToDisembark:
+            case SettlerTask.ToFerry:
                 Board(id, ref s);
                 break;
-            case SettlerTask.GoingToCast:
+            case SettlerTask.ToCast:
                 Cast(id, ref s);
                 break;
-            case SettlerTask.Gone:
+            case SettlerTask.Sail:
                 s.State = SettlerState.Idle;
-                s.Task = SettlerTask.NoTask;
+                s.Task = SettlerTask.None;
                 // With WakeTick at int.MaxValue the settler is never woken by time again and waits
                 // for something else to give it a task.
                 s.WakeTick = int.MaxValue;
                 break;
-            case SettlerTask.GoingToFight:
+            case SettlerTask.ToPosition:
                 // Boats and guards stand down where they are; everyone else
                 // becomes a field soldier.
                 switch (s.Kind)
                 {
-                    case SettlerKind.FerryBoat or SettlerKind.Guardsman or SettlerKind.FerryGuardsman:
+                    case SettlerKind.Warship or SettlerKind.CaravanSwordsman or SettlerKind.CaravanArcher:
                         s.State = SettlerState.Idle;
-                        s.Task = SettlerTask.NoTask;
+                        s.Task = SettlerTask.None;
                         s.WakeTick = int.MaxValue;
                         break;
                     default:
@@ -168,12 +168,12 @@ public sealed partial class World
                 }
 
                 break;
-            case SettlerTask.Overrun:
-            case SettlerTask.GoingToHold:
+            case SettlerTask.ToFight:
+            case SettlerTask.ToAssault:
                 s.State = SettlerState.Idle;
                 LookForFight(id, ref s);
                 break;
-            case SettlerTask.GoingToGarrison:
+            case SettlerTask.ToGarrison:
                 {
                     var fort = _buildings[s.Destination];
                     // The incoming count is released before the checks, so it is freed whether the
@@ -185,10 +185,10 @@ public sealed partial class World
                     else EnterGarrison(id, ref s, fort);
                     break;
                 }
-            case SettlerTask.TurnStake:
-                StartWork(id, ref s, 84, SettlerTask.Turning);
+            case SettlerTask.ToSurvey:
+                StartWork(id, ref s, 84, SettlerTask.Survey);
                 break;
-            case SettlerTask.SetStake:
+            case SettlerTask.ToTool:
                 {
                     var stakesAt = _buildings[s.Source];
                     // Order matters here: the pile hands the good over and its supplier state is
@@ -200,11 +200,11 @@ public sealed partial class World
                     PickUp(id, ref s, s.JobGood);
                     s.Source = -1;
                     RemoveIfEmptyPile(stakesAt);
-                    if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.AtAim))
+                    if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.ToHome))
                         BecomeIdle(id, ref s);
                     break;
                 }
-            case SettlerTask.MoveResource:
+            case SettlerTask.ToPickup:
                 {
                     var source = _buildings[s.Source];
                     source.HandOver(s.JobGood);
@@ -214,7 +214,7 @@ public sealed partial class World
                     // goes back to the source, and either the export or the destination's incoming
                     // count is undone.
                     if (!TryStartWalk(id, ref s, _buildings[s.Destination].Drop,
-                            SettlerTask.GoingToCarry))
+                            SettlerTask.ToDropoff))
                     {
                         Drop(id, ref s);
                         source.TakeBack(s.JobGood);
@@ -227,7 +227,7 @@ public sealed partial class World
                     RemoveIfEmptyPile(source);
                     break;
                 }
-            case SettlerTask.GoingToCarry:
+            case SettlerTask.ToDropoff:
                 if (s.ExportTo != -1)
                 {
                     DropForShipping(id, ref s);
@@ -313,7 +313,7 @@ public sealed partial class World
         }
 
         // An overrun that would not move at all counts as failed, not as an immediate arrival.
-        if (s.Path.Count == 0 && task == SettlerTask.Overrun) return false;
+        if (s.Path.Count == 0 && task == SettlerTask.ToFight) return false;
 
         // The task must be set before Arrive, because Arrive dispatches on s.Task.
         s.Task = task;
@@ -328,10 +328,10 @@ public sealed partial class World
         // get plain Normal pace.
         s.Pace = Wildlife.IsWild(s.Kind)
             ? Settlings.Shared.Grid.WalkPace.Normal
-            : (s.Kind == SettlerKind.Shaman || InSwift(s.Player, s.Tile)
-                  ? Settlings.Shared.Grid.WalkPace.Hasten : Settlings.Shared.Grid.WalkPace.Normal)
+            : (s.Kind == SettlerKind.HorseArcher || InSwift(s.Player, s.Tile)
+                  ? Settlings.Shared.Grid.WalkPace.Swift : Settlings.Shared.Grid.WalkPace.Normal)
               | (_edges[s.Player] && MilitaryRules.IsSoldier(s.Kind)
-                  ? Settlings.Shared.Grid.WalkPace.Nimble : Settlings.Shared.Grid.WalkPace.Normal);
+                  ? Settlings.Shared.Grid.WalkPace.Brisk : Settlings.Shared.Grid.WalkPace.Normal);
         BeginWalk(id, ref s, task);
         return true;
     }
@@ -402,14 +402,14 @@ public sealed partial class World
         s.Tile = left.Neighbor(s.Path[s.PathStep]);
         s.PathStep++;
 
-        if (s.Carrying.HasValue && s.Kind == SettlerKind.Man)
+        if (s.Carrying.HasValue && s.Kind == SettlerKind.Carrier)
             PushAside(id, in s);
 
         if (!Wildlife.IsWild(s.Kind) && !Boats.IsBoat(s.Kind))
             WearIn(_map.IndexOf(s.Tile));
         if (MilitaryRules.Fights(s.Kind) && _soldiersAt[s.Player].Contains(id))
             _soldiersAt[s.Player].Move(id, s.Tile);
-        else if (s.Kind == SettlerKind.Caravan && _caravansAt[s.Player].Contains(id))
+        else if (s.Kind == SettlerKind.Trader && _caravansAt[s.Player].Contains(id))
             _caravansAt[s.Player].Move(id, s.Tile);
         else if (Boats.IsBoat(s.Kind))
             _boatsAt[s.Player].Move(id, s.Tile);
@@ -425,14 +425,14 @@ public sealed partial class World
             });
 
         // A caught rabbit is killed at once, and no other handling of this step runs.
-        if (s.Kind == SettlerKind.Rabbit && Caught(in s))
+        if (s.Kind == SettlerKind.Scout && Caught(in s))
         {
             Kill(id, ref s);
             return;
         }
 
         // A halted caravan stops mid-way.
-        if (s.Kind == SettlerKind.Caravan && s.Halted && s.PathStep < s.Path.Count)
+        if (s.Kind == SettlerKind.Trader && s.Halted && s.PathStep < s.Path.Count)
         {
             HoldPath(s.WalkFrom, s.Path, -1);
             // A Walk event with no path length reports that the settler stops at this tile.
@@ -445,13 +445,13 @@ public sealed partial class World
             // after 14 ticks.
             s.HaltedTask = s.Task;
             s.State = SettlerState.Idle;
-            s.Task = SettlerTask.NoTask;
+            s.Task = SettlerTask.None;
             s.WakeTick = Tick + 14;
             return;
         }
 
         // A caravan foe within reach is answered on the way.
-        if (s.Task == SettlerTask.Overrun && s.Foe >= 0 && _settlers[s.Foe].Kind == SettlerKind.Caravan &&
+        if (s.Task == SettlerTask.ToFight && s.Foe >= 0 && _settlers[s.Foe].Kind == SettlerKind.Trader &&
             !(HexCoord.Distance(s.Tile, _settlers[s.Foe].Tile) > MilitaryRules.Reach(s.Kind)))
             s.Answering = true;
 
@@ -469,7 +469,7 @@ public sealed partial class World
                     Task = s.Task, PathStart = _eventPaths.Count
                 });
                 s.State = SettlerState.Idle;
-                s.Task = SettlerTask.NoTask;
+                s.Task = SettlerTask.None;
                 s.WakeTick = int.MaxValue;
                 return;
             }
@@ -480,7 +480,7 @@ public sealed partial class World
         {
             // Resume records whether the settler was on its way to a fight before the hold or
             // answer interrupted it.
-            s.Resume = s.Task == SettlerTask.GoingToFight;
+            s.Resume = s.Task == SettlerTask.ToPosition;
             s.Answering = false;
             s.HasPendingWalk = false;
             HoldPath(s.WalkFrom, s.Path, -1);
@@ -491,7 +491,7 @@ public sealed partial class World
             });
             // A soldier interrupted on the way to a fort gives up his place among the fort's
             // incoming soldiers.
-            if (s.Task == SettlerTask.GoingToGarrison && s.Destination >= 0)
+            if (s.Task == SettlerTask.ToGarrison && s.Destination >= 0)
             {
                 var fort = _buildings[s.Destination];
                 NoLongerIncoming(fort, in s);
@@ -580,7 +580,7 @@ public sealed partial class World
     {
         if (s.Carrying.HasValue) Drop(id, ref s);
         s.State = SettlerState.Idle;
-        s.Task = SettlerTask.NoTask;
+        s.Task = SettlerTask.None;
         // A resting settler waits 14 ticks before looking for work; otherwise it waits 1 tick.
         s.WakeTick = Tick + (rest ? 14 : 1);
     }
@@ -589,7 +589,7 @@ public sealed partial class World
     {
         s.ExportTo = -1;
         s.State = SettlerState.Idle;
-        s.Task = SettlerTask.NoTask;
+        s.Task = SettlerTask.None;
         s.Source = -1;
         s.Destination = -1;
         // WakeTick stays at int.MaxValue when he walks home; it is set to the next tick only when
@@ -607,7 +607,7 @@ public sealed partial class World
     /// in play; -1 for everyone else.
     /// </summary>
     private int ConfinedTo(in Settler s) =>
-        _territory != null && s.Kind == SettlerKind.Man ? s.Player : -1;
+        _territory != null && s.Kind == SettlerKind.Carrier ? s.Player : -1;
     /// <summary>
     /// The reachability map carriers route through: the land regions when
     /// there are any, else the plain regions.
@@ -631,7 +631,7 @@ public sealed partial class World
                     if (HexCoord.Distance(s.Tile, tile) != r) continue;
                     if (_land.RegionOf(tile) == 0) continue;
                     if (_territory.OwnerOf(tile) != s.Player || !_regions.Connected(s.Tile, tile)) continue;
-                    return TryStartWalk(id, ref s, tile, SettlerTask.GoingHome) &&
+                    return TryStartWalk(id, ref s, tile, SettlerTask.ToOwnLand) &&
                            s.State == SettlerState.Walking;
                 }
 
@@ -647,7 +647,7 @@ public sealed partial class World
         for (var id = 0; id < _settlerCount; id++)
         {
             ref var s = ref _settlers[id];
-            if (s.Kind != SettlerKind.Man || s.State != SettlerState.Idle ||
+            if (s.Kind != SettlerKind.Carrier || s.State != SettlerState.Idle ||
                 _territory.OwnerOf(s.Tile) == s.Player || !_idleCarriers[s.Player].Contains(id)) continue;
             // He is taken out of the pool first, because BecomeIdleCarrier either adds him back or
             // sends him walking.
@@ -716,42 +716,42 @@ public sealed partial class World
         switch (recipe.Style)
         {
             case WorkStyle.Gather:
-                return makingFull ? WorkProblem.Overstocked : TryGoGather(id, ref s, home, recipe) ? WorkProblem.None : WorkProblem.Idle;
+                return makingFull ? WorkProblem.OutputFull : TryGoGather(id, ref s, home, recipe) ? WorkProblem.None : WorkProblem.NothingInReach;
             case WorkStyle.Plant:
-                return TryGoPlant(id, ref s, home, recipe) ? WorkProblem.None : WorkProblem.Idle;
+                return TryGoPlant(id, ref s, home, recipe) ? WorkProblem.None : WorkProblem.NothingInReach;
             case WorkStyle.Hunt:
-                return makingFull ? WorkProblem.Overstocked : TryGoHunt(id, ref s, home) ? WorkProblem.None : WorkProblem.Idle;
-            case WorkStyle.GatherOrPlant:
+                return makingFull ? WorkProblem.OutputFull : TryGoHunt(id, ref s, home) ? WorkProblem.None : WorkProblem.NothingInReach;
+            case WorkStyle.Farm:
                 // Being full blocks gathering but not planting.
                 if (!makingFull && TryGoGather(id, ref s, home, recipe)) return WorkProblem.None;
                 if (TryGoPlant(id, ref s, home, recipe)) return WorkProblem.None;
-                return makingFull ? WorkProblem.Overstocked : WorkProblem.Idle;
+                return makingFull ? WorkProblem.OutputFull : WorkProblem.NothingInReach;
             case WorkStyle.Mine:
-                if (makingFull) return WorkProblem.Overstocked;
-                if (!HasSource(recipe.Resource, home.Tile, recipe.Radius)) return WorkProblem.Idle;
+                if (makingFull) return WorkProblem.OutputFull;
+                if (!HasSource(recipe.Resource, home.Tile, recipe.Radius)) return WorkProblem.NothingInReach;
                 // Food is eaten only when the attempt count is at zero. Each cycle then uses one
                 // attempt.
-                if (home.MineAttempts == 0 && !Eat(home, recipe)) return WorkProblem.Hungry;
+                if (home.MineAttempts == 0 && !Eat(home, recipe)) return WorkProblem.NoFood;
                 home.MineAttempts--;
-                StartWork(id, ref s, WorkTicks(home), SettlerTask.Working);
+                StartWork(id, ref s, WorkTicks(home), SettlerTask.Produce);
                 return WorkProblem.None;
-            case WorkStyle.QuarryPoint:
-                if (makingFull) return WorkProblem.Overstocked;
-                if (!HasSource(recipe.Resource, home.Tile, recipe.Radius)) return WorkProblem.Idle;
-                StartWork(id, ref s, WorkTicks(home), SettlerTask.Working);
+            case WorkStyle.Draw:
+                if (makingFull) return WorkProblem.OutputFull;
+                if (!HasSource(recipe.Resource, home.Tile, recipe.Radius)) return WorkProblem.NothingInReach;
+                StartWork(id, ref s, WorkTicks(home), SettlerTask.Produce);
                 return WorkProblem.None;
-            case WorkStyle.Work:
-                if (makingFull) return WorkProblem.Overstocked;
+            case WorkStyle.Workshop:
+                if (makingFull) return WorkProblem.OutputFull;
                 Good? emptying;
                 // A building with an order slot, no orders and auto mode off does not work.
                 if (OrderSlot(home.Player, home.Type) is { } submission &&
-                    _orders[submission].Count == 0 && !_ordersAuto[submission]) return WorkProblem.Stopped;
+                    _orders[submission].Count == 0 && !_ordersAuto[submission]) return WorkProblem.NoOrders;
 
                 emptying = null;
                 if (recipe.Output == null && recipe.Mana == 0)
                 {
-                    emptying = NextOrder(home);
-                    if (emptying == null) return WorkProblem.Stopped;   // nothing to make
+                    emptying = NextOrder(home, take: false);
+                    if (emptying == null) return WorkProblem.NoOrders;   // nothing to make
                 }
 
                 // The set to draw from: the recipe's own wants, or what the
@@ -760,7 +760,7 @@ public sealed partial class World
                 // All inputs are checked before any is taken, so a missing input leaves the stock
                 // untouched.
                 for (var k = 0; k < wants.Count; k++)
-                    if (home.Input(wants[k].Good) < wants[k].Quantity) return WorkProblem.Missing;
+                    if (home.Input(wants[k].Good) < wants[k].Count) return WorkProblem.MissingInputs;
 
                 if (emptying is { } good)
                 {
@@ -770,10 +770,10 @@ public sealed partial class World
                 }
 
                 for (var k = 0; k < wants.Count; k++)
-                    for (var i = 0; i < wants[k].Quantity; i++) home.TakeInput(wants[k].Good);
+                    for (var i = 0; i < wants[k].Count; i++) home.TakeInput(wants[k].Good);
 
                 MarkChanged(home);
-                StartWork(id, ref s, WorkTicks(home), SettlerTask.Working);
+                StartWork(id, ref s, WorkTicks(home), SettlerTask.Produce);
                 return WorkProblem.None;
             default:
                 throw new InvalidOperationException(
@@ -787,16 +787,16 @@ public sealed partial class World
 
         // For shore gathering the target tile is claimed, but the worker stands on a shore tile
         // found for the home's region.
-        var goal = recipe.Resource == Resource.Shore
+        var goal = recipe.Resource == Resource.Fish
             ? Shore(target, _regions.RegionOf(home.Tile))!.Value
             : target;
-        return TryWalkToClaimedTile(id, ref s, target, goal, SettlerTask.GoingToGather);
+        return TryWalkToClaimedTile(id, ref s, target, goal, SettlerTask.ToResource);
     }
 
     private bool TryGoPlant(int id, ref Settler s, Building home, Recipe recipe)
     {
         return TryFindPlantSite(recipe.Resource, home, out var site) &&
-               TryWalkToClaimedTile(id, ref s, site, site, SettlerTask.GoingToPlant);
+               TryWalkToClaimedTile(id, ref s, site, site, SettlerTask.ToPlantSite);
     }
 
     /// <summary>

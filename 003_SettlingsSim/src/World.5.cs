@@ -25,8 +25,8 @@ public sealed partial class World
             bool source = _map.Contains(coord) && HexCoord.Distance(center, coord) <= radius && (resource switch
             {
                 Resource.Water => TerrainRules.Info(_map[coord]).WaterSource,
-                Resource.Bees => TerrainRules.Info(_map[coord]).Bees,
-                Resource.CoalOre or Resource.IronOre or Resource.GoldOre or Resource.GemOre
+                Resource.Meadow => TerrainRules.Info(_map[coord]).Bees,
+                Resource.Coal or Resource.Iron or Resource.Gold or Resource.Stone
                     => _deposit[_map.IndexOf(coord)] == (byte)resource,
                 _ => throw new InvalidOperationException($"No source check for {resource}."),
             });
@@ -37,9 +37,9 @@ public sealed partial class World
 
     private bool IsReady(Resource resource, int index) => resource switch
     {
-        Resource.Wood => _treeMatureTick[index] != 0 && Tick >= _treeMatureTick[index],
+        Resource.Tree => _treeMatureTick[index] != 0 && Tick >= _treeMatureTick[index],
         Resource.Stone => _stone[index] != 0,
-        Resource.Crop => _cropRipeTick[index] != 0 && Tick >= _cropRipeTick[index],
+        Resource.Grain => _cropRipeTick[index] != 0 && Tick >= _cropRipeTick[index],
         Resource.Fish => _map.TerrainAt(index) == Terrain.Water && FishAt(index) > 0,
         _ => throw new InvalidOperationException($"Can't gather {resource}."),
     };
@@ -50,7 +50,7 @@ public sealed partial class World
         _reserved[index] = false;
         switch (resource)
         {
-            case Resource.Wood:
+            case Resource.Tree:
                 _treeMatureTick[index] = 0;
                 _events.Add(new WorldEvent { Kind = WorldEventKind.TreeRemoved, Entity = -1, Tile = tile });
                 break;
@@ -64,7 +64,7 @@ public sealed partial class World
                     _rockSize[index] = 0;
                 }
                 break;
-            case Resource.Crop:
+            case Resource.Grain:
                 _cropRipeTick[index] = 0;
                 _events.Add(new WorldEvent { Kind = WorldEventKind.CropRemoved, Entity = -1, Tile = tile });
                 break;
@@ -86,11 +86,11 @@ public sealed partial class World
         _reserved[index] = false;
         switch (resource)
         {
-            case Resource.Wood:
+            case Resource.Tree:
                 _treeMatureTick[index] = Tick + TerrainRules.TreeGrowTicks(_map.TerrainAt(index), 2520) + _random.Next(420);
                 EmitTreePlanted(tile, _treeMatureTick[index]);
                 break;
-            case Resource.Crop:
+            case Resource.Grain:
                 _cropRipeTick[index] = Tick + 210000 / TerrainRules.Info(_map.TerrainAt(index)).CropGrowthPercent;
                 _events.Add(new WorldEvent { Kind = WorldEventKind.CropPlanted, Entity = -1, Tile = tile, MatureTick = _cropRipeTick[index] });
                 break;
@@ -114,7 +114,7 @@ public sealed partial class World
             int owner = _territory?.OwnerAt(s) ?? home.Player;
             if (owner >= 0 && owner != home.Player) continue;
             if (_treeMatureTick[s] == 0 && _footprintAt[s] == 0 && _rockAt[s] == 0 && _cropRipeTick[s] == 0
-                && (resource != Resource.Wood || _map.WearAt(s) == 0)
+                && (resource != Resource.Tree || _map.WearAt(s) == 0)
                 && !_reserved[s] && _regions.Connected(home.Tile, site))
             {
                 if (owner == home.Player) return true;
@@ -128,10 +128,37 @@ public sealed partial class World
         return foreign != null;
     }
 
+    /// <summary>
+    /// The ready tile of a resource nearest the home's work area centre that nobody has claimed, that
+    /// is not another player's ground, and that the worker can reach: fish from a shore of the home's
+    /// own land.
+    /// </summary>
+    private bool TryFindResource(Resource resource, Building home, out HexCoord target)
+    {
+        HexCoord workArea = home.WorkAreaCenter;
+        int radius = WorkAreas.Radius(home.Type);
+        int region = _regions.RegionOf(home.Tile);
+        // Ring by ring outward, so the nearest ready tile wins, and within a ring the scan order
+        // settles ties the same way on every peer.
+        for (int ring = 0; ring <= radius; ring++)
+            foreach (HexCoord tile in Ring(workArea, ring))
+            {
+                if (!_map.Contains(tile)) continue;
+                int index = _map.IndexOf(tile);
+                int owner = _territory?.OwnerAt(index) ?? home.Player;
+                if (_reserved[index] || owner >= 0 && owner != home.Player || !IsReady(resource, index)) continue;
+                if (resource == Resource.Fish ? Shore(tile, region) is null : !_regions.Connected(home.Tile, tile)) continue;
+                target = tile;
+                return true;
+            }
+        target = default;
+        return false;
+    }
+
     private static bool CanGrow(Resource resource, Terrain terrain) => resource switch
     {
-        Resource.Wood => TerrainRules.CanGrowTrees(terrain),
-        Resource.Crop => TerrainRules.Info(terrain).CropGrowthPercent > 0,
+        Resource.Tree => TerrainRules.CanGrowTrees(terrain),
+        Resource.Grain => TerrainRules.Info(terrain).CropGrowthPercent > 0,
         _ => throw new InvalidOperationException($"Can't plant {resource}."),
     };
 
@@ -147,7 +174,7 @@ public sealed partial class World
         bool supplies = !building.Demolishing && !building.Removed;
         if (building.IsStorage)
         {
-            bool pile = building.Type == BuildingType.StockPile;
+            bool pile = building.Type == BuildingType.Pile;
             for (int g = 0; g < Goods.All.Count; g++)
             {
                 Good good = Goods.All[g];
@@ -168,7 +195,7 @@ public sealed partial class World
                 SetListed(Suppliers(building.Player, good), building, supplies && building.Available(good) > 0);
                 // A trading post offers surplus once it holds 1 of a good. Other producers offer
                 // surplus only from 4 upward, keeping the rest back as stock.
-                int keep = building.Type == BuildingType.TradingPost ? 1 : 4;
+                int keep = building.Type == BuildingType.TradePost ? 1 : 4;
                 SetListed(Surplus(building.Player, good), building, supplies && building.Available(good) >= keep);
             }
         }
@@ -194,7 +221,7 @@ public sealed partial class World
                         Request(site, BuildingRules.Materials, _suppliers);
         foreach (Building consumer in _consumers)
         {
-            if (consumer.Type == BuildingType.TradingPost && Tick >= consumer.NextRequestTick) PreparePost(consumer);
+            if (consumer.Type == BuildingType.TradePost && Tick >= consumer.NextRequestTick) PreparePost(consumer);
             Request(consumer, Rules.Inputs(consumer.Type), _suppliers);
         }
         // Storages take only from surplus listings, so goods are not pulled out of other storages
@@ -221,17 +248,17 @@ public sealed partial class World
     }
 
     private bool Wants(Building building, Good good) => !building.Demolishing && !building.Stopped
-        && !(building.Type == BuildingType.MilitaryPost && good == Good.Gold && building.RecruitRank <= 1)
-        && !(building.Type == BuildingType.MilitaryPost && MilitaryRules.IsSpecialGood(good)
+        && !(building.Type == BuildingType.Barracks && good == Good.Gold && building.RecruitRank <= 1)
+        && !(building.Type == BuildingType.Barracks && MilitaryRules.IsSpecialGood(good)
             && (good != MilitaryRules.SpecialGood(_factions[building.Player]) || building.Input(good) + building.Incoming(good) >= 2))
-        && !(building.Type == BuildingType.MilitaryPost && !building.IsSite && good == Good.Armour
+        && !(building.Type == BuildingType.Barracks && !building.IsSite && good == Good.Hide
             && (!MilitaryRules.ArmourEnabled || building.Input(good) + building.Incoming(good) >= 2)) && (building.IsSite
         ? building.SiteWants(good) > 0
         : building.IsStorage
             ? building.InputFree > 0
             : building.Type switch
             {
-                BuildingType.TradingPost => PostWants(building, good),
+                BuildingType.TradePost => PostWants(building, good),
                 BuildingType.Dock => DockWants(building, good),
                 var type => (Rules.Worker(type) is null || building.Worker >= 0 && !building.WaitingForTool)
                     && !(OrderSlot(building.Player, building.Type) is int slot
@@ -272,7 +299,7 @@ public sealed partial class World
         }
         // With the queue empty, auto mode picks the next good: a weapon smith balances weapons and
         // other workshops choose a tool. Without auto mode nothing is made.
-        return _ordersAuto[slot] ? type == BuildingType.WeaponSmith ? ChooseWeapon(home) : ChooseTool(player) : null;
+        return _ordersAuto[slot] ? type == BuildingType.Weaponsmith ? ChooseWeapon(home) : ChooseTool(player) : null;
     }
 
     private void OrdersChanged(int player, BuildingType workshop)
@@ -298,8 +325,8 @@ public sealed partial class World
             {
                 bows += building.Input(Good.Bow) + building.Output(Good.Bow);
                 swords += building.Input(Good.Sword) + building.Output(Good.Sword);
-                pikes += building.Input(Good.Pike) + building.Output(Good.Pike);
-                lances += building.Input(Good.Lance) + building.Output(Good.Lance);
+                pikes += building.Input(Good.Snare) + building.Output(Good.Snare);
+                lances += building.Input(Good.FirePot) + building.Output(Good.FirePot);
             }
         int awaiting = 0;
         for (int id = 0; id < _settlerCount; id++)
@@ -309,26 +336,36 @@ public sealed partial class World
             if (settler.Carrying is Good good)
                 if (good == Good.Bow) bows++;
                 else if (good == Good.Sword) swords++;
-                else if (good == Good.Pike) pikes++;
-                else if (good == Good.Lance) lances++;
+                else if (good == Good.Snare) pikes++;
+                else if (good == Good.FirePot) lances++;
             switch (settler.Kind)
             {
-                case SettlerKind.BowSoldier: bows++; break;
-                case SettlerKind.SwordSoldier or SettlerKind.AxeSoldier: swords++; awaiting++; break;
-                case SettlerKind.PikeSoldier: swords++; pikes++; break;
-                case SettlerKind.Knight: lances++; break;
+                case SettlerKind.Bowman: bows++; break;
+                case SettlerKind.Swordsman or SettlerKind.CaravanSwordsman: swords++; awaiting++; break;
+                case SettlerKind.Trapper: swords++; pikes++; break;
+                case SettlerKind.NaphthaThrower: lances++; break;
             }
         }
         // Pike soldiers add to both the sword and pike counts. Sword and axe soldiers count as
         // awaiting, so they are left out of the pike target. Pikes are made while twice the pike
         // count is below the swords that are not awaiting.
-        if (FactionRules.CanMake(Good.Pike, _factions[player]) && 2 * pikes < swords - awaiting) return Good.Pike;
+        if (FactionRules.CanMake(Good.Snare, _factions[player]) && 2 * pikes < swords - awaiting) return Good.Snare;
         // Lances are chosen only while they number under a third of bows plus swords, and only if
         // the smith already holds every input a lance needs.
-        if (FactionRules.CanMake(Good.Lance, _factions[player]) && 3 * lances < bows + swords
-            && ProductionRules.For(smith.Type).InputsFor(Good.Lance).All(input => smith.Input(input.Item1) >= input.Item2)) return Good.Lance;
+        if (FactionRules.CanMake(Good.FirePot, _factions[player]) && 3 * lances < bows + swords
+            && ProductionRules.For(smith.Type).InputsFor(Good.FirePot).All(input => smith.Input(input.Item1) >= input.Item2)) return Good.FirePot;
         // When the counts are even this falls to bows.
         return swords < bows ? Good.Sword : Good.Bow;
+    }
+
+    /// <summary>The tool an unstaffed building of the player waits for, the longest waiting first; null
+    /// when none waits for a tool the player's faction can make.</summary>
+    private Good? ChooseTool(int player)
+    {
+        foreach (Building building in _unstaffed)
+            if (building.Player == player && building.WaitingForTool
+                && ProductionRules.For(building.Type)?.Tool is Good tool && FactionRules.CanMake(tool, _factions[player])) return tool;
+        return null;
     }
 
     private bool Eat(Building mine, Recipe recipe)
@@ -496,7 +533,7 @@ public sealed partial class World
 
     private void RemoveIfEmptyPile(Building building)
     {
-        if (building.Type == BuildingType.StockPile && building.InputTotal == 0 && building.Idle) RemoveBuilding(building);
+        if (building.Type == BuildingType.Pile && building.InputTotal == 0 && building.Idle) RemoveBuilding(building);
     }
 
     private void StartDemolition(Building building)
@@ -548,6 +585,50 @@ public sealed partial class World
         for (int i = 0; i < _demolishing.Count; i++)
             if (_demolishing[i].Idle && _demolishing[i].ExpansionSites.Count == 0)
                 RemoveBuilding(_demolishing[i--]);
+    }
+
+    /// <summary>
+    /// Takes a building off the map for good: its tiles are freed and left to regrow, it leaves every
+    /// list it was on, and a claim it held is given up. It keeps its id and its place among the
+    /// buildings.
+    /// </summary>
+    private void RemoveBuilding(Building building)
+    {
+        building.Removed = true;
+        if (building.IsLevelling) EndLevelling(building);
+        _sites.Remove(building);
+        _consumers.Remove(building);
+        _storages.Remove(building);
+        _military.Remove(building);
+        _unstaffed.Remove(building);
+        _demolishing.Remove(building);
+        if (building.Expands >= 0) _buildings[building.Expands].ExpansionSites.Remove(building);
+        UpdateSupplier(building);
+        if (!BuildingRules.IsExpansion(building.Type))
+        {
+            int at = _map.IndexOf(building.Tile);
+            if (_buildingAt[at] == building.Id + 1) _buildingAt[at] = 0;
+            // Only a finished building was ever made solid.
+            if (!building.IsSite) _obstacles.Free(Body(building));
+            foreach (HexCoord t in Body(building)) _bodyAt[_map.IndexOf(t)] = false;
+            foreach (HexCoord t in building.Footprint)
+            {
+                int index = _map.IndexOf(t);
+                if (_footprintAt[index] == building.Id + 1) _footprintAt[index] = 0;
+                // The ground keeps its cleared look until the drawn terrain's regrow time is up;
+                // Regrow then redraws it.
+                if (!_map.HasCosmetic(index)) continue;
+                _regrowAt[index] = Tick + TerrainRules.Info(_map.DrawnAt(index)).RegrowTicks;
+                _regrowing.Enqueue((_regrowAt[index], index));
+            }
+        }
+        if (building.Claiming && _territory is not null)
+        {
+            _territory.RemoveClaim(building.Id, _hasBuilding);
+            ApplyTerritoryChanges();
+        }
+        building.Claiming = false;
+        _events.Add(new WorldEvent { Kind = WorldEventKind.BuildingRemoved, Entity = building.Id, Tile = building.Tile, Player = building.Player, BuildingType = building.Type });
     }
 
     public int SpawnPriest(int player, HexCoord tile) => Spawn(SettlerKind.Priest, player, tile, -1, 0);

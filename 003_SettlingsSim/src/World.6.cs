@@ -1,6 +1,5 @@
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
-using Settlings.Shared.Net;
 using Settlings.Sim.Pathfinding;
 
 namespace Settlings.Sim;
@@ -25,7 +24,7 @@ public sealed partial class World
 		// counts at index 17.
 		_spellCasts[s.Player * 7 + (int)s.Casting]++;
 		int radius = SpellRules.Radius(s.Casting);
-		if (s.Casting == Spell.Trees)
+		if (s.Casting == Spell.Regrow)
 		{
 			// The loop scans the bounding rhombus of q and r. The distance test trims it to a hex
 			// of the given radius.
@@ -54,12 +53,12 @@ public sealed partial class World
 			// Tree and bloom spells change the map right away and leave no lasting effect. Every
 			// other spell lives in the effect list until its end tick.
 			_effects.Add((s.Player, s.Casting, s.CastAt, Tick + SpellRules.DurationTicks(s.Casting)));
-			if (s.Casting == Spell.Conjure)
+			if (s.Casting == Spell.Mirage)
 				Conjure(s.Player, s.CastAt, Tick + SpellRules.DurationTicks(s.Casting));
 		}
 		_events.Add(new WorldEvent { Kind = WorldEventKind.SpellCast, Entity = id, Player = s.Player, Tile = s.CastAt, Amount = (int)s.Casting,
 			Duration = SpellRules.DurationTicks(s.Casting) });
-		StartWork(id, ref s, 28, SettlerTask.CastSpell);
+		StartWork(id, ref s, 28, SettlerTask.Cast);
 	}
 
 	// A tile's ground changed: told once with its terrain and, where the tile has a cosmetic face,
@@ -80,14 +79,14 @@ public sealed partial class World
 		int offered = 0;
 		foreach (var spot in FormationSpots(center))
 		{
-			if (made == 6 || HexCoord.Distance(spot, center) > SpellRules.Radius(Spell.Conjure))
+			if (made == 6 || HexCoord.Distance(spot, center) > SpellRules.Radius(Spell.Mirage))
 				break;
 			// The counter goes up only on free spots, so occupied spots are not counted. A soldier
 			// lands on the 1st, 4th, 7th... free spot. With six made, the search has used at least
 			// sixteen free spots.
 			if (_bodyAt[_map.IndexOf(spot)] || offered++ % 3 != 0)
 				continue;
-			int id = Spawn(SettlerKind.Phantom, player, spot, -1, carried: 1);
+			int id = Spawn(SettlerKind.Phantom, player, spot, -1, rank: 1);
 			_settlers[id].WakeTick = endTick;
 			_caravansAt[player].Add(id, spot);
 			made++;
@@ -110,9 +109,9 @@ public sealed partial class World
 	// Set a tile alight with a fire of its own, lasting as long as the fire spell.
 	private void SetAlight(int player, HexCoord tile)
 	{
-		int duration = SpellRules.DurationTicks(Spell.Fire);
-		_effects.Add((player, Spell.Fire, tile, Tick + duration));
-		_events.Add(new WorldEvent { Kind = WorldEventKind.SpellCast, Entity = -1, Player = player, Tile = tile, Amount = (int)Spell.Fire, Duration = duration });
+		int duration = SpellRules.DurationTicks(Spell.Burning);
+		_effects.Add((player, Spell.Burning, tile, Tick + duration));
+		_events.Add(new WorldEvent { Kind = WorldEventKind.SpellCast, Entity = -1, Player = player, Tile = tile, Amount = (int)Spell.Burning, Duration = duration });
 	}
 
 	// Every fighter standing in an enemy's fire loses three hit points.
@@ -120,7 +119,7 @@ public sealed partial class World
 	{
 		bool alight = false;
 		foreach (var effect in _effects)
-			alight |= effect.Kind == Spell.Fire;
+			alight |= effect.Kind == Spell.Burning;
 		if (!alight)
 			return;
 
@@ -129,8 +128,8 @@ public sealed partial class World
 			ref Settler s = ref _settlers[id];
 			// Soldiers with a home are inside a building and are not touched by fire. Settlers
 			// already dying are skipped, so Kill is not run on them twice.
-			if (!MilitaryRules.Fights(s.Kind) || s.Hp <= 0 || (s.Home >= 0 && MilitaryRules.IsSoldier(s.Kind)) || s.Task == SettlerTask.Dying
-			    || !InEnemyEffect(s.Player, s.Tile, Spell.Fire))
+			if (!MilitaryRules.Fights(s.Kind) || s.Hp <= 0 || (s.Home >= 0 && MilitaryRules.IsSoldier(s.Kind)) || s.Task == SettlerTask.Aboard
+			    || !InEnemyEffect(s.Player, s.Tile, Spell.Burning))
 				continue;
 			// The value is clamped at zero so Kill fires once, on the hit that brings Hp to zero.
 			s.Hp = Math.Max(0, s.Hp - 3);
@@ -157,13 +156,13 @@ public sealed partial class World
 			return;
 		foreach (var (player, kind, centre, _) in _effects)
 		{
-			if (kind != Spell.Lightning)
+			if (kind != Spell.Thorns)
 				continue;
 			int radius = SpellRules.Radius(kind);
 			for (int id = 0; id < _settlerCount; id++)
 			{
 				ref Settler s = ref _settlers[id];
-				if (!MilitaryRules.IsSoldier(s.Kind) || !AtWar(s.Player, player) || s.Hp <= 0 || s.Home >= 0 || s.Task == SettlerTask.Dying
+				if (!MilitaryRules.IsSoldier(s.Kind) || !AtWar(s.Player, player) || s.Hp <= 0 || s.Home >= 0 || s.Task == SettlerTask.Aboard
 				    || HexCoord.Distance(s.Tile, centre) > radius)
 					continue;
 				s.Hp = Math.Max(0, s.Hp - 8);
@@ -198,13 +197,13 @@ public sealed partial class World
 	private CommandOutcome MakePioneers(int player, HexCoord near, int count)
 	{
 		if (count < 1 || count > 50)
-			return CommandOutcome.BadCount;
+			return CommandOutcome.InvalidCount;
 		if (!_map.Contains(near))
-			return CommandOutcome.OutOfMap;
+			return CommandOutcome.OutOfBounds;
 		if (_territory == null)
-			return CommandOutcome.NoTerritory;
+			return CommandOutcome.OutsideTerritory;
 		var regions = CarrierRegions;
-		var outcome = CommandOutcome.NoShovel;
+		var outcome = CommandOutcome.MissingTool;
 		for (int made = 0; made < count; made++)
 		{
 			int supplier = Suppliers(player, Good.Shovel).FindNearest(near, int.MaxValue);
@@ -232,9 +231,9 @@ public sealed partial class World
 			UpdateSupplier(store);
 			s.Source = store.Id;
 			s.JobGood = Good.Shovel;
-			if (!TryStartWalk(carrier, ref s, store.Tile, SettlerTask.FetchShovel))
+			if (!TryStartWalk(carrier, ref s, store.Tile, SettlerTask.ToShovel))
 				TakeShovel(carrier, ref s);
-			outcome = CommandOutcome.Ok;
+			outcome = CommandOutcome.Accepted;
 		}
 		return outcome;
 	}
@@ -276,7 +275,7 @@ public sealed partial class World
 		// With no square to stake near the new tile, the busy pioneer only walks there once he is
 		// done.
 		s.PendingGoal = next.HasValue ? next.Value.Stand : tile;
-		s.PendingTask = next.HasValue ? SettlerTask.DriveStake : SettlerTask.GoTo;
+		s.PendingTask = next.HasValue ? SettlerTask.ToStake : SettlerTask.ToPosition;
 		if (next.HasValue)
 			s.Target = next.Value.Square;
 		return true;
@@ -295,11 +294,11 @@ public sealed partial class World
 				break;
 			var (at, stand) = square.Value;
 			s.Target = at;
-			if (TryStartWalk(id, ref s, stand, SettlerTask.DriveStake))
+			if (TryStartWalk(id, ref s, stand, SettlerTask.ToStake))
 				return;
 			if (s.Tile == stand)
 			{
-				s.Task = SettlerTask.DriveStake;
+				s.Task = SettlerTask.ToStake;
 				Arrive(id, ref s);
 				return;
 			}
@@ -316,7 +315,7 @@ public sealed partial class World
 		// points him at a new tile or dismisses him.
 		s.WakeTick = int.MaxValue;
 		if (wasPioneering && HexCoord.Distance(s.Tile, s.PioneerAt) > 1)
-			TryStartWalk(id, ref s, s.PioneerAt, SettlerTask.GoTo);
+			TryStartWalk(id, ref s, s.PioneerAt, SettlerTask.ToPosition);
 	}
 
 	// The four hexes a stake square covers.
@@ -386,7 +385,7 @@ public sealed partial class World
 				continue;
 			var other = _settlers[i];
 			if (other.Kind != SettlerKind.Pioneer || !other.Pioneering || other.Player != player
-			    || other.Task is not (SettlerTask.DriveStake or SettlerTask.Siege))
+			    || other.Task is not (SettlerTask.ToStake or SettlerTask.Stake))
 				continue;
 			foreach (var corner in SquareCorners(other.Target))
 				_stakeTaken.Add(_map.IndexOf(corner));
@@ -477,14 +476,14 @@ public sealed partial class World
 		int player = s.Player;
 		var home = _buildings
 			.Where(b => b.Player == player && b.IsStorage && !b.Removed && !b.Demolishing)
-			.MinBy(b => (b.Type == BuildingType.Plains ? 1 : 0, HexCoord.Distance(from, b.Tile), b.Id));
+			.MinBy(b => (b.Type == BuildingType.Storehouse ? 1 : 0, HexCoord.Distance(from, b.Tile), b.Id));
 		if (home != null)
 		{
 			home.AddIncoming(Good.Shovel);
 			s.Source = -1;
 			s.Destination = home.Id;
 			s.JobGood = Good.Shovel;
-			if (TryStartWalk(id, ref s, home.Tile, SettlerTask.Deliver))
+			if (TryStartWalk(id, ref s, home.Tile, SettlerTask.ToDropoff))
 				return;
 			// The incoming shovel booked above is undone when the walk can't start, so the store's
 			// incoming count stays right.
@@ -525,7 +524,7 @@ public sealed partial class World
 	// A scout with nothing more to look at walks home, or is done where he stands.
 	private void ScoutGoHome(int id, ref Settler s)
 	{
-		if (!TryStartWalk(id, ref s, s.ScoutFrom, SettlerTask.ReturnHome))
+		if (!TryStartWalk(id, ref s, s.ScoutFrom, SettlerTask.ScoutHome))
 			ScoutDone(id, ref s);
 	}
 
@@ -557,7 +556,7 @@ public sealed partial class World
 	{
 		foreach (var b in _consumers)
 		{
-			if (b.Type != BuildingType.Temple || b.Recruiting || b.Stopped || b.Demolishing || b.Input(Good.Gold) == 0
+			if (b.Type != BuildingType.LargeTemple || b.Recruiting || b.Stopped || b.Demolishing || b.Input(Good.Gold) == 0
 			    || Tick < b.NextPriestTick)
 				continue;
 			int priests = 0;
@@ -566,8 +565,8 @@ public sealed partial class World
 			for (int i = 0; i < _settlerCount; i++)
 				if (_settlers[i].Player == b.Player
 				    && (_settlers[i].Kind == SettlerKind.Priest
-				        || (_settlers[i].Task == SettlerTask.Enlist && _settlers[i].Destination is >= 0 and var jd
-				            && _buildings[jd].Type == BuildingType.Temple)))
+				        || (_settlers[i].Task == SettlerTask.ToBarracks && _settlers[i].Destination is >= 0 and var jd
+				            && _buildings[jd].Type == BuildingType.LargeTemple)))
 					priests++;
 			if (priests >= 6)
 				continue;
@@ -587,7 +586,7 @@ public sealed partial class World
 			MarkChanged(b);
 			s.Destination = b.Id;
 			s.JobGood = Good.Gold;
-			if (TryStartWalk(carrier, ref s, b.Tile, SettlerTask.Enlist))
+			if (TryStartWalk(carrier, ref s, b.Tile, SettlerTask.ToBarracks))
 				continue;
 			b.AddInput(Good.Gold);
 			b.Recruiting = false;
@@ -623,7 +622,7 @@ public sealed partial class World
 			// The rank is capped by the gold on hand plus one. With no gold the rank is 1,
 			// assuming rank 1 costs nothing.
 			int rank = Math.Min(b.RecruitRank, b.Input(Good.Gold) + 1);
-			bool armour_wanted = MilitaryRules.ArmourEnabled && b.Input(Good.Armour) >= 2;
+			bool armour_wanted = MilitaryRules.ArmourEnabled && b.Input(Good.Hide) >= 2;
 			ref Settler s = ref _settlers[carrier];
 			_idleCarriers[b.Player].Remove(carrier);
 			if (taken is { } from)
@@ -633,7 +632,7 @@ public sealed partial class World
 			for (int i = 0; i < MilitaryRules.GoldForRank(rank); i++)
 				b.TakeInput(Good.Gold);
 			for (int i = 0; armour_wanted && i < 2; i++)
-				b.TakeInput(Good.Armour);
+				b.TakeInput(Good.Hide);
 			b.Recruiting = true;
 			MarkChanged(b);
 			s.Destination = b.Id;
@@ -641,7 +640,7 @@ public sealed partial class World
 			// The rank sits in the low two bits and bit value 4 marks armour. Rank 2 with armour
 			// gives 6.
 			s.Enlisting = rank | (armour_wanted ? 4 : 0);
-			if (TryStartWalk(carrier, ref s, b.Tile, SettlerTask.Enlist))
+			if (TryStartWalk(carrier, ref s, b.Tile, SettlerTask.ToBarracks))
 				continue;
 			// Every good taken above is put back in the same amounts, so a failed walk leaves the
 			// barracks stock as it was.
@@ -652,7 +651,7 @@ public sealed partial class World
 			for (int i = 0; i < MilitaryRules.GoldForRank(rank); i++)
 				b.AddInput(Good.Gold);
 			for (int i = 0; armour_wanted && i < 2; i++)
-				b.AddInput(Good.Armour);
+				b.AddInput(Good.Hide);
 			b.Recruiting = false;
 			s.Enlisting = 0;
 			BecomeIdleCarrier(carrier, ref s);

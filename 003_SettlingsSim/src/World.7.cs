@@ -180,7 +180,7 @@ public sealed partial class World
             soldier.Destination = tower.Id;
             // Destination is set before the walk starts. If the walk can't start, the soldier goes
             // back to the pool and the loop stops rather than trying the next nearest.
-            if (!TryStartWalk(picked, ref soldier, tower.Tile, SettlerTask.GoDefend))
+            if (!TryStartWalk(picked, ref soldier, tower.Tile, SettlerTask.ToGarrison))
             {
                 BecomeFreeSoldier(picked, ref soldier);
                 break;
@@ -210,7 +210,7 @@ public sealed partial class World
         s.Home = tower.Id;
         s.LeftTower = 0;
         s.State = SettlerState.Idle;
-        s.Task = SettlerTask.Defend;
+        s.Task = SettlerTask.Garrisoned;
         s.Destination = -1;
         s.WakeTick = int.MaxValue;
         tower.GarrisonIds.Add(id);
@@ -326,7 +326,7 @@ public sealed partial class World
                 s.Target = tile;
                 s.Destination = site.Id;
                 site.Diggers++;
-                if (TryStartWalk(id, ref s, tile, SettlerTask.GoDig)) return;
+                if (TryStartWalk(id, ref s, tile, SettlerTask.ToDig)) return;
                 // If the walk fails, the reservation and digger count are handed back, and the
                 // next tile is tried.
                 LeaveDigging(ref s);
@@ -457,7 +457,7 @@ public sealed partial class World
         s.Destination = site.Id;
         // If the walk can't start, the builder's place is given back at once so the site isn't
         // blocked.
-        if (!TryStartWalk(id, ref s, site.Tile, SettlerTask.GoBuild)) LeaveSite(id, ref s);
+        if (!TryStartWalk(id, ref s, site.Tile, SettlerTask.ToSite)) LeaveSite(id, ref s);
     }
 
     /// <summary>Build with the next material on the site, or leave when there is none.</summary>
@@ -512,7 +512,7 @@ public sealed partial class World
         carrier.Source = supplier.Id;
         carrier.Destination = consumer.Id;
         carrier.JobGood = good;
-        if (TryStartWalk(carrierId, ref carrier, supplier.Drop, SettlerTask.Fetch)) return true;
+        if (TryStartWalk(carrierId, ref carrier, supplier.Drop, SettlerTask.ToPickup)) return true;
         supplier.Unpromise(good);
         UpdateSupplier(supplier);
         consumer.RemoveIncoming(good);
@@ -538,12 +538,12 @@ public sealed partial class World
         var kind = (SettlerKind)(byte)command.Count;
         // The kind comes from the command's count, which must fit in a byte. A dock holds at most
         // four boat orders.
-        if (command.Count is < 0 or > 255 || !Boats.IsBoat(kind) || dock.BoatOrders.Count >= 4) return CommandOutcome.Invalid;
+        if (command.Count is < 0 or > 255 || !Boats.IsBoat(kind) || dock.BoatOrders.Count >= 4) return CommandOutcome.InvalidCount;
         dock.BoatOrders.Add(kind);
         // Moving the next request to now makes the dock ask for the boat's goods straight away.
         dock.NextRequestTick = Tick;
         MarkChanged(dock);
-        return CommandOutcome.Ok;
+        return CommandOutcome.Accepted;
     }
 
     /// <summary>
@@ -552,9 +552,9 @@ public sealed partial class World
     /// </summary>
     private bool DockWants(Building dock, Good good)
     {
-        var gathering = dock.Expedition is { Phase: ExpeditionPhase.Gathering or ExpeditionPhase.Loading };
+        var gathering = dock.Expedition is { Phase: ExpeditionPhase.Gathering or ExpeditionPhase.Ready };
         var wanted = gathering ? DockRules.ExpeditionGoods(good, dock.Faction) : 0;
-        if (good is Good.Log or Good.Cloth)
+        if (good is Good.Log or Good.Iron)
         {
             // The boat under way has already taken its goods.
             var forBoats = 0;
@@ -564,7 +564,7 @@ public sealed partial class World
                 forBoats += DockRules.Cost(dock.BoatOrders[i], good);
             // The boats' demand is capped at the cost of two boats. Logs are capped by the rowing
             // boat's cost and cloth by the cargo ship's.
-            wanted += Math.Min(forBoats, 2 * DockRules.Cost(good == Good.Log ? SettlerKind.RowingBoat : SettlerKind.CargoShip, good));
+            wanted += Math.Min(forBoats, 2 * DockRules.Cost(good == Good.Log ? SettlerKind.Ferry : SettlerKind.Warship, good));
         }
         if (good == Good.Stone && !dock.IsSite) wanted += AmmunitionWanted(dock);
         // The dock wants the good only while stock plus goods on the way is below what it needs,
@@ -599,7 +599,7 @@ public sealed partial class World
             if (dock.BoatReadyTick < 0)
             {
                 // Goods set aside for an expedition don't go into the boat.
-                var gathering = dock.Expedition is { Phase: ExpeditionPhase.Gathering or ExpeditionPhase.Loading };
+                var gathering = dock.Expedition is { Phase: ExpeditionPhase.Gathering or ExpeditionPhase.Ready };
                 var lacking = false;
                 foreach (var good in DockRules.BoatGoods)
                     lacking |= dock.Input(good) - (gathering ? DockRules.ExpeditionGoods(good, dock.Faction) : 0) < DockRules.Cost(kind, good);
@@ -639,7 +639,7 @@ public sealed partial class World
                 // The crewing flag is set before the walk, and cleared again if the walk fails, so
                 // the next check can send someone.
                 dock.Crewing = true;
-                if (TryStartWalk(crewId, ref crew, dock.Tile, SettlerTask.GoCrew)) continue;
+                if (TryStartWalk(crewId, ref crew, dock.Tile, SettlerTask.ToDock)) continue;
                 dock.Crewing = false;
                 crew.Destination = -1;
                 BecomeIdleCarrier(crewId, ref crew);
@@ -683,6 +683,143 @@ public sealed partial class World
             _events.Add(new WorldEvent { Kind = WorldEventKind.SectorCrossed, Entity = id, Tile = s.Tile, PreviousTile = from });
         // A walk of length zero places the boat at the berth.
         _events.Add(new WorldEvent { Kind = WorldEventKind.Walk, Entity = id, Tile = s.Tile, Task = SettlerTask.None, PathStart = _eventPaths.Count, PathLength = 0 });
+    }
+
+    /// <summary>
+    /// A boat come to a dock for a load: a cargo boat takes the first shipment waiting there, a
+    /// load at most, to where it goes; a ferry sails a boarded expedition, or takes across the
+    /// passengers waiting for the same dock as the first of them.
+    /// </summary>
+    private void Load(int id, ref Settler s)
+    {
+        var dock = _buildings[s.Source];
+        s.Source = -1;
+        if (dock.Removed || dock.Demolishing)
+        {
+            BecomeIdleBoat(ref s);
+            return;
+        }
+        if (s.Kind == SettlerKind.CargoBoat)
+        {
+            if (dock.Outbound.Count == 0)
+            {
+                BecomeIdleBoat(ref s);
+                return;
+            }
+            // The outbound goods are sorted by destination and good, so every peer ships the same
+            // load first.
+            var ((to, good), waiting) = dock.Outbound.First();
+            var load = Math.Min(waiting, CargoLoad);
+            if (waiting == load) dock.Outbound.Remove((to, good));
+            else dock.Outbound[(to, good)] = waiting - load;
+            MarkChanged(dock);
+            PickUp(id, ref s, good);
+            s.Pack = load;
+            s.Destination = to;
+            // A beach is minus two minus the index of the water it is landed from.
+            if (TryStartWalk(id, ref s, to >= 0 ? _buildings[to].Berth : _map.CoordOf(-2 - to), SettlerTask.Ship)) return;
+            // No way there: the load waits at the dock for another boat.
+            dock.Outbound[(to, good)] = dock.Outbound.GetValueOrDefault((to, good)) + load;
+            Drop(id, ref s);
+            BecomeIdleBoat(ref s);
+            return;
+        }
+        if (dock.Expedition is { Phase: ExpeditionPhase.Ready } expedition)
+        {
+            SailExpedition(id, ref s, dock, expedition);
+            return;
+        }
+        if (dock.Passengers.Count == 0)
+        {
+            BecomeIdleBoat(ref s);
+            return;
+        }
+        var going = _settlers[dock.Passengers[0]].ExportTo;
+        var riders = dock.Passengers.Where(p => _settlers[p].ExportTo == going).Take(FerryCapacity).ToList();
+        // The riders are aboard before the ferry sets off, in case it is there already.
+        dock.Passengers.RemoveAll(riders.Contains);
+        _aboard[id] = riders;
+        s.Destination = going;
+        LoadChanged(id, in s);
+        if (TryStartWalk(id, ref s, _buildings[going].Berth, SettlerTask.Ship)) return;
+        _aboard.Remove(id);
+        dock.Passengers.AddRange(riders);
+        LoadChanged(id, in s);
+        BecomeIdleBoat(ref s);
+    }
+
+    /// <summary>
+    /// A boat at the end of its voyage: an expedition lands, a cargo boat unloads into the dock it
+    /// sailed for or onto the beach, and a ferry puts its passengers ashore at their dock.
+    /// </summary>
+    private void Deliver(int id, ref Settler s)
+    {
+        if (_expeditionsAfloat.Remove(id, out var expedition))
+        {
+            LandExpedition(id, ref s, expedition);
+            return;
+        }
+        if (s.Kind == SettlerKind.CargoBoat)
+        {
+            var good = s.Carrying!.Value;
+            var to = s.Destination;
+            Expect(to, good, -s.Pack);
+            if (to >= 0 && !_buildings[to].Removed)
+            {
+                // The dock hands what came in on like any producer's output.
+                var dock = _buildings[to];
+                for (var i = 0; i < s.Pack; i++) dock.AddOutput(good);
+                MarkChanged(dock);
+                UpdateSupplier(dock);
+            }
+            else DropAshore(s.Player, to >= 0 ? _buildings[to].Tile : s.Tile, good, s.Pack, DockRules.LoadReach);
+            Drop(id, ref s);
+            BecomeIdleBoat(ref s);
+            return;
+        }
+        var arrival = _buildings[s.Destination];
+        if (_aboard.Remove(id, out var riders))
+            foreach (var rider in riders)
+            {
+                ref var p = ref _settlers[rider];
+                if (p.Dead) continue;
+                arrival.PeopleIncoming[PeopleIndex(p.Kind)] = Math.Max(0, arrival.PeopleIncoming[PeopleIndex(p.Kind)] - 1);
+                Teleport(rider, ref p, arrival.Drop);
+                LandAsBefore(rider, ref p);
+            }
+        LoadChanged(id, in s);
+        BecomeIdleBoat(ref s);
+    }
+
+    /// <summary>
+    /// Someone called to a dock to go over the water waits there: an expedition's crew until it
+    /// sails, anyone else for a ferry to the dock he is going to.
+    /// </summary>
+    private void Board(int id, ref Settler s)
+    {
+        var dock = _buildings[s.Destination];
+        // The expedition's own crew is called with the dock as both ends.
+        if (s.ExportTo == dock.Id)
+        {
+            if (dock.Expedition is { Phase: ExpeditionPhase.Gathering } expedition && !dock.Removed)
+            {
+                expedition.Crew.Add(id);
+                WaitAboard(ref s);
+                MarkChanged(dock);
+            }
+            else LandAsBefore(id, ref s);
+            return;
+        }
+        if (dock.Removed || dock.Demolishing)
+        {
+            var going = _buildings[s.ExportTo];
+            going.PeopleIncoming[PeopleIndex(s.Kind)] = Math.Max(0, going.PeopleIncoming[PeopleIndex(s.Kind)] - 1);
+            LandAsBefore(id, ref s);
+            return;
+        }
+        dock.Passengers.Add(id);
+        WaitAboard(ref s);
+        MarkChanged(dock);
     }
 
     /// <summary>
@@ -748,10 +885,176 @@ public sealed partial class World
         carrier.Destination = port.Id;
         carrier.JobGood = good;
         carrier.ExportTo = to;
-        if (TryStartWalk(carrierId, ref carrier, supplier.Tile, SettlerTask.Fetch)) return;
+        if (TryStartWalk(carrierId, ref carrier, supplier.Tile, SettlerTask.ToPickup)) return;
         supplier.Unpromise(good);
         UpdateSupplier(supplier);
         this.Expect(to, good, -1);
         BecomeIdleCarrier(carrierId, ref carrier);
+    }
+
+    /// <summary>A carrier bringing an export leaves it at the port, to wait there for a cargo boat to
+    /// where it goes.</summary>
+    private void DropForShipping(int id, ref Settler s)
+    {
+        var port = _buildings[s.Destination];
+        Drop(id, ref s);
+        port.Outbound[(s.ExportTo, s.JobGood)] = port.Outbound.GetValueOrDefault((s.ExportTo, s.JobGood)) + 1;
+        MarkChanged(port);
+        BecomeIdleCarrier(id, ref s);
+    }
+
+    /// <summary>An export that will not reach the port is no longer expected where it was going.</summary>
+    private void CancelExport(ref Settler s)
+    {
+        Expect(s.ExportTo, s.JobGood, -1);
+        s.ExportTo = -1;
+    }
+
+    /// <summary>
+    /// Sends an idle cargo boat to each port with goods waiting to be shipped: the nearest on the
+    /// port's water, and only while no other boat is on its way there.
+    /// </summary>
+    private void DispatchCargoBoats()
+    {
+        foreach (var port in _docks)
+        {
+            if (port.Outbound.Count == 0 || port.Removed || port.Demolishing) continue;
+            if (NearestIdleBoat(port, SettlerKind.CargoBoat) is not { } boat) continue;
+            ref var s = ref _settlers[boat];
+            s.Source = port.Id;
+            if (!TryStartWalk(boat, ref s, port.Berth, SettlerTask.ToLoad)) BecomeIdleBoat(ref s);
+        }
+    }
+
+    /// <summary>
+    /// The player's idle boat of a kind nearest the dock's berth on the same water, lowest id on
+    /// ties; null when there is none, or when one is already on its way to the dock.
+    /// </summary>
+    private int? NearestIdleBoat(Building dock, SettlerKind kind)
+    {
+        var sea = _water.RegionOf(dock.Berth);
+        int? boat = null;
+        var best = int.MaxValue;
+        for (var id = 0; id < _settlerCount; id++)
+        {
+            ref var s = ref _settlers[id];
+            if (s.Dead || s.Kind != kind || s.Player != dock.Player) continue;
+            if (s.Source == dock.Id) return null;
+            if (s.State != SettlerState.Idle || s.Source >= 0 || s.Destination != -1 || _aboard.ContainsKey(id)
+                || _water.RegionOf(s.Tile) != sea) continue;
+            var distance = HexCoord.Distance(s.Tile, dock.Berth);
+            if (distance < best)
+            {
+                best = distance;
+                boat = id;
+            }
+        }
+        return boat;
+    }
+
+    /// <summary>
+    /// Ferries people over the water. A ferry is sent to each dock with a boarded expedition or
+    /// people waiting; and a dock's land lacking a carrier, or a builder or digger its sites need,
+    /// calls one from another of the player's docks on the same water, one of each kind at a time.
+    /// </summary>
+    private void SendPeople()
+    {
+        foreach (var dock in _docks)
+        {
+            if (dock.IsSite || dock.Removed || dock.Demolishing) continue;
+            if ((dock.Expedition is { Phase: ExpeditionPhase.Ready } || dock.Passengers.Count > 0)
+                && NearestIdleBoat(dock, SettlerKind.Ferry) is { } ferry)
+            {
+                ref var boat = ref _settlers[ferry];
+                boat.Source = dock.Id;
+                if (!TryStartWalk(ferry, ref boat, dock.Berth, SettlerTask.ToLoad)) BecomeIdleBoat(ref boat);
+            }
+            var region = _regions.RegionOf(dock.Tile);
+            var sites = _sites.Where(b => b.Player == dock.Player && !b.Demolishing && _regions.RegionOf(b.Tile) == region).ToList();
+            foreach (var kind in (ReadOnlySpan<SettlerKind>)[SettlerKind.Carrier, SettlerKind.Builder, SettlerKind.Digger])
+            {
+                if (dock.PeopleIncoming[PeopleIndex(kind)] > 0) continue;
+                var wanted = kind switch
+                {
+                    SettlerKind.Builder => sites.Count > 0,
+                    SettlerKind.Digger => sites.Any(b => b.IsLevelling),
+                    _ => true,
+                };
+                if (!wanted || HasPeople(dock.Player, kind, region)) continue;
+                CallAcross(dock, kind, region);
+            }
+        }
+    }
+
+    /// <summary>Whether the player has anyone of a kind on the land of a region, at work or not.</summary>
+    private bool HasPeople(int player, SettlerKind kind, int region)
+    {
+        for (var id = 0; id < _settlerCount; id++)
+            if (_settlers[id] is { Dead: false } s && s.Kind == kind && s.Player == player
+                && _regions.RegionOf(s.Tile) == region) return true;
+        return false;
+    }
+
+    /// <summary>
+    /// Calls the idle person of a kind nearest one of the player's other docks on the same water to
+    /// walk there and take a ferry to <paramref name="dock"/>; the first dock with anyone to send,
+    /// in dock order, sends him.
+    /// </summary>
+    private void CallAcross(Building dock, SettlerKind kind, int region)
+    {
+        var sea = _water.RegionOf(dock.Berth);
+        foreach (var from in _docks)
+        {
+            if (from == dock || from.Player != dock.Player || from.IsSite || from.Removed || from.Demolishing
+                || _water.RegionOf(from.Berth) != sea) continue;
+            var land = _regions.RegionOf(from.Tile);
+            if (land == 0 || land == region) continue;
+            var person = -1;
+            if (kind == SettlerKind.Carrier)
+            {
+                var carriers = CarrierRegions.RegionOf(from.Tile);
+                if (carriers != 0) person = _idleCarriers[dock.Player].FindNearest(from.Tile, int.MaxValue, CarrierRegions, carriers);
+                if (person >= 0) _idleCarriers[dock.Player].Remove(person);
+            }
+            else
+            {
+                var best = int.MaxValue;
+                for (var i = 0; i < _settlerCount; i++)
+                {
+                    ref var s = ref _settlers[i];
+                    if (!s.Dead && s.Kind == kind && s.Player == dock.Player && s.State == SettlerState.Idle
+                        && s.Destination < 0 && s.Home < 0 && _regions.RegionOf(s.Tile) == land
+                        && HexCoord.Distance(s.Tile, from.Tile) is var d && d < best) { best = d; person = i; }
+                }
+            }
+            if (person < 0) continue;
+            ref var passenger = ref _settlers[person];
+            passenger.Destination = from.Id;
+            passenger.ExportTo = dock.Id;
+            if (TryStartWalk(person, ref passenger, from.Tile, SettlerTask.ToFerry))
+                dock.PeopleIncoming[PeopleIndex(kind)]++;
+            else LandAsBefore(person, ref passenger);
+            return;
+        }
+    }
+
+    /// <summary>
+    /// Where boats bring goods for land with no dock of the player's: the water beside that land
+    /// nearest the tile, within 32, kept for the land once found while it still lies beside it.
+    /// </summary>
+    private HexCoord? Landing(int player, int region, HexCoord tile)
+    {
+        var regions = CarrierRegions;
+        bool Beside(HexCoord water) => _map.Contains(water) && _water.RegionOf(water) != 0
+            && HexDirections.All.Any(d => regions.RegionOf(water.Neighbor(d)) == region);
+        if (_landings.TryGetValue((player, region), out var kept) && Beside(kept)) return kept;
+        for (var ring = 1; ring <= 32; ring++)
+            foreach (var water in Ring(tile, ring))
+                if (Beside(water))
+                {
+                    _landings[(player, region)] = water;
+                    return water;
+                }
+        return null;
     }
 }

@@ -14,12 +14,12 @@ public sealed partial class World
                 && selection[0] is var id
                 && (uint)id < (uint)_settlerCount && _settlers[id].Player == command.Player
                 && OrderableFerry(id)))
-            return CommandOutcome.Rejected;
+            return CommandOutcome.NotAllowed;
         ref Settler s = ref _settlers[id];
         // A ferry still under way keeps its crew aboard, and a ferry with no crew list or an empty
         // one has nothing to put ashore.
         if (s.State == SettlerState.Walking || !_aboard.TryGetValue(id, out var crew) || crew.Count == 0)
-            return CommandOutcome.Rejected;
+            return CommandOutcome.NotAllowed;
         HexCoord tile = s.Tile;
         // close by, on passable open ground with no building standing on it
         List<HexCoord> candidates = new();
@@ -36,7 +36,7 @@ public sealed partial class World
                         && _obstacles.IsBlocked(t) is false && _regions.RegionOf(t) > 0 && OccupiedByOthers(t) is false)
                         candidates.Add(t);
                 }
-        if (candidates.Count == 0) return CommandOutcome.ActionFailed;
+        if (candidates.Count == 0) return CommandOutcome.BlockedTile;
         // Sorting by distance, then row, then column gives every peer the same landing order,
         // whatever order the rings were swept in.
         candidates = candidates.OrderBy(t => HexCoord.Distance(tile, t)).ThenBy(t => t.Y).ThenBy(t => t.X).ToList();
@@ -66,7 +66,7 @@ public sealed partial class World
         // The aboard entry is dropped only once nobody is left, so a later unload can land the
         // remainder.
         if (crew.Count == 0) _aboard.Remove(id);
-        if (s.Kind == SettlerKind.RaidBoat) LoadChanged(id, in s);
+        if (s.Kind == SettlerKind.Warship) LoadChanged(id, in s);
         return CommandOutcome.Accepted;
     }
     /// <summary>
@@ -74,18 +74,127 @@ public sealed partial class World
     /// </summary>
     bool OccupiedByOthers(HexCoord tile) => _buildingAt[_map.IndexOf(tile)] != 0;
 
+    /// <summary>The player's soldiers standing idle by a ferry go aboard, as many as it lifts.
+    /// <c>SettlerIds</c> is the ferry.</summary>
+    CommandOutcome LoadFerry(PlayerCommand command)
+    {
+        if (!(command.SettlerIds is { Length: 1 } selection
+                && selection[0] is var id
+                && (uint)id < (uint)_settlerCount && _settlers[id].Player == command.Player
+                && OrderableFerry(id)))
+            return CommandOutcome.NotAllowed;
+        ref Settler s = ref _settlers[id];
+        // A ferry under way takes nobody on.
+        if (s.State == SettlerState.Walking) return CommandOutcome.NotReady;
+        if (!_aboard.TryGetValue(id, out var crew)) crew = new List<int>();
+        int before = crew.Count;
+        // Soldiers board in id order, so every peer fills the ferry with the same men.
+        for (int i = 0; i < _settlerCount && crew.Count < FerryCapacity; i++)
+        {
+            ref Settler p = ref _settlers[i];
+            if (p.Dead || p.Player != command.Player || !MilitaryRules.IsSoldier(p.Kind) || p.Home >= 0
+                || p.State != SettlerState.Idle || p.Task == SettlerTask.Aboard
+                || HexCoord.Distance(p.Tile, s.Tile) > DockRules.LoadReach) continue;
+            _freeSoldiers[FreeIndex(p.Player, p.Kind)].RemoveIfPresent(i);
+            _soldiersAt[p.Player].RemoveIfPresent(i);
+            p.Foe = -1;
+            WaitAboard(ref p);
+            crew.Add(i);
+        }
+        if (crew.Count == before) return CommandOutcome.NotReady;
+        _aboard[id] = crew;
+        LoadChanged(id, in s);
+        return CommandOutcome.Accepted;
+    }
+
+    /// <summary>A ferry or warship that takes the player's orders: afloat, and on no errand of a dock's.</summary>
+    bool OrderableFerry(int id) =>
+        _settlers[id] is { Dead: false, Kind: SettlerKind.Ferry or SettlerKind.Warship, Source: < 0, Destination: < 0 };
+
+    /// <summary>Sends a ferry or warship to the water nearest the tile; with no water of its own there
+    /// it stays where it is.</summary>
+    void SailFerry(int id, HexCoord tile)
+    {
+        if (NearestWater(_settlers[id].Tile, tile) is not { } water) return;
+        _settlers[id].OrderedTo = water;
+        Sail(id, water);
+    }
+
+    /// <summary>A boat with nothing more to do lies where it is until its dock or its player gives it work.</summary>
+    static void BecomeIdleBoat(ref Settler s)
+    {
+        s.State = SettlerState.Idle;
+        s.Task = SettlerTask.None;
+        s.Source = -1;
+        s.Destination = -1;
+        s.WakeTick = int.MaxValue;
+    }
+
+    /// <summary>Someone waiting at a dock or sitting in a boat: never woken by time while aboard.</summary>
+    void WaitAboard(ref Settler s)
+    {
+        s.State = SettlerState.Idle;
+        s.Task = SettlerTask.Aboard;
+        s.WakeTick = Tick + AboardTicks;
+    }
+
+    /// <summary>Sets a settler straight down on a tile, as a boat puts him ashore; the move goes out as a
+    /// walk of no steps.</summary>
+    void Teleport(int id, ref Settler s, HexCoord tile)
+    {
+        var from = s.Tile;
+        s.Tile = tile;
+        if (Sectors.Of(from) != Sectors.Of(tile))
+            _events.Add(new WorldEvent { Kind = WorldEventKind.SectorCrossed, Entity = id, Tile = tile, PreviousTile = from });
+        _events.Add(new WorldEvent { Kind = WorldEventKind.Walk, Entity = id, Tile = tile, Task = s.Task, PathStart = _eventPaths.Count, PathLength = 0 });
+    }
+
+    /// <summary>Someone put ashore, or called to the boats and not taken, goes back to being what he was
+    /// before.</summary>
+    void LandAsBefore(int id, ref Settler s)
+    {
+        s.Destination = -1;
+        s.ExportTo = -1;
+        AfterStepOut(id, ref s);
+    }
+
+    /// <summary>Lays goods come over the water in a pile of the player's on the nearest spot within the
+    /// radius that takes one and is not another player's ground; with none, they are lost.</summary>
+    void DropAshore(int player, HexCoord tile, Good good, int count, int radius)
+    {
+        for (int ring = 0; ring <= radius; ring++)
+            foreach (HexCoord spot in Ring(tile, ring))
+            {
+                if (!_map.Contains(spot) || OwnerOf(spot) is var owner && owner >= 0 && owner != player
+                    || CheckBuildSite(spot, BuildingType.Pile, default, 0) != CommandOutcome.Accepted) continue;
+                var pile = AddBuilding(player, BuildingType.Pile, spot, BuildingStage.Finished, 0);
+                for (int i = 0; i < count; i++) pile.AddInput(good);
+                UpdateSupplier(pile);
+                return;
+            }
+    }
+
+    /// <summary>The slot of a kind in a dock's people counts, in the order the kinds that cross come:
+    /// carriers, builders, diggers.</summary>
+    static int PeopleIndex(SettlerKind kind) => kind switch
+    {
+        SettlerKind.Builder => 1,
+        SettlerKind.Digger => 2,
+        _ => 0,
+    };
+
     /// <summary>The town sends its dock out to the chosen anchorage. <c>SettlerIds</c> is the hex,
     /// by axial coordinates.</summary>
     CommandOutcome StartExpedition(PlayerCommand command)
     {
         Building? dock = OwnBuildingAt(command.Player, command.Tile);
-        if (dock is not { IsSite: false, Type: BuildingType.Dock } || dock.Demolishing) return CommandOutcome.BuildingGone;
+        if (dock is not { IsSite: false, Type: BuildingType.Dock } || dock.Demolishing) return CommandOutcome.NoBuilding;
         // A dock runs one expedition at a time: none being gathered here and none of its own
         // already at sea.
-        if (dock.Expedition is not null || _expeditionsAfloat.Values.Any(e => e.Home == dock.Id)) return CommandOutcome.Rejected;
+        if (dock.Expedition is not null || _expeditionsAfloat.Values.Any(e => e.Home == dock.Id)) return CommandOutcome.NotAllowed;
         // The two selection values are read as the target's X and Y, not as settler ids.
         if (command.SettlerIds is not { Length: 2 } target
-                || _map.Contains(new HexCoord(target[0], target[1])) is false) return CommandOutcome.BadSelection;
+                || _map.Contains(new HexCoord(target[0], target[1])) is false) return CommandOutcome.OutOfBounds;
         HexCoord destination = new(target[0], target[1]);
         // the water nearest to where the player pointed, on the dock's own water
         int region = _water.RegionOf(dock.Berth);
@@ -101,7 +210,7 @@ public sealed partial class World
                         && (landing is null || (t.Y, t.X).CompareTo((landing.Value.Y, landing.Value.X)) < 0))
                         landing = t;
                 }
-        if (landing is null) return CommandOutcome.ActionFailed;
+        if (landing is null) return CommandOutcome.BlockedTile;
         dock.Expedition = new Expedition(destination, landing.Value);
         // Setting the request tick to now lets the dock begin asking for goods at once.
         dock.NextRequestTick = Tick;
@@ -119,15 +228,15 @@ public sealed partial class World
             if (expedition is not { Phase: ExpeditionPhase.Gathering }) continue;
             // A dock gone or being pulled down drops its expedition while still gathering.
             if (dock.Removed || dock.Demolishing) { dock.Expedition = null; continue; }
-            CallForExpedition(dock, expedition, SettlerKind.Fisherman, 2);
-            CallForExpedition(dock, expedition, SettlerKind.Soldier, 1);
+            CallForExpedition(dock, expedition, SettlerKind.Builder, 2);
+            CallForExpedition(dock, expedition, SettlerKind.Digger, 1);
             CallForExpedition(dock, expedition, SettlerKind.Carrier, 4);
             // Crew of seven is 2 fishermen, 1 soldier and 4 carriers; boarding waits until every
             // expedition good is in at its faction's amount as well.
             if (DockRules.ExpeditionKinds.All(g => dock.Input(g) >= DockRules.ExpeditionGoods(g, dock.Faction))
                     && expedition.Crew.Count == 7)
             {
-                expedition.Phase = ExpeditionPhase.Boarded;
+                expedition.Phase = ExpeditionPhase.Ready;
                 MarkChanged(dock);
             }
         }
@@ -166,7 +275,7 @@ public sealed partial class World
         ref Settler person = ref _settlers[passerby];
         person.Destination = dock.Id;
         person.ExportTo = dock.Id;
-        if (TryStartWalk(passerby, ref person, dock.Tile, SettlerTask.Embarking))
+        if (TryStartWalk(passerby, ref person, dock.Tile, SettlerTask.ToFerry))
         {
             expedition.Called[index]++;
         }
@@ -184,7 +293,7 @@ public sealed partial class World
         s.Destination = dock.Id;
         // If the boat cannot reach the landing water, nothing is taken from the dock and the
         // expedition stays as it is.
-        if (!TryStartWalk(id, ref s, expedition.Landing, SettlerTask.Disembarking))
+        if (!TryStartWalk(id, ref s, expedition.Landing, SettlerTask.Ship))
         {
             s.Destination = -1;
             BecomeIdleBoat(ref s);
@@ -203,7 +312,7 @@ public sealed partial class World
         // expedition is cleared.
         _aboard[id] = expedition.Crew.ToList();
         _expeditionsAfloat[id] = (dock.Player, dock.Id, expedition.Target, cargo);
-        expedition.Phase = ExpeditionPhase.Embarked;
+        expedition.Phase = ExpeditionPhase.Afloat;
         dock.Expedition = null;
         MarkChanged(dock);
     }
@@ -272,13 +381,13 @@ public sealed partial class World
             // shares them.
             Teleport(passenger, ref ps, around.Count > 0 ? around[landed++ % around.Count] : ashore);
             // the first carriers land as pioneers, with the lumber to build the free post with
-            if (ps.Kind == SettlerKind.Carrier && foundings < 2 && expedition.Cargo[(int)Settlings.Shared.Game.Good.Lumber] > 0)
+            if (ps.Kind == SettlerKind.Carrier && foundings < 2 && expedition.Cargo[(int)Settlings.Shared.Game.Good.Plank] > 0)
             {
-                expedition.Cargo[(int)Settlings.Shared.Game.Good.Lumber]--;
+                expedition.Cargo[(int)Settlings.Shared.Game.Good.Plank]--;
                 foundings++;
                 ps.Kind = SettlerKind.Pioneer;
                 _events.Add(new WorldEvent { Kind = WorldEventKind.SettlerAssigned, Entity = passenger, Tile = ps.Tile, SettlerKind = ps.Kind, Home = -1 });
-                PickUp(passenger, ref ps, Settlings.Shared.Game.Good.Lumber);
+                PickUp(passenger, ref ps, Settlings.Shared.Game.Good.Plank);
                 ps.State = SettlerState.Idle;
                 ps.Task = SettlerTask.None;
                 ps.WakeTick = int.MaxValue;
@@ -329,7 +438,7 @@ public sealed partial class World
                 // Only hunters actively tracking or shooting hold a claim; one who has finished or
                 // given up frees the beast.
                 if (other.Kind == SettlerKind.Hunter && other.Foe >= 0
-                        && other.Task is SettlerTask.Hunting or SettlerTask.Tracking) (claimed ??= new()).Add(other.Foe);
+                        && other.Task is SettlerTask.Aim or SettlerTask.ToHunt) (claimed ??= new()).Add(other.Foe);
             }
         int best = -1;
         (int RivalTerritory, int Distance, int Id) chosen = (int.MaxValue, int.MaxValue, int.MaxValue);
@@ -377,11 +486,11 @@ public sealed partial class World
         // Within 4 hexes he shoots from where he stands; the walk below also stops 4 short.
         if (HexCoord.Distance(s.Tile, prey) <= 4)
         {
-            StartWork(id, ref s, 42, SettlerTask.Hunting);
+            StartWork(id, ref s, 42, SettlerTask.Aim);
             return true;
         }
         s.Target = prey;
-        if (TryStartWalk(id, ref s, prey, SettlerTask.Tracking, 4))
+        if (TryStartWalk(id, ref s, prey, SettlerTask.ToHunt, 4))
             return true;
         // No way: it is behind water or walled in. Give it up and do something else this pass.
         s.Foe = -1;
@@ -392,7 +501,7 @@ public sealed partial class World
         // Something else shot it on the way, or it went into cover.
         if (s.Foe < 0 || _settlers[s.Foe].Dead) { GiveUpHunt(id, ref s); return; }
         if (HexCoord.Distance(s.Tile, _settlers[s.Foe].Tile) <= 4)
-            StartWork(id, ref s, 42, SettlerTask.Hunting);
+            StartWork(id, ref s, 42, SettlerTask.Aim);
         else if (s.HuntTries-- <= 0 || !Follow(id, ref s)) GiveUpHunt(id, ref s);
     }
     void Shoot(int id, ref Settler s)
@@ -412,20 +521,20 @@ public sealed partial class World
         s.State = SettlerState.Idle;
         // He walks over to butcher it where it fell.
         s.Target = prey;
-        if (!TryStartWalk(id, ref s, prey, SettlerTask.Butchering)) GiveUpHunt(id, ref s);
+        if (!TryStartWalk(id, ref s, prey, SettlerTask.ToKill)) GiveUpHunt(id, ref s);
     }
     void TakeKill(int id, ref Settler s, Building home)
     {
         PickUp(id, ref s, ProductionRules.For(home.Type).Output!.Value);
-        if (!TryStartWalk(id, ref s, home.Tile, SettlerTask.Returning)) BecomeIdle(id, ref s, reservable: false);
+        if (!TryStartWalk(id, ref s, home.Tile, SettlerTask.CarryHome)) BecomeIdle(id, ref s, rest: false);
     }
     /// <summary>A hunt given up: back home empty-handed, or idle where he stands.</summary>
     void GiveUpHunt(int id, ref Settler s)
     {
         s.Foe = -1;
         // A hunter already walking is idled in place rather than sent on a second walk.
-        if (s.State == SettlerState.Walking || !TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.Returned))
-            BecomeIdle(id, ref s, reservable: true);
+        if (s.State == SettlerState.Walking || !TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.ToHome))
+            BecomeIdle(id, ref s, rest: true);
     }
 
     public IReadOnlyList<Agreement> Agreements => _agreements;
@@ -439,13 +548,13 @@ public sealed partial class World
             || args[0] is < 0 or >= 36 || args[1] is < 1 or > 8
             || args[2] is < 0 or > 99 || args[3] is < 0 or > 999 || args[4] is < 0 or > 3600
             || (args.Length == 7 && (args[5] is < 0 or >= 36 || args[6] is < 1 or > 8)))
-            return CommandOutcome.InvalidOrder;
+            return CommandOutcome.NotAllowed;
         // A player can have no more than 16 agreements at once, counting ones still open.
-        if (_agreements.Count(a => a.Giver == giver) >= 16) return CommandOutcome.InvalidOrder;
+        if (_agreements.Count(a => a.Giver == giver) >= 16) return CommandOutcome.NotAllowed;
         if (receiver != 255)
         {
             if (AtWar(giver, receiver)) return CommandOutcome.NotAtWar;
-            if (_status[receiver] == PlayerStatus.Defeated) return CommandOutcome.Rejected;
+            if (_status[receiver] == PlayerStatus.Defeated) return CommandOutcome.NotAllowed;
         }
         Agreement agreement = new()
         {
@@ -472,7 +581,7 @@ public sealed partial class World
         // an opening can be taken up by any player but its giver
         var agreement = _agreements.Find(a => a.Id == id && a.Open && a.Giver != player
             && (a.Receiver == player || a.Receiver == 255));
-        if (agreement is null) return CommandOutcome.NoSuchAgreement;
+        if (agreement is null) return CommandOutcome.NoAgreement;
         if (AtWar(player, agreement.Giver)) return CommandOutcome.NotAtWar;
         // Announcing both before and after reaches the former audience and the new receiver; an
         // offer to everyone first notifies every player.
@@ -486,7 +595,7 @@ public sealed partial class World
     CommandOutcome CancelAgreement(int player, int id)
     {
         int index = _agreements.FindIndex(a => a.Id == id && (a.Giver == player || a.Receiver == player));
-        if (index < 0) return CommandOutcome.NoSuchAgreement;
+        if (index < 0) return CommandOutcome.NoAgreement;
         EndAgreement(index);
         return CommandOutcome.Accepted;
     }
@@ -534,13 +643,13 @@ public sealed partial class World
     CommandOutcome ExpandPost(int player, HexCoord tile, BuildingType type)
     {
         Building? post = OwnBuildingAt(player, tile);
-        if (post is not { Type: BuildingType.TradingPost, IsSite: false, Demolishing: false })
-            return CommandOutcome.BuildingGone;
-        if (BuildingRules.IsExpansion(type) is false) return CommandOutcome.InvalidOrder;
+        if (post is not { Type: BuildingType.TradePost, IsSite: false, Demolishing: false })
+            return CommandOutcome.NoBuilding;
+        if (BuildingRules.IsExpansion(type) is false) return CommandOutcome.NotAllowed;
         // one of each kind, finished or still going up
         if ((post.Expansions & BuildingRules.ExpansionFlag(type)) != 0
             || post.ExpansionSites.Exists(e => e.Type == type))
-            return CommandOutcome.Rejected;
+            return CommandOutcome.NotAllowed;
         Building addition = _buildings[PlaceSite(player, type, post.Tile, post.Turn)];
         addition.Expands = post.Id;
         post.ExpansionSites.Add(addition);
@@ -563,7 +672,7 @@ public sealed partial class World
     public void AddExpansion(int postId, BuildingType type)
     {
         Building post = _buildings[postId];
-        if (post.Type != BuildingType.TradingPost || post.IsSite || BuildingRules.IsExpansion(type) is false)
+        if (post.Type != BuildingType.TradePost || post.IsSite || BuildingRules.IsExpansion(type) is false)
             throw new ArgumentException("Only a finished trade post takes an expansion.");
         Expand(post, type);
     }

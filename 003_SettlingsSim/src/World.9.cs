@@ -21,9 +21,9 @@ public sealed partial class World
     }
 
     private static int WorkersOf(Building b) => (b.Worker < 0 ? 0 : 1) + b.ExtraWorkerIds.Count;
-    private static int WorkersWanted(Building b) => b.Type == BuildingType.Traders ? TradeRules.Traders(b.Expansions) : 1;
+    private static int WorkersWanted(Building b) => b.Type == BuildingType.TradePost ? TradeRules.Traders(b.Expansions) : 1;
 
-    private static bool IsOpenPost(Building b) => b.Type == BuildingType.Traders && !b.IsSite && !b.Demolishing && !b.Removed;
+    private static bool IsOpenPost(Building b) => b.Type == BuildingType.TradePost && !b.IsSite && !b.Demolishing && !b.Removed;
 
     private Building ServingPost(int player)
     {
@@ -156,9 +156,9 @@ public sealed partial class World
         // incoming, minus those already kept, are fewer than the guards still needed.
         bool kept = post.Input(good) + post.Incoming(good) < Keep(post, good);
         return kept
-            || (good is Good.GuardLongSword or Good.GuardLongBow && GuardsMissing(post) > 0
-                && post.Input(Good.GuardLongSword) + post.Input(Good.GuardLongBow) + post.Incoming(Good.GuardLongSword) + post.Incoming(Good.GuardLongBow)
-                - Keep(post, Good.GuardLongSword) - Keep(post, Good.GuardLongBow) < GuardsMissing(post));
+            || (good is Good.Sword or Good.Bow && GuardsMissing(post) > 0
+                && post.Input(Good.Sword) + post.Input(Good.Bow) + post.Incoming(Good.Sword) + post.Incoming(Good.Bow)
+                - Keep(post, Good.Sword) - Keep(post, Good.Bow) < GuardsMissing(post));
     }
 
     private static int GuardsMissing(Building post) => Math.Max(0, post.GuardsWanted - post.GuardIds.Count);
@@ -171,11 +171,11 @@ public sealed partial class World
         {
             if (ServingPost(post.Player) == post
                 && _agreements.Any(a => a.Giver == post.Player && !a.Open && PartnerPost(post.Tile, a.Receiver) == null))
-                problem = WorkProblem.NoRoute;
+                problem = WorkProblem.NoPartnerPost;
         }
         else if (post.Input(agreement.Good) < agreement.Amount)
         {
-            problem = WorkProblem.NoGoods;
+            problem = WorkProblem.MissingInputs;
         }
         else if (Tick >= agreement.NextTick && PartnerPost(post.Tile, agreement.Receiver) is { } partner)
         {
@@ -189,7 +189,7 @@ public sealed partial class World
             s.Trade = agreement.Id;
             s.ReturnGood = agreement.ReturnGood;
             s.ReturnAmount = agreement.ReturnAmount;
-            if (TraderWalk(id, ref s, partner.Tile, SettlerTask.Trading, post))
+            if (TraderWalk(id, ref s, partner.Tile, SettlerTask.ToTrade, post))
             {
                 // The caravan is listed and the return is expected only after the walk has really
                 // started, so a failed start leaves no traces to clean up.
@@ -206,7 +206,7 @@ public sealed partial class World
             else
             {
                 Unload(id, ref s, post, true);
-                problem = WorkProblem.NoRoute;
+                problem = WorkProblem.NoPartnerPost;
             }
         }
         if (problem != post.Problem)
@@ -226,7 +226,7 @@ public sealed partial class World
             // another post of the same player.
             Expect(post, in s, -1);
             var other = PartnerPost(s.Tile, post.Player);
-            if (other != null && TraderWalk(id, ref s, other.Tile, SettlerTask.Trading))
+            if (other != null && TraderWalk(id, ref s, other.Tile, SettlerTask.ToTrade))
             {
                 s.Destination = other.Id;
                 Expect(other, in s, 1);
@@ -244,7 +244,7 @@ public sealed partial class World
             s.Destination = -1;
             // A one-way delivery goes home empty; if no path exists the trader waits idle where it
             // stands.
-            if (!TraderWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.GoHome)) BecomeIdle(id, ref s, false);
+            if (!TraderWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.ToHome)) BecomeIdle(id, ref s, false);
         }
         else
         {
@@ -252,7 +252,7 @@ public sealed partial class World
             // The trader waits at the door for up to 840 ticks and checks for the swap goods every
             // 14 ticks.
             s.WaitUntil = Tick + 840;
-            StartWork(id, ref s, 840, SettlerTask.WaitAtDoor);
+            StartWork(id, ref s, 840, SettlerTask.TradeWait);
             s.WakeTick = Tick + 14;
         }
     }
@@ -342,7 +342,7 @@ public sealed partial class World
         _caravansAt[s.Player].RemoveIfPresent(id);
         // A lost trader only ever promised a return while heading to its destination or waiting at
         // the door.
-        if (s.Destination >= 0 && s.Task is SettlerTask.Trading or SettlerTask.WaitAtDoor)
+        if (s.Destination >= 0 && s.Task is SettlerTask.ToTrade or SettlerTask.TradeWait)
             Expect(_buildings[s.Destination], in s, -1);
         if (s.Carrying is { } good) DropLoot(s.Tile, good, s.Pack);
         s.Carrying = null;
@@ -375,8 +375,8 @@ public sealed partial class World
                 {
                     var spot = tile + new HexCoord(dx, dy);
                     if (HexCoord.Distance(tile, spot) != radius || !_map.Contains(spot) || _territory.OwnerOf(spot) != owner
-                        || CheckBuildSite(spot, BuildingType.Stockpile, default(Faction), 0) != CommandOutcome.Ok) continue;
-                    var pile = AddBuilding(owner, BuildingType.Stockpile, spot, BuildingStage.Built, 0);
+                        || CheckBuildSite(spot, BuildingType.Pile, default(Faction), 0) != CommandOutcome.Accepted) continue;
+                    var pile = AddBuilding(owner, BuildingType.Pile, spot, BuildingStage.Finished, 0);
                     for (int i = 0; i < count; i++) pile.AddInput(good);
                     UpdateSupplier(pile);
                     return;
@@ -386,9 +386,9 @@ public sealed partial class World
     private CommandOutcome SetGuards(int player, HexCoord tile, int count)
     {
         var post = OwnBuildingAt(player, tile);
-        if (post == null || post.Type != BuildingType.Traders || post.IsSite || post.Demolishing) return CommandOutcome.NotFound;
+        if (post == null || post.Type != BuildingType.TradePost || post.IsSite || post.Demolishing) return CommandOutcome.NoBuilding;
         // No more than 3 guards per post.
-        if (count < 0 || count > 3) return CommandOutcome.Invalid;
+        if (count < 0 || count > 3) return CommandOutcome.InvalidCount;
         post.GuardsWanted = count;
         MarkChanged(post);
         // Iterates a copy because ReleaseGuard removes from GuardIds; only idle guards at home
@@ -397,7 +397,7 @@ public sealed partial class World
             if (post.GuardIds.Count > post.GuardsWanted
                 && _settlers[g].State == SettlerState.Idle && _settlers[g].Escorting < 0 && _settlers[g].Tile == post.Tile)
                 ReleaseGuard(g, ref _settlers[g], post);
-        return CommandOutcome.Ok;
+        return CommandOutcome.Accepted;
     }
 
     private void RecruitGuard(Building post)
@@ -405,8 +405,8 @@ public sealed partial class World
         if (GuardsMissing(post) == 0 || post.Demolishing) return;
         Good weapon;
         // Only weapons above the kept amount can arm a guard, and a sword is used before a bow.
-        if (post.Input(Good.GuardLongSword) > Keep(post, Good.GuardLongSword)) weapon = Good.GuardLongSword;
-        else if (post.Input(Good.GuardLongBow) > Keep(post, Good.GuardLongBow)) weapon = Good.GuardLongBow;
+        if (post.Input(Good.Sword) > Keep(post, Good.Sword)) weapon = Good.Sword;
+        else if (post.Input(Good.Bow) > Keep(post, Good.Bow)) weapon = Good.Bow;
         else return;
         int id = _idleCarriers[post.Player].FindNearest(post.Tile, int.MaxValue, _regions, _regions.RegionOf(post.Tile), null);
         if (id < 0) return;
@@ -420,7 +420,7 @@ public sealed partial class World
         s.Escorting = -1;
         post.GuardIds.Add(id);
         _events.Add(new WorldEvent { Kind = WorldEventKind.SettlerAssigned, Entity = id, Tile = s.Tile, SettlerKind = s.Kind, Home = s.Home });
-        if (!TryStartWalk(id, ref s, post.Tile, SettlerTask.GuardPost, 0)) GuardHome(id, ref s);
+        if (!TryStartWalk(id, ref s, post.Tile, SettlerTask.ToGuardPost, 0)) GuardHome(id, ref s);
     }
 
     private List<int> Escort(int trader)
@@ -492,7 +492,7 @@ public sealed partial class World
         ref var caravan = ref _settlers[trader];
         // The caravan stops only if a live guard answered the alarm.
         if (guarded && caravan.State == SettlerState.Walking
-            && caravan.Task is SettlerTask.GoHome or SettlerTask.Trading or SettlerTask.TradeHome)
+            && caravan.Task is SettlerTask.ToHome or SettlerTask.ToTrade or SettlerTask.TradeHome)
             caravan.Halted = true;
     }
 
@@ -516,7 +516,7 @@ public sealed partial class World
         s.Halted = false;
         s.Task = SettlerTask.None;
         var task = s.HaltedTask;
-        var goal = task == SettlerTask.Trading ? _buildings[s.Destination].Tile : _buildings[s.Home].Tile;
+        var goal = task == SettlerTask.ToTrade ? _buildings[s.Destination].Tile : _buildings[s.Home].Tile;
         if (TraderWalk(id, ref s, goal, task)) return;
         s.Task = task;
         // If no path can be found, the halted task is restored and the trader counts as arrived
@@ -713,6 +713,6 @@ public sealed partial class World
     private bool Targetable(int id, in Settler t) =>
         !t.Dead
         && (Boats.IsBoat(t.Kind)
-            || (t.Task != SettlerTask.Indoors && InTheOpen(id, in t)
+            || (t.Task != SettlerTask.Garrisoned && InTheOpen(id, in t)
                 && (MilitaryRules.Fights(t.Kind) || t.Kind is SettlerKind.Scout or SettlerKind.Trader)));
 }

@@ -84,21 +84,22 @@ public sealed partial class World
 			if (!AtWar(s.Player, player)) continue;
 			// Boats, soldiers and caravans each give their own nearest hit, and all are weighed
 			// together by distance.
-			Consider(_boatsAt[player].FindNearest(s.Tile, reach), s.Tile);
-			Consider(_soldiersAt[player].FindNearest(s.Tile, reach), s.Tile);
-			Consider(_caravansAt[player].FindNearest(s.Tile, reach), s.Tile);
+			Consider(_boatsAt[player].FindNearest(s.Tile, reach), s.Tile, ref best, ref bestDistance);
+			Consider(_soldiersAt[player].FindNearest(s.Tile, reach), s.Tile, ref best, ref bestDistance);
+			Consider(_caravansAt[player].FindNearest(s.Tile, reach), s.Tile, ref best, ref bestDistance);
 		}
 		return best;
+	}
 
-		void Consider(int target, HexCoord from)
-		{
-			if (target < 0 || !Targetable(target, _settlers[target])) return;
-			var distance = HexCoord.Distance(from, _settlers[target].Tile);
-			// The lower id wins on equal distance, so the choice doesn't depend on the order
-			// players and indexes are searched.
-			if (distance < bestDistance || (distance == bestDistance && target < best))
-			{ best = target; bestDistance = distance; }
-		}
+	/// Weighs one found target against the best so far; -1 is none found.
+	private void Consider(int target, HexCoord from, ref int best, ref int bestDistance)
+	{
+		if (target < 0 || !Targetable(target, _settlers[target])) return;
+		var distance = HexCoord.Distance(from, _settlers[target].Tile);
+		// The lower id wins on equal distance, so the choice doesn't depend on the order
+		// players and indexes are searched.
+		if (distance < bestDistance || (distance == bestDistance && target < best))
+		{ best = target; bestDistance = distance; }
 	}
 
 	/// Sends a warship to the nearest cell of its own water region that lies close enough to the
@@ -165,7 +166,7 @@ public sealed partial class World
 		{ Throw(id, ref s, target2); Hurt(firedAt, 15, id); }
 		// The volley can still fire when the thrown weapon just killed the target, unless the dead
 		// check stops it.
-		if (Tick >= s.NextVolley && distance <= MilitaryRules.Reach(SettlerKind.Archer) && !_settlers[firedAt].Dead
+		if (Tick >= s.NextVolley && distance <= MilitaryRules.Reach(SettlerKind.Bowman) && !_settlers[firedAt].Dead
 			&& _aboard.TryGetValue(id, out var riders))
 		{
 			var damage = 0;
@@ -211,7 +212,7 @@ public sealed partial class World
 	private void Sink(int id, ref Settler s)
 	{
 		_boatsAt[s.Player].RemoveIfPresent(id);
-		var aboardExpedition = s.Task == SettlerTask.Ferry && s.Destination >= 0;
+		var aboardExpedition = s.Task == SettlerTask.Ship && s.Destination >= 0;
 		// A ship listed as carrying an expedition afloat doesn't return the riders' incoming count
 		// to the destination.
 		if (_expeditionsAfloat.Remove(id)) aboardExpedition = false;
@@ -220,11 +221,11 @@ public sealed partial class World
 			{
 				ref var who = ref _settlers[rider];
 				if (who.Dead) continue;
-				if (aboardExpedition && s.Kind == SettlerKind.Explorer)
+				if (aboardExpedition && s.Kind == SettlerKind.Ferry)
 					_buildings[s.Destination].PeopleIncoming[PeopleIndex(who.Kind)] = Math.Max(0, _buildings[s.Destination].PeopleIncoming[PeopleIndex(who.Kind)] - 1);
 				Drown(rider, ref who);
 			}
-		if (s.Kind == SettlerKind.Porter && s.Carrying is { } good && s.Pack > 0)
+		if (s.Kind == SettlerKind.CargoBoat && s.Carrying is { } good && s.Pack > 0)
 		{
 			// The porter's load is subtracted from what the destination expects, so it doesn't
 			// wait for goods that sank.
@@ -273,21 +274,21 @@ public sealed partial class World
 	{
 		// Repeated ids are dropped so no ship is ordered twice.
 		var ships = (command.SettlerIds ?? []).Distinct().Where(id => OrderableWarship(command.Player, id)).ToList();
-		if (ships.Count == 0) return CommandOutcome.NotYours;
+		if (ships.Count == 0) return CommandOutcome.NotAllowed;
 		var target = command.Count;
-		if ((uint)target >= (uint)_settlerCount || _settlers[target].Player == command.Player || !Targetable(target, _settlers[target])) return CommandOutcome.NotYours;
+		if ((uint)target >= (uint)_settlerCount || _settlers[target].Player == command.Player || !Targetable(target, _settlers[target])) return CommandOutcome.NotAllowed;
 		if (!AtWar(command.Player, _settlers[target].Player)) return CommandOutcome.NotAtWar;
 		var where = _settlers[target].Tile;
 		// At least one ship must be within 24 of the target; ships farther away get the order
 		// along with it.
-		if (!ships.Any(id => HexCoord.Distance(_settlers[id].Tile, where) <= 24)) return CommandOutcome.NotYours;
+		if (!ships.Any(id => HexCoord.Distance(_settlers[id].Tile, where) <= 24)) return CommandOutcome.NotAllowed;
 		foreach (var id in ships)
 		{
 			ref var s = ref _settlers[id];
 			ClearWarshipOrders(ref s);
 			s.Foe = target;
 		}
-		return CommandOutcome.Done;
+		return CommandOutcome.Accepted;
 	}
 
 	/// The ship aims at the building and steers toward the waterline; false if no warship of the
@@ -308,9 +309,9 @@ public sealed partial class World
 
 	private CommandOutcome Patrol(PlayerCommand command)
 	{
-		if (!_map.Contains(command.Tile)) return CommandOutcome.BadTarget;
+		if (!_map.Contains(command.Tile)) return CommandOutcome.OutOfBounds;
 		var ships = (command.SettlerIds ?? []).Distinct().Where(id => OrderableWarship(command.Player, id)).ToList();
-		if (ships.Count == 0) return CommandOutcome.NotYours;
+		if (ships.Count == 0) return CommandOutcome.NotAllowed;
 		var any = false;
 		foreach (var id in ships)
 		{
@@ -327,7 +328,7 @@ public sealed partial class World
 			if (!Sail(id, there)) s.Patrolling = false;
 			any |= s.Patrolling;
 		}
-		return any ? CommandOutcome.Done : CommandOutcome.NoTarget;
+		return any ? CommandOutcome.Accepted : CommandOutcome.NotAllowed;
 	}
 
 	private HexCoord? NearestWater(HexCoord from, HexCoord target)

@@ -74,7 +74,7 @@ public sealed partial class World
     {
         // The range test relies on the mined resources lying together from Coal to Sulfur in the
         // enum; a resource added outside that span is refused.
-        if (!_map.Contains(tile) || _map[tile] != Terrain.Mountain || deposit is < Resource.Coal or > Resource.Sulfur)
+        if (!_map.Contains(tile) || _map[tile] != Terrain.Mountain || deposit is < Resource.Coal or > Resource.Stone)
             return false;
 
         var index = _map.IndexOf(tile);

@@ -91,7 +91,7 @@ public sealed partial class World
     private int _nextAgreementId;
     private readonly SpatialIndex[] _boatsAt;
     private Pcg32 _wildRandom;
-    private readonly Queue<(int, int)> _regrowing = new();
+    private readonly Queue<(int Tick, int Index)> _regrowing = new();
     private readonly List<int> _wearing = new();
     private readonly List<Building> _buildings = new();
     private readonly List<Building> _sites = new();
@@ -109,7 +109,7 @@ public sealed partial class World
     private readonly List<Notice> _notices = new();
     private readonly List<Proposal> _proposals = new();
     private int _diplomacyChangedTick = -1;
-    private readonly List<(int, Spell, HexCoord, int)> _effects = new();
+    private readonly List<(int Player, Spell Kind, HexCoord Centre, int EndTick)> _effects = new();
     private readonly List<CommandResult> _commandResults = new();
     private readonly List<WorldEvent> _events = new();
     private readonly List<HexDirection> _eventPaths = new();
@@ -123,10 +123,10 @@ public sealed partial class World
     private int[] _surveySeen = Array.Empty<int>();
     private readonly HashSet<int> _stakeSkipped = new();
     private readonly HashSet<int> _stakeTaken = new();
-    private readonly SortedDictionary<(int, Good), int> _beachImports = new();
+    private readonly SortedDictionary<(int Player, Good Good), int> _beachImports = new();
     private readonly Dictionary<(int, int), HexCoord> _landings = new();
     private readonly SortedDictionary<int, List<int>> _aboard = new();
-    private readonly SortedDictionary<int, (int, int, HexCoord, int[])> _expeditionsAfloat = new();
+    private readonly SortedDictionary<int, (int Player, int Home, HexCoord Shore, int[] Cargo)> _expeditionsAfloat = new();
     private readonly List<Agreement> _agreements = new();
     private readonly List<Agreement> _byDue = new();
     private int[] _agreementsChangedTick = Array.Empty<int>();
@@ -281,6 +281,9 @@ public sealed partial class World
 
     public int SettlerCount => _settlerCount;
 
+    /// <summary>A copy of settler <paramref name="id"/>, below <see cref="SettlerCount"/>.</summary>
+    public Settler GetSettler(int id) => _settlers[id];
+
     // --- Players ---
 
     /// <summary>Places a finished <paramref name="type"/> for the player at <paramref name="tile"/>. False if the player is unknown or the site won't take it.</summary>
@@ -289,7 +292,7 @@ public sealed partial class World
         buildingId = -1;
         // CheckPlayer runs first so that an unknown player is refused before _factions is indexed
         // with it.
-        if (CheckPlayer(player) != CommandOutcome.Applied || CheckBuildSite(tile, type, _factions[player], turn) != CommandOutcome.Applied)
+        if (CheckPlayer(player) != CommandOutcome.Accepted || CheckBuildSite(tile, type, _factions[player], turn) != CommandOutcome.Accepted)
             return false;
 
         buildingId = PlaceFinished(player, type, tile, turn);
@@ -339,7 +342,7 @@ public sealed partial class World
     {
         for (var a = 0; a < PlayerCount; a++)
             for (var b = 0; b < PlayerCount; b++)
-                _relations[a * PlayerCount + b] = a == b ? Relation.Allied : DiplomacyRules.Starting(_teams[a], _teams[b], _match.Mode);
+                _relations[a * PlayerCount + b] = a == b ? Relation.Alliance : DiplomacyRules.Starting(_teams[a], _teams[b], _match.Mode);
     }
 
     public PlayerStatus Status(int player) => _status[player];
@@ -426,7 +429,7 @@ public sealed partial class World
                     var tile = yard + new HexCoord(dx, dy);
                     // A pile site is checked with the default faction, so the player's own faction
                     // has no effect on where piles go.
-                    if (HexCoord.Distance(yard, tile) == ring && CheckBuildSite(tile, BuildingType.Pile, default, 0) == CommandOutcome.Applied)
+                    if (HexCoord.Distance(yard, tile) == ring && CheckBuildSite(tile, BuildingType.Pile, default, 0) == CommandOutcome.Accepted)
                         yield return tile;
                 }
     }
@@ -442,7 +445,7 @@ public sealed partial class World
     /// <summary>Spawns an idle carrier at <paramref name="tile"/>, which must be passable -- for scenarios, and as the starting carriers.</summary>
     public int SpawnCarrier(int player, HexCoord tile)
     {
-        if (CheckPlayer(player) != CommandOutcome.Applied) throw new ArgumentOutOfRangeException(nameof(player), player, "Unknown player.");
+        if (CheckPlayer(player) != CommandOutcome.Accepted) throw new ArgumentOutOfRangeException(nameof(player), player, "Unknown player.");
         if (!_map.IsPassable(tile)) throw new ArgumentOutOfRangeException(nameof(tile), tile, "Carriers must spawn on passable ground.");
 
         var carrier = Spawn(SettlerKind.Carrier, player, tile, -1, 0);
@@ -459,14 +462,14 @@ public sealed partial class World
     /// </summary>
     public int SpawnBoat(int player, SettlerKind kind, HexCoord tile)
     {
-        if (CheckPlayer(player) != CommandOutcome.Applied) throw new ArgumentOutOfRangeException(nameof(player), player, "Unknown player.");
+        if (CheckPlayer(player) != CommandOutcome.Accepted) throw new ArgumentOutOfRangeException(nameof(player), player, "Unknown player.");
         if (!Boats.IsBoat(kind)) throw new ArgumentOutOfRangeException(nameof(kind), kind, "Not a boat.");
         if (!_map.Contains(tile) || !WalkTiming.Sailable(_map[tile]))
             throw new ArgumentOutOfRangeException(nameof(tile), tile, "Boats must be afloat.");
 
         var boat = Spawn(kind, player, tile, -1, 0);
         ref var settler = ref _settlers[boat];
-        settler.State = SettlerState.Waiting;
+        settler.State = SettlerState.Idle;
         settler.Task = SettlerTask.None;
         // An int.MaxValue wake tick is never reached, so only a later order moves the boat.
         settler.WakeTick = int.MaxValue;                // Sleeping until given an order.
@@ -490,7 +493,7 @@ public sealed partial class World
             return false;
 
         // Busy right now? Keep the order pending -- the boat sails once it's done.
-        if (settler.State == SettlerState.InProgress)
+        if (settler.State == SettlerState.Working)
         {
             // A later call made while the boat is still busy overwrites this pending goal, so only
             // the most recent order is kept.
@@ -529,7 +532,7 @@ public sealed partial class World
     }
 
     /// <summary>Places a rock of <paramref name="size"/> holding <paramref name="stone"/> (1..255) anchored at <paramref name="tile"/>: test/scenario support. False if any hex of its <see cref="RockRules.Footprint"/> is off the map, impassable, or already taken by a building, tree, rock or field.</summary>
-    public bool TryPlaceRock(HexCoord tile, int stone, RockSize size = RockSize.Middle)
+    public bool TryPlaceRock(HexCoord tile, int stone, RockSize size = RockSize.Large)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(stone, 1, nameof(stone));
         ArgumentOutOfRangeException.ThrowIfGreaterThan(stone, byte.MaxValue, nameof(stone));

@@ -26,9 +26,9 @@ public sealed partial class World
         }
 
         // The Warrior Hall does not make soldiers, it makes heroes.
-        if (building.Type == BuildingType.WarriorHall)
+        if (building.Type == BuildingType.LargeTemple)
         {
-            s.Kind = SettlerKind.Hero;
+            s.Kind = SettlerKind.Priest;
             s.Home = -1;
             _events.Add(new WorldEvent
             {
@@ -81,7 +81,7 @@ public sealed partial class World
     /// index 7, so the list array needs PlayerCount * 3 entries.
     /// </summary>
     private static int FreeIndex(int player, SettlerKind kind) =>
-        player * 3 + (kind == SettlerKind.Bowman3 ? 1 : MilitaryRules.IsSpecial(kind) ? 2 : 0);
+        player * 3 + (kind == SettlerKind.Bowman ? 1 : MilitaryRules.IsSpecial(kind) ? 2 : 0);
 
     // Soldiers only, and never one on his way to a job.
     private List<int> OrderableSoldiers(int player, int[] ids)
@@ -96,7 +96,7 @@ public sealed partial class World
             ref var s = ref _settlers[id];
             if (s.Player != player || !MilitaryRules.IsSoldier(s.Kind) || s.Hp <= 0) continue;
             // A soldier walking to a job is never orderable.
-            if (s.Task == SettlerTask.ToJob) continue;
+            if (s.Task == SettlerTask.ToBarracks) continue;
 
             if (s.Home >= 0)
             {
@@ -106,7 +106,7 @@ public sealed partial class World
                 // one order cannot strip it. With 3 inside, the first two pass and the third is
                 // kept. A man who is not garrisoning a standing military building counts 0, so he
                 // is skipped.
-                var leaving = (s.Task == SettlerTask.Garrison && MilitaryRules.IsMilitary(home.Type)
+                var leaving = (s.Task == SettlerTask.Garrisoned && MilitaryRules.IsMilitary(home.Type)
                     && !home.Demolishing)
                     ? home.GarrisonIds.Count - passing.GetValueOrDefault(home.Id)
                     : 0;
@@ -130,14 +130,14 @@ public sealed partial class World
             if (id < 0 || id >= _settlerCount || orderable.Contains(id)) continue;
             ref var s = ref _settlers[id];
             if (s.Player != player || s.Dead) continue;
-            if (s.Kind == SettlerKind.Hero
-                && (s.State == SettlerState.Idle || s.State == SettlerState.Moving && s.Task == SettlerTask.GoTo))
+            if (s.Kind == SettlerKind.Priest
+                && (s.State == SettlerState.Idle || s.State == SettlerState.Walking && s.Task == SettlerTask.ToPosition))
                 orderable.Add(id);
-            else if (s.Kind == SettlerKind.Warrior && (s.State == SettlerState.Moving || s.Task == SettlerTask.Aboard))
+            else if (s.Kind == SettlerKind.Scout && (s.State == SettlerState.Walking || s.Task == SettlerTask.Aboard))
                 orderable.Add(id);
-            else if (s.Kind is SettlerKind.Pioneer or SettlerKind.Thief)
+            else if (s.Kind is SettlerKind.Pioneer or SettlerKind.Geologist)
                 orderable.Add(id);
-            else if ((s.Kind is SettlerKind.Sails or SettlerKind.Warship) && OrderableFerry(id))
+            else if ((s.Kind is SettlerKind.Ferry or SettlerKind.Warship) && OrderableFerry(id))
                 orderable.Add(id);
         }
 
@@ -168,11 +168,11 @@ public sealed partial class World
     private void Order(int id, ref Settler s, HexCoord goal, SettlerTask task)
     {
         // A man pulled out of a fight is retreating and does not answer blows on the way.
-        s.Retreating = s.Foe >= 0 || s.Answering || s.Task is SettlerTask.Engage or SettlerTask.Fight;
+        s.Retreating = s.Foe >= 0 || s.Answering || s.Task is SettlerTask.ToFight or SettlerTask.Fight;
         s.Foe = -1;
         s.Answering = false;
         s.Resume = false;
-        if (task == SettlerTask.GoTo) s.OrderedTo = goal;
+        if (task == SettlerTask.ToPosition) s.OrderedTo = goal;
         s.Field = true;
         _freeSoldiers[FreeIndex(s.Player, s.Kind)].RemoveIfPresent(id);
         // The building stops counting him as incoming before Destination is dropped, or its
@@ -186,7 +186,7 @@ public sealed partial class World
 
         // A walk in progress is not cut off here. The new goal is kept as pending and replaces the
         // current walk later.
-        if (s.State == SettlerState.Moving)
+        if (s.State == SettlerState.Walking)
         {
             s.HasPendingWalk = true;
             s.PendingGoal = goal;
@@ -240,7 +240,7 @@ public sealed partial class World
                 // where it was meant to.
                 s.Resume = false;
                 // The walk goes back to OrderedTo, the goal of his last order.
-                if (!TryStartWalk(id, ref s, s.OrderedTo, SettlerTask.GoTo, 0)) BecomeFieldSoldier(id, ref s);
+                if (!TryStartWalk(id, ref s, s.OrderedTo, SettlerTask.ToPosition, 0)) BecomeFieldSoldier(id, ref s);
             }
             else
             {
@@ -265,7 +265,7 @@ public sealed partial class World
         }
         _freeSoldiers[FreeIndex(s.Player, s.Kind)].RemoveIfPresent(id);
         // Reach is passed as the stop distance, so he halts once the foe is within range.
-        if (!TryStartWalk(id, ref s, target, SettlerTask.Engage, reach))
+        if (!TryStartWalk(id, ref s, target, SettlerTask.ToFight, reach))
         {
             s.Foe = -1;
             s.WakeTick = Tick + 7;
@@ -306,7 +306,7 @@ public sealed partial class World
             foreach (var sid in tower.GarrisonIds)
             {
                 ref var shooter = ref _settlers[sid];
-                if (shooter.Kind != SettlerKind.Bowman3 || Tick < shooter.NextVolley) continue;
+                if (shooter.Kind != SettlerKind.Bowman || Tick < shooter.NextVolley) continue;
 
                 // foe starts at int.MinValue, meaning no target has been looked up yet this
                 // volley. That way a tower with no ready bowman never searches, and every bowman
@@ -348,7 +348,7 @@ public sealed partial class World
     // The nearest enemy soldier within a bowman's reach; on a tie, the lower id.
     private int TowerTarget(Building tower)
     {
-        var reach = MilitaryRules.Reach(SettlerKind.Bowman3);
+        var reach = MilitaryRules.Reach(SettlerKind.Bowman);
         var best = -1;
         var bestDistance = int.MaxValue;
         for (var other = 0; other < PlayerCount; other++)
@@ -403,7 +403,7 @@ public sealed partial class World
     // when he is not inside a building.
     private bool InTheOpen(int id, in Settler s)
     {
-        if (s.Kind == SettlerKind.Caravan) return _caravansAt[s.Player].Contains(id);
+        if (s.Kind == SettlerKind.Trader) return _caravansAt[s.Player].Contains(id);
         if (MilitaryRules.IsGuard(s.Kind)) return _soldiersAt[s.Player].Contains(id);
         return s.Home < 0;
     }
@@ -417,13 +417,13 @@ public sealed partial class World
         if (!AtWar(s.Player, target.Player)) { s.Foe = -1; return; }
 
         // A caravan can be hit from a little further off.
-        var reach = MilitaryRules.Reach(s.Kind) + (target.Kind == SettlerKind.Caravan ? 3 : 0);
+        var reach = MilitaryRules.Reach(s.Kind) + (target.Kind == SettlerKind.Trader ? 3 : 0);
         // Out of reach, held or with a foe not in the open, he skips the blow but keeps the foe.
         if (s.HeldUntil > Tick || target.Hp <= 0 || !InTheOpen(foe, in target)
             || HexCoord.Distance(s.Tile, target.Tile) > reach) return;
 
         // A wolf's bite holds its victim in place, though not again right after a hold has run out.
-        if (s.Kind == SettlerKind.ScoutWolf && !Boats.IsBoat(target.Kind)
+        if (s.Kind == SettlerKind.Trapper && !Boats.IsBoat(target.Kind)
             && (target.HeldUntil == 0 || Tick >= target.HeldUntil + 70))
             target.HeldUntil = Tick + MilitaryRules.SnareTicksFor(target.Kind);
 
@@ -438,7 +438,7 @@ public sealed partial class World
 
         var damage = Math.Max(1, exact / 100);
         // Halving still leaves at least 1, so damage 1 stays 1.
-        if (InEnemyEffect(s.Player, s.Tile, Spell.AmnesiaSpell)) damage = Math.Max(1, damage / 2);
+        if (InEnemyEffect(s.Player, s.Tile, Spell.DustStorm)) damage = Math.Max(1, damage / 2);
 
         // A foe about to die in the middle of his own swing still lands it.
         if (target.Hp <= damage && target.State == SettlerState.Working && target.Task == SettlerTask.Fight
@@ -449,7 +449,7 @@ public sealed partial class World
         }
 
         // An Atlantean sets the ground alight; a boat is left on the water for all that.
-        if (s.Kind == SettlerKind.Atlantean && !Boats.IsBoat(target.Kind)) SetAlight(s.Player, target.Tile);
+        if (s.Kind == SettlerKind.NaphthaThrower && !Boats.IsBoat(target.Kind)) SetAlight(s.Player, target.Tile);
 
         target.Hp = Math.Max(0, target.Hp - damage);
         if (target.Hp == 0)
@@ -469,8 +469,8 @@ public sealed partial class World
             target.Foe = id;
             target.WakeTick = Tick + 1;
         }
-        else if (target.State == SettlerState.Moving
-            && target.Task is SettlerTask.GoTo or SettlerTask.ToAssault or SettlerTask.Randomize
+        else if (target.State == SettlerState.Walking
+            && target.Task is SettlerTask.ToPosition or SettlerTask.ToAssault or SettlerTask.ToFight
             && !target.Retreating)
         {
             target.Foe = id;
@@ -504,10 +504,10 @@ public sealed partial class World
             s.Destination = building.Id;
             // He is counted as incoming before the walk starts. If the walk fails, the count is
             // taken back so the building does not wait for him.
-            if (s.Kind == SettlerKind.Bowman3) building.IncomingBowmen++; else building.IncomingSwordsmen++;
+            if (s.Kind == SettlerKind.Bowman) building.IncomingBowmen++; else building.IncomingSwordsmen++;
             if (!TryStartWalk(id, ref s, building.Tile, SettlerTask.ToGarrison, 0))
             {
-                if (s.Kind == SettlerKind.Bowman3) building.IncomingBowmen--; else building.IncomingSwordsmen--;
+                if (s.Kind == SettlerKind.Bowman) building.IncomingBowmen--; else building.IncomingSwordsmen--;
                 s.Destination = -1;
                 EndAssault(id, ref s);
             }
@@ -585,7 +585,7 @@ public sealed partial class World
         // A boat is sunk first and then goes through the same clearing as everyone else.
         if (Boats.IsBoat(s.Kind))
             Sink(id, ref s);
-        if (s.Kind == SettlerKind.Caravan) LoseCaravan(id, ref s);
+        if (s.Kind == SettlerKind.Trader) LoseCaravan(id, ref s);
         else if (MilitaryRules.IsGuard(s.Kind)) LoseGuard(id, ref s);
         // A wild creature was never in any player's indexes.
         if (Wildlife.IsWild(s.Kind)) WildDied(s);
@@ -593,13 +593,13 @@ public sealed partial class World
         {
             _soldiersAt[s.Player].RemoveIfPresent(id);
             _freeSoldiers[FreeIndex(s.Player, s.Kind)].RemoveIfPresent(id);
-            if (s.Kind == SettlerKind.Turtle)
+            if (s.Kind == SettlerKind.Phantom)
                 _caravansAt[s.Player].RemoveIfPresent(id);
         }
 
         // A man on the move lets go of the path he held, and a building he was coming to stops
         // expecting him.
-        if (s.State == SettlerState.Moving)
+        if (s.State == SettlerState.Walking)
             HoldPath(s.WalkFrom, s.Path, -1);
         // Done before Task is reset below, or the building would keep waiting for a dead man.
         if (s.Task == SettlerTask.ToGarrison && s.Destination >= 0)
@@ -631,7 +631,7 @@ public sealed partial class World
 
     public Relation RelationOf(int player, int other) => _relations[player * PlayerCount + other];
     public bool AtWar(int player, int other) => _relations[player * PlayerCount + other] == Relation.War;
-    public bool Allied(int player, int other) => _relations[player * PlayerCount + other] == Relation.Allied;
+    public bool Allied(int player, int other) => _relations[player * PlayerCount + other] == Relation.Alliance;
 
     // The whole table, one row per player.
     public ReadOnlySpan<Relation> Relations => _relations;
@@ -648,7 +648,7 @@ public sealed partial class World
         var a = Math.Min(player, other);
         var b = Math.Max(player, other);
         var notice = _notices.FindIndex(n => n.A == a && n.B == b);
-        if (wanted == current) return CommandOutcome.NoEffect;
+        if (wanted == current) return CommandOutcome.NotAllowed;
 
         if (DiplomacyRules.NeedsAgreement(current, wanted))
         {
@@ -666,12 +666,12 @@ public sealed partial class World
                 _proposals.Add(new Proposal(player, other, wanted));
             }
             DiplomacyChanged();
-            return CommandOutcome.Ok;
+            return CommandOutcome.Accepted;
         }
 
         // Anything else waits out a notice period; a pending notice that already goes at least as
         // far makes this one moot.
-        if (notice >= 0 && _notices[notice].To <= wanted) return CommandOutcome.NoEffect;
+        if (notice >= 0 && _notices[notice].To <= wanted) return CommandOutcome.NotAllowed;
 
         // A notice replaces any pending offer between the two, in either direction.
         _proposals.RemoveAll(p => p.From == a && p.To == b || p.From == b && p.To == a);
@@ -684,7 +684,7 @@ public sealed partial class World
         }
         else _notices.Add(new Notice(a, b, wanted, Tick + 840));
         DiplomacyChanged();
-        return CommandOutcome.Ok;
+        return CommandOutcome.Accepted;
     }
 
     private void ServeNotices()
@@ -751,7 +751,7 @@ public sealed partial class World
                 formations[border.Id] = spots = FormationSpots(border.Tile)
                     .Where(t => HexCoord.Distance(border.Tile, t) > BuildingRules.FootprintReach(border.Type, border.Faction)).GetEnumerator();
             // When a building runs out of spots, the rest of the soldiers stay put.
-            if (spots.MoveNext()) Order(i, ref s, spots.Current, SettlerTask.GoTo);
+            if (spots.MoveNext()) Order(i, ref s, spots.Current, SettlerTask.ToPosition);
         }
         // The enumerators are iterators, so they are disposed here.
         if (formations != null) foreach (var spots in formations.Values) spots.Dispose();
@@ -768,7 +768,7 @@ public sealed partial class World
 
     private void CheckStatus()
     {
-        if (_match.Mode == GameMode.Sandbox || IsOver) return;
+        if (_match.Mode == GameMode.Free || IsOver) return;
 
         // A player without a claiming building has lost; in a production match the others'
         // progress is brought up to date.
@@ -777,8 +777,8 @@ public sealed partial class World
             if (_status[p] != PlayerStatus.Playing) continue;
             // Losing his last claiming building loses the match, even with soldiers still in the
             // field.
-            if (!_military.Any(b => b.Player == p && b.Claiming)) SetStatus(p, PlayerStatus.Lost);
-            else if (_match.Mode == GameMode.Production && Produced(p, _match.TargetGood) != _progress[p])
+            if (!_military.Any(b => b.Player == p && b.Claiming)) SetStatus(p, PlayerStatus.Defeated);
+            else if (_match.Mode == GameMode.Economy && Produced(p, _match.TargetGood) != _progress[p])
             {
                 _progress[p] = Produced(p, _match.TargetGood);
                 _events.Add(new WorldEvent { Kind = WorldEventKind.PlayerChanged, Entity = -1, Player = p });
@@ -786,7 +786,7 @@ public sealed partial class World
         }
 
         var winner = -1;
-        if (_match.Mode == GameMode.Production)
+        if (_match.Mode == GameMode.Economy)
         {
             // On a production win, the first player in index order to reach the target wins the
             // tie.
@@ -807,7 +807,7 @@ public sealed partial class World
 
         for (var p = 0; p < PlayerCount; p++)
             if (winner >= 0 && Allied(winner, p)) SetStatus(p, PlayerStatus.Won);
-            else if (_status[p] == PlayerStatus.Playing) SetStatus(p, PlayerStatus.Lost);
+            else if (_status[p] == PlayerStatus.Playing) SetStatus(p, PlayerStatus.Defeated);
         Winner = winner;
         IsOver = true;
     }

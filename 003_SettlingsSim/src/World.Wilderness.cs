@@ -31,7 +31,7 @@ public sealed partial class World
 	{
 		var index = _map.IndexOf(tile);
 		var cell = _map[tile];
-		return TerrainRules.IsPassable(cell) && cell != Terrain.Snow && cell != Terrain.Ice
+		return TerrainRules.IsPassable(cell) && cell != Terrain.Snow && cell != Terrain.Snow
 			&& _footprintAt[index] == 0 && _rockAt[index] == 0 && !_obstacles.IsBlocked(tile);
 	}
 
@@ -77,7 +77,7 @@ public sealed partial class World
 		var wild = _herds[s.Herd].Wild;
 		// Grazes for a random number of seconds between the kind's minimum and maximum.
 		var seconds = _wildRandom.Next(wild.GrazeMinSeconds, wild.GrazeMaxSeconds + 1);
-		StartWork(id, ref s, seconds * 14, SettlerTask.GoWild);
+		StartWork(id, ref s, seconds * 14, SettlerTask.Graze);
 	}
 
 	private bool Wander(int id, ref Settler s)
@@ -135,7 +135,7 @@ public sealed partial class World
 	private bool Quiet(HexCoord home, int quietRadius)
 	{
 		foreach (var building in _buildings)
-			if (!building.Removed && building.Type != BuildingType.Tower && HexCoord.Distance(building.Tile, home) <= quietRadius) return false;
+			if (!building.Removed && building.Type != BuildingType.SmallTower && HexCoord.Distance(building.Tile, home) <= quietRadius) return false;
 		return true;
 	}
 

@@ -9,77 +9,6 @@ namespace Settlings.Sim;
 /// networked simulation clock); then settler state machines advance and the periodic passes run.</summary>
 public sealed partial class World
 {
-    private readonly HexMap _map;
-    private Pcg32 _random;
-    /// <summary>0 = no tree; otherwise the absolute tick a grow-from-seedling tree becomes mature harvestable wood.</summary>
-    private readonly int[] _treeMatureTick;
-    /// <summary>Stone piled at each tile.</summary>
-    private readonly byte[] _stone;
-    /// <summary>Units of loose rock at each rock tile when the map was drawn.</summary>
-    private readonly byte[] _rockInitial;
-    /// <summary>Deposit size by tile.</summary>
-    private readonly RockSize[] _rockSize;
-    /// <summary>The rock tile lying on each tile (1-based tile index; 0 = none).</summary>
-    private readonly int[] _rockAt;
-    /// <summary>0 = no field; otherwise the absolute tick the field's crops ripen.</summary>
-    private readonly int[] _cropRipeTick;
-    /// <summary>Whether a fish has already been taken from the inlet at a fishing field's aquatic tile.</summary>
-    private readonly byte[] _fishTaken;
-    private readonly int[] _fishTakenTick;
-    private readonly byte[] _deposit;
-    private readonly byte[] _depositAmount;
-    private readonly List<Good>[] _orders;
-    private readonly bool[] _ordersAuto;
-    private readonly Territory _territory;
-    private bool _landChanged;
-    /// <summary>0 = free; otherwise the 1-based id of the building standing on the tile.</summary>
-    private readonly int[] _footprintAt;
-    /// <summary>Absolute tick a trodden road at each tile overgrows back to bare ground (0 = nothing scheduled). Queue entries may go stale
-    /// when the road is remade, so they are checked against this when due.</summary>
-    private readonly int[] _regrowAt;
-    /// <summary>Steps of wear at each tile; <see cref="PathRules"/> holds the step counts where the levels change.</summary>
-    private readonly ushort[] _wearSteps;
-    private readonly int[] _lastWalked;
-    private int _settlerCount;
-    private readonly int[] _strengthAbroad;
-    private readonly Faction[] _factions;
-    private readonly bool[] _edges;
-    private readonly int[] _teams;
-    private readonly Relation[] _relations;
-    private readonly PlayerStatus[] _status;
-    private readonly int[] _progress;
-    private readonly int[] _mana;
-    private readonly int[] _scoutReady;
-    private readonly int[] _spellCasts;
-    private const int FerryCapacity = 12;
-    private int _nextAgreementId;
-    private readonly Queue<(int Tick, int Index)> _regrowing = [];
-    private readonly List<int> _wearing = [];
-    private readonly List<Building> _buildings;
-    private readonly List<Building> _docks;
-    private Settler[] _settlers;
-    private readonly List<Building> _military;
-    /// <summary>Pending notices, served each tick (<see cref="ServeNotices"/>).</summary>
-    private readonly List<Notice> _notices = [];
-    private readonly List<Proposal> _proposals = [];
-    /// <summary>Active spell effects: who cast it, which spell, its tile, and for how many ticks.</summary>
-    private readonly List<(int Player, Spell Kind, HexCoord Tile, int Ticks)> _effects = [];
-    private readonly List<CommandResult> _commandResults = [];
-    private readonly List<WorldEvent> _events = [];
-    private readonly List<HexDirection> _eventPaths = [];
-    private readonly SortedDictionary<(int Player, Good Good), int> _beachImports = [];
-    private readonly SortedDictionary<int, List<int>> _aboard = [];
-    /// <summary>Expeditions afloat: who sent it, who it is for, the shore it is bound for, and the boats.</summary>
-    private readonly SortedDictionary<int, (int Sender, int Player, HexCoord Shore, int[] Fleet)> _expeditionsAfloat = [];
-    /// <summary>Supply agreements between players.</summary>
-    private readonly List<Agreement> _agreements = [];
-    /// <summary>Warship settler ids.</summary>
-    private readonly List<int> _warships = [];
-    private readonly List<Herd> _herds = [];
-
-    /// <summary>Players competing (from the scenario), bounding the per-player vectors below.</summary>
-    public int PlayerCount { get; }
-
     /// <summary>The rock lying on a tile, if any.</summary>
     public HexCoord? RockAt(HexCoord tile) =>
         _map.Contains(tile) && _rockAt[_map.IndexOf(tile)] > 0
@@ -96,7 +25,7 @@ public sealed partial class World
         int index = _map.IndexOf(tile);
         // The tile must be free of buildings, trees, rock and fields and fully unworn, so a tree
         // is never planted over a path.
-        if (_footprintAt[index] != 0 || _treeMatureTick[index] != 0 || _rockAt[index] != 0 || _cropRipeTick[index] != 0 || _map.WearAt(index) != Wear.Bare) return false;
+        if (_footprintAt[index] != 0 || _treeMatureTick[index] != 0 || _rockAt[index] != 0 || _cropRipeTick[index] != 0 || _map.WearAt(index) != Wear.None) return false;
         // A mature tree is stamped with the current tick, but never below 1, because 0 in
         // _treeMatureTick means no tree. A seedling matures after the terrain-scaled grow time,
         // with 2520 passed as the base.
@@ -170,7 +99,7 @@ public sealed partial class World
         // becomes stale and Regrow skips it.
         _regrowAt[index] = 0;
         _wearSteps[index] = 0;
-        SetWear(index, Wear.Bare);
+        SetWear(index, Wear.None);
         RedrawGround(index);
     }
 
@@ -180,9 +109,9 @@ public sealed partial class World
         // A pending regrow keeps asphalt whatever stands on the tile; otherwise a building keeps
         // it unless it is a beach landing or sits on a fallow or freshly ploughed field.
         bool keepsAsphalt = _regrowAt[index] != 0
-            || (_footprintAt[index] != 0 && _buildings[_footprintAt[index] - 1].Type != BuildingType.BeachLanding
-                && _map.TerrainAt(index) is not (Terrain.FieldFallow or Terrain.FieldFreshlyPloughed));
-        Terrain? look = keepsAsphalt ? Terrain.Asphalt : PathRules.Look(_map.WearAt(index));
+            || (_footprintAt[index] != 0 && _buildings[_footprintAt[index] - 1].Type != BuildingType.Pile
+                && _map.TerrainAt(index) is not (Terrain.Cleared or Terrain.Cleared));
+        Terrain? look = keepsAsphalt ? Terrain.Road : PathRules.Look(_map.WearAt(index));
         // With a cosmetic already drawn, nothing is done when it matches; with none, nothing is
         // done when the rule asks for none. This keeps TerrainChanged events to real changes only.
         if (_map.HasCosmetic(index) ? _map.DrawnAt(index) == look : look is null) return;
@@ -202,7 +131,7 @@ public sealed partial class World
         // a tile is walked.
         if (_wearSteps[index] < PathRules.Steps(Wear.Road)) _wearSteps[index]++;
         Wear wear = _wearSteps[index] >= PathRules.Steps(Wear.Road) ? Wear.Road
-            : _wearSteps[index] >= PathRules.Steps(Wear.Path) ? Wear.Path : Wear.Bare;
+            : _wearSteps[index] >= PathRules.Steps(Wear.Path) ? Wear.Path : Wear.None;
         if (wear == _map.WearAt(index)) return;
         SetWear(index, wear);
         RedrawGround(index);
@@ -229,7 +158,7 @@ public sealed partial class World
             Wear fadesTo = _map.WearAt(index);
             // A tile already bare with leftover steps is reset to zero and dropped, so the next
             // WearIn re-adds it exactly once.
-            if (fadesTo == Wear.Bare) { _wearSteps[index] = 0; _wearing[i--] = _wearing[^1]; _wearing.RemoveAt(_wearing.Count - 1); continue; }
+            if (fadesTo == Wear.None) { _wearSteps[index] = 0; _wearing[i--] = _wearing[^1]; _wearing.RemoveAt(_wearing.Count - 1); continue; }
             fadesTo--;
             // Steps drop to the threshold of the lower grade, never to zero, so the tile stays
             // listed and can fade again. Fading from Road to Path sets steps to
@@ -251,7 +180,7 @@ public sealed partial class World
             // A standing building other than a beach landing keeps asphalt, so its stale or due
             // entry is dropped without clearing _regrowAt, and the tile stays asphalt until
             // ClearGround resets it.
-            if (_regrowAt[index] != tick || (_footprintAt[index] != 0 && _buildings[_footprintAt[index] - 1].Type != BuildingType.BeachLanding)) continue;
+            if (_regrowAt[index] != tick || (_footprintAt[index] != 0 && _buildings[_footprintAt[index] - 1].Type != BuildingType.Pile)) continue;
             _regrowAt[index] = 0;
             RedrawGround(index);
         }
@@ -278,13 +207,13 @@ public sealed partial class World
             hash.Add(s.ScoutFrom.X | (s.ScoutFrom.Y << 16));
             hash.Add((s.Answering ? 1 : 0) | (s.Resume ? 2 : 0) | (s.Retreating ? 4 : 0) | (_map.IndexOf(s.OrderedTo) << 3));
             if (s.HasPendingWalk) hash.Add((_map.IndexOf(s.PendingGoal) << 8) | (int)s.PendingTask);
-            if (s.Kind == SettlerKind.PioneerWagon) hash.Add((_map.IndexOf(s.PioneerAt) << 2) | (s.Pioneering ? 1 : 0) | (s.Dismissed ? 2 : 0));
+            if (s.Kind == SettlerKind.Pioneer) hash.Add((_map.IndexOf(s.PioneerAt) << 2) | (s.Pioneering ? 1 : 0) | (s.Dismissed ? 2 : 0));
             hash.Add(s.Tile.X); hash.Add(s.Tile.Y);
             hash.Add(s.WakeTick | ((int)s.Pace << 29));
             hash.Add(s.DamageCarry); hash.Add(s.Carrying is { } carried ? (byte)carried + 1 : 0); hash.Add(s.Pack);
             // FerryCapacity, which is 12, is used here only as a shift amount, as it is elsewhere
             // in this method.
-            if (s.Kind == SettlerKind.Driver) hash.Add(s.Trade ^ ((byte)s.ReturnGood << 20) ^ (s.ReturnAmount << 26) ^ (s.WaitUntil << 3) ^ (s.Halted ? 1 << 30 : 0) ^ ((int)s.HaltedTask << FerryCapacity));
+            if (s.Kind == SettlerKind.Trader) hash.Add(s.Trade ^ ((byte)s.ReturnGood << 20) ^ (s.ReturnAmount << 26) ^ (s.WaitUntil << 3) ^ (s.Halted ? 1 << 30 : 0) ^ ((int)s.HaltedTask << FerryCapacity));
             if (MilitaryRules.IsGuard(s.Kind)) hash.Add(s.Escorting);
             if (Boats.IsBoat(s.Kind)) hash.Add(s.DockId);
             if (s.Kind == SettlerKind.Warship) { hash.Add((s.Ammunition | (s.Patrolling ? 1 << 8 : 0) | (s.PatrolBack ? 1 << 9 : 0) | (s.Halting ? 1 << 10 : 0))); hash.Add(s.NextShot ^ (s.NextVolley << 8) ^ (s.NextLoad << 16)); hash.Add(s.AimUnit ^ (s.AimBuilding << FerryCapacity)); }
@@ -302,7 +231,7 @@ public sealed partial class World
             if (building.WorkCenter is { } workCenter) hash.Add(workCenter.X | (workCenter.Y << 16));
             foreach (int guard in building.GuardIds) hash.Add(guard);
             foreach (int extra in building.ExtraWorkerIds) hash.Add(extra);
-            if (building.Type == BuildingType.Harbor)
+            if (building.Type == BuildingType.Dock)
             {
                 foreach (var need in building.BoatOrders) hash.Add((int)need);
                 hash.Add(building.BoatReadyTick ^ (building.Crewing ? 1 << 30 : 0) ^ (building.Berth.X << 4) ^ (building.Berth.Y << 16));

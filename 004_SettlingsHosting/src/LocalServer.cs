@@ -137,7 +137,7 @@ public sealed class LocalServer : IDisposable
         };
 
         // Each slot is reserved for the last player who joined it.
-        foreach ((int slot, string name) in shadow.Replay.Joins.GroupBy(j => j.Slot).Select(g => (g.Key, g.Last().Name)))
+        foreach ((int slot, string name) in shadow.Replay.Joins.GroupBy(j => j.Player).Select(g => (g.Key, g.Last().Id)))
         {
             server.Reserve(slot, name);
         }

@@ -205,22 +205,3 @@ public sealed record MeshHello(ulong GameId, int Epoch, string Name, string Host
 /// Fit is each player's own claim, taken from its Report.
 /// </summary>
 public sealed record RosterPlayer(string Name, string Address, bool Fit);
-
-/// <summary>Who's in the match: the players with their addresses, and the computer players.</summary>
-public sealed record MeshRoster(ulong GameId, int Epoch, ImmutableArray<RosterPlayer> Players,
-    ImmutableArray<RosterAi> Ais) : MeshMessage;
-
-/// <summary>A player's proof of life, and the names of the players it is linked to.</summary>
-public sealed record MeshReport(int Epoch, bool Fit, ImmutableArray<string> Linked, string Problem) : MeshMessage;
-
-/// <summary>A vote for the next host, with the tick and replay length the voter has reached.</summary>
-public sealed record MeshVote(int Epoch, string Candidate, int Tick, long Length) : MeshMessage;
-
-/// <summary>A host's declaration, carrying out a vote.</summary>
-public sealed record MeshNewHost(int Epoch, string Name) : MeshMessage;
-
-/// <summary>A request for a player's replay from the given offset on.</summary>
-public sealed record MeshFetch(long From) : MeshMessage;
-
-/// <summary>A piece of a player's replay, to whoever asked for it.</summary>
-public sealed record MeshRecords(long Offset, int Tick, byte[] Bytes) : MeshMessage;

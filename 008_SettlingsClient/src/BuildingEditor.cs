@@ -174,11 +174,11 @@ public partial class BuildingEditor : Node2D
         Load();
     }
 
-    /// <summary>The building's data file, beside the code under src/ in the repository.</summary>
+    /// <summary>The building's data file, in 007_SettlingsShared/Data in the repository.</summary>
     private static string DataFile(BuildingType type)
     {
         string repo = Path.GetFullPath(Path.Combine(
-            ProjectSettings.GlobalizePath("res://"), "..", "src", "Settlings.Shared", "Data", "buildings"));
+            ProjectSettings.GlobalizePath("res://"), "..", "007_SettlingsShared", "Data", "buildings"));
         return Path.Combine(repo, $"{type}.json");
     }
 

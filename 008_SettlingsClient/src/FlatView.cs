@@ -39,12 +39,12 @@ public sealed class FlatView : IGameView
     /// <summary>
     /// Buildings are not singled out on hover in flat view; the value is dropped.
     /// </summary>
-    public (BuildingType type, Faction owner, int index)? HoverBuilding { set { } }
+    public (BuildingType, Faction, int)? HoverBuilding { set { } }
     public Good? Highlight { set => _view.Highlight = value; }
 
     public int RouteOf { set => _view.RouteOf = value; }
 
-    public (HexCoord worked, int radius)? WorkArea { get => _view.WorkArea; set => _view.WorkArea = value; }
+    public (HexCoord, int)? WorkArea { get => _view.WorkArea; set => _view.WorkArea = value; }
 
     public bool ShowFishWaters { set => _view.ShowFishWaters = value; }
 
@@ -77,7 +77,7 @@ public sealed class FlatView : IGameView
         _view.GetViewport().GetCanvasTransform() * WorldView.ToVector(HexLayout.Lifted(tile, world.Map));
 
     // A settler's small label, a few pixels above the worker actually rendered.
-    public System.Func<ClientSettler, (float X, float Y)?> Placer(ClientWorld world, float renderTick)
+    public System.Func<ClientSettler, (float, float)?> Placer(ClientWorld world, float renderTick)
     {
         var toScreen = _view.GetViewport().GetCanvasTransform();
         return settler =>

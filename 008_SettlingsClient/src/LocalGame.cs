@@ -11,11 +11,11 @@ namespace Settlings.Client;
 public sealed record LocalGame(int Width = 320, int Height = 240, int Bots = 1,
     ulong Seed = 1, string Name = "You", bool Spectate = false, int RemoteSeats = 0,
     int? ListenPort = null, string RecordPath = null, int FastForwardTicks = 0,
-    Session.AutoBuild AutoBuild = Session.AutoBuild.Off, bool Sandbox = false,
-    MatchRules? Match = null, AiLevel BotLevel = AiLevel.Medium,
+    Session.AutoBuild AutoBuild = default, bool Sandbox = false,
+    MatchRules? Match = null, AiLevel BotLevel = AiLevel.Normal,
     bool Lobby = false,
     // The human's chosen faction.
-    Faction Faction = Faction.Settlings,
+    Faction Faction = Faction.Forest,
     // The lobby's bot-faction toggle, empty = the classic rotated cast.
     Faction? BotFaction = null,
     string Skirmish = null,
@@ -27,7 +27,7 @@ public sealed record LocalGame(int Width = 320, int Height = 240, int Bots = 1,
     bool OpenPort = true)
 {
     /// The map kind the match runs — sandbox wins.
-    public MapKind MapKind => Sandbox ? MapKind.Standard : Map;
+    public MapKind MapKind => Sandbox ? MapKind.Open : Map;
 
     /// The faction of bot number <paramref name="i"/> — staying off the human by default.
     public Faction BotFactionOf(int i) =>

@@ -161,10 +161,4 @@ public partial class WorldView3D : Node3D, IGameView
             size * request * (LargeScatterFrom + NextRandom(ref seed) * 0.45f),
             colour.Lightened(NextRandom(ref seed) * 0.14f).Darkened(NextRandom(ref seed) * 0.1f), second, seed.fog);
     }
-
-    /// One tree's rendering inputs — a flat value, so "changed" is an equality check rather than a
-    /// field-by-field comparison.
-    readonly record struct TreeLook(string Kind, uint Pick, float Scale, float Yaw, float Warmth, float Light);
-    /// A tree mid-fall.
-    readonly partial record struct Felling(HexCoord At, int Woodcutter, int Tree);
 }

@@ -176,7 +176,7 @@ public partial class WorldView3D : Node3D, IGameView
 
     public Good? Highlight { get; set; }
 
-    public (HexCoord Pole, int Radii)? WorkArea { get; set; }
+    public (HexCoord, int)? WorkArea { get; set; }
 
     public bool ShowFishWaters { get; set; }
 

@@ -50,18 +50,18 @@ public sealed record WelcomeMessage(
 	bool Sandbox = false,
 	MatchRules Match = default,
 	System.Collections.Immutable.ImmutableArray<Faction> Factions = default,
-	MapShape MapShape = MapShape.Standard)
+	MapShape MapShape = MapShape.Slanted)
 	: ServerMessage
 {
 	/// <summary>The faction each seat was <b>drawn</b> — the roster's. Empty (a pinned
-	/// match, every seat Sanguine) answers the <i>native</i> assignment, whose links are
+	/// match, every seat Forest) answers the <i>native</i> assignment, whose links are
 	/// the older ones' and which no one draws; a faction picked <i>after</i> this
 	/// handshake segments as its seat's native until the old client re-reads the wheel
 	/// on a recovery path that does re-derive ownership — the Phase 33 floor. (The seat's
 	/// <i>start tile</i> is no longer native: a drawn faction propagates from its own
 	/// home — Phase 34's placement — so the welcome portrays the spawn the server used.)
 	/// </summary>
-	public Faction FactionOf(int player) => Factions.IsDefaultOrEmpty ? Faction.Sanguine : Factions[player];
+	public Faction FactionOf(int player) => Factions.IsDefaultOrEmpty ? Faction.Forest : Factions[player];
 
 	/// <summary>The welcome's field-wise equality, which the compiler's value equality cannot mean for an
 	/// <see cref="ImmutableArray{T}"/> (identity, not contents). Invisible to every consumer — none of

@@ -60,7 +60,7 @@ public static partial class ProtocolCodec
             case WelcomeMessage m:
                 w.WriteByte((byte)MessageType.Welcome);
                 w.WriteVarUInt(m.ProtocolVersion);
-                w.WriteVarUInt(m.PlayerId);
+                w.WriteVarInt(m.PlayerId); // Zigzag: a spectator is -1.
                 w.WriteVarUInt(m.PlayerCount);
                 w.WriteVarUInt(m.MapWidth);
                 w.WriteVarUInt(m.MapHeight);

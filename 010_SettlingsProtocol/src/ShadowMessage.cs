@@ -295,7 +295,7 @@ public static partial class ProtocolCodec
         // Arguments are evaluated left to right, which fixes the wire order; Factions and MapShape
         // are filled in below because they follow the match rules on the wire.
         var message = new WelcomeMessage(
-            ReadUShort(ref r), r.ReadNonNegative(), r.ReadCount(64), r.ReadCount(1 << 12),
+            ReadUShort(ref r), r.ReadVarInt(), r.ReadCount(64), r.ReadCount(1 << 12),
             r.ReadCount(1 << 12), r.ReadNonNegative(), r.ReadTile(), r.ReadEnum<ClientRole>(), r.ReadUInt64(), ReadRules(ref r),
             ReadMatch(ref r), default, default(Shared.Grid.MapShape));
 

@@ -537,6 +537,140 @@ public static class TickFrameWriter
     }
   }
 
+  /// <summary>Read one event whose kind byte <see cref="Write" /> wrote, the mirror of its writer.</summary>
+  public static WireEvent Read(ref ProtocolReader r, WireEventKind kind)
+  {
+    switch (kind)
+    {
+      case WireEventKind.BuildingPlaced:
+      case WireEventKind.BuildingSnapshot:
+      {
+        var (id, player, type, faction, turn, tile) = (r.ReadNonNegative(), r.ReadNonNegative(), r.ReadEnum<BuildingType>(), r.ReadEnum<Faction>(), (int)r.ReadByte(), r.ReadTile());
+        return WithStock(new WireEvent { Kind = kind, Id = id, Player = player, BuildingType = type, Faction = faction, Turn = turn, Tile = tile }, ref r);
+      }
+      case WireEventKind.BuildingStock:
+        return WithStock(new WireEvent { Kind = kind, Id = r.ReadNonNegative() }, ref r);
+      case WireEventKind.SettlerAssigned:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), SettlerKind = r.ReadEnum<SettlerKind>(), Home = ReadHome(ref r), Rank = ReadRank(ref r) };
+      case WireEventKind.SettlerSpawned:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Player = r.ReadNonNegative(), SettlerKind = r.ReadEnum<SettlerKind>(), Home = ReadHome(ref r), Tile = r.ReadTile(), Rank = ReadRank(ref r) };
+      case WireEventKind.Walk:
+      {
+        var id = r.ReadNonNegative();
+        var (task, pace) = ReadTask(ref r);
+        return new WireEvent { Kind = kind, Id = id, Task = task, Pace = pace, Tile = r.ReadTile(), Path = r.ReadPath() };
+      }
+      case WireEventKind.Work:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Task = r.ReadEnum<SettlerTask>(), Duration = r.ReadNonNegative() };
+      case WireEventKind.PickUp:
+      case WireEventKind.Drop:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Good = r.ReadEnum<Good>() };
+      case WireEventKind.TreePlanted:
+      case WireEventKind.CropPlanted:
+        return new WireEvent { Kind = kind, Tile = r.ReadTile(), AtTick = r.ReadNonNegative() };
+      case WireEventKind.TreeRemoved:
+      case WireEventKind.CropRemoved:
+        return new WireEvent { Kind = kind, Tile = r.ReadTile() };
+      case WireEventKind.Marker:
+        return new WireEvent { Kind = kind, Tile = r.ReadTile(), Deposit = r.ReadEnum<Resource>(), Amount = r.ReadNonNegative() };
+      case WireEventKind.WorkshopOrders:
+      {
+        var e = new WireEvent { Kind = kind, Player = r.ReadNonNegative(), BuildingType = r.ReadEnum<BuildingType>(), Auto = r.ReadByte() != 0 };
+        var orders = new Good[r.ReadCount(r.Remaining)];
+        for (var i = 0; i < orders.Length; i++) orders[i] = r.ReadEnum<Good>();
+        return e with { Orders = orders };
+      }
+      case WireEventKind.AltitudeChanged:
+        return new WireEvent { Kind = kind, Tile = r.ReadTile(), Amount = r.ReadByte() };
+      case WireEventKind.TerrainChanged:
+        return new WireEvent { Kind = kind, Tile = r.ReadTile(), Amount = (int)r.ReadEnum<Terrain>() };
+      case WireEventKind.WearChanged:
+        return new WireEvent { Kind = kind, Tile = r.ReadTile(), Amount = (int)r.ReadEnum<Wear>() };
+      case WireEventKind.Shot:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Tile = r.ReadTile(), Amount = r.ReadByte() };
+      case WireEventKind.BoatLoad:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Amount = r.ReadByte(), Initial = r.ReadByte() };
+      case WireEventKind.SettlerHit:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Amount = r.ReadNonNegative() };
+      case WireEventKind.SettlerDied:
+      case WireEventKind.ForgetSettler:
+      case WireEventKind.ForgetBuilding:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative() };
+      case WireEventKind.Strength:
+        return new WireEvent { Kind = kind, Player = r.ReadNonNegative(), Amount = r.ReadNonNegative() };
+      case WireEventKind.ScoutReady:
+        return new WireEvent { Kind = kind, Player = r.ReadNonNegative(), AtTick = r.ReadNonNegative() };
+      case WireEventKind.EnemySighted:
+        return new WireEvent { Kind = kind, Player = r.ReadNonNegative(), Id = r.ReadNonNegative(), Tile = r.ReadTile() };
+      case WireEventKind.PlayerStatus:
+        return new WireEvent { Kind = kind, Player = r.ReadNonNegative(), Status = r.ReadEnum<PlayerStatus>(), Amount = r.ReadNonNegative() };
+      case WireEventKind.Mana:
+      {
+        var e = new WireEvent { Kind = kind, Player = r.ReadNonNegative(), Amount = r.ReadNonNegative() };
+        // Seven prices, one per spell, with no count on the wire.
+        var costs = new int[7];
+        for (var i = 0; i < costs.Length; i++) costs[i] = r.ReadNonNegative();
+        return e with { Costs = costs };
+      }
+      case WireEventKind.SpellCast:
+        return new WireEvent { Kind = kind, Player = r.ReadNonNegative(), Spell = r.ReadEnum<Spell>(), Tile = r.ReadTile(), Duration = r.ReadNonNegative() };
+      case WireEventKind.BuildingCaptured:
+        return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Player = r.ReadNonNegative() };
+      case WireEventKind.Diplomacy:
+      {
+        var players = r.ReadCount(64);
+        // Only pairs with a < b travel; each fills both halves of the n×n grid, and everyone is
+        // allied with themself.
+        var relations = new Relation[players * players];
+        for (var a = 0; a < players; a++)
+        {
+          relations[a * players + a] = Relation.Alliance;
+          for (var b = a + 1; b < players; b++) relations[a * players + b] = relations[b * players + a] = r.ReadEnum<Relation>();
+        }
+        var notices = new DiplomacyNotice[r.ReadCount(r.Remaining)];
+        for (var i = 0; i < notices.Length; i++) notices[i] = new DiplomacyNotice(ReadParty(ref r, players), ReadParty(ref r, players), r.ReadEnum<Relation>(), r.ReadNonNegative());
+        var proposals = new DiplomacyProposal[r.ReadCount(r.Remaining)];
+        for (var i = 0; i < proposals.Length; i++) proposals[i] = new DiplomacyProposal(ReadParty(ref r, players), ReadParty(ref r, players), r.ReadEnum<Relation>());
+        // Amount carries the player count, as on the writing side.
+        return new WireEvent { Kind = kind, Amount = players, Relations = relations, Notices = notices, Proposals = proposals };
+      }
+      case WireEventKind.Agreements:
+      {
+        var agreements = new TradeAgreement[r.ReadCount(r.Remaining)];
+        for (var i = 0; i < agreements.Length; i++)
+        {
+          var (id, giver, receiver) = (r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative());
+          // Receiver 0 stands for 255 (an open post); the others come shifted up by one.
+          agreements[i] = new TradeAgreement(id, giver, receiver == 0 ? 255 : receiver - 1, r.ReadEnum<Good>(), r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative(),
+            r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative(), r.ReadEnum<Good>(), r.ReadNonNegative(), r.ReadByte() != 0, r.ReadNonNegative());
+        }
+        return new WireEvent { Kind = kind, Agreements = agreements };
+      }
+      case WireEventKind.RockChanged:
+      {
+        var e = new WireEvent { Kind = kind, Tile = r.ReadTile(), Amount = r.ReadNonNegative() };
+        // An exhausted rock ends after its amount.
+        return e.Amount == 0 ? e : e with { Rock = r.ReadEnum<RockSize>(), Initial = r.ReadNonNegative() };
+      }
+      case WireEventKind.SectorTerritory:
+        return ReadSectorTerritory(ref r);
+      case WireEventKind.SettlerSnapshot:
+        return ReadSettlerSnapshot(ref r);
+      case WireEventKind.SectorShown:
+      case WireEventKind.SectorHidden:
+        return new WireEvent { Kind = kind, SectorX = r.ReadCount(4096), SectorY = r.ReadCount(4096) };
+      default:
+        throw new ProtocolException($"Unknown event kind {(byte)kind}.");
+    }
+  }
+
+  private static WireEvent WithStock(WireEvent e, ref ProtocolReader r)
+  {
+    var (stage, progress, priority, demolishing, waitingForTool, stopped, problem, levelTarget, recruitRank, inputs, output, expansions, guards, workCenter, garrison, boats) = ReadStock(ref r);
+    // 255 on the wire (−1 from ReadStock) is no target.
+    return e with { Stage = stage, Progress = progress, Priority = priority, Demolishing = demolishing, WaitingForTool = waitingForTool, Stopped = stopped, Problem = problem, LevelTarget = levelTarget < 0 ? null : levelTarget, RecruitRank = recruitRank, Inputs = inputs, Output = output, Expansions = expansions, Guards = guards, WorkCenter = workCenter, Garrison = garrison, Boats = boats };
+  }
+
   /// <summary>A player index; there must be at least one player.</summary>
   private static int ReadParty(ref ProtocolReader r, int players)
   {

@@ -112,9 +112,9 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
                 TickFrameWriter.ScoutReady(w, m, _world.ScoutReadyTick(m));
                 FrameEncoder.WriteMana(w, _world, m);
             }
-        // Outside competition, every player's standing is sent so a player joining (or reconnecting)
+        // Outside free play, every player's standing is sent so a player joining (or reconnecting)
         // late still sees where the game stands.
-        if (_world.Match.Mode != GameMode.Competition)
+        if (_world.Match.Mode != GameMode.Free)
             for (int m = 0; m < _world.PlayerCount; m++)
                 FrameEncoder.WritePlayerStatus(w, _world, m);
         // Diplomacy is known to the whole table, not by sight.
@@ -169,49 +169,46 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
                     _knownSettlers[e.Entity] = false;
                 }
                 return;
-            // Faith is the player's own matter only: mana, and its miracles.
+            // A player's own matters only: mana and spells, strength abroad, scouting, alarms.
             case WorldEventKind.ManaChanged:
-            case WorldEventKind.MiracleCompleted:
-            case WorldEventKind.MiracleInterrupted:
-            case WorldEventKind.MiracleStarted:
+            case WorldEventKind.SpellCast:
+            case WorldEventKind.StrengthChanged:
+            case WorldEventKind.ScoutSent:
+            case WorldEventKind.EnemySighted:
                 if (IsSpectator || e.Player == Player) FrameEncoder.WriteEvent(w, _world, e);
                 return;
-            // Movement only goes to a recipient that knows and sees the settler, and not again after a
-            // snapshot of this tick already carried it.
-            case WorldEventKind.SettlerPathChanged:
-            case WorldEventKind.SettlerMoved:
+            // Movement, work, loads and hits only go to a recipient that knows and sees the settler,
+            // and not again after a snapshot of this tick already carried it.
+            case WorldEventKind.Walk:
+            case WorldEventKind.Work:
+            case WorldEventKind.PickUp:
+            case WorldEventKind.Drop:
+            case WorldEventKind.SettlerHit:
+            case WorldEventKind.Shot:
+            case WorldEventKind.BoatLoad:
                 if (_knownSettlers[e.Entity] && _settlerSnapshotTick[e.Entity] != _world.Tick && CanSeeSettler(e.Entity))
                     FrameEncoder.WriteEvent(w, _world, e);
                 return;
             case WorldEventKind.SettlerSpawned:
-            case WorldEventKind.TrainingStarted:
-            case WorldEventKind.TrainingCancelled:
-            case WorldEventKind.TrainingDone:
-            case WorldEventKind.ManningChanged:
-            case WorldEventKind.SettlerPromoted:
-            case WorldEventKind.UnitImproved:
-            case WorldEventKind.SettlerSectorChanged:
+            case WorldEventKind.SettlerAssigned:
+            case WorldEventKind.SectorCrossed:
                 RouteSettlerEvent(w, e);
                 return;
-            case WorldEventKind.BuildingConstructed:
-            case WorldEventKind.BuildingImproved:
-            case WorldEventKind.GarrisonChanged:
+            case WorldEventKind.BuildingPlaced:
+            case WorldEventKind.BuildingChanged:
+            case WorldEventKind.BuildingCaptured:
                 RouteBuildingEvent(w, e);
                 return;
-            case WorldEventKind.StorageChanged:
-                // Storage goes to its owner, or to anyone who sees its tile.
-                if (IsSpectator || e.Player == Player || _vision.IsVisible(Player, e.Tile))
-                    FrameEncoder.WriteEvent(w, _world, e);
-                return;
             // Known to the whole table.
-            case WorldEventKind.PlayerStatusChanged:
+            case WorldEventKind.PlayerChanged:
             case WorldEventKind.DiplomacyChanged:
                 FrameEncoder.WriteEvent(w, _world, e);
                 return;
-            // These go to every recipient, whatever its vision.
-            case WorldEventKind.EnemyApproached:
-            case WorldEventKind.MonsterSpotted:
-            case WorldEventKind.WaveReinforced:
+            // The land's height, terrain and wear go out whole on joining and no sector resend
+            // carries them again, so their changes go to every recipient.
+            case WorldEventKind.AltitudeChanged:
+            case WorldEventKind.TerrainChanged:
+            case WorldEventKind.WearChanged:
                 FrameEncoder.WriteEvent(w, _world, e);
                 return;
             // The whole agreement list is written at most once per tick.
@@ -224,19 +221,19 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
                 }
                 return;
             // These only ever belong to the player they're for.
-            case WorldEventKind.MarkerChanged:
+            case WorldEventKind.MarkerPlaced:
             case WorldEventKind.OrdersChanged:
                 if (IsSpectator || e.Player == Player)
                     FrameEncoder.WriteEvent(w, _world, e);
                 return;
             // A sector already resent this tick or still hidden is skipped; it is sent in full once
             // vision returns.
-            case WorldEventKind.SectorTerritoryChanged:
+            case WorldEventKind.TerritoryChanged:
                 var (logicX, logicY) = Sectors.Of(e.Tile);
                 if (CanSee((logicX, logicY)) && !_shownThisTick.Contains((logicX, logicY)))
                     FrameEncoder.WriteSectorTerritory(w, _world, (logicX, logicY));
                 return;
-            case WorldEventKind.BuildingDestroyed:
+            case WorldEventKind.BuildingRemoved:
                 // A building that went dark stays remembered even if it is destroyed now.
                 // ShowSector forgets it when its sector shows again.
                 if (_knownBuildings[e.Entity])
@@ -246,7 +243,7 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
                 }
                 return;
             // One visible tile of the rock's footprint releases the event.
-            case WorldEventKind.RockHarvested:
+            case WorldEventKind.RockChanged:
                 // Tiles in a sector resent this tick are skipped, because that resend already
                 // carried the rock.
                 foreach (var tile in RockRules.Footprint(e.Rock, e.Tile))
@@ -259,9 +256,10 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
             // Ground changes only matter where the recipient can see the tile; anything in fog is picked
             // up by the next sector resend.
             case WorldEventKind.TreePlanted:
+            case WorldEventKind.TreeRemoved:
             case WorldEventKind.TreeFelled:
             case WorldEventKind.CropPlanted:
-            case WorldEventKind.CropHarvested:
+            case WorldEventKind.CropRemoved:
                 var (tileX, tileY) = Sectors.Of(e.Tile);
                 if (CanSee((tileX, tileY)) && !_shownThisTick.Contains((tileX, tileY)))
                     FrameEncoder.WriteEvent(w, _world, e);
@@ -337,7 +335,7 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
             FrameEncoder.WriteEvent(w, _world, e);
             return;
         }
-        if (e.Kind == WorldEventKind.BuildingConstructed)
+        if (e.Kind == WorldEventKind.BuildingPlaced)
         {
             FrameEncoder.WriteEvent(w, _world, e);
             _knownBuildings[id] = true;
@@ -393,7 +391,7 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
                     // A rock whose origin lies in another sector is sent once, the first time any of its
                     // tiles here shows.
                     if (rock == tile || (Sectors.Of(rock) != sector && _rocksShown.Add(rock)))
-                        TickFrameWriter.RockChanged(w, rock, _world.StoneAt(rock), _world.RockOn(rock).Wild, _world.RockOn(rock).Amount);
+                        TickFrameWriter.RockChanged(w, rock, _world.StoneAt(rock), _world.RockOn(rock).Size, _world.RockOn(rock).Levels);
                 int ripeTick = _world.CropRipeTick(tile);
                 if (ripeTick != 0) TickFrameWriter.CropPlanted(w, tile, ripeTick);
             }

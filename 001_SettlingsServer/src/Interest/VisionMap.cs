@@ -135,21 +135,23 @@ public sealed class VisionMap
 
         foreach (var e in _world.TickEvents)
         {
-            if (e.Kind is WorldEventKind.BuildingConstructed or WorldEventKind.BuildingImproved
-                or WorldEventKind.BuildingDestroyed or WorldEventKind.GarrisonChanged)
+            if (e.Kind is WorldEventKind.BuildingPlaced or WorldEventKind.BuildingChanged
+                or WorldEventKind.BuildingRemoved or WorldEventKind.BuildingCaptured)
             {
                 // Any of these can change whether the building sees or who owns it.
                 Refresh(e.Entity);
                 continue;
             }
-            if (e.Kind is WorldEventKind.SectorTerritoryChanged)
+            if (e.Kind is WorldEventKind.TerritoryChanged)
             {
                 RecountLand(Sectors.Of(e.Tile));
                 continue;
             }
             switch (e.Kind)
             {
-                case WorldEventKind.SettlerPromoted:
+                case WorldEventKind.SettlerAssigned:
+                    // A garrison change arrives as the soldier's new Home.
+                    if (e.Home >= 0) Refresh(e.Home);
                     RemoveScout(e.Entity);
                     // Removing first and re-adding only if the new kind still looks out keeps one
                     // settler from counting twice.
@@ -158,7 +160,7 @@ public sealed class VisionMap
                 case WorldEventKind.SettlerSpawned when Boats.LooksOut(e.SettlerKind):
                     AddScout(e.Entity, e.Player, e.Tile);
                     break;
-                case WorldEventKind.SettlerSectorChanged when _scouts.TryGetValue(e.Entity, out var scout):
+                case WorldEventKind.SectorCrossed when _scouts.TryGetValue(e.Entity, out var scout):
                     // Covering the new block before uncovering the old keeps overlapping sectors
                     // from crossing zero, so only the edges get touched.
                     CoverSectors(scout.Player, Sectors.Of(e.Tile), ScoutRadius, 1);

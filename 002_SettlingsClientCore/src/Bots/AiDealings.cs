@@ -16,7 +16,7 @@ public static class AiDealings
     public const int MaxOwnOffers = 2;
 
     // The goods an AI can trade at all.
-    public static readonly Good[] Traded = [Good.Iron, Good.Bread, Good.Dough, Good.Weapons, Good.Torso, Good.Stake, Good.Spear, Good.Sword, Good.Tool, Good.Pendant];
+    public static readonly Good[] Traded = [Good.Iron, Good.Bread, Good.Sword];
 
     // Item 10 #6: the ids this player should accept. Only open offers directed at it or to anyone.
     public static IEnumerable<int> OffersToAccept(ClientWorld world, IReadOnlyList<int> stock, AiLevel level)
@@ -53,7 +53,7 @@ public static class AiDealings
         // Refuses when paying would leave less than Short, or when both sides are the same good,
         // which would gain nothing.
         if (stock[(byte)a.ReturnGood] - free < Short || a.ReturnGood == a.Good) return false;
-        return level == AiLevel.Easy || TradeRules.Judge(a.ReturnGood, a.ReturnAmount, a.Good, a.Amount) != Fairness.Loss;
+        return level == AiLevel.Easy || TradeRules.Judge(a.ReturnGood, a.ReturnAmount, a.Good, a.Amount) != Fairness.Generous;
     }
 
     // A surplus good offered for a short one, unless enough own offers are open already.
@@ -117,11 +117,11 @@ public static class AiDealings
 
     public static int[] StockOf(ClientWorld world, int player)
     {
-        // Sized to cover every good index; only known, not remembered, warehouses and strongholds
+        // Sized to cover every good index; only known, not remembered, storage buildings and piles
         // count.
         int[] stock = new int[36];
         foreach (ClientBuilding b in world.Buildings.Values)
-            if (b.Player == player && !b.Remembered && b.Type is BuildingType.Warehouse or BuildingType.Stronghold)
+            if (b.Player == player && !b.Remembered && b.Type is BuildingType.Storage or BuildingType.Pile)
                 for (int g = 0; g < stock.Length; g++) stock[g] += b.Inputs[g];
         return stock;
     }
@@ -145,7 +145,7 @@ public static class AiDealings
     {
         int strength = 0;
         for (int p = 0; p < world.PlayerCount; p++)
-            if (p == player || world.Allied(p, player) && world.StatusOf(p) == PlayerStatus.Active)
+            if (p == player || world.Allied(p, player) && world.StatusOf(p) == PlayerStatus.Playing)
                 strength += Strength(world, p, p == world.PlayerId ? _ => 0 : defenders);
         return strength;
     }
@@ -156,22 +156,22 @@ public static class AiDealings
         int me = world.PlayerId;
         // Peace is refused until every other war between the two sides also has a pending peace
         // proposal.
-        if (relation == Relation.Neutral && !SidesMakePeace(world, from)) return false;  // item 46
-        if (relation == Relation.Neutral)
+        if (relation == Relation.Peace && !SidesMakePeace(world, from)) return false;  // item 46
+        if (relation == Relation.Peace)
             return level switch
             {
                 AiLevel.Easy => true,
                 _ when LastRival(world, from) => mine < theirs && !FightsOn(world, from), // item 56: not bare strength
-                AiLevel.Fair => mine < 2 * Math.Max(1, theirs),
+                AiLevel.Normal => mine < 2 * Math.Max(1, theirs),
                 _ => 2 * mine < 3 * Math.Max(1, theirs),
             };
         if (level == AiLevel.Easy) return true;
         // Non-peace proposals are only taken from a player at neutral relation.
-        if (world.RelationOf(me, from) != Relation.Neutral) return false;
-        if (level == AiLevel.Fair) return true;
+        if (world.RelationOf(me, from) != Relation.Peace) return false;
+        if (level == AiLevel.Normal) return true;
         // Harder levels ally only with someone fighting a shared active enemy.
         for (int p = 0; p < world.PlayerCount; p++)
-            if (p != me && p != from && world.StatusOf(p) == PlayerStatus.Active && world.AtWar(me, p) && world.AtWar(from, p))
+            if (p != me && p != from && world.StatusOf(p) == PlayerStatus.Playing && world.AtWar(me, p) && world.AtWar(from, p))
                 return true;
         return false;
     }
@@ -182,7 +182,7 @@ public static class AiDealings
         foreach (int ours in Side(world, world.PlayerId))
             foreach (int theirs in Side(world, from))
                 if (ours != world.PlayerId || theirs != from)
-                    if (world.AtWar(ours, theirs) && !world.Proposals.Any(p => p.Relation == Relation.Neutral && (p.From == ours && p.To == theirs || p.From == theirs && p.To == ours)))
+                    if (world.AtWar(ours, theirs) && !world.Proposals.Any(p => p.Relation == Relation.Peace && (p.From == ours && p.To == theirs || p.From == theirs && p.To == ours)))
                         return false;
         return true;
     }
@@ -190,7 +190,7 @@ public static class AiDealings
     private static IEnumerable<int> Side(ClientWorld world, int player)
     {
         for (int p = 0; p < world.PlayerCount; p++)
-            if (p == player || world.Allied(p, player) && world.StatusOf(p) == PlayerStatus.Active)
+            if (p == player || world.Allied(p, player) && world.StatusOf(p) == PlayerStatus.Playing)
                 yield return p;
     }
 
@@ -203,21 +203,21 @@ public static class AiDealings
         => known && level switch
         {
             AiLevel.Easy => false,
-            AiLevel.Fair => mine >= 3 * Math.Max(1, theirs),
+            AiLevel.Normal => mine >= 3 * Math.Max(1, theirs),
             _ => 2 * mine >= 3 * Math.Max(1, theirs),
         };
 
     // Item 33 empire: against the last rival, a finished guildhall wharf of its own keeps this player fighting.
     public static bool FightsOn(ClientWorld world, int other)
         => LastRival(world, other)
-            && world.Buildings.Values.Any(b => b.Player == world.PlayerId && b.Type == BuildingType.GuildhallWharf && !b.IsSite);
+            && world.Buildings.Values.Any(b => b.Player == world.PlayerId && b.Type == BuildingType.Dock && !b.IsSite);
 
     private static bool LastRival(ClientWorld world, int other)
     {
-        if (world.Match.Mode != GameMode.Empire) return false;
+        if (world.Match.Mode != GameMode.Conquest) return false;
         int me = world.PlayerId;
         for (int p = 0; p < world.PlayerCount; p++)
-            if (p != me && p != other && world.StatusOf(p) == PlayerStatus.Active && world.RelationOf(me, p) != Relation.Ally)
+            if (p != me && p != other && world.StatusOf(p) == PlayerStatus.Playing && world.RelationOf(me, p) != Relation.Alliance)
                 return false;
         return true;
     }

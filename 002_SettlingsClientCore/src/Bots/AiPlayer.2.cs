@@ -18,48 +18,48 @@ public sealed partial class AiPlayer : IBot
         yield return new Want(BuildingType.Woodcutter, 1, TreeSpot, 0, true, false, null);
         yield return new Want(BuildingType.Sawmill, 1, v => Near(v, BuildingType.Sawmill, v.Start), 0, true, false, null);
         yield return new Want(BuildingType.Forester, 1, ForesterSpot, 0, true, false, null);
-        yield return new Want(BuildingType.Quarry, 1, RockSpot, 0, true, false, null);
-        yield return new Want(BuildingType.Storehouse, 1, v => Near(v, BuildingType.Storehouse, v.Start), 0, true, false, null);
+        yield return new Want(BuildingType.Stonecutter, 1, RockSpot, 0, true, false, null);
+        yield return new Want(BuildingType.Storage, 1, v => Near(v, BuildingType.Storage, v.Start), 0, true, false, null);
         yield return new Want(BuildingType.Woodcutter, 2, TreeSpot, 0, true, false, null);
         yield return new Want(BuildingType.Forester, 2, ForesterSpot, 0, true, false, null);
-        if (view.World.Faction == Faction.Maya)
-            yield return new Want(BuildingType.Quarry, 2, RockSpot, 0, true, false, null);
+        if (view.World.Faction == Faction.Desert)
+            yield return new Want(BuildingType.Stonecutter, 2, RockSpot, 0, true, false, null);
 
         if (view.Total >= 15 && Partners(view.World).Any())
-            yield return new Want(BuildingType.TradingPost, 1, v => Near(v, BuildingType.TradingPost, v.Start), 4, true, false, null);
+            yield return new Want(BuildingType.TradePost, 1, v => Near(v, BuildingType.TradePost, v.Start), 4, true, false, null);
 
         if (p.Mining && p.FullMining)
             yield return new Want(BuildingType.CoalMine, 1, v => MineSpot(v, Resource.Coal), 0, false, false, v => Prospect(v, Resource.Coal));
 
-        yield return new Want(BuildingType.Farm, 1, FarmSpot, 4, true, false, null);
-        yield return new Want(BuildingType.Well, 1, v => WaterSpot(v, BuildingType.Well), 4, true, false, NearestWater);
+        yield return new Want(BuildingType.GrainFarm, 1, FarmSpot, 4, true, false, null);
+        yield return new Want(BuildingType.Waterworks, 1, v => WaterSpot(v, BuildingType.Waterworks), 4, true, false, NearestWater);
         yield return new Want(BuildingType.Mill, 1, v => Near(v, BuildingType.Mill, v.Start), 4, true, false, null);
         yield return new Want(BuildingType.Bakery, 1, v => Near(v, BuildingType.Bakery, v.Start), 4, true, false, null);
 
-        if (view.World.Faction == Faction.Norse)
+        if (view.World.Faction == Faction.Steppe)
         {
-            yield return new Want(BuildingType.PigFarm, 1, FarmSpot, 4, true, false, null);
-            yield return new Want(BuildingType.Butcher, 1, v => Near(v, BuildingType.Butcher, v.Start), 4, true, false, null);
+            yield return new Want(BuildingType.Ranch, 1, FarmSpot, 4, true, false, null);
+            yield return new Want(BuildingType.Slaughterhouse, 1, v => Near(v, BuildingType.Slaughterhouse, v.Start), 4, true, false, null);
             if (p.Fishing && view.Stock(Good.Meat) < 20)
-                yield return new Want(BuildingType.HuntingLodge, 1, GameSpot, 4, true, false, null);
+                yield return new Want(BuildingType.HunterHut, 1, GameSpot, 4, true, false, null);
         }
 
         if (view.Total >= 24)
-            yield return new Want(BuildingType.Storehouse, 2, v => Near(v, BuildingType.Storehouse, v.Start), 4, true, false, null);
+            yield return new Want(BuildingType.Storage, 2, v => Near(v, BuildingType.Storage, v.Start), 4, true, false, null);
 
         if (view.FarFromStores is HexCoord far)
-            yield return new Want(BuildingType.Storehouse, view.Count(BuildingType.Storehouse) + 1, v => StoreTowards(v, far), 0, true, false, null);
+            yield return new Want(BuildingType.Storage, view.Count(BuildingType.Storage) + 1, v => StoreTowards(v, far), 0, true, false, null);
 
         if (p.Mining)
         {
             yield return new Want(BuildingType.CoalMine, 1, v => MineSpot(v, Resource.Coal), 0, false, false, v => Prospect(v, Resource.Coal));
-            yield return new Want(BuildingType.IronMine, 1, v => MineSpot(v, Resource.IronOre), 0, false, false, v => Prospect(v, Resource.IronOre));
-            yield return new Want(BuildingType.PigFarm, 1, FarmSpot, 4, true, false, null);
-            yield return new Want(BuildingType.Butcher, 1, v => Near(v, BuildingType.Butcher, v.Start), 4, true, false, null);
+            yield return new Want(BuildingType.IronMine, 1, v => MineSpot(v, Resource.Iron), 0, false, false, v => Prospect(v, Resource.Iron));
+            yield return new Want(BuildingType.Ranch, 1, FarmSpot, 4, true, false, null);
+            yield return new Want(BuildingType.Slaughterhouse, 1, v => Near(v, BuildingType.Slaughterhouse, v.Start), 4, true, false, null);
             if (p.Fishing && view.Count(BuildingType.Bakery) > 0)
-                yield return new Want(BuildingType.Fishery, 1, FishSpot, 6, true, false, NearestFish);
+                yield return new Want(BuildingType.Fisher, 1, FishSpot, 6, true, false, NearestFish);
             if (p.Fishing && view.Count(BuildingType.Bakery) > 0)
-                yield return new Want(BuildingType.HuntingLodge, 1, GameSpot, 6, true, false, null);
+                yield return new Want(BuildingType.HunterHut, 1, GameSpot, 6, true, false, null);
 
             if (view.Count(BuildingType.IronMine) > 0)
                 yield return new Want(BuildingType.IronSmelter, 1, v => Near(v, BuildingType.IronSmelter, v.Start), 4, true, false, null);
@@ -72,17 +72,17 @@ public sealed partial class AiPlayer : IBot
             }
 
             if (p.FullMining && view.Count(BuildingType.Barracks) > 0 && SeaMap(view.World))
-                yield return new Want(BuildingType.Harbor, 1, DockSpot, 6, true, false, null);
+                yield return new Want(BuildingType.Dock, 1, DockSpot, 6, true, false, null);
 
             if (view.Count(BuildingType.Barracks) > 0 && p.FullMining)
             {
-                if (view.World.Faction == Faction.Maya)
+                if (view.World.Faction == Faction.Desert)
                 {
-                    yield return new Want(BuildingType.Vineyard, 1, FarmSpot, 4, true, false, null);
-                    yield return new Want(BuildingType.Winery, 1, v => Near(v, BuildingType.Winery, v.Start), 4, true, false, null);
+                    yield return new Want(BuildingType.SunflowerFarm, 1, FarmSpot, 4, true, false, null);
+                    yield return new Want(BuildingType.OilPress, 1, v => Near(v, BuildingType.OilPress, v.Start), 4, true, false, null);
                 }
 
-                yield return new Want(BuildingType.IronMine, 2, v => MineSpot(v, Resource.IronOre), 0, false, false, v => Prospect(v, Resource.IronOre));
+                yield return new Want(BuildingType.IronMine, 2, v => MineSpot(v, Resource.Iron), 0, false, false, v => Prospect(v, Resource.Iron));
                 yield return new Want(BuildingType.IronSmelter, 2, v => Near(v, BuildingType.IronSmelter, v.Start), 6, true, false, null);
                 // Two coal mines per iron mine, counting at least one iron mine, and never more
                 // than 4 in all.
@@ -91,24 +91,24 @@ public sealed partial class AiPlayer : IBot
 
                 if (view.Count(BuildingType.CoalMine) >= 3)
                 {
-                    yield return new Want(BuildingType.Farm, 3, FarmSpot, 6, true, false, null);
+                    yield return new Want(BuildingType.GrainFarm, 3, FarmSpot, 6, true, false, null);
                     yield return new Want(BuildingType.Mill, 2, v => Near(v, BuildingType.Mill, v.Start), 6, true, false, null);
                     yield return new Want(BuildingType.Bakery, 2, v => Near(v, BuildingType.Bakery, v.Start), 6, true, false, null);
                 }
 
-                if (view.World.Faction == Faction.Maya)
+                if (view.World.Faction == Faction.Desert)
                 {
                     yield return new Want(BuildingType.Brewery, 1, v => Near(v, BuildingType.Brewery, v.Start), 6, true, false, null);
-                    yield return new Want(BuildingType.PigFarm, 2, FarmSpot, 6, true, false, null);
+                    yield return new Want(BuildingType.Ranch, 2, FarmSpot, 6, true, false, null);
                 }
                 else
                 {
-                    yield return new Want(BuildingType.SheepFarm, 1, MeadowSpot, 6, true, false, null);
-                    yield return new Want(BuildingType.Weaver, 1, v => Near(v, BuildingType.Weaver, v.Start), 6, true, false, null);
+                    yield return new Want(BuildingType.Beehive, 1, MeadowSpot, 6, true, false, null);
+                    yield return new Want(BuildingType.Brewery, 1, v => Near(v, BuildingType.Brewery, v.Start), 6, true, false, null);
                 }
 
-                yield return new Want(BuildingType.Workshop, 1, v => Near(v, BuildingType.Workshop, v.Start), 6, true, false, null);
-                yield return new Want(BuildingType.Academy, 1, v => Near(v, BuildingType.Academy, v.Start), 8, true, false, null);
+                yield return new Want(BuildingType.ForestTemple, 1, v => Near(v, BuildingType.ForestTemple, v.Start), 6, true, false, null);
+                yield return new Want(BuildingType.LargeTemple, 1, v => Near(v, BuildingType.LargeTemple, v.Start), 8, true, false, null);
 
                 if (p.Ranks)
                 {
@@ -120,7 +120,7 @@ public sealed partial class AiPlayer : IBot
         }
 
         if (!p.Mining || view.Count(BuildingType.Barracks) > 0)
-            yield return new Want(BuildingType.Quarry, Math.Min(3, 1 + view.Total / 15), RockSpot, 0, true, false, null);
+            yield return new Want(BuildingType.Stonecutter, Math.Min(3, 1 + view.Total / 15), RockSpot, 0, true, false, null);
 
         if (p.Mining && p.FullMining
             && (view.Count(BuildingType.Barracks) > 0
@@ -147,8 +147,8 @@ public sealed partial class AiPlayer : IBot
         if (p.Mining && p.FullMining && view.Count(BuildingType.IronSmelter) > 0)
         {
             yield return new Want(BuildingType.CoalMine, 2, v => MineSpot(v, Resource.Coal), 0, false, false, v => Prospect(v, Resource.Coal));
-            yield return new Want(BuildingType.Farm, 2, FarmSpot, 6, true, false, null);
-            yield return new Want(BuildingType.Well, 2, v => WaterSpot(v, BuildingType.Well), 6, true, false, null);
+            yield return new Want(BuildingType.GrainFarm, 2, FarmSpot, 6, true, false, null);
+            yield return new Want(BuildingType.Waterworks, 2, v => WaterSpot(v, BuildingType.Waterworks), 6, true, false, null);
         }
     }
 
@@ -180,7 +180,7 @@ public sealed partial class AiPlayer : IBot
             // Only this player's finished buildings whose work problem is Depleted are considered.
             // Sites and buildings already being demolished are skipped.
             if (building.Player != view.World.PlayerId || building.IsSite || building.Demolishing
-                || building.Problem != WorkProblem.Depleted)
+                || building.Problem != WorkProblem.NothingInReach)
                 continue;
             var recipe = ProductionRules.For(building.Type);
             // The building's recipe must exist and must use the mine work style. Otherwise a

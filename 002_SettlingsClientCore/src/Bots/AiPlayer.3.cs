@@ -16,7 +16,7 @@ public sealed partial class AiPlayer : IBot
         var recipe = ProductionRules.For(type);
 
         // A building that tends the land around it, a military school and a mine keep the first way.
-        if (recipe?.Style == WorkStyle.Tend || type == BuildingType.MilitarySchool
+        if (recipe?.Style is WorkStyle.Plant or WorkStyle.Farm || type == BuildingType.Barracks
             || BuildingRules.IsMine(type)) return 0;
 
         // Otherwise it faces the nearest building of ours that feeds it or that it feeds.
@@ -139,7 +139,7 @@ public sealed partial class AiPlayer : IBot
     /// <summary>Rests the foresters while the land is overgrown, and sets them working again once it is not.</summary>
     private void RestForesters(View view, bool overgrown)
     {
-        foreach (var site in view.OwnBuildings(BuildingType.ForestersHut))
+        foreach (var site in view.OwnBuildings(BuildingType.Forester))
         {
             // A forester is only told to change when its state differs from the wanted one, so no
             // command is sent on every pass.
@@ -152,7 +152,7 @@ public sealed partial class AiPlayer : IBot
     {
         var ready = view.Stock(Good.Iron);
 
-        foreach (var smeltery in view.OwnBuildings(BuildingType.Smeltery))
+        foreach (var smeltery in view.OwnBuildings(BuildingType.IronSmelter))
         {
             if (smeltery.IsSite) continue;
             // The stop and restart levels differ (4 and 1), so a smeltery does not flip on and off
@@ -234,7 +234,7 @@ public sealed partial class AiPlayer : IBot
 
         // Unlike the checks above, this one leaves LastDecision alone and only records the reason
         // in _towerWhy.
-        if (!view.CanAfford(BuildingType.WatchTower))
+        if (!view.CanAfford(BuildingType.SmallTower))
         {
             _towerWhy = "saving up for a tower";
             return null;
@@ -243,7 +243,7 @@ public sealed partial class AiPlayer : IBot
         // This is the reason given if no spot survives the loop below. Any early return after this
         // point leaves it in place.
         _towerWhy = NoTowerSpot;
-        var claim = BuildingRules.ClaimRadius(BuildingType.WatchTower);
+        var claim = BuildingRules.ClaimRadius(BuildingType.SmallTower);
         // A mountain target only counts when it carries no marker. A mountain tower must then
         // reach at least MinFreshMountain unowned mountain tiles.
         var mountain = target is { } peak && !explore && view.World.Map[peak] == Terrain.Mountain
@@ -258,7 +258,7 @@ public sealed partial class AiPlayer : IBot
         {
             // A spot inside the claim of any of our military buildings is skipped, so each new
             // tower reaches past the land already held.
-            if (view.Military.Any(t => HexCoord.Distance(t, spot) <= claim) || !Fits(view, BuildingType.WatchTower, spot))
+            if (view.Military.Any(t => HexCoord.Distance(t, spot) <= claim) || !Fits(view, BuildingType.SmallTower, spot))
                 continue;
 
             var fresh = 0;
@@ -292,11 +292,11 @@ public sealed partial class AiPlayer : IBot
 
         // When the best spot is far from the target and a fortress can be afforded, a fortress on a
         // spot close enough to the target is taken instead.
-        var numbers = BuildingRules.ClaimRadius(BuildingType.Fortress);
+        var numbers = BuildingRules.ClaimRadius(BuildingType.LargeTower);
         // A fortress is tried when the best watchtower spot lies more than claim - 2 from the
         // target.
         if (target is not null && HexCoord.Distance(best.Value, target.Value) > claim - 2
-            && view.CanAfford(BuildingType.Fortress))
+            && view.CanAfford(BuildingType.LargeTower))
         {
             HexCoord? mine = null;
             var close = int.MaxValue;
@@ -306,7 +306,7 @@ public sealed partial class AiPlayer : IBot
                 // distance.
                 if (HexCoord.Distance(spot, target.Value) >= close
                     || view.Military.Any(t => HexCoord.Distance(t, spot) <= claim)
-                    || !Fits(view, BuildingType.Fortress, spot)) continue;
+                    || !Fits(view, BuildingType.LargeTower, spot)) continue;
                 mine = spot;
                 close = HexCoord.Distance(spot, target.Value);
             }
@@ -314,7 +314,7 @@ public sealed partial class AiPlayer : IBot
             // The nearest fortress spot must be within the fortress claim minus 4 of the target,
             // otherwise the watchtower spot is kept.
             if (mine is { } tile && close <= numbers - 4)
-                return (tile, BuildingType.Fortress);
+                return (tile, BuildingType.LargeTower);
         }
 
         if (target is not { } fight) return (best.Value, TowerFor(view, best.Value));
@@ -339,10 +339,10 @@ public sealed partial class AiPlayer : IBot
 
     private BuildingType TowerFor(View view, HexCoord tile)
     {
-        if (!Plenty(view, BuildingType.Fortress) || !Fits(view, BuildingType.Fortress, tile))
-            return BuildingType.WatchTower;
+        if (!Plenty(view, BuildingType.LargeTower) || !Fits(view, BuildingType.LargeTower, tile))
+            return BuildingType.SmallTower;
 
-        return BuildingType.Fortress;
+        return BuildingType.LargeTower;
     }
 
     /// <summary>
@@ -362,7 +362,7 @@ public sealed partial class AiPlayer : IBot
         }
 
         // With a weapon smith, the barracks raise soldiers of a higher rank.
-        if (_profile.Ranks && view.Count(BuildingType.WeaponSmith) > 0)
+        if (_profile.Ranks && view.Count(BuildingType.Weaponsmith) > 0)
         {
             foreach (var tower in view.OwnBuildings(BuildingType.Barracks))
             {
@@ -373,7 +373,7 @@ public sealed partial class AiPlayer : IBot
         _moved.RemoveWhere(id => !view.Soldiers.ContainsKey(id));
         // A soldier stays committed only while it has no order. Once an order is set, it is
         // released from the set.
-        _committed.RemoveWhere(id => { view.Soldiers.TryGetValue(id, out var soldier); return soldier?.Order is not null; });
+        _committed.RemoveWhere(id => { view.Soldiers.TryGetValue(id, out var soldier); return soldier is not null && soldier.TaskAt(world.Tick) != SettlerTask.None; });
 
         var free = view.FreeSoldierIds.Where(id => !_committed.Contains(id) && !_moved.Contains(id)).ToList();
         var threat = view.EnemySoldiers.FirstOrDefault(tile => world.OwnerOf(tile) == world.PlayerId);
@@ -424,7 +424,7 @@ public sealed partial class AiPlayer : IBot
             {
                 _nextMuster = world.Tick + 280;
                 if (view.FreeSoldierIds.Where(id => view.Soldiers.TryGetValue(id, out var soldier)
-                        && HexCoord.Distance(soldier.Tile, gather) > MusterRadius).ToList() is { Count: > 0 } sent)
+                        && HexCoord.Distance(soldier.TileAt(world.Map, world.Tick), gather) > MusterRadius).ToList() is { Count: > 0 } sent)
                 {
                     _client.MoveSoldiers(sent, gather);
                     LastDecision = $"mustering {sent.Count} soldiers at {gather}";
@@ -515,5 +515,24 @@ public sealed partial class AiPlayer : IBot
     }
 
     /// <summary>Whether a settler counts as a soldier — a soldier by its role, or the plain soldier kind.</summary>
-    private static bool SeemsSoldier(SettlerKind kind) => MilitaryRules.IsSoldier(kind) || kind == SettlerKind.Soldier;
+    private static bool SeemsSoldier(SettlerKind kind) => MilitaryRules.IsSoldier(kind) || kind == SettlerKind.Swordsman;
+
+    /// <summary>Our free soldiers not yet committed elsewhere, nearest <paramref name="tile"/> first.</summary>
+    private List<int> Defenders(View view, HexCoord tile) =>
+        view.FreeSoldierIds.Where(id => !_committed.Contains(id))
+            .OrderBy(id => HexCoord.Distance(view.Soldiers[id].TileAt(view.World.Map, view.World.Tick), tile))
+            .ThenBy(id => id).ToList();
+
+    /// <summary>The steps on foot from a spot to the target, as walked out from the target; straight when nothing was walked.</summary>
+    private static int Walk(Dictionary<HexCoord, int>? walk, HexMap map, HexCoord spot, HexCoord target) =>
+        !map.Contains(spot) ? Unwalked : walk is null ? HexCoord.Distance(spot, target) : walk.GetValueOrDefault(spot, Unwalked);
+
+    /// <summary>Whether a tower at the spot takes the target into its claim and can be walked to from it.</summary>
+    private static bool Takes(Dictionary<HexCoord, int>? walk, HexMap map, HexCoord spot, HexCoord target) =>
+        map.Contains(target) && HexCoord.Distance(spot, target) <= BuildingRules.ClaimRadius(BuildingType.SmallTower)
+        && (walk is null || walk.ContainsKey(spot));
+
+    /// <summary>Whether our military building at the spot already holds the target within its claim.</summary>
+    private static bool Louse(ClientWorld world, HexCoord spot, HexCoord target) =>
+        HexCoord.Distance(spot, target) <= BuildingRules.ClaimRadius(world.BuildingAt(spot)?.Type ?? BuildingType.SmallTower);
 }

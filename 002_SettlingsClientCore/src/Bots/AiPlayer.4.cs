@@ -28,7 +28,7 @@ public sealed partial class AiPlayer : IBot
     {
         if (!world.VisibleSectors.Contains(Sectors.Of(building.Tile)))
             return _seenDefenders.GetValueOrDefault(
-                building.Id, MilitaryRules.Garrison(building.Type) is var g ? g.Reservists + g.Volunteers : 0);
+                building.Id, MilitaryRules.Garrison(building.Type) is var g ? g.Swordsmen + g.Bowmen : 0);
         // Soldiers with no home within 16 tiles of the building are added to its garrison; the sum
         // is remembered for when it drops out of sight.
         return _seenDefenders[building.Id] = Garrisoned(world, building) + world.Settlers.Values.Count(s =>
@@ -66,7 +66,7 @@ public sealed partial class AiPlayer : IBot
             // The rival is always counted; an ally counts only while alive and while it is not
             // this player.
             if (member != rival && !(world.Allied(member, rival)
-                && world.StatusOf(member) == PlayerStatus.Alive && member != world.PlayerId))
+                && world.StatusOf(member) == PlayerStatus.Playing && member != world.PlayerId))
                 continue;
             var legions = world.Settlers.Values.Count(s => s.Player == member && s.Home < 0 && SeemsSoldier(s.Kind));
             // The seen legions are taken out and the remembered army put in, so a legion out of
@@ -103,7 +103,7 @@ public sealed partial class AiPlayer : IBot
             // An order is sent only when the target differs, so an unchanged garrison is not
             // ordered again every round.
             if (building.GarrisonTarget != want)
-                _client.SetGarrison(building.Tile, want.Reservists, want.Volunteers);
+                _client.SetGarrison(building.Tile, want.Swordsmen, want.Bowmen);
         }
     }
 
@@ -123,15 +123,15 @@ public sealed partial class AiPlayer : IBot
             : points.MinBy(m => view.Enemies.Min(e => HexCoord.Distance(e.Tile, m)));
     }
 
-    private static (int Reservists, int Volunteers) Minimum(ClientWorld world, ClientBuilding tower)
+    private static (int Swordsmen, int Bowmen) Minimum(ClientWorld world, ClientBuilding tower)
     {
         var reservists = false;
         var volunteers = false;
         foreach (var soldier in world.Settlers.Values)
         {
             // Only soldiers of this tower whose current task is Garrison are looked at.
-            if (soldier.Home != tower.Id || soldier.TaskAt(world.Tick) != SettlerTask.Garrison) continue;
-            var volunteer = soldier.Kind == SettlerKind.Axeman;
+            if (soldier.Home != tower.Id || soldier.TaskAt(world.Tick) != SettlerTask.Garrisoned) continue;
+            var volunteer = soldier.Kind == SettlerKind.Bowman;
             volunteers |= volunteer;
             reservists |= !volunteer;
         }
@@ -149,45 +149,50 @@ public sealed partial class AiPlayer : IBot
     {
         // Any answer is yes when the worker needs no tool, or when a toolsmith is finished and the
         // weapon industries are not still held back.
-        if (ProductionRules.For(type)?.Tool is not { } tool || !(view.Finished(BuildingType.ToolsmithsWorkshop) <= 0
-            || _profile.Mining && (!Hidden(BuildingType.WeaponsmithsHut) || !Hidden(BuildingType.ArmorsmithsHut))))
+        if (ProductionRules.For(type)?.Tool is not { } tool || !(view.Finished(BuildingType.Toolsmith) <= 0
+            || _profile.Mining && (Hidden(BuildingType.Weaponsmith) || Hidden(BuildingType.Barracks))))
             return true;
         // Tools kept for the hidden building types are set aside first.
         var needed = Enum.GetValues<BuildingType>().Where(Hidden).Sum(ToolKept);
-        // A mining player also keeps one hammer for each missing weapons or armour smithy, one rod
-        // for a missing butcher and one axe for a missing toolsmith, unless the building asking is
-        // that one.
+        // A mining player also keeps one hammer for each missing weapon smithy or barracks, one
+        // fishing pole for a missing butcher and one axe for a missing toolsmith, unless the
+        // building asking is that one.
         var free = tool switch
         {
             Good.Hammer when _profile.Mining
-                => (type != BuildingType.WeaponsmithsHut && view.Count(BuildingType.WeaponsmithsHut) == 0 ? 1 : 0)
-                 + (type != BuildingType.ArmorsmithsHut && view.Count(BuildingType.ArmorsmithsHut) == 0 ? 1 : 0),
-            Good.Rod when _profile.Mining
+                => (type != BuildingType.Weaponsmith && view.Count(BuildingType.Weaponsmith) == 0 ? 1 : 0)
+                 + (type != BuildingType.Barracks && view.Count(BuildingType.Barracks) == 0 ? 1 : 0),
+            Good.FishingPole when _profile.Mining
                 => type != Butcher(view) && view.Count(Butcher(view)) == 0 ? 1 : 0,
             Good.Axe when _profile.Mining
-                => type != BuildingType.ToolsmithsWorkshop && view.Count(BuildingType.ToolsmithsWorkshop) == 0 ? 1 : 0,
+                => type != BuildingType.Toolsmith && view.Count(BuildingType.Toolsmith) == 0 ? 1 : 0,
             _ => 0
         };
         // Example: 4 in stock, 1 kept, 1 free leaves 2, which is more than free, so a tool is
         // there.
         return view.Stock(tool) - needed > free;
+
+        // A type is held back while none of it stands; it keeps a tool when its worker uses this one.
+        bool Hidden(BuildingType other) => view.Count(other) == 0;
+        int ToolKept(BuildingType other) =>
+            other != type && FactionRules.CanBuild(other, view.World.Faction) && ProductionRules.For(other)?.Tool == tool ? 1 : 0;
     }
 
     /// <summary>The hides kept back for a tailor's shop or tannery not yet built, unless one of them is being built.</summary>
     private static int HidesKept(View view, BuildingType type)
-        => type is BuildingType.TailorsShop or BuildingType.Tannery
+        => type is BuildingType.Barracks or BuildingType.Slaughterhouse
             ? 0
-            : new[] { BuildingType.TailorsShop, BuildingType.Tannery }
+            : new[] { BuildingType.Barracks, BuildingType.Slaughterhouse }
                 .Where(t => view.Count(t) == 0)
                 .Sum(t => view.World.CostOf(t).Hides);
 
-    private static BuildingType Butcher(View view) => FactionRules.Own(BuildingType.Butcher, view.World.Faction);
+    private static BuildingType Butcher(View view) => FactionRules.Own(BuildingType.Slaughterhouse, view.World.Faction);
 
     /// <summary>Whether a mining player still lacks one of its weapon industries while few towers are left to man.</summary>
     private bool KeepsSoldier(View view)
     {
-        if (!_profile.Mining || view.Count(BuildingType.WeaponsmithsHut) > 0
-            && view.Count(BuildingType.ArmorsmithsHut) > 0 && view.Count(BuildingType.GoldSmeltery) > 0)
+        if (!_profile.Mining || view.Count(BuildingType.Weaponsmith) > 0
+            && view.Count(BuildingType.Barracks) > 0 && view.Count(BuildingType.GoldSmelter) > 0)
             return false;
         // A soldier is kept back only when at most one tower would be left to man once the
         // unmanned ones are taken off.
@@ -247,7 +252,7 @@ public sealed partial class AiPlayer : IBot
         // While a target is held any other is refused; a repeat call for the same target reports
         // true without sending again.
         if (_pioneerTarget is { } aimed) return aimed == target;
-        if (_pioneered.Contains(target) || view.Stock(Good.CarriedSoldier) == 0 || view.IdleCarriers < 5
+        if (_pioneered.Contains(target) || view.Stock(Good.Shovel) == 0 || view.IdleCarriers < 5
             // A target for room may lie beyond the own land; any other must be close to it.
             || !room && !view.OwnTiles.Any(t => HexCoord.Distance(t, target) <= 5))
             return false;
@@ -256,7 +261,7 @@ public sealed partial class AiPlayer : IBot
         _pioneered.Add(target);
         _pioneersUntil = view.World.Tick + 5040;
         // No more than two pioneers, and never more than the carried soldiers in stock.
-        _client.MakePioneers(target, Math.Min(2, view.Stock(Good.CarriedSoldier)));
+        _client.MakePioneers(target, Math.Min(2, view.Stock(Good.Shovel)));
         History.Add($"{view.World.Tick / 14 / 60}m pioneers for {target}");
         return true;
     }
@@ -290,13 +295,11 @@ public sealed partial class AiPlayer : IBot
     {
         var world = view.World;
         var pioneers = world.Settlers.Values.Where(p => p.Player == world.PlayerId
-            && p.Kind == SettlerKind.Carrier && p.Home >= 0
-            && world.HomeTileOf(view.PlayerId, p.Home) is { } h && FactionRules.IsOwnHome(h.Type, Faction.AnkhOfHorus)).OrderBy(p => p.Id).ToList();
+            && p.Kind == SettlerKind.Pioneer).OrderBy(p => p.Id).ToList();
         var land = Land(world);
         var home = land.IslandOf(view.Start);
-        // Only pioneers bound for a landing on the home island stay in the list.
-        pioneers.RemoveAll(p => p.CarriedSoldierArrivalTask != SettlerTask.Pioneer
-            || p.CarriedSoldierArrivalTile is not { } landing || land.IslandOf(landing) != home);
+        // Only pioneers on the home island stay in the list.
+        pioneers.RemoveAll(p => land.IslandOf(p.TileAt(world.Map, world.Tick)) != home);
         // Sent marks of pioneers no longer in the list are dropped so they cannot hold the target
         // open.
         foreach (var gone in _pioneersSent.Keys.Where(id => !pioneers.Any(p => p.Id == id)).ToList())
@@ -311,7 +314,7 @@ public sealed partial class AiPlayer : IBot
         if (_pioneerTarget is { } target && world.Tick < _pioneersUntil)
         {
             // Pioneers not yet on their task are sent again, and the tick of sending is noted.
-            var waiting = pioneers.Where(p => p.TaskAt(world.Tick) != SettlerTask.Pioneer).Select(p => p.Id).ToList();
+            var waiting = pioneers.Where(p => p.TaskAt(world.Tick) is not (SettlerTask.ToStake or SettlerTask.Stake)).Select(p => p.Id).ToList();
             if (waiting.Count > 0)
             {
                 _client.MoveSoldiers(waiting, target);
@@ -342,24 +345,24 @@ public sealed partial class AiPlayer : IBot
         HexCoord? target = null;
         // Blessing only stands until a spell with a target is found; without a target nothing is
         // cast.
-        var first = Spell.Blessing;
+        var first = Spell.Regrow;
         // The offensive spells go to an attack still under way.
         var attacking = _lastAttackTarget is not null && world.Tick < _nextAttack;
         foreach (var spell in available)
         {
             target = spell switch
             {
-                Spell.Flood or Spell.Plague or Spell.Drought when attacking => _lastAttackTarget,
+                Spell.Thorns or Spell.DustStorm or Spell.Mirage when attacking => _lastAttackTarget,
                 // An own pump, mountain mine or sea mill that has not had this spell yet.
-                Spell.Comet when (from b in view.OwnBuildings(FactionRules.Own(BuildingType.AquaductPump, world.Faction))
-                                        .Concat(view.OwnBuildings(BuildingType.MountainMine))
-                                        .Concat(view.OwnBuildings(BuildingType.SeaMill))
+                Spell.Bloom when (from b in view.OwnBuildings(FactionRules.Own(BuildingType.Beehive, world.Faction))
+                                        .Concat(view.OwnBuildings(BuildingType.GrainFarm))
+                                        .Concat(view.OwnBuildings(BuildingType.Ranch))
                                   select (HexCoord?)b.Tile)
                     .FirstOrDefault(t => !_bloomed.Contains(t.Value)) is { } s => s,
-                Spell.Blessing when view.OwnBuildings(BuildingType.WoodcuttersHut)
-                    .FirstOrDefault(w => w.Problem == WorkProblem.NoTree)?.Tile is { } stump
+                Spell.Regrow when view.OwnBuildings(BuildingType.Woodcutter)
+                    .FirstOrDefault(w => w.Problem == WorkProblem.NothingInReach)?.Tile is { } stump
                     => stump + new HexCoord(6, 0),
-                Spell.Swarm when world.Mana(world.PlayerId) >= 2 * world.SpellCost(Spell.Swarm) => view.Start,
+                Spell.Swift when world.Mana(world.PlayerId) >= 2 * world.SpellCost(Spell.Swift) => view.Start,
                 _ => null
             };
             if (target is not null)
@@ -373,7 +376,7 @@ public sealed partial class AiPlayer : IBot
         // is tried again at once.
         if (SpellCasting.NearestIdlePriest(world, target.Value) is not { } priest) return;
         _client.CastSpell(priest, first, target.Value);
-        if (first == Spell.Comet) _bloomed.Add(target.Value);
+        if (first == Spell.Bloom) _bloomed.Add(target.Value);
         // After a cast the next waits at least 420 ticks.
         _nextCast = world.Tick + 420;
         History.Add($"{world.Tick / 14 / 60}m cast {first} at {target}");

@@ -11,7 +11,7 @@ public sealed partial class AiPlayer : IBot
     private HexCoord? NextToSurvey(View view)
     {
         var world = view.World;
-        foreach (var (resource, type) in new[] { (Resource.IronOre, BuildingType.IronMine), (Resource.Coal, BuildingType.CoalMine) })
+        foreach (var (resource, type) in new[] { (Resource.Iron, BuildingType.IronMine), (Resource.Coal, BuildingType.CoalMine) })
         {
             // A seam is looked for only while no mine of that type exists, iron before coal.
             if (_profile.Mining && view.Count(type) <= 0)
@@ -22,7 +22,7 @@ public sealed partial class AiPlayer : IBot
                     int reach = ProductionRules.For(type).Radius;
                     // Ties in distance are broken by Y and then X, so the chosen marker is the
                     // same on every run.
-                    foreach (var m in world.Markers.Where(m => m.Value.Resource == resource).OrderBy(m => HexCoord.Distance(m.Key, view.Start)).ThenBy(m => m.Key.Y).ThenBy(m => m.Key.X).Select(m => m.Key))
+                    foreach (var m in world.Markers.Where(m => m.Value.Deposit == resource).OrderBy(m => HexCoord.Distance(m.Key, view.Start)).ThenBy(m => m.Key.Y).ThenBy(m => m.Key.X).Select(m => m.Key))
                     {
                         var spot = Spots.Ring(m, reach).Where(ReachesEasily).Cast<HexCoord?>().FirstOrDefault();
                         if (spot.HasValue)
@@ -49,6 +49,14 @@ public sealed partial class AiPlayer : IBot
             }
         }
         return null;
+    }
+
+    /// <summary>Whether a geologist would find something new at a tile: mountain not yet surveyed nor aimed at lately.</summary>
+    private bool ReachesEasily(HexCoord tile)
+    {
+        var world = _client.World!;
+        return world.Map.Contains(tile) && world.Map[tile] == Terrain.Mountain && !_surveyed.Contains(tile)
+            && _seamAims.GetValueOrDefault(tile) <= world.Tick;
     }
 
     private static bool OnBorder(ClientWorld world, HexCoord tile)
@@ -94,7 +102,7 @@ public sealed partial class AiPlayer : IBot
     }
 
     private HexCoord? Unsurveyed(View view) =>
-        view.OwnTiles.Where(t => view.World.Map[t] == Terrain.OreVein && !Surveyed(view, t)).Cast<HexCoord?>().FirstOrDefault();
+        view.OwnTiles.Where(t => view.World.Map[t] == Terrain.Mountain && !Surveyed(view, t)).Cast<HexCoord?>().FirstOrDefault();
 
     private bool Surveyed(View view, HexCoord tile) =>
         _surveyed.Contains(tile) || Spots.Ring(tile, 4).Any(t => view.World.Markers.ContainsKey(t));
@@ -130,14 +138,14 @@ public sealed partial class AiPlayer : IBot
         var reach = Math.Min(1.0, 68.0 / Math.Max(1, reaches));
         var spot = behindUs + new HexCoord((int)Math.Round(toward.X * reach), (int)Math.Round(toward.Y * reach));
         foreach (var tile in Spots.Ring(spot, 16))
-            if (HexCoord.Distance(tile, behindUs) <= 76 && Fits(view, BuildingType.Store, tile)) return tile;
+            if (HexCoord.Distance(tile, behindUs) <= 76 && Fits(view, BuildingType.Storage, tile)) return tile;
         return null;
     }
     private HexCoord? TreeSpot(View view)
     {
-        int reach = ProductionRules.For(BuildingType.Lumberjack).Radius;
-        var others = view.Own(BuildingType.Lumberjack).ToList();
-        return Best(view, BuildingType.Lumberjack, tile =>
+        int reach = ProductionRules.For(BuildingType.Woodcutter).Radius;
+        var others = view.Own(BuildingType.Woodcutter).ToList();
+        return Best(view, BuildingType.Woodcutter, tile =>
         {
             int trunks = 0;
             foreach (var t in Spots.Ring(tile, reach))
@@ -150,15 +158,15 @@ public sealed partial class AiPlayer : IBot
         var foresters = view.Own(BuildingType.Forester).ToList();
         // Lumberjacks with the fewest foresters nearby are served first. The forester must stand
         // at least 6 away.
-        foreach (var wood in view.Own(BuildingType.Lumberjack).OrderBy(w => foresters.Count(f => HexCoord.Distance(f, w) <= MinFreshMountain)))
+        foreach (var wood in view.Own(BuildingType.Woodcutter).OrderBy(w => foresters.Count(f => HexCoord.Distance(f, w) <= MinFreshMountain)))
             foreach (var tile in Spots.Ring(wood, MusterRadius))
                 if (HexCoord.Distance(tile, wood) >= 6 && Fits(view, BuildingType.Forester, tile)) return tile;
         return null;
     }
     private HexCoord? RockSpot(View view)
     {
-        int reach = ProductionRules.For(BuildingType.Quarry).Radius;
-        return Best(view, BuildingType.Quarry, tile =>
+        int reach = ProductionRules.For(BuildingType.Stonecutter).Radius;
+        return Best(view, BuildingType.Stonecutter, tile =>
         {
             int stone = 0;
             foreach (var t in Spots.Ring(tile, reach)) stone += view.World.Rocks.GetValueOrDefault(t).Stone;
@@ -172,16 +180,16 @@ public sealed partial class AiPlayer : IBot
         {
             int shore = 0;
             foreach (var t in Spots.Ring(tile, reach))
-                if (view.World.Map.Contains(t) && (view.World.Map[t] == Terrain.River || view.World.Map[t] == Terrain.Ocean)) shore++;
+                if (view.World.Map.Contains(t) && (view.World.Map[t] == Terrain.Shallows || view.World.Map[t] == Terrain.Water)) shore++;
             return shore <= 0 ? int.MinValue : shore * 4 - HexCoord.Distance(tile, view.Start);
         });
     }
     private HexCoord? FishSpot(View view)
     {
-        int reach = ProductionRules.For(BuildingType.Fisherman).Radius;
-        return Best(view, BuildingType.Fisherman, tile =>
+        int reach = ProductionRules.For(BuildingType.Fisher).Radius;
+        return Best(view, BuildingType.Fisher, tile =>
         {
-            int shore = WorkAreas.FishInReach(view.World.Map, tile, reach).FishTiles;
+            int shore = WorkAreas.FishInReach(view.World.Map, tile, reach).Fish;
             // Fewer than 8 fish tiles rules a site out; 10 tiles at distance 5 scores 15.
             return shore < 8 ? int.MinValue : shore * 2 - HexCoord.Distance(tile, view.Start);
         });
@@ -189,14 +197,14 @@ public sealed partial class AiPlayer : IBot
     private HexCoord? GameSpot(View view)
     {
         var world = view.World;
-        var hut = ProductionRules.For(BuildingType.HuntingHut);
+        var hut = ProductionRules.For(BuildingType.HunterHut);
         int reach = hut.Radius;
         var deer = world.Settlers.Values.Where(s => BeastRules.BeastOf(s.Kind) is Beast beast && beast == hut.Beast)
             .Select(s => s.TileAt(world.Map, world.Tick)).Where(world.IsSeen).ToList();
         // With fewer than four seen animals, no site could pass the scoring, so the search is
         // skipped.
         if (deer.Count < 4) return null;
-        return Best(view, BuildingType.HuntingHut, tile =>
+        return Best(view, BuildingType.HunterHut, tile =>
         {
             int near = deer.Count(d => HexCoord.Distance(d, tile) <= reach);
             return near < 4 ? int.MinValue : near * 3 - HexCoord.Distance(tile, view.Start);
@@ -206,7 +214,7 @@ public sealed partial class AiPlayer : IBot
     {
         var map = view.World.Map;
         foreach (var t in Spots.Ring(view.Start, 90))
-            if (map.Contains(t) && map[t] == Terrain.Ocean && map.Fish(t) >= 2)
+            if (map.Contains(t) && map[t] == Terrain.Water && map.Fish(t) >= 2)
             {
                 int owner = view.World.OwnerOf(t);
                 // A negative owner means the tile is unowned, so free water counts as well as our
@@ -218,8 +226,8 @@ public sealed partial class AiPlayer : IBot
 
     private HexCoord? MeadowSpot(View view)
     {
-        int reach = ProductionRules.For(BuildingType.BeeKeeper).Radius;
-        return Best(view, BuildingType.BeeKeeper, tile =>
+        int reach = ProductionRules.For(BuildingType.Beehive).Radius;
+        return Best(view, BuildingType.Beehive, tile =>
         {
             int meadow = Spots.Ring(tile, reach).Count(t => view.World.Map.Contains(t) && TerrainRules.Info(view.World.Map[t]).Bees);
             // Distance weighs twice here, so 40 meadow tiles at distance 4 scores 32.
@@ -228,8 +236,8 @@ public sealed partial class AiPlayer : IBot
     }
     private HexCoord? FarmSpot(View view)
     {
-        int reach = ProductionRules.For(BuildingType.Farmhouse).Radius;
-        return Best(view, BuildingType.Farmhouse, tile =>
+        int reach = ProductionRules.For(BuildingType.GrainFarm).Radius;
+        return Best(view, BuildingType.GrainFarm, tile =>
         {
             int soil = 0;
             foreach (var t in Spots.Ring(tile, reach))

@@ -15,14 +15,14 @@ public sealed partial class AiPlayer : IBot
     {
         var type = resource switch
         {
-            Resource.COAL => BuildingType.COAL_MINE,
-            Resource.IRON_ORE => BuildingType.IRON_MINE,
-            Resource.GOLD_ORE => BuildingType.GOLD_MINE,
-            _ => BuildingType.STONE_MINE
+            Resource.Coal => BuildingType.CoalMine,
+            Resource.Iron => BuildingType.IronMine,
+            Resource.Gold => BuildingType.GoldMine,
+            _ => BuildingType.StoneMine
         };
         var radius = ProductionRules.For(type).Radius;
         var deposits = view.World.Markers
-            .Where(m => m.Value.Resource == resource && !_spent.Contains(m.Key)).ToList();
+            .Where(m => m.Value.Deposit == resource && !_spent.Contains(m.Key)).ToList();
         if (deposits.Count == 0) return null;
         HexCoord? bestSpot = null;
         var best = (Count: 0, Amount: 0);
@@ -75,7 +75,7 @@ public sealed partial class AiPlayer : IBot
     /// </summary>
     private HexCoord? Deposit(View view, Resource resource) =>
         view.World.Markers
-            .Where(m => m.Value.Resource == resource && !_spent.Contains(m.Key)
+            .Where(m => m.Value.Deposit == resource && !_spent.Contains(m.Key)
                 && !_unreachedUntil.ContainsKey(m.Key))
             .OrderBy(m => HexCoord.Distance(m.Key, view.Start)).ThenBy(m => m.Key.Y).ThenBy(m => m.Key.X)
             .Select(m => (HexCoord?)m.Key).FirstOrDefault();
@@ -109,7 +109,7 @@ public sealed partial class AiPlayer : IBot
     private static HexCoord? NearestWater(View view)
     {
         var m = view.World.Map;
-        int radius = ProductionRules.For(BuildingType.PORT).Radius;
+        int radius = ProductionRules.For(BuildingType.Waterworks).Radius;
         foreach (var tile in Spots.Ring(view.Start, 90))
         {
             if (!m.Contains(tile) || m[tile] is not (Terrain.Water or Terrain.Shallows)) continue;
@@ -117,7 +117,7 @@ public sealed partial class AiPlayer : IBot
             // sits strictly inside the reach measured from the water.
             if (!Spots.Ring(tile, radius - 1).Any(t =>
             {
-                if (!m.Contains(t) || !BuildingRules.CanStandOn(BuildingType.PORT, m[t])) return false;
+                if (!m.Contains(t) || !BuildingRules.CanStandOn(BuildingType.Waterworks, m[t])) return false;
                 int owner = view.World.OwnerOf(t);
                 // A negative owner stands for an unowned tile.
                 return owner < 0 || owner == view.World.PlayerId;
@@ -131,7 +131,7 @@ public sealed partial class AiPlayer : IBot
     private static IEnumerable<int> Partners(ClientWorld world)
     {
         for (int p = 0; p < world.PlayerCount; p++)
-            if (p != world.PlayerId && !world.AtWar(world.PlayerId, p) && world.StatusOf(p) == PlayerStatus.ACTIVE)
+            if (p != world.PlayerId && !world.AtWar(world.PlayerId, p) && world.StatusOf(p) == PlayerStatus.Playing)
                 yield return p;
     }
 
@@ -152,7 +152,7 @@ public sealed partial class AiPlayer : IBot
 
         foreach (var offer in world.Proposals.Where(p => p.To == me).ToList())
         {
-            bool peace = offer.Relation == Relation.PEACE;
+            bool peace = offer.Relation == Relation.Peace;
             // A peace is weighed side against side, allies counted.
             int arrayed = peace ? AiDealings.SideStrength(world, me, b => Garrisoned(world, b)) : strength;
             int said = peace ? AiDealings.SideStrength(world, offer.From, b => Garrisoned(world, b))
@@ -164,7 +164,7 @@ public sealed partial class AiPlayer : IBot
 
         for (int other = 0; other < world.PlayerCount; other++)
         {
-            if (other == me || world.StatusOf(other) != PlayerStatus.ACTIVE) continue;
+            if (other == me || world.StatusOf(other) != PlayerStatus.Playing) continue;
             // An open proposal or notice between us waits for its answer.
             if (world.Proposals.Any(p => p.From == me && p.To == other)) continue;
             // Notices are keyed by the lower id in A and the higher in B, so the pair is
@@ -175,12 +175,12 @@ public sealed partial class AiPlayer : IBot
             bool theirsPresent = world.Buildings.Values.Any(b =>
                 b.Player == other && MilitaryRules.IsMilitary(b.Type) && !b.IsSite);
             var relation = world.RelationOf(me, other);
-            if (relation == Relation.NEUTRAL
+            if (relation == Relation.War
                 && world.Tick >= _proposeAgainAt.GetValueOrDefault(other)
                 && AiDealings.WantsPeace(strength, theirs, military.Count, _peakMilitary)
                 && !AiDealings.FightsOn(world, other))
             {
-                _client.ProposeDiplomacy(other, Relation.PEACE);
+                _client.ProposeDiplomacy(other, Relation.Peace);
                 // After offering peace, we wait 2520 ticks before offering it to the same player
                 // again. A player not yet in the map reads as tick zero, so they can be offered
                 // peace at once.
@@ -189,7 +189,7 @@ public sealed partial class AiPlayer : IBot
                 // A player we just offered peace is not also weighed for war in the same pass.
                 continue;
             }
-            if (relation == Relation.PEACE && world.Tick >= _profile.FirstAttackTicks
+            if (relation == Relation.Peace && world.Tick >= _profile.FirstAttackTicks
                 && AiDealings.WantsWar(Level, AiDealings.SideStrength(world, me, b => Garrisoned(world, b)),
                     KnownSide(world, other), theirsPresent))
             {
@@ -206,7 +206,7 @@ public sealed partial class AiPlayer : IBot
     private void Trade(View view)
     {
         var world = view.World;
-        var agency = view.OwnBuildings(BuildingType.TRADE_AGENCY).FirstOrDefault(b => !b.IsSite);
+        var agency = view.OwnBuildings(BuildingType.TradePost).FirstOrDefault(b => !b.IsSite);
         if (agency is null) return;
         // The stock array is indexed by the good's numeric value, so every Good must be below 36.
         var stock = new int[36];
@@ -225,8 +225,8 @@ public sealed partial class AiPlayer : IBot
             _client.PostOffer(ally, good, 8, 0, 20, 120);
 
         int guarding = Enumerable.Range(0, world.PlayerCount).Any(p => p != world.PlayerId
-                && world.AtWar(world.PlayerId, p) && world.StatusOf(p) == PlayerStatus.ACTIVE) &&
-            view.Stock(Good.PLANK) + view.Stock(Good.STONE) + agency.GuardsWanted >= 2
+                && world.AtWar(world.PlayerId, p) && world.StatusOf(p) == PlayerStatus.Playing) &&
+            view.Stock(Good.Plank) + view.Stock(Good.Stone) + agency.GuardsWanted >= 2
                 ? (Level == AiLevel.Hard ? 2 : 1) : 0;
         if (Level == AiLevel.Easy) guarding = 0;
         // A change is sent only when it differs from both the agency's current request and the
@@ -241,12 +241,12 @@ public sealed partial class AiPlayer : IBot
     private void OnResolved(CommandMessage command, CommandOutcome outcome)
     {
         // An attack answered this way leaves its defender with nothing left to attack.
-        if (_attacks.Remove(command.Sequence, out int defender) && outcome == CommandOutcome.Resolved)
+        if (_attacks.Remove(command.Sequence, out int defender) && outcome == CommandOutcome.NoBuilding)
             _gone.Add(defender);
         // Only placements are tracked in _pending. Other commands end here once any attack
         // bookkeeping is done.
         if (!_pending.Remove(command.Sequence, out var placed)) return;
-        if (outcome == CommandOutcome.Ok) { Placed++; return; }
+        if (outcome == CommandOutcome.Accepted) { Placed++; return; }
         // A refused placement is not tried on that tile again for a while.
         var world = _client.World;
         // The refused tile is held back for 840 ticks from the current tick. With no world yet
@@ -274,7 +274,7 @@ public sealed partial class AiPlayer : IBot
         // body of water, which keeps out berths on inland lakes.
         int sea = land.WaterOf(new HexCoord(0, 0));
         foreach (var tile in view.OwnTiles)
-            if (Fits(view, BuildingType.DOCK, tile)
+            if (Fits(view, BuildingType.Dock, tile)
                 && DockRules.Berth(view.World.Map, tile, view.World.Faction, 0) is { } berth
                 && land.WaterOf(berth) == sea) return tile;
         return null;

@@ -2,7 +2,7 @@ using System.Numerics;
 using Settlings.Client.Core;
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
-using Settlings.Shared.Protocol;
+using Settlings.Protocol;
 
 namespace Settlings.Client.Core.Bots;
 
@@ -28,21 +28,21 @@ public sealed partial class AiPlayer : IBot
         {
             return;
         }
-        // A carrier counts as ashore unless it is embarked on a boat or warship of this player;
-        // one carried by a foreign vessel or a ferry is still counted as at hand.
+        // A boat counts as at hand unless it is aboard a boat or warship of this player; one
+        // carried by a foreign vessel or a ferry is still counted as at hand.
         var ashore = world.Settlers.Values
-            .Where(s => s.Player == world.PlayerId && s.IsCarrier
-                        && (s.StateAt(world.Tick) != SettlerState.Embarked
-                            || s.CarriedAt(world.Tick) < 0
-                            || world.Settlers[s.CarriedAt(world.Tick)].Kind is not (SettlerKind.Boat or SettlerKind.Warship)
-                            || world.Settlers[s.CarriedAt(world.Tick)].Player != world.PlayerId))
+            .Where(s => s.Player == world.PlayerId && Boats.IsBoat(s.Kind)
+                        && (s.TaskAt(world.Tick) != SettlerTask.Aboard
+                            || s.Home < 0
+                            || world.Settlers[s.Home].Kind is not (SettlerKind.CargoBoat or SettlerKind.Warship)
+                            || world.Settlers[s.Home].Player != world.PlayerId))
             .Select(s => s.Kind).ToList();
         // Completed docks are preferred, and ties go to the lowest id, so the same dock is picked
         // each time while nothing changes.
-        var dock = docks.OrderBy(d => d.Completed ? 0 : 1).ThenBy(d => d.Id).First();
+        var dock = docks.OrderBy(d => !d.IsSite ? 0 : 1).ThenBy(d => d.Id).First();
 
         // One boat of each kind is kept at hand, ordered when none is ashore or on order.
-        foreach (var want in new[] { SettlerKind.Boat, SettlerKind.Ferry })
+        foreach (var want in new[] { SettlerKind.CargoBoat, SettlerKind.Ferry })
         {
             // Each call orders at most one boat and returns, so the port and city work below waits
             // until every wanted boat is ashore or on order. No order is placed once the dock's
@@ -61,11 +61,11 @@ public sealed partial class AiPlayer : IBot
             // Pending placements count as well, so that a dock or city already sent off is not
             // ordered a second time before it appears.
             bool hasPort = view.OwnBuildings(BuildingType.Dock).Any(b => land.IslandOf(b.Tile) == island)
-                           || _pending.Values.Any(p => p.type == BuildingType.Dock && land.IslandOf(p.tile) == island);
-            bool hasCity = view.OwnBuildingsAnyState().Any(b => b.Type == BuildingType.City && land.IslandOf(b.Tile) == island)
-                           || _pending.Values.Any(p => p.type == BuildingType.City && land.IslandOf(p.tile) == island);
+                           || _pending.Values.Any(p => p.Type == BuildingType.Dock && land.IslandOf(p.Tile) == island);
+            bool hasCity = view.OwnBuildingsAnyState().Any(b => b.Type == BuildingType.Storage && land.IslandOf(b.Tile) == island)
+                           || _pending.Values.Any(p => p.Type == BuildingType.Storage && land.IslandOf(p.Tile) == island);
             BuildingType? wanted = !hasPort ? BuildingType.Dock
-                                 : !hasCity ? BuildingType.City : null;
+                                 : !hasCity ? BuildingType.Storage : null;
             // When an island has no suitable spot the loop goes on to the next island rather than
             // returning.
             if (wanted is { } type && IslandSpot(view, land, island, type) is { } spot)
@@ -84,8 +84,8 @@ public sealed partial class AiPlayer : IBot
         // An expedition needs a boat ashore and none on order, because the boat that would carry
         // it must not be one still being built; at most three are ever launched, spaced by
         // ExpeditionEveryTicks.
-        if (world.Tick < _nextExpedition || _expeditions >= 3 || !ashore.Contains(SettlerKind.Boat)
-            || docks.SelectMany(d => d.BoatOrders).Any(o => o == SettlerKind.Boat))
+        if (world.Tick < _nextExpedition || _expeditions >= 3 || !ashore.Contains(SettlerKind.CargoBoat)
+            || docks.SelectMany(d => d.BoatOrders).Any(o => o == SettlerKind.CargoBoat))
         {
             return;
         }
@@ -156,11 +156,11 @@ public sealed partial class AiPlayer : IBot
         foreach (var centre in Spots.Ring(shore, 4)) // enough to settle a city
         {
             var works = true;
-            foreach (var h in BuildingRules.Footprint(BuildingType.City, world.Faction, centre))
+            foreach (var h in BuildingRules.Footprint(BuildingType.Storage, world.Faction, centre))
             {
                 if (!world.Map.Contains(h) || HexCoord.Distance(shore, h) > 5
                     || world.OwnerOf(h) >= 0 || world.Map[h] == Terrain.Mountain
-                    || !BuildingRules.CanStandOn(BuildingType.City, world.Map[h])
+                    || !BuildingRules.CanStandOn(BuildingType.Storage, world.Map[h])
                     || world.Trees.ContainsKey(h) || world.IsRockGround(h))
                 {
                     works = false;
@@ -180,7 +180,7 @@ public sealed partial class AiPlayer : IBot
     private int WarshipsWanted =>
         Level switch
         {
-            AiLevel.Advanced => 2,
+            AiLevel.Hard => 2,
             _ => 1,
         };
 
@@ -203,13 +203,13 @@ public sealed partial class AiPlayer : IBot
         _onPatrol.RemoveWhere(id => !world.Settlers.ContainsKey(id));
 
         // Build another while a foe is near, the boats are at hand, and there is the wood for it.
-        if (view.Enemies.Count > 0 && boats.Contains(SettlerKind.Boat) && boats.Contains(SettlerKind.Ferry))
+        if (view.Enemies.Count > 0 && boats.Contains(SettlerKind.CargoBoat) && boats.Contains(SettlerKind.Ferry))
         {
             // Warships on order count alongside those afloat, so the queue never pushes the armada
             // past WarshipsWanted.
             var idle = warships.Count + view.OwnBuildings(BuildingType.Dock)
                 .Sum(d => d.BoatOrders.Count(o => o == SettlerKind.Warship));
-            if (idle < WarshipsWanted && view.Stock(Good.Wood) >= 4 && dock.BoatOrders.Length < 4)
+            if (idle < WarshipsWanted && view.Stock(Good.Plank) >= 4 && dock.BoatOrders.Length < 4)
             {
                 _client.BuildBoat(dock.Tile, SettlerKind.Warship);
                 History.Add($"{world.Tick / 14 / 60}m warship ordered at {dock.Tile}");
@@ -222,7 +222,7 @@ public sealed partial class AiPlayer : IBot
         foreach (var ship in warships)
         {
             var at  = ship.TileAt(world.Map, world.Tick);
-            var idle = ship.StateAt(world.Tick) == SettlerState.Sleeping;
+            var idle = ship.StateAt(world.Tick) == SettlerState.Idle;
             // A ship on patrol that is found sleeping is marked on the first update; if it is
             // still sleeping at the next update, its patrol is dropped.
             if (!idle) { _lyingIdle.Remove(ship.Id); }
@@ -246,7 +246,7 @@ public sealed partial class AiPlayer : IBot
                 // order again.
                 if (HexCoord.Distance(at, berth) > 2 && (idle || _onPatrol.Contains(ship.Id)))
                 {
-                    _client.MoveSoldiers(new Selection<int>(ship.Id), berth);
+                    _client.MoveSoldiers([ship.Id], berth);
                 }
                 _onPatrol.Remove(ship.Id);
             }
@@ -267,7 +267,7 @@ public sealed partial class AiPlayer : IBot
                     }
                     // Ties in distance to the foe are broken by Y and then X, so the same point is
                     // chosen on every run.
-                    if (bestPatrol is { } b && (HexCoord.Distance(t, foe), t.Y, t.X) >= (HexCoord.Distance(b, foe), b.Y, b.X))
+                    if (bestPatrol is { } b && (HexCoord.Distance(t, foe), t.Y, t.X).CompareTo((HexCoord.Distance(b, foe), b.Y, b.X)) >= 0)
                     {
                         continue;
                     }
@@ -276,13 +276,25 @@ public sealed partial class AiPlayer : IBot
 
                 if (bestPatrol is { } patrol)
                 {
-                    _client.Patrol(new Selection<int>(ship.Id), patrol);
+                    _client.Patrol([ship.Id], patrol);
                     _onPatrol.Add(ship.Id);
                     History.Add($"{world.Tick / 14 / 60}m warship {ship.Id} patrols to {patrol}");
                 }
             }
         }
     }
+
+    /// <summary>Which islands get a port and a city of their own.</summary>
+    private static class SeaRegion
+    {
+        /// <summary>An island of ours other than the home one, large enough to be worth settling.</summary>
+        public static bool MayBuildCities(View view, LandMap land, int island) =>
+            island != land.IslandOf(view.Start) && land.IslandSize(island) >= IslandWorthSettling;
+    }
+
+    /// <summary>A dock that has a berth on the water to launch from.</summary>
+    private bool HasSpace(ClientBuilding dock) =>
+        DockRules.Berth(_client.World!.Map, dock.Tile, dock.Faction, dock.Turn) is not null;
 
     /// <summary>Every island the player owns, completed or still under construction —
     /// the ground is ours from the moment the claim is registered.</summary>
@@ -322,7 +334,7 @@ public sealed partial class AiPlayer : IBot
                 || _refusedUntil.ContainsKey(tile)
                 || !world.CanBuildAt(tile, type)
                 || !Levelling.IsEasy(world.Map, type, world.Faction, tile)
-                || _pending.Values.Any(p => BuildingRules.FootprintsOverlap(p.type, world.Faction, p.tile, type, world.Faction, tile)))
+                || _pending.Values.Any(p => BuildingRules.FootprintsOverlap(p.Type, world.Faction, p.Tile, type, world.Faction, tile)))
             {
                 continue;
             }
@@ -376,7 +388,7 @@ public sealed partial class AiPlayer : IBot
                     {
                         continue;
                     }
-                    if (best is { } k && (t.Y, t.X) >= (k.Y, k.X))
+                    if (best is { } k && (t.Y, t.X).CompareTo((k.Y, k.X)) >= 0)
                     {
                         continue;
                     }

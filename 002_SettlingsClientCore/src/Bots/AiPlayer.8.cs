@@ -1,6 +1,6 @@
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
-using Settlings.Shared.Protocol;
+using Settlings.Protocol;
 
 namespace Settlings.Client.Core.Bots;
 
@@ -15,8 +15,8 @@ public sealed partial class AiPlayer : IBot
         HexCoord Where(int id)
         {
             var s = world.Settlers[id];
-            // A settler inside a building counts as standing on that building's tile.
-            return world.BuildingById(s.BuildingId)?.Tile ?? s.Tile;
+            // A settler housed in a building counts as standing on that building's tile.
+            return world.Buildings.GetValueOrDefault(s.Home)?.Tile ?? s.TileAt(world.Map, world.Tick);
         }
         void Enter(NavalPhase phase)
         {
@@ -25,7 +25,7 @@ public sealed partial class AiPlayer : IBot
         }
         // The lowest id among own ferries, or -1 when there is none.
         int Ferry() => world.Settlers.Values
-            .Where(s => s.Owner == world.Self && s.IsFerry)
+            .Where(s => s.Player == world.PlayerId && s.Kind == SettlerKind.Ferry)
             .OrderBy(s => s.Id).Select(s => s.Id).DefaultIfEmpty(-1).First();
 
         // A run that stays in one phase (not None) for more than 5040 ticks is abandoned; Enter
@@ -51,12 +51,10 @@ public sealed partial class AiPlayer : IBot
             case NavalPhase.None:
             {
                 if (world.Tick < _nextNaval || world.Tick < _profile.FirstAttackTicks
-                    || view.Finished(BuildingType.Ferry) == 0) { return; }
-                // No new attack while any enemy building is damaged.
-                if (view.Enemies.Any(e => e.Hp < e.Definition.MaxHp)) { return; }
-                var strong = world.Settlers.Values.Count(s => s is { Owner: var o, IsSoldier: true }
-                    && World.Faction(o) == World.Faction(world.Self) && s.Tier >= SoldierTier.Master
-                    && land.IslandOf(world.BuildingById(s.BuildingId)?.Tile ?? s.Tile) == home);
+                    || view.Finished(BuildingType.Dock) == 0) { return; }
+                var strong = world.Settlers.Values.Count(s => s.Player == world.PlayerId && MilitaryRules.IsSoldier(s.Kind)
+                    && MilitaryRules.Level(s.Rank) >= SoldierTier.Master
+                    && land.IslandOf(Where(s.Id)) == home);
                 _navalFerry = Ferry();
                 if (_navalFerry < 0) { return; }
                 // With no enemy building known, the ferry scouts instead, once it is idle and at
@@ -177,8 +175,8 @@ public sealed partial class AiPlayer : IBot
                 // Master-tier knights within 16 tiles of the target go in ahead of the landing and
                 // are held from patrol for 3360 ticks.
                 var escort = world.Settlers.Values
-                    .Where(s => s is { Owner: var o, IsSoldier: true, Tier: >= SoldierTier.Master }
-                        && World.Faction(o) == World.Faction(world.Self) && IsKnight(s.Tier)
+                    .Where(s => s.Player == world.PlayerId && MilitaryRules.IsSoldier(s.Kind)
+                        && MilitaryRules.Level(s.Rank) >= SoldierTier.Master && IsKnight(s.Rank)
                         && HexCoord.Distance(Where(s.Id), target) < 16)
                     .Select(s => s.Id).OrderBy(id => id).ToList();
                 if (escort.Count > 0)
@@ -224,7 +222,16 @@ public sealed partial class AiPlayer : IBot
         }
     }
 
-    private static readonly BuildingType[] Houses = [BuildingType.House, BuildingType.BigHouse, BuildingType.Hall];
+    private enum NavalPhase { None, Mustering, Loaded, Sailing, Landed }
+
+    /// <summary>The soldier levels told apart: a master has the level barracks train once a weapon smith stands.</summary>
+    private static class SoldierTier
+    {
+        public const int Master = 2;
+    }
+
+    /// <summary>A knight is a soldier in armour.</summary>
+    private static bool IsKnight(int rank) => MilitaryRules.Armoured(rank);
 
     private sealed record Want(
         BuildingType Type, int Count,

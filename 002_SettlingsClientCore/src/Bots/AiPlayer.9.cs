@@ -18,6 +18,8 @@ public sealed partial class AiPlayer : IBot
         public List<int> FreeSoldierIds { get; } = new();
         public List<int> FreeGuardIds { get; } = new();
         public List<HexCoord> EnemySoldiers { get; } = new();
+        /// <summary>Our soldiers, by id.</summary>
+        public Dictionary<int, ClientSettler> Soldiers { get; } = new();
 
         public View(ClientWorld world, IEnumerable<(BuildingType Type, HexCoord Tile)> pending, IReadOnlySet<int> gone)
         {
@@ -27,7 +29,7 @@ public sealed partial class AiPlayer : IBot
                 if (b.Player==world.PlayerId && !b.Demolishing)
                 {
                     _own.Add(b);
-                    if (b.Type is BuildingType.Warehouse or BuildingType.Construction)
+                    if (b.Type is BuildingType.Storage or BuildingType.Pile)
                     {
                         // Warehouses and construction stores hold their goods in Inputs; every
                         // slot is summed, so Inputs must be at least as long as the 36-slot stock
@@ -41,7 +43,7 @@ public sealed partial class AiPlayer : IBot
                     }
                     // Construction stores add to stock but are left out of building counts, so
                     // Total and Sites describe only real buildings.
-                    if (b.Type != BuildingType.Construction)
+                    if (b.Type != BuildingType.Pile)
                     {
                         // Every non-construction building also counts here when it is still a
                         // site, which is why Finished subtracts SitesOf.
@@ -52,27 +54,27 @@ public sealed partial class AiPlayer : IBot
                 }
             // Everything laid out that has not been placed yet counts as a site.
             foreach (var (type, _) in pending) { _counts[type] = _counts.GetValueOrDefault(type)+1; _siteCounts[type] = _siteCounts.GetValueOrDefault(type)+1; }
-            Military = _own.Where(b => b.Type.IsMilitary()).Select(b => b.Tile).Concat(pending.Where(p => p.Type.IsMilitary()).Select(p => p.Tile)).ToList();
-            var manned = world.Settlers.Values.Where(s => s.Player==world.PlayerId && s.Kind.IsSoldier() && s.Home >= 0 && s.TaskAt(world.Tick)==SettlerTask.Garrisoned).Select(s => s.Home).ToHashSet();
+            Military = _own.Where(b => MilitaryRules.IsMilitary(b.Type)).Select(b => b.Tile).Concat(pending.Where(p => MilitaryRules.IsMilitary(p.Type)).Select(p => p.Tile)).ToList();
+            var manned = world.Settlers.Values.Where(s => s.Player==world.PlayerId && MilitaryRules.IsSoldier(s.Kind) && s.Home >= 0 && s.TaskAt(world.Tick)==SettlerTask.Garrisoned).Select(s => s.Home).ToHashSet();
             // Reachability for unmanned towers is measured from the start tile, while OwnTiles
             // below uses the hub; the two sets differ once the start tile is lost.
             var walkable = ReachableLand(world, Start).ToHashSet();
             // Pending military sites always count as unmanned when reachable, since nothing can be
             // garrisoned there yet.
-            UnmannedTowers = _own.Count(b => b.Type.IsMilitary() && !manned.Contains(b.Id) && walkable.Contains(b.Tile)) + pending.Count(p => p.Type.IsMilitary() && walkable.Contains(p.Tile));
+            UnmannedTowers = _own.Count(b => MilitaryRules.IsMilitary(b.Type) && !manned.Contains(b.Id) && walkable.Contains(b.Tile)) + pending.Count(p => MilitaryRules.IsMilitary(p.Type) && walkable.Contains(p.Tile));
             // The count subtracts one, so a town whose only military building is its starting one
             // reports zero towers; this assumes at least one owned military building exists.
-            Towers = _own.Count(b => b.Type.IsMilitary()) - 1 + pending.Count(p => p.Type.IsMilitary());
+            Towers = _own.Count(b => MilitaryRules.IsMilitary(b.Type)) - 1 + pending.Count(p => MilitaryRules.IsMilitary(p.Type));
             // Spares: every garrisoned soldier beyond the first one in each building.
             Spares = world.Settlers.Values
-                .Where(s => s.Player==world.PlayerId && s.Kind.IsSoldier() && s.Home >= 0 && s.TaskAt(world.Tick)==SettlerTask.Garrisoned && world.Buildings.ContainsKey(s.Home))
+                .Where(s => s.Player==world.PlayerId && MilitaryRules.IsSoldier(s.Kind) && s.Home >= 0 && s.TaskAt(world.Tick)==SettlerTask.Garrisoned && world.Buildings.ContainsKey(s.Home))
                 .GroupBy(s => s.Home)
                 .OrderBy(g => g.Key)
                 .SelectMany(g => g.OrderBy(s => s.Id).Skip(1).Select(s => (s.Id, world.Buildings[g.Key].Tile)))
                 .ToList();
             // Buildings in gone are skipped so targets already dealt with this cycle are not
             // chosen again; only finished military buildings of normal players at war count.
-            Enemies = world.Buildings.Values.Where(b => b.Player!=world.PlayerId && !b.IsSite && b.Type.IsMilitary() && !gone.Contains(b.Id) && world.StatusOf(b.Player)==PlayerStatus.Normal && world.AtWar(world.PlayerId, b.Player)).ToList();
+            Enemies = world.Buildings.Values.Where(b => b.Player!=world.PlayerId && !b.IsSite && MilitaryRules.IsMilitary(b.Type) && !gone.Contains(b.Id) && world.StatusOf(b.Player)==PlayerStatus.Playing && world.AtWar(world.PlayerId, b.Player)).ToList();
             foreach (var s in world.Settlers.Values)
                 if (s.Player!=world.PlayerId)
                 {
@@ -85,15 +87,16 @@ public sealed partial class AiPlayer : IBot
                     // A settler is idle only when both its state and task say so; one walking with
                     // no task is not counted.
                     bool idle = s.StateAt(world.Tick)==SettlerState.Idle && s.TaskAt(world.Tick)==SettlerTask.None;
+                    if (MilitaryRules.IsSoldier(s.Kind)) Soldiers[s.Id] = s;
                     if (s.Kind==SettlerKind.Carrier && idle) IdleCarriers++;
                     else if (s.Kind==SettlerKind.Geologist && idle) IdleGeologists++;
-                    else if (s.Kind.IsSoldier() && s.Home < 0)
+                    else if (MilitaryRules.IsSoldier(s.Kind) && s.Home < 0)
                     {
                         // Ungarrisoned soldiers stand where they were left.
                         FreeSoldiers++; FreeSoldierIds.Add(s.Id);
                         // Special soldiers stay in FreeSoldierIds but are kept out of
                         // FreeGuardIds.
-                        if (!s.Kind.IsSpecial()) FreeGuardIds.Add(s.Id);
+                        if (!MilitaryRules.IsSpecial(s.Kind)) FreeGuardIds.Add(s.Id);
                     }
                 }
             // Hub falls back to the owned military building nearest the start when the start tile
@@ -101,18 +104,18 @@ public sealed partial class AiPlayer : IBot
             // has a seed.
             var hub = world.OwnerOf(Start)==world.PlayerId
                 ? Start
-                : _own.Where(b => b.Type.IsMilitary() && !b.IsSite && world.OwnerOf(b.Tile)==world.PlayerId)
+                : _own.Where(b => MilitaryRules.IsMilitary(b.Type) && !b.IsSite && world.OwnerOf(b.Tile)==world.PlayerId)
                     .OrderBy(b => HexCoord.Distance(b.Tile, Start)).ThenBy(b => b.Id)
                     .Select(b => b.Tile).DefaultIfEmpty(Start).First();
             OwnTiles = ReachableLand(world, hub);
             _reachable = OwnTiles.ToHashSet();
-            Stores = _own.Where(b => b.Type is BuildingType.Warehouse or BuildingType.Construction).Select(b => b.Tile).ToList();
+            Stores = _own.Where(b => b.Type is BuildingType.Storage or BuildingType.Pile).Select(b => b.Tile).ToList();
             // With no store at all the start tile stands in, so FarFromStores is still measured
             // against something.
             if (Stores.Count == 0) Stores = [Start];
             // Only the single nearest-to-start building outside every store's reach is reported;
             // null means all are covered.
-            FarFromStores = _own.Where(b => b.Type is not (BuildingType.Warehouse or BuildingType.Construction)).Select(b => b.Tile)
+            FarFromStores = _own.Where(b => b.Type is not (BuildingType.Storage or BuildingType.Pile)).Select(b => b.Tile)
                 .Concat(pending.Select(p => p.Tile))
                 .Where(t => Stores.All(s => HexCoord.Distance(s, t) > StoreReach))
                 .OrderBy(t => HexCoord.Distance(Start, t))
@@ -163,7 +166,7 @@ public sealed partial class AiPlayer : IBot
         public IReadOnlyList<(int Id, HexCoord Tile)> Spares { get; }
         public IReadOnlyList<ClientBuilding> Enemies { get; }
         public int Stock(Good good) => _stock[(int)good];
-        public bool CanAfford(BuildingType type) => Stock(Good.Planks)>=World.CostOf(type).Planks && Stock(Good.Stone)>=World.CostOf(type).Stone && Stock(Good.Hides)>=World.CostOf(type).Hides;
+        public bool CanAfford(BuildingType type) => Stock(Good.Plank)>=World.CostOf(type).Planks && Stock(Good.Stone)>=World.CostOf(type).Stone && Stock(Good.Hide)>=World.CostOf(type).Hides;
         /// <summary>Finished buildings with no site of the same kind still waiting on it.</summary>
         public int Finished(BuildingType type) => Count(type) - SitesOf(type);
         public int SitesOf(BuildingType type) => _siteCounts.GetValueOrDefault(type);

@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using Settlings.Client.Core.Assets;
-using Settlings.Client.Core.Events;
 using Settlings.Protocol;
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
@@ -12,27 +10,29 @@ namespace Settlings.Client.Core.Bots;
 /// </summary>
 public sealed partial class AiPlayer : IBot
 {
+    /// <summary>World ticks a second, the Sim's tick rate.</summary>
+    private const int TicksPerSecond = 14;
     private const int SearchRadius = 60;
     private const int LandRadius = 140;
-    private const int RefusalTicks = 60 * GameWorld.Hz;
+    private const int RefusalTicks = 60 * TicksPerSecond;
     private const int SeamRadius = 16;
-    private const int UnreachedTicks = 300 * GameWorld.Hz;
-    private const int SurveyEveryTicks = 20 * GameWorld.Hz;
+    private const int UnreachedTicks = 300 * TicksPerSecond;
+    private const int SurveyEveryTicks = 20 * TicksPerSecond;
     private const int MinFreshLand = 40;
     private const int MinFreshMountain = 12;
     private const int KeepClearRadius = 18;
     private const int TakesInBonus = 1000000;
     private const int RecruitWhileIdleCarriers = 6;
     private const int DefendRadius = 20;
-    private const int DefendEveryTicks = 10 * GameWorld.Hz;
+    private const int DefendEveryTicks = 10 * TicksPerSecond;
     private const int BorderDistance = 48;
     private const int GuardRadius = 16;
-    private const int DefensiveTicks = 240 * GameWorld.Hz;
+    private const int DefensiveTicks = 240 * TicksPerSecond;
     private const int MusterRadius = 10;
-    private const int MusterEveryTicks = 20 * GameWorld.Hz;
-    private const int GarrisonEveryTicks = 10 * GameWorld.Hz;
+    private const int MusterEveryTicks = 20 * TicksPerSecond;
+    private const int GarrisonEveryTicks = 10 * TicksPerSecond;
     private const int StoreReach = 68;
-    private const int AttackEveryTicks = 30 * GameWorld.Hz;
+    private const int AttackEveryTicks = 30 * TicksPerSecond;
     private const int MinIdleCarriers = 5;
     private const int SurveyRadius = 4;
     private readonly GameClient _client;
@@ -57,29 +57,29 @@ public sealed partial class AiPlayer : IBot
     private const int Unwalked = 10000;
     private const int LargeTowerReserve = 6;
     private HexCoord? _lastAttackTarget;
-    private const int ArmyMemoryTicks = 600 * GameWorld.Hz;
+    private const int ArmyMemoryTicks = 600 * TicksPerSecond;
     private HexCoord? _keepClear;
     private int _nextCast;
-    private const int CastEveryTicks = 30 * GameWorld.Hz;
+    private const int CastEveryTicks = 30 * TicksPerSecond;
     private const int PioneerRange = 5;
     private const int PioneersSent = 2;
-    private const int PioneerTicks = 360 * GameWorld.Hz;
+    private const int PioneerTicks = 360 * TicksPerSecond;
     private HexCoord? _pioneerTarget;
     private int _pioneersUntil;
     private const int RoomReach = 6;
     private const int RecallDistance = 16;
-    private const int RecallEveryTicks = 120 * GameWorld.Hz;
+    private const int RecallEveryTicks = 120 * TicksPerSecond;
     private int _nextRecall;
-    private const int SeamAimTicks = 180 * GameWorld.Hz;
+    private const int SeamAimTicks = 180 * TicksPerSecond;
     private const int SurveyBeyond = 6;
-    private const int FirstScoutTicks = 300 * GameWorld.Hz;
+    private const int FirstScoutTicks = 300 * TicksPerSecond;
     private const int FishWorthFishing = 8;
     private const int GameWorthHunting = 4;
     private const int HidesWanted = 20;
     private const int MineTiles = 20;
-    private const int DealingsEveryTicks = 10 * GameWorld.Hz;
-    private const int ProposeEveryTicks = 180 * GameWorld.Hz;
-    private const int ExpeditionEveryTicks = 480 * GameWorld.Hz;
+    private const int DealingsEveryTicks = 10 * TicksPerSecond;
+    private const int ProposeEveryTicks = 180 * TicksPerSecond;
+    private const int ExpeditionEveryTicks = 480 * TicksPerSecond;
     private const int MaxExpeditions = 3;
     private const int IslandWorthSettling = 200;
     private LandMap? _landMap;
@@ -87,9 +87,9 @@ public sealed partial class AiPlayer : IBot
     private int _expeditions;
     private const int IronForWarship = 4;
     private const int ShotsToSail = 8;
-    private const int WarshipEveryTicks = 20 * GameWorld.Hz;
+    private const int WarshipEveryTicks = 20 * TicksPerSecond;
     private const int PatrolLength = 30;
-    private const int BombardTicks = 240 * GameWorld.Hz;
+    private const int BombardTicks = 240 * TicksPerSecond;
     private int _nextWarships;
     private NavalPhase _naval;
     private int _navalSince;
@@ -97,20 +97,19 @@ public sealed partial class AiPlayer : IBot
     private HexCoord _navalTarget;
     private HexCoord _navalMuster;
     private int _nextStragglers;
-    private const int StragglerTicks = 60 * GameWorld.Hz;
-    private const int NavalStepTicks = 360 * GameWorld.Hz;
-    private const int LookEveryTicks = 180 * GameWorld.Hz;
+    private const int StragglerTicks = 60 * TicksPerSecond;
+    private const int NavalStepTicks = 360 * TicksPerSecond;
+    private const int LookEveryTicks = 180 * TicksPerSecond;
     private int _nextLook;
     private int _looks;
-    private const int NavalEveryTicks = 120 * GameWorld.Hz;
+    private const int NavalEveryTicks = 120 * TicksPerSecond;
 
     /// <summary>The house types, in the order they are tried.</summary>
     private static readonly BuildingType[] Houses =
     [
-        BuildingType.Hut, BuildingType.Workers, BuildingType.Hall, BuildingType.Farmers,
-        BuildingType.Brother, BuildingType.Weavers, BuildingType.Merchant,
+        BuildingType.ResidenceSmall, BuildingType.ResidenceMedium, BuildingType.ResidenceLarge,
     ];
-    private readonly Dictionary<uint, (BuildingType Type, HexCoord At)> _pending = new();
+    private readonly Dictionary<uint, (BuildingType Type, HexCoord Tile)> _pending = new();
     private readonly Dictionary<uint, int> _pendingTurn = new();
     private readonly Dictionary<HexCoord, int> _refusedUntil = new();
     private readonly Dictionary<HexCoord, int> _unreachedUntil = new();
@@ -131,7 +130,7 @@ public sealed partial class AiPlayer : IBot
     public List<string> History { get; } = new();
     public string LastDecision { get; private set; } = "";
     private readonly HashSet<HexCoord> _bloomed = new();
-    private readonly Dictionary<int, (int Garrison, int Defenders)> _rivalArmy = new();
+    private readonly Dictionary<int, (int Count, int Since)> _rivalArmy = new();
     private string _towerWhy = "";
     private readonly Dictionary<int, int> _seenGarrisons = new();
     private readonly Dictionary<int, int> _seenDefenders = new();
@@ -180,7 +179,7 @@ public sealed partial class AiPlayer : IBot
         if (!_modesSet)
         {
             // Set once per player, on the first think.
-            _client.SetOrderMode(BuildingType.PlankStore, true);
+            _client.SetOrderMode(BuildingType.Weaponsmith, true);
             _modesSet = true;
         }
 
@@ -189,14 +188,14 @@ public sealed partial class AiPlayer : IBot
         // Send the mode change only when castability flips, not on every think.
         if (castable != _toolsAuto)
         {
-            _client.SetOrderMode(BuildingType.HutTool, castable);
+            _client.SetOrderMode(BuildingType.Toolsmith, castable);
             _toolsAuto = castable;
         }
 
         // Iterate a copy so entries can be removed mid-loop. A pending order is dropped once any
         // building stands at its spot; until then it counts against MaxSites.
         foreach (var (sequence, target) in _pending.ToList())
-            if (world.BuildingAt(target.At) is not null) _pending.Remove(sequence);
+            if (world.BuildingAt(target.Tile) is not null) _pending.Remove(sequence);
 
         foreach (var (spot, until) in _refusedUntil.Where(p => p.Value <= world.Tick).ToList())
             if (until <= world.Tick) _refusedUntil.Remove(spot);
@@ -212,7 +211,7 @@ public sealed partial class AiPlayer : IBot
             _armyNoted = true;
             // Ticks divided by Hz give seconds, then divided by 60 give whole minutes; 90 seconds
             // of play shows as 1m.
-            History.Add($"{world.Tick / GameWorld.Hz / 60}m starting army of {held.Count} at tick {world.Tick}");
+            History.Add($"{world.Tick / TicksPerSecond / 60}m starting army of {held.Count} at tick {world.Tick}");
         }
 
         Think(new View(world, _pending.Values, _gone));
@@ -220,15 +219,15 @@ public sealed partial class AiPlayer : IBot
 
     private void Think(View view)
     {
-        // Keep land clear for the next mining step: coal and iron until a mine exists, then steel
-        // until a steel smelter exists, then nothing. Without a prospect, the nearest unsurveyed
+        // Keep land clear for the next mining step: iron until an iron mine exists, then coal
+        // until an iron smelter exists, then nothing. Without a prospect, the nearest unsurveyed
         // ground is kept clear instead.
         if (_profile.Mining)
-            _keepClear = view.Count(BuildingType.Mine) != 0
-                ? view.Count(BuildingType.SteelSmelter) != 0
+            _keepClear = view.Count(BuildingType.IronMine) != 0
+                ? view.Count(BuildingType.IronSmelter) != 0
                     ? null
-                    : Prospect(view, Resource.Steel) ?? Unsurveyed(view)
-                : Prospect(view, Resource.CoalAndIron) ?? Unsurveyed(view);
+                    : Prospect(view, Resource.Coal) ?? Unsurveyed(view)
+                : Prospect(view, Resource.Iron) ?? Unsurveyed(view);
         else
             _keepClear = null;
 
@@ -257,8 +256,8 @@ public sealed partial class AiPlayer : IBot
         // Short of carriers with no house under way: houses come first.
         if (view.IdleCarriers < MinIdleCarriers && Houses.All(house => view.SitesOf(house) == 0))
         {
-            // Affordability is judged by the Hall's cost whichever house is then placed.
-            if (!view.CanAfford(BuildingType.Hall))
+            // Affordability is judged by the small residence's cost whichever house is then placed.
+            if (!view.CanAfford(BuildingType.ResidenceSmall))
             {
                 LastDecision = "short of carriers: saving up for a house";
                 return;
@@ -266,8 +265,8 @@ public sealed partial class AiPlayer : IBot
 
             foreach (var house in Houses)
             {
-                // The Hall is always tried; the other houses only when Plenty allows them.
-                if (house != BuildingType.Hall && !Plenty(view, house)) continue;
+                // The small residence is always tried; the other houses only when Plenty allows them.
+                if (house != BuildingType.ResidenceSmall && !Plenty(view, house)) continue;
 
                 var spot = Near(view, house, view.Start);
                 if (spot is { } planned) { Place(house, planned); return; }
@@ -316,7 +315,7 @@ public sealed partial class AiPlayer : IBot
 
             // Nowhere free to build it: try to claim land towards where it is wanted.
             if (!KeepsSoldier(view)
-                || want.Type is BuildingType.SteelSmelter or BuildingType.Mine or BuildingType.Tower)
+                || want.Type is BuildingType.IronSmelter or BuildingType.IronMine or BuildingType.SmallTower)
             {
                 var toward = want.Toward?.Invoke(view);
                 if (toward is { } target)
@@ -352,12 +351,12 @@ public sealed partial class AiPlayer : IBot
         HexCoord? border = view.Enemies.Count == 0 ? map.At(map.Width - 1 - map.ColumnOf(view.Start), map.Height - 1 - view.Start.Y) : null;
         // Only look further when a tower already stands and at least one man is spare after every
         // unmanned tower is served.
-        bool moreSightings = border is { } && view.Count(BuildingType.Tower) > 0 && ToMan(view, false) - view.UnmannedTowers >= 1;
+        bool moreSightings = border is { } && view.Count(BuildingType.SmallTower) > 0 && ToMan(view, false) - view.UnmannedTowers >= 1;
         (HexCoord Spot, BuildingType Type)? tower =
-            (needsLand || moreSightings) && view.Total < _profile.MaxBuildings && (noSoldierKept || took.Contains(BuildingType.Tower))
+            (needsLand || moreSightings) && view.Total < _profile.MaxBuildings && (noSoldierKept || took.Contains(BuildingType.SmallTower))
                 ? !needsLand
                     ? TowerSpot(view, border, true, false)
-                    : TowerSpot(view, null, false, view.Count(BuildingType.Tower) == 0)
+                    : TowerSpot(view, null, false, view.Count(BuildingType.SmallTower) == 0)
                 : null;
         RestForesters(view, needsLand && tower is null && _towerWhy == NoTowerSpot);
         if (needsLand && tower is null)
@@ -384,4 +383,12 @@ public sealed partial class AiPlayer : IBot
             LastDecision = why;
         }
     }
+
+    /// <summary>Whether a building is one of ours that can make tools: a finished toolsmith.</summary>
+    private bool TryTool(ClientBuilding building) =>
+        building.Player == _client.World!.PlayerId && building.Type == BuildingType.Toolsmith && !building.IsSite;
+
+    /// <summary>Whether a settler is one of our soldiers.</summary>
+    private bool IsOurBrave(ClientSettler settler) =>
+        settler.Player == _client.World!.PlayerId && MilitaryRules.IsSoldier(settler.Kind);
 }

@@ -16,7 +16,7 @@ public sealed class ArtEditor
 	/// <summary>
 	/// The kinds a post cycles through, starting with none.
 	/// </summary>
-	public static readonly SettlerKind?[] PostKinds = [null, SettlerKind.Artisan, SettlerKind.Loader];
+	public static readonly SettlerKind?[] PostKinds = [null, SettlerKind.Carrier];
 
 	private readonly Dictionary<string, string> _stages = [];
 	private readonly List<ArtPost> _posts = [];

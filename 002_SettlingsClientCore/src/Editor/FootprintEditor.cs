@@ -34,7 +34,7 @@ public sealed partial class FootprintEditor
 		Faction = faction;
 
 		// (0, 0) is the anchor: the base shape is anchor-relative already.
-		foreach (var tile in BuildingRules.Footprint(type, faction))
+		foreach (var tile in BuildingRules.Footprint(type, faction, new HexCoord(0, 0)))
 		{
 			// The set drops any duplicate tile the base footprint may list.
 			_tiles.Add(tile);

@@ -41,7 +41,7 @@ public sealed class WorkPointEditor
 	/// False for a building without a production recipe of this work style: only
 	/// those have a settler working on the spot.
 	/// </remarks>
-	public bool Applies => ProductionRules.For(Type) is { Style: WorkStyle.Boost };
+	public bool Applies => ProductionRules.For(Type) is { Style: WorkStyle.Workshop };
 
 	/// <remarks>Null = no work point yet.</remarks>
 	public HexCoord? At { get; private set; }

@@ -79,6 +79,41 @@ public sealed partial class LandRegions : IRegionMap
     // Whether a tile is ground a region can hold: passable terrain that no structure blocks.
     private bool Open(int index) => TerrainRules.IsPassable(_map.TerrainAt(index)) && !(_obstacles?.IsBlocked(index) ?? false);
 
+    // Floods every owned, open tile afresh when the labels are stale or the map or territory changed; a region
+    // never crosses from one owner's ground into another's.
+    private void EnsureBuilt()
+    {
+        if (!_stale && _builtFor == (_map.Version, _territory.Version)) return;
+
+        Array.Clear(_region);
+        _lastLabel = 0;
+        for (int start = 0; start < _map.TileCount; start++)
+        {
+            if (_region[start] != 0 || _territory.OwnerAt(start) < 0 || !Open(start)) continue;
+
+            _region[start] = ++_lastLabel;
+            int head = 0, tail = 0;
+            _queue[tail++] = start;
+            while (head < tail)
+            {
+                int index = _queue[head++];
+                HexCoord at = _map.CoordOf(index);
+                foreach (HexDirection direction in HexDirections.All)
+                {
+                    HexCoord neighbour = at.Neighbor(direction);
+                    if (!_map.Contains(neighbour)) continue;
+                    int i = _map.IndexOf(neighbour);
+                    if (_region[i] != 0 || _territory.OwnerAt(i) != _territory.OwnerAt(index) || !Open(i) || !WalkTiming.CanStep(_map, at, neighbour)) continue;
+                    _region[i] = _lastLabel;
+                    _queue[tail++] = i;
+                }
+            }
+        }
+
+        _builtFor = (_map.Version, _territory.Version);
+        _stale = false;
+    }
+
     private void OnObstaclesChanged(IReadOnlyList<HexCoord> tiles, bool blocked)
     {
         // When a rebuild is already pending, or the map or territory changed since the last build,

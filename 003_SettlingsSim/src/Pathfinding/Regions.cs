@@ -76,6 +76,50 @@ public sealed partial class Regions : IRegionMap
 
     bool Open(int index) => TerrainRules.IsPassable(_map.TerrainAt(index)) && !(_obstacles?.IsBlocked(index) ?? false);
 
+    /// <summary>Floods the whole map afresh when the labels are stale or the map has changed since they were built.</summary>
+    void EnsureBuilt()
+    {
+        if (!_stale && _builtForMap == _map.Version)
+        {
+            return;
+        }
+
+        Array.Clear(_region);
+        _count = 0;
+        for (var start = 0; start < _map.TileCount; start++)
+        {
+            if (_region[start] != 0 || !Open(start))
+            {
+                continue;
+            }
+
+            _region[start] = ++_count;
+            var head = 0;
+            var tail = 0;
+            _queue[tail++] = start;
+            while (head < tail)
+            {
+                var at = _map.CoordOf(_queue[head++]);
+                foreach (var direction in HexDirections.All)
+                {
+                    var n = at.Neighbor(direction);
+                    if (!_map.Contains(n) || _region[_map.IndexOf(n)] != 0 || !Open(_map.IndexOf(n)) || !WalkTiming.CanStep(_map, at, n))
+                    {
+                        continue;
+                    }
+
+                    _region[_map.IndexOf(n)] = _count;
+                    _queue[tail++] = _map.IndexOf(n);
+                }
+            }
+        }
+
+        _lastLabel = _count;
+        _builtForMap = _map.Version;
+        _stale = false;
+        Rebuilds++;
+    }
+
     /// <summary>The walk's side of a region label: the walkable neighbour of a blocked tile, or the
     /// walkable tile itself.</summary>
     public int RegionFrom(HexCoord tile)

@@ -4,7 +4,6 @@ using System.Buffers.Binary;
 using System.Text;
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
-using Settlings.Sim.Networking;
 
 #endregion
 
@@ -12,7 +11,7 @@ namespace Settlings.Sim.Replays;
 
 /// <summary>A replay that will not load (wrong version, truncated header, nonsense values), named in the
 ///     one sentence that says why.</summary>
-public sealed class ReplayFormatException(string message) : Exception(message);
+public sealed class ReplayFormatException(string message) : FormatException(message);
 
 /// <summary>A finished replay, as far as it has been read. Reading stops at the first record that will not
 ///     parse, and everything read before that is what the replay says.</summary>

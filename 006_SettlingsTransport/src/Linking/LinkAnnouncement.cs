@@ -20,13 +20,13 @@ public sealed class LinkAnnouncement : IDisposable
     public string? Problem => _problem;
 
     /// <param name="port">The port the game is on inside this machine. When
-    /// <paramref name="publicPort"/> is given, the port it gives is announced instead — the address
+    /// <paramref name="mapped"/> is given, the port it gives is announced instead — the address
     /// the service remembers is the one a stranger connects to, which behind a router is not the port
     /// the socket bound to.</param>
     public LinkAnnouncement(int port, string transport = "udp", string version = "", string? pin = null,
                             string? host = null, string? name = null, LinkService? service = null,
-                            Action<string>? log = null, TimeSpan? every = null,
-                            Task<int>? publicPort = null)
+                            Action<string>? onStatus = null, TimeSpan? every = null,
+                            Task<int>? mapped = null)
     {
         _ownsService = service is null;
         _service = service ?? new LinkService();
@@ -34,10 +34,10 @@ public sealed class LinkAnnouncement : IDisposable
         {
             // The public port is awaited inside each announce, so a slow port mapping holds back
             // the first code and caller stop cancels the wait.
-            int advertised = publicPort is null ? port : await publicPort.WaitAsync(cancel).ConfigureAwait(false);
+            int advertised = mapped is null ? port : await mapped.WaitAsync(cancel).ConfigureAwait(false);
             return await _service.Announce(advertised, transport, version, pin, host, name, cancel).ConfigureAwait(false);
         };
-        _log = log;
+        _log = onStatus;
         _every = every ?? TimeSpan.FromMinutes(1);
         _run = Task.Run(Run);
     }

@@ -10,7 +10,7 @@ namespace Settlings.Shared.Game;
 public static class Boats
 {
     /// <summary>Whether a kind is a boat (milestone 6).</summary>
-    public static bool IsBoat(SettlerKind kind) => kind is SettlerKind.SailingBoat or SettlerKind.SailingBoatCarry or SettlerKind.Canoe;
+    public static bool IsBoat(SettlerKind kind) => kind is SettlerKind.Ferry or SettlerKind.CargoBoat or SettlerKind.Warship;
 
     /// <summary>
     /// Whether a kind crosses: the carrier, the builder and the digger.

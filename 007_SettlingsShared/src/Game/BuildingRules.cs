@@ -53,7 +53,7 @@ public static class BuildingRules
     // The buildings that stand on mine ground.
     public static bool IsMine(BuildingType type)
     {
-        return type is BuildingType.MinerShed or BuildingType.Mine or BuildingType.CopperMine or BuildingType.GoldMine;
+        return type is BuildingType.CoalMine or BuildingType.IronMine or BuildingType.StoneMine or BuildingType.GoldMine;
     }
 
     // What a building may stand on. A dock follows its own rules; a pile may
@@ -71,7 +71,7 @@ public static class BuildingRules
         }
         // A mine needs ground whose build kind is Mine; any other building needs Natural, so
         // neither can stand on the other's ground.
-        NaturalTerrain required = ((!IsMine(type)) ? NaturalTerrain.Natural : NaturalTerrain.Mine);
+        BuildRule required = ((!IsMine(type)) ? BuildRule.Buildings : BuildRule.Mines);
         return TerrainRules.Info(terrain).Build == required;
     }
 

@@ -91,6 +91,10 @@ public static class FactionRules
         return type;
     }
 
+    /// <summary>Whether a building is one of that people's own, a home only it raises.</summary>
+    public static bool IsOwnHome(BuildingType type, Faction faction) =>
+        GameData.Base.People(faction).Buildings.Contains(type);
+
     /// <summary>What a faction stores at the start, on top of the base's stock.</summary>
     public static IReadOnlyList<(Good Good, int Count)> ExtraStartingStock(Faction faction) =>
         GameData.Base.People(faction).StartingStock;

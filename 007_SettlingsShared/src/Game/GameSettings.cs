@@ -41,7 +41,7 @@ public sealed record GameSettings(
         Seed: 1,
         Match: MatchRules.Conquest,
         Slots: [Slot.Open, Slot.Ai()],
-        Map: MapKind.Rough);
+        Map: MapKind.Open);
 
     /// <summary>How many of these seats can hold a player, openly or as yet unfilled.</summary>
     public int Players => Slots.Count(s => s.Kind != SlotKind.Closed);

@@ -10,7 +10,6 @@ public enum PlayerStatus : byte { Playing, Defeated, Won }
 
 public enum Relation : byte { War, Peace, Alliance }
 
-public enum SlotKind : byte { Open, Ai, Closed }
 
 /// <summary>
 /// ExpeditionPhase.None comes first so that it is the default value.

@@ -47,7 +47,7 @@ public sealed record Recipe(SettlerKind Worker, Good? Tool, WorkStyle Style, IRe
 
     /// <summary>Every good that can come out of a run of the work: the goods among <see cref="OutputChoices"/>, or else <see cref="Output"/>, plus the byproduct.</summary>
     public IReadOnlyList<Good> Outputs { get; }
-        = [.. OutputChoices ?? (Output is Good o ? [o] : []), .. Byproduct is Good b ? [b] : []];
+        = [.. OutputChoices ?? (Output is Good o ? [o] : (Good[])[]), .. Byproduct is Good b ? [b] : (Good[])[]];
 }
 
 /// <summary>What each worker-kind building does, once staffed.</summary>

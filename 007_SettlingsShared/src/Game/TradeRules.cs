@@ -42,6 +42,6 @@ public static class TradeRules
         // Both bounds are compared by cross-multiplying, so no fractions are rounded. Giving 100
         // in value, getting less than 75 is eager, more than 133 is miserly, and exactly 75 or 133
         // is fair.
-        return wants * 4 < gave * 3 ? Fairness.Eager : wants * 3 > gave * 4 ? Fairness.Miserly : Fairness.Fair;
+        return wants * 4 < gave * 3 ? Fairness.Generous : wants * 3 > gave * 4 ? Fairness.Steep : Fairness.Fair;
     }
 }

@@ -12,4 +12,7 @@ public static class Wildlife
     public const int AimSeconds = 3;
     public const int ShotSlack = 1;
     public const int HuntTries = 3;
+
+    /// <summary>Whether a kind is the wild form of a beast, as the beast data says.</summary>
+    public static bool IsWild(SettlerKind kind) => BeastRules.BeastOf(kind) is not null;
 }

@@ -21,7 +21,7 @@ public static class Levelling {
 
 	/// <summary>Whether a building's site is levelled before it is built; mines and docks are taken as
 	/// they stand</summary>
-	public static bool NeedsLevelling(BuildingType type) => !type.IsMine() && type != BuildingType.Dock;
+	public static bool NeedsLevelling(BuildingType type) => !BuildingRules.IsMine(type) && type != BuildingType.Dock;
 
 	/// <summary>The one height a site's ground settles on: the mean of its footprint's altitudes,
 	/// rounded to the nearest with halves rounded away from zero</summary>

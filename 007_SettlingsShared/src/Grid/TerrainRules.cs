@@ -1,4 +1,4 @@
-using Settlings.Shared.Game.GameData;
+using Settlings.Shared.Game;
 
 namespace Settlings.Shared.Grid;
 
@@ -10,7 +10,7 @@ public static class TerrainRules
     /// <summary>
     /// Indexed by the terrain's byte value, so enum values must run 0, 1, 2 without gaps.
     /// </summary>
-    private static readonly TerrainInfo[] Table = Enum.GetValues<Terrain>().Select(Base.Terrain).ToArray();
+    private static readonly TerrainInfo[] Table = Enum.GetValues<Terrain>().Select(GameData.Base.Terrain).ToArray();
 
     /// <summary>
     /// Only passable terrain counts; the -1 sentinel would otherwise always win the minimum.

@@ -17,7 +17,8 @@ public enum Mover : byte { Walker, Boat, Beast }
 public enum Terrain : byte
 {
     Grass, Beach, Desert, Mountain, Swamp, Snow, Water, Steppe,
-    Mud, Scree, Shallows, Meadow, RoughGrass, Cleared, Road
+    Mud, Scree, Shallows, Meadow, RoughGrass, Cleared, Road,
+    Path, Savanna, Flowers
 }
 
 /// <summary>
