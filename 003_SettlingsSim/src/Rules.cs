@@ -62,7 +62,7 @@ public static class Rules
     public const int RecruitCheckTicks = 7;  // a formed soldier notices new orders or patrol status within this long
 
     public static bool IsStorage(BuildingType type) =>
-        type is BuildingType.Storage or BuildingType.Storehouse;
+        type is BuildingType.Storage or BuildingType.Storehouse or BuildingType.Pile;
 
     /// <summary>
     /// Market and Dock hand out every good; a type with no production rule hands out nothing.
@@ -140,7 +140,7 @@ public static class Rules
     private static readonly Good[] AllGoods = Goods.All.ToArray();
 
     private static readonly Good[] DockInputs =
-        { Good.Plank, Good.Stone, Good.Gold, Good.FishingPole, Good.Hide };
+        { Good.Plank, Good.Stone, Good.Iron, Good.Shovel, Good.Hide };
 
     private static readonly Good[] BarracksInputs =
         { Good.Sword, Good.Bow, Good.Iron, Good.Snare, Good.FirePot, Good.Gold, Good.Horse };

@@ -8,7 +8,7 @@ namespace Settlings.Sim;
 /// that world, and for the game's skirmish setup. A loaded world travels as its bytes instead;
 /// this is a map's recipe.
 /// </summary>
-/// <param name="Factions">Player slot → faction. Absent = Egyptian everywhere.</param>
+/// <param name="Factions">Player slot → faction. Absent = Forest everywhere.</param>
 /// <param name="Edges">Player slot → corner override: that slot starts on the other corner.
 /// Absent = no overrides.</param>
 /// <param name="Teams">Player slot → team id: -1 hostile, equal ids allied. Absent =
@@ -33,7 +33,7 @@ public sealed record ScenarioSpec(
             DefaultForestDensity, settings.Sandbox, settings.Match, settings.Factions,
             settings.Edges, settings.Teams, settings.Map);
 
-    /// <summary>Absent/empty = every player Egyptian (matches the other optional arrays' idiom).</summary>
+    /// <summary>Absent/empty = every player Forest (matches the other optional arrays' idiom).</summary>
     public Faction FactionOf(int player) => Factions.IsDefaultOrEmpty ? Faction.Forest : Factions[player];
 
     /// <summary>

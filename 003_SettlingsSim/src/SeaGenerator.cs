@@ -122,7 +122,7 @@ internal static class SeaGenerator
             if (!land[index])
                 map[coord] = onBank ? Terrain.Shallows : Terrain.Water;
             else if (onBank && map[coord] is Terrain.Grass or Terrain.Snow or Terrain.Desert or
-                    Terrain.Scree or Terrain.Mountain or Terrain.Snow)
+                    Terrain.Scree or Terrain.Mountain)
                 map[coord] = Terrain.Beach;
         }
     }

@@ -190,7 +190,7 @@ public struct Settler
     public readonly bool Dead => Lost || (MilitaryRules.CanBeHurt(Kind) && Hp <= 0);
 
     /// <summary>
-    /// Pace is a set of flags, so Rushing can be combined with others.
+    /// Pace is a set of flags, so Swift can be combined with others.
     /// </summary>
     public readonly bool Swift => (Pace & WalkPace.Swift) != 0;
 

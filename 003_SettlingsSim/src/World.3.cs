@@ -122,7 +122,7 @@ public sealed partial class World {
                 // Every footprint tile stores the id plus one, so zero keeps meaning an empty
                 // tile.
                 _footprintAt[_map.IndexOf(t)] = building.Id + 1;
-                // A G-Well's ground is never cleared.
+                // A waterworks' ground is never cleared.
                 if (type != BuildingType.Waterworks) ClearGround(t);
             }
             foreach (var t in Body(building)) _bodyAt[_map.IndexOf(t)] = true;
@@ -339,7 +339,7 @@ public sealed partial class World {
 
     static bool StandsAbout(in Settler s) => !s.Dead && s.Home < 0 && s.Destination < 0
         && s.State == SettlerState.Idle && s.Task == SettlerTask.None
-        && (s.Kind is SettlerKind.Carrier or SettlerKind.Scout or SettlerKind.Geologist
+        && (s.Kind is SettlerKind.Carrier or SettlerKind.Builder or SettlerKind.Geologist
             or SettlerKind.Digger or SettlerKind.Lookout or SettlerKind.Pioneer
             || MilitaryRules.IsSoldier(s.Kind) && !s.Field && s.Assault < 0 && s.Hp > 0);
 
@@ -514,7 +514,7 @@ public sealed partial class World {
         } else if (s.Kind == SettlerKind.Carrier) {
             // Idle carriers wait to be asked in specific places (dumping, storage, ferrying).
             s.WakeTick = int.MaxValue;
-        } else if (s.Kind == SettlerKind.Scout) {
+        } else if (s.Kind == SettlerKind.Builder) {
             LookForSite(id, ref s);
         } else if (s.Kind == SettlerKind.Geologist) {
             ContinueSurvey(id, ref s);

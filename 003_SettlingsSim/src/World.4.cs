@@ -25,7 +25,7 @@ public sealed partial class World
         // change. Every later change still goes through s by reference.
         var settler = s;
 
-        // A ferry boat that was dismissed becomes an idle carrier again.
+        // A pioneer that was dismissed becomes an idle carrier again.
         if (settler.Kind == SettlerKind.Pioneer && settler.Dismissed)
         {
             BecomeCarrierAgain(id, ref s);
@@ -324,7 +324,7 @@ public sealed partial class World
             return true;
         }
 
-        // Pace is a flag set: Hasten and Nimble can both be ORed onto Normal. Wild animals always
+        // Pace is a flag set: Swift and Brisk can both be ORed onto Normal. Wild animals always
         // get plain Normal pace.
         s.Pace = Wildlife.IsWild(s.Kind)
             ? Settlings.Shared.Grid.WalkPace.Normal
@@ -424,7 +424,7 @@ public sealed partial class World
                 PreviousTile = left
             });
 
-        // A caught rabbit is killed at once, and no other handling of this step runs.
+        // A caught scout is killed at once, and no other handling of this step runs.
         if (s.Kind == SettlerKind.Scout && Caught(in s))
         {
             Kill(id, ref s);

@@ -38,7 +38,7 @@ public sealed partial class World
     private bool IsReady(Resource resource, int index) => resource switch
     {
         Resource.Tree => _treeMatureTick[index] != 0 && Tick >= _treeMatureTick[index],
-        Resource.Stone => _stone[index] != 0,
+        Resource.Rock => _stone[index] != 0,
         Resource.Grain => _cropRipeTick[index] != 0 && Tick >= _cropRipeTick[index],
         Resource.Fish => _map.TerrainAt(index) == Terrain.Water && FishAt(index) > 0,
         _ => throw new InvalidOperationException($"Can't gather {resource}."),
@@ -54,7 +54,7 @@ public sealed partial class World
                 _treeMatureTick[index] = 0;
                 _events.Add(new WorldEvent { Kind = WorldEventKind.TreeRemoved, Entity = -1, Tile = tile });
                 break;
-            case Resource.Stone:
+            case Resource.Rock:
                 _stone[index]--;
                 EmitRockChanged(tile, _stone[index]);
                 if (_stone[index] == 0)
@@ -442,7 +442,7 @@ public sealed partial class World
         {
             if (NextSurveyTile(id, s) is not HexCoord tile) break;
             s.SurveyTile = tile;
-            if (TryStartWalk(id, ref s, tile, SettlerTask.Survey, 0)) return;
+            if (TryStartWalk(id, ref s, tile, SettlerTask.ToSurvey, 0)) return;
             _surveySkipped.Add(_map.IndexOf(tile));
         }
         // Nothing left to walk to: the search is over.

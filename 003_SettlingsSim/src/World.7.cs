@@ -554,7 +554,7 @@ public sealed partial class World
     {
         var gathering = dock.Expedition is { Phase: ExpeditionPhase.Gathering or ExpeditionPhase.Ready };
         var wanted = gathering ? DockRules.ExpeditionGoods(good, dock.Faction) : 0;
-        if (good is Good.Log or Good.Iron)
+        if (good is Good.Plank or Good.Iron)
         {
             // The boat under way has already taken its goods.
             var forBoats = 0;
@@ -562,9 +562,9 @@ public sealed partial class World
             // the second order.
             for (var i = dock.BoatReadyTick < 0 ? 0 : 1; i < dock.BoatOrders.Count; i++)
                 forBoats += DockRules.Cost(dock.BoatOrders[i], good);
-            // The boats' demand is capped at the cost of two boats. Logs are capped by the rowing
-            // boat's cost and cloth by the cargo ship's.
-            wanted += Math.Min(forBoats, 2 * DockRules.Cost(good == Good.Log ? SettlerKind.Ferry : SettlerKind.Warship, good));
+            // The boats' demand is capped at the cost of two boats. Planks are capped by the
+            // ferry's cost and iron by the warship's.
+            wanted += Math.Min(forBoats, 2 * DockRules.Cost(good == Good.Plank ? SettlerKind.Ferry : SettlerKind.Warship, good));
         }
         if (good == Good.Stone && !dock.IsSite) wanted += AmmunitionWanted(dock);
         // The dock wants the good only while stock plus goods on the way is below what it needs,
@@ -772,7 +772,7 @@ public sealed partial class World
                 MarkChanged(dock);
                 UpdateSupplier(dock);
             }
-            else DropAshore(s.Player, to >= 0 ? _buildings[to].Tile : s.Tile, good, s.Pack, DockRules.LoadReach);
+            else DropAshore(s.Player, to >= 0 ? _buildings[to].Tile : Beach(s.Player, s.Tile), good, s.Pack, DockRules.LoadReach);
             Drop(id, ref s);
             BecomeIdleBoat(ref s);
             return;
@@ -789,6 +789,17 @@ public sealed partial class World
             }
         LoadChanged(id, in s);
         BecomeIdleBoat(ref s);
+    }
+
+    /// <summary>The land beside a landing that goods were shipped to it for; the landing itself when it
+    /// is no longer beside that land.</summary>
+    private HexCoord Beach(int player, HexCoord landing)
+    {
+        foreach (var ((owner, region), water) in _landings)
+            if (owner == player && water == landing)
+                foreach (var direction in HexDirections.All)
+                    if (CarrierRegions.RegionOf(landing.Neighbor(direction)) == region) return landing.Neighbor(direction);
+        return landing;
     }
 
     /// <summary>
@@ -1045,8 +1056,13 @@ public sealed partial class World
     private HexCoord? Landing(int player, int region, HexCoord tile)
     {
         var regions = CarrierRegions;
-        bool Beside(HexCoord water) => _map.Contains(water) && _water.RegionOf(water) != 0
-            && HexDirections.All.Any(d => regions.RegionOf(water.Neighbor(d)) == region);
+        bool Beside(HexCoord water)
+        {
+            if (!_map.Contains(water) || _water.RegionOf(water) == 0) return false;
+            foreach (var direction in HexDirections.All)
+                if (regions.RegionOf(water.Neighbor(direction)) == region) return true;
+            return false;
+        }
         if (_landings.TryGetValue((player, region), out var kept) && Beside(kept)) return kept;
         for (var ring = 1; ring <= 32; ring++)
             foreach (var water in Ring(tile, ring))

@@ -159,13 +159,15 @@ public sealed partial class World
     }
 
     /// <summary>Lays goods come over the water in a pile of the player's on the nearest spot within the
-    /// radius that takes one and is not another player's ground; with none, they are lost.</summary>
+    /// radius, on the land the tile is on, that takes one and is not another player's ground; with
+    /// none, they are lost.</summary>
     void DropAshore(int player, HexCoord tile, Good good, int count, int radius)
     {
+        int land = _regions.RegionOf(tile);
         for (int ring = 0; ring <= radius; ring++)
             foreach (HexCoord spot in Ring(tile, ring))
             {
-                if (!_map.Contains(spot) || OwnerOf(spot) is var owner && owner >= 0 && owner != player
+                if (!_map.Contains(spot) || _regions.RegionOf(spot) != land || OwnerOf(spot) is var owner && owner >= 0 && owner != player
                     || CheckBuildSite(spot, BuildingType.Pile, default, 0) != CommandOutcome.Accepted) continue;
                 var pile = AddBuilding(player, BuildingType.Pile, spot, BuildingStage.Finished, 0);
                 for (int i = 0; i < count; i++) pile.AddInput(good);
@@ -231,7 +233,7 @@ public sealed partial class World
             CallForExpedition(dock, expedition, SettlerKind.Builder, 2);
             CallForExpedition(dock, expedition, SettlerKind.Digger, 1);
             CallForExpedition(dock, expedition, SettlerKind.Carrier, 4);
-            // Crew of seven is 2 fishermen, 1 soldier and 4 carriers; boarding waits until every
+            // Crew of seven is 2 builders, 1 digger and 4 carriers; boarding waits until every
             // expedition good is in at its faction's amount as well.
             if (DockRules.ExpeditionKinds.All(g => dock.Input(g) >= DockRules.ExpeditionGoods(g, dock.Faction))
                     && expedition.Crew.Count == 7)

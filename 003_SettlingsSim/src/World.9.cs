@@ -320,6 +320,14 @@ public sealed partial class World
         if (s.ReturnAmount > 0 && s.Destination == post.Id) post.AddExpected(s.ReturnGood, sign * s.ReturnAmount);
     }
 
+    private void Expect(int to, Good good, int delta)
+    {
+        // A dock counts the goods shipped to it among its imports; a beach, encoded as minus two
+        // minus its map index, counts them in the beach imports.
+        if (to >= 0) _buildings[to].Imports[(byte)good] += delta;
+        else _beachImports[(-2 - to, good)] = _beachImports.GetValueOrDefault((-2 - to, good)) + delta;
+    }
+
     private void ArriveTradeHome(int id, ref Settler s)
     {
         _caravansAt[s.Player].RemoveIfPresent(id);

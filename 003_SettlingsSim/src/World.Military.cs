@@ -25,7 +25,7 @@ public sealed partial class World
             return;
         }
 
-        // The Warrior Hall does not make soldiers, it makes heroes.
+        // The large temple does not make soldiers, it makes priests.
         if (building.Type == BuildingType.LargeTemple)
         {
             s.Kind = SettlerKind.Priest;
@@ -77,7 +77,7 @@ public sealed partial class World
     }
 
     /// <summary>
-    /// Three free lists per player, in order: others, Bowman3, special kinds. Player 2's bowmen use
+    /// Three free lists per player, in order: others, bowmen, special kinds. Player 2's bowmen use
     /// index 7, so the list array needs PlayerCount * 3 entries.
     /// </summary>
     private static int FreeIndex(int player, SettlerKind kind) =>
@@ -120,7 +120,7 @@ public sealed partial class World
         return orderable;
     }
 
-    // Heroes standing or walking somewhere, warriors on the move or aboard, and the boats that can
+    // Priests standing or walking somewhere, scouts on the move or aboard, and the boats that can
     // take an order.
     private List<int> OrderableOthers(int player, int[] ids)
     {
@@ -448,7 +448,7 @@ public sealed partial class World
             Strike(foe, ref target);
         }
 
-        // An Atlantean sets the ground alight; a boat is left on the water for all that.
+        // A naphtha thrower sets the ground alight; a boat is left on the water for all that.
         if (s.Kind == SettlerKind.NaphthaThrower && !Boats.IsBoat(target.Kind)) SetAlight(s.Player, target.Tile);
 
         target.Hp = Math.Max(0, target.Hp - damage);

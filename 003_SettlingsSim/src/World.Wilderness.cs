@@ -31,7 +31,7 @@ public sealed partial class World
 	{
 		var index = _map.IndexOf(tile);
 		var cell = _map[tile];
-		return TerrainRules.IsPassable(cell) && cell != Terrain.Snow && cell != Terrain.Snow
+		return TerrainRules.IsPassable(cell) && cell != Terrain.Snow
 			&& _footprintAt[index] == 0 && _rockAt[index] == 0 && !_obstacles.IsBlocked(tile);
 	}
 

@@ -107,10 +107,10 @@ public sealed partial class World
     private void RedrawGround(int index)
     {
         // A pending regrow keeps asphalt whatever stands on the tile; otherwise a building keeps
-        // it unless it is a beach landing or sits on a fallow or freshly ploughed field.
+        // it unless it is a pile or sits on cleared ground.
         bool keepsAsphalt = _regrowAt[index] != 0
             || (_footprintAt[index] != 0 && _buildings[_footprintAt[index] - 1].Type != BuildingType.Pile
-                && _map.TerrainAt(index) is not (Terrain.Cleared or Terrain.Cleared));
+                && _map.TerrainAt(index) is not Terrain.Cleared);
         Terrain? look = keepsAsphalt ? Terrain.Road : PathRules.Look(_map.WearAt(index));
         // With a cosmetic already drawn, nothing is done when it matches; with none, nothing is
         // done when the rule asks for none. This keeps TerrainChanged events to real changes only.

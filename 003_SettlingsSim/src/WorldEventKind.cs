@@ -53,4 +53,5 @@ public enum WorldEventKind : byte
     TerrainChanged = 31, // a relief tool edited the ground — everything derived refreshes
     WearChanged = 32,
     SectorCrossed = 33,
+    TreeFelled = 34,
 }

@@ -83,11 +83,12 @@ public partial class Program
                 Program.Log("Replay finished; holding the last tick.");
             }
         }
-        public int RunLobby()
+        /// <summary>The match the options describe, or null after saying what is wrong with them.</summary>
+        public GameSettings? ReadSettings()
         {
             if (!MatchRules.TryParse(this.options.GetValueOrDefault("mode", "conquest"), out var rules)) {
                 Console.Error.WriteLine("--mode must be free, conquest or economy[:GOOD[:COUNT]].");
-                return 2;
+                return null;
             }
 
             var aiLevels = new List<AiLevel>();
@@ -96,7 +97,7 @@ public partial class Program
                 // that are not real levels.
                 if (!Enum.TryParse(value, true, out AiLevel level) || !Enum.IsDefined(level)) {
                     Console.Error.WriteLine("--ai takes a comma-separated list of easy, normal and hard.");
-                    return 2;
+                    return null;
                 }
 
                 aiLevels.Add(level);
@@ -112,9 +113,17 @@ public partial class Program
             // AI factions start at index 1 and wrap around. With three factions, the third AI gets
             // All[0].
             slots.AddRange(aiLevels.Select((l, i) => Slot.Ai(l, FactionRules.All[(i + 1) % FactionRules.All.Count])));
-            var settings = new GameSettings(width, height, (ulong)seed, match, [.. slots], false, MapKind.Random);
+            var settings = new GameSettings(width, height, (ulong)seed, match, [.. slots], false, MapKind.Open);
             if (!settings.IsValid) {
                 Console.Error.WriteLine("Those settings won't make a match (sides 96-1024, at most 8 seats).");
+                return null;
+            }
+
+            return settings;
+        }
+        public int RunLobby()
+        {
+            if (this.ReadSettings() is not { } settings) {
                 return 2;
             }
 
@@ -126,7 +135,7 @@ public partial class Program
             string? recordTo = this.options.GetValueOrDefault("record");
             var server = LocalServer.Lobby(settings, null, null, [transport], recordTo is null ? null : scenario => ReplayRecorder.Create(recordTo, scenario), Program.Log, false);
             try {
-                Console.WriteLine($"Waywrights server {this.version}: {address}, lobby open: {settings.Players} seats ({aiLevels.Count} AI), {settings.Width}x{settings.Height}, {settings.Match}. Ctrl+C to stop.");
+                Console.WriteLine($"Waywrights server {this.version}: {address}, lobby open: {settings.Players} seats ({settings.Slots.Count(s => s.Kind == SlotKind.Ai)} AI), {settings.Width}x{settings.Height}, {settings.Match}. Ctrl+C to stop.");
                 using var stop = new CancellationTokenSource();
                 // Setting Cancel keeps the process alive so the loop can stop the server and
                 // dispose it.
@@ -177,6 +186,45 @@ public partial class Program
             finally {
                 server.Dispose();
             }
+        }
+        /// <summary>
+        /// Serves a recorded match (--replay) or a match generated from the options at once, until
+        /// Ctrl+C or SIGTERM.
+        /// </summary>
+        public int RunGame()
+        {
+            ReplayPlayer? replay = null;
+            Scenario? scenario = null;
+            ReplayRecorder? recorder = null;
+            if (this.options.TryGetValue("replay", out var replayPath)) {
+                replay = new ReplayPlayer(Replay.Load(replayPath));
+            }
+            else if (this.ReadSettings() is { } settings) {
+                scenario = Scenarios.Generate(ScenarioSpec.From(settings));
+                if (this.options.TryGetValue("record", out var recordTo)) {
+                    recorder = ReplayRecorder.Create(recordTo, scenario);
+                }
+            }
+            else {
+                return 2;
+            }
+
+            var spec = replay?.Replay.Spec ?? scenario!.Spec;
+            var opened = this.OpenTransports(spec.Players * 2 + 8);
+            this.server = replay is null ? new GameServer(scenario!, opened.Transport, null, recorder) : new GameServer(replay, opened.Transport);
+            Console.WriteLine($"Waywrights server {this.version}: {opened.Address}, {(replay is null ? "" : "replay of ")}{Describe(spec)}. Ctrl+C to stop.");
+            Console.CancelKeyPress += this.OnCancelKeyPress;
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, this.OnTerminate))
+            using (var router = this.ForwardPort())
+            using (this.Announce(router)) {
+                ServerLoop.Run(this.server, this.stop.Token, this.ReportTick);
+            }
+
+            recorder?.Finish(this.server.World);
+            recorder?.Dispose();
+            opened.Transport.Dispose();
+            Console.WriteLine("Stopped.");
+            return 0;
         }
         public (IServerTransport Transport, string Address) OpenTransports(int maxConnections)
         {

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using Settlings.Server;
 using Settlings.Shared.Game;
@@ -16,6 +17,35 @@ public partial class Program
 
     private static string Describe(ScenarioSpec spec) =>
         $"{spec.Players} players, {spec.Width}x{spec.Height} map, seed {spec.Seed}, {spec.Match}";
+
+    public static int Main(string[] args)
+    {
+        var context = new HostContext {
+            options = ParseOptions(args),
+            version = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "",
+            stop = new CancellationTokenSource()
+        };
+        context.port = context.IntOption("port", 7777);
+        if (context.options.ContainsKey("lobby")) {
+            return context.RunLobby();
+        }
+        if (context.options.TryGetValue("verify-replay", out var path)) {
+            return VerifyReplay(path);
+        }
+        return context.RunGame();
+    }
+
+    /// <summary>Re-simulates a recorded match; 0 when every checkpoint held, 1 where it diverged.</summary>
+    private static int VerifyReplay(string path)
+    {
+        var replay = ReplayPlayer.Verify(Replay.Load(path));
+        if (replay.DivergedAt is { } tick) {
+            Console.WriteLine($"Replay diverged at tick {tick} after {replay.CheckpointsPassed} checkpoints passed.");
+            return 1;
+        }
+        Console.WriteLine($"Replay verified: {replay.CheckpointsPassed} checkpoints passed over {replay.World.Tick} ticks.");
+        return 0;
+    }
 
     /// <summary>
     /// Arguments come as "--name value" pairs, except the flags, which take no value. An unknown

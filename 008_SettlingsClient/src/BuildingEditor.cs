@@ -388,7 +388,7 @@ public partial class BuildingEditor : Node2D
         int r = Mathf.RoundToInt(point.Y / 16f);
         int q = Mathf.RoundToInt(point.X / 20f + r / 2f);
         HexCoord guess = new(q, r);
-        static IEnumerable<HexCoord> Around(HexCoord t) => HexDirections.All.Select(t.Neighbor).Append(t);
+        static IEnumerable<HexCoord> Around(HexCoord t) => HexDirections.All.ToArray().Select(t.Neighbor).Append(t);
         return Around(guess).MinBy(t => (Centre(t) - point).LengthSquared());
     }
 
@@ -435,7 +435,7 @@ public partial class BuildingEditor : Node2D
         var tiles = _editor.Tiles.ToHashSet();
         // A tile with any neighbour outside the footprint is on the edge and gets the lighter
         // colour.
-        bool OnEdge(HexCoord t) => HexDirections.All.Select(t.Neighbor).Any(n => !tiles.Contains(n));
+        bool OnEdge(HexCoord t) => HexDirections.All.ToArray().Select(t.Neighbor).Any(n => !tiles.Contains(n));
 
         for (int r = -Patch; r <= Patch; r++)
             for (int q = -Patch; q <= Patch; q++)
@@ -461,8 +461,8 @@ public partial class BuildingEditor : Node2D
         {
             ArtPost post = _art.Posts[i];
             Vector2 at = DoorAt + new Vector2(post.At.Item1, post.At.Item2);
-            Color colour = post.Kind == SettlerKind.Colonist ? new Color(0.25f, 0.55f, 0.25f)
-                : post.Kind == SettlerKind.RomanSoldier ? new Color(0.70f, 0.25f, 0.20f) : new Color(0.85f, 0.85f, 0.85f);
+            Color colour = post.Kind == SettlerKind.Carrier ? new Color(0.25f, 0.55f, 0.25f)
+                : post.Kind == SettlerKind.Swordsman ? new Color(0.70f, 0.25f, 0.20f) : new Color(0.85f, 0.85f, 0.85f);
             DrawRect(new Rect2(at + new Vector2(-2.5f, -9), new Vector2(5, 9)), colour);
             DrawLine(at + new Vector2(0, -6), at + new Vector2(post.FacesLeft ? -5 : 5, -6), colour, 1.2f);
             DrawString(ThemeDB.FallbackFont, at + new Vector2(3, -9), $"{i + 1}", fontSize: 6, modulate: Colors.White);

@@ -83,6 +83,14 @@ public partial class GameScreen : Node2D
   /// <summary>Fires when a requested benchmark has run its course.</summary>
   public event Action BenchmarkFinished;
 
+  public GameScreen(Session session, IReadOnlyDictionary<string, string> options)
+  {
+    _session = session;
+    _options = options;
+    // The volume the M key turns the sound back up to.
+    _volume = Sounds.Shared?.Volume ?? 0;
+  }
+
   private GameScreen() : this(null, new Dictionary<string, string>())
   {
   }
@@ -140,7 +148,7 @@ public partial class GameScreen : Node2D
         : $"{command.Kind} at {command.Tile}: {outcome}");
       if (outcome != CommandOutcome.Accepted)
       {
-        Sounds.Shared?.Play("refused");
+        Sounds.Shared?.Play("refused", 1);
       }
     };
     _session.Local.CommandsLost += lost => _hud.SetMessage($"Connection lost with {lost.Count} order(s) unanswered; they may not have arrived.");
@@ -334,6 +342,254 @@ public partial class GameScreen : Node2D
   public override void _ExitTree() => _session.Dispose();
 
   /// <summary>
+  /// One frame of the game: what has arrived from the server, the lobby
+  /// while there is one, then the world drawn part way to its next tick,
+  /// the HUD, the sounds and the scripted input.
+  /// </summary>
+  public override void _Process(double delta)
+  {
+    _processStarted = System.Diagnostics.Stopwatch.GetTimestamp();
+    _session.Update();
+    GameClient local = _session.Local;
+    ShowHostNotice();
+    if (local.Lobby is { } lobby)
+    {
+      if (_lobby is null)
+      {
+        _lobby = new LobbyPanel(local, () => HostStatus().TrimStart());
+        _lobby.LeaveRequested += () => ExitRequested?.Invoke();
+        AddChild(_lobby);
+      }
+      // A scripted run has nobody to press Start: its host starts the game as soon as it may.
+      if (!_autoStarted && local.IsHost && (_options.ContainsKey("screenshot") || _options.ContainsKey("benchmark")) && LobbyChoices.CanStart(lobby))
+      {
+        _autoStarted = true;
+        local.StartGame();
+      }
+    }
+    else if (_lobby is not null)
+    {
+      _lobby.QueueFree();
+      _lobby = null;
+    }
+    if (local.Rejoins != _rejoins)
+    {
+      _rejoins = local.Rejoins;
+      _hud.SetMessage("Reconnected to the game.");
+    }
+
+    ClientWorld world = local.World;
+    // How the game ended: the match decided, or the connection gone for good (a migrating game
+    // says so through its host notice). Turned away before any world, the player leaves.
+    string ending = _session.Migration is null && local.Stopped
+      ? local.Rejected is { } rejected ? $"The game turned you away: {rejected}" : local.ProtocolError ?? "The connection to the game was lost."
+      : world is null ? null : Standings.Outcome(world);
+    if (ending != _outcome)
+    {
+      _outcome = ending;
+      if (ending is not null && world is null)
+      {
+        GD.PrintErr(ending);
+        ExitRequested?.Invoke();
+        return;
+      }
+      _hud.ShowBanner(ending);
+    }
+    if (world is null)
+    {
+      _hud.SetStatus(local.Reconnecting ? "Connection lost: reconnecting..." : local.Lobby is null ? "Joining the game..." : "");
+      return;
+    }
+
+    if (!_centred)
+    {
+      _centred = true;
+      _view.LookAt(world, WorldView.ToVector(HexLayout.Center(world.StartTile)));
+      ApplyScriptedInput(world);
+    }
+    PlayScriptedDrag();
+    PanWithKeys((float)delta);
+    AnnounceOffers(world);
+
+    // Between ticks the world is drawn part way to the next one, at 14 ticks a second times the
+    // game's speed.
+    if (world.Tick != _lastTick)
+    {
+      _lastTick = world.Tick;
+      _sinceTick = 0;
+    }
+    else
+    {
+      _sinceTick += delta;
+    }
+    _renderTick = world.Tick + (float)Math.Min(0.999, _sinceTick * 14 * (_session.IsEmbedded ? _session.Speed : 1));
+
+    ShowHover(world);
+    ShowSelection(world);
+    long drawn = System.Diagnostics.Stopwatch.GetTimestamp();
+    _view.Render(world, _renderTick);
+    _renderMs = System.Diagnostics.Stopwatch.GetElapsedTime(drawn).TotalMilliseconds;
+    _hud.Minimap.Refresh(world, _view.Outline(world), delta);
+    Sounds.Shared?.Listen(world, _renderTick, _view.TileAt(world, GetViewportRect().Size / 2), (int)(_view.GroundInView(world).Size.X / HexLayout.TileWidth / 2), _view.Zoom);
+
+    // The data rate from the server, counted over each second.
+    _secondClock += delta;
+    if (_secondClock >= 1)
+    {
+      _kbps = (local.BytesReceived - _bytesAtSecond) * 8 / 1000.0 / _secondClock;
+      _bytesAtSecond = local.BytesReceived;
+      _secondClock = 0;
+    }
+    ShowHud(world, delta);
+
+    if (_benchmark is not null && _benchmark.Sample(delta, _renderMs))
+    {
+      GD.Print(_benchmark.Report(_view.SettlersDrawn));
+      _benchmark = null;
+      BenchmarkFinished?.Invoke();
+    }
+  }
+
+  /// <summary>
+  /// What the pointer is over: the tile, and with a building in hand its
+  /// footprint, coloured by whether it may go there, and the places in
+  /// view where it could.
+  /// </summary>
+  private void ShowHover(ClientWorld world)
+  {
+    HexCoord tile = _view.TileAt(world, Mouse);
+    _view.Hovered = world.Map.Contains(tile) ? tile : null;
+    if (_hud.SelectedTool != _hintedTool)
+    {
+      // A building newly taken in hand says how to turn it.
+      _hintedTool = _hud.SelectedTool;
+      if (HoldsBuilding)
+      {
+        _hud.SetMessage(TurnHint());
+      }
+    }
+    bool usable = _hud.SelectedTool >= 0 && !world.IsSpectator && CanUse(world, Hud.Tools[_hud.SelectedTool], tile);
+    _view.HoverColor = _hud.SelectedTool < 0 ? new Color(1f, 1f, 1f, 0.35f) : usable ? new Color(0.3f, 1f, 0.3f, 0.45f) : new Color(1f, 0.3f, 0.25f, 0.45f);
+    if (HoldsBuilding && !world.IsSpectator && world.Map.Contains(tile))
+    {
+      BuildingType type = Builds(world, Hud.Tools[_hud.SelectedTool]);
+      _view.HoverFootprint = [.. BuildingRules.Footprint(type, world.Faction, tile, _turn)];
+      _view.HoverFront = tile.Neighbor(WorkAreas.Front(type, world.Faction, _turn));
+      _view.HoverBuilding = (type, world.Faction, _turn);
+      Rect2 ground = _view.GroundInView(world);
+      _placement.Update(world, type, ground.Position.X, ground.Position.Y, ground.End.X, ground.End.Y, PlacementBudget, _turn);
+    }
+    else
+    {
+      _view.HoverFootprint = [];
+      _view.HoverFront = null;
+      _view.HoverBuilding = null;
+      _placement.Clear();
+    }
+    _view.Placement = _placement;
+  }
+
+  /// <summary>
+  /// The selected settlers and the open building: the selection bar, the
+  /// route of a lone settler, and the building's panel with its work area.
+  /// </summary>
+  private void ShowSelection(ClientWorld world)
+  {
+    _selection.Prune(world);
+    _hud.SetSelection(_selection.Groups(world), _selection.WarshipLoad(world));
+    _view.RouteOf = _selection.Selected.Count == 1 ? _selection.Selected[0] : -1;
+
+    // A building placed by a scripted click opens its panel once it stands.
+    if (_openWhenPlaced is { } placed && world.BuildingAt(placed) is { } standing)
+    {
+      _selectedBuilding = standing.Id;
+      _openWhenPlaced = null;
+    }
+    if (!world.Buildings.TryGetValue(_selectedBuilding, out ClientBuilding building) || !world.Shows(building))
+    {
+      _hud.ShowBuilding(null);
+      _view.WorkArea = null;
+      _view.ShowFishWaters = false;
+      return;
+    }
+    bool own = building.Player == world.PlayerId && !world.IsSpectator;
+    bool finished = own && !building.IsSite;
+    BuildingType type = building.Type;
+    int radius = WorkAreas.Radius(type);
+    _view.WorkArea = own && radius > 0 ? (building.WorkAreaCenter, radius) : null;
+    _view.ShowFishWaters = type == BuildingType.Fisher;
+    (IReadOnlyList<Good> Steps, bool Auto) orders = world.Orders(world.PlayerId, type);
+    _hud.ShowBuilding(DescribeBuilding(world, building),
+      canDemolish: own && !building.Demolishing && BuildingRules.IsDemolishable(type),
+      priority: own && building.IsSite ? building.Priority : null,
+      active: own && (building.IsSite || BuildingRules.CanBeStopped(type)) ? !building.Stopped : null,
+      orders: finished && ProductionRules.For(type)?.OutputChoices is not null ? (type, orders.Steps, orders.Auto) : null,
+      recruitRank: finished && type == BuildingType.Barracks ? building.RecruitRank : null,
+      attackers: AttackForce.CanAttack(world, building) ? AttackForce.Available(world, building).Count : null,
+      trade: finished && type == BuildingType.TradePost
+        ? (TradeView.Expansions(world, building), TradeView.Guards(world, building), TradeView.Rows(world), TradeView.Board(world), TradeView.Partners(world))
+        : null,
+      workArea: finished && WorkAreas.Movable(type) ? building.WorkCenter.HasValue : null,
+      garrison: finished && MilitaryRules.IsMilitary(type) ? building.GarrisonTarget : null,
+      dock: own && type == BuildingType.Dock ? !building.IsSite : null,
+      expeditionFree: finished && type == BuildingType.Dock && building.Expedition == ExpeditionPhase.None,
+      site: building.IsSite);
+  }
+
+  /// <summary>
+  /// The HUD's texts and lists: the status line with the time, alarm,
+  /// speed and hosting, the stock, prices and spells, the standings, and
+  /// once a second what stands still and what others propose.
+  /// </summary>
+  private void ShowHud(ClientWorld world, double delta)
+  {
+    _hud.Faction = world.Faction;
+    _hud.ShowBuildBar(!world.IsSpectator, world.Sandbox, world.Faction);
+    int seconds = world.Tick / 14;
+    string status = $"{AlarmText(world)}{seconds / 60}:{seconds % 60:00}"
+      + (world.IsSpectator ? "   watching" : $"   scout {ScoutText(world)}")
+      + SpeedStatus()
+      + (_session.Fault is { } fault ? $"\nThe game stopped: {fault}" : "")
+      + HostStatus();
+    double frameMs = System.Diagnostics.Stopwatch.GetElapsedTime(_processStarted).TotalMilliseconds;
+    string debug = string.Create(CultureInfo.InvariantCulture,
+      $"{Engine.GetFramesPerSecond():F0} fps   frame {frameMs:F1} ms   render {_renderMs:F1} ms ({string.Join(" / ", _view.Timings.Select(t => t.ToString("F1", CultureInfo.InvariantCulture)))})   "
+      + $"server tick {_session.LastServerMs:F1} ms   {_view.SettlersDrawn} settlers drawn   {_kbps:F0} kbit/s   {_placement.Checks} placement checks");
+    _hud.SetStatus(status, debug);
+
+    if (!ReferenceEquals(world, _standingWorld) || world.StandingVersion != _standingVersion)
+    {
+      _standingWorld = world;
+      _standingVersion = world.StandingVersion;
+      _hud.SetStandings(Standings.Describe(world));
+    }
+    if (world.IsSpectator)
+    {
+      return;
+    }
+    _hud.SetStock(DescribeStock(world));
+    int[] stock = BuildMenu.Stock(world);
+    _hud.SetCosts(type =>
+    {
+      (BuildingType _, BuildingCost cost, bool affordable) = BuildMenu.Entry(world, type, stock);
+      return (cost, affordable);
+    });
+    bool idlePriest = SpellCasting.NearestIdlePriest(world, world.StartTile) is not null;
+    int mana = world.Mana(world.PlayerId);
+    _hud.SetSpells([.. SpellCasting.Spells(world).Where(s => s.Learnt)
+        .Select(s => (s.Spell, mana / Math.Max(1, world.SpellCost(s.Spell)), idlePriest && mana >= world.SpellCost(s.Spell)))],
+      world.Settlers.Values.Any(s => s.Player == world.PlayerId && s.Kind == SettlerKind.Priest));
+
+    _sinceProblems += delta;
+    if (_sinceProblems >= 1)
+    {
+      _sinceProblems = 0;
+      _hud.SetProblems([.. Bottlenecks.Find(world).Select(b => (b.Building.Id, $"{Name(b.Building.Type)}: {b.Detail}"))]);
+      _hud.SetDiplomacy(DiplomacyView.Rows(world));
+    }
+  }
+
+  /// <summary>
   /// Puts the game's state on the host notice. The message that caused it
   /// appears once, when it happens, and the panel keeps saying the thing
   /// that matters: whether the game is paused, and where it stands.
@@ -345,7 +601,7 @@ public partial class GameScreen : Node2D
       return;
     }
     // Each new epoch is announced once; epoch 0 is the game's first host and gets no message.
-    if (migration.Epoch != _hostEpoch && migration.State == MigrationState.Online && migration.HostName is { } host)
+    if (migration.Epoch != _hostEpoch && migration.State is MigrationState.Following or MigrationState.Hosting && migration.HostName is { } host)
     {
       _hostEpoch = migration.Epoch;
       if (migration.Epoch > 0)
@@ -356,16 +612,16 @@ public partial class GameScreen : Node2D
     }
     switch (migration.State)
     {
-      case MigrationState.Switching:
+      case MigrationState.Electing:
         _hud.ShowHostNotice($"Lost the host ({migration.HostName}). Choosing a new host...", null);
         break;
-      case MigrationState.Standoff:
+      case MigrationState.Stranded:
         _hud.ShowHostNotice(migration.CanContinueAsHost
             ? "Can't reach the host or the other players. If they're gone, carry on as host;\nif it's your own connection, you'll be playing on your own copy of the game."
             : "Can't reach the host or the other players. Waiting for them...",
             migration.CanContinueAsHost ? "Continue as host" : null);
         break;
-      case MigrationState.Frozen:
+      case MigrationState.Isolated:
         _hud.ShowHostNotice(migration.CanContinueAsHost
             ? "Lost most of the players: the game is paused. They may be choosing a new host;\ncarry on and the game splits in two."
             : "Lost most of the players: the game is paused while they come back...",
@@ -376,6 +632,9 @@ public partial class GameScreen : Node2D
         break;
     }
   }
+
+  /// <summary>Whether the tool in hand places a building.</summary>
+  private bool HoldsBuilding => _hud.SelectedTool >= 0 && Hud.Tools[_hud.SelectedTool].Action == Hud.ToolAction.Build;
 
   /// <summary>
   /// Turns the pieces the way a door turns: a campfire's built-in door
@@ -795,7 +1054,7 @@ public partial class GameScreen : Node2D
     {
       // _offersSeen keeps each offer announced once, even across later version changes, as long as
       // it still asks for an answer.
-      if (offer.Actions.Any(a => a.Action is TradeAction.Refuse or TradeAction.Accept) && _offersSeen.Add(offer.Id))
+      if (offer.Actions.Any(a => a.Action is TradeAction.TurnDown or TradeAction.Accept) && _offersSeen.Add(offer.Id))
       {
         _hud.SetMessage($"{offer.Text}. Answer at your trade post.");
       }
@@ -1016,7 +1275,7 @@ public partial class GameScreen : Node2D
         _session.Local.SendScout(tile);
         break;
       case Hud.ToolAction.Spy:
-        _session.Local.SendScout(tile, spy: true);
+        _session.Local.SendScout(tile, outpost: true);
         break;
       case Hud.ToolAction.Pioneers:
         // Shift while placing makes five pioneers at once instead of one.
@@ -1101,7 +1360,7 @@ public partial class GameScreen : Node2D
     {
       text.AppendLine($"Standing still: {bottleneck.Detail}");
     }
-    if (building.Type == BuildingType.Workshed)
+    if (building.Type == BuildingType.Pile)
     {
       text.AppendLine("Goods on the ground, waiting to be carried away:");
       foreach (Good good in Goods.All)
@@ -1131,11 +1390,11 @@ public partial class GameScreen : Node2D
           text.AppendLine($"  {good}: {building.Input(good)} waiting, {cost.Of(good)} needed in all");
         }
       }
-      if (building.Type == BuildingType.FishingHut)
+      if (building.Type == BuildingType.Fisher)
       {
         text.AppendLine(DescribeFishWaters(world.Map, building.WorkAreaCenter));
       }
-      if (building.Type == BuildingType.HuntingCamp)
+      if (building.Type == BuildingType.HunterHut)
       {
         text.AppendLine(Hunting.Describe(world, building.WorkAreaCenter));
       }
@@ -1145,7 +1404,7 @@ public partial class GameScreen : Node2D
       }
       return text.ToString().TrimEnd();
     }
-    if (building.Type == BuildingType.Warehouse)
+    if (building.Type == BuildingType.Storehouse)
     {
       text.AppendLine("Stored:");
       foreach (Good good in Goods.All)
@@ -1176,15 +1435,15 @@ public partial class GameScreen : Node2D
     {
       text.AppendLine(animalsAround);
     }
-    if (building.Type == BuildingType.FishingHut)
+    if (building.Type == BuildingType.Fisher)
     {
       text.AppendLine(DescribeFishWaters(world.Map, building.WorkAreaCenter));
     }
-    if (building.Type == BuildingType.HuntingCamp)
+    if (building.Type == BuildingType.HunterHut)
     {
       text.AppendLine(Hunting.Describe(world, building.WorkAreaCenter));
     }
-    if (building.Type == BuildingType.TradingLodge)
+    if (building.Type == BuildingType.TradePost)
     {
       text.AppendLine("Trades by caravan with other players' posts");
     }
@@ -1198,7 +1457,7 @@ public partial class GameScreen : Node2D
       text.AppendLine($"Garrison: {swordsmen} of {capacity.d} swordsmen, {bowmen} of {capacity.r} bowmen{(men.Count == 0 ? " (empty: it claims no land)" : "")}");
       return text.ToString().TrimEnd();
     }
-    if (building.Type == BuildingType.BoatYard && !building.IsSite)
+    if (building.Type == BuildingType.Dock && !building.IsSite)
     {
       text.AppendLine("Builds boats from planks (a warship takes iron too); an idle carrier crews each one");
       string describe(SettlerKind b) => b switch { SettlerKind.Ferry => "ferry", SettlerKind.Warship => "warship", _ => "cargo boat" };
@@ -1209,7 +1468,7 @@ public partial class GameScreen : Node2D
       else
       {
         SettlerKind job = building.BoatOrders[0];
-        int iron = DockRules.Cost(job, Good.IronBar);
+        int iron = DockRules.Cost(job, Good.Iron);
         text.AppendLine(building.BoatProgress switch
         {
           127 => $"Waiting for {DockRules.Planks(job)} planks{(iron is > 0 ? $" and {iron} iron" : "")} for a {describe(job)}",
@@ -1226,7 +1485,7 @@ public partial class GameScreen : Node2D
       text.AppendLine(building.Expedition switch
       {
         ExpeditionPhase.Gathering => "Expedition: gathering its goods and people",
-        ExpeditionPhase.Waiting => "Expedition: ready, waiting for a ferry",
+        ExpeditionPhase.Ready => "Expedition: ready, waiting for a ferry",
         ExpeditionPhase.Afloat => "Expedition: under way",
         _ => "No expedition",
       });
@@ -1248,7 +1507,7 @@ public partial class GameScreen : Node2D
     {
       text.AppendLine($"Housed {residents} settlers");
     }
-    else if (building.Type != BuildingType.Warehouse)
+    else if (building.Type != BuildingType.Storehouse)
     {
       // Guards living in the building are not counted as its worker.
       if (world.Settlers.Values.FirstOrDefault(s => s.Home == building.Id && !MilitaryRules.IsGuard(s.Kind)) is { } worker)
@@ -1292,14 +1551,14 @@ public partial class GameScreen : Node2D
     string resource = recipe.Resource.ToString().ToLowerInvariant();
     string work = recipe.Style switch
     {
-      WorkStyle.Pool when recipe.Mana > 0 => $"Offers {inputs} for {recipe.Mana} mana each",
-      WorkStyle.Pool => $"Makes {recipe.Output?.ToString() ?? (recipe.OutputChoices == ProductionRules.Weapons ? "a weapon" : "a tool")} from {inputs}{(recipe.Byproduct is { } also ? $", and {also} besides" : "")}",
-      WorkStyle.Forestry => $"Gathers {recipe.Output} from {resource}s within {recipe.Radius} tiles",
-      WorkStyle.Planting => $"Plants {resource}s within {recipe.Radius} tiles",
-      WorkStyle.Harvesting => $"Sows and harvests {resource} within {recipe.Radius} tiles",
-      WorkStyle.Pumping => $"Draws {recipe.Output} from {resource} within {recipe.Radius} tiles",
-      WorkStyle.Mining => $"Mines {recipe.Output} within {recipe.Radius} tiles; eats {inputs} (likes {recipe.FavouriteFood})",
-      WorkStyle.Hunting => $"Hunts wild game within {recipe.Radius} tiles for {recipe.Output} and {recipe.Byproduct}",
+      WorkStyle.Workshop when recipe.Mana > 0 => $"Offers {inputs} for {recipe.Mana} mana each",
+      WorkStyle.Workshop => $"Makes {recipe.Output?.ToString() ?? (recipe.OutputChoices == ProductionRules.Weapons ? "a weapon" : "a tool")} from {inputs}{(recipe.Byproduct is { } also ? $", and {also} besides" : "")}",
+      WorkStyle.Gather => $"Gathers {recipe.Output} from {resource}s within {recipe.Radius} tiles",
+      WorkStyle.Plant => $"Plants {resource}s within {recipe.Radius} tiles",
+      WorkStyle.Farm => $"Sows and harvests {resource} within {recipe.Radius} tiles",
+      WorkStyle.Draw => $"Draws {recipe.Output} from {resource} within {recipe.Radius} tiles",
+      WorkStyle.Mine => $"Mines {recipe.Output} within {recipe.Radius} tiles; eats {inputs} (likes {recipe.FavouriteFood})",
+      WorkStyle.Hunt => $"Hunts wild game within {recipe.Radius} tiles for {recipe.Output} and {recipe.Byproduct}",
       _ => "",
     };
     string tool = recipe.Tool is Good gripped ? $". Worker needs a {gripped}" : "";
@@ -1311,7 +1570,7 @@ public partial class GameScreen : Node2D
   /// warehouses and worksheds.
   /// </summary>
   private static int OwnStock(ClientWorld world, Good good) => world.Buildings.Values
-    .Where(b => b.Player == world.PlayerId && !b.IsSite && b.Type is BuildingType.Warehouse or BuildingType.Workshed)
+    .Where(b => b.Player == world.PlayerId && !b.IsSite && b.Type is BuildingType.Storehouse or BuildingType.Pile)
     .Sum(b => b.Input(good));
 
   private static string DescribeStock(ClientWorld world)
@@ -1379,7 +1638,7 @@ public partial class GameScreen : Node2D
   /// <summary>How much water the fish waters in a hut's reach hold: a hut itself says only that it catches fish.</summary>
   private static string DescribeFishWaters(HexMap map, HexCoord center)
   {
-    (int tiles, int fish) = WorkAreas.FishInReach(map, center, WorkAreas.Radius(BuildingType.FishingHut));
+    (int tiles, int fish) = WorkAreas.FishInReach(map, center, WorkAreas.Radius(BuildingType.Fisher));
     return tiles is 0 ? "No fish waters in reach" : $"Fish waters in reach: {tiles} tiles holding {fish} fish";
   }
 
@@ -1409,7 +1668,7 @@ public partial class GameScreen : Node2D
     }
     switch (router.State)
     {
-      case PortState.Opening:
+      case PortState.Trying:
         return "Asking the router to open the port…";
       case PortState.Failed:
         return $"The router didn't open the port ({router.Problem?.TrimEnd('.')}): for players outside your network, forward UDP port {port} yourself.";
@@ -1459,4 +1718,39 @@ public partial class GameScreen : Node2D
   }
 
   private string Option(string name, string fallback) => _options.TryGetValue(name, out string value) ? value : fallback;
+
+  /// <summary>
+  /// The frame-time sampler behind --benchmark: the first frames are let
+  /// pass while the world loads, then every frame is timed for the given
+  /// seconds.
+  /// </summary>
+  private sealed class Benchmark(int warmup, double seconds)
+  {
+    private readonly List<double> _frames = [];
+    private readonly List<double> _renders = [];
+    private int _skipped;
+    private double _elapsed;
+
+    /// <summary>Takes one frame's time; true once the run is over.</summary>
+    public bool Sample(double frameSeconds, double renderMs)
+    {
+      if (_skipped < warmup)
+      {
+        _skipped++;
+        return false;
+      }
+      _frames.Add(frameSeconds * 1000);
+      _renders.Add(renderMs);
+      _elapsed += frameSeconds;
+      return _elapsed >= seconds;
+    }
+
+    public string Report(int settlers)
+    {
+      List<double> sorted = [.. _frames.Order()];
+      double At(double share) => sorted[Math.Min(sorted.Count - 1, (int)(share * sorted.Count))];
+      return string.Create(CultureInfo.InvariantCulture,
+        $"Benchmark: {sorted.Count} frames in {_elapsed:F1} s, {sorted.Count / _elapsed:F1} fps; frame ms mean {_frames.Average():F2}, median {At(0.5):F2}, 95% {At(0.95):F2}, 99% {At(0.99):F2}, worst {sorted[^1]:F2}; render ms mean {_renders.Average():F2}; {settlers} settlers drawn");
+    }
+  }
 }

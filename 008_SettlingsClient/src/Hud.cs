@@ -38,12 +38,12 @@ public partial class Hud : CanvasLayer {
 			Tool.Of("Sawmill", BuildingType.Sawmill),
 			Tool.Of("Stonecutter", BuildingType.Stonecutter)]),
 		("Food", [
-			Tool.Of("Grain farm", BuildingType.Farm), Tool.Of("Mill", BuildingType.Mill),
+			Tool.Of("Grain farm", BuildingType.GrainFarm), Tool.Of("Mill", BuildingType.Mill),
 			Tool.Of("Waterworks", BuildingType.Waterworks),
 			Tool.Of("Bakery", BuildingType.Bakery),
-			Tool.Of("Fisherman's hut", BuildingType.Fisherman),
+			Tool.Of("Fisherman's hut", BuildingType.Fisher),
 			Tool.Of("Ranch", BuildingType.Ranch), Tool.Of("Slaughterhouse", BuildingType.Slaughterhouse),
-			Tool.Of("Hunter's hut", BuildingType.Hunter),
+			Tool.Of("Hunter's hut", BuildingType.HunterHut),
 			Tool.Of("Fire pit", BuildingType.FirePit)]),
 		("Mining", [
 			new Tool("Survey (geologist)", null, ToolAction.Survey),
@@ -55,9 +55,9 @@ public partial class Hud : CanvasLayer {
 			Tool.Of("Toolsmith", BuildingType.Toolsmith),
 			Tool.Of("Weaponsmith", BuildingType.Weaponsmith)]),
 		("Housing", [
-			Tool.Of("Small house", BuildingType.SmallHouse),
-			Tool.Of("Medium house", BuildingType.MediumHouse),
-			Tool.Of("Large house", BuildingType.LargeHouse)]),
+			Tool.Of("Small house", BuildingType.ResidenceSmall),
+			Tool.Of("Medium house", BuildingType.ResidenceMedium),
+			Tool.Of("Large house", BuildingType.ResidenceLarge)]),
 		("Military", [
 			Tool.Of("Small tower", BuildingType.SmallTower),
 			Tool.Of("Large tower", BuildingType.LargeTower),
@@ -70,8 +70,8 @@ public partial class Hud : CanvasLayer {
 		("Faith", [
 			Tool.Of("Beehive", BuildingType.Beehive),
 			Tool.Of("Brewery", BuildingType.Brewery),
-			Tool.Of("Grove temple", BuildingType.GroveTemple),
-			Tool.Of("Large temple", BuildingType.Temple)]),
+			Tool.Of("Grove temple", BuildingType.ForestTemple),
+			Tool.Of("Large temple", BuildingType.LargeTemple)]),
 		("Trade", [
 			Tool.Of("Trade post", BuildingType.TradePost),
 			Tool.Of("Dock", BuildingType.Dock)]),
@@ -759,7 +759,7 @@ public partial class Hud : CanvasLayer {
 		send.AddChild(new Label {Text = "Give"});
 		_giftAmount = Spin(1, 8, 8);
 		send.AddChild(_giftAmount);
-		_giftGood = GoodPicker(Good.Wood);
+		_giftGood = GoodPicker(Good.Log);
 		send.AddChild(_giftGood);
 		column.AddChild(send);
 		var for_ = new HBoxContainer();
@@ -1062,7 +1062,7 @@ public partial class Hud : CanvasLayer {
 		BuildingType.HorseRanch => "Horse ranch",
 		BuildingType.HorseButcher => "Horse butcher",
 		BuildingType.MilkingYard => "Milking yard",
-		BuildingType.SkyTemple => "Sky temple",
+		BuildingType.SteppeTemple => "Sky temple",
 		_ => type.ToString()};
 
 	public Spell? SelectedSpell { get; private set; }
@@ -1145,9 +1145,9 @@ public partial class Hud : CanvasLayer {
 		margin.AddChild(row);
 		button.AddChild(margin);
 		button.CustomMinimumSize = new Vector2(0, 44);
-		// A tool with no building still needs a type in the tuple; Quarry only fills the slot, and
+		// A tool with no building still needs a type in the tuple; Stonecutter only fills the slot, and
 		// SetCosts skips such entries by checking the tool's Building instead.
-		return (label, cost, icon, type ?? BuildingType.Quarry);
+		return (label, cost, icon, type ?? BuildingType.Stonecutter);
 	}
 
 	/// <summary>Each building's price, dimmed where it can't be paid.</summary>

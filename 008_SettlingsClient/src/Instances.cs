@@ -28,7 +28,7 @@ public sealed class Instances
         _stride = customData ? 16 : 12;
         _multiMesh = new()
         {
-            TransformFormat = MultiMesh.TransformFormatEnum.Format2D,
+            TransformFormat = MultiMesh.TransformFormatEnum.Transform2D,
             UseColors = true,
             UseCustomData = customData,
             Mesh = mesh,

@@ -103,7 +103,7 @@ public partial class LobbyPanel : CanvasLayer
         columns.AddThemeConstantOverride("separation", 24);
         _body.AddChild(columns);
         columns.AddChild(grid);
-        var preview = new MapPreview { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var preview = new MapPreview { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         columns.AddChild(preview);
         preview.Show(settings.Width, settings.Height, settings.Players, settings.Seed, settings.Map);
 
@@ -150,7 +150,7 @@ public partial class LobbyPanel : CanvasLayer
         // A map kind not in the list is likewise added as a last item and ignored when picked.
         if (kindSelected < 0)
         {
-            mapKind.AddItem(settings.Map == MapKind.DefaultLand ? "Open land" : settings.Map.ToString());
+            mapKind.AddItem(settings.Map == MapKind.Open ? "Open land" : settings.Map.ToString());
             kindSelected = LobbyChoices.MapKinds.Count;
         }
 
@@ -182,7 +182,7 @@ public partial class LobbyPanel : CanvasLayer
         mode.ItemSelected += index => Change(LobbyChoices.WithMode(settings, LobbyChoices.Modes[(int)index].Mode));
         Row(grid, "To win", mode);
 
-        if (settings.Match.Mode == GameMode.MakeGoods)
+        if (settings.Match.Mode == GameMode.Economy)
         {
             var goodPicker = new OptionButton { Disabled = !edit };
             foreach (Good good in LobbyChoices.TargetGoods)
@@ -207,7 +207,7 @@ public partial class LobbyPanel : CanvasLayer
         for (int i = 0; i < settings.Slots.Length; i++)
         {
             var row = new HBoxContainer();
-            row.AddChild(new Label { Text = LobbyChoices.Describe(lobby, i), SizeFlagsHorizontal = SizeFlags.ExpandFill });
+            row.AddChild(new Label { Text = LobbyChoices.Describe(lobby, i), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
             bool own = i == lobby.YourSlot;
             // A player may always change their own faction; the host may change other open seats
             // only where CanChange allows.
@@ -353,7 +353,7 @@ public partial class LobbyPanel : CanvasLayer
     private static void Row(GridContainer grid, string label, Control field)
     {
         grid.AddChild(new Label { Text = label });
-        field.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        field.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         grid.AddChild(field);
     }
 }

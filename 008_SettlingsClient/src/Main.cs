@@ -206,7 +206,7 @@ public partial class Main : Node2D
 		var pioneers = autoBuild;
 		bool sandbox = _options.ContainsKey("sandbox");
 		var parsed = default(MatchRules);
-		MatchRules? rules = _options.TryGetValue("mode", out var mode) ? MatchRules.TryParse(mode, ref parsed)
+		MatchRules? rules = _options.TryGetValue("mode", out var mode) ? MatchRules.TryParse(mode, out parsed)
 			? parsed : throw new ArgumentException("--mode must be free, conquest or economy[:GOOD[:COUNT]].") : null;
 		var aiLevel = Enum.Parse<AiLevel>(Option("ai-level", "normal"), ignoreCase: true);
 		bool matchLobby = hasHost && _options.ContainsKey("lobby");

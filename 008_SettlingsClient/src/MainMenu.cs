@@ -86,13 +86,13 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
             Choice(grid, "Map shape", [.. LobbyChoices.MapShapes], 0);
         var map = MapKindField(grid);
         var faction =
-            Choice(grid, "Your people", [.. LobbyChoices.Factions.Select(f => f.Name)], 0);
+            Choice(grid, "Your people", [.. LobbyChoices.Factions.Select(f => f.Label)], 0);
         var bots = Number(grid, "Opponents", 1, 0, 7);
         // The list order must match the AiLevel values, since the selected index is cast straight
         // to AiLevel.
         var level = Choice(grid, "Opponent level", ["Easy", "Normal", "Hard"], 1);
         var botFaction = Choice(
-            grid, "Their people", ["Mixed", .. LobbyChoices.Factions.Select(f => f.Name)], 0);
+            grid, "Their people", ["Mixed", .. LobbyChoices.Factions.Select(f => f.Label)], 0);
         var (mode, good, count) = WinFields(grid);
         var seed = Number(grid, "Map seed", 1, 1, 999999);
         var spectate = Check(grid, "Only watch the AI players");
@@ -109,12 +109,12 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
         {
             var (width, height) = LobbyChoices.MapDimensions(size.Selected, shape.Selected);
             return Session.Start(new LocalGame(
-                width: width, height: height,
-                bots: (int)bots.Value, seed: (ulong)seed.Value,
-                playerName: "You", spectate: spectate.ButtonPressed, recordPath: OptionalPath(record.Text),
-                matchRules: Match(mode, good, count), aiLevel: (AiLevel)level.Selected,
-                faction: LobbyChoices.Factions[faction.Selected].People, botFaction: BotFaction(botFaction),
-                mapKind: LobbyChoices.MapKinds[map.Selected].Kind));
+                Width: width, Height: height,
+                Bots: (int)bots.Value, Seed: (ulong)seed.Value,
+                Name: "You", Spectate: spectate.ButtonPressed, RecordPath: OptionalPath(record.Text),
+                Match: Match(mode, good, count), BotLevel: (AiLevel)level.Selected,
+                Faction: LobbyChoices.Factions[faction.Selected].Faction, BotFaction: BotFaction(botFaction),
+                Map: LobbyChoices.MapKinds[map.Selected].Kind));
         });
         return tab;
     }
@@ -127,12 +127,12 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
         var port = Number(grid, "UDP port", 7777, 1024, 65535);
         var seats = Number(grid, "Seats for others", 1, 1, 7);
         var faction =
-            Choice(grid, "Your people", [.. LobbyChoices.Factions.Select(f => f.Name)], 0);
+            Choice(grid, "Your people", [.. LobbyChoices.Factions.Select(f => f.Label)], 0);
         // At most 6 bots here, against 7 in single player, since the host always takes a seat.
         var bots = Number(grid, "AI opponents", 0, 0, 6);
         var level = Choice(grid, "AI level", ["Easy", "Normal", "Hard"], 1);
         var botFaction = Choice(
-            grid, "AI people", ["Mixed", .. LobbyChoices.Factions.Select(f => f.Name)], 0);
+            grid, "AI people", ["Mixed", .. LobbyChoices.Factions.Select(f => f.Label)], 0);
         var size = MapSizeField(grid);
         var shape =
             Choice(grid, "Map shape", [.. LobbyChoices.MapShapes], 0);
@@ -170,15 +170,15 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
         {
             var (width, height) = LobbyChoices.MapDimensions(size.Selected, shape.Selected);
             return Session.Start(new LocalGame(
-                width: width, height: height,
-                bots: (int)bots.Value, seed: (ulong)seed.Value, playerName: Name(name.Text, "Host"),
-                listen: true, maxHumans: (int)seats.Value, port: (int)port.Value,
-                recordPath: OptionalPath(record.Text), matchRules: Match(mode, good, count),
-                aiLevel: (AiLevel)level.Selected, faction: LobbyChoices.Factions[faction.Selected].People,
-                botFaction: BotFaction(botFaction),
-                mapKind: LobbyChoices.MapKinds[map.Selected].Kind,
-                shareCode: share.ButtonPressed,
-                requestPortMapping: open.ButtonPressed));
+                Width: width, Height: height,
+                Bots: (int)bots.Value, Seed: (ulong)seed.Value, Name: Name(name.Text, "Host"),
+                Lobby: true, RemoteSeats: (int)seats.Value, ListenPort: (int)port.Value,
+                RecordPath: OptionalPath(record.Text), Match: Match(mode, good, count),
+                BotLevel: (AiLevel)level.Selected, Faction: LobbyChoices.Factions[faction.Selected].Faction,
+                BotFaction: BotFaction(botFaction),
+                Map: LobbyChoices.MapKinds[map.Selected].Kind,
+                ShareCode: share.ButtonPressed,
+                OpenPort: open.ButtonPressed));
         });
         return tab;
     }
@@ -208,7 +208,7 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
         var spectate = Check(grid, "Join as a spectator");
         var pin = Text(grid, "Certificate fingerprint", "", "wss:// with a self-signed certificate only");
         StartButton(tab, "Join", () =>
-            Session.Join(address.Text.Trim(), Name(name.Text, "Player"), spectate: spectate.ButtonPressed, certificateFingerprint: pin.Text));
+            Session.Join(address.Text.Trim(), Name(name.Text, "Player"), default, spectate: spectate.ButtonPressed, pin: pin.Text));
         return tab;
     }
 
@@ -319,12 +319,12 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
         var kind = LobbyChoices.Modes[mode.Selected].Mode;
         return kind == GameMode.Economy
             ? MatchRules.Economy(LobbyChoices.TargetGoods[good.Selected], (int)count.Value)
-            : new MatchRules(kind, Good.Slate, 0);
+            : new MatchRules(kind, default, 0);
     }
 
     /// <summary>The people fixed for every AI opponent, or <c>null</c> to mix them.</summary>
     private static Faction? BotFaction(OptionButton field) =>
-        field.Selected == 0 ? null : LobbyChoices.Factions[field.Selected - 1].People;
+        field.Selected == 0 ? null : LobbyChoices.Factions[field.Selected - 1].Faction;
 
     private static OptionButton Choice(GridContainer grid, string label, string[] items, int selected)
     {

@@ -64,7 +64,7 @@ void fragment() {
         {
             // Each batch is stored at the piece's enum value, so the Piece values must stay 0, 1,
             // 2… with no gaps. Otherwise this index and the one in Add fall outside the array.
-            _layers[(int)piece] = new Boxes3D(parent, Material, billboard: true, slant: false, Build(piece));
+            _layers[(int)piece] = new Boxes3D(parent, Material, shadows: true, cutoutColor: false, Build(piece));
         }
     }
 

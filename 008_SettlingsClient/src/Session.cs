@@ -143,24 +143,24 @@ public sealed class Session : IDisposable
             return HostWithMigration(game, lobbyPort);
         if (game.Lobby)
         {
-            var host = LocalServer.Lobby(game.Settings, port: game.ListenPort,
-                recorderFor: game.RecordPath is null
+            var lobbyHost = LocalServer.Lobby(game.Settings, listenPort: game.ListenPort,
+                record: game.RecordPath is null
                     ? null
                     : p => ReplayRecorder.Create(game.RecordPath, p));
             try
             {
                 // The first connection is the hosting player's own controller seat, made before
                 // the server starts running.
-                var first = host.Connect(game.Name, ClientRole.Controller);
-                var lat = new Session(first, host, game.AutoBuild);
-                host.Start();
+                var first = lobbyHost.Connect(game.Name, ClientRole.Player);
+                var lat = new Session(first, lobbyHost, game.AutoBuild);
+                lobbyHost.Start();
                 return lat;
             }
             catch
             {
                 // A failure after the server was made disposes it before rethrowing, so its port
                 // is not left open.
-                host.Dispose();
+                lobbyHost.Dispose();
                 throw;
             }
         }
@@ -172,9 +172,9 @@ public sealed class Session : IDisposable
                 .Select(game.BotFactionOf).ToArray())
             : ImmutableCollectionsMarshal.AsImmutableArray(new[] { game.Faction }
                 .Concat(Enumerable.Range(0, game.Bots).Select(game.BotFactionOf))
-                .Concat(Enumerable.Repeat(Faction.Byzantine, game.RemoteSeats)).ToArray());
-        // AI seats are marked only at the adaptive level, and not in a sandbox.
-        bool aiSees(int slot) => game.BotLevel == AiLevel.Adaptive && !game.Sandbox;
+                .Concat(Enumerable.Repeat(Faction.Forest, game.RemoteSeats)).ToArray());
+        // AI seats are marked only at the hard level, and not in a sandbox.
+        bool aiSees(int slot) => game.BotLevel == AiLevel.Hard && !game.Sandbox;
         // Visibility runs seat for seat with the faction list: the local player and remote seats
         // are never marked, AI seats all share one flag.
         var visible = game.Spectate
@@ -224,7 +224,7 @@ public sealed class Session : IDisposable
         }
         if (game.BoatDemo)
         {
-            if (game.RecordPath is not null || game.MapKind == MapKind.Inland)
+            if (game.RecordPath is not null || game.MapKind == MapKind.Open)
                 throw new ArgumentException("--boat-demo needs a map with sea and no --record.");
             SetUpBoats(scenario);
         }
@@ -241,7 +241,7 @@ public sealed class Session : IDisposable
                 var t = scenario.StartTiles[0] + new HexCoord(10, i / 2 + 5);
                 if (!siegeWorld.Map.Contains(t) || !TerrainRules.IsPassable(siegeWorld.Map[t]) || i % 3 != 0) continue;
                 // The soldiers are player 1's, standing ten columns off player 0's start.
-                siegeWorld.SpawnSoldier(1, SettlerKind.Soldier, 3, t);
+                siegeWorld.SpawnSoldier(1, SettlerKind.Swordsman, 3, t);
                 stood++;
             }
         }
@@ -269,8 +269,8 @@ public sealed class Session : IDisposable
             // the recorder itself.
             host = new LocalServer(
                 t => new GameServer(scenario, t, recorder: recorder),
-                port: game.ListenPort, recorder: recorder);
-            var local = host.Connect(game.Name, game.Spectate ? ClientRole.Observer : ClientRole.Controller);
+                listenPort: game.ListenPort, recorder: recorder);
+            var local = host.Connect(game.Name, game.Spectate ? ClientRole.Spectator : ClientRole.Player);
             for (int i = 0; i < game.Bots; i++)
                 if (game.Sandbox) host.AddBot($"Bot {i + 1}");
                 else host.AddAi($"AI {i + 1} ({game.BotLevel})", game.BotLevel);
@@ -304,13 +304,11 @@ public sealed class Session : IDisposable
             // The server's only transport is the mesh host, so all players, local and remote,
             // reach it through the mesh.
             var round = LocalServer.Lobby(game.Settings, transports: [mesh.Host],
-                recorderFor: game.RecordPath is null ? null
+                record: game.RecordPath is null ? null
                     : scenario => ReplayRecorder.Create(game.RecordPath, scenario),
-                announce: true);
-            // Join announcements let every player know the others, which a takeover needs.
+                shadows: true);
             migration = new Migration(
-                mesh, game.Name, onStatus: m => GD.Print($"[migration] {m}"),
-                announceJoins: true);
+                mesh, game.Name, log: m => GD.Print($"[migration] {m}"));
             // The AI seats go on the roster, so whoever takes over as host brings them back.
             var roster = Enumerable.Range(0, game.Settings.Slots.Length)
                 .Where(slot => game.Settings.Slots[slot].Kind == SlotKind.Ai)
@@ -383,10 +381,10 @@ public sealed class Session : IDisposable
         var world = scenario.World;
         var start = scenario.StartTiles[0];
 
-        // A Lexicon and a Bibliotheca where a player could place them, on the
+        // A small and a large tower where a player could place them, on the
         // player's own land.
         int id = 0;
-        foreach (var type in new[] { BuildingType.Bibliotheca, BuildingType.Lexicon })
+        foreach (var type in new[] { BuildingType.SmallTower, BuildingType.LargeTower })
         {
             bool placed = false;
             // Rings are searched from the nearest outward; each building takes the first ring tile
@@ -401,7 +399,7 @@ public sealed class Session : IDisposable
                         .All(h => world.OwnerOf(h) == 0)) continue;
                     // The id is filled in by the placement and reused as the counter for the next
                     // building.
-                    if (!world.TryPlaceBuilding(0, type, t, ref id)) continue;
+                    if (!world.TryPlaceBuilding(0, type, t, out id)) continue;
                     placed = true;
                     GD.Print($"{type} at {t.X - start.X},{t.Y - start.Y} from the start");
                     break;
@@ -410,7 +408,7 @@ public sealed class Session : IDisposable
 
         // A dozen men beside the start.
         for (int i = 0; i < 12; i++)
-            world.SpawnSoldier(0, i < 5 ? SettlerKind.Soldier : SettlerKind.Bowman, 1,
+            world.SpawnSoldier(0, i < 5 ? SettlerKind.Swordsman : SettlerKind.Bowman, 1,
                 start + new HexCoord(i % 4 - 2, 3 + i / 4));
 
         for (int t = 0; t < 1260; t++) world.Step();
@@ -422,7 +420,7 @@ public sealed class Session : IDisposable
         var start = scenario.StartTiles[0];
         // Three workshops, on the player's own land near the start.
         int id = 0;
-        foreach (var type in new[] { BuildingType.Eboracum, BuildingType.Ferrum, BuildingType.Shelter })
+        foreach (var type in new[] { BuildingType.Toolsmith, BuildingType.Weaponsmith, BuildingType.IronSmelter })
         {
             bool placed = false;
             // A building with no room anywhere from ring 9 to 16 is left out without an error.
@@ -434,18 +432,18 @@ public sealed class Session : IDisposable
                     if (HexCoord.Distance(start, t) != ring || !world.Map.Contains(t)) continue;
                     if (!BuildingRules.Footprint(type, world.FactionOf(0), t, 0)
                         .All(h => world.OwnerOf(h) == 0)) continue;
-                    if (!world.TryPlaceBuilding(0, type, t, ref id)) continue;
+                    if (!world.TryPlaceBuilding(0, type, t, out id)) continue;
                     placed = true;
                     GD.Print($"{type} at {t.X},{t.Y}");
                     break;
                 }
         }
         // Materials for them, in the store.
-        foreach (var (g, n) in new[] { (Good.IronOre, 30), (Good.Coal, 40), (Good.Timber, 20), (Good.Stone, 20) })
+        foreach (var (g, n) in new[] { (Good.IronOre, 30), (Good.Coal, 40), (Good.Plank, 20), (Good.Stone, 20) })
             world.AddStock(0, g, n);
         // Command ids 9100 and 9101 keep these two orders apart from each other.
-        world.Step([PlayerCommand.SetOrderMode(0, 9100, BuildingType.Eboracum, forSale: true),
-                    PlayerCommand.SetOrderMode(0, 9101, BuildingType.Ferrum, forSale: true)]);
+        world.Step([PlayerCommand.SetOrderMode(0, 9100, BuildingType.Toolsmith, auto: true),
+                    PlayerCommand.SetOrderMode(0, 9101, BuildingType.Weaponsmith, auto: true)]);
         for (int t = 0; t < 840; t++) world.Step();
     }
 
@@ -465,9 +463,9 @@ public sealed class Session : IDisposable
         // The far point lies 40 to 70 tiles from the near one, the nearest such tile to the start.
         HexCoord far = coasts.Where(t => HexCoord.Distance(near, t) is > 40 and < 70)
             .MinBy(t => (HexCoord.Distance(start, t), t.Y, t.X));
-        int galley = world.SpawnBoat(0, SettlerKind.Galley,
+        int galley = world.SpawnBoat(0, SettlerKind.Ferry,
             near);
-        int merchant = world.SpawnBoat(0, SettlerKind.Merchantman, coasts.First(t => HexCoord.Distance(near, t) == 4));
+        int merchant = world.SpawnBoat(0, SettlerKind.CargoBoat, coasts.First(t => HexCoord.Distance(near, t) == 4));
         world.Sail(galley, far);
         world.Sail(merchant, far + new HexCoord(3, 0));
         // An armed warship near the route, and a rival's merchantman further off.
@@ -481,7 +479,7 @@ public sealed class Session : IDisposable
             var rival = coasts.Where(t => HexCoord.Distance(warLie, t) == 7
                                           && HexCoord.Distance(near, t) > 10)
                 .Cast<HexCoord?>().FirstOrDefault();
-            if (rival is { } r) world.SpawnBoat(1, SettlerKind.Merchantman, r);
+            if (rival is { } r) world.SpawnBoat(1, SettlerKind.CargoBoat, r);
         }
         GD.Print($"Warship at {warLie.X},{warLie.Y}");
         for (int t = 0; t < 56; t++) world.Step();
@@ -493,13 +491,13 @@ public sealed class Session : IDisposable
         // first; the first that places ends the search.
         foreach (var t in Enumerable.Range(0, world.Map.TileCount).Select(world.Map.CoordOf)
                      .Where(t => HexCoord.Distance(start, t) <= 70
-                         && DockRules.Berth(world.Map, t, Faction.Byzantine, 0) is { } b
+                         && DockRules.Berth(world.Map, t, Faction.Forest, 0) is { } b
                          && water.RegionOf(b) == sea
-                         && world.Map[t] is not Terrain.RockySea)
+                         && world.Map[t] is not Terrain.Water)
                      .OrderBy(t => HexCoord.Distance(start, t)).ThenBy(t => t.Y).ThenBy(t => t.X))
-            if (world.TryPlaceBuilding(0, BuildingType.Dock, t, ref id))
+            if (world.TryPlaceBuilding(0, BuildingType.Dock, t, out id))
             {
-                world.Step([new PlayerCommand(0, 900, CommandKind.BuildDock, t, BuildingType.Monument, (int)SettlerKind.Galley)]);
+                world.Step([new PlayerCommand(0, 900, CommandKind.BuildBoat, t, BuildingType.Dock, (int)SettlerKind.Ferry)]);
                 GD.Print($"Dock at {t.X},{t.Y}, berth {world.Buildings[id].Berth.X},{world.Buildings[id].Berth.Y}");
                 break;
             }
@@ -522,7 +520,7 @@ public sealed class Session : IDisposable
                 if (HexCoord.Distance(start, t) != ring || !world.Map.Contains(t)) continue;
                 if (!BuildingRules.Footprint(BuildingType.HunterHut, world.FactionOf(0), t, 0)
                     .All(h => world.OwnerOf(h) == 0 || world.Sandbox)) continue;
-                if (!world.TryPlaceBuilding(0, BuildingType.HunterHut, t, ref id)) continue;
+                if (!world.TryPlaceBuilding(0, BuildingType.HunterHut, t, out id)) continue;
                 // The herd goes nine columns out on whichever side of the start the hut stands.
                 var far = t + new HexCoord(t.X >= start.X ? 9 : -9, 0);
                 // A herd that cannot be placed is tried one row further down, up to six times.
@@ -552,9 +550,9 @@ public sealed class Session : IDisposable
                         // A trade post needs its whole footprint on that player's own land; the
                         // search covers rings 5 to 10 round each start.
                         done = HexCoord.Distance(start, t) == ring && world.Map.Contains(t)
-                            && BuildingRules.Footprint(BuildingType.TradingPost, world.FactionOf(player), t, 0)
+                            && BuildingRules.Footprint(BuildingType.TradePost, world.FactionOf(player), t, 0)
                                 .All(h => world.OwnerOf(h) == player)
-                            && world.TryPlaceBuilding(player, BuildingType.TradingPost, t, ref id);
+                            && world.TryPlaceBuilding(player, BuildingType.TradePost, t, out id);
                         if (done && player == 0) post = id;
                         if (done) GD.Print($"Trade post for player {player} at {t.X},{t.Y} ({dx},{dy} from its start)");
                     }
@@ -563,11 +561,11 @@ public sealed class Session : IDisposable
         if (post >= 0)
         {
             // Its expansions, goods to trade, and guards.
-            world.AddExpansion(post, BuildingType.Harbour);
-            world.AddExpansion(post, BuildingType.Outpost);
-            world.AddStock(0, Good.Dinar, 1);
-            world.AddStock(0, Good.Piece, 1);
-            world.AddStock(0, Good.Wood, 80);
+            world.AddExpansion(post, BuildingType.Storehouse);
+            world.AddExpansion(post, BuildingType.Stables);
+            world.AddStock(0, Good.Sword, 1);
+            world.AddStock(0, Good.Bow, 1);
+            world.AddStock(0, Good.Log, 80);
             world.Step([PlayerCommand.SetGuards(0, 1, world.Buildings[post].Tile, 2)]);
         }
 
@@ -579,13 +577,13 @@ public sealed class Session : IDisposable
         }
 
         // One side's offer, taken by the other — through the very command a client sends.
-        world.Step([PlayerCommand.OfferSwap(0, 2, 1, Good.Wood, 8, Good.Food, 4, give: 0, take: 20, duration: 0)]);
+        world.Step([PlayerCommand.OfferSwap(0, 2, 1, Good.Log, 8, Good.Bread, 4)]);
         world.Step([
             PlayerCommand.AcceptOffer(1, 3, world.Agreements[^1].Id),
             // ...and one proposed by the other side, so both directions are on show.
-            PlayerCommand.OfferSwap(1, 4, 0, Good.Food, 6, Good.Meat, 2, give: 1, take: 0, duration: 0),
+            PlayerCommand.OfferSwap(1, 4, 0, Good.Bread, 6, Good.Meat, 2),
             // ...and one more from the other side.
-            PlayerCommand.OfferSwap(1, 5, to: 255, Good.Coal, 4, Good.Clay, 2, give: 1, take: 0, duration: 0)]);
+            PlayerCommand.OfferSwap(1, 5, receiver: 255, Good.Coal, 4, Good.Stone, 2)]);
     }
 
     static void SpawnArmies(World world, string armies)
@@ -605,9 +603,9 @@ public sealed class Session : IDisposable
                 if (char.IsDigit(c)) { count = count * 10 + (c - '0'); continue; }
                 var kind = char.ToLowerInvariant(c) switch
                 {
-                    's' => SettlerKind.Soldier, 'b' => SettlerKind.Bowman,
-                    't' => SettlerKind.Knight, 'h' => SettlerKind.MountedBowman,
-                    'n' => SettlerKind.Ninja,
+                    's' => SettlerKind.Swordsman, 'b' => SettlerKind.Bowman,
+                    't' => SettlerKind.Trapper, 'h' => SettlerKind.HorseArcher,
+                    'n' => SettlerKind.NaphthaThrower,
                     _ => throw new ArgumentException($"Unknown unit '{c}' in --skirmish {armies}.")
                 };
                 for (int k = 0; k < Math.Max(1, count); k++, index++)
@@ -657,15 +655,14 @@ public sealed class Session : IDisposable
             var (host, port) = ParseAddress(address);
             var mesh = new MeshNode(0);
             var joined = new Migration(
-                mesh, name, onStatus: m => GD.Print($"[migration] {m}"),
-                announceJoins: true);
+                mesh, name, log: m => GD.Print($"[migration] {m}"));
             joined.Join(Resolve(host, port));
             return new Session(joined.Client, null, autoBuild, joined, mesh);
         }
         // Only WebSocket and spectating clients reach here; they connect directly with
         // reconnection.
         return new Session(new GameClient(make, name,
-            spectate ? ClientRole.Observer : ClientRole.Controller,
+            spectate ? ClientRole.Spectator : ClientRole.Player,
             new ReconnectPolicy(500, 8000, int.MaxValue)), null,
             spectate ? default : autoBuild);
     }
@@ -698,7 +695,7 @@ public sealed class Session : IDisposable
     {
         var replay = Settlings.Sim.Replays.Replay.Load(path);
         var host = new LocalServer(t => new GameServer(new ReplayPlayer(replay), t));
-        var session = new Session(host.Connect("Viewer", ClientRole.Observer), host,
+        var session = new Session(host.Connect("Viewer", ClientRole.Spectator), host,
             default);
         host.Start();
         return session;

@@ -24,9 +24,9 @@ public sealed class Shapes3D
         _boxes = boxes;
         foreach (var shape in Enum.GetValues<BlockShape>())
         {
-            // The mirrored half slope has no layer of its own; Add redraws it through the half
-            // slope layer.
-            if (shape == BlockShape.HalfMirrored) continue;
+            // The gable along x has no layer of its own; Add redraws it through the gable
+            // along z layer.
+            if (shape == BlockShape.GableX) continue;
             var mesh = ShapeMeshes.Triangles(shape);
             // Shapes without triangles get no layer, so adding one of them would fail at the
             // dictionary lookup in Add.
@@ -52,13 +52,13 @@ public sealed class Shapes3D
     public void Add(BlockShape shape, Godot.Basis basis, Vector3 middle, Vector3 size, GodotColor color)
     {
         // Cubes go through the shared box batch rather than a layer of their own.
-        if (shape == BlockShape.Cube) { _boxes.Add(basis, middle, size, color); return; }
-        // The mirrored half slope is the half slope turned a quarter, width and depth swapped.
-        if (shape == BlockShape.HalfMirrored)
+        if (shape == BlockShape.Box) { _boxes.Add(basis, middle, size, color); return; }
+        // The gable along x is the gable along z turned a quarter, width and depth swapped.
+        if (shape == BlockShape.GableX)
         {
             // A quarter turn about the up axis swaps the local x and z extents, so size X and Z
             // are swapped to keep the world footprint.
-            _layers[BlockShape.HalfSlope].Add(basis * Quarter,
+            _layers[BlockShape.GableZ].Add(basis * Quarter,
                 middle, new Vector3(size.Z, size.Y, size.X), color);
             return;
         }
@@ -130,31 +130,31 @@ public sealed class Shapes3D
     {
         switch (paint)
         {
-            case BlockPaint.Body:
+            case BlockPaint.Stone:
                 return faction switch
                 {
-                    Settlings.Shared.Game.Faction.Red => Brick,
-                    Settlings.Shared.Game.Faction.Green => Felt,
+                    Settlings.Shared.Game.Faction.Forest => Brick,
+                    Settlings.Shared.Game.Faction.Steppe => Felt,
                     _ => Plaster,
                 };
             case BlockPaint.Wall:
-                return faction == Settlings.Shared.Game.Faction.Red ? Brick : Masonry;
+                return faction == Settlings.Shared.Game.Faction.Forest ? Brick : Masonry;
             case BlockPaint.Roof:
                 return faction switch
                 {
-                    Settlings.Shared.Game.Faction.Red => Tiles,
-                    Settlings.Shared.Game.Faction.Green => Felt,
+                    Settlings.Shared.Game.Faction.Forest => Tiles,
+                    Settlings.Shared.Game.Faction.Steppe => Felt,
                     _ => Slates,
                 };
-            // Only the blue faction's seed paint takes the timber share; the others take half.
-            case BlockPaint.Seed: return faction == Settlings.Shared.Game.Faction.Blue ? Timber : 0.5f;
-            case BlockPaint.Inlay:
-            case BlockPaint.Beam:
+            // Only the desert faction's seed paint takes the timber share; the others take half.
+            case BlockPaint.Ground: return faction == Settlings.Shared.Game.Faction.Desert ? Timber : 0.5f;
+            case BlockPaint.Door:
+            case BlockPaint.Pole:
                 return Timber;
             case BlockPaint.Trim:
-            case BlockPaint.Fence:
+            case BlockPaint.Dark:
                 return 0.5f;
-            case BlockPaint.Floor: return Hewn;
+            case BlockPaint.Foundation: return Hewn;
             default: return 1;
         }
     }

@@ -293,7 +293,7 @@ public partial class TerrainMesh : Node2D
         _material.SetShaderParameter("variants", 4f);
         _material.SetShaderParameter("water_terrain", (float)Terrain.Water);
         _material.SetShaderParameter("shallows_terrain", (float)Terrain.Shallows);
-        _material.SetShaderParameter("rock_terrain", (float)Terrain.Mountains);
+        _material.SetShaderParameter("rock_terrain", (float)Terrain.Mountain);
         _material.SetShaderParameter("cleared_terrain", (float)Terrain.Cleared);
         _material.SetShaderParameter("road_terrain", (float)Terrain.Road);
         _material.SetShaderParameter("water_color", TerrainColor(Terrain.Water));

@@ -106,7 +106,7 @@ public partial class WorldView3D: Node3D, IGameView
             _boundsOf = map;
             // Maps other than the sea shape are sheared so rows lean left by half a tile each, so
             // the box starts half the map's height further left.
-            float left = map.Shape == MapShape.Sea ? 0 : -map.Height * 20f / 2;
+            float left = map.Shape == MapShape.Rows ? 0 : -map.Height * 20f / 2;
             var bound = new Aabb(new Vector3(left - 100f, -20, -100f),
                 new Vector3(map.Width * 20f - left + 200f, 354.2f, map.Height * 17.320507f + 200f));
             foreach (var series in new[] { _standing, _signs, _buildings, _figures, _marks, _dots, _fallen })
@@ -151,7 +151,7 @@ public partial class WorldView3D: Node3D, IGameView
             _fishTerrainVersion = world.TerrainVersion;
             _fishWaters.Clear();
             for (int index = 0; index < map.TileCount; index++)
-                if (map.FishAt(index) > 0 && map.TerrainAt(index) == Terrain.Sea)
+                if (map.FishAt(index) > 0 && map.TerrainAt(index) == Terrain.Water)
                 {
                     var tile = map.CoordOf(index);
                     if (!WorldView.CutInHalf(map, tile))
@@ -319,7 +319,7 @@ public partial class WorldView3D: Node3D, IGameView
         long key = 0;
         foreach (var settler in world.Settlers.Values)
             if (settler.Kind == SettlerKind.Woodcutter && settler.StateAt(tick) == SettlerState.Working
-                && settler.TaskAt(tick) == SettlerTask.Fell)
+                && settler.TaskAt(tick) == SettlerTask.Gather)
             {
                 var tile = settler.TileAt(world.Map, tick);
                 if (world.Trees.ContainsKey(tile))
@@ -483,7 +483,7 @@ public partial class WorldView3D: Node3D, IGameView
             float age = renderTick - death.Tick;
             // A death is shown for 48 ticks; boats and settlers who died boarding are never drawn
             // fallen.
-            if (age < 0 || age >= 48 || Boats.IsBoat(settler.Kind) || settler.TaskAt(death.Tick) == SettlerTask.Board)
+            if (age < 0 || age >= 48 || Boats.IsBoat(settler.Kind) || settler.TaskAt(death.Tick) == SettlerTask.ToFerry)
                 continue;
             // Soldiers and crossing kinds with a home are skipped here.
             if (settler.Home >= 0 && (MilitaryRules.IsSoldier(settler.Kind) || Boats.Crosses(settler.Kind)))
@@ -539,7 +539,7 @@ public partial class WorldView3D: Node3D, IGameView
                 float size = settler.Kind == SettlerKind.Carrier ? 1 : 1.12f;
                 if (_detailed && _crowd != null && _crowd.Sheet.Has("die"))
                 {
-                    if (settler.Kind == SettlerKind.Rider && _herds.TryGetValue(Beast.Horse, out var horses))
+                    if (settler.Kind == SettlerKind.HorseArcher && _herds.TryGetValue(Beast.Horse, out var horses))
                     {
                         var horse = BeastRules.Of(Beast.Horse).Model;
                         float height = BeastHeight(horses, horse);

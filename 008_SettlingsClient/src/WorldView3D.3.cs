@@ -22,6 +22,7 @@ public partial class WorldView3D : Node3D, IGameView
             return;
         }
 
+        var ground = new ScatterGround { map = map, large = large, small = small };
         var biasStatic = _staticArea;
         // Rows are 16 units apart in z; the row range widens by one row each side so tiles whose
         // hexes only partly overlap the area are still drawn.
@@ -40,7 +41,7 @@ public partial class WorldView3D : Node3D, IGameView
                 if (!map.Contains(tile)) continue;
                 int i = map.IndexOf(tile);
                 var kind = map.DrawnAt(i);
-                if (kind is Terrain.Ocean or Terrain.Lake or Terrain.Ice) continue;
+                if (kind is Terrain.Water or Terrain.Snow) continue;
                 if (TerrainRules.Info(kind).Cosmetic) continue;
                 var cover = world.GroundCover(tile); // 1 on full grass-gated ground
                 // Tiles where the ground cover is below 0.12 get no scatter at all, so bare or
@@ -60,13 +61,19 @@ public partial class WorldView3D : Node3D, IGameView
                     uint h = Hash(tile) ^ 0x9E3779B9u;
                     var centre = HexLayout.Center(tile);
                     var fog = Terrain3D.FogUv(tile, map);
+                    // The tile's rolls, and where its pieces land, each drawn from its own seed.
+                    var seed = new ScatterSeed { h = h, centre = centre, cover = cover, fog = fog };
+                    float Hl() => NextRandom(ref seed);
+                    (float, float) Hn() => JitteredSpot(ref seed);
+                    void P(Scatter3D.Piece piece, (float, float) at, float size, Color colour, Color second, bool big = false)
+                        => PlantPiece(ref ground, ref seed, piece, at, size, colour, second, big);
                     // Two drift fields of different scale (85 and 31) are blended so patches of
                     // dense and sparse cover vary both broadly and locally.
-                    float drift = Drift(centre.X, centre.Z, 85f) * 0.6f + Drift(centre.X + 300f, centre.Z, 31f) * ScatterGrows;
-                    float flowers = Drift(centre.X - 500f, centre.Z + 200f, 55f);
+                    float drift = Drift(centre.X, centre.Y, 85f) * 0.6f + Drift(centre.X + 300f, centre.Y, 31f) * ScatterGrows;
+                    float flowers = Drift(centre.X - 500f, centre.Y + 200f, 55f);
                     // The 0.999 factor keeps the index below Petals.Length when the drift reaches
                     // 1.
-                    var petal = Petals[(int)(Drift(centre.X + 900f, centre.Z - 400f, 120f) * Petals.Length * 0.999f)];
+                    var petal = Petals[(int)(Drift(centre.X + 900f, centre.Y - 400f, 120f) * Petals.Length * 0.999f)];
                     var grass = new Color(ScatterGrows, 0.57f, 0.19f, 1f);
                     var stalk = new Color(0.2f, ScatterGrows, 0.15f, 1f);
 
@@ -78,8 +85,8 @@ public partial class WorldView3D : Node3D, IGameView
                         {
                             float a = Hl() * Mathf.Tau;
                             float r = 3.5f + Hl() * 3.5f;
-                            var o = (centre.X + Mathf.Cos(a) * r, centre.Z + Mathf.Sin(a) * r * LargeScatterFrom);
-                            if (kind == Terrain.Forest || Hl() < 0.3f)
+                            var o = (centre.X + Mathf.Cos(a) * r, centre.Y + Mathf.Sin(a) * r * LargeScatterFrom);
+                            if (kind == Terrain.RoughGrass || Hl() < 0.3f)
                                 P(Scatter3D.Piece.Fern, o, 0.75f, new Color(0.24f, 0.44f, 0.17f, 1), default);
                             else
                                 P(Scatter3D.Piece.Grass, o, 0.9f, grass.Darkened(0.12f), default);
@@ -93,13 +100,13 @@ public partial class WorldView3D : Node3D, IGameView
                         // Dry, rocky and shore terrains never look for fresh water, so bullrushes
                         // are not placed beside lakes there.
                         if (kind is not (Terrain.Desert or Terrain.Savanna or Terrain.Mountain
-                            or Terrain.Coast or Terrain.Badlands or Terrain.Shallow))
+                            or Terrain.Swamp or Terrain.Scree or Terrain.Shallows))
                             foreach (var dir in HexDirections.All)
                             {
                                 var n = tile.Neighbor(dir);
                                 // Only the first neighbouring lake or shallow tile in
                                 // HexDirections.All order is used as the lean target.
-                                if (map.Contains(n) && map.TerrainAt(map.IndexOf(n)) is Terrain.Lake or Terrain.Shallow)
+                                if (map.Contains(n) && map.TerrainAt(map.IndexOf(n)) is Terrain.Water or Terrain.Shallows)
                                     { wet = n; break; }
                             }
                         if (wet is { } W)
@@ -116,7 +123,7 @@ public partial class WorldView3D : Node3D, IGameView
                                 float rnd = (Hl() - 0.5f) * Scatter;
                                 P(Scatter3D.Piece.Bullrush,
                                   (Mathf.Lerp(centre.X, centreW.X, towardWet) + rnd,
-                                   Mathf.Lerp(centre.Z, centreW.Z, towardWet) + rnd * 0.4f),
+                                   Mathf.Lerp(centre.Y, centreW.Y, towardWet) + rnd * 0.4f),
                                   1.1f, new Color(0.30f, 0.46f, 0.18f, 1), new Color(0.34f, 0.21f, 0.12f, 1), true);
                             }
                             P(Scatter3D.Piece.TallGrass, Hn(), 1.0f, new Color(0.3f, 0.46f, 0.17f, 1), default);
@@ -125,7 +132,7 @@ public partial class WorldView3D : Node3D, IGameView
 
                     switch (kind)
                     {
-                        case Terrain.SweetGrass:
+                        case Terrain.Meadow:
                             for (int k = 0; k < 4; k++)
                                 if (Hl() < 0.45f + flowers * ScatterGrows)
                                     P(Scatter3D.Piece.Flowers, Hn(), 1f, stalk, Hl() < 0.7f ? petal : Petals[(int)(Hl() * Petals.Length * 0.999f)]);
@@ -142,22 +149,22 @@ public partial class WorldView3D : Node3D, IGameView
                             if (flowers <= 0.7f || Hl() >= 0.6f) break;
                             P(Scatter3D.Piece.Flowers, Hn(), 0.9f, stalk, petal);
                             break;
-                        case Terrain.Forest:
+                        case Terrain.RoughGrass:
                             for (int k = 0; k < 3; k++)
                                 if (flowers > 0.46f && Hl() < LargeScatterFrom) P(Scatter3D.Piece.Fern, Hn(), 1f, new Color(0.23f, 0.43f, 0.16f, 1), default);
                                 else if (drift > 0.35f) P(Scatter3D.Piece.TallGrass, Hn(), 0.95f, new Color(0.3f, 0.45f, 0.16f, 1), default);
                             break;
-                        case Terrain.Sand: // ochre loam
+                        case Terrain.Steppe: // ochre loam
                             // Each tuft roll succeeds with chance (drift - 0.28) * 2.6, so higher
                             // drift on loam gives denser tufts.
-                            if (drift > ScatterGrows) for (int k = 0; k < 3; k++) if (Hl() < (drift - 0.28f) * 2.6f) P(Hl() < 0.3f ? Scatter3D.Piece.Tuft : Scatter3D.Piece.Grass, Hn(), 1f, new Color(0.66f, 0.58f, 0.29f, 1), default);
+                            if (drift > ScatterGrows) for (int k = 0; k < 3; k++) if (Hl() < (drift - 0.28f) * 2.6f) P(Hl() < 0.3f ? Scatter3D.Piece.TallGrass : Scatter3D.Piece.Grass, Hn(), 1f, new Color(0.66f, 0.58f, 0.29f, 1), default);
                             if (Hl() < 0.05f) P(Scatter3D.Piece.Stones, Hn(), LargeScatterFrom, new Color(0.56f, 0.52f, 0.45f, 1), default);
                             break;
                         case Terrain.Savanna:
                             if (drift > 0.55f && Hl() < 0.45f) P(Scatter3D.Piece.Stones, Hn(), 0.9f, new Color(0.66f, 0.55f, 0.38f, 1), default);
                             if (drift < 0.3f && Hl() < 0.25f) P(Scatter3D.Piece.Grass, Hn(), LargeScatterFrom, new Color(0.62f, 0.55f, 0.28f, 1), default);
                             break;
-                        case Terrain.Badlands:
+                        case Terrain.Scree:
                             for (int k = 0; k < 2; k++) if (Hl() < 0.3f + drift * 0.7f) P(Scatter3D.Piece.Stones, Hn(), 1.1f, new Color(0.5f, 0.49f, 0.48f, 1), default);
                             if (drift >= 0.35f || Hl() >= 0.3f) break;
                             P(Scatter3D.Piece.TallGrass, Hn(), 0.7f, new Color(0.36f, 0.44f, 0.2f, 1), default);
@@ -170,11 +177,11 @@ public partial class WorldView3D : Node3D, IGameView
                             if (drift > 0.62f && Hl() < 0.6f)
                                 P(Scatter3D.Piece.TallGrass, Hn(), LargeScatterFrom, new Color(0.58f, 0.62f, 0.32f, 1f), default);
                             break;
-                        case Terrain.Shallow:
+                        case Terrain.Shallows:
                             if (Hl() < 0.45f) P(Scatter3D.Piece.Bullrush, Hn(), 1.17f, new Color(0.28f, 0.44f, 0.18f, 1), new Color(0.34f, 0.21f, 0.12f, 1), true);
                             if (Hl() < ScatterGrows) P(Scatter3D.Piece.Pads, Hn(), 0.9f, new Color(0.22f, 0.44f, 0.2f, 1), Hl() < 0.5f ? new Color(0.97f, 0.95f, 0.9f, 1f) : new Color(0.94f, 0.62f, 0.72f, 1f));
                             break;
-                        case Terrain.Coast:
+                        case Terrain.Swamp:
                             for (int k = 0; k < 2; k++) if (Hl() < 0.7f)
                                     P(Scatter3D.Piece.Bullrush, Hn(), 1.23f, new Color(0.3f, ScatterGrows, 0.16f, 1f), new Color(0.3f, 0.19f, 0.11f, 1f), true);
                             P(Scatter3D.Piece.TallGrass, Hn(), 1f, new Color(0.34f, ScatterGrows, 0.15f, 1f), default); // reeds
@@ -217,15 +224,15 @@ public partial class WorldView3D : Node3D, IGameView
                 uint h2 = unchecked(h * 0x85EBCA77u);
                 var kind = map.DrawnAt(map.IndexOf(tile));
                 var centre = HexLayout.Center(tile);
-                float drift = Drift(centre.X, centre.Z, 85f) * 0.6f + Drift(centre.X + 300f, centre.Z, 31f) * ScatterGrows;
+                float drift = Drift(centre.X, centre.Y, 85f) * 0.6f + Drift(centre.X + 300f, centre.Y, 31f) * ScatterGrows;
                 float density = kind switch
                 {
                     Terrain.Grass => drift > 0.6f ? 0.035f : 0.01f,
-                    Terrain.SweetGrass => 0.03f,
-                    Terrain.Forest => 0.10f,
-                    Terrain.Sand => 0.025f,
+                    Terrain.Meadow => 0.03f,
+                    Terrain.RoughGrass => 0.10f,
+                    Terrain.Steppe => 0.025f,
                     Terrain.Savanna => drift > 0.5f ? 0.05f : 0.012f,
-                    Terrain.Coast => 0.08f,
+                    Terrain.Swamp => 0.08f,
                     _ => 0f,
                 };
                 // The roll is compared to the terrain density, so forest gets bushes on about one
@@ -235,13 +242,13 @@ public partial class WorldView3D : Node3D, IGameView
 
                 // Size scales with growth and ground cover times 1.2 to 2.1 from the hash; forest
                 // bushes are 15 percent larger.
-                var s = grown * world.GroundCover(tile) * (1.2f + (h >> 24 & 0xFF) / 255f * 0.9f) * (kind == Terrain.Forest ? 1.15f : 1f);
+                var s = grown * world.GroundCover(tile) * (1.2f + (h >> 24 & 0xFF) / 255f * 0.9f) * (kind == Terrain.RoughGrass ? 1.15f : 1f);
                 if (s < 0.15f) continue;
                 const float jitter = 0.7f;
                 // Offsets use separate hash nibbles and stay within 70 percent of a tile's 20 by
                 // 16 extent around its centre.
                 float px = centre.X + ((h >> 4 & 0xF) / 15f - 0.5f) * 20 * jitter;
-                float pz = centre.Z + ((h >> 28 & 0xF) / 15f - 0.5f) * 16 * jitter;
+                float pz = centre.Y + ((h >> 28 & 0xF) / 15f - 0.5f) * 16 * jitter;
                 // The z offset is stretched by 1.0825317 both for the height lookup and the placed
                 // position, so the bush stands on the ground where it is drawn.
                 var pos = new Vector3(
@@ -249,9 +256,9 @@ public partial class WorldView3D : Node3D, IGameView
                     Ground3D.HeightAt(map, px, pz * 1.0825317f) - 0.3f,
                     pz * 1.0825317f);
                 // Dry ground and coast get a fixed lean and light; elsewhere both vary per tile.
-                bool dry = kind is Terrain.Savanna or Terrain.Sand;
-                float lean = dry ? 0.8f : kind == Terrain.Coast ? 0.4f : ((h >> 16 & 0xFF) / 255f - 0.5f) * 0.7f;
-                float light = dry ? 0.95f : kind == Terrain.Coast ? 0.8f : 0.95f + (h >> 20 & 0xF) / 15f * 0.3f;
+                bool dry = kind is Terrain.Savanna or Terrain.Steppe;
+                float lean = dry ? 0.8f : kind == Terrain.Swamp ? 0.4f : ((h >> 16 & 0xFF) / 255f - 0.5f) * 0.7f;
+                float light = dry ? 0.95f : kind == Terrain.Swamp ? 0.8f : 0.95f + (h >> 20 & 0xF) / 15f * 0.3f;
                 // Savanna grows a rare acacia among its cacti.
                 string form = kind != Terrain.Savanna ? "bush"
                     : (h2 >> 8 & 0xFFFF) < 1966.05f && _flora.Has("acacia") ? "acacia" : "cactus";
@@ -315,7 +322,7 @@ public partial class WorldView3D : Node3D, IGameView
             // The model's foot is set 9.712 below the ground point and moves 3 units outward as k
             // rises.
             var footFront = g + r.Z * (4.6f + 3f * k) - Up(9.712f);
-            _crowd.Add(footFront, yaw, ModelHeight, look ? "idle-look" : "idle", look ? a : 0f, WorldView.PlayerColor(spy.Player), false, _crowd.Sheet.Look(world.FactionOf(spy.Player), SettlerKind.Regular, spy.Id), 0.64f);
+            _crowd.Add(footFront, yaw, ModelHeight, look ? "idle-look" : "idle", look ? a : 0f, WorldView.PlayerColor(spy.Player), false, _crowd.Sheet.Look(world.FactionOf(spy.Player), SettlerKind.Carrier, spy.Id), 0.64f);
             return;
         }
         var rotation = r * new Basis(Vector3.Up, lean);
@@ -372,7 +379,7 @@ public partial class WorldView3D : Node3D, IGameView
             var fog = Terrain3D.FogUv(tile, map);
             var at = V(Ground3D.At(tile, map));
             uint hash = Hash(tile);
-            if (rock.Size == RockSize.Boulder)
+            if (rock.Size == RockSize.Small)
                 // A boulder sits between the tile and two of its neighbours.
                 Boulder((at + V(Ground3D.At(tile + HexDirections.Offset(HexDirection.NorthEast), map)) + V(Ground3D.At(tile + HexDirections.Offset(HexDirection.East), map))) / 3f, 0.5f, hash, fog);
             else
@@ -385,7 +392,7 @@ public partial class WorldView3D : Node3D, IGameView
         }
 
         // The nearest farm decides how a crop looks.
-        var farms = world.Buildings.Values.Where(b => b.Type is BuildingType.Farm or BuildingType.Plantation).ToList();
+        var farms = world.Buildings.Values.Where(b => b.Type is BuildingType.GrainFarm or BuildingType.SunflowerFarm).ToList();
         foreach (var (tile, ripensAt) in world.Crops)
         {
             if (!_staticArea.HasPoint(Flat(tile))) continue;
@@ -395,7 +402,7 @@ public partial class WorldView3D : Node3D, IGameView
             foreach (var w in farms)
                 if (yard == null || HexCoord.Distance(w.Tile, tile) < HexCoord.Distance(yard.Tile, tile)) yard = w;
             var fog = Terrain3D.FogUv(tile, map);
-            if (yard != null && yard.Type == BuildingType.Plantation)
+            if (yard != null && yard.Type == BuildingType.SunflowerFarm)
             {
                 var at = V(Ground3D.At(tile, map));
                 _standing.AddStanding(at, ripe ? new Vector3(12f, 9f, 10f) : new Vector3(12f, 3.5f, 10f), 0f, new Color(0.30f, 0.52f, 0.20f, 1), fog);

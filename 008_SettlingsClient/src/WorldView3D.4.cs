@@ -163,15 +163,15 @@ public partial class WorldView3D : Node3D, IGameView
     /// <summary>The colour of one part of a building's block, by the faction that built it.</summary>
     private static Color Paint(BlockPaint paint, ClientBuilding building, Color owner)
     {
-        bool romans = building.Faction == Faction.Romans;
-        bool asians = building.Faction == Faction.Asians;
+        bool romans = building.Faction == Faction.Forest;
+        bool asians = building.Faction == Faction.Steppe;
         switch (paint)
         {
             case BlockPaint.Wall:
                 return romans ? new Color(0.9f, 0.86f, 0.76f) : asians ? new Color(0.86f, 0.74f, 0.56f) : new Color(0.62f, 0.45f, 0.27f);
             case BlockPaint.Roof:
                 return romans ? new Color(0.78f, 0.26f, 0.14f) : asians ? new Color(0.14f, 0.56f, 0.62f) : new Color(0.28f, 0.18f, 0.1f);
-            case BlockPaint.Kind:
+            case BlockPaint.Trim:
                 // A stopped building shows its colour darkened.
                 return building.Stopped
                     ? WorldView.BuildingColor(building.Type).Darkened(0.6f)
@@ -180,12 +180,12 @@ public partial class WorldView3D : Node3D, IGameView
                 return new Color(0.16f, 0.1f, 0.06f);
             case BlockPaint.Owner:
                 return owner;
-            case BlockPaint.Yard:
+            case BlockPaint.Ground:
                 // Only 8% of the owner's colour shows, just a tint over the brown yard.
                 return new Color(0.5f, 0.41f, 0.3f).Lerp(owner, 0.08f);
-            case BlockPaint.Timber:
+            case BlockPaint.Pole:
                 return new Color(0.44f, 0.34f, 0.24f);
-            case BlockPaint.Wood:
+            case BlockPaint.Foundation:
                 return new Color(0.62f, 0.45f, 0.25f);
             case BlockPaint.Ore:
                 // Any building type other than the three mines gets the pale grey.
@@ -196,7 +196,7 @@ public partial class WorldView3D : Node3D, IGameView
                     BuildingType.GoldMine => new Color(1f, 0.85f, 0.2f),
                     _ => new Color(0.78f, 0.78f, 0.8f),
                 };
-            case BlockPaint.Base:
+            case BlockPaint.Stone:
                 return romans ? new Color(0.7f, 0.64f, 0.55f) : asians ? new Color(0.8f, 0.7f, 0.54f) : new Color(0.6f, 0.6f, 0.62f);
             default:
                 return new Color(0.12f, 0.11f, 0.1f);
@@ -232,8 +232,8 @@ public partial class WorldView3D : Node3D, IGameView
         {
             Color color = ground switch
             {
-                Ground.Level => LevelDot,
-                Ground.Dig => DigDot,
+                Ground.Flat => LevelDot,
+                Ground.SomeDigging => DigDot,
                 _ => SteepDot,
             };
             // Raised 1.2 above the ground so the dots don't sink into the terrain.

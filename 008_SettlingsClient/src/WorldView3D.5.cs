@@ -36,19 +36,19 @@ public partial class WorldView3D : Node3D, IGameView
             if (settler.Home >= 0 && Boats.Crosses(settler.Kind)) continue;
             // Anything skipped before the cull test is not counted in shown, so hidden settlers do
             // not push the view into low detail.
-            if (settler.TaskAt(tick) == SettlerTask.GoingInside) continue;
+            if (settler.TaskAt(tick) == SettlerTask.Rest) continue;
             var at = settler.PositionAt(map, tick);
             // ridden off somewhere, out of sight
-            if (at.Arrived && settler.TaskAt(tick) == SettlerTask.RiddenTo) continue;
+            if (at.Arrived && settler.TaskAt(tick) == SettlerTask.ToFerry) continue;
             // a lookout on watch is drawn with its outpost
             if (settler.Kind == SettlerKind.Lookout && at.Arrived
-                && settler.TaskAt(tick) == SettlerTask.LookingOut)
+                && settler.TaskAt(tick) == SettlerTask.Outpost)
             {
                 DrawOutpost(world, settler, at.Tile, renderTick);
                 continue;
             }
             // a shepherd at home in the fold is not drawn here
-            if (settler.Kind == SettlerKind.Shepherd && at.Arrived
+            if (settler.Kind == SettlerKind.Rancher && at.Arrived
                 && world.Buildings.TryGetValue(settler.Home, out var yard) && at.Tile == yard.Tile)
                 continue;
             // nor a hunter at the lodge
@@ -60,7 +60,7 @@ public partial class WorldView3D : Node3D, IGameView
             // post its faction's building gives
             Vec3? atTop = null;
             int topFacing = 0;
-            if (settler.Kind == SettlerKind.Guard && at.Arrived
+            if (MilitaryRules.IsGuard(settler.Kind) && at.Arrived
                 && world.Buildings.TryGetValue(settler.Home, out var tower) && at.Tile == tower.Tile
                 && !tower.IsSite)
             {
@@ -74,7 +74,7 @@ public partial class WorldView3D : Node3D, IGameView
             WorkPoseAt? posedAt = null;
             int posedFacing = 0;
             if (settler.Home >= 0 && settler.StateAt(tick) == SettlerState.Working
-                && settler.TaskAt(tick) == SettlerTask.Gathering
+                && settler.TaskAt(tick) == SettlerTask.Produce
                 && world.Buildings.TryGetValue(settler.Home, out var house)
                 && at.Tile == house.Tile)
             {
@@ -87,14 +87,14 @@ public partial class WorldView3D : Node3D, IGameView
                             Offset = spot.Offset.Turned(house.Turn)
                         };
                     posedAt = WorkPose.At(map, house.Tile, spot,
-                        settler.WorkTicks.Ticks, settler.WorkTicks.Strikes,
+                        settler.WorkTicks.Start, settler.WorkTicks.End,
                         tick, house.Drop == house.Tile ? null : house.Drop);
                     posedFacing = house.Turn;
                     // at work in a barracks, a good lies on the work spot
                     // before the worker
                     at = posedAt.Value.Position;
                     if (posedAt.Value.Working && at.Arrived
-                        && house.Type == BuildingType.Barracks && house.Faction == Faction.Norse
+                        && house.Type == BuildingType.Barracks && house.Faction == Faction.Forest
                         && _models.ContainsKey(house.Id))
                     {
                         // The yaw is the posed worker's facing: a quarter turn to the left or
@@ -103,7 +103,7 @@ public partial class WorldView3D : Node3D, IGameView
                         var yawn = new Godot.Basis(Godot.Vector3.Up,
                             (spot.FacesLeft ? -MathF.PI / 2 : MathF.PI / 2)
                             - house.Turn * MathF.PI / 3);
-                        _props.AddGood(Good.Life, yawn,
+                        _props.AddGood(Good.Sword, yawn,
                             V(Ground3D.At(house.Tile + spot.Offset, map))
                             + yawn.Z * 5f + Up(7.6f), 9f);
                     }
@@ -126,7 +126,7 @@ public partial class WorldView3D : Node3D, IGameView
                 : (settler.Id * 37 % 100 - 50) / 50f * 0.9f;
             // a hunter at work turns to the nearest wild animal in reach
             if (settler.Kind == SettlerKind.Hunter && at.Arrived
-                && settler.TaskAt(tick) == SettlerTask.Operating)
+                && settler.TaskAt(tick) == SettlerTask.Aim)
             {
                 var nearest = float.MaxValue;
                 foreach (var shootable in world.Settlers.Values)
@@ -173,7 +173,7 @@ public partial class WorldView3D : Node3D, IGameView
                 var looks = yaw;
                 var hands = at.Arrived
                     && settler.StateAt(tick) == SettlerState.Working
-                    && settler.TaskAt(tick) == SettlerTask.Building;
+                    && settler.TaskAt(tick) == SettlerTask.Build;
                 if (hands)
                 {
                     var raised = world.BuildingAt(at.Tile);
@@ -182,7 +182,7 @@ public partial class WorldView3D : Node3D, IGameView
                         var spot = BuildingBlocks.BuilderSpot(
                             raised.Type, raised.Faction,
                             settler.Id * 31 + raised.Id * 7
-                                + settler.WorkTicks.Ticks / 170);
+                                + settler.WorkTicks.Start / 170);
                         // and along with the building: a turned hut
                         // is worked from the side it has turned to
                         var turned = Turned(raised.Turn) * new Godot.Vector3(spot.X, 0, spot.Z);
@@ -266,12 +266,12 @@ public partial class WorldView3D : Node3D, IGameView
                 : float.NaN;
             var colour = WorldView.PlayerColor(settler.Player);
             // on one's own side these are drawn almost white
-            if (settler.Kind == SettlerKind.Specter && world.OnSide(settler.Player))
+            if (settler.Kind == SettlerKind.Phantom && world.OnSide(settler.Player))
                 colour = colour.Lerp(Godot.Colors.White, 0.65f);
             var faction = world.FactionOf(settler.Player);
             // the magistrate rides a horse where a riding pose and
             // horses are loaded
-            var onHorseback = settler.Kind == SettlerKind.Magistrate && detailed
+            var onHorseback = settler.Kind == SettlerKind.HorseArcher && detailed
                 && _crowd is not null && _crowd.Sheet.Has("ride")
                 && _herds.ContainsKey(Beast.Horse);
             if (onHorseback)
@@ -285,7 +285,7 @@ public partial class WorldView3D : Node3D, IGameView
                 foot += Up(Saddle(standing)) + new Godot.Basis(Godot.Vector3.Up, yaw).Z
                     * (standing.Body.Item3 * 0.06f);
             }
-            else if (settler.Kind == SettlerKind.Magistrate)
+            else if (settler.Kind == SettlerKind.HorseArcher)
             {
                 var turned = new Godot.Basis(Godot.Vector3.Up, yaw);
                 var sit = new Godot.Color(0.45f, 0.28f, 0.15f, 1);
@@ -309,7 +309,7 @@ public partial class WorldView3D : Node3D, IGameView
             var scale = settler.Kind == SettlerKind.Carrier ? 1f : 1.12f;
             // drawn up close, a settler wears its model where one is
             // loaded; a magistrate only on horseback
-            var worn = detailed && (onHorseback || settler.Kind != SettlerKind.Magistrate)
+            var worn = detailed && (onHorseback || settler.Kind != SettlerKind.HorseArcher)
                 ? DrawModel(settler, faction, foot, yaw, scale,
                     !at.Arrived || handHeld, working, renderTick, colour,
                     at.Arrived ? float.NaN : t)
@@ -329,10 +329,10 @@ public partial class WorldView3D : Node3D, IGameView
             if (settler.Carrying is { } carried
                 && settler.Kind != SettlerKind.Digger)
             {
-                var small = settler.Kind == SettlerKind.Porter ? 5.2f : 3.4f;
+                var small = settler.Kind == SettlerKind.Trader ? 5.2f : 3.4f;
                 var heldAt = foot + Up(top + 0.3f);
-                // Porters always carry on top, even when a model gives a shoulder.
-                if (worn && _shoulder is { } carry && settler.Kind != SettlerKind.Porter)
+                // Traders always carry on top, even when a model gives a shoulder.
+                if (worn && _shoulder is { } carry && settler.Kind != SettlerKind.Trader)
                     Shouldered(carried, lookAlong, carry, scale);
                 else
                     _props.AddGood(carried, lookAlong, heldAt, small * 1.25f);
@@ -346,10 +346,10 @@ public partial class WorldView3D : Node3D, IGameView
             if (address) Ring(foot, 10f);
 
             // soldiers wear the marks of the side they fight for
-            if (MilitaryRules.Fights(settler.Kind) || settler.Kind == SettlerKind.Specter)
+            if (MilitaryRules.Fights(settler.Kind) || settler.Kind == SettlerKind.Phantom)
                 SoldierMarks(settler, foot, lookAlong, top);
-            // the porter's basket on the back, and how worn he is
-            else if (settler.Kind == SettlerKind.Porter)
+            // the trader's basket on the back, and how worn he is
+            else if (settler.Kind == SettlerKind.Trader)
             {
                 _figures.Add(lookAlong, foot + Up(7.5f) - lookAlong.Z * 2.4f, new Godot.Vector3(3.4f, 3.6f, 1.8f), new Godot.Color(0.5f, 0.32f, 0.16f, 1));
                 Health(settler, foot, top, 10);
@@ -376,7 +376,7 @@ public partial class WorldView3D : Node3D, IGameView
             else if (settler.Kind == SettlerKind.Priest)
                 _figures.Add(lookAlong, foot + Up(top + 0.9f), new Godot.Vector3(2.2f, 1.8f, 2.2f),
                     new Godot.Color(0.65f, 0.5f, 0.95f, 1));
-            else if (settler.Kind == SettlerKind.Ganger)
+            else if (settler.Kind == SettlerKind.Pioneer)
                 Held(foot, lookAlong, 1, new Godot.Vector3(0.8f, 6, 0.8f),
                     new Godot.Color(0.45f, 0.45f, 0.5f, 1), 0.6f);
         }
@@ -484,12 +484,12 @@ public partial class WorldView3D : Node3D, IGameView
         // adds its own height on top, and that total is what the method returns, where carried
         // goods and caps are placed.
         var top = Thigh + Shin + Bone;
-        if (faction == Faction.Roman)
+        if (faction == Faction.Forest)
         {
             _figures.Add(facing, foot + Up(top + 0.7f * scale), new Godot.Vector3(4.6f * scale, 1.4f * scale, 4.6f * scale), new Godot.Color(LargeScatterFrom, 0.68f, 0.48f, 1));
             return top + 1.4f * scale;
         }
-        if (faction == Faction.Arab)
+        if (faction == Faction.Desert)
         {
             _figures.Add(facing, foot + Up(top + LargeScatterFrom * scale), new Godot.Vector3(3.9f * scale, 1.6f * scale, 3.9f * scale), new Godot.Color(0.93f, 0.9f, 0.82f, 1));
             _figures.Add(facing, foot + Up(top + 2 * scale), new Godot.Vector3(1.8f * scale, 0.9f * scale, 1.8f * scale), new Godot.Color(0.93f, 0.9f, 0.82f, 1));

@@ -17,29 +17,29 @@ public partial class WorldView3D : Node3D, IGameView
             case SettlerKind.Swordsman:
                 Held(at, facing, -1, new Vector3(.6f, 8, .6f), new Color(0.55f, 0.35f, 0.15f), 0.15f);
                 break;
-            case SettlerKind.KnightTemplar:
+            case SettlerKind.CaravanSwordsman:
             {
                 Held(at, facing, -1, new Vector3(.6f, 8, .6f), new Color(0.7f, 0.6f, 0.45f), 0.15f);
                 _figures!.Add(facing, at + Up(7.5f) - facing.Z * 2.4f, new Vector3(3.2f, 3.2f, 1.6f),
                     new Color(0.5f, 0.32f, 0.16f)); // shield on the arm
                 break;
             }
-            case SettlerKind.KnightTeutonic:
+            case SettlerKind.CaravanArcher:
             {
                 Held(at, facing, 1, new Vector3(.8f, 6.5f, .8f), new Color(0.7f, 0.7f, 0.72f), .7f);
                 _figures!.Add(facing, at + Up(7.5f) - facing.Z * 2.4f, new Vector3(3.2f, 3.2f, 1.6f),
                     new Color(0.5f, 0.32f, 0.16f));
                 break;
             }
-            case SettlerKind.KnightSaracenic:
+            case SettlerKind.Trapper:
                 Held(at, facing, -1, new Vector3(.6f, 8, .6f), new Color(0.25f, 0.55f, 0.25f), 0.15f);
                 _figures!.Add(facing, at + Up(5.5f) + facing.X * 3f, new Vector3(1.6f, 2.2f, 2.2f),
                     new Color(0.75f, 0.65f, 0.4f)); // shield forward
                 break;
-            case SettlerKind.Templar:
+            case SettlerKind.HorseArcher:
                 Held(at, facing, -1, new Vector3(.6f, 7, .6f), new Color(0.85f, 0.75f, 0.55f), 0.15f);
                 break;
-            case SettlerKind.Elephant:
+            case SettlerKind.NaphthaThrower:
             {
                 var beast = facing.X * 4.4f + facing.Z * 1.6f;
                 _figures!.Add(facing, at + Up(6.2f) + beast,
@@ -63,8 +63,8 @@ public partial class WorldView3D : Node3D, IGameView
         {
             // Plate for an armoured rank, unless a tool is already shown in hand.
             var colour = new Color(0.52f, 0.36f, 0.2f);
-            // A Templar's plate sits 5.5 higher than other kinds'.
-            var rise = soldier.Kind == SettlerKind.Templar ? 5.5f : 0;
+            // A horse archer's plate sits 5.5 higher than other kinds'.
+            var rise = soldier.Kind == SettlerKind.HorseArcher ? 5.5f : 0;
             _figures!.Add(facing, at + Up(rise + 8.9f), new Vector3(5.9f, 4.6f, 3.9f), colour);
             _figures.Add(facing, at + Up(rise + 11.3f), new Vector3(8.6f, 1.2f, 2.6f), colour.Darkened(0.2f));
         }
@@ -74,8 +74,8 @@ public partial class WorldView3D : Node3D, IGameView
             _marks!.Add(_camera!.Basis, at + Up(top + 2.4f) + _camera.Basis.X * ((star - (level - 1) / 2f) * 2.2f),
                 new Vector3(1.6f, 1.6f, 0.4f), new Color(1f, 0.82f, 0.2f));
 
-        // Bechelaer carry no health marks. Rank is kept at least 1 for the max-health lookup.
-        if (soldier.Kind != SettlerKind.Bechelaer) Health(soldier, at, top + 2.2f,
+        // Phantoms carry no health marks. Rank is kept at least 1 for the max-health lookup.
+        if (soldier.Kind != SettlerKind.Phantom) Health(soldier, at, top + 2.2f,
             MilitaryRules.MaxHp(soldier.Kind, Math.Max(1, soldier.Rank)));
     }
 
@@ -122,22 +122,22 @@ public partial class WorldView3D : Node3D, IGameView
                 seconds = step * Mathf.Max(1, Mathf.Round(20 / (1.94f * model.Legs)))
                     * herd.Sheet.Seconds("walk");
             herd.Add(at, yaw, BeastHeight(herd, model), walking ? "walk" : grazing ? "graze" : "idle",
-                seconds, new Color(model.Color.R, model.Color.G, model.Color.B));
+                seconds, new Color(model.Color.X, model.Color.Y, model.Color.Z));
             return;
         }
 
         var turn = new Basis(Vector3.Up, yaw);
-        var coat = new Color(model.Color.R, model.Color.G, model.Color.B);
+        var coat = new Color(model.Color.X, model.Color.Y, model.Color.Z);
 
         // Legs and body in one box (keeps the figure count down), head forward at its own height.
-        var body = model.Legs + model.Body.Height / 2f;
-        _figures!.Add(turn, at + Up(body), new Vector3(model.Body.Width, model.Body.Height, model.Body.Length),
+        var body = model.Legs + model.Body.Y / 2f;
+        _figures!.Add(turn, at + Up(body), new Vector3(model.Body.X, model.Body.Y, model.Body.Z),
             coat);
         // A grazing head drops to 72% of leg height; otherwise it sits on top of the body, with a
         // small overlap of 0.1.
-        var head = grazing ? model.Legs * 0.72f : body + model.Body.Height / 2f + model.Head.Height / 2f - .1f;
-        _figures.Add(turn, at + Up(head) + turn.Z * (model.Body.Length / 2 + model.Head.Length / 3f),
-            new Vector3(model.Head.Width, model.Head.Height, model.Head.Length), coat.Darkened(.12f));
+        var head = grazing ? model.Legs * 0.72f : body + model.Body.Y / 2f + model.Head.Y / 2f - .1f;
+        _figures.Add(turn, at + Up(head) + turn.Z * (model.Body.Z / 2 + model.Head.Z / 3f),
+            new Vector3(model.Head.X, model.Head.Y, model.Head.Z), coat.Darkened(.12f));
 
         if (!detailed) return;
 
@@ -148,8 +148,8 @@ public partial class WorldView3D : Node3D, IGameView
             var stroke = turn * new Basis(Vector3.Right, stride * (leg % 3 == 0 ? .6f : -.6f));
             // Even legs sit on one side and odd legs on the other; legs 0 and 1 are at the front,
             // 2 and 3 at the back.
-            var corner = at + Up(model.Legs) + turn.X * (leg % 2 == 0 ? -.32f : .32f) * model.Body.Width
-                + turn.Z * (leg < 2 ? .37f : -.37f) * model.Body.Length;
+            var corner = at + Up(model.Legs) + turn.X * (leg % 2 == 0 ? -.32f : .32f) * model.Body.X
+                + turn.Z * (leg < 2 ? .37f : -.37f) * model.Body.Z;
             // Hangs each leg down from its hip along the swung axis, so it pivots at the body
             // rather than at its middle.
             _figures.Add(stroke, corner - stroke.Y * model.Legs / 2,
@@ -160,13 +160,13 @@ public partial class WorldView3D : Node3D, IGameView
     /// <summary>Where a figure stands on <paramref name="horse"/>'s back, measured out of its model's
     /// own parts.</summary>
     private static float Saddle(BeastModel horse) =>
-        horse.Legs + horse.Body.Height * 0.97f - 6.81296f;
+        horse.Legs + horse.Body.Y * 0.97f - 6.81296f;
 
     /// <summary>A herd figure's height in world units: the sheet's height scaled by the model's back
     /// against the sheet's own back.</summary>
     private static float BeastHeight(FigureCrowd herd, BeastModel model) =>
-        herd.Sheet.Back > 0f ? herd.Sheet.Height * (model.Legs + model.Body.Height) / herd.Sheet.Back
-            : (model.Legs + model.Body.Height); // a sheet without a back keeps the model's height
+        herd.Sheet.Back > 0f ? herd.Sheet.Height * (model.Legs + model.Body.Y) / herd.Sheet.Back
+            : (model.Legs + model.Body.Y); // a sheet without a back keeps the model's height
 
     /// <summary>Beasts grazing in the paddocks of the buildings that tend them, per breed.</summary>
     private void DrawPaddocks(ClientWorld world, Rect2 cull, bool detailed)
@@ -176,7 +176,7 @@ public partial class WorldView3D : Node3D, IGameView
             // Building sites have no paddock.
             if (building.IsSite) continue;
             var recipe = ProductionRules.For(building.Type);
-            if (recipe?.Style != WorkStyle.Tend) continue;
+            if (recipe?.Style != WorkStyle.Workshop) continue;
 
             if (recipe.Beast is not { } raised) continue;
             var bredTraits = BeastRules.Of(raised);
@@ -192,7 +192,7 @@ public partial class WorldView3D : Node3D, IGameView
             var at = V(Ground3D.At(building.Tile, world.Map));
             var inset = GameData.Base.Building(building.Type).Size switch
             {
-                BuildingSize.House2 => 70, BuildingSize.House3 => 90, _ => 50,
+                BuildingSize.Medium => 70, BuildingSize.Large => 90, _ => 50,
             };
             // Beasts raised for their good count 1 plus the building's stock, capped by the
             // paddock's slots; milk herds always show a pair.
@@ -272,9 +272,9 @@ public partial class WorldView3D : Node3D, IGameView
                     float top;
                     if (detailed && _crowd != null)
                     {
-                        var (motion, tool) = FigureSheet.Motion(soldier.Kind, SettlerTask.Soldier, false, false,
+                        var (motion, tool) = FigureSheet.Motion(soldier.Kind, SettlerTask.Garrisoned, false, false,
                             _shooting.ContainsKey(soldier.Id));
-                        var h = _crowd.Height(19.2f);
+                        var h = 19.2f;
                         // The id offset puts each soldier at his own point in the motion, so a
                         // garrison doesn't animate in unison.
                         var shown = _crowd.Add(at, yaw, h, motion, _guardSeconds + soldier.Id * 0.37f, flag,
@@ -293,12 +293,12 @@ public partial class WorldView3D : Node3D, IGameView
                 {
                     // A soldier at a window: the figure set back and sunk, so only the upper body shows
                     // over the sill.
-                    var (motion, tool) = FigureSheet.Motion(soldier.Kind, SettlerTask.Soldier, false, false,
+                    var (motion, tool) = FigureSheet.Motion(soldier.Kind, SettlerTask.Garrisoned, false, false,
                         _shooting.ContainsKey(soldier.Id));
                     // Pushes the window figure back along its facing by the post's height less a
                     // fixed amount.
                     var head = at + facing.Z * (spot.Height - 8.95584f); // behind the sill
-                    var shown = _crowd.Add(head, yaw, _crowd.Height(19.2f), motion,
+                    var shown = _crowd.Add(head, yaw, 19.2f, motion,
                         _guardSeconds + soldier.Id * 0.37f, flag, tool == FigureTool.Bow,
                         _crowd.Sheet.Look(building.Faction, soldier.Kind, soldier.Id),
                         detailed ? 0.54f : 0);
@@ -311,8 +311,8 @@ public partial class WorldView3D : Node3D, IGameView
                     _figures!.Add(facing, spread + Up(2.2f), new Vector3(5.2f, 4.4f, 1.8f), flag);
                     _figures.Add(facing, spread + Up(6.2f), new Vector3(3.6f, 3.6f, 2.4f), Skin);
                     _figures.Add(facing, spread + Up(8.6f), // hat in his faction's style
-                        building.Faction == Faction.Shu ? new Vector3(4.8f, 1.4f, 3.2f) : new Vector3(2.8f, 1.8f, 2.4f),
-                        building.Faction == Faction.Shu ? new Color(0.8f, 0.68f, 0.48f) : new Color(0.2f, 0.42f, 0.2f));
+                        building.Faction == Faction.Steppe ? new Vector3(4.8f, 1.4f, 3.2f) : new Vector3(2.8f, 1.8f, 2.4f),
+                        building.Faction == Faction.Steppe ? new Color(0.8f, 0.68f, 0.48f) : new Color(0.2f, 0.42f, 0.2f));
                     if (soldier.Kind == SettlerKind.Swordsman)
                         _figures.Add(facing, spread + Up(4.5f) - facing.X * 3.6f + facing.Z * 0.8f,
                             new Vector3(0.6f, 8, 0.6f), new Color(0.55f, 0.35f, 0.15f));

@@ -15,33 +15,33 @@ public partial class WorldView3D : Node3D, IGameView
     /// </summary>
     private static readonly (string Key, FigureTool Tool, SettlerKind Kind)[] Parade =
     {
-        ("idle", FigureTool.None, SettlerKind.Settler),
-        ("idle-look", FigureTool.None, SettlerKind.Settler),
-        ("idle-stretch", FigureTool.None, SettlerKind.Settler),
-        ("idle-scratch", FigureTool.None, SettlerKind.Settler),
-        ("idle-akimbo", FigureTool.None, SettlerKind.Settler),
-        ("idle-yawn", FigureTool.None, SettlerKind.Settler),
-        ("idle-fold", FigureTool.None, SettlerKind.Settler),
+        ("idle", FigureTool.None, SettlerKind.Carrier),
+        ("idle-look", FigureTool.None, SettlerKind.Carrier),
+        ("idle-stretch", FigureTool.None, SettlerKind.Carrier),
+        ("idle-scratch", FigureTool.None, SettlerKind.Carrier),
+        ("idle-akimbo", FigureTool.None, SettlerKind.Carrier),
+        ("idle-yawn", FigureTool.None, SettlerKind.Carrier),
+        ("idle-fold", FigureTool.None, SettlerKind.Carrier),
         ("walk", FigureTool.None, SettlerKind.Scout),
-        ("carry", FigureTool.None, SettlerKind.Settler),
+        ("carry", FigureTool.None, SettlerKind.Carrier),
         ("chop", FigureTool.Axe, SettlerKind.Woodcutter),
-        ("swing", FigureTool.Sword, SettlerKind.Warrior),
-        ("saw", FigureTool.Saw, SettlerKind.Sawmiller),
-        ("hammer", FigureTool.Hammer, SettlerKind.Smith),
+        ("swing", FigureTool.Sword, SettlerKind.Swordsman),
+        ("saw", FigureTool.Saw, SettlerKind.Sawyer),
+        ("hammer", FigureTool.Hammer, SettlerKind.Toolsmith),
         ("build", FigureTool.Hammer, SettlerKind.Builder),
-        ("dig", FigureTool.Pick, SettlerKind.Miner),
+        ("dig", FigureTool.Pickaxe, SettlerKind.Miner),
         ("sow", FigureTool.None, SettlerKind.Farmer),
         ("reap", FigureTool.Scythe, SettlerKind.Farmer),
-        ("fish", FigureTool.FishingRod, SettlerKind.Fisherman),
-        ("stir", FigureTool.Oar, SettlerKind.Boater),
-        ("pickup", FigureTool.None, SettlerKind.Lumberjack),
-        ("cast", FigureTool.None, SettlerKind.Wizard),
-        ("slash", FigureTool.Sabre, SettlerKind.Swordsman),
-        ("shoot", FigureTool.Bow, SettlerKind.Archer),
+        ("fish", FigureTool.Rod, SettlerKind.Fisher),
+        ("stir", FigureTool.Paddle, SettlerKind.Baker),
+        ("pickup", FigureTool.None, SettlerKind.Rancher),
+        ("cast", FigureTool.None, SettlerKind.Priest),
+        ("slash", FigureTool.Sword, SettlerKind.Swordsman),
+        ("shoot", FigureTool.Bow, SettlerKind.Bowman),
     };
 
     // The three peoples.
-    static readonly Faction[] Peoples = { Faction.Red, Faction.Blue, Faction.Teal };
+    static readonly Faction[] Peoples = { Faction.Forest, Faction.Steppe, Faction.Desert };
 
     static readonly Color Haft = new(0.50f, 0.34f, 0.18f);   // shared by every tool's haft
     static readonly Color Iron = new(0.62f, 0.64f, 0.68f);   // and every blade
@@ -101,7 +101,7 @@ public partial class WorldView3D : Node3D, IGameView
         Vector3 outside = frame.across * side;
         // When side is -1, outside flips, and the cross product keeps the basis right-handed.
         Vector3 breadth = outside.Cross(frame.along);   // the box's own x axis; across × along when the side is +1
-        _props.Add(BlockShape.Wedge, new Basis(breadth, outside, frame.along),
+        _props.Add(BlockShape.GableZ, new Basis(breadth, outside, frame.along),
             frame.at + frame.along * ((from + to) / 2 * frame.scale) + outside * ((start + reach / 2) * frame.scale),
             new Vector3(thick, reach, to - from) * frame.scale, colour);
     }

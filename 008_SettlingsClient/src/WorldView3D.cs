@@ -324,8 +324,8 @@ public partial class WorldView3D : Node3D, IGameView
                 {
                     Good carried = people switch
                     {
-                        0 => Good.Wood,
-                        1 => Good.Beams,
+                        0 => Good.Log,
+                        1 => Good.Plank,
                         _ => Good.Grain,
                     };
                     Shouldered(carried, Basis.Identity, hand.Origin, 1f);
@@ -368,9 +368,8 @@ public partial class WorldView3D : Node3D, IGameView
     /// <summary>A good carried on the shoulder: a long one slanted over it, any other held across.</summary>
     private void Shouldered(Good good, Basis facing, Vector3 hand, float tall)
     {
-        // This relies on the long goods lying between Planks and Tools in the enum order;
-        // reordering Good changes which are slanted.
-        if (good is >= Good.Planks and <= Good.Tools)
+        // Long goods and tools are slanted over the shoulder.
+        if (GoodStacks.IsLong(good) || Goods.IsTool(good))
         {
             // along and up are at right angles, since 0.82 and 0.57 are nearly a unit pair
             // swapped, so the basis stays orthogonal.
@@ -442,13 +441,13 @@ public partial class WorldView3D : Node3D, IGameView
         _props = new(this, _terrain.BoxMaterial, _figures);
         if (FigureModel != null)
         {
-            _crowd = FigureCrowd.TryLoad(this, FigureModel, detailed: false);
+            _crowd = FigureCrowd.TryLoad(this, FigureModel, optional: false);
             // FigureSeconds is static, so the last view to load sets it for every view; a failed
             // load clears it to null.
             FigureSeconds = _crowd != null ? new Func<string, float>(_crowd.Sheet.Seconds) : null;
             foreach (Beast animal in Enum.GetValues<Beast>())
             {
-                FigureCrowd herd = FigureCrowd.TryLoad(this, $"{BeastArt}/{animal}", detailed: true);
+                FigureCrowd herd = FigureCrowd.TryLoad(this, $"{BeastArt}/{animal}", optional: true);
                 if (herd != null) { _herds[animal] = herd; }
             }
         }
@@ -483,7 +482,7 @@ public partial class WorldView3D : Node3D, IGameView
         }
         // A pointy-topped map has no shift to undo; otherwise the target may go left of zero by
         // half a hex width per row, e.g. a map 40 rows high lets X reach -400.
-        float near = map.Shape == MapShape.Pointy ? 0f : -map.Height * 20f/* HexWidth */ / 2f;
+        float near = map.Shape == MapShape.Rows ? 0f : -map.Height * 20f/* HexWidth */ / 2f;
         _orbit.Target.X = Math.Clamp(_orbit.Target.X, near, map.Width * 20f/* HexWidth */);
         _orbit.Target.Z = Math.Clamp(_orbit.Target.Z, 0f, map.Height * 17.320507f/* HexHeight */);
         // The target rides on the ground, so orbiting and zooming turn about the surface rather
@@ -556,7 +555,7 @@ public partial class WorldView3D : Node3D, IGameView
             : _orbit.Distance * 8;
         // A ray test against building shapes comes first so a tall building in front of its own
         // tile wins; only when nothing is hit does the covering building of the ground tile count.
-        return BuildingBlocks.Pick(world, origin, direction, maxDistance: distance)
+        return BuildingBlocks.Pick(world, origin, direction, reach: distance)
             ?? (ground is { } under ? world.BuildingCovering(Ground3D.TileAt(under)) : null);
     }
 

@@ -172,17 +172,18 @@ public sealed partial class AiPlayer : IBot
         // there.
         return view.Stock(tool) - needed > free;
 
-        // A type is held back while none of it stands; it keeps a tool when its worker uses this one.
-        bool Hidden(BuildingType other) => view.Count(other) == 0;
+        // A type is held back while one of ours waits for a tool; each such one keeps a tool of
+        // its worker's kind.
+        bool Hidden(BuildingType other) => view.OwnBuildings(other).Any(b => b.WaitingForTool);
         int ToolKept(BuildingType other) =>
-            other != type && FactionRules.CanBuild(other, view.World.Faction) && ProductionRules.For(other)?.Tool == tool ? 1 : 0;
+            ProductionRules.For(other)?.Tool == tool ? view.OwnBuildings(other).Count(b => b.WaitingForTool) : 0;
     }
 
-    /// <summary>The hides kept back for a tailor's shop or tannery not yet built, unless one of them is being built.</summary>
+    /// <summary>The hides kept back for a weapon smithy (which works hides) not yet built, unless it is the one being built or the building costs no hides.</summary>
     private static int HidesKept(View view, BuildingType type)
-        => type is BuildingType.Barracks or BuildingType.Slaughterhouse
+        => type is BuildingType.Weaponsmith || view.World.CostOf(type).Hides == 0
             ? 0
-            : new[] { BuildingType.Barracks, BuildingType.Slaughterhouse }
+            : new[] { BuildingType.Weaponsmith }
                 .Where(t => view.Count(t) == 0)
                 .Sum(t => view.World.CostOf(t).Hides);
 

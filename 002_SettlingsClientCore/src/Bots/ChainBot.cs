@@ -180,7 +180,7 @@ public sealed class ChainBot : IBot
     private void Plan(ClientWorld world, HexCoord start, HexMap map, bool sandbox)
     {
         // A store near the start first.
-        _queue.Enqueue(new Order(BuildingType.WarehouseSmall, start + new HexCoord(-10, 4)));
+        _queue.Enqueue(new Order(BuildingType.Storage, start + new HexCoord(-10, 4)));
         if (_food)
             _queue.Enqueue(new Order(BuildingType.Mill, start + new HexCoord(14, -2)));
 
@@ -193,12 +193,12 @@ public sealed class ChainBot : IBot
         // buildings all fit.
         if (_chains is > 1 and <= 6)
         {
-            var planned = new List<(BuildingType Type, HexCoord Tile)> { (BuildingType.WarehouseSmall, start + new HexCoord(-10, 4)) };
+            var planned = new List<(BuildingType Type, HexCoord Tile)> { (BuildingType.Storage, start + new HexCoord(-10, 4)) };
             if (_food)
                 planned.AddRange([(BuildingType.Mill, start + new HexCoord(14, -2)), (BuildingType.Bakery, start + new HexCoord(14, 10))]);
             // Centres come from within 36 of the start but no closer than SearchRadius, nearest to
             // RingDistance first. Y then X break ties so the choice is deterministic.
-            foreach (var centre in Ring(start, 36).Where(t => HexCoord.Distance(start, t) >= SearchRadius)
+            foreach (var centre in Spots.Ring(start, 36).Where(t => HexCoord.Distance(start, t) >= SearchRadius)
                 .OrderBy(t => Math.Abs(HexCoord.Distance(start, t) - RingDistance)).ThenBy(t => t.Y).ThenBy(t => t.X))
             {
                 if (rows.Count == _chains) break;
@@ -228,14 +228,14 @@ public sealed class ChainBot : IBot
             {
                 var away = (at + new HexCoord(5, 0)) - start;
                 var scale = (double)TowerReach / distance;
-                _queue.Enqueue(new Order(BuildingType.Tower,
+                _queue.Enqueue(new Order(BuildingType.SmallTower,
                     start + new HexCoord((int)Math.Round(away.X * scale), (int)Math.Round(away.Y * scale))));
             }
             // Only even chains get their own sawmill unless in a sandbox. The non-short-circuit |
             // is equivalent here because both sides are plain bools.
             if ((i % 2 == 0) | sandbox)
                 _queue.Enqueue(new Order(BuildingType.Sawmill, at + SawmillOffset));
-            _queue.Enqueue(new Order(BuildingType.Headquarters, at));
+            _queue.Enqueue(new Order(BuildingType.Storage, at));
             var woodcutterTile = at + WoodcutterOffset;
             _queue.Enqueue(new Order(BuildingType.Woodcutter, woodcutterTile, NearTrees: true, ForChain: i, Planned: woodcutterTile));
             _queue.Enqueue(new Order(BuildingType.Forester, woodcutterTile + ForesterOffset, ForChain: i));
@@ -279,12 +279,12 @@ public sealed class ChainBot : IBot
         var range = ProductionRules.For(BuildingType.Woodcutter).Radius;
         HexCoord? best = null;
         var most = 0;
-        foreach (var tile in Ring(around, SearchRadius))
+        foreach (var tile in Spots.Ring(around, SearchRadius))
         {
             if (refused.Contains(tile) || !Fits(world, BuildingType.Woodcutter, tile)) continue;
             // Counts only trees whose grown tick has passed. A tile with no grown trees in range
             // is never chosen, because most starts at 0 and the comparison is strict.
-            var trees = Ring(tile, range).Count(t => world.Trees.TryGetValue(t, out var at) && at <= world.Tick);
+            var trees = Spots.Ring(tile, range).Count(t => world.Trees.TryGetValue(t, out var at) && at <= world.Tick);
             if (trees > most) { most = trees; best = tile; }
         }
         return best;
@@ -301,7 +301,7 @@ public sealed class ChainBot : IBot
     /// <summary>The nearest tile where the building would fit.</summary>
     private HexCoord? NearestFit(ClientWorld world, BuildingType type, HexCoord around, ImmutableHashSet<HexCoord> refused, int radius = SearchRadius)
     {
-        foreach (var tile in Ring(around, radius))
+        foreach (var tile in Spots.Ring(around, radius))
             if (!refused.Contains(tile) && Fits(world, type, tile))
                 return tile;
         return null;
@@ -311,28 +311,10 @@ public sealed class ChainBot : IBot
     /// trying the usual forester offset first.</summary>
     private HexCoord? ForesterTile(ClientWorld world, HexCoord woodcutter, ImmutableHashSet<HexCoord> refused)
     {
-        foreach (var tile in new[] { woodcutter + ForesterOffset }.Concat(Ring(woodcutter, 10)))
+        foreach (var tile in new[] { woodcutter + ForesterOffset }.Concat(Spots.Ring(woodcutter, 10)))
             if (HexCoord.Distance(woodcutter, tile) >= 7 && !refused.Contains(tile) && Fits(world, BuildingType.Forester, tile))
                 return tile;
         return null;
-    }
-
-    /// <summary>
-    /// Tiles up to <paramref name="radius"/> from <paramref name="center"/>,
-    /// ring by ring, nearest first.
-    /// </summary>
-    private static IEnumerable<HexCoord> Ring(HexCoord center, int radius)
-    {
-        for (var r = 0; r <= radius; r++)
-            for (var dy = -r; dy <= r; dy++)
-                for (var dx = -r; dx <= r; dx++)
-                {
-                    var tile = center + new HexCoord(dx, dy);
-                    // The square scan keeps only tiles at hex distance r, so each tile is yielded
-                    // once, in rings from nearest to farthest. Radius 0 yields the centre alone.
-                    if (HexCoord.Distance(center, tile) == r)
-                        yield return tile;
-                }
     }
 
     private void OnResolved(CommandMessage command, CommandOutcome outcome)
@@ -358,26 +340,26 @@ public sealed class ChainBot : IBot
             return;
         }
 
-        // A superseded order is re-queued unchanged, with no attempt or wait counted.
-        if (outcome == CommandOutcome.Superseded)
+        // A rate-limited order is re-queued unchanged, with no attempt or wait counted.
+        if (outcome == CommandOutcome.RateLimited)
         {
             _queue.Enqueue(order);
             return;
         }
 
         // Refused for want of territory: try again later.
-        if (outcome == CommandOutcome.Refused && order.TerritoryWaits < MaxTerritoryWaits)
+        if (outcome == CommandOutcome.OutsideTerritory && order.TerritoryWaits < MaxTerritoryWaits)
         {
             _queue.Enqueue(order with { TerritoryWaits = order.TerritoryWaits + 1, NotBeforeTick = (_client.World?.Tick ?? 0) + TerritoryRetryTicks });
             return;
         }
 
         // Carriers that could not be spawned there: place a port on that tile.
-        if (outcome == CommandOutcome.Gone && order is { BuildingType: null, Survey: false })
+        if (outcome == CommandOutcome.BlockedTile && order is { BuildingType: null, Survey: false })
         {
             // This applies only to carrier orders, not to surveys, which have no building type
             // either.
-            _queue.Enqueue(new Order(BuildingType.Port, order.Tile));
+            _queue.Enqueue(new Order(BuildingType.Dock, order.Tile));
             return;
         }
 
@@ -404,12 +386,12 @@ public sealed class ChainBot : IBot
 
     /// <summary>Outcomes worth retrying at another tile.</summary>
     private static bool Transient(CommandOutcome outcome) => outcome is
-        CommandOutcome.Blocked or CommandOutcome.Arrested or CommandOutcome.Unknown;
+        CommandOutcome.BlockedTile or CommandOutcome.TooSteep or CommandOutcome.OutOfBounds;
 
     /// <summary>The buildings of one chain, laid out from its headquarters tile.</summary>
     private static IEnumerable<(BuildingType Type, HexCoord Tile)> ChainBuildings(HexCoord origin)
     {
-        yield return (BuildingType.Headquarters, origin);
+        yield return (BuildingType.Storage, origin);
         yield return (BuildingType.Sawmill, origin + SawmillOffset);
         yield return (BuildingType.Woodcutter, origin + WoodcutterOffset);
         yield return (BuildingType.Forester, origin + WoodcutterOffset + ForesterOffset);
