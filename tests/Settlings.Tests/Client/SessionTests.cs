@@ -74,4 +74,32 @@ public class SessionTests
         Assert.True(replay.Local.World.IsSpectator);
         File.Delete(path);
     }
+
+    [Fact]
+    public void AHostedLobbyIsJoinedByAddressAndStarts()
+    {
+        using var host = Session.Start(new LocalGame(96, 96, Bots: 1, Seed: 7, Name: "Host", BotLevel: AiLevel.Easy,
+            RemoteSeats: 1, ListenPort: 0, Lobby: true, OpenPort: false));
+        using var guest = Session.Join($"127.0.0.1:{host.ListenPort}", "Guest", default);
+        bool Until(Func<bool> done)
+        {
+            for (var i = 0; i < 500 && !done(); i++)
+            {
+                Thread.Sleep(10);
+                host.Update();
+                guest.Update();
+            }
+            return done();
+        }
+
+        Assert.True(Until(() => guest.Local.Lobby?.YourSlot == 1), "the guest has no seat");
+        guest.Local.SetReady(true);
+        Assert.True(Until(() => host.Local.Lobby!.Seats[1].Ready));
+        host.Local.StartGame();
+        Assert.True(Until(() => guest.Local.World?.Tick > 14), "the match did not reach the guest");
+
+        Assert.Equal((0, 1, 3), (host.Local.World!.PlayerId, guest.Local.World!.PlayerId, guest.Local.World.PlayerCount));
+        Assert.True(host.IsEmbedded);
+        Assert.Null(host.Fault);
+    }
 }
