@@ -212,7 +212,7 @@ public partial class Program
             var spec = replay?.Replay.Spec ?? scenario!.Spec;
             var opened = this.OpenTransports(spec.Players * 2 + 8);
             this.server = replay is null ? new GameServer(scenario!, opened.Transport, null, recorder) : new GameServer(replay, opened.Transport);
-            Console.WriteLine($"Waywrights server {this.version}: {opened.Address}, {(replay is null ? "" : "replay of ")}{Describe(spec)}. Ctrl+C to stop.");
+            Console.WriteLine($"Settlings server {this.version}: {opened.Address}, {(replay is null ? "" : "replay of ")}{Describe(spec)}. Ctrl+C to stop.");
             Console.CancelKeyPress += this.OnCancelKeyPress;
             using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, this.OnTerminate))
             using (var router = this.ForwardPort())

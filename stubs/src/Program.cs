@@ -17,7 +17,7 @@ public static class Program
         else
         {
             using var link = new LinkServiceStub(port);
-            Console.WriteLine($"Link service stand-in at {link.Address} (for SOLLARIX_LINK or --link-service)");
+            Console.WriteLine($"Link service stand-in at {link.Address} (for the variable LinkService.Address reads, or --link-service)");
             link.Stopping.WaitHandle.WaitOne();
         }
     }
