@@ -9,5 +9,5 @@ public static class ProtocolVersion {
     /// Bump this whenever any enum value or message layout changes, or mismatched peers misread
     /// each other.
     /// </summary>
-    public const ushort Current = 44;
+    public const ushort Current = 43;
 }
