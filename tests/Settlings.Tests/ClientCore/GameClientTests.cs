@@ -12,7 +12,7 @@ namespace Settlings.Tests.ClientCore;
 public class GameClientTests
 {
     // The server loop's order: each client polls before every tick, and once more at the end.
-    static void Run(Action tick, int ticks, params GameClient[] clients)
+    internal static void Run(Action tick, int ticks, params GameClient[] clients)
     {
         for (var i = 0; i < ticks; i++)
         {
