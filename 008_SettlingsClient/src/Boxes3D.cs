@@ -81,7 +81,9 @@ public sealed class Boxes3D
     {
         // The instance count only grows, so the engine's buffer is not remade every frame.
         if (_multi.InstanceCount < _count) _multi.InstanceCount = _data.Length / Stride;
-        RenderingServer.MultimeshSetBuffer(_multi.GetRid(), _data.AsSpan(0, _multi.InstanceCount * Stride));
+        // An empty batch has no buffer in the engine yet: setting one (even of no length) is an error.
+        if (_multi.InstanceCount > 0)
+            RenderingServer.MultimeshSetBuffer(_multi.GetRid(), _data.AsSpan(0, _multi.InstanceCount * Stride));
         _multi.VisibleInstanceCount = _count;
     }
 }

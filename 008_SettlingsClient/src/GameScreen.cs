@@ -1657,6 +1657,8 @@ public partial class GameScreen : Node2D
     {
       return "";
     }
+    // A player who takes over as host had no port at the start, so the addresses are read here.
+    _lanAddresses ??= string.Join(", ", LanAddresses());
     return $"\nHosting: {CodeStatus()}others join on UDP port {port}" + (_lanAddresses.Length > 0 ? " at " + _lanAddresses : "") + ". " + RouterStatus(port);
   }
 
