@@ -115,7 +115,7 @@ public static class Rules
     public static SettlerKind? Worker(BuildingType type) => type switch
     {
         BuildingType.TradePost => SettlerKind.Trader,
-        BuildingType.Watchtower => SettlerKind.Scout,
+        BuildingType.Watchtower => SettlerKind.Lookout,
         _ => ProductionRules.For(type)?.Worker,
     };
 
@@ -143,9 +143,9 @@ public static class Rules
         { Good.Plank, Good.Stone, Good.Iron, Good.Shovel, Good.Hide };
 
     private static readonly Good[] BarracksInputs =
-        { Good.Sword, Good.Bow, Good.Iron, Good.Snare, Good.FirePot, Good.Gold, Good.Horse };
+        { Good.Sword, Good.Bow, Good.Hide, Good.Snare, Good.FirePot, Good.Gold, Good.Horse };
 
-    private static readonly Good[] LargeTempleInputs = { Good.Iron };
+    private static readonly Good[] LargeTempleInputs = { Good.Gold };
 
     /// <summary>
     /// Built once from the production rules; a building type listed twice would make ToDictionary

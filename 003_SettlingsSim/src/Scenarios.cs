@@ -118,7 +118,7 @@ public static class Scenarios
         for (var tries = 0; fieldsMade < fields && tries < 20 * Math.Max(1, fields); tries++)
         {
             var tile = map.At(random.Next(map.Width), random.Next(map.Height));
-            if (map[tile] != Terrain.Meadow || NearAStart(tile, clearRadius + 4) || TreesWithin(tile, 4) > 0
+            if (map[tile] != Terrain.Grass || NearAStart(tile, clearRadius + 4) || TreesWithin(tile, 4) > 0
             || random.Next(100) >= (NearWater(tile, 12) ? 80 : 40)) continue;
             fieldsMade++;
             PaintPatch(tile, random.Next(4, StartMountainRadius), false);
@@ -187,10 +187,10 @@ public static class Scenarios
                 var d = HexCoord.Distance(center, tile);
                 // The last two rings, at radius - 1 and radius, each take a tile only half the
                 // time, which gives the patch a ragged rim.
-                if (map.Contains(tile) && d <= radius && map[tile] == Terrain.Meadow
+                if (map.Contains(tile) && d <= radius && map[tile] == Terrain.Grass
                 && (start || !NearAStart(tile, clearRadius))
                 && (d < radius - 1 || random.Next(2) == 0))
-                    map[tile] = Terrain.Grass;
+                    map[tile] = Terrain.Meadow;
             }
         }
     }

@@ -525,7 +525,7 @@ public sealed partial class World {
         } else if (Boats.IsBoat(s.Kind) || s.Task == SettlerTask.Aboard) {
             // Boats and lading settlers are woken by their dock.
             s.WakeTick = int.MaxValue;
-        } else if (s.Kind == SettlerKind.Lookout) {
+        } else if (s.Kind == SettlerKind.Priest) {
             s.WakeTick = int.MaxValue;
         } else if (s.Kind == SettlerKind.Scout) {
             ScoutGoHome(id, ref s);

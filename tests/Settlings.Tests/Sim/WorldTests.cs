@@ -41,6 +41,23 @@ public class WorldTests
     }
 
     [Fact]
+    public void StaffedBuildingsOfTheForestFolkDoTheirWork()
+    {
+        var game = new Game();
+        var world = game.World;
+        _ = game.Around().First(t => world.OwnerOf(t) == 0 && world.Map[t] == Terrain.Meadow
+            && world.TryPlaceBuilding(0, BuildingType.Beehive, t, out _));
+        var watchtower = game.Finished(BuildingType.Watchtower);
+        game.Finished(BuildingType.LargeTemple);
+        world.AddStock(0, Good.Gold, 1);
+        game.Steps(2 * 60 * Rules.TicksPerSecond);
+        // Bees need meadow, a temple trains priests with gold, a lookout keeps watch from his tower.
+        Assert.True(world.Produced(0, Good.Honey) > 0);
+        Assert.Single(game.Of(SettlerKind.Priest));
+        Assert.True(watchtower.Watching);
+    }
+
+    [Fact]
     public void ExpeditionGathersSailsAndLandsPioneersWithItsGoods()
     {
         var game = new Game(Game.Spec with { Map = MapKind.Continent });
