@@ -409,7 +409,7 @@ public sealed partial class World
 
     private bool TrySendGeologist(int player, HexCoord center)
     {
-        // The first survey tile is the nearest grass tile within radius 4, with ties broken by row
+        // The first survey tile is the nearest grass or mountain tile within radius 4, with ties broken by row
         // and then column.
         HexCoord? tile = SurveyTiles(center).OrderBy(t => (HexCoord.Distance(center, t), t.Y, t.X)).Cast<HexCoord?>().FirstOrDefault();
         int chosen = -1;
@@ -477,9 +477,9 @@ public sealed partial class World
             foreach (HexDirection direction in HexDirections.All)
             {
                 HexCoord next = coord + HexDirections.Offset(direction);
-                // The flood spreads only across grass, so survey targets stay inside the grass
-                // patch that holds the origin.
-                if (!_map.Contains(next) || _map[next] != Terrain.Grass) continue;
+                // The flood spreads only across grass and mountain, where deposits lie, so survey
+                // targets stay inside the patch that holds the origin.
+                if (!_map.Contains(next) || _map[next] is not (Terrain.Grass or Terrain.Mountain)) continue;
                 int nextIndex = _map.IndexOf(next);
                 if (_surveySeen[nextIndex] == stamp) continue;
                 _surveySeen[nextIndex] = stamp;
@@ -504,7 +504,7 @@ public sealed partial class World
         for (int dx = -radius; dx <= radius; dx++)
         {
             HexCoord tile = center + new HexCoord(dx, dy);
-            if (_map.Contains(tile) && HexCoord.Distance(center, tile) <= radius && _map[tile] == Terrain.Grass) yield return tile;
+            if (_map.Contains(tile) && HexCoord.Distance(center, tile) <= radius && _map[tile] is Terrain.Grass or Terrain.Mountain) yield return tile;
         }
     }
 

@@ -40,8 +40,9 @@ public sealed partial class AiPlayer : IBot
         // Owned tiles come first. Failing those, a tile within six of the border that is on the
         // map and not owned is offered.
         foreach (var tile in view.OwnTiles)
-        {
             if (ReachesEasily(tile)) return tile;
+        foreach (var tile in view.OwnTiles)
+        {
             if (OnBorder(world, tile))
             {
                 var edge = Spots.Ring(tile, 6).Where(t => world.Map.Contains(t) && world.OwnerOf(t) != world.PlayerId).Cast<HexCoord?>().FirstOrDefault();

@@ -23,6 +23,17 @@ public class WorldTests
     }
 
     [Fact]
+    public void GeologistSurveysTheMountainAndMarksItsDeposit()
+    {
+        var game = new Game();
+        var mountain = game.Around().First(t => game.World.Map[t] == Terrain.Mountain);
+        Assert.True(game.World.TryPlaceDeposit(mountain, Resource.Coal, 5));
+        Assert.Equal(CommandOutcome.Accepted, game.Run(q => Survey(0, q, mountain)));
+        for (var tick = 0; tick < 3000 && !game.World.Markers(0).Any(m => m.Tile == mountain); tick++) game.World.Step();
+        Assert.Contains((mountain, Resource.Coal, 5), game.World.Markers(0));
+    }
+
+    [Fact]
     public void BuilderWalksToPlacedSiteAndBuildsIt()
     {
         var game = new Game();
