@@ -1020,24 +1020,7 @@ public sealed partial class World
                 || _water.RegionOf(from.Berth) != sea) continue;
             var land = _regions.RegionOf(from.Tile);
             if (land == 0 || land == region) continue;
-            var person = -1;
-            if (kind == SettlerKind.Carrier)
-            {
-                var carriers = CarrierRegions.RegionOf(from.Tile);
-                if (carriers != 0) person = _idleCarriers[dock.Player].FindNearest(from.Tile, int.MaxValue, CarrierRegions, carriers);
-                if (person >= 0) _idleCarriers[dock.Player].Remove(person);
-            }
-            else
-            {
-                var best = int.MaxValue;
-                for (var i = 0; i < _settlerCount; i++)
-                {
-                    ref var s = ref _settlers[i];
-                    if (!s.Dead && s.Kind == kind && s.Player == dock.Player && s.State == SettlerState.Idle
-                        && s.Destination < 0 && s.Home < 0 && _regions.RegionOf(s.Tile) == land
-                        && HexCoord.Distance(s.Tile, from.Tile) is var d && d < best) { best = d; person = i; }
-                }
-            }
+            var person = NearestFree(dock.Player, kind, from.Tile);
             if (person < 0) continue;
             ref var passenger = ref _settlers[person];
             passenger.Destination = from.Id;

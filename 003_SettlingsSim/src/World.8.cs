@@ -8,12 +8,8 @@ public sealed partial class World
 {
     CommandOutcome UnloadFerry(PlayerCommand command)
     {
-        // Only a single selected ferry owned by the issuing player can unload; the unsigned cast
-        // folds the negative-id and too-large-id checks into one comparison.
-        if (!(command.SettlerIds is { Length: 1 } selection
-                && selection[0] is var id
-                && (uint)id < (uint)_settlerCount && _settlers[id].Player == command.Player
-                && OrderableFerry(id)))
+        // Only a single selected ferry owned by the issuing player can unload.
+        if (!CommandedFerry(command, out int id))
             return CommandOutcome.NotAllowed;
         ref Settler s = ref _settlers[id];
         // A ferry still under way keeps its crew aboard, and a ferry with no crew list or an empty
@@ -78,10 +74,7 @@ public sealed partial class World
     /// <c>SettlerIds</c> is the ferry.</summary>
     CommandOutcome LoadFerry(PlayerCommand command)
     {
-        if (!(command.SettlerIds is { Length: 1 } selection
-                && selection[0] is var id
-                && (uint)id < (uint)_settlerCount && _settlers[id].Player == command.Player
-                && OrderableFerry(id)))
+        if (!CommandedFerry(command, out int id))
             return CommandOutcome.NotAllowed;
         ref Settler s = ref _settlers[id];
         // A ferry under way takes nobody on.
@@ -108,6 +101,14 @@ public sealed partial class World
     }
 
     /// <summary>A ferry or warship that takes the player's orders: afloat, and on no errand of a dock's.</summary>
+    /// <summary>Whether the command names one orderable ferry of the issuing player's; the unsigned
+    /// cast folds the negative-id and too-large-id checks into one comparison.</summary>
+    bool CommandedFerry(PlayerCommand command, out int id)
+    {
+        id = command.SettlerIds is { Length: 1 } selection ? selection[0] : -1;
+        return (uint)id < (uint)_settlerCount && _settlers[id].Player == command.Player && OrderableFerry(id);
+    }
+
     bool OrderableFerry(int id) =>
         _settlers[id] is { Dead: false, Kind: SettlerKind.Ferry or SettlerKind.Warship, Source: < 0, Destination: < 0 };
 
@@ -249,29 +250,7 @@ public sealed partial class World
         // Called counts people sent for, not people arrived, so each kind is asked for only up to
         // its wanted number.
         if (expedition.Called[index] >= wanted) return;
-        int passerby = -1;
-        if (kind == SettlerKind.Carrier)
-        {
-            int region = CarrierRegions.RegionOf(dock.Tile);
-            // Region 0 means the dock is not on any carrier network, so no carrier is sought.
-            if (region != 0) passerby = _idleCarriers[dock.Player].FindNearest(dock.Tile, int.MaxValue, CarrierRegions, region);
-            // The carrier leaves the idle pool before walking, so no other job can claim him too.
-            if (passerby >= 0) _idleCarriers[dock.Player].Remove(passerby);
-        }
-        else
-        {
-            int region = _regions.RegionOf(dock.Tile);
-            int best = int.MaxValue;
-            for (int i = 0; i < _settlerCount; i++)
-            {
-                ref Settler s = ref _settlers[i];
-                // Only idle, homeless, unbound settlers of the right kind on the dock's own land
-                // are called; the nearest wins, the lowest index on ties.
-                if (!s.Dead && s.Kind == kind && s.Player == dock.Player && s.State == SettlerState.Idle
-                        && s.Destination < 0 && s.Home < 0 && _regions.RegionOf(s.Tile) == region
-                        && HexCoord.Distance(s.Tile, dock.Tile) is var d && d < best) { best = d; passerby = i; }
-            }
-        }
+        int passerby = NearestFree(dock.Player, kind, dock.Tile);
         // nobody free to come
         if (passerby < 0) return;
         ref Settler person = ref _settlers[passerby];
@@ -289,6 +268,35 @@ public sealed partial class World
             person.Destination = -1;
             LandAsBefore(passerby, ref person);
         }
+    }
+    /// <summary>The player's free person of a kind nearest a tile on its land, taken out of the idle
+    /// carriers if he is one; -1 when nobody is free.</summary>
+    int NearestFree(int player, SettlerKind kind, HexCoord tile)
+    {
+        int passerby = -1;
+        if (kind == SettlerKind.Carrier)
+        {
+            int region = CarrierRegions.RegionOf(tile);
+            // Region 0 means the dock is not on any carrier network, so no carrier is sought.
+            if (region != 0) passerby = _idleCarriers[player].FindNearest(tile, int.MaxValue, CarrierRegions, region);
+            // The carrier leaves the idle pool before walking, so no other job can claim him too.
+            if (passerby >= 0) _idleCarriers[player].Remove(passerby);
+        }
+        else
+        {
+            int region = _regions.RegionOf(tile);
+            int best = int.MaxValue;
+            for (int i = 0; i < _settlerCount; i++)
+            {
+                ref Settler s = ref _settlers[i];
+                // Only idle, homeless, unbound settlers of the right kind on the dock's own land
+                // are called; the nearest wins, the lowest index on ties.
+                if (!s.Dead && s.Kind == kind && s.Player == player && s.State == SettlerState.Idle
+                        && s.Destination < 0 && s.Home < 0 && _regions.RegionOf(s.Tile) == region
+                        && HexCoord.Distance(s.Tile, tile) is var d && d < best) { best = d; passerby = i; }
+            }
+        }
+        return passerby;
     }
     void SailExpedition(int id, ref Settler s, Building dock, Expedition expedition)
     {
