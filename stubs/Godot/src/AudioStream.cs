@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class AudioStream : Resource
+{
+	public double GetLength() => throw new System.NotImplementedException();
+}

@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class CanvasLayer : Node
+{
+	public bool Visible { get; set; }
+	public CanvasLayer() { }
+}

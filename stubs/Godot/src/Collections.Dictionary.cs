@@ -1,0 +1,5 @@
+namespace Godot.Collections;
+
+public partial class Dictionary
+{
+}

@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class ConfirmationDialog : AcceptDialog
+{
+	public string CancelButtonText { get; set; }
+	public ConfirmationDialog() { }
+}

@@ -1,0 +1,12 @@
+namespace Godot;
+
+public partial class DirectionalLight3D : Light3D
+{
+	public float DirectionalShadowMaxDistance { get; set; }
+	public DirectionalLight3D.ShadowMode DirectionalShadowMode { get; set; }
+	public DirectionalLight3D() { }
+	public enum ShadowMode
+	{
+		Parallel2Splits = 1,
+	}
+}

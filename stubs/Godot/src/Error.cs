@@ -1,0 +1,6 @@
+namespace Godot;
+
+public enum Error
+{
+	Ok = 0,
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class HFlowContainer : FlowContainer
+{
+	public HFlowContainer() { }
+}

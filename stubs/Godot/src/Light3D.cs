@@ -1,0 +1,10 @@
+namespace Godot;
+
+public partial class Light3D : VisualInstance3D
+{
+	public float LightEnergy { get; set; }
+	public float ShadowBias { get; set; }
+	public bool ShadowEnabled { get; set; }
+	public float ShadowNormalBias { get; set; }
+	public float ShadowOpacity { get; set; }
+}

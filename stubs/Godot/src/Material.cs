@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class Material : Resource
+{
+	public int RenderPriority { get; set; }
+}

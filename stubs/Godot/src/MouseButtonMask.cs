@@ -1,0 +1,6 @@
+namespace Godot;
+
+public enum MouseButtonMask : long
+{
+	Left = 1,
+}

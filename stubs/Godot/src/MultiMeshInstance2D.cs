@@ -1,0 +1,8 @@
+namespace Godot;
+
+public partial class MultiMeshInstance2D : Node2D
+{
+	public MultiMesh Multimesh { get; set; }
+	public Texture2D Texture { get; set; }
+	public MultiMeshInstance2D() { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial struct Quaternion
+{
+	public Quaternion(float x, float y, float z, float w) { }
+}

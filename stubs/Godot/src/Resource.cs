@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class Resource : RefCounted
+{
+	public Rid GetRid() => throw new System.NotImplementedException();
+}

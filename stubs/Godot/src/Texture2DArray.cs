@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class Texture2DArray : ImageTextureLayered
+{
+	public Texture2DArray() { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class VBoxContainer : BoxContainer
+{
+	public VBoxContainer() { }
+}

@@ -1,0 +1,5 @@
+namespace Godot;
+
+public partial struct Vector2I
+{
+}

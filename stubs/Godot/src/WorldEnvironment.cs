@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class WorldEnvironment : Node
+{
+	public Environment Environment { get; set; }
+	public WorldEnvironment() { }
+}
