@@ -1,7 +1,13 @@
+// Engine stand-in: Godot's Callable (a C# action; CallDeferred runs it at the end of the frame).
 namespace Godot;
 
-public partial struct Callable
+public readonly partial struct Callable
 {
-	public void CallDeferred(params Variant[] args) => throw new System.NotImplementedException();
-	public static Callable From(System.Action action) => throw new System.NotImplementedException();
+	private readonly Action _action;
+
+	private Callable(Action action) => _action = action;
+
+	public void CallDeferred(params Variant[] args) => EngineLoop.Defer(_action);
+
+	public static Callable From(System.Action action) => new(action);
 }

@@ -1,6 +1,9 @@
+// Engine stand-in: Godot's Engine (frames per second, measured over the last second).
 namespace Godot;
 
 public static partial class Engine
 {
-	public static double GetFramesPerSecond() => throw new System.NotImplementedException();
+	internal static double FramesPerSecond { get; set; }
+
+	public static double GetFramesPerSecond() => FramesPerSecond;
 }
