@@ -35,6 +35,7 @@ public partial struct Basis
 	// Right applied first, then left: each column of right taken through left.
 	public static Basis operator *(Basis left, Basis right) => new(left * right.X, left * right.Y, left * right.Z);
 	public static Vector3 operator *(Basis basis, Vector3 vector) => new(Dot(basis.Row0, vector), Dot(basis.Row1, vector), Dot(basis.Row2, vector));
+	public static Vector3 operator *(Vector3 vector, Basis basis) => new(Dot(basis.X, vector), Dot(basis.Y, vector), Dot(basis.Z, vector));
 	private static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 	public Vector3 Row0;
 	public Vector3 Row1;

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's ConfirmationDialog (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class ConfirmationDialog : AcceptDialog

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's DirectionalLight3D (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class DirectionalLight3D : Light3D

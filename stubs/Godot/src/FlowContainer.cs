@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's FlowContainer (a base class).
 namespace Godot;
 
 public partial class FlowContainer : Container

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's GeometryInstance3D (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class GeometryInstance3D : VisualInstance3D

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's HorizontalAlignment enum (the members the client names, with Godot's values).
 namespace Godot;
 
 public enum HorizontalAlignment

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's Light3D (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class Light3D : VisualInstance3D

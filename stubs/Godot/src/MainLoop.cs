@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's MainLoop (a base class).
 namespace Godot;
 
 public partial class MainLoop : GodotObject

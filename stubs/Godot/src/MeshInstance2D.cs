@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's MeshInstance2D (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class MeshInstance2D : Node2D

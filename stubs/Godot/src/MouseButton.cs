@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's MouseButton enum (the members the client names, with Godot's values).
 namespace Godot;
 
 public enum MouseButton

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's ScrollContainer (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class ScrollContainer : Container

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's TextureRect (keeps what it is given; no renderer draws it).
 namespace Godot;
 
 public partial class TextureRect : Control
