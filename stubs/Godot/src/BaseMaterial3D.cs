@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's BaseMaterial3D (keeps its textures; shades nothing).
 namespace Godot;
 
 public partial class BaseMaterial3D : Material

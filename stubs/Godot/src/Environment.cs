@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's Environment (keeps the scene's background and light settings; renders nothing).
 namespace Godot;
 
 public partial class Environment : Resource

@@ -1,9 +1,23 @@
+// Engine stand-in: Godot's Mesh (keeps its surfaces' arrays and materials; draws nothing).
 namespace Godot;
 
 public partial class Mesh : Resource
 {
-	public int GetSurfaceCount() => throw new System.NotImplementedException();
-	public Material SurfaceGetMaterial(int surfIdx) => throw new System.NotImplementedException();
+	/// <summary>One surface: how its vertices join, its arrays (one slot per ArrayType), its material.</summary>
+	internal sealed record Surface(Mesh.PrimitiveType Primitive, Collections.Array Arrays, Material Material);
+
+	/// <summary>The surfaces, in order.</summary>
+	internal readonly List<Surface> Surfaces = [];
+
+	public int GetSurfaceCount() => Surfaces.Count;
+
+	public Material SurfaceGetMaterial(int surfIdx)
+	{
+		if (surfIdx >= 0 && surfIdx < Surfaces.Count) return Surfaces[surfIdx].Material;
+		GD.EngineError($"Index p_idx = {surfIdx} is out of bounds (surfaces.size() = {Surfaces.Count}).");
+		return null;
+	}
+
 	public enum ArrayFormat : long
 	{
 	}

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's MultiMesh (keeps its mesh, instance count and buffer; draws nothing).
 namespace Godot;
 
 public partial class MultiMesh : Resource
@@ -9,7 +10,8 @@ public partial class MultiMesh : Resource
 	public MultiMesh.TransformFormatEnum TransformFormat { get; set; }
 	public bool UseColors { get; set; }
 	public bool UseCustomData { get; set; }
-	public int VisibleInstanceCount { get; set; }
+	// -1, Godot's default, shows every instance.
+	public int VisibleInstanceCount { get; set; } = -1;
 	public MultiMesh() { }
 	public enum TransformFormatEnum
 	{

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's Shader (keeps its code; compiles nothing).
 namespace Godot;
 
 public partial class Shader : Resource

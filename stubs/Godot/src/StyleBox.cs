@@ -1,6 +1,9 @@
+// Engine stand-in: Godot's StyleBox (keeps its content margins; draws nothing).
 namespace Godot;
 
 public partial class StyleBox : Resource
 {
-	public void SetContentMarginAll(float offset) => throw new System.NotImplementedException();
+	/// <summary>Left, top, right, bottom; -1, Godot's default, leaves the margin to the stylebox.</summary>
+	internal readonly float[] ContentMargins = [-1f, -1f, -1f, -1f];
+	public void SetContentMarginAll(float offset) => System.Array.Fill(ContentMargins, offset);
 }

@@ -1,3 +1,4 @@
+// Engine stand-in: Godot's TextServer (only its enums; no text is shaped here).
 namespace Godot;
 
 public partial class TextServer : RefCounted

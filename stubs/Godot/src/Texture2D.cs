@@ -1,7 +1,11 @@
+// Engine stand-in: Godot's Texture2D (a 2D texture: hands out a copy of the image it keeps).
 namespace Godot;
 
 public partial class Texture2D : Texture
 {
-	public Image GetImage() => throw new System.NotImplementedException();
-	public Vector2 GetSize() => throw new System.NotImplementedException();
+	/// <summary>The picture this texture shows; null for one that has none.</summary>
+	internal Image Kept;
+
+	public virtual Image GetImage() => Kept?.Copy();
+	public virtual Vector2 GetSize() => Kept is null ? default : new Vector2 { X = Kept.GetWidth(), Y = Kept.GetHeight() };
 }

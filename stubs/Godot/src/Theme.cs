@@ -1,11 +1,20 @@
+// Engine stand-in: Godot's Theme (keeps the colours, constants, font sizes, styleboxes and type variations set on it).
 namespace Godot;
 
 public partial class Theme : Resource
 {
+	/// <summary>The values set so far, by item name and theme type.</summary>
+	internal readonly Dictionary<(string Name, string Type), Color> ColorValues = [];
+	internal readonly Dictionary<(string Name, string Type), int> ConstantValues = [];
+	internal readonly Dictionary<(string Name, string Type), int> FontSizeValues = [];
+	internal readonly Dictionary<(string Name, string Type), StyleBox> StyleboxValues = [];
+	/// <summary>Each type variation's base type.</summary>
+	internal readonly Dictionary<string, string> TypeVariations = [];
+
 	public Theme() { }
-	public void SetColor(StringName name, StringName themeType, Color color) => throw new System.NotImplementedException();
-	public void SetConstant(StringName name, StringName themeType, int constant) => throw new System.NotImplementedException();
-	public void SetFontSize(StringName name, StringName themeType, int fontSize) => throw new System.NotImplementedException();
-	public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => throw new System.NotImplementedException();
-	public void SetTypeVariation(StringName themeType, StringName baseType) => throw new System.NotImplementedException();
+	public void SetColor(StringName name, StringName themeType, Color color) => ColorValues[(name.ToString(), themeType.ToString())] = color;
+	public void SetConstant(StringName name, StringName themeType, int constant) => ConstantValues[(name.ToString(), themeType.ToString())] = constant;
+	public void SetFontSize(StringName name, StringName themeType, int fontSize) => FontSizeValues[(name.ToString(), themeType.ToString())] = fontSize;
+	public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => StyleboxValues[(name.ToString(), themeType.ToString())] = texture;
+	public void SetTypeVariation(StringName themeType, StringName baseType) => TypeVariations[themeType.ToString()] = baseType.ToString();
 }
