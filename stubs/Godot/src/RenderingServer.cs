@@ -7,7 +7,9 @@ public static partial class RenderingServer
 
 	public static void DirectionalShadowAtlasSetSize(int size, bool is16Bits) { }
 
-	public static void MultimeshSetBuffer(Rid multimesh, ReadOnlySpan<float> buffer) => MultiMesh.Find(multimesh)?.Buffer = buffer.ToArray();
+	public static void MultimeshSetBuffer(Rid multimesh, ReadOnlySpan<float> buffer) {
+		if (Resource.FromRid(multimesh) is MultiMesh target) target.Buffer = buffer.ToArray();
+	}
 
 	public partial class SignalName
 	{

@@ -1,6 +1,9 @@
-// Engine stand-in: Godot's Rid value type, an opaque handle to a server-side resource (nothing to compute here).
+// Engine stand-in: Godot's Rid value type, a handle that names a resource to the servers.
 namespace Godot;
 
-public partial struct Rid
+public readonly partial struct Rid
 {
+	internal Rid(ulong id) => Id = id;
+
+	internal ulong Id { get; }
 }

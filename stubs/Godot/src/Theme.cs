@@ -17,4 +17,15 @@ public partial class Theme : Resource
 	public void SetFontSize(StringName name, StringName themeType, int fontSize) => FontSizeValues[(name.ToString(), themeType.ToString())] = fontSize;
 	public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => StyleboxValues[(name.ToString(), themeType.ToString())] = texture;
 	public void SetTypeVariation(StringName themeType, StringName baseType) => TypeVariations[themeType.ToString()] = baseType.ToString();
+
+	/// A colour set for the type, else for the type it varies.
+	internal Color? FindColor(string name, string type)
+	{
+		for (int depth = 0; type is not null && depth < 8; depth++)
+		{
+			if (ColorValues.TryGetValue((name, type), out Color color)) return color;
+			type = TypeVariations.GetValueOrDefault(type);
+		}
+		return null;
+	}
 }
