@@ -150,7 +150,8 @@ public static class EngineLoop
 		return false;
 	}
 
-	/// What a player would read: each shown Label, Button (an OptionButton's selected item) and LineEdit, indented by depth.
+	/// What a player would read: each shown Label, Button (an OptionButton's selected item), LineEdit and
+	/// tab bar (the shown tab in brackets), indented by depth.
 	private static void PrintTexts(Node node, int depth)
 	{
 		string text = node switch
@@ -158,6 +159,7 @@ public static class EngineLoop
 			Label label => label.Text,
 			Button button => button.Text,
 			LineEdit edit => edit.Text,
+			TabContainer tabs => string.Join(" ", tabs.Children.OfType<Control>().Select(tab => tab.Visible ? $"[{tab.Name}]" : tab.Name.ToString())),
 			_ => null,
 		};
 		if (node is CanvasItem item && !item.IsVisibleInTree() || InHiddenWindow(node)) return;
