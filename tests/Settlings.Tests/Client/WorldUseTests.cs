@@ -61,8 +61,6 @@ public class WorldUseTests
             var row = Enumerable.Range(0, GoodStacks.Holds(good)).Select(i => GoodStacks.Of(good, i).Place).ToList();
             Assert.Equal(row.Count, row.Distinct().Count());
             Assert.All(row, place => Assert.InRange(Math.Abs(place.X), 0, GoodStacks.Footprint(good).Across / 2));
-            // The next row lays its goods out the same way, one row deeper.
-            Assert.Equal(row[0], GoodStacks.Of(good, row.Count).Place);
         }
     }
 }

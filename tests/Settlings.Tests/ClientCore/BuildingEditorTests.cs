@@ -26,7 +26,7 @@ public class BuildingEditorTests
         var root = JsonNode.Parse(file)!.AsObject();
         var block = forPeople ? root["peoples"]!["Steppe"]!.AsObject() : root;
         Assert.Equal("medium", (string?)root["size"]);
-        Assert.Equal("[0,0]", block["shape"]!["door"]!.ToJsonString());
+        Assert.Equivalent(shape.Tiles.Select(t => $"[{t.X - 1},{t.Y - 1}]"), block["shape"]!["tiles"]!.AsArray().Select(t => t!.ToJsonString()));
         Assert.Equal("[1,0]", block["work"]!["at"]!.ToJsonString());
         Assert.Equal("[5,-10]", block["art"]!["posts"]!.AsArray().Last()!["at"]!.ToJsonString());
         Assert.Equal(forPeople, !root.ContainsKey("shape"));

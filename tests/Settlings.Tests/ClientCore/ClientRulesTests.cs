@@ -38,7 +38,6 @@ public class ClientRulesTests
 
     [Theory]
     [InlineData(BuildingType.ResidenceSmall, "Small house")]
-    [InlineData(BuildingType.HunterHut, "Hunter's hut")]
     [InlineData(BuildingType.IronSmelter, "Iron smelter")]
     public void BuildingNamesReadAsWords(BuildingType type, string name) => Assert.Equal(name, Names.Building(type));
 

@@ -8,13 +8,14 @@ namespace Settlings.Tests.Hosting;
 public class AiTests
 {
     [Fact]
-    public void AnAiSeatOfEachLevelBuildsAndGrows()
+    public void AnAiSeatOfEachLevelGrowsAndAChainBotBuildsToo()
     {
-        var scenario = Scenarios.Generate(new ScenarioSpec(96, 96, 3, 7));
+        var levels = Enum.GetValues<AiLevel>();
+        var scenario = Scenarios.Generate(new ScenarioSpec(96, 96, levels.Length + 1, 7));
         var world = scenario.World;
         using var host = new LocalServer(t => new GameServer(scenario, t));
-        var levels = Enum.GetValues<AiLevel>();
         foreach (var level in levels) host.AddAi($"AI {level}", level);
+        host.AddBot("Bot");
         int Settlers(int player) =>
             Enumerable.Range(0, world.SettlerCount).Count(id => world.GetSettler(id) is { Dead: false } s && s.Player == player);
         var before = levels.Select((_, player) => Settlers(player)).ToArray();
@@ -24,10 +25,9 @@ public class AiTests
         host.FastForward(3 * 60 * 14);
 
         Assert.Null(host.Fault);
-        for (var player = 0; player < levels.Length; player++)
-        {
+        for (var player = 0; player <= levels.Length; player++)
             Assert.Contains(world.Buildings.Skip(standing), b => b.Player == player && !b.IsSite && b.Type != BuildingType.Pile);
+        for (var player = 0; player < levels.Length; player++)
             Assert.True(Settlers(player) > before[player], $"player {player} ({levels[player]}) did not grow");
-        }
     }
 }

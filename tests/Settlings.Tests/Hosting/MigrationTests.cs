@@ -69,8 +69,10 @@ public class MigrationTests
             Assert.All(guests, g => Assert.Equal(elected.HostName, g.HostName));
             var server = elected.Server!;
             server.Speed = 0;
-            Thread.Sleep(50);
             var world = server.Server.World;
+            // Paused: its last tick is published and no other has begun since the look before.
+            var seen = -1;
+            Assert.True(Until(() => server.Tick == world.Tick && seen == (seen = world.Tick)), "the match did not pause");
             Assert.True(world.Tick >= hostWorld.Tick, $"the match went back from {hostWorld.Tick} to {world.Tick}");
 
             // Nobody gave an order, so the host's world stepped alone reaches the same state.

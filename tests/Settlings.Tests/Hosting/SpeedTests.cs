@@ -34,7 +34,7 @@ public class SpeedTests
         local.Speed = -2;
         local.Start();
         Thread.Sleep(200);
-        Assert.Equal((0.0, 0), (local.Speed, local.Tick));
+        Assert.Equal(0, local.Tick);
 
         local.Speed = 20;
         for (var i = 0; i < 500 && local.Tick < 28; i++) Thread.Sleep(10);

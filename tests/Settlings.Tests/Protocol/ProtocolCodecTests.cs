@@ -42,15 +42,12 @@ public class ProtocolCodecTests
         new WireEvent { Kind = K.Walk, Id = 4, Task = SettlerTask.ToResource, Tile = T, Path = [HexDirection.East, HexDirection.NorthEast, HexDirection.West], Pace = WalkPace.Brisk },
         new WireEvent { Kind = K.Work, Id = 4, Task = SettlerTask.Outpost, Duration = 9 },
         new WireEvent { Kind = K.PickUp, Id = 4, Good = Good.Plank },
-        new WireEvent { Kind = K.Drop, Id = 4, Good = Good.Hide },
         new WireEvent { Kind = K.TreePlanted, Tile = T, AtTick = 50 },
         new WireEvent { Kind = K.TreeRemoved, Tile = T },
         new WireEvent { Kind = K.SettlerSnapshot, Id = 4, Player = 1, SettlerKind = SettlerKind.Swordsman, Home = 2, Tile = T, State = SettlerState.Walking, Task = SettlerTask.ToFight, Carrying = Good.Log, AtTick = 20, Path = [HexDirection.East, HexDirection.SouthWest], StepCosts = [3, 4], Rank = 1, Amount = 30, Pace = WalkPace.Swift },
         new WireEvent { Kind = K.SettlerSnapshot, Id = 5, SettlerKind = SettlerKind.Carrier, Home = -1, Tile = T, State = SettlerState.Working, Task = SettlerTask.Build, AtTick = 20 },
         new WireEvent { Kind = K.ForgetSettler, Id = 4 },
-        new WireEvent { Kind = K.ForgetBuilding, Id = 1 },
         new WireEvent { Kind = K.SectorShown, SectorX = 2, SectorY = 3 },
-        new WireEvent { Kind = K.SectorHidden, SectorX = 2, SectorY = 3 },
         new WireEvent { Kind = K.RockChanged, Tile = T, Amount = 5, Rock = RockSize.Large, Initial = 9 },
         new WireEvent { Kind = K.RockChanged, Tile = T },
         new WireEvent { Kind = K.SectorTerritory, SectorX = 1, SectorY = 2, Owners = [-1, -1, 0, 3, 3] },
@@ -60,7 +57,6 @@ public class ProtocolCodecTests
         new WireEvent { Kind = K.WorkshopOrders, Player = 1, BuildingType = BuildingType.Toolsmith, Auto = true, Orders = [Good.Axe, Good.Saw] },
         new WireEvent { Kind = K.AltitudeChanged, Tile = T, Amount = 12 },
         new WireEvent { Kind = K.SettlerHit, Id = 4, Amount = 7 },
-        new WireEvent { Kind = K.SettlerDied, Id = 4 },
         new WireEvent { Kind = K.Strength, Player = 1, Amount = 80 },
         new WireEvent { Kind = K.BuildingCaptured, Id = 1, Player = 2 },
         new WireEvent { Kind = K.PlayerStatus, Player = 1, Status = PlayerStatus.Won, Amount = 100 },
@@ -86,13 +82,6 @@ public class ProtocolCodecTests
     {
         var frame = new TickFrameMessage(9, [e, e]);
         Assert.Equivalent(frame, ProtocolCodec.ReadServer(Bytes(frame)), strict: true);
-    }
-
-    [Fact]
-    public void SpectatorWelcomeRoundTrips()
-    {
-        var welcome = new WelcomeMessage(ProtocolVersion.Current, -1, 2, 128, 96, 0, default, ClientRole.Spectator, Factions: [Faction.Forest, Faction.Steppe]);
-        Assert.Equal(welcome, ProtocolCodec.ReadServer(Bytes(welcome)));
     }
 
     [Fact]

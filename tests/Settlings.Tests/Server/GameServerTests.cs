@@ -61,9 +61,9 @@ public sealed class GameServerTests
     }
 
     [Theory]
-    [InlineData(42, "Bob", RejectReason.VersionMismatch)]
-    [InlineData(43, "ann", RejectReason.NameInUse)]
-    [InlineData(43, "Bob", RejectReason.ServerFull)]
+    [InlineData(ProtocolVersion.Current - 1, "Bob", RejectReason.VersionMismatch)]
+    [InlineData(ProtocolVersion.Current, "ann", RejectReason.NameInUse)]
+    [InlineData(ProtocolVersion.Current, "Bob", RejectReason.ServerFull)]
     public void A_hello_the_server_cannot_seat_is_refused_with_its_reason(int version, string name, RejectReason reason)
     {
         var (server, loopback) = Serve(new(96, 96, 1, 7));
@@ -79,7 +79,8 @@ public sealed class GameServerTests
         raw.Poll(listener);
 
         Assert.Equal(reason, Assert.IsType<HandshakeRejectedMessage>(Assert.Single(listener.Messages)).Reason);
-        Assert.NotNull(ann.World);
+        // The seated player's frames keep coming.
+        Assert.Equal(server.World.Tick, ann.World!.Tick);
     }
 
     [Fact]

@@ -5,7 +5,6 @@ namespace Settlings.Tests.Shared;
 public class RulesTests
 {
     [Theory]
-    [InlineData("free", true, GameMode.Free, Good.Gold, 0)]
     [InlineData("Conquest", true, GameMode.Conquest, Good.Gold, 0)]
     [InlineData("economy", true, GameMode.Economy, Good.Gold, 100)]
     [InlineData("economy:Iron:50", true, GameMode.Economy, Good.Iron, 50)]

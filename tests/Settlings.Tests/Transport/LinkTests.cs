@@ -58,10 +58,10 @@ public class LinkTests
     [InlineData(true, "another machine")]
     public async Task PortForwardWithoutRouterSettlesOnLocalPort(bool taken, string problem)
     {
-        using var router = new UpnpRouterStub();
-        router.Mappings[40124] = ("10.0.0.9", 0);
-        // No router: a control address on loopback where nothing listens.
-        var mapper = taken
+        // Another machine holds the port on the router; or no router: a control address on loopback where nothing listens.
+        using var router = taken ? new UpnpRouterStub() : null;
+        if (router is not null) router.Mappings[40124] = ("10.0.0.9", 0);
+        var mapper = router is not null
             ? await Upnp.FromDescription(router.Description, default)
             : new Upnp(new Uri("http://127.0.0.1:1/ctl"), "urn:schemas-upnp-org:service:WANIPConnection:1");
         using var forward = new PortForward(40124, "test", null, mapper);
