@@ -301,6 +301,11 @@ public sealed class GameServer : IServerTransportHandler
                 _commands.Add(new(session.Player, command.Sequence, command.Kind, command.Tile, command.BuildingType, command.Count, command.Ids));
                 break;
 
+            // Lobby calls sent before the member heard that the match began (a second start while
+            // the map is made) are left unanswered.
+            case StartGameMessage or SetReadyMessage or SetSettingsMessage or SetFactionMessage:
+                break;
+
             default:
                 Drop(session, $"unexpected {message.GetType().Name} while {session.State}");
                 break;

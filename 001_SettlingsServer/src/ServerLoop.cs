@@ -16,7 +16,8 @@ public static class ServerLoop
 
     /// <param name="report">Called once per <paramref name="reportInterval"/> with the
     /// <see cref="TickStats"/> since the last call.</param>
-    public static void Run(GameServer server, CancellationToken cancellation, Action<TickStats>? report = null, TimeSpan? reportInterval = null)
+    /// <param name="beforeTick">Runs before each tick, outside its timing: the host's own clients.</param>
+    public static void Run(GameServer server, CancellationToken cancellation, Action<TickStats>? report = null, TimeSpan? reportInterval = null, Action? beforeTick = null)
     {
         // Fourteen ticks per second, about 71.4 ms each.
         var simulationTick = TimeSpan.FromSeconds(1.0 / 14);
@@ -51,6 +52,7 @@ public static class ServerLoop
                 due = now;
             }
 
+            beforeTick?.Invoke();
             var started = clock.Elapsed;
             server.Tick();
             stats.Record(clock.Elapsed - started);

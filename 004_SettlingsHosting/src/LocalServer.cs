@@ -219,6 +219,8 @@ public sealed class LocalServer : IDisposable
             // A recorder exists only once a match has started, so _server is set here.
             _recorder.Finish(_server!.World);
             _recorder.Dispose();
+            // Dispose stops again; the recorder is closed once.
+            _recorder = null;
         }
     }
 

@@ -3,6 +3,8 @@ namespace Settlings.Server.Host;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using Settlings.Client.Core;
+using Settlings.Client.Core.Bots;
 using Settlings.Server;
 using Settlings.Shared.Game;
 using Settlings.Sim;
@@ -196,10 +198,15 @@ public partial class Program
             ReplayPlayer? replay = null;
             Scenario? scenario = null;
             ReplayRecorder? recorder = null;
+            GameSettings? settings = null;
             if (this.options.TryGetValue("replay", out var replayPath)) {
-                replay = new ReplayPlayer(Replay.Load(replayPath));
+                if (Program.LoadReplay(replayPath) is not { } loaded) {
+                    return 2;
+                }
+
+                replay = new ReplayPlayer(loaded);
             }
-            else if (this.ReadSettings() is { } settings) {
+            else if ((settings = this.ReadSettings()) is not null) {
                 scenario = Scenarios.Generate(ScenarioSpec.From(settings));
                 if (this.options.TryGetValue("record", out var recordTo)) {
                     recorder = ReplayRecorder.Create(recordTo, scenario);
@@ -211,18 +218,37 @@ public partial class Program
 
             var spec = replay?.Replay.Spec ?? scenario!.Spec;
             var opened = this.OpenTransports(spec.Players * 2 + 8);
-            this.server = replay is null ? new GameServer(scenario!, opened.Transport, null, recorder) : new GameServer(replay, opened.Transport);
+            var loopback = new LoopbackServer();
+            var transport = new MultiServerTransport(loopback, opened.Transport);
+            this.server = replay is null ? new GameServer(scenario!, transport, null, recorder) : new GameServer(replay, transport);
+            this.server.Log = Program.Log;
+            // AI seats keep the names the lobby gives them, and their bots play on the loopback,
+            // polled before each tick as the lobby's are.
+            var bots = new List<(GameClient Client, IBot Bot)>();
+            for (var slot = 0; slot < (settings?.Slots.Length ?? 0); slot++) {
+                if (settings!.Slots[slot] is { Kind: SlotKind.Ai, Level: var level }) {
+                    var name = LobbyServer.AiName(slot, level);
+                    this.server.Reserve(settings.PlayerOf(slot), name);
+                    var client = new GameClient(loopback.Connect(), name);
+                    bots.Add((client, Bots.Create(client, level)));
+                }
+            }
+
             Console.WriteLine($"Settlings server {this.version}: {opened.Address}, {(replay is null ? "" : "replay of ")}{Describe(spec)}. Ctrl+C to stop.");
             Console.CancelKeyPress += this.OnCancelKeyPress;
             using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, this.OnTerminate))
             using (var router = this.ForwardPort())
             using (this.Announce(router)) {
-                ServerLoop.Run(this.server, this.stop.Token, this.ReportTick);
+                ServerLoop.Run(this.server, this.stop.Token, this.ReportTick, null, () => bots.ForEach(b => {
+                    b.Client.Poll();
+                    b.Bot.Update();
+                }));
             }
 
             recorder?.Finish(this.server.World);
             recorder?.Dispose();
-            opened.Transport.Dispose();
+            bots.ForEach(b => b.Client.Dispose());
+            transport.Dispose();
             Console.WriteLine("Stopped.");
             return 0;
         }

@@ -35,16 +35,32 @@ public partial class Program
         return context.RunGame();
     }
 
-    /// <summary>Re-simulates a recorded match; 0 when every checkpoint held, 1 where it diverged.</summary>
+    /// <summary>Re-simulates a recorded match; 0 when every checkpoint held, 1 where it diverged, 2 when it won't load.</summary>
     private static int VerifyReplay(string path)
     {
-        var replay = ReplayPlayer.Verify(Replay.Load(path));
+        if (LoadReplay(path) is not { } loaded) {
+            return 2;
+        }
+
+        var replay = ReplayPlayer.Verify(loaded);
         if (replay.DivergedAt is { } tick) {
             Console.WriteLine($"Replay diverged at tick {tick} after {replay.CheckpointsPassed} checkpoints passed.");
             return 1;
         }
         Console.WriteLine($"Replay verified: {replay.CheckpointsPassed} checkpoints passed over {replay.World.Tick} ticks.");
         return 0;
+    }
+
+    /// <summary>The recorded match at the path, or null after saying why it won't load.</summary>
+    private static Replay? LoadReplay(string path)
+    {
+        try {
+            return Replay.Load(path);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ReplayFormatException) {
+            Console.Error.WriteLine($"Can't read the replay: {error.Message}");
+            return null;
+        }
     }
 
     /// <summary>
