@@ -280,8 +280,9 @@ public sealed class Upnp : IPortMapper
         var sockets = new List<UdpClient>();
         try
         {
-            var gateways = NatAddresses.Gateways();
-            foreach (var local in NatAddresses.Local())
+            // A search pointed at one address ($SETTLINGS_SSDP) asks it alone, from loopback.
+            var gateways = Pointed ? [] : NatAddresses.Gateways();
+            foreach (var local in Pointed ? [IPAddress.Loopback] : NatAddresses.Local())
             {
                 try
                 {
@@ -355,7 +356,12 @@ public sealed class Upnp : IPortMapper
             .ToList();
     }
 
-    private static readonly IPEndPoint Multicast = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+    /// <summary>Where the search goes: the SSDP multicast group, or the address $SETTLINGS_SSDP names
+    /// (host:port), which points it at this machine.</summary>
+    private static readonly IPEndPoint Multicast = Environment.GetEnvironmentVariable("SETTLINGS_SSDP") is { Length: > 0 } pointed
+        ? IPEndPoint.Parse(pointed) : new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+
+    private static bool Pointed => !Multicast.Address.Equals(IPAddress.Parse("239.255.255.250"));
 
     private static readonly string[] Targets =
     {
