@@ -116,9 +116,8 @@ public partial class BuildingEditor : Node2D
         _stage = new OptionButton();
         foreach (string name in BuildingArt.StageNames)
             _stage.AddItem(name);
-        // The stage list is indexed the same way as BuildingStage, so the cast picks the finished
-        // stage's entry.
-        _stage.Selected = (int)BuildingStage.Finished;
+        // The editor opens on the finished stage's entry.
+        _stage.Selected = Array.IndexOf(BuildingArt.StageNames, BuildingArt.Finished);
         _stage.ItemSelected += _ => ShowStage();
         _path = new LineEdit { PlaceholderText = "buildings/Sawmill/finished.png",
             CustomMinimumSize = new Vector2(220, 0), TooltipText = "The image, inside the client's art folder (client/art)." };

@@ -8,18 +8,23 @@ namespace Settlings.Tests.Client;
 /// </summary>
 internal sealed class ClientProgram : IDisposable
 {
-    private static readonly string Project = FindProject();
+    internal static readonly string Project = FindProject();
     private readonly Process _process;
     private readonly System.Text.StringBuilder _output = new();
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("settlings-client-").FullName;
 
-    public ClientProgram(params string[] options)
+    public ClientProgram(params string[] options) : this(Project, options)
+    {
+    }
+
+    /// <summary>The client started on another project folder (its res://), such as a copy beside copied data.</summary>
+    public ClientProgram(string project, string[] options)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Settlings.Client.dll"));
         start.ArgumentList.Add("--path");
-        start.ArgumentList.Add(Project);
+        start.ArgumentList.Add(project);
         start.ArgumentList.Add("--");
         foreach (var option in options) start.ArgumentList.Add(option);
         start.Environment["XDG_DATA_HOME"] = Folder;
