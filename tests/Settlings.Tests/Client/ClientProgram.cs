@@ -14,12 +14,15 @@ internal sealed class ClientProgram : IDisposable
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("settlings-client-").FullName;
 
-    public ClientProgram(params string[] options)
+    public ClientProgram(params string[] options) : this(new DirectoryInfo(Project), options) { }
+
+    /// <summary>The client on another project folder (its res://), such as one that brings art of its own.</summary>
+    public ClientProgram(DirectoryInfo project, params string[] options)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Settlings.Client.dll"));
         start.ArgumentList.Add("--path");
-        start.ArgumentList.Add(Project);
+        start.ArgumentList.Add(project.FullName);
         start.ArgumentList.Add("--");
         foreach (var option in options) start.ArgumentList.Add(option);
         start.Environment["XDG_DATA_HOME"] = Folder;
