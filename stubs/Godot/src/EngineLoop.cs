@@ -14,6 +14,19 @@ public static class EngineLoop
 	/// Runs at the end of the frame, after drawing, in the order asked.
 	internal static void Defer(Action action) => Deferred.Enqueue(action);
 
+	/// A callback into the game: an exception it lets out is logged, as Godot logs it, and the frame goes on.
+	internal static void Call(Action callback)
+	{
+		try
+		{
+			callback();
+		}
+		catch (Exception e)
+		{
+			Console.Error.WriteLine($"ERROR: {e}");
+		}
+	}
+
 	public static int Main(string[] args)
 	{
 		int split = Array.IndexOf(args, "--");
@@ -85,17 +98,17 @@ public static class EngineLoop
 		foreach (var node in InTreeOrder(Root).ToArray())
 		{
 			if (node.Tree is null) continue;
-			node._Process(delta);
-			if (node is Timer timer) timer.Count(delta);
+			Call(() => node._Process(delta));
+			if (node is Timer timer) Call(() => timer.Count(delta));
 		}
 		foreach (var node in InTreeOrder(Root).ToArray())
 			if (node is CanvasItem { RedrawQueued: true, Tree: not null } item && item.IsVisibleInTree())
 			{
 				item.RedrawQueued = false;
-				item._Draw();
+				Call(item._Draw);
 			}
 		RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw);
-		while (Deferred.TryDequeue(out var action)) action();
+		while (Deferred.TryDequeue(out var action)) Call(action);
 	}
 
 	private static IEnumerable<Node> InTreeOrder(Node node)
@@ -125,7 +138,7 @@ public static class EngineLoop
 			for (var control = target; control is not null && !InputHandled; control = control.Parent as Control)
 			{
 				if (control.MouseFilter == Control.MouseFilterEnum.Ignore) continue;
-				control._GuiInput(@event);
+				Call(() => control._GuiInput(@event));
 				if (control.MouseFilter == Control.MouseFilterEnum.Stop) InputHandled = true;
 			}
 		}
@@ -134,12 +147,12 @@ public static class EngineLoop
 			foreach (var node in listeners)
 			{
 				if (InputHandled) return;
-				if (node.Tree is not null) node._UnhandledKeyInput(@event);
+				if (node.Tree is not null) Call(() => node._UnhandledKeyInput(@event));
 			}
 		foreach (var node in listeners)
 		{
 			if (InputHandled) return;
-			if (node.Tree is not null) node._UnhandledInput(@event);
+			if (node.Tree is not null) Call(() => node._UnhandledInput(@event));
 		}
 	}
 

@@ -7,9 +7,9 @@ public partial class GodotObject
 
 	public Error EmitSignal(StringName signal, params Variant[] args)
 	{
-		RaiseSignal(signal.ToString(), args);
+		EngineLoop.Call(() => RaiseSignal(signal.ToString(), args));
 		if (_awaiting is not null && _awaiting.Remove(signal.ToString(), out var resumes))
-			foreach (var resume in resumes) resume(args);
+			foreach (var resume in resumes) EngineLoop.Call(() => resume(args));
 		return Error.Ok;
 	}
 

@@ -47,7 +47,7 @@ public partial class Node : GodotObject
 		if (!_readied && Tree is not null)
 		{
 			_readied = true;
-			_Ready();
+			EngineLoop.Call(_Ready);
 		}
 	}
 
@@ -58,7 +58,7 @@ public partial class Node : GodotObject
 	{
 		for (int i = _children.Count - 1; i >= 0; i--)
 			if (i < _children.Count && _children[i].Tree is not null) _children[i].Exit();
-		_ExitTree();
+		EngineLoop.Call(_ExitTree);
 		Tree = null;
 	}
 
