@@ -366,6 +366,11 @@ public partial class GameScreen : Node2D
         _autoStarted = true;
         local.StartGame();
       }
+      // A start the server turned down (someone sat down meanwhile, not ready) goes again once all are ready.
+      else if (!LobbyChoices.CanStart(lobby))
+      {
+        _autoStarted = false;
+      }
     }
     else if (_lobby is not null)
     {

@@ -316,6 +316,9 @@ public sealed class Session : IDisposable
                     LobbyServer.AiName(slot, game.Settings.Slots[slot].Level),
                     game.Settings.Slots[slot].Level));
             migration.Host(round, roster);
+            // The hosting player's hello is sent before the round runs, so it is seated first and
+            // hosts the lobby even when a joiner's hello arrives before this client's first frame.
+            migration.Client.Poll();
             // The round starts only after the migration holds it, so the first ticks already go
             // through the migration.
             round.Start();

@@ -1,7 +1,7 @@
-// Engine stand-in: Godot's CheckButton (keeps what it is given; no renderer draws it).
+// Engine stand-in: Godot's CheckButton (a toggle button, as Godot makes it; no renderer draws it).
 namespace Godot;
 
 public partial class CheckButton : Button
 {
-	public CheckButton() { }
+	public CheckButton() { ToggleMode = true; }
 }

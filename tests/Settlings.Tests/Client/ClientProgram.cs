@@ -14,7 +14,10 @@ internal sealed class ClientProgram : IDisposable
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("settlings-client-").FullName;
 
-    public ClientProgram(params string[] options)
+    public ClientProgram(params string[] options) : this(new Dictionary<string, string>(), options) { }
+
+    /// <summary>Started with these environment variables set as well, e.g. the link service's address.</summary>
+    public ClientProgram(IReadOnlyDictionary<string, string> environment, params string[] options)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Settlings.Client.dll"));
@@ -24,6 +27,7 @@ internal sealed class ClientProgram : IDisposable
         foreach (var option in options) start.ArgumentList.Add(option);
         start.Environment["XDG_DATA_HOME"] = Folder;
         start.Environment["SETTLINGS_CWD"] = Folder;
+        foreach (var (name, value) in environment) start.Environment[name] = value;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
