@@ -18,8 +18,13 @@ internal sealed class ClientProgram : IDisposable
     {
     }
 
+    /// <summary>Started with these environment variables set as well, e.g. the link service's address.</summary>
+    public ClientProgram(IReadOnlyDictionary<string, string> environment, params string[] options) : this(Project, options, environment)
+    {
+    }
+
     /// <summary>The client started on another project folder (its res://), such as a copy beside copied data.</summary>
-    public ClientProgram(string project, string[] options)
+    public ClientProgram(string project, string[] options, IReadOnlyDictionary<string, string>? environment = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Settlings.Client.dll"));
@@ -29,6 +34,7 @@ internal sealed class ClientProgram : IDisposable
         foreach (var option in options) start.ArgumentList.Add(option);
         start.Environment["XDG_DATA_HOME"] = Folder;
         start.Environment["SETTLINGS_CWD"] = Folder;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
