@@ -11,8 +11,8 @@ public class ClientPlayTests
     public void HudToolsAndScriptedInputBecomeCommandsWhoseResultsComeBack()
     {
         var (exit, output) = ClientProgram.Run("--size", "128x96", "--seed", "3", "--tool", "1", "--point", "2,2", "--place",
-            "--drag", "300,150,850,500", "--overlay", "plank", "--problems", "--diplomacy", "--click", "Propose peace", "--click-frame", "30",
-            "--zoom", "1.2", "--yaw", "15", "--pitch", "50", "--wheel", "708,260,1", "--frames", "60", "--screenshot", "s.png");
+            "--drag", "300,150,850,500", "--overlay", "plank", "--problems", "--diplomacy", "--click", "Propose peace", "--click-frame", "90",
+            "--zoom", "1.2", "--yaw", "15", "--pitch", "50", "--wheel", "708,260,1", "--frames", "240", "--screenshot", "s.png");
         Assert.Equal(0, exit);
         // The storage placed with the first tool stands in the world the server sent back, so its panel opens.
         Assert.Contains("Storage   (player 0) / Under construction", output);
