@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Settlings.Client;
 using Settlings.Stubs;
+using Settlings.Tests.ServerHost;
 using static Settlings.Tests.Transport.TransportTests;
 
 namespace Settlings.Tests.Client;
@@ -47,13 +47,13 @@ public class ClientNetworkTests
     [Fact]
     public void ClientsJoinTheDedicatedServerOverUdpWebSocketsAndPinnedSecureWebSockets()
     {
-        using var server = new ServerProgram("--lobby", "--port", "42130", "--players", "2", "--width", "128", "--height", "96",
+        using var server = new ProgramRuns.Server("--lobby", "--port", "42130", "--players", "2", "--width", "128", "--height", "96",
             "--ws-port", "42131", "--wss-port", "42132");
+        var pin = server.WaitFor("fingerprint: ([0-9A-F]+)").Groups[1].Value;
         server.WaitFor("lobby open");
-        var pin = Regex.Match(server.Output, "fingerprint: ([0-9A-F]+)").Groups[1].Value;
         // The first to sit is the lobby's host; a scripted host starts the match at once.
         using var udp = new ClientProgram("--join", "127.0.0.1:42130", "--name", "Ann", "--no-sound", "--screenshot", "a.png", "--frames", "300");
-        server.WaitFor("Starting:");
+        server.WaitFor("Starting:", TimeSpan.FromSeconds(60));
         using var ws = new ClientProgram("--join", "ws://127.0.0.1:42131", "--name", "Bea", "--no-sound", "--screenshot", "b.png", "--frames", "240");
         using var wss = new ClientProgram("--join", "wss://127.0.0.1:42132", "--pin", pin, "--spectate", "--name", "Cid", "--no-sound",
             "--screenshot", "c.png", "--frames", "240");
@@ -120,44 +120,5 @@ public class ClientNetworkTests
 
         Assert.True(host.Local.IsHost);
         Assert.Equal(0, host.Local.Lobby!.YourSlot);
-    }
-
-    /// <summary>The dedicated server (005) as a child process, stopped with Ctrl+C when disposed.</summary>
-    private sealed class ServerProgram : IDisposable
-    {
-        private readonly Process _process;
-        private readonly System.Text.StringBuilder _output = new();
-
-        public ServerProgram(params string[] options)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Settlings.Server.Host.dll"));
-            foreach (var option in options) start.ArgumentList.Add(option);
-            _process = Process.Start(start)!;
-            _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-        }
-
-        public string Output { get { lock (_output) return _output.ToString(); } }
-
-        public void WaitFor(string text, int seconds = 60)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!Output.Contains(text))
-            {
-                if (_process.HasExited || DateTime.UtcNow > until)
-                    Assert.Fail($"No \"{text}\" from the server:\n{Output}");
-                Thread.Sleep(100);
-            }
-        }
-
-        public void Dispose()
-        {
-            if (!_process.HasExited) Process.Start("kill", ["-INT", _process.Id.ToString()])!.WaitForExit();
-            if (!_process.WaitForExit(TimeSpan.FromSeconds(20))) _process.Kill(true);
-            _process.Dispose();
-        }
     }
 }

@@ -39,7 +39,8 @@ public abstract class ProgramRuns
         }
     }
 
-    protected sealed class Server : IDisposable
+    /// <summary>The server program as a child process; the client's tests join it too.</summary>
+    internal sealed class Server : IDisposable
     {
         private readonly Process _process;
         private readonly List<string> _output = [];
@@ -62,12 +63,12 @@ public abstract class ProgramRuns
         public string Output { get { lock (_output) return string.Join("\n", _output); } }
 
         /// <summary>The first match in what the program printed, waited for.</summary>
-        public Match WaitFor(string pattern)
+        public Match WaitFor(string pattern, TimeSpan? bound = null)
         {
             var clock = Stopwatch.StartNew();
             while (Regex.Match(Output, pattern) is { Success: false })
             {
-                Assert.True(clock.Elapsed < Bound && !_process.HasExited, $"no '{pattern}' in:\n{Output}");
+                Assert.True(clock.Elapsed < (bound ?? Bound) && !_process.HasExited, $"no '{pattern}' in:\n{Output}");
                 Thread.Sleep(10);
             }
             return Regex.Match(Output, pattern);
