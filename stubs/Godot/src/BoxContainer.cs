@@ -23,6 +23,26 @@ public partial class BoxContainer : Container
 		return vertical ? new Vector2(across, along) : new Vector2(along, across);
 	}
 
+	/// Children one after another at their minimum sizes; those that expand share what is left, or the
+	/// alignment places the row when none does.
+	internal override void Sort()
+	{
+		bool vertical = this is VBoxContainer;
+		int gap = Constant("separation", 4);
+		var shown = Shown.ToList();
+		float Along(Vector2 size) => vertical ? size.Y : size.X;
+		bool Expands(Control child) => ((vertical ? child.SizeFlagsVertical : child.SizeFlagsHorizontal) & SizeFlags.Expand) != 0;
+		float spare = Along(Size) - Along(ContentMinimumSize());
+		int expanding = shown.Count(Expands);
+		float at = expanding > 0 || spare <= 0 ? 0 : Alignment == AlignmentMode.Center ? spare / 2 : Alignment == AlignmentMode.End ? spare : 0;
+		foreach (var child in shown)
+		{
+			float length = Along(child.GetCombinedMinimumSize()) + (Expands(child) && spare > 0 ? spare / expanding : 0);
+			Fit(child, vertical ? new Rect2(0, at, Size.X, length) : new Rect2(at, 0, length, Size.Y));
+			at += length + gap;
+		}
+	}
+
 	public enum AlignmentMode
 	{
 		Begin = 0,

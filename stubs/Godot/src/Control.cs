@@ -73,6 +73,13 @@ public partial class Control : CanvasItem
 		}
 	}
 
+	/// Where a container puts it: anchored at the parent's top left, these offsets from there.
+	internal void Place(Rect2 rect)
+	{
+		_anchorLeft = _anchorTop = _anchorRight = _anchorBottom = 0;
+		(OffsetLeft, OffsetTop, OffsetRight, OffsetBottom) = (rect.Position.X, rect.Position.Y, rect.End.X, rect.End.Y);
+	}
+
 	/// The rectangle on the screen, through the Controls above it.
 	internal Rect2 GlobalRect()
 	{
@@ -107,10 +114,16 @@ public partial class Control : CanvasItem
 		return new Vector2(lines.Max(l => l.Length) * size * 0.6f, lines.Length * size * 1.4f);
 	}
 
+	/// Minimum sizes measured once while the containers lay out a frame; null outside that.
+	internal static Dictionary<Control, Vector2> Measured { get; set; }
+
 	public Vector2 GetCombinedMinimumSize()
 	{
+		if (Measured?.TryGetValue(this, out Vector2 known) == true) return known;
 		Vector2 content = ContentMinimumSize();
-		return new Vector2(Math.Max(content.X, CustomMinimumSize.X), Math.Max(content.Y, CustomMinimumSize.Y));
+		Vector2 combined = new(Math.Max(content.X, CustomMinimumSize.X), Math.Max(content.Y, CustomMinimumSize.Y));
+		Measured?.Add(this, combined);
+		return combined;
 	}
 
 	/// A colour the nearest theme above it sets for this type (or its variation), else white.

@@ -94,6 +94,7 @@ public static class EngineLoop
 	/// One frame: queued input, _Process in tree order, _Draw where asked, FramePostDraw, then deferred calls and frees.
 	private static void Frame(double delta)
 	{
+		Layout();
 		while (Input.Queued.TryDequeue(out var @event)) Dispatch(@event);
 		foreach (var node in InTreeOrder(Root).ToArray())
 		{
@@ -101,6 +102,7 @@ public static class EngineLoop
 			Call(() => node._Process(delta));
 			if (node is Timer timer) Call(() => timer.Count(delta));
 		}
+		Layout();
 		foreach (var node in InTreeOrder(Root).ToArray())
 			if (node is CanvasItem { RedrawQueued: true, Tree: not null } item && item.IsVisibleInTree())
 			{
@@ -109,6 +111,15 @@ public static class EngineLoop
 			}
 		RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw);
 		while (Deferred.TryDequeue(out var action)) Call(action);
+	}
+
+	/// Containers place their children, outer ones first.
+	private static void Layout()
+	{
+		Control.Measured = new();
+		foreach (var node in InTreeOrder(Root))
+			if (node is Container container && container.IsVisibleInTree()) container.Sort();
+		Control.Measured = null;
 	}
 
 	private static IEnumerable<Node> InTreeOrder(Node node)
@@ -138,7 +149,10 @@ public static class EngineLoop
 			for (var control = target; control is not null && !InputHandled; control = control.Parent as Control)
 			{
 				if (control.MouseFilter == Control.MouseFilterEnum.Ignore) continue;
+				// A Control reads the pointer in its own rectangle's terms.
+				mouse.Position -= control.GlobalRect().Position;
 				Call(() => control._GuiInput(@event));
+				mouse.Position = Root.MousePosition;
 				if (control.MouseFilter == Control.MouseFilterEnum.Stop) InputHandled = true;
 			}
 		}

@@ -1,4 +1,4 @@
-// Engine stand-in: Godot's HFlowContainer (keeps what it is given; no renderer draws it).
+// Engine stand-in: Godot's HFlowContainer (a FlowContainer that runs left to right).
 namespace Godot;
 
 public partial class HFlowContainer : FlowContainer

@@ -1,7 +1,7 @@
-// Engine stand-in: Godot's PanelContainer (keeps what it is given; no renderer draws it).
+// Engine stand-in: Godot's PanelContainer (its children over its whole rectangle; it takes the mouse).
 namespace Godot;
 
 public partial class PanelContainer : Container
 {
-	public PanelContainer() { }
+	public PanelContainer() => MouseFilter = MouseFilterEnum.Stop;
 }
