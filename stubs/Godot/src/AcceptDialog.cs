@@ -4,7 +4,7 @@ namespace Godot;
 public partial class AcceptDialog : Window
 {
 	public string DialogText { get; set; }
-	public string OkButtonText { get; set; }
+	public string OkButtonText { get; set; } = "OK";
 	public event System.Action Confirmed;
 
 	internal override void RaiseSignal(string signal, Variant[] args)

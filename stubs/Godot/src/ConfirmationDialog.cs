@@ -3,6 +3,6 @@ namespace Godot;
 
 public partial class ConfirmationDialog : AcceptDialog
 {
-	public string CancelButtonText { get; set; }
+	public string CancelButtonText { get; set; } = "Cancel";
 	public ConfirmationDialog() { }
 }

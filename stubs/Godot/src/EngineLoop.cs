@@ -177,8 +177,8 @@ public static class EngineLoop
 		return false;
 	}
 
-	/// What a player would read: each shown Label, Button (an OptionButton's selected item), LineEdit and
-	/// tab bar (the shown tab in brackets), indented by depth.
+	/// What a player would read: each shown Label, Button (an OptionButton's selected item), LineEdit,
+	/// dialog and tab bar (the shown tab in brackets), indented by depth.
 	private static void PrintTexts(Node node, int depth)
 	{
 		string text = node switch
@@ -186,6 +186,8 @@ public static class EngineLoop
 			Label label => label.Text,
 			Button button => button.Text,
 			LineEdit edit => edit.Text,
+			AcceptDialog dialog => string.Join("  ", new[] { dialog.Title, dialog.DialogText, $"[{dialog.OkButtonText}]",
+				dialog is ConfirmationDialog confirm ? $"[{confirm.CancelButtonText}]" : null }.Where(part => part is { Length: > 0 })),
 			TabContainer tabs => string.Join(" ", tabs.Children.OfType<Control>().Select(tab => tab.Visible ? $"[{tab.Name}]" : tab.Name.ToString())),
 			_ => null,
 		};
