@@ -356,12 +356,14 @@ public sealed class Upnp : IPortMapper
             .ToList();
     }
 
+    private static readonly IPEndPoint Group = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+
     /// <summary>Where the search goes: the SSDP multicast group, or the address $SETTLINGS_SSDP names
     /// (host:port), which points it at this machine.</summary>
     private static readonly IPEndPoint Multicast = Environment.GetEnvironmentVariable("SETTLINGS_SSDP") is { Length: > 0 } pointed
-        ? IPEndPoint.Parse(pointed) : new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+        ? IPEndPoint.Parse(pointed) : Group;
 
-    private static bool Pointed => !Multicast.Address.Equals(IPAddress.Parse("239.255.255.250"));
+    private static bool Pointed => Multicast != Group;
 
     private static readonly string[] Targets =
     {

@@ -8,7 +8,7 @@ public partial class Camera3D : Node3D
 	public float Near { get; set; } = 0.05f;
 	public Camera3D() { }
 
-	private Vector2 Screen => GetViewport()?.Extent ?? new Vector2(1152, 648);
+	private Vector2 Screen => GetViewport()?.Extent ?? Viewport.WindowSize;
 
 	/// Half the view's height and width at distance one.
 	private (float Width, float Height) HalfExtent()

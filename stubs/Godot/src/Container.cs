@@ -7,6 +7,18 @@ public partial class Container : Control
 
 	internal int Constant(string name, int fallback) => ConstantOverrides.TryGetValue(name, out int own) ? own : fallback;
 
+	/// The largest of its children's minimum sizes, where each child takes the whole rectangle.
+	internal override Vector2 ContentMinimumSize()
+	{
+		Vector2 most = Vector2.Zero;
+		foreach (var child in Shown)
+		{
+			Vector2 size = child.GetCombinedMinimumSize();
+			most = new Vector2(Math.Max(most.X, size.X), Math.Max(most.Y, size.Y));
+		}
+		return most;
+	}
+
 	/// Each child over the whole rectangle.
 	internal virtual void Sort()
 	{

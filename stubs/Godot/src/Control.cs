@@ -27,7 +27,7 @@ public partial class Control : CanvasItem
 
 	public Control() => MouseFilter = this is Container ? MouseFilterEnum.Pass : MouseFilterEnum.Stop;
 
-	private Vector2 ParentSize => Parent is Control parent ? parent.Size : GetViewport()?.Extent ?? new Vector2(1152, 648);
+	private Vector2 ParentSize => Parent is Control parent ? parent.Size : GetViewport()?.Extent ?? Viewport.WindowSize;
 
 	/// The rectangle in the parent, grown to the minimum size in the grow directions.
 	private Rect2 Rect()
@@ -94,17 +94,7 @@ public partial class Control : CanvasItem
 	public void AddThemeFontSizeOverride(StringName name, int fontSize) => FontSizeOverrides[name.ToString()] = fontSize;
 
 	/// What the content needs: containers add up their children; text is measured at the font's size.
-	internal virtual Vector2 ContentMinimumSize()
-	{
-		Vector2 most = Vector2.Zero;
-		foreach (var child in Children)
-			if (child is Control { Visible: true } control)
-			{
-				Vector2 size = control.GetCombinedMinimumSize();
-				most = new Vector2(Math.Max(most.X, size.X), Math.Max(most.Y, size.Y));
-			}
-		return this is Container ? most : Vector2.Zero;
-	}
+	internal virtual Vector2 ContentMinimumSize() => Vector2.Zero;
 
 	/// A stand-in's measure of text: no font is loaded, so each character is 0.6 of the font size.
 	internal Vector2 TextSize(string text)

@@ -49,8 +49,6 @@ public static class EngineLoop
 	/// The main scene under the root window (1152x648), then frames until Quit or Ctrl+C.
 	private static int Run(Node main)
 	{
-		Deferred.Clear();
-		Input.Queued.Clear();
 		var root = new Window { Name = "root" };
 		_tree = new SceneTree(root);
 		ConsoleCancelEventHandler stop = (_, e) => { e.Cancel = true; _tree.Quit(0); };
@@ -91,10 +89,10 @@ public static class EngineLoop
 		}
 	}
 
-	/// One frame: queued input, _Process in tree order, _Draw where asked, FramePostDraw, then deferred calls and frees.
+	/// One frame: queued input, _Process in tree order, container layout, _Draw where asked, FramePostDraw, then deferred calls and frees.
 	private static void Frame(double delta)
 	{
-		Layout();
+		// Input meets the layout the last frame was drawn with.
 		while (Input.Queued.TryDequeue(out var @event)) Dispatch(@event);
 		foreach (var node in InTreeOrder(Root).ToArray())
 		{

@@ -6,7 +6,11 @@ public partial class FlowContainer : Container
 {
 	private float _height;
 
-	internal override Vector2 ContentMinimumSize() => new(base.ContentMinimumSize().X, Math.Max(_height, base.ContentMinimumSize().Y));
+	internal override Vector2 ContentMinimumSize()
+	{
+		Vector2 widest = base.ContentMinimumSize();
+		return new(widest.X, Math.Max(_height, widest.Y));
+	}
 
 	internal override void Sort()
 	{

@@ -3,7 +3,10 @@ namespace Godot;
 
 public partial class Viewport : Node
 {
-	internal Vector2 Extent { get; set; } = new Vector2(1152, 648);
+	/// The root window's size, as Godot's default project opens it.
+	internal static readonly Vector2 WindowSize = new(1152, 648);
+
+	internal Vector2 Extent { get; set; } = WindowSize;
 	internal Vector2 MousePosition { get; set; }
 	internal Camera2D Camera { get; set; }
 
