@@ -6,6 +6,7 @@ namespace Godot;
 public static class EngineLoop
 {
 	private static readonly Queue<Action> Deferred = new();
+	private static readonly System.Collections.Concurrent.ConcurrentQueue<string> Typed = new();
 	private static SceneTree _tree;
 
 	internal static Window Root => _tree.Root;
@@ -43,6 +44,8 @@ public static class EngineLoop
 			: System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".local", "share");
 		ProjectSettings.UserRoot = System.IO.Path.Combine(data, "godot", "app_userdata", "Settlings");
 		System.IO.Directory.CreateDirectory(ProjectSettings.UserRoot);
+		// The keyboard is the console: each line typed is a key pressed and released (see Type).
+		new Thread(() => { while (Console.ReadLine() is { } line) Typed.Enqueue(line); }) { IsBackground = true }.Start();
 		return Run(new Settlings.Client.Main { Name = "Main" });
 	}
 
@@ -93,6 +96,7 @@ public static class EngineLoop
 	private static void Frame(double delta)
 	{
 		// Input meets the layout the last frame was drawn with.
+		while (Typed.TryDequeue(out var line)) Type(line);
 		while (Input.Queued.TryDequeue(out var @event)) Dispatch(@event);
 		foreach (var node in InTreeOrder(Root).ToArray())
 		{
@@ -126,6 +130,20 @@ public static class EngineLoop
 		foreach (var child in node.Children)
 			foreach (var below in InTreeOrder(child))
 				yield return below;
+	}
+
+	/// A key named as in Key, after the modifiers held with it: "F11", "Alt+Enter".
+	private static void Type(string line)
+	{
+		string[] parts = line.Trim().Split('+');
+		if (!Enum.TryParse(parts[^1], out Key key))
+		{
+			Console.Error.WriteLine($"ERROR: No key named \"{parts[^1]}\".");
+			return;
+		}
+		foreach (bool pressed in new[] { true, false })
+			Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = pressed, AltPressed = parts.Contains("Alt"),
+				CtrlPressed = parts.Contains("Ctrl"), ShiftPressed = parts.Contains("Shift") });
 	}
 
 	/// A mouse event goes to the topmost Control under the pointer and up through the Controls that pass

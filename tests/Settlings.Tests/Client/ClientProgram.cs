@@ -26,7 +26,7 @@ internal sealed class ClientProgram : IDisposable
     /// <summary>The client started on another project folder (its res://), such as a copy beside copied data.</summary>
     public ClientProgram(string project, string[] options, IReadOnlyDictionary<string, string>? environment = null)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Settlings.Client.dll"));
         start.ArgumentList.Add("--path");
         start.ArgumentList.Add(project);
@@ -74,6 +74,13 @@ internal sealed class ClientProgram : IDisposable
                 Assert.Fail($"No \"{text}\" from the client:\n{Output}");
             Thread.Sleep(100);
         }
+    }
+
+    /// <summary>Keys typed on the stand-in's keyboard, its standard input: "F11", "Alt+Enter".</summary>
+    public void Type(string keys)
+    {
+        _process.StandardInput.WriteLine(keys);
+        _process.StandardInput.Flush();
     }
 
     /// <summary>Ctrl+C, as a user stops it in a terminal.</summary>

@@ -23,9 +23,17 @@ public class ClientRunTests
     [Fact]
     public void ALocalGameTakesItsShapeFromTheOptionsAndItsAiBuilds()
     {
-        var (exit, output) = ClientProgram.Run("--size", "128x96", "--bots", "2", "--seed", "3", "--mode", "economy:Plank:500",
+        int exit;
+        string output;
+        using (var client = new ClientProgram("--size", "128x96", "--bots", "2", "--seed", "3", "--mode", "economy:Plank:500",
             "--faction", "steppe", "--ai-level", "hard", "--ai-faction", "desert", "--map", "islands", "--teams", "1,1,2",
-            "--autobuild", "2", "--carriers", "3", "--fast-forward", "150", "--speed", "4", "--frames", "30", "--screenshot", "s.png");
+            "--autobuild", "2", "--carriers", "3", "--fast-forward", "150", "--speed", "4", "--frames", "30", "--screenshot", "s.png"))
+        {
+            (exit, output) = (client.Exit(), client.Output);
+            var shot = Path.Combine(client.Folder, "s.png");
+            Assert.Contains("Screenshot saved to " + shot, output);
+            Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(shot)[..4]);
+        }
         Assert.Equal(0, exit);
         // 150 fast-forward steps are the game's first 2:30; then it runs at four times the pace.
         Assert.Matches(@"\n +2:3\d   scout ready   speed 4x", output);
@@ -78,33 +86,11 @@ public class ClientRunTests
     [InlineData("--no-sound", false, false)]
     public void TheSoundsLoadAndTheAisWorkIsHeardAtTheVolumeAsked(string options, bool loaded, bool heard)
     {
-        // A project of the client's own with every sound, so that they load: a short silence each.
-        var project = Directory.CreateTempSubdirectory("settlings-sounds-");
-        try
-        {
-            File.WriteAllText(Path.Combine(project.FullName, "project.godot"), "config_version=5\n");
-            var sounds = Directory.CreateDirectory(Path.Combine(project.FullName, "art", "sounds")).FullName;
-            var wav = new MemoryStream();
-            using (var w = new BinaryWriter(wav))
-            {
-                w.Write("RIFF"u8); w.Write(36 + 1600); w.Write("WAVEfmt "u8); w.Write(16);
-                w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
-                w.Write("data"u8); w.Write(1600); w.Write(new byte[1600]);
-            }
-            File.WriteAllBytes(Path.Combine(sounds, "s.wav"), wav.ToArray());
-            File.WriteAllText(Path.Combine(sounds, "sounds.json"), "{\"sounds\":{" + string.Join(",", SoundScape.Names.Select(n =>
-                $"\"{n}\":{{\"file\":\"s.wav\",\"loop\":{(n is "wind" or "birds" ? "true" : "false")},\"gain\":1}}")) + "}}");
-
-            // Watching the AI, whose buildings are placed and built within earshot: they reach the client's world.
-            using var client = new ClientProgram(project.FullName, ["--size", "128x96", "--seed", "3", "--spectate", "--speed", "8",
-                "--seconds", "3", "--screenshot", "s.png", "--sound-log", .. options.Split(' ')]);
-            Assert.Equal(0, client.Exit());
-            Assert.Equal(loaded, client.Output.Contains($"Sounds: {SoundScape.Names.Length} loaded, missing: \n"));
-            Assert.Equal(heard, Regex.IsMatch(client.Output, "Sound: (placed|build|finished) "));
-        }
-        finally
-        {
-            project.Delete(true);
-        }
+        // Watching the AI, whose buildings are placed and built within earshot: they reach the client's world.
+        using var client = new ClientProgram(["--size", "128x96", "--seed", "3", "--spectate", "--speed", "8",
+            "--seconds", "3", "--screenshot", "s.png", "--sound-log", .. options.Split(' ')]);
+        Assert.Equal(0, client.Exit());
+        Assert.Equal(loaded, client.Output.Contains($"Sounds: {SoundScape.Names.Length} loaded, missing: \n"));
+        Assert.Equal(heard, Regex.IsMatch(client.Output, "Sound: (placed|build|finished) "));
     }
 }

@@ -1,19 +1,19 @@
 namespace Settlings.Tests.Client;
 
-/// <summary>The client's start on the engine stand-in: a local game from the options, and the main menu.</summary>
+/// <summary>The client's start on the engine stand-in: the main menu, and the keys that toggle fullscreen.</summary>
 public class EngineTests
 {
     [Fact]
-    public void ALocalGameAgainstOneAiPlaysItsFramesAndSavesTheScreenshot()
+    public void F11AndAltEnterToggleFullscreenAndTheSettingsFileKeepsTheChoice()
     {
-        using var client = new ClientProgram("--bots", "1", "--seed", "3", "--size", "128x96", "--frames", "120", "--screenshot", "shot.png");
-        Assert.Equal(0, client.Exit());
-        var shot = Path.Combine(client.Folder, "shot.png");
-        Assert.Contains("Screenshot saved to " + shot, client.Output);
-        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(shot)[..4]);
-        // The HUD's clock reads the world's ticks: two seconds of frames move it past 0:00.
-        Assert.Matches(@"0:0[1-9] ", client.Output);
-        Assert.Contains("Stock: Plank", client.Output);
+        using var client = new ClientProgram();
+        client.Type("F11");
+        client.WaitFor("Window mode: Fullscreen");
+        client.Type("Alt+Enter");
+        client.WaitFor("Window mode: Windowed");
+        Assert.Equal(0, client.Interrupt());
+        var settings = File.ReadAllText(Path.Combine(client.Folder, "godot", "app_userdata", "Settlings", "settings.cfg"));
+        Assert.Contains("[display]\n\nfullscreen=false\n", settings);
     }
 
     [Fact]
