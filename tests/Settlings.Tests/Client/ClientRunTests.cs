@@ -23,25 +23,21 @@ public class ClientRunTests
     [Fact]
     public void ALocalGameTakesItsShapeFromTheOptionsAndItsAiBuilds()
     {
-        int exit;
-        string output;
-        using (var client = new ClientProgram("--size", "128x96", "--bots", "2", "--seed", "3", "--mode", "economy:Plank:500",
+        using var client = new ClientProgram("--size", "128x96", "--bots", "2", "--seed", "3", "--mode", "economy:Plank:500",
             "--faction", "steppe", "--ai-level", "hard", "--ai-faction", "desert", "--map", "islands", "--teams", "1,1,2",
-            "--autobuild", "2", "--carriers", "3", "--fast-forward", "150", "--speed", "4", "--frames", "30", "--screenshot", "s.png"))
-        {
-            (exit, output) = (client.Exit(), client.Output);
-            var shot = Path.Combine(client.Folder, "s.png");
-            Assert.Contains("Screenshot saved to " + shot, output);
-            Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(shot)[..4]);
-        }
-        Assert.Equal(0, exit);
+            "--autobuild", "2", "--carriers", "3", "--fast-forward", "150", "--speed", "4", "--frames", "30", "--screenshot", "s.png");
+        Assert.Equal(0, client.Exit());
+        var output = client.Output;
+        var shot = Path.Combine(client.Folder, "s.png");
+        Assert.Contains("Screenshot saved to " + shot, output);
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(shot)[..4]);
         // 150 fast-forward steps are the game's first 2:30; then it runs at four times the pace.
         Assert.Matches(@"\n +2:3\d   scout ready   speed 4x", output);
         Assert.Contains("Horse", output); // the steppe's own start goods
         // Planks counted for the AIs come from the sawmills they built, ours from the chains autobuild laid out.
         Assert.Matches(@"Economy: first to 500 Plank   you [1-9]\d*, player 1 [1-9]\d*, player 2 [1-9]\d*   Allied with player 1\n", output);
 
-        (exit, output) = ClientProgram.Run("--size", "128x96", "--sandbox", "--skirmish", "3s2B,4b", "--frames", "10", "--screenshot", "s.png");
+        (var exit, output) = ClientProgram.Run("--size", "128x96", "--sandbox", "--skirmish", "3s2B,4b", "--frames", "10", "--screenshot", "s.png");
         Assert.Equal(0, exit);
         Assert.Matches(@"Stock: nothing\s+Settlers: 0\scarriers, 0\sbuilders, 0\sdiggers, 0\sworkers, 5\ssoldiers", output);
     }
