@@ -169,6 +169,7 @@ public sealed partial class AiPlayer : IBot
                 // With the whole force dead the phase stays Loaded until the time limit ends the
                 // run.
                 if (!_navalForce.Any(world.Settlers.ContainsKey)) { return; } // all of them killed on the way to it
+                if (!Alive(_navalFerry)) { return; }
                 var target = _navalTarget;
                 var landing = Landing(world.Map, land, land.WaterOf(Where(_navalFerry)), target);
                 _client.MoveSoldiers([_navalFerry], landing);
