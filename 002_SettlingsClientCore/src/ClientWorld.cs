@@ -570,8 +570,9 @@ public sealed class ClientWorld
                 if (e.Amount == 0) RemoveRock(e.Tile);
                 else
                 {
-                    // Replacing a pile adds its footprint without clearing the old one, so a
-                    // shrinking size leaves the former ground still marked.
+                    // Replacing a pile clears the old footprint before the new one is marked, so a
+                    // shrinking size frees the former ground.
+                    RemoveRock(e.Tile);
                     _rocks[e.Tile] = new ClientRock(e.Amount, e.Rock, e.Initial);
                     foreach (var t in RockRules.Footprint(e.Rock, e.Tile)) _rockGround.Add(t);
                 }
