@@ -267,7 +267,7 @@ public sealed class FigureSheet
         var name = pick < idles.Length ? idles[pick] : "idle";
         // Once a variation's length has passed within the period, the figure returns to the plain
         // idle from its start until the next period.
-        return into < Seconds(name) ? (name, into) : ("idle", 0f);
+        return into < Seconds(name) ? (name, into) : ("idle", into - Seconds(name));
     }
 
     /// <summary>The animations every figure sheet is expected to hold.</summary>
