@@ -207,10 +207,21 @@ public sealed class GameClient : IClientTransportHandler, IDisposable
         if (_reconnectAtMs >= 0 && _clockMs() >= _reconnectAtMs)
         {
             _reconnectAtMs = -1;
+            IClientTransport fresh;
+            try
+            {
+                // Only OnDisconnected sets a due time, and only when a policy exists, which the
+                // policy-taking constructor pairs with a connect function.
+                fresh = _connect!();
+            }
+            catch (Exception)
+            {
+                // A failed dial counts as another drop: the policy decides whether to try again.
+                ((IClientTransportHandler)this).OnDisconnected();
+                return;
+            }
             _transport.Dispose();
-            // Only OnDisconnected sets a due time, and only when a policy exists, which the
-            // policy-taking constructor pairs with a connect function.
-            _transport = _connect!();
+            _transport = fresh;
         }
         // Connect, disconnect and message callbacks all run inside this call, on the polling
         // thread.

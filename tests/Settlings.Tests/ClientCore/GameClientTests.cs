@@ -57,14 +57,17 @@ public class GameClientTests
         Assert.Equal(0, client.Commands.PendingCount);
     }
 
-    [Fact]
-    public void AfterTheTransportDropsTheClientRejoinsItsSeat()
+    // A redial that throws counts as another drop, and the one after it gets through.
+    [Theory, InlineData(false), InlineData(true)]
+    public void AfterTheTransportDropsTheClientRejoinsItsSeat(bool firstRedialThrows)
     {
         var loopback = new LoopbackServer();
         var server = new GameServer(Scenarios.Generate(new ScenarioSpec(96, 96, 1, 7)), loopback);
         LoopbackClient? line = null;
         var clock = 0L;
-        using var client = new GameClient(() => line = loopback.Connect(), "Ann", reconnect: new ReconnectPolicy(FirstDelayMs: 10), clockMs: () => clock);
+        var dials = 0;
+        using var client = new GameClient(() => ++dials == 2 && firstRedialThrows ? throw new System.Net.Sockets.SocketException() : line = loopback.Connect(),
+            "Ann", reconnect: new ReconnectPolicy(FirstDelayMs: 10), clockMs: () => clock);
         Run(server.Tick, 3, client);
 
         line!.SimulateNetworkLoss();
