@@ -67,8 +67,8 @@ public sealed class Obstacles(HexMap map)
 
         // A structure's body can span many tiles, so this searches its whole blocked component.
         var ways = new List<HexCoord>();
-        // A neighbour counts as seen even when the step to it is not allowed, so another blocked
-        // tile cannot reach it later.
+        // A neighbour counts as seen only once a step to it is allowed, so another blocked tile can
+        // still reach it later.
         var seen = new HashSet<HexCoord> { tile };
         var queue = new Queue<HexCoord>([tile]);
         while (queue.TryDequeue(out HexCoord current))
@@ -76,7 +76,7 @@ public sealed class Obstacles(HexMap map)
             foreach (HexDirection direction in HexDirections.All)
             {
                 HexCoord next = current.Neighbor(direction);
-                if (!map.Contains(next) || !seen.Add(next) || !WalkTiming.CanStep(map, current, next)) continue;
+                if (!map.Contains(next) || !WalkTiming.CanStep(map, current, next) || !seen.Add(next)) continue;
 
                 // The search walks on through blocked tiles and stops at the first open one, so
                 // only the edge of the component is returned.

@@ -1,6 +1,7 @@
 using Settlings.Shared.Game;
 using Settlings.Shared.Grid;
 using Settlings.Sim;
+using Settlings.Sim.Pathfinding;
 using Settlings.Sim.Replays;
 using static Settlings.Sim.PlayerCommand;
 
@@ -20,6 +21,21 @@ public class WorldTests
             Assert.Equal(player, game.World.OwnerOf(start));
             Assert.True(game.World.Stock(player, Good.Plank) > 0);
         }
+    }
+
+    // Two blocked tiles, the first too high to step down to a neighbour they share: the way out
+    // through that neighbour is still found from the second.
+    [Fact]
+    public void AWayOutTheFirstBlockedTileCannotStepToIsFoundFromTheNext()
+    {
+        var map = new HexMap(8, 8);
+        var (high, low) = (new HexCoord(3, 3), new HexCoord(4, 3));
+        var shared = HexDirections.All.ToArray().Select(high.Neighbor).First(t => HexCoord.Distance(t, low) == 1);
+        map.SetAltitude(high, 4);
+        map.SetAltitude(low, 2);
+        var obstacles = new Obstacles(map);
+        obstacles.Block([high, low]);
+        Assert.Contains(shared, obstacles.WaysOut(high));
     }
 
     [Fact]
