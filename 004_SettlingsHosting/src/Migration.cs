@@ -268,6 +268,7 @@ public sealed class Migration : IMeshHandler, IDisposable
             // The host came back before anyone took over: stand down.
             State = MigrationState.Following;
             _lostAt = -1;
+            _fetchUntil = -1;
             _votes.Clear();
             _log?.Invoke($"The host ({HostName}) is back.");
             return;
