@@ -187,7 +187,8 @@ public sealed class LinkService : IDisposable
             JsonElement root = json.RootElement;
 
             // A missing or non-integer port becomes 0, which the range check below rejects.
-            int port = root.TryGetProperty("port", out JsonElement value) && value.TryGetInt32(out int number)
+            int port = root.TryGetProperty("port", out JsonElement value)
+                && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int number)
                 ? number
                 : 0;
             string transport = Text(root, "transport");
@@ -279,7 +280,7 @@ public sealed class LinkService : IDisposable
     /// </summary>
     static TimeSpan Lifetime(JsonElement root) =>
         TimeSpan.FromSeconds(root.TryGetProperty("ttl", out JsonElement value) &&
-            value.TryGetInt32(out int seconds) && seconds > 0
+            value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int seconds) && seconds > 0
                 ? seconds
                 : 180);
 
