@@ -129,6 +129,9 @@ public static class Levelling {
 			return true;
 		}
 		var footprint = BuildingRules.Footprint(type, faction, tile, turn).ToHashSet();
+		if (footprint.Any(t => !map.Contains(t))) {
+			return false;
+		}
 		int target = Target(map, type, faction, tile, turn);
 		foreach (var spot in footprint) {
 			if (!map.Contains(spot) || Math.Abs(map.Altitude(spot) - target) > EasyLevelling) {

@@ -1,4 +1,5 @@
 using Settlings.Shared.Game;
+using Settlings.Shared.Grid;
 
 namespace Settlings.Tests.Shared;
 
@@ -28,6 +29,11 @@ public class RulesTests
         Assert.False((settings with { Sandbox = true }).IsValid);
         Assert.False((settings with { Slots = [Slot.Open with { Team = 1 }, Slot.Ai() with { Team = 1 }] }).IsValid);
     }
+
+    // A castle in the corner spills off the map, which no site check may read.
+    [Fact]
+    public void ASiteOffTheMapEdgeIsNotEasy()
+        => Assert.False(Levelling.IsEasy(new HexMap(16, 16), BuildingType.Castle, Faction.Forest, new HexCoord(0, 0)));
 
     // The castle costs 6 planks and 8 stone; the desert trades timber for stone at 3 to 1, the
     // steppe stone for hides at 2 to 1.
