@@ -274,8 +274,9 @@ public partial class BuildingEditor : Node2D
                 .Clamp(new Vector2(0.5f, 0.5f), new Vector2(12f, 12f));
             return;
         }
-        // A right click closes an outline; otherwise dragging with the right button pans.
-        if (input is InputEventMouseButton rc && rc.ButtonIndex == MouseButton.Right)
+        // A right click closes an outline, or in posts mode is left to take a post out below;
+        // otherwise dragging with the right button pans.
+        if (input is InputEventMouseButton rc && rc.ButtonIndex == MouseButton.Right && !(_mode == Mode.Posts && rc.Pressed))
         {
             // With fewer than three corners there is no area to fill, so a right click then starts
             // a pan instead.
