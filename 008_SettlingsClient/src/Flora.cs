@@ -56,6 +56,7 @@ public sealed class Flora
         {
             var image = LoadImage($"{folder}/{name}.png");
             if (image == null || image.IsEmpty()) throw new InvalidDataException($"no {name}.png");
+            if (image.IsCompressed()) image.Decompress();
             // Every layer is converted to Rgba8 so that the array's images share a format.
             if (image.GetFormat() != Image.Format.Rgba8) image.Convert(Image.Format.Rgba8);
             // The first layer fixes the size for all the others. A texture array needs every image

@@ -149,7 +149,12 @@ public static class GroundTextures
         {
             // Reuse shares an already-loaded texture instead of loading it again.
             var texture = ResourceLoader.Load<Texture2D>(inProject, cacheMode: ResourceLoader.CacheMode.Reuse);
-            if (texture is not null) return texture.GetImage();
+            if (texture is not null)
+            {
+                var taken = texture.GetImage();
+                if (taken.IsCompressed()) taken.Decompress();
+                return taken;
+            }
         }
 
         var file = System.IO.Path.Combine(ArtTextures.Folder, path);
