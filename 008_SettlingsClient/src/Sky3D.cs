@@ -150,7 +150,7 @@ void vertex() {
 
 void fragment() {
     float depth = texture(depth_texture, SCREEN_UV).x;
-    vec4 clip = vec4(vec3(SCREEN_UV, depth) * 2.0 - 1.0, 1.0);
+    vec4 clip = vec4(SCREEN_UV * 2.0 - 1.0, depth, 1.0);
     vec4 view = INV_PROJECTION_MATRIX * clip;
     vec3 at = (INV_VIEW_MATRIX * vec4(view.xyz / view.w, 1.0)).xyz;
     vec3 eye = CAMERA_POSITION_WORLD;
