@@ -90,8 +90,8 @@ public partial class WorldView3D : Node3D, IGameView
         return false;
     }
 
-    /// <summary>The shared material for the converted models: one spatial
-    /// shader over each model's own BaseMaterial3D, taking its diffuse and
+    /// <summary>The material for a converted model's surface: one spatial
+    /// shader over the surface's own BaseMaterial3D, taking its diffuse and
     /// normal textures; the relief depth may be set by MODEL_RELIEF.</summary>
     private static ShaderMaterial ModelMaterial(BaseMaterial3D imported)
     {
@@ -128,7 +128,7 @@ public partial class WorldView3D : Node3D, IGameView
             {
                 for (int i = 0; i < mesh.Mesh.GetSurfaceCount(); i++)
                     if (mesh.Mesh.SurfaceGetMaterial(i) is BaseMaterial3D surface)
-                        mesh.SetSurfaceOverrideMaterial(i, _modelMaterial ??= ModelMaterial(surface));
+                        mesh.SetSurfaceOverrideMaterial(i, ModelMaterial(surface));
             }
             AddChild(node);
         }

@@ -124,7 +124,6 @@ public partial class WorldView3D : Node3D, IGameView
     private const float SawmillStep = 6f;
     private PackedScene _sawmill;
     private bool _sawmillLooked;
-    private ShaderMaterial _modelMaterial;
 
     private const string ModelShader =
         "shader_type spatial;\n" +
