@@ -6,18 +6,18 @@ namespace Settlings.Protocol;
 
 /// <summary>Server's reply to <see cref="HelloMessage"/>.
 /// <para>Beyond the slot and the board, the handshake carries the state the
-/// client needs to be a quorum member from its first frame (Phase 35): the
+/// client needs to be a quorum member from its first frame: the
 /// <b>start tick</b> — <c>Tick</c> — to seed its tick gate with; and a
 /// <b>resume token</b> (<c>ResumeToken</c>) it presents back to recover the
 /// same slot after a drop — the honest successor to the dropout that
 /// <i>went</i> with a dead peer.
 /// </para></summary>
 /// <param name="ProtocolVersion">Must equal the client's; payload-shape changes require a bump.</param>
-/// <param name="PlayerId">Authoritative identity. Also derives starting faction until Phase 11.</param>
+/// <param name="PlayerId">Authoritative identity.</param>
 /// <param name="PlayerCount">Total slots in this session.</param>
 /// <param name="MapWidth">Map dimensions.</param>
 /// <param name="MapHeight">Map dimensions.</param>
-/// <param name="Tick">The simulation tick the client's tick queues start at (Phase 35) — a
+/// <param name="Tick">The simulation tick the client's tick queues start at — a
 /// freshly claimed slot sits inside <see cref="TickView.WaitLimit"/>, so it counts toward
 /// the shared window's minimum and the tick cannot advance on the one frame it would be
 /// missing, nor may the client assume <c>0</c> while the server is at <c>500</c>.
@@ -30,7 +30,7 @@ namespace Settlings.Protocol;
 /// sends nothing in-game, and receives everything — role is the only thing the byte says.
 /// Ignored by an older client, which handshakes as ever and is just never seated or
 /// counted: present, not ready, and blocking the room's start.</param>
-/// <param name="ResumeToken">A secret only the slot's simulation binds (Phase 35):
+/// <param name="ResumeToken">A secret only the slot's simulation binds:
 /// <i>resets with the slot</i> — lobby traffic proves nothing about a drop — and is
 /// <b>cryptographically</b> random, so the very same slot's new socket is never
 /// the resumer. Present it back in <see cref="HelloMessage.ResumeToken"/> with the
@@ -57,9 +57,9 @@ public sealed record WelcomeMessage(
 	/// match, every seat Forest) answers the <i>native</i> assignment, whose links are
 	/// the older ones' and which no one draws; a faction picked <i>after</i> this
 	/// handshake segments as its seat's native until the old client re-reads the wheel
-	/// on a recovery path that does re-derive ownership — the Phase 33 floor. (The seat's
+	/// on a recovery path that does re-derive ownership. (The seat's
 	/// <i>start tile</i> is no longer native: a drawn faction propagates from its own
-	/// home — Phase 34's placement — so the welcome portrays the spawn the server used.)
+	/// home, so the welcome portrays the spawn the server used.)
 	/// </summary>
 	public Faction FactionOf(int player) => Factions.IsDefaultOrEmpty ? Faction.Forest : Factions[player];
 
@@ -90,7 +90,7 @@ public sealed record HandshakeRejectedMessage(RejectReason Reason) : ServerMessa
 public sealed record CommandResultMessage(uint Sequence, CommandOutcome Outcome) : ServerMessage;
 
 /// <summary>
-/// One revealed slice of the OODA-map (Phase 32: an Andean summit is one compact slice;
+/// One revealed slice of the OODA-map (an Andean summit is one compact slice;
 /// the Amazon's canopy is one slice per river tile, because the forest turns around each
 /// and nowhere else; the mesh assembles by coordinate — the client paints nothing until
 /// the lines fit). Terrain is deterministically derivable from the server seed, so a

@@ -6,7 +6,7 @@ using Settlings.Shared.Game;
 
 namespace Settlings.Client.Core.Bots;
 
-// Answering offers and choosing their own offers (item 65).
+// Answering offers and choosing their own offers.
 public readonly record struct AiOffer(Good Give, int GiveAmount, Good Get, int GetAmount);
 
 public static class AiDealings
@@ -18,7 +18,7 @@ public static class AiDealings
     // The goods an AI can trade at all.
     public static readonly Good[] Traded = [Good.Iron, Good.Bread, Good.Sword];
 
-    // Item 10 #6: the ids this player should accept. Only open offers directed at it or to anyone.
+    // The ids this player should accept. Only open offers directed at it or to anyone.
     public static IEnumerable<int> OffersToAccept(ClientWorld world, IReadOnlyList<int> stock, AiLevel level)
     {
         foreach (TradeAgreement agreement in Offers(world))
@@ -81,7 +81,7 @@ public static class AiDealings
         return new AiOffer(get, theirs, give, mine);
     }
 
-    // Item 10 #7: own open swaps for a good that is no longer short.
+    // Own open swaps for a good that is no longer short.
     public static IEnumerable<int> OffersToWithdraw(ClientWorld world, IReadOnlyList<int> stock)
     {
         foreach (TradeAgreement agreement in world.Agreements)
@@ -89,7 +89,7 @@ public static class AiDealings
                 yield return agreement.Id;
     }
 
-    // Item 10 #8: a good to supply to each ally that is short of it, unless a supply of it is there already.
+    // A good to supply to each ally that is short of it, unless a supply of it is there already.
     public static IEnumerable<(int Ally, Good Good)> AllySupply(ClientWorld world, IReadOnlyList<int> stock)
     {
         int me = world.PlayerId;
@@ -104,7 +104,7 @@ public static class AiDealings
             }
     }
 
-    // Item 10 #8, ending a supply: standing supplies to a player no longer allied or no longer short.
+    // Ending a supply: standing supplies to a player no longer allied or no longer short.
     public static IEnumerable<int> SuppliesToEnd(ClientWorld world)
     {
         int me = world.PlayerId;
@@ -140,7 +140,7 @@ public static class AiDealings
         return strength;
     }
 
-    // A side made up of a player and its allies, since allies reinforce and share defeat (item 62/75).
+    // A side made up of a player and its allies, since allies reinforce and share defeat.
     public static int SideStrength(ClientWorld world, int player, System.Func<ClientBuilding, int> defenders)
     {
         int strength = 0;
@@ -150,18 +150,18 @@ public static class AiDealings
         return strength;
     }
 
-    // Item 10 #1: whether this player would accept `from`'s diplomatic proposal.
+    // Whether this player would accept `from`'s diplomatic proposal.
     public static bool Accepts(ClientWorld world, int from, Relation relation, AiLevel level, int mine, int theirs)
     {
         int me = world.PlayerId;
         // Peace is refused until every other war between the two sides also has a pending peace
         // proposal.
-        if (relation == Relation.Peace && !SidesMakePeace(world, from)) return false;  // item 46
+        if (relation == Relation.Peace && !SidesMakePeace(world, from)) return false;
         if (relation == Relation.Peace)
             return level switch
             {
                 AiLevel.Easy => true,
-                _ when LastRival(world, from) => mine < theirs && !FightsOn(world, from), // item 56: not bare strength
+                _ when LastRival(world, from) => mine < theirs && !FightsOn(world, from), // not bare strength
                 AiLevel.Normal => mine < 2 * Math.Max(1, theirs),
                 _ => 2 * mine < 3 * Math.Max(1, theirs),
             };
@@ -176,7 +176,7 @@ public static class AiDealings
         return false;
     }
 
-    // Item 46: an AI makes peace only when every other war between the two sides has a peace proposal pending.
+    // An AI makes peace only when every other war between the two sides has a peace proposal pending.
     public static bool SidesMakePeace(ClientWorld world, int from)
     {
         foreach (int ours in Side(world, world.PlayerId))
@@ -194,11 +194,11 @@ public static class AiDealings
                 yield return p;
     }
 
-    // Ends a war once their strength so far outweighs `mine` that conquest looks unlikely (item 38).
+    // Ends a war once their strength so far outweighs `mine` that conquest looks unlikely.
     public static bool WantsPeace(int mine, int theirs, int military, int peakMilitary)
         => theirs >= 2 * Math.Max(1, mine) || military * 2 <= peakMilitary;
 
-    // Item 8 / item 38: an AI declares war on a known rival it clearly outnumbers.
+    // An AI declares war on a known rival it clearly outnumbers.
     public static bool WantsWar(AiLevel level, int mine, int theirs, bool known)
         => known && level switch
         {
@@ -207,7 +207,7 @@ public static class AiDealings
             _ => 2 * mine >= 3 * Math.Max(1, theirs),
         };
 
-    // Item 33 empire: against the last rival, a finished guildhall wharf of its own keeps this player fighting.
+    // Against the last rival, a finished guildhall wharf of its own keeps this player fighting.
     public static bool FightsOn(ClientWorld world, int other)
         => LastRival(world, other)
             && world.Buildings.Values.Any(b => b.Player == world.PlayerId && b.Type == BuildingType.Dock && !b.IsSite);

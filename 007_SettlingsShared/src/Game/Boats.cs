@@ -3,13 +3,12 @@ using Settlings.Shared.Grid;
 namespace Settlings.Shared.Game;
 
 /// <summary>
-/// The facts about boats the simulation and everything around it hang on — milestone 6
-/// (sea). A boat is a <see cref="SettlerKind"/>; the <b>kind</b> decides the grid's movement
+/// The facts about boats the simulation and everything around it hang on. A boat is a <see cref="SettlerKind"/>; the <b>kind</b> decides the grid's movement
 /// class (a boat moves on the water layer).
 /// </summary>
 public static class Boats
 {
-    /// <summary>Whether a kind is a boat (milestone 6).</summary>
+    /// <summary>Whether a kind is a boat.</summary>
     public static bool IsBoat(SettlerKind kind) => kind is SettlerKind.Ferry or SettlerKind.CargoBoat or SettlerKind.Warship;
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace Settlings.Shared.Game;
 // What the buildings cost, hold and allow.
 public static class BuildingRules
 {
-    // How far from a door a way out must reach (grid rule #7).
+    // How far from a door a way out must reach.
     public const int WayOutReach = 8;
 
     // The goods that are building materials.
@@ -33,7 +33,7 @@ public static class BuildingRules
     }
 
     // An expansion lives under its main building — two buildings on one tile
-    // (grid rule #2, buildings.md#Expansions).
+    // (buildings.md#Expansions).
     public static bool IsExpansion(BuildingType type)
     {
         return type is BuildingType.Storehouse or BuildingType.Stables;
@@ -97,7 +97,7 @@ public static class BuildingRules
 
     // The solid tiles of a footprint: the tiles whose six neighbours all lie
     // inside it. Only these refuse passage — the edge tiles stand around them
-    // as gaps (grid rule #8, road-map.md#Solid and passable footprint tiles).
+    // as gaps (road-map.md#Solid and passable footprint tiles).
     public static List<HexCoord> SolidBody(BuildingType type, Faction faction, HexCoord door, int turn = 0)
     {
         // A hash set drops duplicate tiles and makes each neighbour test cheap.
@@ -124,7 +124,7 @@ public static class BuildingRules
 
     // Whether a door still has a way out — a tile `WayOutReach` away reached
     // over passable ground that can be stepped on and that `solid` does not
-    // block (grid rule #7).
+    // block.
     // See large-buildings.md#Ways out.
     public static bool HasWayOut(HexMap map, HexCoord door, System.Func<HexCoord, bool> solid)
     {

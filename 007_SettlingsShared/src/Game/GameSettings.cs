@@ -62,8 +62,8 @@ public sealed record GameSettings(
             .Select(s => s.Kind == SlotKind.Ai && s.Level == AiLevel.Hard && !Sandbox)];
 
     /// <summary>
-    /// Which team each of <see cref="Factions"/>' seats plays for, zero-based and parallel to it
-    /// (#175); a solo seat reads <c>-1</c>. Only the <b>shape</b> matters to a map — which seats
+    /// Which team each of <see cref="Factions"/>' seats plays for, zero-based and parallel to it;
+    /// a solo seat reads <c>-1</c>. Only the <b>shape</b> matters to a map — which seats
     /// stand together — so the colours themselves stay in Settlings.App.
     /// </summary>
     public ImmutableArray<int> Teams =>
@@ -71,7 +71,7 @@ public sealed record GameSettings(
 
     /// <summary>
     /// Whose house slot <c>slot</c>'s is — its index among the matched ones, or <c>-1</c> for a
-    /// seat that never had one (#176). Everything the match hangs on a <b>player</b> is indexed
+    /// seat that never had one. Everything the match hangs on a <b>player</b> is indexed
     /// by this, because the match sizes all of its per-player arrays by its own count of
     /// houses and walks them 0 … <c>PlayerCount − 1</c>.
     /// </summary>

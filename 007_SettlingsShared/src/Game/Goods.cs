@@ -11,7 +11,7 @@ public static class Goods
     /// </summary>
     public const int Count = 36;
 
-    /// <summary>Whether a good is a tool (#185).</summary>
+    /// <summary>Whether a good is a tool.</summary>
     public static bool IsTool(Good good) => GameData.Base.Good(good).Tool;
 
     /// <summary>

@@ -3,16 +3,16 @@ namespace Settlings.Shared.Game;
 /// <summary>
 /// The match format on the setup screen: what one game is played to.
 ///
-/// Free is today — an unbeatable sandbox game to the end (issue #26).
-/// Conquest (#140) is the combat form.
-/// Economy (#131) ends the game when one player's town first holds the target
+/// Free is today — an unbeatable sandbox game to the end.
+/// Conquest is the combat form.
+/// Economy ends the game when one player's town first holds the target
 /// of a good.
 ///
 /// This is the pure description shared by the setup screen and the game; the
-/// <b>enforcement</b> is the match's (#26, #140).
+/// <b>enforcement</b> is the match's.
 /// </summary>
 /// <param name="Mode">Free, economy or conquest.</param>
-/// <param name="TargetGood">The economy goal (#131).</param>
+/// <param name="TargetGood">The economy goal.</param>
 /// <param name="TargetCount">How many of it the town must hold.</param>
 public readonly record struct MatchRules(
     GameMode Mode,
@@ -26,7 +26,7 @@ public readonly record struct MatchRules(
     /// <summary>Unlimited matches — play the sandbox to the end.</summary>
     public static MatchRules Free => default;
 
-    /// <summary>The combat mode (#140); see <see cref="MilitaryRules"/>.</summary>
+    /// <summary>The combat mode; see <see cref="MilitaryRules"/>.</summary>
     public static MatchRules Conquest => new(GameMode.Conquest);
 
     /// <summary>First to <paramref name="count"/> of <paramref name="good"/>.</summary>

@@ -1,7 +1,7 @@
 namespace Settlings.Shared.Game;
 
 /// <summary>
-/// The numbers the military simulation hangs on (issue #134) — the knowledge first,
+/// The numbers the military simulation hangs on — the knowledge first,
 /// the orders and the fighting built over it. The world feels these everywhere, so
 /// they live under Shared like the rest (<see cref="Wildlife"/>).
 ///
@@ -16,12 +16,12 @@ public static class MilitaryRules
     public const int MaxRank = 3;
 
     /// <summary>
-    /// How long a snared target is held: seventy ticks (#155).
+    /// How long a snared target is held: seventy ticks.
     /// </summary>
     public const int SnareTicks = 70;
 
     /// <summary>
-    /// The armour bit (#154) in a packed rank. Armoured, <see cref="MaxHp"/> takes the next
+    /// The armour bit in a packed rank. Armoured, <see cref="MaxHp"/> takes the next
     /// step of the curve (at level three, the top step doubled), and <see cref="Damage"/>
     /// never moves — armour is defence alone.
     /// </summary>
@@ -31,28 +31,28 @@ public static class MilitaryRules
     /// until a build flips it.</summary>
     public static readonly bool ArmourEnabled;
 
-    /// <summary>How many hits armour takes off a blow (#154).</summary>
+    /// <summary>How many hits armour takes off a blow.</summary>
     public const int ArmourHides = 2;
 
-    /// <summary>A timber fortification's strength (#134).</summary>
+    /// <summary>A timber fortification's strength.</summary>
     public const int EdgeStrength = 110;
 
-    /// <summary>A scout: the walking eye (#46).</summary>
+    /// <summary>A scout: the walking eye.</summary>
     public const int ScoutHp = 1;
 
-    /// <summary>A trader — a cabin's man, with the scout's eye (#46) and a little
+    /// <summary>A trader — a cabin's man, with the scout's eye and a little
     /// more fight than one: ten hit points.</summary>
     public const int TraderHp = 10;
 
-    /// <summary>A caravan is a trader with an escort (#134). The size is a tuning number
+    /// <summary>A caravan is a trader with an escort. The size is a tuning number
     /// beside the stats.</summary>
     public const int CaravanLead = 3;
 
-    /// <summary>Men on a guard detail — the most a watch-tower or keep holds (#134, #154).</summary>
+    /// <summary>Men on a guard detail — the most a watch-tower or keep holds.</summary>
     public const int MaxGarrison = 5;
 
     /// <summary>
-    /// Whether a kind is a soldier (#156): the swordsman, the bowman and the
+    /// Whether a kind is a soldier: the swordsman, the bowman and the
     /// faction specials.
     /// </summary>
     public static bool IsSoldier(SettlerKind kind) =>
@@ -61,7 +61,7 @@ public static class MilitaryRules
         kind == SettlerKind.NaphthaThrower;
 
     /// <summary>
-    /// Whether a kind guards a caravan (#134).
+    /// Whether a kind guards a caravan.
     /// </summary>
     public static bool IsGuard(SettlerKind kind) =>
         kind is SettlerKind.CaravanSwordsman or SettlerKind.CaravanArcher;
@@ -72,7 +72,7 @@ public static class MilitaryRules
     public static bool Fights(SettlerKind kind) => IsSoldier(kind) || IsGuard(kind);
 
     /// <summary>
-    /// The kind a caravan guard is of a given good's weapon (#134/#161): a bow guards
+    /// The kind a caravan guard is of a given good's weapon: a bow guards
     /// with a bow; anything else falls back to a swordsman.
     /// </summary>
     public static SettlerKind GuardWith(Good weapon) =>
@@ -84,27 +84,27 @@ public static class MilitaryRules
         guard == SettlerKind.CaravanArcher ? Good.Bow : Good.Sword;
 
     /// <summary>
-    /// Whether a kind is one of the faction specials (#127).
+    /// Whether a kind is one of the faction specials.
     /// </summary>
     public static bool IsSpecial(SettlerKind kind) =>
         kind is SettlerKind.Trapper or SettlerKind.HorseArcher or SettlerKind.NaphthaThrower;
 
     /// <summary>
-    /// A faction's special kind (#127).
+    /// A faction's special kind.
     /// </summary>
     public static SettlerKind SpecialUnit(Faction faction) => GameData.Base.People(faction).SpecialUnit;
 
-    /// <summary>A faction's special good (#127) — what its special unit needs.</summary>
+    /// <summary>A faction's special good — what its special unit needs.</summary>
     public static Good SpecialGood(Faction faction) => GameData.Base.People(faction).SpecialGood;
 
-    /// <summary>Whether a faction's special unit carries bows too (#129).</summary>
+    /// <summary>Whether a faction's special unit carries bows too.</summary>
     public static bool SpecialTakesBow(Faction faction) => GameData.Base.People(faction).SpecialTakesBow;
 
     /// <summary>Whether a good is some faction's special weapon.</summary>
     public static bool IsSpecialGood(Good good) =>
         Enum.GetValues<Faction>().Any(f => SpecialGood(f) == good);
 
-    /// <summary>How long a kind's shot holds someone (#155).</summary>
+    /// <summary>How long a kind's shot holds someone.</summary>
     public static int SnareTicksFor(SettlerKind kind) =>
         kind == SettlerKind.HorseArcher ? SnareTicks * 3 / 2 : SnareTicks;
 
@@ -113,12 +113,12 @@ public static class MilitaryRules
     /// </summary>
     public static int Level(int rank) => rank & 0b11;
 
-    /// <summary>Whether a packed rank wears the armour bit (#154's rule).</summary>
+    /// <summary>Whether a packed rank wears the armour bit.</summary>
     public static bool Armoured(int rank) => (rank & ArmourBit) != 0;
 
     /// <summary>
     /// A soldier's hit points by kind and level. The armour bit gives the next level's
-    /// hit points, and at the top level the top step doubled (#154).
+    /// hit points, and at the top level the top step doubled.
     /// </summary>
     public static int MaxHp(SettlerKind kind, int rank)
     {
@@ -139,7 +139,7 @@ public static class MilitaryRules
     }
 
     /// <summary>
-    /// A soldier's strike by kind and level (#156).
+    /// A soldier's strike by kind and level.
     /// </summary>
     public static int Damage(SettlerKind kind, int rank)
     {
@@ -165,7 +165,7 @@ public static class MilitaryRules
 
     /// <summary>
     /// A side's strength, bounded between 40 and 100: gold, planks and stone, military
-    /// buildings and houses all add to it (#190).
+    /// buildings and houses all add to it.
     /// </summary>
     /// <param name="militaryBuildings">Finished watch-towers and keeps.</param>
     /// <param name="houses">The finished cabins, huts and houses.</param>
@@ -174,7 +174,7 @@ public static class MilitaryRules
         Math.Clamp(40 + gold / 2 + planksAndStone / 50 + 3 * militaryBuildings + houses, 40, 100);
 
     /// <summary>
-    /// The hit points a settler spawns with, by kind (#137): a scout one, a trader ten,
+    /// The hit points a settler spawns with, by kind: a scout one, a trader ten,
     /// a wild beast and a boat their own, a fighter his full, nothing for the rest.
     /// </summary>
     public static int StartingHp(SettlerKind kind, int rank)
@@ -194,7 +194,7 @@ public static class MilitaryRules
     }
 
     /// <summary>
-    /// Whether a kind takes harm at all (#137): fighters, scouts, traders, wild beasts
+    /// Whether a kind takes harm at all: fighters, scouts, traders, wild beasts
     /// and boats do.
     /// </summary>
     public static bool CanBeHurt(SettlerKind kind) =>
@@ -203,16 +203,16 @@ public static class MilitaryRules
         Wildlife.IsWild(kind) ||
         Boats.IsBoat(kind);
 
-    /// <summary>How much gold a rank costs to train (#127).</summary>
+    /// <summary>How much gold a rank costs to train.</summary>
     public static int GoldForRank(int rank) => rank - 1;
 
     /// <summary>The weapon a kind trains from: the bow for a bowman, the sword for
-    /// everyone else (#127).</summary>
+    /// everyone else.</summary>
     public static Good Weapon(SettlerKind kind) =>
         kind == SettlerKind.Bowman ? Good.Bow : Good.Sword;
 
     /// <summary>
-    /// The soldier a weapon <b>works</b> as (#156) — what a man who picks a weapon up
+    /// The soldier a weapon <b>works</b> as — what a man who picks a weapon up
     /// then is.
     /// </summary>
     public static SettlerKind SoldierWith(Good weapon) => weapon switch
@@ -225,7 +225,7 @@ public static class MilitaryRules
     };
 
     /// <summary>
-    /// The swordsmen and bowmen a house holds (#134, #154).
+    /// The swordsmen and bowmen a house holds.
     /// </summary>
     /// <returns>(swordsmen, bowmen) a house of <paramref name="type"/> holds;
     /// (0,0) for a kind without one.</returns>

@@ -1,9 +1,9 @@
 namespace Settlings.Shared.Game;
 
-// Settlings 2 (multiplayer slice), milestone 1: one row of the match-setup screen — a player,
-// an AI, or an empty seat you fill with a player. The player picks the row's *faction* per slot
-// (issue #183): civilisation is part of deciding whose match it is, not a click away. Team lands
-// with it (defaulting to solo = 0); the lobby (#170) carries colour and name.
+// One row of the match-setup screen — a player,
+// an AI, or an empty seat you fill with a player. The player picks the row's *faction* per slot:
+// civilisation is part of deciding whose match it is, not a click away. Team lands
+// with it (defaulting to solo = 0); the lobby carries colour and name.
 
 /// <summary>What a slot holds before the match creates it.</summary>
 public enum SlotKind : byte
