@@ -1,18 +1,22 @@
-using Settlings.Shared.Grid;
-
 namespace Settlings.Shared.Game;
 
-/// <summary>What a building is: its size, its cost, the land it claims, who lives in it,
-/// its garrison and what it produces.</summary>
-public sealed record BuildingInfo(BuildingSize Size, BuildingCost Cost, int Claim, int Residents, (int Attack, int Defence) Garrison, Recipe? Recipe);
-
-/// <summary>A unit's hit points and damage per rank, and how far it reaches.</summary>
-public sealed record UnitInfo(int[] Hp, int[] Damage, int Reach);
-
-/// <summary>What a good is worth, what kinds it counts as, and what it turns into when eaten.</summary>
-/// <param name="Value">How much it is worth.</param>
-public sealed record GoodInfo(int Value, bool Tool, bool Food, bool Material, bool Weapon, Good? EatenAs = null);
-
-/// <summary>What walking on paths and roads costs, and how long a path takes to fade.</summary>
-/// <param name="FadeTicks">How long a path lasts, in ticks.</param>
-public sealed record PathInfo(int PathWalkTicks, int PathSteps, int RoadWalkTicks, int RoadSteps, int FadeTicks);
+/// <summary>
+/// Per-people static data the UI needs to draw the build buttons and the
+/// orders panel: which buildings are unique to this people versus shared
+/// with other peoples, the spell list, the mana good, and the special
+/// unit/good config.
+/// </summary>
+public sealed record PeopleInfo(
+	string Name,
+	BuildingType[] Buildings,
+	BuildingType[] Also,
+	Spell[] Spells,
+	Good ManaGood,
+	SettlerKind SpecialUnit,
+	Good SpecialGood,
+	bool SpecialTakesBow,
+	int TimberToStone,
+	int StoneToHides,
+	System.Collections.Generic.IReadOnlyDictionary<BuildingType, (int people, int ticksPerUnit)> WorkTime,
+	System.Collections.Generic.IReadOnlySet<Good> CannotMake,
+	System.Collections.Generic.IReadOnlyList<(Good good, int count)> StartingStock);
