@@ -270,24 +270,24 @@ public sealed partial class World
                 if (!_map.Contains(command.Tile))
                     return CommandOutcome.OutOfBounds;
                 var selected = command.SettlerIds;
-                int pilar;
+                int priest;
                 // Only the first selected id is used as the caster; it must be a valid settler
                 // index.
                 if (selected is not [>= 0 and var index0] || index0 >= _settlerCount)
                     return CommandOutcome.NotAllowed;
                 {
-                    pilar = index0;
-                    ref var p = ref _settlers[pilar];
+                    priest = index0;
+                    ref var p = ref _settlers[priest];
                     if (p.Player != command.Player || p.Kind != SettlerKind.Priest ||
                         p.State != SettlerState.Idle)
                         return CommandOutcome.NotAllowed;
-                    // Mana is only compared here, not taken; casting starts once the pilar reaches
+                    // Mana is only compared here, not taken; casting starts once the priest reaches
                     // the spot within 12.
                     if (_mana[command.Player] < SpellCost(command.Player, spell))
                         return CommandOutcome.NotEnoughMana;
                     p.Casting = spell;
                     p.CastAt = command.Tile;
-                    return TryStartWalk(pilar, ref p, command.Tile, SettlerTask.ToCast, 12)
+                    return TryStartWalk(priest, ref p, command.Tile, SettlerTask.ToCast, 12)
                         ? CommandOutcome.Accepted
                         : CommandOutcome.BlockedTile;
                 }
