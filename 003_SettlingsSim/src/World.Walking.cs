@@ -190,16 +190,16 @@ public sealed partial class World
                 break;
             case SettlerTask.ToTool:
                 {
-                    var stakesAt = _buildings[s.Source];
+                    var toolSource = _buildings[s.Source];
                     // Order matters here: the pile hands the good over and its supplier state is
                     // updated before the settler holds it. Source is cleared before the pile may
                     // be removed, so the settler no longer points at it.
-                    stakesAt.HandOver(s.JobGood);
-                    MarkChanged(stakesAt);
-                    UpdateSupplier(stakesAt);
+                    toolSource.HandOver(s.JobGood);
+                    MarkChanged(toolSource);
+                    UpdateSupplier(toolSource);
                     PickUp(id, ref s, s.JobGood);
                     s.Source = -1;
-                    RemoveIfEmptyPile(stakesAt);
+                    RemoveIfEmptyPile(toolSource);
                     if (!TryStartWalk(id, ref s, _buildings[s.Home].Tile, SettlerTask.ToHome))
                         BecomeIdle(id, ref s);
                     break;
@@ -742,27 +742,27 @@ public sealed partial class World
                 return WorkProblem.None;
             case WorkStyle.Workshop:
                 if (makingFull) return WorkProblem.OutputFull;
-                Good? emptying;
+                Good? ordered;
                 // A building with an order slot, no orders and auto mode off does not work.
-                if (OrderSlot(home.Player, home.Type) is { } submission &&
-                    _orders[submission].Count == 0 && !_ordersAuto[submission]) return WorkProblem.NoOrders;
+                if (OrderSlot(home.Player, home.Type) is { } slot &&
+                    _orders[slot].Count == 0 && !_ordersAuto[slot]) return WorkProblem.NoOrders;
 
-                emptying = null;
+                ordered = null;
                 if (recipe.Output == null && recipe.Mana == 0)
                 {
-                    emptying = NextOrder(home, take: false);
-                    if (emptying == null) return WorkProblem.NoOrders;   // nothing to make
+                    ordered = NextOrder(home, take: false);
+                    if (ordered == null) return WorkProblem.NoOrders;   // nothing to make
                 }
 
                 // The set to draw from: the recipe's own wants, or what the
                 // ordered good needs.
-                var wants = recipe.InputsFor(emptying);
+                var wants = recipe.InputsFor(ordered);
                 // All inputs are checked before any is taken, so a missing input leaves the stock
                 // untouched.
                 for (var k = 0; k < wants.Count; k++)
                     if (home.Input(wants[k].Good) < wants[k].Count) return WorkProblem.MissingInputs;
 
-                if (emptying is { } good)
+                if (ordered is { } good)
                 {
                     // The order is consumed only after the inputs have been confirmed.
                     NextOrder(home, take: true);
