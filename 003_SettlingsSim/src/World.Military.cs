@@ -555,7 +555,7 @@ public sealed partial class World
     private void Capture(Building building, int player)
     {
         // The previous owner goes in the event's Amount.
-        var abroad = building.Player;
+        var previousOwner = building.Player;
         building.Player = player;
         // The claim is removed while Claiming still says it was held, and it is never removed
         // twice.
@@ -575,7 +575,7 @@ public sealed partial class World
             Tile = building.Tile,
             Player = player,
             BuildingType = building.Type,
-            Amount = abroad,
+            Amount = previousOwner,
         });
         MarkChanged(building);
     }
