@@ -565,8 +565,8 @@ public sealed partial class World
 			for (int i = 0; i < _settlerCount; i++)
 				if (_settlers[i].Player == b.Player
 				    && (_settlers[i].Kind == SettlerKind.Priest
-				        || (_settlers[i].Task == SettlerTask.ToBarracks && _settlers[i].Destination is >= 0 and var jd
-				            && _buildings[jd].Type == BuildingType.LargeTemple)))
+				        || (_settlers[i].Task == SettlerTask.ToBarracks && _settlers[i].Destination is >= 0 and var destination
+				            && _buildings[destination].Type == BuildingType.LargeTemple)))
 					priests++;
 			if (priests >= 6)
 				continue;
