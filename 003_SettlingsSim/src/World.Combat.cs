@@ -159,11 +159,11 @@ public sealed partial class World
 		var firedAt = s.AimUnit;
 		if (!Targetable(firedAt, _settlers[firedAt]) || !AtWar(s.Player, _settlers[firedAt].Player))
 		{ s.AimUnit = -1; return; }
-		var target2 = _settlers[firedAt].Tile;
-		var distance = HexCoord.Distance(s.Tile, target2);
+		var targetTile = _settlers[firedAt].Tile;
+		var distance = HexCoord.Distance(s.Tile, targetTile);
 		// The thrown weapon and the riders' volley can both land in the same tick.
 		if (s.Ammunition > 0 && Tick >= s.NextShot && distance <= 10)
-		{ Throw(id, ref s, target2); Hurt(firedAt, 15, id); }
+		{ Throw(id, ref s, targetTile); Hurt(firedAt, 15, id); }
 		// The volley can still fire when the thrown weapon just killed the target, unless the dead
 		// check stops it.
 		if (Tick >= s.NextVolley && distance <= MilitaryRules.Reach(SettlerKind.Bowman) && !_settlers[firedAt].Dead
@@ -178,7 +178,7 @@ public sealed partial class World
 			// Riders that are all dead give no volley and don't restart the volley clock.
 			if (damage == 0) return;
 			s.NextVolley = Tick + 17;
-			_events.Add(new WorldEvent { Kind = WorldEventKind.Shot, Entity = id, Tile = target2, Amount = 1 });
+			_events.Add(new WorldEvent { Kind = WorldEventKind.Shot, Entity = id, Tile = targetTile, Amount = 1 });
 			Hurt(firedAt, damage, id);
 		}
 	}
