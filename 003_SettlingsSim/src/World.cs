@@ -287,7 +287,7 @@ public sealed partial class World
                 hash.Add((player << 24) ^ (_map.IndexOf(tile) << 8) ^ ((int)kind << 4) ^ amount);
         for (int i = 0; i < _map.TileCount; i++) hash.Add(_map.AltitudeAt(i));
         // A GarrisonTarget pair (a, b) hashes as 1 + a*16 + b, so 0 stands for no target.
-        foreach (Building building in _buildings) { hash.Add(building.MineAttempts | (building.LevelTarget << 16) | (building.Diggers << 24)); hash.Add((building.Stopped ? 1 : 0) | ((byte)building.Making << 1) | ((int)building.Problem << 9) | (building.RecruitRank << 16) | ((building.Recruiting ? 1 : 0) << 20)); hash.Add(building.GarrisonTarget is { } short_ ? 1 + (short_.Item1 * 16 + short_.Item2) : 0); }
+        foreach (Building building in _buildings) { hash.Add(building.MineAttempts | (building.LevelTarget << 16) | (building.Diggers << 24)); hash.Add((building.Stopped ? 1 : 0) | ((byte)building.Making << 1) | ((int)building.Problem << 9) | (building.RecruitRank << 16) | ((building.Recruiting ? 1 : 0) << 20)); hash.Add(building.GarrisonTarget is { } target ? 1 + (target.Item1 * 16 + target.Item2) : 0); }
         foreach (int abroad in _strengthAbroad) hash.Add(abroad);
         for (int player = 0; player < _orders.Length; player++)
         {
