@@ -16,12 +16,12 @@ public sealed partial class World
 	/// </summary>
 	public int AddHerd(HexCoord home, int size, Beast beast = Beast.Deer)
 	{
-		var reaches = BeastRules.Of(beast).Wild
+		var wild = BeastRules.Of(beast).Wild
 			?? throw new ArgumentException($"{beast} doesn't live wild (beasts/{beast}.json has no \"wild\")", nameof(beast));
 		if (!_map.Contains(home) || !OpenForGame(home)) return -1;
 		var id = _herds.Count;
 		// The regrowth clock starts stopped and runs only after a death.
-		_herds.Add(new Herd { Home = home, Beast = beast, Wild = reaches, Size = size, NextBirthTick = int.MaxValue });
+		_herds.Add(new Herd { Home = home, Beast = beast, Wild = wild, Size = size, NextBirthTick = int.MaxValue });
 		for (var n = 0; n < size; n++)
 			if (BirthSpot(_herds[id], n) is { } place) Born(id, place);
 		return id;
