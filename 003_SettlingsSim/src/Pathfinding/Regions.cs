@@ -155,9 +155,9 @@ public sealed partial class Regions : IRegionMap
         // A blocked start connects only through its designated ways out, not every neighbour.
         if (_obstacles != null && _obstacles.IsBlocked(from))
         {
-            foreach (var out_ in _obstacles.WaysOut(from))
+            foreach (var way in _obstacles.WaysOut(from))
             {
-                if (RegionOf(out_) == target)
+                if (RegionOf(way) == target)
                 {
                     return true;
                 }
