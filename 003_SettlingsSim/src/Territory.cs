@@ -96,10 +96,10 @@ public sealed class Territory
     {
         // Sectors on the right or bottom edge are clipped, so fewer than 256 values come back. The
         // span must still hold 256.
-        int x0 = Math.Min(_map.Columns, (sector.Sx + 1) * 16), y0 = Math.Min(_map.Height, (sector.Sy + 1) * 16);
+        int xEnd = Math.Min(_map.Columns, (sector.Sx + 1) * 16), yEnd = Math.Min(_map.Height, (sector.Sy + 1) * 16);
         int n = 0;
-        for (int y = sector.Sy * 16; y < y0; y++)
-            for (int x = sector.Sx * 16; x < x0; x++)
+        for (int y = sector.Sy * 16; y < yEnd; y++)
+            for (int x = sector.Sx * 16; x < xEnd; x++)
             {
                 HexCoord t = new(x, y);
                 owners[n++] = _map.Contains(t) ? _owner[_map.IndexOf(t)] : (short)0;
