@@ -378,7 +378,7 @@ public sealed class ShadowWorld
 
                 _parsed = _bytes.Position;
                 // The starting state is checked as soon as its checkpoint arrives.
-                if (_replay.Checkpoints.TryGetValue(0, out ulong seed) && _scenario?.World.Tick == 0 && VerifiedTick < 0) Check(_scenario.World);
+                if (_replay.Checkpoints.TryGetValue(0, out ulong hash) && _scenario?.World.Tick == 0 && VerifiedTick < 0) Check(_scenario.World);
             }
 
             return true;
