@@ -97,7 +97,7 @@ internal static class SeaGenerator
                 // only if it is on a start island or on a scattered one.
                 if (isLand && kind != MapKind.Continent)
                     isLand = OnStartIsland(tile, grounds, radius, wobble) ||
-                        islands.Any(i => Within(i.Center, tile, i.Opaque + wobble));
+                        islands.Any(i => Within(i.Center, tile, i.Size + wobble));
                 land[map.IndexOf(tile)] = isLand;
             }
 
@@ -193,7 +193,7 @@ internal static class SeaGenerator
     /// Islands with nobody to walk between: at the middle of the map, and between each pair
     /// of starts. Each keeps clear of the others.
     /// </summary>
-    private static List<(HexCoord Center, int Opaque)> BetweenStarts(
+    private static List<(HexCoord Center, int Size)> BetweenStarts(
         HexMap map, IReadOnlyList<StartGround> grounds, int radius)
     {
         const int minSize = 14;
@@ -208,19 +208,19 @@ internal static class SeaGenerator
 
         // A target is kept only if it stays inside the border, lies at least 40 tiles clear of
         // every start, and keeps away from the islands already placed.
-        var islands = new List<(HexCoord Center, int Opaque)>();
+        var islands = new List<(HexCoord Center, int Size)>();
         foreach (var target in targets)
             if (InsideBorder(map, target, minSize) &&
                 ClearOfStarts(target, grounds, radius) >= 40 &&
                 islands.All(i => HexCoord.Distance(i.Center, target) >=
-                    i.Opaque + minSize + Gap + 18))
+                    i.Size + minSize + Gap + 18))
                 islands.Add((target, minSize));
         return islands;
     }
 
-    private static List<(HexCoord Center, int Opaque)> Scattered(
+    private static List<(HexCoord Center, int Size)> Scattered(
         HexMap map, IReadOnlyList<StartGround> grounds, int radius, Pcg32 random,
-        List<(HexCoord Center, int Opaque)> islands,
+        List<(HexCoord Center, int Size)> islands,
         int tilesPerTry, int minSize, int maxSize)
     {
         // One try for each tilesPerTry tiles, so larger maps get more islands. A try that fails is
@@ -235,7 +235,7 @@ internal static class SeaGenerator
             if (!InsideBorder(map, coord, size)) continue;
             // The 18 added to Gap allows for the two wobbling edges, up to 9 each.
             if (ClearOfStarts(coord, grounds, radius) < size + Gap + 18) continue;
-            if (islands.Any(i => HexCoord.Distance(i.Center, coord) < i.Opaque + size + Gap + 18))
+            if (islands.Any(i => HexCoord.Distance(i.Center, coord) < i.Size + size + Gap + 18))
                 continue;
             islands.Add((coord, size));
         }
