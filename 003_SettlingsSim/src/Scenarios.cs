@@ -309,12 +309,12 @@ public static class Scenarios
         AltitudeGenerator.Generate(map, starts, 24, seed);
         // Fords are laid after the rivers, so any river crossing the straight way to a start's
         // mountain also becomes passable.
-        var riverBanks = RiverGenerator.Generate(map, starts, StartYardRadius, seed, 24);
+        var rivers = RiverGenerator.Generate(map, starts, StartYardRadius, seed, 24);
         // Water on the way from a start to its mountain becomes a ford.
         foreach (var (start, way) in ranges)
             foreach (var tile in WayToRange(start, way))
                 if (map[tile] == Terrain.Water) map[tile] = Terrain.Shallows;
-        FishGenerator.Generate(map, riverBanks, seed);
+        FishGenerator.Generate(map, rivers, seed);
 
         // The world is built only once the terrain is final, and every tree, rock and deposit
         // below goes into this world.
@@ -369,8 +369,8 @@ public static class Scenarios
             // Stone fields also keep StartLakeDistance clear of every start.
             if (map[tile] is not (Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass) || NearAStart(tile, StartLakeDistance)) continue;
             made++;
-            var many = woodGen.Next(12, 23);
-            var spots = TilesWithin(tile, many).Where(t => map[t] is Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass
+            var fieldRadius = woodGen.Next(12, 23);
+            var spots = TilesWithin(tile, fieldRadius).Where(t => map[t] is Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass
             && !BordersWater(t)).ToList();
             // Aims for 4 to 6 percent of the open spots. If that comes to 0, the loop below never
             // runs.
@@ -384,7 +384,7 @@ public static class Scenarios
                 var spot = spots[i];
                 spots.RemoveAt(i);
                 // A spot at the centre always passes. Near the field's edge about 40% pass.
-                if (woodGen.Next(100) >= 100 - 60 * HexCoord.Distance(tile, spot) / (many + 1)) continue; // further out is less likely
+                if (woodGen.Next(100) >= 100 - 60 * HexCoord.Distance(tile, spot) / (fieldRadius + 1)) continue; // further out is less likely
                 if (placed.Any(f => HexCoord.Distance(f, spot) < 3)) continue; // spaced out, not one run of it on end
                 if (!world.TryPlaceRock(spot, woodGen.Next(16, 29), RockSize.Large)) continue;
                 placed.Add(spot);
@@ -398,8 +398,8 @@ public static class Scenarios
             // Everything from here to GrassKinds uses the main generator again, after the woods
             // and stone fields, so its sequence depends on how many draws came before.
             var around = start + StartForest + RandomAround(3);
-            var modest = random.Next(5, 8);
-            for (var i = 0; i < modest; i++)
+            var groves = random.Next(5, 8);
+            for (var i = 0; i < groves; i++)
             {
                 var most = random.Next(3, 7);
                 var spot = around + RandomAround(8);
@@ -505,7 +505,7 @@ public static class Scenarios
                 world.SetUpStart(p, starts[p]);
         }
 
-        return new Scenario(world, starts, spec) { Rivers = riverBanks, Ranges = ranges };
+        return new Scenario(world, starts, spec) { Rivers = rivers, Ranges = ranges };
 
         bool NearAStart(HexCoord tile, int radius) => starts.Any(s => HexCoord.Distance(s, tile) <= radius);
 
