@@ -341,9 +341,7 @@ public sealed partial class World
             }
             case CommandKind.MakePioneers:
             {
-                var tile = command.Tile;
-                var made = MakePioneers(command.Player, tile, command.Count);
-                return made;
+                return MakePioneers(command.Player, command.Tile, command.Count);
             }
             case CommandKind.DismissPioneers:
             {
