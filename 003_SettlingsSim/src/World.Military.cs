@@ -179,8 +179,7 @@ public sealed partial class World
         // expected count would stay too high.
         if (s.Task == SettlerTask.ToGarrison && s.Destination >= 0)
         {
-            var coming = _buildings[s.Destination];
-            NoLongerIncoming(coming, in s);
+            NoLongerIncoming(_buildings[s.Destination], in s);
             s.Destination = -1;
         }
 
@@ -604,8 +603,7 @@ public sealed partial class World
         // Done before Task is reset below, or the building would keep waiting for a dead man.
         if (s.Task == SettlerTask.ToGarrison && s.Destination >= 0)
         {
-            var coming = _buildings[s.Destination];
-            NoLongerIncoming(coming, in s);
+            NoLongerIncoming(_buildings[s.Destination], in s);
         }
 
         s.Hp = 0;
