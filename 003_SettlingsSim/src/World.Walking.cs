@@ -76,8 +76,7 @@ public sealed partial class World
                         // The recipe is looked up again after the output, produced count and
                         // supplier updates. Only gathering of wood is followed by
                         // assembling for 56 ticks.
-                        var afterDrop = ProductionRules.For(home.Type);
-                        if (afterDrop is { Style: WorkStyle.Gather, Resource: Resource.Tree })
+                        if (ProductionRules.For(home.Type) is { Style: WorkStyle.Gather, Resource: Resource.Tree })
                             StartWork(id, ref s, 56, SettlerTask.Rest);
                         else BecomeIdle(id, ref s, rest: true);
                     }
@@ -493,8 +492,7 @@ public sealed partial class World
             // incoming soldiers.
             if (s.Task == SettlerTask.ToGarrison && s.Destination >= 0)
             {
-                var fort = _buildings[s.Destination];
-                NoLongerIncoming(fort, in s);
+                NoLongerIncoming(_buildings[s.Destination], in s);
                 s.Destination = -1;
             }
 
