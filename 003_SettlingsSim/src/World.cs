@@ -29,7 +29,7 @@ public sealed partial class World
         // A mature tree is stamped with the current tick, but never below 1, because 0 in
         // _treeMatureTick means no tree. A seedling matures after the terrain-scaled grow time,
         // with 2520 passed as the base.
-        _treeMatureTick[index] = mature ? Math.Max(Tick, 1) : Tick + TerrainRules.TreeGrowTicks(_map[tile], 2520);
+        _treeMatureTick[index] = mature ? Math.Max(Tick, 1) : Tick + TerrainRules.TreeGrowTicks(_map[tile], Rules.TreeGrowTicks);
         EmitTreePlanted(tile, _treeMatureTick[index]);
         return true;
     }
@@ -69,7 +69,7 @@ public sealed partial class World
         }
         StaffBuildings();
         if (_herds.Count > 0 && Tick % 14 == 0) RegrowHerds();
-        if (Tick % 7 == 0)
+        if (Tick % Rules.RecruitCheckTicks == 0)
         {
             Recruit();
             ManGarrisons();
@@ -79,8 +79,8 @@ public sealed partial class World
         if (_military.Count > 0) ShootFromTowers();
         // Strength is refreshed before status in the same tick, so CheckStatus sees the current
         // values.
-        if (Tick % 28 == 0) UpdateStrength();
-        if (Tick % 28 == 0) CheckStatus();
+        if (Tick % Rules.StrengthTicks == 0) UpdateStrength();
+        if (Tick % Rules.StatusCheckTicks == 0) CheckStatus();
         UpdateEffects();
         DispatchCarriers();
         FinishDemolitions();
@@ -260,7 +260,7 @@ public sealed partial class World
             hash.Add(_edges[player] ? 1 : 0);
             hash.Add(_mana[player]); hash.Add(_scoutReady[player]);
             // _spellCasts is laid out as seven entries per player, indexed as player * 7 + spell.
-            for (int spell = 0; spell < 7; spell++) hash.Add(_spellCasts[(player * 7) + spell]);
+            for (int spell = 0; spell < SpellRules.Count; spell++) hash.Add(_spellCasts[(player * SpellRules.Count) + spell]);
         }
         foreach (var (player, spell, tile, ticks) in _effects) hash.Add(player | ((int)spell << 8) | (_map.IndexOf(tile) << FerryCapacity) ^ ticks);
         for (int i = 0; i < _relations.Length; i++) hash.Add((byte)_relations[i]);
