@@ -32,7 +32,7 @@ public sealed partial class World
                     !FactionRules.CanBuild(command.BuildingType, _factions[command.Player]))
                     return CommandOutcome.NotAllowed;
                 // The count is the building's turn or variant and must be 0 to 5.
-                if (command.Count is < 0 or >= 6)
+                if (command.Count is < 0 or >= HexCoord.Turns)
                     return CommandOutcome.InvalidCount;
                 var outcome = CheckBuildSite(command.Tile, command.BuildingType,
                     _factions[command.Player], command.Count);
@@ -60,7 +60,7 @@ public sealed partial class World
                 if (!Sandbox)
                     return CommandOutcome.NotAllowed;
                 // Between 1 and 50 settlers per command.
-                if (command.Count is < 1 or > 50)
+                if (command.Count is < 1 or > PlayerCommand.MaxCarriersPerCommand)
                     return CommandOutcome.InvalidCount;
                 if (!_map.Contains(command.Tile))
                     return CommandOutcome.OutOfBounds;
@@ -261,7 +261,7 @@ public sealed partial class World
             {
                 // Spell numbers are 0 to 6; anything else is rejected as a malformed command, not
                 // as unavailable.
-                if (command.Count is < 0 or >= 7)
+                if (command.Count is < 0 or >= SpellRules.Count)
                     return CommandOutcome.UnknownCommand;
                 var spell = (Spell)(byte)command.Count;
                 if (!SpellRules.IsCast(spell) ||
@@ -287,7 +287,7 @@ public sealed partial class World
                         return CommandOutcome.NotEnoughMana;
                     p.Casting = spell;
                     p.CastAt = command.Tile;
-                    return TryStartWalk(priest, ref p, command.Tile, SettlerTask.ToCast, 12)
+                    return TryStartWalk(priest, ref p, command.Tile, SettlerTask.ToCast, SpellRules.CastReach)
                         ? CommandOutcome.Accepted
                         : CommandOutcome.BlockedTile;
                 }
@@ -314,7 +314,7 @@ public sealed partial class World
                 _idleCarriers[command.Player].Remove(spyer);
                 s.Kind = SettlerKind.Scout;
                 // A scout has 1 hp.
-                s.Hp = 1;
+                s.Hp = MilitaryRules.ScoutHp;
                 s.ScoutFrom = s.Tile;
                 // Count 1 makes it spy on arrival; any other value only scouts.
                 s.Spying = command.Count == 1;
@@ -326,7 +326,7 @@ public sealed partial class World
                     SettlerKind = s.Kind,
                     Home = -1,
                 });
-                _scoutReady[command.Player] = Tick + 2520;
+                _scoutReady[command.Player] = Tick + Rules.ScoutCooldownTicks;
                 _events.Add(new WorldEvent
                 {
                     Kind = WorldEventKind.ScoutSent, Entity = -1,
@@ -420,7 +420,7 @@ public sealed partial class World
                     if (!_map.Contains(center.Value))
                         return CommandOutcome.OutOfBounds;
                     // The work centre may lie at most 20 tiles from the building.
-                    if (HexCoord.Distance(center.Value, building.Tile) > 20)
+                    if (HexCoord.Distance(center.Value, building.Tile) > WorkAreas.MaxMove)
                         return CommandOutcome.InvalidCount;
                 }
                 else if (command.SettlerIds.Length != 0)
@@ -474,7 +474,7 @@ public sealed partial class World
                 if (building is not { IsSite: false, Type: BuildingType.Barracks })
                     return CommandOutcome.NoBuilding;
                 // Recruit rank 1 to 3.
-                if (command.Count is < 1 or > 3)
+                if (command.Count is < 1 or > MilitaryRules.MaxRank)
                     return CommandOutcome.InvalidCount;
                 building.RecruitRank = command.Count;
                 MarkChanged(building);
@@ -487,10 +487,10 @@ public sealed partial class World
                 var orders = _orders[slot];
                 // Goods are numbered below 36; the good must be an output of that building type
                 // and makeable by the faction, and a queue holds at most 32 orders.
-                if (command.Count is < 0 or >= 36 ||
+                if (command.Count is < 0 or >= Rules.GoodCount ||
                     !ProductionRules.For(command.BuildingType).Outputs.Contains((Good)(byte)command.Count) ||
                     !FactionRules.CanMake((Good)(byte)command.Count, _factions[command.Player]) ||
-                    orders.Count >= 32)
+                    orders.Count >= Rules.OrderQueueCap)
                     return CommandOutcome.InvalidCount;
                 orders.Add((Good)(byte)command.Count);
                 OrdersChanged(command.Player, command.BuildingType);
