@@ -143,7 +143,7 @@ public sealed partial class World {
     void Activate(Building building) {
         var recipe = ProductionRules.For(building.Type);
         // Buildings that dig to the surface start with ten tries.
-        if (recipe is { Style: WorkStyle.Mine }) building.MineAttempts = 10;
+        if (recipe is { Style: WorkStyle.Mine }) building.MineAttempts = ProductionRules.FreeAttempts;
         if (MilitaryRules.IsMilitary(building.Type)) _military.Add(building);
         if (building.IsStorage) _storages.Add(building);
         else if (Rules.InputCapacity(building.Type) > 0) _consumers.Add(building);
@@ -621,9 +621,9 @@ public sealed partial class World {
                         // A failed return walk ends the scouting; any other failure marches in
                         // place for 28 ticks.
                         if (s.PendingTask == SettlerTask.ScoutHome) ScoutDone(id, ref s);
-                        else StartWork(id, ref s, 28, SettlerTask.Outpost);
+                        else StartWork(id, ref s, Rules.OutpostWatchTicks, SettlerTask.Outpost);
                     }
-                } else StartWork(id, ref s, 28, SettlerTask.Outpost);
+                } else StartWork(id, ref s, Rules.OutpostWatchTicks, SettlerTask.Outpost);
                 break;
             case SettlerTask.TradeWait:
                 WaitAtDoor(id, ref s);
