@@ -39,7 +39,7 @@ public sealed partial class World
             case SettlerTask.ToStake:
                 FindStakesTaken(id, s.Player);
                 if (CanStake(s.Player, s.Target, s.PioneerAt))
-                    StartWork(id, ref s, 28, SettlerTask.Stake);
+                    StartWork(id, ref s, Rules.StakeTicks, SettlerTask.Stake);
                 else
                     ContinuePioneering(id, ref s);
                 break;
@@ -91,7 +91,7 @@ public sealed partial class World
                 BuildOrLeave(id, ref s);
                 break;
             case SettlerTask.ToDig:
-                StartWork(id, ref s, 42, SettlerTask.Dig);
+                StartWork(id, ref s, Rules.DigTicks, SettlerTask.Dig);
                 break;
             case SettlerTask.ToOwnLand:
                 BecomeIdleCarrier(id, ref s);
@@ -113,9 +113,9 @@ public sealed partial class World
                 break;
             case SettlerTask.ToScout:
                 if (s.Spying)
-                    StartWork(id, ref s, 28, SettlerTask.Outpost);
+                    StartWork(id, ref s, Rules.OutpostWatchTicks, SettlerTask.Outpost);
                 else
-                    StartWork(id, ref s, 70, SettlerTask.ScoutLook);
+                    StartWork(id, ref s, Rules.ScoutLookTicks, SettlerTask.ScoutLook);
                 break;
             case SettlerTask.ToTrade:
                 ArriveToTrade(id, ref s);
@@ -185,7 +185,7 @@ public sealed partial class World
                     break;
                 }
             case SettlerTask.ToSurvey:
-                StartWork(id, ref s, 84, SettlerTask.Survey);
+                StartWork(id, ref s, Rules.SurveyTicks, SettlerTask.Survey);
                 break;
             case SettlerTask.ToTool:
                 {
@@ -580,7 +580,7 @@ public sealed partial class World
         s.State = SettlerState.Idle;
         s.Task = SettlerTask.None;
         // A resting settler waits 14 ticks before looking for work; otherwise it waits 1 tick.
-        s.WakeTick = Tick + (rest ? 14 : 1);
+        s.WakeTick = Tick + (rest ? Rules.WorkerRestTicks : 1);
     }
 
     private void BecomeIdleCarrier(int id, ref Settler s)
@@ -709,7 +709,7 @@ public sealed partial class World
     private WorkProblem TryStartCycle(int id, ref Settler s, Building home, Recipe recipe)
     {
         // A building with 8 or more goods in output stock counts as full.
-        var makingFull = home.OutputStock >= 8;
+        var makingFull = home.OutputStock >= Rules.OutputPileCapacity;
 
         switch (recipe.Style)
         {
