@@ -87,7 +87,7 @@ public sealed partial class World
         switch (resource)
         {
             case Resource.Tree:
-                _treeMatureTick[index] = Tick + TerrainRules.TreeGrowTicks(_map.TerrainAt(index), 2520) + _random.Next(420);
+                _treeMatureTick[index] = Tick + TerrainRules.TreeGrowTicks(_map.TerrainAt(index), Rules.TreeGrowTicks) + _random.Next(Rules.TreeGrowJitterTicks);
                 EmitTreePlanted(tile, _treeMatureTick[index]);
                 break;
             case Resource.Grain:
@@ -166,8 +166,8 @@ public sealed partial class World
     /// Each index table has 36 entries per player, one for each good byte value. For example,
     /// player 2 with good 5 maps to entry 77.
     /// </summary>
-    private SpatialIndex Suppliers(int player, Good good) => _suppliers[player * 36 + (byte)good];
-    private SpatialIndex Surplus(int player, Good good) => _surplus[player * 36 + (byte)good];
+    private SpatialIndex Suppliers(int player, Good good) => _suppliers[player * Rules.GoodCount + (byte)good];
+    private SpatialIndex Surplus(int player, Good good) => _surplus[player * Rules.GoodCount + (byte)good];
 
     private void UpdateSupplier(Building building)
     {
@@ -195,7 +195,7 @@ public sealed partial class World
                 SetListed(Suppliers(building.Player, good), building, supplies && building.Available(good) > 0);
                 // A trading post offers surplus once it holds 1 of a good. Other producers offer
                 // surplus only from 4 upward, keeping the rest back as stock.
-                int keep = building.Type == BuildingType.TradePost ? 1 : 4;
+                int keep = building.Type == BuildingType.TradePost ? 1 : Rules.SurplusThreshold;
                 SetListed(Surplus(building.Player, good), building, supplies && building.Available(good) >= keep);
             }
         }
@@ -238,19 +238,19 @@ public sealed partial class World
             if (!Wants(consumer, good)) continue;
             // This stops after the first good that is dispatched. The building then retries next
             // tick without waiting out the 14-tick delay.
-            if (TryDispatch(consumer, good, from[consumer.Player * 36 + (byte)good])) return;
+            if (TryDispatch(consumer, good, from[consumer.Player * Rules.GoodCount + (byte)good])) return;
             // Imports over docks are tried only for real consumers and sites that take from
             // suppliers, never for storages.
             if (_docks.Count > 0 && from == _suppliers && !consumer.IsStorage) TryImport(consumer, good);
         }
         // If nothing was dispatched, the building waits 14 ticks before asking again.
-        consumer.NextRequestTick = Tick + 14;
+        consumer.NextRequestTick = Tick + Rules.RequestRetryTicks;
     }
 
     private bool Wants(Building building, Good good) => !building.Demolishing && !building.Stopped
         && !(building.Type == BuildingType.Barracks && good == Good.Gold && building.RecruitRank <= 1)
         && !(building.Type == BuildingType.Barracks && MilitaryRules.IsSpecialGood(good)
-            && (good != MilitaryRules.SpecialGood(_factions[building.Player]) || building.Input(good) + building.Incoming(good) >= 2))
+            && (good != MilitaryRules.SpecialGood(_factions[building.Player]) || building.Input(good) + building.Incoming(good) >= Rules.BarracksSpecialStock))
         && !(building.Type == BuildingType.Barracks && !building.IsSite && good == Good.Hide
             && (!MilitaryRules.ArmourEnabled || building.Input(good) + building.Incoming(good) >= 2)) && (building.IsSite
         ? building.SiteWants(good) > 0
@@ -264,8 +264,8 @@ public sealed partial class World
                     && !(OrderSlot(building.Player, building.Type) is int slot
                         && _orders[slot].Count == 0 && !_ordersAuto[slot])
                     && !(ProductionRules.For(type)?.ChoiceUsing(good) is Good made
-                        && (!FactionRules.CanMake(made, _factions[building.Player]) || building.Input(good) + building.Incoming(good) >= 2))
-                    && building.Input(good) + building.Incoming(good) < 8
+                        && (!FactionRules.CanMake(made, _factions[building.Player]) || building.Input(good) + building.Incoming(good) >= Rules.ChoiceInputStock))
+                    && building.Input(good) + building.Incoming(good) < ProductionRules.InputCapacityPerGood
                     && building.InputFree > 0,
             });
 
@@ -380,7 +380,7 @@ public sealed partial class World
         mine.TakeInput(food);
         // Eating the favourite food, or something eaten as it, buys 10 mining attempts. Any other
         // food buys only 2.
-        mine.MineAttempts += ProductionRules.EatenAs(food) == eaten ? 10 : 2;
+        mine.MineAttempts += ProductionRules.EatenAs(food) == eaten ? ProductionRules.FavouriteFoodAttempts : ProductionRules.OtherFoodAttempts;
         MarkChanged(mine);
         return true;
     }
@@ -633,5 +633,5 @@ public sealed partial class World
 
     public int SpawnPriest(int player, HexCoord tile) => Spawn(SettlerKind.Priest, player, tile, -1, 0);
     public void GrantMana(int player, int amount) => AddMana(player, amount);
-    public int SpellCost(int player, Spell spell) => SpellRules.Cost(spell, _spellCasts[player * 7 + (int)spell]);
+    public int SpellCost(int player, Spell spell) => SpellRules.Cost(spell, _spellCasts[player * SpellRules.Count + (int)spell]);
 }
