@@ -102,10 +102,10 @@ public static class Rules
         // A building fed by any one of several goods (Choice style) holds 4 in total, not 8 per
         // good.
         if (ProductionRules.For(type) is { Style: WorkStyle.Mine })
-            return 4;
+            return ProductionRules.MineFoodStore;
         // Eight of each good taken in, so a building with three inputs holds 24; a building with
         // no inputs holds 0.
-        return 8 * Inputs(type).Count;
+        return ProductionRules.InputCapacityPerGood * Inputs(type).Count;
     }
 
     /// <summary>
