@@ -229,8 +229,8 @@ public sealed partial class World
         _scoutReady = new int[playerCount];
         // These are flat per-player tables, seven spell counters and 36 good slots each, indexed
         // as player * width + index; Produced reads the goods table the same way.
-        _spellCasts = new int[playerCount * 7];
-        _producedBy = new int[playerCount * 36];
+        _spellCasts = new int[playerCount * SpellRules.Count];
+        _producedBy = new int[playerCount * Rules.GoodCount];
 
         for (var player = 0; player < playerCount; player++)
         {
@@ -240,8 +240,8 @@ public sealed partial class World
             _strengthAbroad[player] = MilitaryRules.StrengthAbroad(0, 0, 0, 0);
         }
 
-        _suppliers = new SpatialIndex[playerCount * 36];
-        _surplus = new SpatialIndex[playerCount * 36];
+        _suppliers = new SpatialIndex[playerCount * Rules.GoodCount];
+        _surplus = new SpatialIndex[playerCount * Rules.GoodCount];
         for (var i = 0; i < _idleCarriers.Length; i++) _idleCarriers[i] = new SpatialIndex(map.Columns, map.Height);
         for (var i = 0; i < _freeSoldiers.Length; i++) _freeSoldiers[i] = new SpatialIndex(map.Columns, map.Height);
         for (var i = 0; i < _suppliers.Length; i++)
@@ -350,7 +350,7 @@ public sealed partial class World
     public bool IsOver { get; private set; }
 
     /// <summary>How much of <paramref name="good"/> the player has produced.</summary>
-    public int Produced(int player, Good good) => _producedBy[player * 36 + (byte)good];
+    public int Produced(int player, Good good) => _producedBy[player * Rules.GoodCount + (byte)good];
 
     /// <summary>Claims land of <paramref name="radius"/> around <paramref name="center"/> for the player; nothing in a sandbox.</summary>
     public void GrantLand(int player, HexCoord center, int radius)
@@ -387,31 +387,31 @@ public sealed partial class World
         using var standing = FormationSpots(tile).Where(spot => spot != tile && _map.IsPassable(spot)).GetEnumerator();
         HexCoord NextSpot() => standing.MoveNext() ? standing.Current : tile;
 
-        for (var i = 0; i < 6; i++) SpawnSoldier(player, SettlerKind.Swordsman, 1, NextSpot());
-        for (var i = 0; i < 6; i++) SpawnSoldier(player, SettlerKind.Bowman, 1, NextSpot());
+        for (var i = 0; i < Rules.StartingFreeSwordsmen; i++) SpawnSoldier(player, SettlerKind.Swordsman, 1, NextSpot());
+        for (var i = 0; i < Rules.StartingFreeBowmen; i++) SpawnSoldier(player, SettlerKind.Bowman, 1, NextSpot());
 
         using var piles = PileSpots(tile).GetEnumerator();
         foreach (var (good, count) in Rules.StartingStock.Concat(FactionRules.ExtraStartingStock(_factions[player])))
         {
             // Each pile holds at most 8 goods, so a count of 20 fills three piles holding 8, 8 and
             // 4.
-            for (var left = count; left > 0; left -= 8)
+            for (var left = count; left > 0; left -= Rules.StartingPileSize)
             {
                 if (!piles.MoveNext())
                     throw new InvalidOperationException($"No room for player {player}'s starting goods around {tile}.");
 
                 var pile = AddBuilding(player, BuildingType.Pile, piles.Current, BuildingStage.Finished, 0);
-                for (var i = 0; i < Math.Min(left, 8); i++) pile.AddInput(good);
+                for (var i = 0; i < Math.Min(left, Rules.StartingPileSize); i++) pile.AddInput(good);
                 // The pile has to be registered as a supplier after it is filled, or carriers will
                 // not see its goods.
                 UpdateSupplier(pile);
             }
         }
 
-        for (var i = 0; i < 20; i++) SpawnCarrier(player, NextSpot());
-        for (var i = 0; i < 4; i++) Spawn(SettlerKind.Builder, player, NextSpot(), -1, 0);
-        for (var i = 0; i < 4; i++) Spawn(SettlerKind.Digger, player, NextSpot(), -1, 0);
-        for (var i = 0; i < 2; i++) Spawn(SettlerKind.Geologist, player, NextSpot(), -1, 0);
+        for (var i = 0; i < Rules.StartingCarriers; i++) SpawnCarrier(player, NextSpot());
+        for (var i = 0; i < Rules.StartingBuilders; i++) Spawn(SettlerKind.Builder, player, NextSpot(), -1, 0);
+        for (var i = 0; i < Rules.StartingDiggers; i++) Spawn(SettlerKind.Digger, player, NextSpot(), -1, 0);
+        for (var i = 0; i < Rules.StartingGeologists; i++) Spawn(SettlerKind.Geologist, player, NextSpot(), -1, 0);
         return towerId;
     }
 
