@@ -88,7 +88,7 @@ public sealed partial class World
             // As many pallets as the team might carry: serving a second call off the same haul is what a second wagon is for.
             for (int team = 0; team < TradeRules.Traders(post.Expansions); team++)
                 foreach (var a in _byDue)
-                    if (promised + a.Amount <= 32 && MayLoad(post, a, keep[(int)a.Good]))
+                    if (promised + a.Amount <= TradeRules.StorehouseCapacity && MayLoad(post, a, keep[(int)a.Good]))
                     {
                         keep[(int)a.Good] += a.Amount;
                         promised += a.Amount;
@@ -99,7 +99,7 @@ public sealed partial class World
         foreach (var a in _agreements)
             if (a.Receiver == post.Player && a.IsSwap && !a.Open
                 && ServingPost(a.Giver) is { } back && PartnerPost(back.Tile, post.Player) == post
-                && promised + a.ReturnAmount <= 32)
+                && promised + a.ReturnAmount <= TradeRules.StorehouseCapacity)
             {
                 keep[(int)a.ReturnGood] += a.ReturnAmount;
                 promised += a.ReturnAmount;
@@ -115,7 +115,7 @@ public sealed partial class World
         RecruitGuard(post);
         bool changed = false;
         // Runs over goods 0 to 35; this matches the keep array only if Keep has 36 slots.
-        for (int g = 0; g < 36; g++)
+        for (int g = 0; g < Rules.GoodCount; g++)
         {
             var good = (Good)(byte)g;
             int keep = Keep(post, good);
@@ -251,8 +251,8 @@ public sealed partial class World
             if (TrySwap(id, ref s, post)) return;
             // The trader waits at the door for up to 840 ticks and checks for the swap goods every
             // 14 ticks.
-            s.WaitUntil = Tick + 840;
-            StartWork(id, ref s, 840, SettlerTask.TradeWait);
+            s.WaitUntil = Tick + TradeRules.DoorWaitTicks;
+            StartWork(id, ref s, TradeRules.DoorWaitTicks, SettlerTask.TradeWait);
             s.WakeTick = Tick + 14;
         }
     }
@@ -377,7 +377,7 @@ public sealed partial class World
         if (owner < 0 || count <= 0) return;
         // Searches rings of growing hex distance out to 6 and uses the first valid spot; with
         // none, the goods are lost.
-        for (int radius = 0; radius <= 6; radius++)
+        for (int radius = 0; radius <= TradeRules.LootReach; radius++)
             for (int dy = -radius; dy <= radius; dy++)
                 for (int dx = -radius; dx <= radius; dx++)
                 {
@@ -396,7 +396,7 @@ public sealed partial class World
         var post = OwnBuildingAt(player, tile);
         if (post == null || post.Type != BuildingType.TradePost || post.IsSite || post.Demolishing) return CommandOutcome.NoBuilding;
         // No more than 3 guards per post.
-        if (count < 0 || count > 3) return CommandOutcome.InvalidCount;
+        if (count < 0 || count > TradeRules.MaxGuards) return CommandOutcome.InvalidCount;
         post.GuardsWanted = count;
         MarkChanged(post);
         // Iterates a copy because ReleaseGuard removes from GuardIds; only idle guards at home
