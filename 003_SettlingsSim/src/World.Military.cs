@@ -259,7 +259,7 @@ public sealed partial class World
         if (HexCoord.Distance(s.Tile, target) <= reach)
         {
             // A swing takes 17 ticks.
-            StartWork(id, ref s, 17, SettlerTask.Fight);
+            StartWork(id, ref s, Rules.AttackTicks, SettlerTask.Fight);
             return;
         }
         _freeSoldiers[FreeIndex(s.Player, s.Kind)].RemoveIfPresent(id);
@@ -375,7 +375,7 @@ public sealed partial class World
         for (var other = 0; other < PlayerCount; other++)
         {
             if (!AtWar(tower.Player, other)) continue;
-            var seen = _soldiersAt[other].FindNearest(tower.Tile, 48);
+            var seen = _soldiersAt[other].FindNearest(tower.Tile, WatchRules.Radius);
             if (seen < 0) continue;
             var distance = HexCoord.Distance(tower.Tile, _settlers[seen].Tile);
             // Same tie rule as the tower's target: nearest first, then the lowest id.
@@ -625,7 +625,7 @@ public sealed partial class World
     /// <summary>
     /// Per player there are 36 slots, one per good, indexed player * 36 + good.
     /// </summary>
-    private void AddProduced(Building home, Good good) { Stats.AddProduced(good); _producedBy[home.Player * 36 + (byte)good]++; }
+    private void AddProduced(Building home, Good good) { Stats.AddProduced(good); _producedBy[home.Player * Rules.GoodCount + (byte)good]++; }
 
     public Relation RelationOf(int player, int other) => _relations[player * PlayerCount + other];
     public bool AtWar(int player, int other) => _relations[player * PlayerCount + other] == Relation.War;
@@ -680,7 +680,7 @@ public sealed partial class World
             // the clock.
             _notices[notice] = new Notice(replaced.A, replaced.B, wanted, replaced.Tick);
         }
-        else _notices.Add(new Notice(a, b, wanted, Tick + 840));
+        else _notices.Add(new Notice(a, b, wanted, Tick + DiplomacyRules.NoticeTicks));
         DiplomacyChanged();
         return CommandOutcome.Accepted;
     }
