@@ -15,7 +15,7 @@ public sealed partial class World
 		var reach = WarshipRules.Reach(s.Ammunition, aboard);
 		// With ammunition left, the throw distance of 10 governs closing in; without it the ship
 		// closes to its full reach.
-		var hurl = s.Ammunition > 0 ? 10 : reach;
+		var hurl = s.Ammunition > 0 ? WarshipRules.ShotReach : reach;
 		Building? structureWanted = null;
 		if (s.Foe is >= 0 and var chasing)
 		{
@@ -40,7 +40,7 @@ public sealed partial class World
 		s.AimUnit = s.AimBuilding = -1;
 		// The chased foe wins over the assaulted building, which wins over any nearest foe.
 		if (s.Foe >= 0 && HexCoord.Distance(s.Tile, _settlers[s.Foe].Tile) <= reach) s.AimUnit = s.Foe;
-		else if (structureWanted is not null && HexCoord.Distance(s.Tile, structureWanted.Tile) <= 10) s.AimBuilding = structureWanted.Id;
+		else if (structureWanted is not null && HexCoord.Distance(s.Tile, structureWanted.Tile) <= WarshipRules.ShotReach) s.AimBuilding = structureWanted.Id;
 		else if (reach > 0) s.AimUnit = NearestTarget(s, reach);
 		var wantsFight = s.Foe >= 0 || structureWanted is not null;
 		// A chased foe counts as in range only within throw distance, not full reach, so a ship
@@ -54,8 +54,8 @@ public sealed partial class World
 			if ((wantsFight || s.Patrolling) && canFight && s.Task == SettlerTask.Sail) s.Halting = true;
 			else if (s.Foe >= 0 && HexCoord.Distance(s.OrderedTo, _settlers[s.Foe].Tile) > hurl)
 			{ if (!CloseIn(id, ref s, _settlers[s.Foe].Tile, hurl)) s.Foe = -1; }
-			else if (s.Foe < 0 && structureWanted is not null && HexCoord.Distance(s.OrderedTo, structureWanted.Tile) > 10)
-			{ if (!CloseIn(id, ref s, structureWanted.Tile, 10)) s.Assault = -1; }
+			else if (s.Foe < 0 && structureWanted is not null && HexCoord.Distance(s.OrderedTo, structureWanted.Tile) > WarshipRules.ShotReach)
+			{ if (!CloseIn(id, ref s, structureWanted.Tile, WarshipRules.ShotReach)) s.Assault = -1; }
 			// A walking ship never starts a patrol leg or a new chase here; that waits until it is
 			// idle.
 			return;
@@ -63,7 +63,7 @@ public sealed partial class World
 		// Only an idle ship that can't yet fire moves; one in range stays put and shoots.
 		if (s.State != SettlerState.Idle || canFight) return;
 		if (s.Foe >= 0) { if (!CloseIn(id, ref s, _settlers[s.Foe].Tile, hurl)) s.Foe = -1; }
-		else if (structureWanted is not null) { if (!CloseIn(id, ref s, structureWanted.Tile, 10)) s.Assault = -1; }
+		else if (structureWanted is not null) { if (!CloseIn(id, ref s, structureWanted.Tile, WarshipRules.ShotReach)) s.Assault = -1; }
 		else if (s.Patrolling)
 		{
 			// Reaching the end it is heading for flips the leg, so the ship sails back and forth
@@ -141,13 +141,13 @@ public sealed partial class World
 			var target = _buildings[s.AimBuilding];
 			// Every condition is checked again at firing time, since the garrison, war state or
 			// ship may have changed since aiming.
-			if (target.Removed || target.GarrisonIds.Count == 0 || !AtWar(s.Player, target.Player) || s.Ammunition == 0 || Tick < s.NextShot || HexCoord.Distance(s.Tile, target.Tile) > 10) return;
+			if (target.Removed || target.GarrisonIds.Count == 0 || !AtWar(s.Player, target.Player) || s.Ammunition == 0 || Tick < s.NextShot || HexCoord.Distance(s.Tile, target.Tile) > WarshipRules.ShotReach) return;
 			Throw(id, ref s, target.Tile);
 			// Only the first soldier of the garrison takes the hit; once it dies the next one is
 			// first.
 			var soldierId = target.GarrisonIds[0];
 			ref var soldier = ref _settlers[soldierId];
-			soldier.Hp = Math.Max(0, soldier.Hp - 15);
+			soldier.Hp = Math.Max(0, soldier.Hp - WarshipRules.ShotDamage);
 			// A soldier that survives keeps its place in the garrison.
 			if (soldier.Hp > 0) { _events.Add(new WorldEvent { Kind = WorldEventKind.SettlerHit, Entity = soldierId, Tile = soldier.Tile, Amount = soldier.Hp }); return; }
 			target.GarrisonIds.RemoveAt(0);
@@ -162,8 +162,8 @@ public sealed partial class World
 		var targetTile = _settlers[firedAt].Tile;
 		var distance = HexCoord.Distance(s.Tile, targetTile);
 		// The thrown weapon and the riders' volley can both land in the same tick.
-		if (s.Ammunition > 0 && Tick >= s.NextShot && distance <= 10)
-		{ Throw(id, ref s, targetTile); Hurt(firedAt, 15, id); }
+		if (s.Ammunition > 0 && Tick >= s.NextShot && distance <= WarshipRules.ShotReach)
+		{ Throw(id, ref s, targetTile); Hurt(firedAt, WarshipRules.ShotDamage, id); }
 		// The volley can still fire when the thrown weapon just killed the target, unless the dead
 		// check stops it.
 		if (Tick >= s.NextVolley && distance <= MilitaryRules.Reach(SettlerKind.Bowman) && !_settlers[firedAt].Dead
@@ -187,7 +187,7 @@ public sealed partial class World
 	{
 		s.Ammunition--;
 		// A throw every 42 ticks; volleys keep their own clock of 17 ticks.
-		s.NextShot = Tick + 42;
+		s.NextShot = Tick + WarshipRules.ShotTicks;
 		_events.Add(new WorldEvent { Kind = WorldEventKind.Shot, Entity = id, Tile = at });
 		LoadChanged(id, s);
 	}
@@ -281,7 +281,7 @@ public sealed partial class World
 		var where = _settlers[target].Tile;
 		// At least one ship must be within 24 of the target; ships farther away get the order
 		// along with it.
-		if (!ships.Any(id => HexCoord.Distance(_settlers[id].Tile, where) <= 24)) return CommandOutcome.NotAllowed;
+		if (!ships.Any(id => HexCoord.Distance(_settlers[id].Tile, where) <= WarshipRules.OrderReach)) return CommandOutcome.NotAllowed;
 		foreach (var id in ships)
 		{
 			ref var s = ref _settlers[id];
