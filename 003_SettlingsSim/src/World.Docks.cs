@@ -298,7 +298,7 @@ public sealed partial class World
         foreach (var b in _sites)
         {
             // At most four diggers work one site at a time.
-            if (b.Player != s.Player || !b.IsLevelling || b.Diggers >= 4 || b.Demolishing || b.Stopped) continue;
+            if (b.Player != s.Player || !b.IsLevelling || b.Diggers >= Rules.MaxDiggersPerSite || b.Demolishing || b.Stopped) continue;
             // A priority site has 2^20 taken off its distance, so any reachable priority site
             // beats every ordinary one. Distance still decides among sites of the same kind.
             var score = HexCoord.Distance(s.Tile, b.Tile) - (b.Priority ? 1 << 20 : 0);
@@ -377,7 +377,7 @@ public sealed partial class World
             // left.
             if (remaining > 0 && remaining >= most - 2)
             {
-                StartWork(id, ref s, 42, SettlerTask.Dig);
+                StartWork(id, ref s, Rules.DigTicks, SettlerTask.Dig);
             }
             else
             {
@@ -440,7 +440,7 @@ public sealed partial class World
         {
             // At most two builders work one site, and only while it has materials and is past
             // levelling.
-            if (b.Player != s.Player || b.InputTotal == 0 || b.Builders >= 2 || b.Demolishing || b.Stopped || b.IsLevelling) continue;
+            if (b.Player != s.Player || b.InputTotal == 0 || b.Builders >= Rules.MaxBuildersPerSite || b.Demolishing || b.Stopped || b.IsLevelling) continue;
             var score = HexCoord.Distance(s.Tile, b.Tile) - (b.Priority ? 1 << 20 : 0);
             if (score < best && _regions.Connected(s.Tile, b.Tile))
             {
@@ -471,7 +471,7 @@ public sealed partial class World
             if (site.Input(good) == 0 || site.Demolishing || site.Stopped) continue;
             site.UseMaterial(good);
             MarkChanged(site);
-            StartWork(id, ref s, 56, SettlerTask.Build);
+            StartWork(id, ref s, Rules.BuildTicksPerMaterial, SettlerTask.Build);
             return;
         }
         LeaveSite(id, ref s);
@@ -497,10 +497,10 @@ public sealed partial class World
         if (suppliers.Count == 0 || _idleCarriers[consumer.Player].Count == 0) return false;
         // The supplier is chosen nearest the consumer, and then the carrier nearest that supplier,
         // both searched within 256 and the consumer's region.
-        var supplierId = suppliers.FindNearest(consumer.Tile, 256, regions, region, null);
+        var supplierId = suppliers.FindNearest(consumer.Tile, Rules.TransportRadius, regions, region, null);
         if (supplierId < 0) return false;
         var supplier = _buildings[supplierId];
-        var carrierId = _idleCarriers[consumer.Player].FindNearest(supplier.Tile, 256, regions, region, null);
+        var carrierId = _idleCarriers[consumer.Player].FindNearest(supplier.Tile, Rules.TransportRadius, regions, region, null);
         if (carrierId < 0) return false;
         ref var carrier = ref _settlers[carrierId];
         _idleCarriers[consumer.Player].Remove(carrierId);
@@ -538,7 +538,7 @@ public sealed partial class World
         var kind = (SettlerKind)(byte)command.Count;
         // The kind comes from the command's count, which must fit in a byte. A dock holds at most
         // four boat orders.
-        if (command.Count is < 0 or > 255 || !Boats.IsBoat(kind) || dock.BoatOrders.Count >= 4) return CommandOutcome.InvalidCount;
+        if (command.Count is < 0 or > 255 || !Boats.IsBoat(kind) || dock.BoatOrders.Count >= DockRules.MaxOrders) return CommandOutcome.InvalidCount;
         dock.BoatOrders.Add(kind);
         // Moving the next request to now makes the dock ask for the boat's goods straight away.
         dock.NextRequestTick = Tick;
@@ -595,7 +595,7 @@ public sealed partial class World
             }
             if (dock.Demolishing || dock.Stopped || dock.BoatOrders.Count == 0) continue;
             var kind = dock.BoatOrders[0];
-            var buildTicks = DockRules.BuildSeconds(kind) * 14;
+            var buildTicks = DockRules.BuildSeconds(kind) * Rules.TicksPerSecond;
             if (dock.BoatReadyTick < 0)
             {
                 // Goods set aside for an expedition don't go into the boat.
@@ -858,7 +858,7 @@ public sealed partial class World
         if (coming >= wanted) return;
         var sea = _water.RegionOf(dock?.Berth ?? beach!.Value);
         // Supplier lists are kept 36 per player, one for each good.
-        var suppliers = _suppliers[consumer.Player * 36 + (byte)good];
+        var suppliers = _suppliers[consumer.Player * Rules.GoodCount + (byte)good];
         if (suppliers.Count == 0 || _idleCarriers[consumer.Player].Count == 0) return;
         Building? port = null;
         var supplierId = -1;
@@ -869,7 +869,7 @@ public sealed partial class World
             var portRegion = regions.RegionOf(b.Tile);
             // The port must be on other land than the consumer, on the same sea.
             if (portRegion == 0 || portRegion == region) continue;
-            var nearest = suppliers.FindNearest(b.Tile, 256, regions, portRegion, null);
+            var nearest = suppliers.FindNearest(b.Tile, Rules.TransportRadius, regions, portRegion, null);
             if (nearest < 0) continue;
             var distance = HexCoord.Distance(b.Tile, _buildings[nearest].Tile);
             if (distance < best)
@@ -884,7 +884,7 @@ public sealed partial class World
         // and from minus one.
         var to = dock?.Id ?? -2 - _map.IndexOf(beach!.Value);
         var supplier = _buildings[supplierId];
-        var carrierId = _idleCarriers[consumer.Player].FindNearest(supplier.Tile, 256, regions, regions.RegionOf(port.Tile), null);
+        var carrierId = _idleCarriers[consumer.Player].FindNearest(supplier.Tile, Rules.TransportRadius, regions, regions.RegionOf(port.Tile), null);
         if (carrierId < 0) return;
         ref var carrier = ref _settlers[carrierId];
         _idleCarriers[consumer.Player].Remove(carrierId);
