@@ -231,9 +231,9 @@ public sealed partial class World
             if (expedition is not { Phase: ExpeditionPhase.Gathering }) continue;
             // A dock gone or being pulled down drops its expedition while still gathering.
             if (dock.Removed || dock.Demolishing) { dock.Expedition = null; continue; }
-            CallForExpedition(dock, expedition, SettlerKind.Builder, 2);
-            CallForExpedition(dock, expedition, SettlerKind.Digger, 1);
-            CallForExpedition(dock, expedition, SettlerKind.Carrier, 4);
+            CallForExpedition(dock, expedition, SettlerKind.Builder, DockRules.ExpeditionBuilders);
+            CallForExpedition(dock, expedition, SettlerKind.Digger, DockRules.ExpeditionDiggers);
+            CallForExpedition(dock, expedition, SettlerKind.Carrier, DockRules.ExpeditionCarriers);
             // Crew of seven is 2 builders, 1 digger and 4 carriers; boarding waits until every
             // expedition good is in at its faction's amount as well.
             if (DockRules.ExpeditionKinds.All(g => dock.Input(g) >= DockRules.ExpeditionGoods(g, dock.Faction))
@@ -310,7 +310,7 @@ public sealed partial class World
             return;
         }
         // Cargo is indexed by good number, which PostOffer also limits to below 36.
-        int[] cargo = new int[36];
+        int[] cargo = new int[Rules.GoodCount];
         foreach (Settlings.Shared.Game.Good g in DockRules.ExpeditionKinds)
         {
             int amount = DockRules.ExpeditionGoods(g, dock.Faction);
@@ -360,13 +360,13 @@ public sealed partial class World
         }
         // the free ground around the landing becomes the player's, so the men land under their own border
         if (_territory is not null)
-            for (int dy = -5; dy <= 5; dy++)
-                for (int dx = -5; dx <= 5; dx++)
+            for (int dy = -DockRules.ExpeditionStake; dy <= DockRules.ExpeditionStake; dy++)
+                for (int dx = -DockRules.ExpeditionStake; dx <= DockRules.ExpeditionStake; dx++)
                 {
                     var t = ashore + new HexCoord(dx, dy);
                     // Only unowned hexes within five of the landing are staked; territory changes
                     // are applied after each hex that was actually staked.
-                    if (HexCoord.Distance(ashore, t) <= 5 && _map.Contains(t)
+                    if (HexCoord.Distance(ashore, t) <= DockRules.ExpeditionStake && _map.Contains(t)
                             && _territory.OwnerOf(t) == -1 && _territory.Stake(t, expedition.Player))
                         ApplyTerritoryChanges();
                 }
@@ -391,7 +391,7 @@ public sealed partial class World
             // shares them.
             Teleport(passenger, ref ps, around.Count > 0 ? around[landed++ % around.Count] : ashore);
             // the first carriers land as pioneers, with the lumber to build the free post with
-            if (ps.Kind == SettlerKind.Carrier && foundings < 2 && expedition.Cargo[(int)Settlings.Shared.Game.Good.Plank] > 0)
+            if (ps.Kind == SettlerKind.Carrier && foundings < DockRules.ExpeditionPioneers && expedition.Cargo[(int)Settlings.Shared.Game.Good.Plank] > 0)
             {
                 expedition.Cargo[(int)Settlings.Shared.Game.Good.Plank]--;
                 foundings++;
@@ -486,7 +486,7 @@ public sealed partial class World
         if (foe < 0) return false;
         s.Foe = foe;
         // Three follow-ups are allowed before the hunter gives up on a beast that keeps moving.
-        s.HuntTries = 3;
+        s.HuntTries = Wildlife.HuntTries;
         return Follow(id, ref s);
     }
     /// <summary>Step toward where the quarry is, or shoot if it has come within range.</summary>
@@ -494,13 +494,13 @@ public sealed partial class World
     {
         HexCoord prey = _settlers[s.Foe].Tile;
         // Within 4 hexes he shoots from where he stands; the walk below also stops 4 short.
-        if (HexCoord.Distance(s.Tile, prey) <= 4)
+        if (HexCoord.Distance(s.Tile, prey) <= Wildlife.HuntReach)
         {
             StartWork(id, ref s, 42, SettlerTask.Aim);
             return true;
         }
         s.Target = prey;
-        if (TryStartWalk(id, ref s, prey, SettlerTask.ToHunt, 4))
+        if (TryStartWalk(id, ref s, prey, SettlerTask.ToHunt, Wildlife.HuntReach))
             return true;
         // No way: it is behind water or walled in. Give it up and do something else this pass.
         s.Foe = -1;
@@ -510,7 +510,7 @@ public sealed partial class World
     {
         // Something else shot it on the way, or it went into cover.
         if (s.Foe < 0 || _settlers[s.Foe].Dead) { GiveUpHunt(id, ref s); return; }
-        if (HexCoord.Distance(s.Tile, _settlers[s.Foe].Tile) <= 4)
+        if (HexCoord.Distance(s.Tile, _settlers[s.Foe].Tile) <= Wildlife.HuntReach)
             StartWork(id, ref s, 42, SettlerTask.Aim);
         else if (s.HuntTries-- <= 0 || !Follow(id, ref s)) GiveUpHunt(id, ref s);
     }
@@ -554,14 +554,14 @@ public sealed partial class World
         // Receiver 255 means an offer open to everyone; ranges are good below 36, amount 1 to 8,
         // batches up to 99, keep-above up to 999, interval up to 3600 and an optional return good
         // and amount.
-        if ((!IsOtherPlayer(giver, receiver) && receiver != 255) || command.SettlerIds is not { Length: 5 or 7 } args
-            || args[0] is < 0 or >= 36 || args[1] is < 1 or > 8
-            || args[2] is < 0 or > 99 || args[3] is < 0 or > 999 || args[4] is < 0 or > 3600
-            || (args.Length == 7 && (args[5] is < 0 or >= 36 || args[6] is < 1 or > 8)))
+        if ((!IsOtherPlayer(giver, receiver) && receiver != TradeRules.AnyPlayer) || command.SettlerIds is not { Length: 5 or 7 } args
+            || args[0] is < 0 or >= Rules.GoodCount || args[1] is < 1 or > TradeRules.PackSize
+            || args[2] is < 0 or > TradeRules.MaxBatches || args[3] is < 0 or > TradeRules.MaxKeepAbove || args[4] is < 0 or > TradeRules.MaxIntervalSeconds
+            || (args.Length == 7 && (args[5] is < 0 or >= Rules.GoodCount || args[6] is < 1 or > TradeRules.PackSize)))
             return CommandOutcome.NotAllowed;
         // A player can have no more than 16 agreements at once, counting ones still open.
-        if (_agreements.Count(a => a.Giver == giver) >= 16) return CommandOutcome.NotAllowed;
-        if (receiver != 255)
+        if (_agreements.Count(a => a.Giver == giver) >= TradeRules.MaxAgreements) return CommandOutcome.NotAllowed;
+        if (receiver != TradeRules.AnyPlayer)
         {
             if (AtWar(giver, receiver)) return CommandOutcome.NotAtWar;
             if (_status[receiver] == PlayerStatus.Defeated) return CommandOutcome.NotAllowed;
@@ -575,13 +575,13 @@ public sealed partial class World
             Amount = args[1],
             Batches = args[2],
             KeepAbove = args[3],
-            IntervalTicks = args[4] * 14,
+            IntervalTicks = args[4] * Rules.TicksPerSecond,
             ReturnGood = args.Length == 7 ? (Settlings.Shared.Game.Good)args[5] : Settlings.Shared.Game.Good.Grain,
             ReturnAmount = args.Length == 7 ? args[6] : 0,
             NextTick = Tick,
         };
         // Swaps and offers to everyone wait for someone to take them up; other gifts run at once.
-        agreement.Open = agreement.IsSwap || receiver == 255;
+        agreement.Open = agreement.IsSwap || receiver == TradeRules.AnyPlayer;
         _agreements.Add(agreement);
         Announce(agreement);
         return CommandOutcome.Accepted;
@@ -590,7 +590,7 @@ public sealed partial class World
     {
         // an opening can be taken up by any player but its giver
         var agreement = _agreements.Find(a => a.Id == id && a.Open && a.Giver != player
-            && (a.Receiver == player || a.Receiver == 255));
+            && (a.Receiver == player || a.Receiver == TradeRules.AnyPlayer));
         if (agreement is null) return CommandOutcome.NoAgreement;
         if (AtWar(player, agreement.Giver)) return CommandOutcome.NotAtWar;
         // Announcing both before and after reaches the former audience and the new receiver; an
@@ -611,7 +611,7 @@ public sealed partial class World
     }
     void Announce(Agreement agreement)
     {
-        if (agreement.Receiver == 255)
+        if (agreement.Receiver == TradeRules.AnyPlayer)
         { for (int p = 0; p < PlayerCount; p++) AgreementsChanged(p); return; }
         AgreementsChanged(agreement.Giver);
         AgreementsChanged(agreement.Receiver);
