@@ -22,7 +22,7 @@ public sealed partial class World
 		AddMana(s.Player, -cost);
 		// There are seven slots per player, one for each spell kind. Player 2 casting kind 3
 		// counts at index 17.
-		_spellCasts[s.Player * 7 + (int)s.Casting]++;
+		_spellCasts[s.Player * SpellRules.Count + (int)s.Casting]++;
 		int radius = SpellRules.Radius(s.Casting);
 		if (s.Casting == Spell.Regrow)
 		{
@@ -58,7 +58,7 @@ public sealed partial class World
 		}
 		_events.Add(new WorldEvent { Kind = WorldEventKind.SpellCast, Entity = id, Player = s.Player, Tile = s.CastAt, Amount = (int)s.Casting,
 			Duration = SpellRules.DurationTicks(s.Casting) });
-		StartWork(id, ref s, 28, SettlerTask.Cast);
+		StartWork(id, ref s, SpellRules.CastTicks, SettlerTask.Cast);
 	}
 
 	// A tile's ground changed: told once with its terrain and, where the tile has a cosmetic face,
@@ -79,7 +79,7 @@ public sealed partial class World
 		int offered = 0;
 		foreach (var spot in FormationSpots(center))
 		{
-			if (made == 6 || HexCoord.Distance(spot, center) > SpellRules.Radius(Spell.Mirage))
+			if (made == SpellRules.Phantoms || HexCoord.Distance(spot, center) > SpellRules.Radius(Spell.Mirage))
 				break;
 			// The counter goes up only on free spots, so occupied spots are not counted. A soldier
 			// lands on the 1st, 4th, 7th... free spot. With six made, the search has used at least
@@ -132,7 +132,7 @@ public sealed partial class World
 			    || !InEnemyEffect(s.Player, s.Tile, Spell.Burning))
 				continue;
 			// The value is clamped at zero so Kill fires once, on the hit that brings Hp to zero.
-			s.Hp = Math.Max(0, s.Hp - 3);
+			s.Hp = Math.Max(0, s.Hp - SpellRules.BurnDamage);
 			if (s.Hp == 0)
 				Kill(id, ref s);
 			else
@@ -150,9 +150,9 @@ public sealed partial class World
 		// tick is now does no more harm.
 		_effects.RemoveAll(e => e.EndTick <= Tick);
 		// Tick 28 is also a multiple of 14. On those ticks, fire burns before lightning strikes.
-		if (Tick % 14 == 0)
+		if (Tick % SpellRules.BurnEveryTicks == 0)
 			Burn();
-		if (Tick % 28 != 0)
+		if (Tick % SpellRules.ThornsEveryTicks != 0)
 			return;
 		foreach (var (player, kind, centre, _) in _effects)
 		{
@@ -165,7 +165,7 @@ public sealed partial class World
 				if (!MilitaryRules.IsSoldier(s.Kind) || !AtWar(s.Player, player) || s.Hp <= 0 || s.Home >= 0 || s.Task == SettlerTask.Aboard
 				    || HexCoord.Distance(s.Tile, centre) > radius)
 					continue;
-				s.Hp = Math.Max(0, s.Hp - 8);
+				s.Hp = Math.Max(0, s.Hp - SpellRules.ThornsDamage);
 				if (s.Hp == 0)
 					Kill(id, ref s);
 				else
@@ -196,7 +196,7 @@ public sealed partial class World
 	// becomes a pioneer once he has it.
 	private CommandOutcome MakePioneers(int player, HexCoord near, int count)
 	{
-		if (count < 1 || count > 50)
+		if (count < 1 || count > PlayerCommand.MaxCarriersPerCommand)
 			return CommandOutcome.InvalidCount;
 		if (!_map.Contains(near))
 			return CommandOutcome.OutOfBounds;
@@ -507,7 +507,7 @@ public sealed partial class World
 	private bool Caught(in Settler s)
 	{
 		for (int other = 0; other < PlayerCount; other++)
-			if (AtWar(other, s.Player) && _soldiersAt[other].FindNearest(s.Tile, 6) >= 0)
+			if (AtWar(other, s.Player) && _soldiersAt[other].FindNearest(s.Tile, Rules.ScoutCaughtRadius) >= 0)
 				return true;
 		return false;
 	}
@@ -639,7 +639,7 @@ public sealed partial class World
 			s.JobGood = special_arm ? special : taken.Value;
 			// The rank sits in the low two bits and bit value 4 marks armour. Rank 2 with armour
 			// gives 6.
-			s.Enlisting = rank | (armour_wanted ? 4 : 0);
+			s.Enlisting = rank | (armour_wanted ? MilitaryRules.ArmourBit : 0);
 			if (TryStartWalk(carrier, ref s, b.Tile, SettlerTask.ToBarracks))
 				continue;
 			// Every good taken above is put back in the same amounts, so a failed walk leaves the
