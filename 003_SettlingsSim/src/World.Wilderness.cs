@@ -61,13 +61,13 @@ public sealed partial class World
 	private void Born(int herd, HexCoord tile)
 	{
 		var wild = _herds[herd].Wild;
-		var child = Spawn(wild.Kind, 255, tile, -1);
+		var child = Spawn(wild.Kind, Wildlife.Owner, tile, -1);
 		ref var young = ref _settlers[child];
 		// Each newborn wakes at a random moment, so the herd doesn't move in step.
 		young.Herd = herd;
 		// For example, a maximum graze of 5 seconds spreads first wakes over 1 to 70 ticks, at 14
 		// ticks per second.
-		young.WakeTick = Tick + 1 + _wildRandom.Next(wild.GrazeMaxSeconds * 14);
+		young.WakeTick = Tick + 1 + _wildRandom.Next(wild.GrazeMaxSeconds * Rules.TicksPerSecond);
 		_herds[herd].Alive++;
 	}
 
@@ -77,7 +77,7 @@ public sealed partial class World
 		var wild = _herds[s.Herd].Wild;
 		// Grazes for a random number of seconds between the kind's minimum and maximum.
 		var seconds = _wildRandom.Next(wild.GrazeMinSeconds, wild.GrazeMaxSeconds + 1);
-		StartWork(id, ref s, seconds * 14, SettlerTask.Graze);
+		StartWork(id, ref s, seconds * Rules.TicksPerSecond, SettlerTask.Graze);
 	}
 
 	private bool Wander(int id, ref Settler s)
@@ -108,7 +108,7 @@ public sealed partial class World
 		herd.Alive--;
 		// A death while the clock already runs doesn't push the next birth later.
 		if (herd.NextBirthTick == int.MaxValue)
-			herd.NextBirthTick = Tick + herd.Wild.RegrowSeconds * 14;
+			herd.NextBirthTick = Tick + herd.Wild.RegrowSeconds * Rules.TicksPerSecond;
 	}
 
 	/// <summary>
@@ -127,7 +127,7 @@ public sealed partial class World
 				Born(id, at);
 			// A full herd stops its clock; a still short one, including one where no birth
 			// happened, waits a full regrowth period again.
-			herd.NextBirthTick = herd.Alive < herd.Size ? Tick + herd.Wild.RegrowSeconds * 14 : int.MaxValue;
+			herd.NextBirthTick = herd.Alive < herd.Size ? Tick + herd.Wild.RegrowSeconds * Rules.TicksPerSecond : int.MaxValue;
 		}
 	}
 
