@@ -81,7 +81,7 @@ public sealed partial class World
         _deposit[index] = (byte)deposit;
         // Amounts are clamped rather than rejected, so 0 stores as 1 and 40 as 15, which also
         // keeps the value inside a byte.
-        _depositAmount[index] = (byte)Math.Clamp(amount, 1, 15);
+        _depositAmount[index] = (byte)Math.Clamp(amount, 1, Rules.MaxDeposit);
         return true;
     }
 
