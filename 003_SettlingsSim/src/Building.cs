@@ -165,11 +165,11 @@ public sealed class Building
     /// <summary>
     /// Per-good arrays are indexed by (int)Good, so every Good must be below 36.
     /// </summary>
-    private readonly int[] _input = new int[36];
+    private readonly int[] _input = new int[Rules.GoodCount];
     public int Input(Good good) => _input[(int)good];
 
     public bool IsStorage => Stage == BuildingStage.Finished && Rules.IsStorage(Type);
-    private readonly int[] _promised = new int[36];
+    private readonly int[] _promised = new int[Rules.GoodCount];
     public int Promised(Good good) => _promised[(int)good];
     /// <summary>
     /// Storage gives from its held stock, other buildings from their output; what is promised no
@@ -178,7 +178,7 @@ public sealed class Building
     public int Available(Good good) => IsStorage ? _input[(int)good] - _promised[(int)good] : _output[(int)good] - _outputPromised[(int)good];
     public int InputTotal { get; private set; }
     public int InputIncoming { get; private set; }
-    private readonly int[] _incoming = new int[36];
+    private readonly int[] _incoming = new int[Rules.GoodCount];
     public int Incoming(Good good) => _incoming[(int)good];
 
     /// <summary>
@@ -248,7 +248,7 @@ public sealed class Building
         else
             AddOutput(good);
     }
-    private readonly int[] _output = new int[36];
+    private readonly int[] _output = new int[Rules.GoodCount];
     public int OutputStock { get; private set; }
     public int OutputReserved { get; private set; }
     public int Output(Good good) => _output[(int)good];
@@ -267,15 +267,15 @@ public sealed class Building
     /// Sorted so walking it always runs in the same key order.
     /// </summary>
     internal SortedDictionary<(int, Good), int> Outbound { get; } = new();
-    internal int[] Imports { get; } = new int[36];
+    internal int[] Imports { get; } = new int[Rules.GoodCount];
 
     internal int ChangedTick { get; set; } = -1;
 
     internal int[] Keep => _keep;
-    private readonly int[] _keep = new int[36];
-    private readonly int[] _outputPromised = new int[36];
-    private readonly int[] _used = new int[36];
-    private readonly int[] _expected = new int[36];
+    private readonly int[] _keep = new int[Rules.GoodCount];
+    private readonly int[] _outputPromised = new int[Rules.GoodCount];
+    private readonly int[] _used = new int[Rules.GoodCount];
+    private readonly int[] _expected = new int[Rules.GoodCount];
     public int Expected(Good good) => _expected[(int)good];
     internal void AddExpected(Good good, int count) => _expected[(int)good] += count;
 

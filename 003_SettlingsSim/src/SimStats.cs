@@ -11,7 +11,7 @@ public sealed class SimStats
     /// Indexed by Good's value. A good numbered 36 or higher would throw here, because AddProduced
     /// does not check the bound.
     /// </summary>
-    private readonly long[] _produced = new long[36];
+    private readonly long[] _produced = new long[Rules.GoodCount];
     private readonly long[] _expandedByTask = new long[64];
     private readonly long[] _requestsByTask = new long[64];
     private readonly long[] _stepsByTask = new long[64];
