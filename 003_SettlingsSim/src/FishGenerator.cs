@@ -30,7 +30,7 @@ public static class FishGenerator
             // Land never holds fish; lakes cap at 4 while rivers cap at MaxRiverFish.
             map.SetFishAt(i, map.TerrainAt(i) != Terrain.Water ? 0
                 : river.Contains(tile) ? Rich(noise, RiverEmptyBelow, RiverFullFrom, MaxRiverFish)
-                : Rich(noise, LakeEmptyBelow, LakeFullFrom, 4));
+                : Rich(noise, LakeEmptyBelow, LakeFullFrom, HexMap.MaxFish));
         }
     }
 
