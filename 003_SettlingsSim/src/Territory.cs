@@ -96,10 +96,10 @@ public sealed class Territory
     {
         // Sectors on the right or bottom edge are clipped, so fewer than 256 values come back. The
         // span must still hold 256.
-        int xEnd = Math.Min(_map.Columns, (sector.Sx + 1) * 16), yEnd = Math.Min(_map.Height, (sector.Sy + 1) * 16);
+        int xEnd = Math.Min(_map.Columns, (sector.Sx + 1) * Sectors.Size), yEnd = Math.Min(_map.Height, (sector.Sy + 1) * Sectors.Size);
         int n = 0;
-        for (int y = sector.Sy * 16; y < yEnd; y++)
-            for (int x = sector.Sx * 16; x < xEnd; x++)
+        for (int y = sector.Sy * Sectors.Size; y < yEnd; y++)
+            for (int x = sector.Sx * Sectors.Size; x < xEnd; x++)
             {
                 HexCoord t = new(x, y);
                 owners[n++] = _map.Contains(t) ? _owner[_map.IndexOf(t)] : (short)0;
@@ -110,7 +110,7 @@ public sealed class Territory
     /// <summary>Whether anybody owns anything in a sector.</summary>
     public bool AnyOwned((int Sx, int Sy) sector)
     {
-        Span<short> owners = stackalloc short[16 * 16];
+        Span<short> owners = stackalloc short[Sectors.Size * Sectors.Size];
         ReadOnlySpan<short> o = owners[..CopySector(sector, owners)];
         for (int i = 0; i < o.Length; i++) if (o[i] != 0) return true;
         return false;
