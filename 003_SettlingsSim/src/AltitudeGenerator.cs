@@ -102,7 +102,7 @@ public static partial class AltitudeGenerator
         // Levelling the yard down can leave ground just outside it more than a step higher.
         LimitSlopes(map, altitude, Steps(map));
         for (var i = 0; i < map.TileCount; i++)
-            map.SetAltitudeAt(i, Math.Clamp(altitude[i], 0, 63));
+            map.SetAltitudeAt(i, Math.Clamp(altitude[i], 0, HexMap.MaxAltitude));
     }
 
     /// <summary>How many steps each mountainous tile lies inside its mountain: 1 at its edge, 0 for
@@ -111,7 +111,7 @@ public static partial class AltitudeGenerator
     {
         var depth = new int[map.TileCount];
         var queue = new Queue<int>();
-        Span<HexCoord> neighbors = stackalloc HexCoord[6];
+        Span<HexCoord> neighbors = stackalloc HexCoord[HexDirections.Count];
         // Every tile of other ground starts the flood, so a mountain tile's depth is its distance
         // from the nearest of them; a range filling the whole map never meets one and stays 0.
         for (var i = 0; i < map.TileCount; i++)
@@ -139,7 +139,7 @@ public static partial class AltitudeGenerator
         var distance = new int[map.TileCount];
         Array.Fill(distance, -1);
         var queue = new Queue<int>();
-        Span<HexCoord> neighbors = stackalloc HexCoord[6];
+        Span<HexCoord> neighbors = stackalloc HexCoord[HexDirections.Count];
         for (var i = 0; i < map.TileCount; i++)
             if (map.TerrainAt(i) is Terrain.Water or Terrain.Shallows)
             {
@@ -170,7 +170,7 @@ public static partial class AltitudeGenerator
     /// tells whether any tile was lowered.</summary>
     internal static bool LimitSlopes(HexMap map, int[] altitude, int[] steps)
     {
-        Span<HexCoord> neighbors = stackalloc HexCoord[6];
+        Span<HexCoord> neighbors = stackalloc HexCoord[HexDirections.Count];
         var lowered = false;
         // Lowering a tile can put a higher neighbour out of step, so passes repeat until one
         // lowers nothing.

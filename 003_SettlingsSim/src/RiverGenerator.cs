@@ -298,10 +298,10 @@ public static class RiverGenerator
             // the walk turns, the actual hex distance can come out shorter.
             var distance = clearRadius + random.Next(SourceMinBeyond, SourceMaxBeyond + 1);
             var tile = start;
-            var direction = (HexDirection)random.Next(6);
+            var direction = (HexDirection)random.Next(HexDirections.Count);
 
             // Walk out along one direction and then the next, so sources are spread about the city.
-            var sideways = (HexDirection)(((byte)direction + 1) % 6);
+            var sideways = (HexDirection)(((byte)direction + 1) % HexDirections.Count);
             var turnIndex = random.Next(distance + 1);
             for (var step = 0; step < turnIndex; step++) tile = tile.Neighbor(direction);
             for (var step = turnIndex; step < distance; step++) tile = tile.Neighbor(sideways);
