@@ -60,7 +60,7 @@ public static class Scenarios
     /// every other field keeps its default, so there are no factions, edges or teams and the map
     /// kind is the default one.
     /// </summary>
-    public static Scenario Generate(int width, int height, int players, ulong seed, double forestDensity = 0.01, bool sandbox = false)
+    public static Scenario Generate(int width, int height, int players, ulong seed, double forestDensity = ScenarioSpec.DefaultForestDensity, bool sandbox = false)
         => Generate(new ScenarioSpec(width, height, players, seed, forestDensity, sandbox));
 
     /// <summary>Turns meadow into woodland where trees crowd or the ground is steep, and lays patches of
@@ -255,14 +255,14 @@ public static class Scenarios
         var mountainRandom = new Pcg32(seed, 17);
         // At least one free-standing range on any map, even one under 28000 tiles.
         for (var i = 0; i < Math.Max(1, area / 28000); i++)
-            Strip(map.At(mountainRandom.Next(width), mountainRandom.Next(height)), mountainRandom.Next(6), mountainRandom.Next(StartMountainRadius, 28));
+            Strip(map.At(mountainRandom.Next(width), mountainRandom.Next(height)), mountainRandom.Next(HexDirections.Count), mountainRandom.Next(StartMountainRadius, 28));
 
         var strips = new List<HexCoord>();
         var ranges = new List<(HexCoord Start, HexDirection Way)>();
         var startGround = new List<SeaGenerator.StartGround>();
 
         // How far in from the map's edges a start's mountain must stand.
-        var rangeMargin = mapKind == default ? 6 : 26;
+        var rangeMargin = mapKind == default ? 6 : SeaGenerator.RangeMargin;
         // Each start appends to startGround exactly once, whether or not it gets a mountain, so
         // SeaGenerator sees every start. ranges and strips only hold starts that did get one.
         foreach (var start in starts)
@@ -292,12 +292,12 @@ public static class Scenarios
                 center == start + new HexCoord(HexDirections.Offset(d).X * StartMountainDistance, HexDirections.Offset(d).Y * StartMountainDistance));
             // Going two and four steps round from the way to the start keeps both side strips off
             // the line between the start and its mountain.
-            Strip(center, (way + 2) % 6, mountainRandom.Next(5, StartMountainRadius));
-            Strip(center, (way + 4) % 6, mountainRandom.Next(5, StartMountainRadius));
+            Strip(center, (way + 2) % HexDirections.Count, mountainRandom.Next(5, StartMountainRadius));
+            Strip(center, (way + 4) % HexDirections.Count, mountainRandom.Next(5, StartMountainRadius));
             strips.Add(center);
             ranges.Add((start, HexDirections.All[way]));
             // The start's lake lies opposite its mountain.
-            var lake = HexDirections.Offset(HexDirections.All[(way + 3) % 6]);
+            var lake = HexDirections.Offset(HexDirections.All[(way + 3) % HexDirections.Count]);
             var lakeSpot = start + new HexCoord(lake.X * StartLakeDistance, lake.Y * StartLakeDistance);
             PaintPatch(lakeSpot, StartLakeRadius, Terrain.Water, Terrain.Grass);
             startGround.Add(new(start, center, lakeSpot));
@@ -601,7 +601,7 @@ public static class Scenarios
                 PaintPatch(at, side, Terrain.Mountain, Terrain.Scree, 4);
                 if (side >= StartMountainRadius) PaintPatch(at, 2, Terrain.Scree);
                 // Turns one step either way with chance 1/6 each, and otherwise keeps the heading.
-                heading = (heading + mountainRandom.Next(6) switch { 0 => 1, 1 => 5, _ => 0 }) % 6;
+                heading = (heading + mountainRandom.Next(6) switch { 0 => 1, 1 => 5, _ => 0 }) % HexDirections.Count;
                 var headingStep = HexDirections.Offset(HexDirections.All[heading]);
                 var reach = mountainRandom.Next(4, 8);
                 at += new HexCoord(headingStep.X * reach, headingStep.Y * reach);
