@@ -87,7 +87,7 @@ public sealed class Pathfinder
         _cost[startIndex] = 0;
         // The heuristic here is distance×4, a lower bound only if no sea step costs fewer than 4
         // ticks.
-        _open.Enqueue(startIndex, Priority(0, HexCoord.Distance(start, goal) * 4));
+        _open.Enqueue(startIndex, Priority(0, HexCoord.Distance(start, goal) * WalkTiming.BoatTicks));
 
         while (_open.TryDequeue(out var current, out _))
         {
@@ -141,7 +141,7 @@ public sealed class Pathfinder
                 _seenStamp[nextIndex] = _search;
                 _cost[nextIndex] = newCost;
                 _arrivedBy[nextIndex] = (byte)direction;
-                _open.Enqueue(nextIndex, Priority(newCost, HexCoord.Distance(next, goal) * 4));
+                _open.Enqueue(nextIndex, Priority(newCost, HexCoord.Distance(next, goal) * WalkTiming.BoatTicks));
             }
         }
 
