@@ -250,7 +250,7 @@ public static partial class ProtocolCodec
         var height = r.ReadCount(1024);
         var seed = r.ReadUInt64();
         var match = ReadMatch(ref r);
-        var scale = ReadFlag(ref r);
+        var sandbox = ReadFlag(ref r);
         var map = r.ReadEnum<Shared.Game.MapKind>();
 
         var count = r.ReadCount(8);
@@ -262,7 +262,7 @@ public static partial class ProtocolCodec
                 r.ReadEnum<Shared.Game.Faction>(),
                 r.ReadByte()));
 
-        var settings = new Shared.Game.GameSettings(width, height, seed, match, slots.MoveToImmutable(), scale, map);
+        var settings = new Shared.Game.GameSettings(width, height, seed, match, slots.MoveToImmutable(), sandbox, map);
         // Each field was range-checked on its own; IsValid checks the settings as a whole.
         if (!settings.IsValid) throw new ProtocolException("Invalid game settings.");
         return settings;
@@ -323,10 +323,10 @@ public static partial class ProtocolCodec
     // The sandbox flag; any other value is unknown.
     static bool ReadRules(ref ProtocolReader r)
     {
-        var first = r.ReadByte();
+        var flags = r.ReadByte();
         // Values above 1 are refused so that new flag bits are not silently ignored.
-        if (first > 1) throw new ProtocolException($"Unknown rules flags {first}.");
-        return first == 1;
+        if (flags > 1) throw new ProtocolException($"Unknown rules flags {flags}.");
+        return flags == 1;
     }
 
     static ushort ReadUShort(ref ProtocolReader r)

@@ -692,9 +692,9 @@ public static class TickFrameWriter
     for (var i = 0; i < runs; i++)
     {
       // Owners arrive offset by one, so this yields −1 up to 63.
-      var run = r.ReadCount(64) - 1; var length = r.ReadCount(n);
+      var owner = r.ReadCount(64) - 1; var length = r.ReadCount(n);
       if (length == 0 || owners.Count + length > n) throw new ProtocolException("Invalid territory run length.");
-      for (var k = 0; k < length; k++) owners.Add(run);
+      for (var k = 0; k < length; k++) owners.Add(owner);
     }
     return new WireEvent { Kind = WireEventKind.SectorTerritory, SectorX = x, SectorY = y, Owners = owners.ToArray() };
   }
