@@ -13,19 +13,19 @@ public static class TickFrameWriter
   public static void Begin(ProtocolWriter w, int tick)
   {
     // Frame start marker; the tick follows as an unsigned varint.
-    w.WriteByte(0x44);
+    w.WriteByte((byte)MessageType.TickFrame);
     w.WriteVarUInt(tick);
   }
 
   /// <summary>End the current tick frame: no further packets are its.</summary>
-  public static void End(ProtocolWriter w) => w.WriteByte(0x00);
+  public static void End(ProtocolWriter w) => w.WriteByte((byte)WireEventKind.EndOfFrame);
 
   public static void BuildingPlaced(ProtocolWriter w, int id, int player, BuildingType type, Faction faction, HexCoord tile, BuildingStage stage, int progress, bool priority, bool demolishing, bool waitingForTool, bool stopped, WorkProblem problem, int levelTarget, int recruitRank, ReadOnlySpan<int> inputs, int output, PostExpansions expansions = PostExpansions.None, int guards = 0, HexCoord? workCenter = null, int garrison = 0, int boats = 0, int turn = 0)
       => WriteBuilding(w, WireEventKind.BuildingPlaced, id, player, type, faction, tile, stage, progress, priority, demolishing, waitingForTool, stopped, problem, levelTarget, recruitRank, inputs, output, expansions, guards, workCenter, garrison, boats, turn);
 
   public static void BuildingStock(ProtocolWriter w, int id, BuildingStage stage, int progress, bool priority, bool demolishing, bool waitingForTool, bool stopped, WorkProblem problem, int levelTarget, int recruitRank, ReadOnlySpan<int> inputs, int output, PostExpansions expansions = PostExpansions.None, int guards = 0, HexCoord? workCenter = null, int garrison = 0, int boats = 0)
   {
-    w.WriteByte(0x02);
+    w.WriteByte((byte)WireEventKind.BuildingStock);
     w.WriteVarUInt(id);
     WriteStock(w, stage, progress, priority, demolishing, waitingForTool, stopped, problem, levelTarget, recruitRank, inputs, output, expansions, guards, workCenter, garrison, boats);
   }
@@ -35,7 +35,7 @@ public static class TickFrameWriter
 
   public static void SettlerAssigned(ProtocolWriter w, int id, SettlerKind kind, int home, int rank = 0)
   {
-    w.WriteByte(0x10);
+    w.WriteByte((byte)WireEventKind.SettlerAssigned);
     w.WriteVarUInt(id);
     w.WriteByte((byte)kind);
     w.WriteVarInt(home);
@@ -59,7 +59,7 @@ public static class TickFrameWriter
 
   public static void SettlerSpawned(ProtocolWriter w, int id, int player, SettlerKind kind, int home, HexCoord tile, int rank = 0)
   {
-    w.WriteByte(0x03);
+    w.WriteByte((byte)WireEventKind.SettlerSpawned);
     w.WriteVarUInt(id);
     w.WriteVarUInt(player);
     w.WriteByte((byte)kind);
@@ -70,7 +70,7 @@ public static class TickFrameWriter
 
   public static void Walk(ProtocolWriter w, int id, SettlerTask task, HexCoord tile, ReadOnlySpan<HexDirection> path, WalkPace pace = WalkPace.Normal)
   {
-    w.WriteByte(0x04);
+    w.WriteByte((byte)WireEventKind.Walk);
     w.WriteVarUInt(id);
     w.WriteByte(TaskByte(task, pace));
     w.WriteTile(tile);
@@ -94,7 +94,7 @@ public static class TickFrameWriter
 
   public static void Work(ProtocolWriter w, int id, SettlerTask task, int duration)
   {
-    w.WriteByte(0x05);
+    w.WriteByte((byte)WireEventKind.Work);
     w.WriteVarUInt(id);
     // Unlike Walk and SettlerSnapshot, this writes the bare task without a pace in the upper bits.
     w.WriteByte((byte)task);
@@ -106,7 +106,7 @@ public static class TickFrameWriter
 
   public static void TreePlanted(ProtocolWriter w, HexCoord tile, int matureTick)
   {
-    w.WriteByte(0x08);
+    w.WriteByte((byte)WireEventKind.TreePlanted);
     w.WriteTile(tile);
     w.WriteVarUInt(matureTick);
   }
@@ -180,7 +180,7 @@ public static class TickFrameWriter
 
   public static void SettlerHit(ProtocolWriter w, int id, int hp)
   {
-    w.WriteByte(0x18);
+    w.WriteByte((byte)WireEventKind.SettlerHit);
     w.WriteVarUInt(id);
     w.WriteVarUInt(hp);
   }
@@ -236,7 +236,7 @@ public static class TickFrameWriter
 
   public static void TreeRemoved(ProtocolWriter w, HexCoord tile)
   {
-    w.WriteByte(0x09);
+    w.WriteByte((byte)WireEventKind.TreeRemoved);
     w.WriteTile(tile);
   }
 
