@@ -87,7 +87,7 @@ public ref struct ProtocolReader(ReadOnlySpan<byte> data)
     {
         // The cap of 64 is in bytes, not characters, so a name of multibyte characters holds fewer
         // than 64 characters.
-        var length = ReadCount(64);
+        var length = ReadCount(ProtocolLimits.MaxStringBytes);
         var bytes = Take(length);
         try
         {
@@ -112,7 +112,7 @@ public ref struct ProtocolReader(ReadOnlySpan<byte> data)
     public HexDirection[] ReadPath()
     {
         // The cap is checked before the path is allocated; directions are packed three bits each.
-        var length = ReadCount(4096);
+        var length = ReadCount(ProtocolLimits.MaxPathLength);
         // Three bits per direction rounded up to whole bytes: 5 directions need 15 bits and take 2
         // bytes.
         var bytes = Take((length * 3 + 7) / 8);

@@ -52,7 +52,7 @@ public sealed class ProtocolWriter
     public void WriteString(string value)
     {
         var size = Encoding.UTF8.GetByteCount(value);
-        if (size > 64) throw new ArgumentException($"String exceeds {64} bytes.", nameof(value));
+        if (size > ProtocolLimits.MaxStringBytes) throw new ArgumentException($"String exceeds {ProtocolLimits.MaxStringBytes} bytes.", nameof(value));
         WriteVarUInt(size);
         // Reserves room after the prefix, because the prefix write may have grown the buffer.
         Ensure(size);
@@ -74,7 +74,7 @@ public sealed class ProtocolWriter
     /// <summary>Three bits a direction, packed across the bytes.</summary>
     public void WritePath(ReadOnlySpan<HexDirection> path)
     {
-        if (path.Length > 4096) throw new ArgumentException($"Path exceeds {4096} steps.", nameof(path));
+        if (path.Length > ProtocolLimits.MaxPathLength) throw new ArgumentException($"Path exceeds {ProtocolLimits.MaxPathLength} steps.", nameof(path));
         WriteVarUInt(path.Length);
         uint bits = 0;
         var shift = 0;

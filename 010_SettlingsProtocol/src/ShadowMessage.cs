@@ -46,7 +46,7 @@ public static partial class ProtocolCodec
         var tick = r.ReadNonNegative() - 1;
         // Caps one slice at 1 MiB, the same limit WriteShadow enforces, so the reader never
         // allocates more than the writer may send.
-        var length = r.ReadCount(1024 * 1024);
+        var length = r.ReadCount(ProtocolLimits.MaxShadowBytes);
         // ToArray copies out of the reader's span, since the span is only valid while the input
         // buffer is.
         return new ShadowMessage((long)offset, tick, r.ReadBytes(length).ToArray());
@@ -54,7 +54,7 @@ public static partial class ProtocolCodec
 
     public static void WriteShadow(ProtocolWriter w, long offset, int tick, ReadOnlySpan<byte> records)
     {
-        if (records.Length > 1024 * 1024)
+        if (records.Length > ProtocolLimits.MaxShadowBytes)
             throw new ArgumentException("Shadow records exceed 1048576 bytes.", nameof(records));
         ArgumentOutOfRangeException.ThrowIfNegative(offset);
         // -1 is allowed and is written as 0.
@@ -83,7 +83,7 @@ public static partial class ProtocolCodec
 
     public static void WriteTerrainChunk(ProtocolWriter w, int startIndex, ReadOnlySpan<Shared.Grid.Terrain> tiles)
     {
-        if (tiles.Length > 65536)
+        if (tiles.Length > ProtocolLimits.MaxTerrainTilesPerChunk)
             throw new ArgumentException("Chunk exceeds 65536 tiles.", nameof(tiles));
 
         w.WriteByte((byte)MessageType.TerrainChunk);
@@ -111,15 +111,15 @@ public static partial class ProtocolCodec
     {
         var startIndex = r.ReadNonNegative();
         // At most 65536 runs, one per tile at worst.
-        var runs = r.ReadCount(65536);
+        var runs = r.ReadCount(ProtocolLimits.MaxTerrainTilesPerChunk);
         var tiles = new List<Shared.Grid.Terrain>();
         for (var i = 0; i < runs; i++)
         {
             var terrain = r.ReadEnum<Shared.Grid.Terrain>();
-            var length = r.ReadCount(65536);
+            var length = r.ReadCount(ProtocolLimits.MaxTerrainTilesPerChunk);
             // Zero-length runs are refused so a sender cannot make many runs that add no tiles,
             // and the running total stays within one chunk of 65536 tiles.
-            if (length == 0 || tiles.Count + length > 65536)
+            if (length == 0 || tiles.Count + length > ProtocolLimits.MaxTerrainTilesPerChunk)
                 throw new ProtocolException("Invalid terrain run length.");
             for (var j = 0; j < length; j++) tiles.Add(terrain);
         }
@@ -128,7 +128,7 @@ public static partial class ProtocolCodec
 
     public static void WriteAltitudeChunk(ProtocolWriter w, int startIndex, ReadOnlySpan<byte> altitudes)
     {
-        if (altitudes.Length > 65536)
+        if (altitudes.Length > ProtocolLimits.MaxTerrainTilesPerChunk)
             throw new ArgumentException("Chunk exceeds 65536 tiles.", nameof(altitudes));
 
         w.WriteByte((byte)MessageType.AltitudeChunk);
@@ -150,7 +150,7 @@ public static partial class ProtocolCodec
     static AltitudeChunkMessage ReadAltitudeChunk(ref ProtocolReader r)
     {
         var startIndex = r.ReadNonNegative();
-        var altitudes = new byte[r.ReadCount(65536)];
+        var altitudes = new byte[r.ReadCount(ProtocolLimits.MaxTerrainTilesPerChunk)];
         var altitude = 0;
         for (var i = 0; i < altitudes.Length; i++)
         {
@@ -166,7 +166,7 @@ public static partial class ProtocolCodec
 
     public static void WriteFishChunk(ProtocolWriter w, int startIndex, ReadOnlySpan<byte> fish)
     {
-        if (fish.Length > 65536)
+        if (fish.Length > ProtocolLimits.MaxTerrainTilesPerChunk)
             throw new ArgumentException("Chunk exceeds 65536 tiles.", nameof(fish));
 
         w.WriteByte((byte)MessageType.FishChunk);
@@ -189,16 +189,16 @@ public static partial class ProtocolCodec
     static FishChunkMessage ReadFishChunk(ref ProtocolReader r)
     {
         var startIndex = r.ReadNonNegative();
-        var runs = r.ReadCount(65536);
+        var runs = r.ReadCount(ProtocolLimits.MaxTerrainTilesPerChunk);
         var fish = new List<byte>();
         for (var i = 0; i < runs; i++)
         {
             var value = r.ReadByte();
             // Fish values above 4 are refused before their run is expanded.
             if (value > 4) throw new ProtocolException($"Fish {value} out of range.");
-            var length = r.ReadCount(65536);
+            var length = r.ReadCount(ProtocolLimits.MaxTerrainTilesPerChunk);
             // Same guard as terrain runs: no empty runs, and at most 65536 tiles per chunk.
-            if (length == 0 || fish.Count + length > 65536)
+            if (length == 0 || fish.Count + length > ProtocolLimits.MaxTerrainTilesPerChunk)
                 throw new ProtocolException("Invalid fish run length.");
             for (var j = 0; j < length; j++) fish.Add(value);
         }
@@ -214,7 +214,7 @@ public static partial class ProtocolCodec
         var count = r.ReadNonNegative();
         // At most 500 settler ids per command; an empty list decodes as null rather than an empty
         // array.
-        var settlerIds = new int[r.ReadCount(500)];
+        var settlerIds = new int[r.ReadCount(ProtocolLimits.MaxSettlersPerCommand)];
         for (var i = 0; i < settlerIds.Length; i++)
             settlerIds[i] = r.ReadNonNegative();
         return new CommandMessage(sequence, kind, tile, buildingType, count, settlerIds.Length == 0 ? null : settlerIds);
@@ -295,8 +295,8 @@ public static partial class ProtocolCodec
         // Arguments are evaluated left to right, which fixes the wire order; Factions and MapShape
         // are filled in below because they follow the match rules on the wire.
         var message = new WelcomeMessage(
-            ReadUShort(ref r), r.ReadVarInt(), r.ReadCount(64), r.ReadCount(1 << 12),
-            r.ReadCount(1 << 12), r.ReadNonNegative(), r.ReadTile(), r.ReadEnum<ClientRole>(), r.ReadUInt64(), ReadRules(ref r),
+            ReadUShort(ref r), r.ReadVarInt(), r.ReadCount(ProtocolLimits.MaxPlayers), r.ReadCount(ProtocolLimits.MaxMapSide),
+            r.ReadCount(ProtocolLimits.MaxMapSide), r.ReadNonNegative(), r.ReadTile(), r.ReadEnum<ClientRole>(), r.ReadUInt64(), ReadRules(ref r),
             ReadMatch(ref r), default, default(Shared.Grid.MapShape));
 
         // PlayerCount was capped at 64, which bounds this allocation.
@@ -344,7 +344,7 @@ public static partial class ProtocolCodec
 public static class TerrainTransfer
 {
     /// <summary>Tiles go in the map's index order.</summary>
-    public static IEnumerable<TerrainChunkMessage> Chunks(Shared.Grid.HexMap map, int tilesPerChunk = 65536)
+    public static IEnumerable<TerrainChunkMessage> Chunks(Shared.Grid.HexMap map, int tilesPerChunk = ProtocolLimits.MaxTerrainTilesPerChunk)
     {
         // The last chunk takes what remains; for example 150000 tiles make chunks of 65536, 65536
         // and 18928.
@@ -359,7 +359,7 @@ public static class TerrainTransfer
     }
 
     /// <summary>Altitude the generator produced.</summary>
-    public static IEnumerable<AltitudeChunkMessage> AltitudeChunks(Shared.Grid.HexMap map, int tilesPerChunk = 65536)
+    public static IEnumerable<AltitudeChunkMessage> AltitudeChunks(Shared.Grid.HexMap map, int tilesPerChunk = ProtocolLimits.MaxTerrainTilesPerChunk)
     {
         for (var start = 0; start < map.TileCount; start += tilesPerChunk)
         {
@@ -381,7 +381,7 @@ public static class TerrainTransfer
             map.SetAltitudeAt(chunk.StartIndex + i, chunk.Altitudes[i]);
     }
 
-    public static IEnumerable<FishChunkMessage> FishChunks(Shared.Grid.HexMap map, int tilesPerChunk = 65536)
+    public static IEnumerable<FishChunkMessage> FishChunks(Shared.Grid.HexMap map, int tilesPerChunk = ProtocolLimits.MaxTerrainTilesPerChunk)
     {
         for (var start = 0; start < map.TileCount; start += tilesPerChunk)
         {

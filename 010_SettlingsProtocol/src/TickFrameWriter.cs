@@ -618,7 +618,7 @@ public static class TickFrameWriter
         return new WireEvent { Kind = kind, Id = r.ReadNonNegative(), Player = r.ReadNonNegative() };
       case WireEventKind.Diplomacy:
       {
-        var players = r.ReadCount(64);
+        var players = r.ReadCount(ProtocolLimits.MaxPlayers);
         // Only pairs with a < b travel; each fills both halves of the n×n grid, and everyone is
         // allied with themself.
         var relations = new Relation[players * players];
@@ -692,7 +692,7 @@ public static class TickFrameWriter
     for (var i = 0; i < runs; i++)
     {
       // Owners arrive offset by one, so this yields −1 up to 63.
-      var owner = r.ReadCount(64) - 1; var length = r.ReadCount(n);
+      var owner = r.ReadCount(ProtocolLimits.MaxPlayers) - 1; var length = r.ReadCount(n);
       if (length == 0 || owners.Count + length > n) throw new ProtocolException("Invalid territory run length.");
       for (var k = 0; k < length; k++) owners.Add(owner);
     }
@@ -718,7 +718,7 @@ public static class TickFrameWriter
     }
     var rank = ReadRank(ref r);
     // Read only under the same condition the writer used; otherwise hp is 0.
-    var hp = rank > 0 || MilitaryRules.CanBeHurt(kind) ? r.ReadCount(1000) : 0;
+    var hp = rank > 0 || MilitaryRules.CanBeHurt(kind) ? r.ReadCount(ProtocolLimits.MaxHitPoints) : 0;
     var atTick = 0;
     HexDirection[]? path = null;
     byte[]? costs = null;
@@ -801,7 +801,7 @@ public static class TickFrameWriter
     if (recruitRank > 3) throw new ProtocolException($"Invalid recruit rank {recruitRank}.");
     var output = r.ReadNonNegative();
     // Up to 64 held inputs per building.
-    var inputCount = r.ReadCount(64);
+    var inputCount = r.ReadCount(ProtocolLimits.MaxGoods);
     var inputs = new int[inputCount];
     for (var i = 0; i < inputCount; i++) inputs[i] = r.ReadNonNegative();
     // Work area presence byte: 0 for none, 1 followed by a tile.
