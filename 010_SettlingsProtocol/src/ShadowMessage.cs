@@ -157,7 +157,7 @@ public static partial class ProtocolCodec
             // Deltas accumulate, so a single bad delta shifts every later tile; the range check
             // below catches it as soon as the sum leaves 0..63.
             altitude += r.ReadVarInt();
-            if (altitude < 0 || altitude > 63)
+            if (altitude < 0 || altitude > Shared.Grid.HexMap.MaxAltitude)
                 throw new ProtocolException($"Altitude {altitude} out of range.");
             altitudes[i] = (byte)altitude;
         }
@@ -195,7 +195,7 @@ public static partial class ProtocolCodec
         {
             var value = r.ReadByte();
             // Fish values above 4 are refused before their run is expanded.
-            if (value > 4) throw new ProtocolException($"Fish {value} out of range.");
+            if (value > Shared.Grid.HexMap.MaxFish) throw new ProtocolException($"Fish {value} out of range.");
             var length = r.ReadCount(ProtocolLimits.MaxTerrainTilesPerChunk);
             // Same guard as terrain runs: no empty runs, and at most 65536 tiles per chunk.
             if (length == 0 || fish.Count + length > ProtocolLimits.MaxTerrainTilesPerChunk)
@@ -246,14 +246,14 @@ public static partial class ProtocolCodec
     static Shared.Game.GameSettings ReadSettings(ref ProtocolReader r)
     {
         // Width and height are capped at 1024 before the settings object is built.
-        var width = r.ReadCount(1024);
-        var height = r.ReadCount(1024);
+        var width = r.ReadCount(Shared.Game.GameSettings.MaxSide);
+        var height = r.ReadCount(Shared.Game.GameSettings.MaxSide);
         var seed = r.ReadUInt64();
         var match = ReadMatch(ref r);
         var sandbox = ReadFlag(ref r);
         var map = r.ReadEnum<Shared.Game.MapKind>();
 
-        var count = r.ReadCount(8);
+        var count = r.ReadCount(Shared.Game.GameSettings.MaxSlots);
         var slots = System.Collections.Immutable.ImmutableArray.CreateBuilder<Shared.Game.Slot>(count);
         for (var i = 0; i < count; i++)
             slots.Add(new Shared.Game.Slot(
@@ -315,7 +315,7 @@ public static partial class ProtocolCodec
         var mode = r.ReadEnum<Shared.Game.GameMode>();
         var good = r.ReadEnum<Shared.Game.Good>();
         // Target count is capped at 100000 before IsValid runs.
-        var rules = new Shared.Game.MatchRules(mode, good, r.ReadCount(100000));
+        var rules = new Shared.Game.MatchRules(mode, good, r.ReadCount(Shared.Game.MatchRules.MaxTarget));
         if (!rules.IsValid) throw new ProtocolException($"Invalid match rules {rules}.");
         return rules;
     }

@@ -341,7 +341,7 @@ public static class TickFrameWriter
     w.WriteVarUInt(mana);
     // Exactly seven prices go out, so costs must hold at least seven entries; no count is written
     // for the reader.
-    for (var i = 0; i < 7; i++) w.WriteVarUInt(costs[i]);
+    for (var i = 0; i < SpellRules.Count; i++) w.WriteVarUInt(costs[i]);
   }
 
   /// <summary>A spell cast on a tile, with how long it lasts.</summary>
@@ -365,7 +365,7 @@ public static class TickFrameWriter
       w.WriteVarUInt(x.Giver);
       // 255 as receiver travels as 0; every real receiver index is shifted up by one so it cannot
       // collide with that.
-      w.WriteVarUInt(x.Receiver == 255 ? 0 : x.Receiver + 1);
+      w.WriteVarUInt(x.Receiver == TradeRules.AnyPlayer ? 0 : x.Receiver + 1);
       w.WriteByte((byte)x.Good);
       w.WriteVarUInt(x.Amount);
       w.WriteVarUInt(x.Batches);
@@ -608,7 +608,7 @@ public static class TickFrameWriter
       {
         var e = new WireEvent { Kind = kind, Player = r.ReadNonNegative(), Amount = r.ReadNonNegative() };
         // Seven prices, one per spell, with no count on the wire.
-        var costs = new int[7];
+        var costs = new int[SpellRules.Count];
         for (var i = 0; i < costs.Length; i++) costs[i] = r.ReadNonNegative();
         return e with { Costs = costs };
       }
@@ -641,7 +641,7 @@ public static class TickFrameWriter
         {
           var (id, giver, receiver) = (r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative());
           // Receiver 0 stands for 255 (an open post); the others come shifted up by one.
-          agreements[i] = new TradeAgreement(id, giver, receiver == 0 ? 255 : receiver - 1, r.ReadEnum<Good>(), r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative(),
+          agreements[i] = new TradeAgreement(id, giver, receiver == 0 ? TradeRules.AnyPlayer : receiver - 1, r.ReadEnum<Good>(), r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative(),
             r.ReadNonNegative(), r.ReadNonNegative(), r.ReadNonNegative(), r.ReadEnum<Good>(), r.ReadNonNegative(), r.ReadByte() != 0, r.ReadNonNegative());
         }
         return new WireEvent { Kind = kind, Agreements = agreements };
@@ -742,7 +742,7 @@ public static class TickFrameWriter
     var rank = r.ReadByte();
     // Accepted ranks are 0–3 and 5–7 whose level is at most 3; 4 and anything above 7 are
     // rejected.
-    if (MilitaryRules.Level(rank) > 3 || rank > 7 || rank == 4) throw new ProtocolException($"Invalid rank {rank}.");
+    if (MilitaryRules.Level(rank) > MilitaryRules.MaxRank || rank > 7 || rank == 4) throw new ProtocolException($"Invalid rank {rank}.");
     return rank;
   }
 
@@ -798,7 +798,7 @@ public static class TickFrameWriter
     var levelTarget = levelByte == 255 ? -1 : levelByte;
     var recruitRank = r.ReadByte();
     // Recruit rank must be 0–3.
-    if (recruitRank > 3) throw new ProtocolException($"Invalid recruit rank {recruitRank}.");
+    if (recruitRank > MilitaryRules.MaxRank) throw new ProtocolException($"Invalid recruit rank {recruitRank}.");
     var output = r.ReadNonNegative();
     // Up to 64 held inputs per building.
     var inputCount = r.ReadCount(ProtocolLimits.MaxGoods);
@@ -814,7 +814,7 @@ public static class TickFrameWriter
     var targets = r.ReadByte();
     // High and low nibbles are separate garrison targets, each limited to 0–5, for example 0x35 is
     // 3 and 5.
-    if (targets >> 4 > 5 || (targets & 0xF) > 5) throw new ProtocolException($"Invalid garrison target {targets}.");
+    if (targets >> 4 > MilitaryRules.MaxGarrison || (targets & 0xF) > MilitaryRules.MaxGarrison) throw new ProtocolException($"Invalid garrison target {targets}.");
     var boats = r.ReadNonNegative();
     // Boat orders must pass DockRules.IsValid.
     if (!DockRules.IsValid(boats)) throw new ProtocolException($"Invalid boat orders {boats}.");
