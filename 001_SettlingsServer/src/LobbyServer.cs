@@ -85,8 +85,8 @@ public sealed class LobbyServer : IServerTransportHandler
             var player = Settings.PlayerOf(slot);
             if (Settings.Slots[slot].Kind == SlotKind.Ai)
                 game.Reserve(player, AiName(slot, Settings.Slots[slot].Level));
-            else if (Seated(slot) is { } host)
-                game.Reserve(player, host.Name);
+            else if (Seated(slot) is { } occupant)
+                game.Reserve(player, occupant.Name);
         }
 
         foreach (var member in _members.Values)
