@@ -51,10 +51,10 @@ public static class FrameEncoder
                 TickFrameWriter.Work(w, e.Entity, e.Task, e.Duration);
                 break;
             case WorldEventKind.PickUp:
-                TickFrameWriter.PickUp(w, e.Entity, (Good)e.Good);
+                TickFrameWriter.PickUp(w, e.Entity, e.Good);
                 break;
             case WorldEventKind.Drop:
-                TickFrameWriter.Drop(w, e.Entity, (Good)e.Good);
+                TickFrameWriter.Drop(w, e.Entity, e.Good);
                 break;
             case WorldEventKind.TreePlanted:
                 TickFrameWriter.TreePlanted(w, e.Tile, e.MatureTick);
@@ -73,7 +73,7 @@ public static class FrameEncoder
                 TickFrameWriter.Marker(w, e.Tile, e.Deposit, e.Amount);
                 break;
             case WorldEventKind.OrdersChanged:
-                WriteOrders(w, world, e.Player, (BuildingType)e.BuildingType);
+                WriteOrders(w, world, e.Player, e.BuildingType);
                 break;
             case WorldEventKind.AltitudeChanged:
                 TickFrameWriter.AltitudeChanged(w, e.Tile, e.Amount);
@@ -386,9 +386,8 @@ public static class FrameEncoder
             return 0;
         }
 
-        var target = building.GarrisonTarget;
         return MilitaryRules.Pack(
-            target ?? MilitaryRules.Garrison(building.Type)
+            building.GarrisonTarget ?? MilitaryRules.Garrison(building.Type)
         );
     }
 
