@@ -148,7 +148,7 @@ public static class FrameEncoder
     public static void WriteMana(ProtocolWriter w, World world, int player)
     {
         // Seven slots, one per spell value 0..6; a spell value past 6 gets no cost sent.
-        Span<int> costs = stackalloc int[7];
+        Span<int> costs = stackalloc int[SpellRules.Count];
         for (int i = 0; i < costs.Length; i++)
         {
             costs[i] = world.SpellCost(player, (Spell)(byte)i);
@@ -181,7 +181,7 @@ public static class FrameEncoder
                         player < 0
                         || a.Giver == player
                         || a.Receiver == player
-                        || a.Receiver == 255
+                        || a.Receiver == TradeRules.AnyPlayer
                     )
                     .Select(ToWire),
             ]
@@ -274,7 +274,7 @@ public static class FrameEncoder
     private static void WriteBuilding(ProtocolWriter w, Building building, bool placed)
     {
         // Thirty-six slots, one per Good value 0..35; FillInputs fills every slot.
-        Span<int> inputs = stackalloc int[36];
+        Span<int> inputs = stackalloc int[Rules.GoodCount];
         FillInputs(building, inputs);
         if (placed)
         {
@@ -340,7 +340,7 @@ public static class FrameEncoder
     /// </summary>
     private static void WriteBuildingStock(ProtocolWriter w, Building building)
     {
-        Span<int> inputs = stackalloc int[36];
+        Span<int> inputs = stackalloc int[Rules.GoodCount];
         FillInputs(building, inputs);
         TickFrameWriter.BuildingStock(
             w,
@@ -371,7 +371,7 @@ public static class FrameEncoder
         building.Type == BuildingType.Dock
             ? DockRules.Pack(
                 building.BoatOrders,
-                building.BoatReadyTick < 0 ? 127 : building.BoatProgress,
+                building.BoatReadyTick < 0 ? DockRules.WaitingForPlanks : building.BoatProgress,
                 building.ExpeditionPhase
             )
             : 0;

@@ -315,7 +315,7 @@ public sealed class GameServer : IServerTransportHandler
     private void Admit(Session session, HelloMessage hello)
     {
         // This must match the version sent in WelcomeMessage.
-        if (hello.ProtocolVersion != 43)
+        if (hello.ProtocolVersion != ProtocolVersion.Current)
         {
             Reject(session, RejectReason.VersionMismatch);
             return;
@@ -451,9 +451,9 @@ public sealed class GameServer : IServerTransportHandler
             // Slices are 1 << 20 = 1,048,576 bytes. From 0 with 2,500,000 bytes this gives [0,
             // 1048576), [1048576, 2097152), [2097152, 2500000), and only the last carries the
             // tick. If ShadowFrom equals at, one empty frame carries just the tick.
-            for (long offset = session.ShadowFrom; ; offset += 1 << 20)
+            for (long offset = session.ShadowFrom; ; offset += ProtocolLimits.MaxShadowBytes)
             {
-                long to = Math.Min(at, offset + (1 << 20));
+                long to = Math.Min(at, offset + ProtocolLimits.MaxShadowBytes);
                 SendShadow(session, offset, to, to == at ? World.Tick : -1);
                 if (to == at)
                 {
@@ -468,7 +468,7 @@ public sealed class GameServer : IServerTransportHandler
 
         // Only a seated player receives its resume token. Spectators get 0.
         Send(session, new WelcomeMessage(
-            43,
+            ProtocolVersion.Current,
             spectator ? -1 : session.Player,
             World.PlayerCount,
             World.Map.Width,

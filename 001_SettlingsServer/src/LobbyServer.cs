@@ -171,7 +171,7 @@ public sealed class LobbyServer : IServerTransportHandler
         member.ShadowFrom = hello.ShadowFrom;
         // The version is checked before the name, so a wrong version is never reported as a name
         // problem.
-        if (hello.ProtocolVersion != 43)
+        if (hello.ProtocolVersion != ProtocolVersion.Current)
         {
             Reject(member, RejectReason.VersionMismatch);
             return;

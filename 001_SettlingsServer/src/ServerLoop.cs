@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Settlings.Sim;
 
 namespace Settlings.Server;
 
@@ -20,7 +21,7 @@ public static class ServerLoop
     public static void Run(GameServer server, CancellationToken cancellation, Action<TickStats>? report = null, TimeSpan? reportInterval = null, Action? beforeTick = null)
     {
         // Fourteen ticks per second, about 71.4 ms each.
-        var simulationTick = TimeSpan.FromSeconds(1.0 / 14);
+        var simulationTick = TimeSpan.FromSeconds(1.0 / Rules.TicksPerSecond);
         var interval = reportInterval ?? TimeSpan.FromSeconds(10);
         var clock = Stopwatch.StartNew();
         // The first tick is due at once.

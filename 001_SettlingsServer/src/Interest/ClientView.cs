@@ -373,10 +373,10 @@ public sealed partial class ClientView(World world, VisionMap vision, int player
         var map = _world.Map;
         // Sector (X,Y) covers columns X*16 through X*16+15, cut at the map edge. With 50 columns,
         // sector X=3 covers only columns 48 and 49.
-        int right = Math.Min(map.Columns, (sector.X + 1) * 16);
-        int bottom = Math.Min(map.Height, (sector.Y + 1) * 16);
-        for (int row = sector.Y * 16; row < bottom; row++)
-            for (int column = sector.X * 16; column < right; column++)
+        int right = Math.Min(map.Columns, (sector.X + 1) * Sectors.Size);
+        int bottom = Math.Min(map.Height, (sector.Y + 1) * Sectors.Size);
+        for (int row = sector.Y * Sectors.Size; row < bottom; row++)
+            for (int column = sector.X * Sectors.Size; column < right; column++)
             {
                 var tile = new HexCoord(column, row);
                 // Coordinates inside this rectangle that the map doesn't contain are skipped.

@@ -56,8 +56,8 @@ public sealed class VisionMap
         _world = world;
         // Ceiling division: 50 columns give (50+15)/16 = 4 sectors, the last one partly off the
         // map.
-        SectorsX = (world.Map.Columns + 16 - 1) / 16;
-        SectorsY = (world.Map.Height + 16 - 1) / 16;
+        SectorsX = (world.Map.Columns + Sectors.Size - 1) / Sectors.Size;
+        SectorsY = (world.Map.Height + Sectors.Size - 1) / Sectors.Size;
         _coverage = new int[world.PlayerCount][];
         _seen = new bool[world.PlayerCount][];
         _owned = new int[world.PlayerCount][];
@@ -235,7 +235,7 @@ public sealed class VisionMap
     {
         // One slot per tile of a 16x16 sector; n may be smaller at the map edge. A tile value s >
         // 0 means player s-1 owns it, and 0 means nobody does.
-        Span<short> tiles = stackalloc short[16 * 16];
+        Span<short> tiles = stackalloc short[Sectors.Size * Sectors.Size];
         int n = _world.Territory!.CopySector(sector, tiles);
         Array.Clear(_ownedCounts);
         foreach (short s in tiles[..n]) if (s > 0) _ownedCounts[s - 1]++;
