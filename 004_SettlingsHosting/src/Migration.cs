@@ -179,15 +179,15 @@ public sealed class Migration : IMeshHandler, IDisposable
             // Without a quorum of recently seen members the game freezes, and runs again once they're back.
             var fresh = _members.Values.Where(m => now - m.SeenAt <= _options.LostAfterMs).Select(m => m.Name)
                            .Append(_name).ToHashSet();
-            var q = HasQuorum(fresh, _electorate);
-            if (State == MigrationState.Hosting && !q)
+            var hasQuorum = HasQuorum(fresh, _electorate);
+            if (State == MigrationState.Hosting && !hasQuorum)
             {
                 State = MigrationState.Isolated;
                 _lostAt = now;
                 _server.Speed = 0;              // freeze
                 _log?.Invoke("Lost most of the players: paused.");
             }
-            else if (State == MigrationState.Isolated && q)
+            else if (State == MigrationState.Isolated && hasQuorum)
             {
                 State = MigrationState.Hosting;
                 _lostAt = -1;
@@ -315,9 +315,9 @@ public sealed class Migration : IMeshHandler, IDisposable
         }
 
         // Take over when I'm my own candidate and a majority of the electorate, among those I can reach, names ME.
-        var mine2 = _votes.Where(v => reachable.Contains(v.Key)).Count(v => v.Value.Epoch == Epoch
+        var votesForMe = _votes.Where(v => reachable.Contains(v.Key)).Count(v => v.Value.Epoch == Epoch
                              && v.Value.Candidate.Equals(_name, StringComparison.OrdinalIgnoreCase));
-        if (candidate.Equals(_name, StringComparison.OrdinalIgnoreCase) && mine2 * 2 > _electorate.Length)
+        if (candidate.Equals(_name, StringComparison.OrdinalIgnoreCase) && votesForMe * 2 > _electorate.Length)
             TakeOver();
     }
 
