@@ -328,8 +328,7 @@ public sealed class Migration : IMeshHandler, IDisposable
             if (p.Name.Equals(HostName, StringComparison.OrdinalIgnoreCase) || !reachable.Contains(p.Name))
                 continue;                                       // the host that died; anyone I can't reach anymore
             // Everyone reads the same roster, so all agree; I also pass over myself while I'm not fit.
-            var fit = p.Fit && (Fit || !p.Name.Equals(_name, StringComparison.OrdinalIgnoreCase));
-            if (fit)
+            if (p.Fit && (Fit || !p.Name.Equals(_name, StringComparison.OrdinalIgnoreCase)))
                 return p.Name;                                  // roster order: best first
         }
         return null;        // no FIT candidate reachable
