@@ -124,7 +124,7 @@ public sealed class LocalServer : IDisposable
         }
 
         // A shadow that hasn't been verified lately doesn't take over.
-        if (shadow.VerifiedTick < 0 || shadow.Tick - shadow.VerifiedTick > 28)
+        if (shadow.VerifiedTick < 0 || shadow.Tick - shadow.VerifiedTick > ShadowRunner.MaxUnverifiedTicks)
         {
             throw new InvalidOperationException(
                 $"The shadow can't take over: last proved at tick {shadow.VerifiedTick}, now at {shadow.Tick}.");
@@ -283,7 +283,7 @@ public sealed class LocalServer : IDisposable
 
                 // One tick lasts 1/(14 × speed) seconds: at speed 1 that is about 71 ms, at speed
                 // 2 about 36 ms.
-                double interval = 1.0 / (14 * speed);
+                double interval = 1.0 / (Rules.TicksPerSecond * speed);
                 if (now < next)
                 {
                     double wait = next - now;
@@ -295,7 +295,7 @@ public sealed class LocalServer : IDisposable
                 }
 
                 // Fell far behind: drop it rather than run flat out.
-                if (now - next > interval * 5)
+                if (now - next > interval * ServerLoop.MaxCatchUpTicks)
                 {
                     next = now;
                 }

@@ -244,7 +244,7 @@ public sealed class Migration : IMeshHandler, IDisposable
                 _reportedProblem = problem;                                     // the user hears about it once
                 _log?.Invoke("SHADOW BROKEN: " + problem);
             }
-            if (System.Text.Encoding.UTF8.GetByteCount(problem) > 64)
+            if (System.Text.Encoding.UTF8.GetByteCount(problem) > ProtocolLimits.MaxStringBytes)
                 problem = problem[..16];
             _mesh.SendMesh(host.Link, new MeshReport(Epoch, Fit, Linked.ToImmutableArray(), problem).Encode());
             Introduce(now);     // links followers to their followers — how the whole room ends up connected
