@@ -166,7 +166,7 @@ public sealed class LinkService : IDisposable
         // Only a code JoinCode.TryParse accepts goes out, in its cleaned form.
         if (!JoinCode.TryParse(code, out string? clean))
             throw new LinkException(
-                $"\"{code}\" isn't a join code: codes are {6} letters and digits.");
+                $"\"{code}\" isn't a join code: codes are {JoinCode.Length} letters and digits.");
 
         using HttpRequestMessage request = new(HttpMethod.Get, "v1/games/" + clean);
 
