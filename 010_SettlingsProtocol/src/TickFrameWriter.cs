@@ -794,7 +794,7 @@ public static class TickFrameWriter
     var problem = r.ReadEnum<WorkProblem>();
     var levelByte = r.ReadByte();
     // 255 means no target; every other level must be 0–63.
-    if (levelByte is not 255 and > 63) throw new ProtocolException($"Invalid level target {levelByte}.");
+    if (levelByte is not 255 and > HexMap.MaxAltitude) throw new ProtocolException($"Invalid level target {levelByte}.");
     var levelTarget = levelByte == 255 ? -1 : levelByte;
     var recruitRank = r.ReadByte();
     // Recruit rank must be 0–3.
