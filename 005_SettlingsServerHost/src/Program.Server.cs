@@ -69,7 +69,7 @@ public partial class Program
         {
             // Treats 14 ticks as one second. For example, 28 ticks and 35,000 more bytes give
             // 280,000 bits over 2 s, which is 140 kbps.
-            var seconds = stats.Ticks / 14d;
+            var seconds = stats.Ticks / (double)Rules.TicksPerSecond;
             // The Math.Max floor avoids dividing by zero when no ticks are reported.
             var kbps = ((stats.BytesSent - this.lastBytes) * 8) / 1000.0 / Math.Max(seconds, 0.001);
             // Storing the total means the next report measures only the bytes sent since this one.
