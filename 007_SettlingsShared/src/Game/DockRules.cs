@@ -38,10 +38,10 @@ public static class DockRules
     {
         // The dock's cost and the small tower's cost both come through the faction's exchanges, so
         // an expedition carries what that faction actually pays.
-        BuildingCost tower = FactionRules.Cost(BuildingType.Dock, faction);
-        BuildingCost garrison = FactionRules.Cost(BuildingType.SmallTower, faction);
+        BuildingCost dock = FactionRules.Cost(BuildingType.Dock, faction);
+        BuildingCost tower = FactionRules.Cost(BuildingType.SmallTower, faction);
         // Shovels are always 2, whatever the buildings cost.
-        return good == Good.Shovel ? 2 : tower.Of(good) + garrison.Of(good);
+        return good == Good.Shovel ? 2 : dock.Of(good) + tower.Of(good);
     }
 
     /// <summary>How long one boat takes: a warship twice as long as any other boat.</summary>
