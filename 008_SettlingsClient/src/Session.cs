@@ -152,9 +152,9 @@ public sealed class Session : IDisposable
                 // The first connection is the hosting player's own controller seat, made before
                 // the server starts running.
                 var first = lobbyHost.Connect(game.Name, ClientRole.Player);
-                var lat = new Session(first, lobbyHost, game.AutoBuild);
+                var session = new Session(first, lobbyHost, game.AutoBuild);
                 lobbyHost.Start();
-                return lat;
+                return session;
             }
             catch
             {
@@ -276,11 +276,11 @@ public sealed class Session : IDisposable
                 else host.AddAi($"AI {i + 1} ({game.BotLevel})", game.BotLevel);
 
             // A watcher never auto-builds.
-            var lobby = new Session(local, host, game.Spectate ? default : game.AutoBuild);
+            var session = new Session(local, host, game.Spectate ? default : game.AutoBuild);
             // Fast-forward as far as asked, then run.
-            host.FastForward(game.FastForwardTicks, lobby.PollLocal);
+            host.FastForward(game.FastForwardTicks, session.PollLocal);
             host.Start();
-            return lobby;
+            return session;
         }
         catch
         {
