@@ -150,7 +150,7 @@ public partial class WorldView3D : Node3D, IGameView
         {
             if (mine.IsSite || !BuildingRules.IsMine(mine.Type)) continue;
             if (!_carts.TryGetValue(mine.Id, out var cart)) cart = (mine.Output, float.MinValue);
-            if (mine.Output > cart.HexesLeft) cart.Arrived = renderTick;
+            if (mine.Output > cart.Output) cart.Arrived = renderTick;
             _carts[mine.Id] = (mine.Output, cart.Arrived);
             if (!cull.HasPoint(Flat(mine.Tile)) || !world.Shows(mine)) continue;
             var (full, tip) = BuildingBlocks.MineCart(mine.Type, mine.Faction);

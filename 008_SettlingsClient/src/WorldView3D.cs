@@ -227,7 +227,7 @@ public partial class WorldView3D : Node3D, IGameView
 
     private readonly Dictionary<int, (Vector2, float)> _builderAt = new();
 
-    private readonly Dictionary<int, (int HexesLeft, float Arrived)> _carts = new();
+    private readonly Dictionary<int, (int Output, float Arrived)> _carts = new();
 
     private readonly Dictionary<HexCoord, Felling> _felling = new();
 
