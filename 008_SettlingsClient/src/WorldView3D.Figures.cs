@@ -100,12 +100,12 @@ public partial class WorldView3D : Node3D, IGameView
                         // The yaw is the posed worker's facing: a quarter turn to the left or
                         // right, less one sixth of a full turn for each step the house is turned,
                         // which fits the six sides of a hex.
-                        var yawn = new Godot.Basis(Godot.Vector3.Up,
+                        var facing = new Godot.Basis(Godot.Vector3.Up,
                             (spot.FacesLeft ? -MathF.PI / 2 : MathF.PI / 2)
                             - house.Turn * MathF.PI / 3);
-                        _props.AddGood(Good.Sword, yawn,
+                        _props.AddGood(Good.Sword, facing,
                             V(Ground3D.At(house.Tile + spot.Offset, map))
-                            + yawn.Z * 5f + Up(7.6f), 9f);
+                            + facing.Z * 5f + Up(7.6f), 9f);
                     }
                 }
             }
@@ -137,15 +137,15 @@ public partial class WorldView3D : Node3D, IGameView
                     // in world space.
                     if (HexCoord.Distance(shootable.TileAt(map, tick), at.Tile) > reach)
                         continue;
-                    var gotten = shootable.PositionAt(map, tick);
-                    var struck = V(Ground3D.At(gotten.Tile, map)).Lerp(
-                        V(Ground3D.At(gotten.Next, map)), gotten.Progress(renderTick));
-                    var gone = foot.DistanceSquaredTo(struck);
+                    var position = shootable.PositionAt(map, tick);
+                    var target = V(Ground3D.At(position.Tile, map)).Lerp(
+                        V(Ground3D.At(position.Next, map)), position.Progress(renderTick));
+                    var distance = foot.DistanceSquaredTo(target);
                     // A wild animal standing practically on the hunter's own spot (within 0.1
                     // units) is ignored, since its direction would have no meaning.
-                    if (gone >= nearest || gone <= 0.01f) continue;
-                    yaw = Mathf.Atan2(struck.X - foot.X, struck.Z - foot.Z);
-                    nearest = gone;
+                    if (distance >= nearest || distance <= 0.01f) continue;
+                    yaw = Mathf.Atan2(target.X - foot.X, target.Z - foot.Z);
+                    nearest = distance;
                 }
             }
             // a guard on the watch post stands at it and slowly turns
@@ -166,15 +166,15 @@ public partial class WorldView3D : Node3D, IGameView
 
             // a builder at work stands at a spot around the site, and
             // walks from one spot to the next rather than snapping
-            var handHeld = false;
+            var walking = false;
             if (settler.Kind == SettlerKind.Builder)
             {
                 var there = new Godot.Vector2(0, 0);
                 var looks = yaw;
-                var hands = at.Arrived
+                var atWork = at.Arrived
                     && settler.StateAt(tick) == SettlerState.Working
                     && settler.TaskAt(tick) == SettlerTask.Build;
-                if (hands)
+                if (atWork)
                 {
                     var raised = world.BuildingAt(at.Tile);
                     if (raised is not null)
@@ -190,36 +190,36 @@ public partial class WorldView3D : Node3D, IGameView
                         looks = spot.Facing - raised.Turn * MathF.PI / 3;
                     }
                 }
-                if (hands || _builderAt.ContainsKey(settler.Id))
+                if (atWork || _builderAt.ContainsKey(settler.Id))
                 {
                     if (!_builderAt.TryGetValue(settler.Id, out var found))
                         found = (new Godot.Vector2(0, 0), renderTick);
                     (Godot.Vector2 At, float Since) was = found;
                     // picking up a new piece to work on walks you
                     // to it instead of snapping across
-                    const float handTurns = 14f;
+                    const float mostTicks = 14f;
                     // The distance walked grows with the time since the position was stored,
                     // capped at 14 ticks, at 10/3 units a tick; after a gap of 20 ticks a builder
                     // moves at most 14 * 10/3 ≈ 46.7 units in one step.
-                    var turning = Mathf.Clamp(renderTick - was.Since, 0, handTurns)
+                    var walked = Mathf.Clamp(renderTick - was.Since, 0, mostTicks)
                         * (10f / 3f);
                     var gap = there - was.At;
                     // Once close enough it snaps onto the spot; otherwise it keeps walking,
-                    // handHeld switches on the walking gait, and it faces the way it is going.
-                    if (gap.Length() <= turning)
+                    // walking switches on the walking gait, and it faces the way it is going.
+                    if (gap.Length() <= walked)
                     {
                         was.At = there;
                     }
                     else
                     {
-                        was.At += gap.Normalized() * turning;
-                        handHeld = at.Arrived;
+                        was.At += gap.Normalized() * walked;
+                        walking = at.Arrived;
                         looks = Mathf.Atan2(gap.X, gap.Y);
                     }
                     // Once a builder has stopped working and walked back to the tile centre, its
                     // entry is dropped, so _builderAt keeps only builders who are working or still
                     // on their way back.
-                    if (!hands && was.At == Godot.Vector2.Zero)
+                    if (!atWork && was.At == Godot.Vector2.Zero)
                         _builderAt.Remove(settler.Id);
                     else
                         _builderAt[settler.Id] = (was.At, renderTick);
@@ -230,11 +230,11 @@ public partial class WorldView3D : Node3D, IGameView
                 }
             }
 
-            var address = Selection?.IsSelected(settler.Id) == true;
+            var selected = Selection?.IsSelected(settler.Id) == true;
             shown++;
 
             if (Boats.IsBoat(settler.Kind))
-            { DrawBoat(settler, foot, yaw, renderTick, address); continue; }
+            { DrawBoat(settler, foot, yaw, renderTick, selected); continue; }
 
             // the wildlife, and its own face to be
             if (Wildlife.IsWild(settler.Kind))
@@ -255,11 +255,11 @@ public partial class WorldView3D : Node3D, IGameView
                 var column = GuardOffsets[settler.Id % GuardOffsets.Length];
                 foot += new Godot.Vector3(column.X, 0, column.Y);
             }
-            var working = !handHeld
+            var working = !walking
                 && (posedAt is { } pose
                     ? pose.Working
                     : settler.StateAt(tick) == SettlerState.Working);
-            var gait = handHeld ? Mathf.Sin(renderTick * 0.9f + settler.Id)
+            var gait = walking ? Mathf.Sin(renderTick * 0.9f + settler.Id)
                 : at.Arrived ? 0f : Mathf.Sin(t * Mathf.Tau);
             var scatter = at.Arrived && working
                 ? 0.9f + 0.6f * Mathf.Sin(renderTick * 0.8f + settler.Id)
@@ -311,7 +311,7 @@ public partial class WorldView3D : Node3D, IGameView
             // loaded; a magistrate only on horseback
             var worn = detailed && (onHorseback || settler.Kind != SettlerKind.HorseArcher)
                 ? DrawModel(settler, faction, foot, yaw, scale,
-                    !at.Arrived || handHeld, working, renderTick, colour,
+                    !at.Arrived || walking, working, renderTick, colour,
                     at.Arrived ? float.NaN : t)
                 : false;
             // _toolInHand makes Held draw nothing while a model is worn; it is reset after the
@@ -343,7 +343,7 @@ public partial class WorldView3D : Node3D, IGameView
             }
 
             // a ring marks a selected settler
-            if (address) Ring(foot, 10f);
+            if (selected) Ring(foot, 10f);
 
             // soldiers wear the marks of the side they fight for
             if (MilitaryRules.Fights(settler.Kind) || settler.Kind == SettlerKind.Phantom)
