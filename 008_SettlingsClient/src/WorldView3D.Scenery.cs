@@ -23,18 +23,18 @@ public partial class WorldView3D : Node3D, IGameView
         }
 
         var ground = new ScatterGround { map = map, large = large, small = small };
-        var biasStatic = _staticArea;
+        var area = _staticArea;
         // Rows are 16 units apart in z; the row range widens by one row each side so tiles whose
         // hexes only partly overlap the area are still drawn.
-        int z0 = System.Math.Max(0, (int)System.MathF.Floor(biasStatic.Position.Y / 16f) - 1);
-        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(biasStatic.End.Y / 16f) + 1);
+        int z0 = System.Math.Max(0, (int)System.MathF.Floor(area.Position.Y / 16f) - 1);
+        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(area.End.Y / 16f) + 1);
         for (int z = z0; z <= z1; z++)
         {
             // Each row shifts by half a tile width (20 * 0.5) per z, so the x range is found by
             // undoing that offset; for z = 4 the area's left edge moves by 40 units before
             // dividing by the tile width of 20.
-            int x0 = (int)System.MathF.Floor((biasStatic.Position.X + z * 20f * 0.5f) / 20f) - 1;
-            int x1 = (int)System.MathF.Ceiling((biasStatic.End.X + z * 20f * 0.5f) / 20f) + 1;
+            int x0 = (int)System.MathF.Floor((area.Position.X + z * 20f * 0.5f) / 20f) - 1;
+            int x1 = (int)System.MathF.Ceiling((area.End.X + z * 20f * 0.5f) / 20f) + 1;
             for (int x = x0; x <= x1; x++)
             {
                 var tile = new HexCoord(x, z);
@@ -202,15 +202,15 @@ public partial class WorldView3D : Node3D, IGameView
     {
         var map = world.Map;
 
-        var biasStatic = _staticArea;
+        var area = _staticArea;
         // The same row and column bounds as the scatter, so bushes cover exactly the tiles the
         // scatter walks.
-        int z0 = System.Math.Max(0, (int)System.MathF.Floor(biasStatic.Position.Y / 16f) - 1);
-        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(biasStatic.End.Y / 16f) + 1);
+        int z0 = System.Math.Max(0, (int)System.MathF.Floor(area.Position.Y / 16f) - 1);
+        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(area.End.Y / 16f) + 1);
         for (int z = z0; z <= z1; z++)
         {
-            int x0 = (int)System.MathF.Floor((biasStatic.Position.X + z * 20f * 0.5f) / 20f) - 1;
-            int x1 = (int)System.MathF.Ceiling((biasStatic.End.X + z * 20f * 0.5f) / 20f) + 1;
+            int x0 = (int)System.MathF.Floor((area.Position.X + z * 20f * 0.5f) / 20f) - 1;
+            int x1 = (int)System.MathF.Ceiling((area.End.X + z * 20f * 0.5f) / 20f) + 1;
             for (int x = x0; x <= x1; x++)
             {
                 var tile = new HexCoord(x, z);

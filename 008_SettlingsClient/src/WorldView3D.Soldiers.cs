@@ -41,10 +41,10 @@ public partial class WorldView3D : Node3D, IGameView
                 break;
             case SettlerKind.NaphthaThrower:
             {
-                var beast = facing.X * 4.4f + facing.Z * 1.6f;
-                _figures!.Add(facing, at + Up(6.2f) + beast,
+                var pot = facing.X * 4.4f + facing.Z * 1.6f;
+                _figures!.Add(facing, at + Up(6.2f) + pot,
                     new Vector3(2.4f, 2.4f, 2.4f), new Color(0.62f, 0.3f, 0.16f));
-                _figures.Add(facing, at + Up(7.8f) + beast, new Vector3(.8f, 1.2f, .8f), new Color(1f, 0.62f, 0.12f));
+                _figures.Add(facing, at + Up(7.8f) + pot, new Vector3(.8f, 1.2f, .8f), new Color(1f, 0.62f, 0.12f));
                 _figures.Add(facing, at + Up(5.5f) - facing.X * 3f, new Vector3(1.8f, 2f, 1.8f),
                     new Color(0.62f, 0.3f, 0.16f));
                 break;
