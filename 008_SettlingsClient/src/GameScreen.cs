@@ -112,9 +112,9 @@ public partial class GameScreen : Node2D
     else
     {
       float simZoom = zoom;
-      WorldView3D w3 = new(simZoom, _options.TryGetValue("yaw", out string yawRaw) ? float.Parse(yawRaw, r) : null, _options.TryGetValue("pitch", out string pitchRaw) ? float.Parse(pitchRaw, r) : null, !_options.ContainsKey("no-shadows")) { Selection = _selection, TexturedGround = textured, GroundRelief = _options.TryGetValue("ground-relief", out string relief) ? (float?)float.Parse(relief, r) : null, GroundDetail = _options.TryGetValue("ground-detail", out string detail) ? float.Parse(detail, r) : 0.5f, FigureModel = _options.ContainsKey("no-figures") ? null : Option("figure-model", "") is { Length: > 0 } figures ? Main.UserPath(figures) : "res://art/figure", Scatter = !_options.ContainsKey("no-scatter"), BuildingModels = !_options.ContainsKey("no-building-models"), WatchFelling = _options.ContainsKey("watch-felling"), Weather = !_options.ContainsKey("no-weather"), FloraArt = _options.ContainsKey("no-flora") ? null : Option("flora-art", "") is { Length: > 0 } flora ? Main.UserPath(flora) : "res://art/flora", FigureCrowdSize = int.Parse(Option("figure-crowd", "0")), FigureParade = Option("figure-parade", "").Split(',') is [string px, string py] ? (HexCoord?)new HexCoord(int.Parse(px), int.Parse(py)) : null };
-      AddChild(w3);
-      _view = w3;
+      WorldView3D view3D = new(simZoom, _options.TryGetValue("yaw", out string yawRaw) ? float.Parse(yawRaw, r) : null, _options.TryGetValue("pitch", out string pitchRaw) ? float.Parse(pitchRaw, r) : null, !_options.ContainsKey("no-shadows")) { Selection = _selection, TexturedGround = textured, GroundRelief = _options.TryGetValue("ground-relief", out string relief) ? (float?)float.Parse(relief, r) : null, GroundDetail = _options.TryGetValue("ground-detail", out string detail) ? float.Parse(detail, r) : 0.5f, FigureModel = _options.ContainsKey("no-figures") ? null : Option("figure-model", "") is { Length: > 0 } figures ? Main.UserPath(figures) : "res://art/figure", Scatter = !_options.ContainsKey("no-scatter"), BuildingModels = !_options.ContainsKey("no-building-models"), WatchFelling = _options.ContainsKey("watch-felling"), Weather = !_options.ContainsKey("no-weather"), FloraArt = _options.ContainsKey("no-flora") ? null : Option("flora-art", "") is { Length: > 0 } flora ? Main.UserPath(flora) : "res://art/flora", FigureCrowdSize = int.Parse(Option("figure-crowd", "0")), FigureParade = Option("figure-parade", "").Split(',') is [string px, string py] ? (HexCoord?)new HexCoord(int.Parse(px), int.Parse(py)) : null };
+      AddChild(view3D);
+      _view = view3D;
     }
 
     _hud = new Hud();
@@ -297,13 +297,13 @@ public partial class GameScreen : Node2D
       ClientWorld world = _session.Local.World;
       if (world is not null && world.Buildings.TryGetValue(_selectedBuilding, out ClientBuilding tower) && MilitaryRules.IsMilitary(tower.Type))
       {
-        (int d, int r) cap = MilitaryRules.Garrison(tower.Type);
+        (int Swordsmen, int Bowmen) cap = MilitaryRules.Garrison(tower.Type);
         // Each count is clamped to 0 and the tower's capacity; an order that would leave the tower
         // with nobody is not sent.
-        int d = Math.Clamp(tower.GarrisonTarget.Item1 + swords, 0, cap.d), r = Math.Clamp(tower.GarrisonTarget.Item2 + bows, 0, cap.r);
-        if (d + r >= 1)
+        int swordsmen = Math.Clamp(tower.GarrisonTarget.Item1 + swords, 0, cap.Swordsmen), bowmen = Math.Clamp(tower.GarrisonTarget.Item2 + bows, 0, cap.Bowmen);
+        if (swordsmen + bowmen >= 1)
         {
-          _session.Local.SetGarrison(tower.Tile, d, r);
+          _session.Local.SetGarrison(tower.Tile, swordsmen, bowmen);
         }
       }
     };
@@ -1454,12 +1454,12 @@ public partial class GameScreen : Node2D
     }
     if (MilitaryRules.IsMilitary(building.Type))
     {
-      (int d, int r) capacity = building.GarrisonTarget;
+      (int Swordsmen, int Bowmen) capacity = building.GarrisonTarget;
       List<ClientSettler> men = [.. world.Settlers.Values.Where(s => s.Home == building.Id && MilitaryRules.IsSoldier(s.Kind))];
       // Every soldier that is not a bowman counts as a swordsman here.
       int bowmen = men.Count(s => s.Kind == SettlerKind.Bowman), swordsmen = men.Count - bowmen;
       // An empty garrison is called out because it claims no land.
-      text.AppendLine($"Garrison: {swordsmen} of {capacity.d} swordsmen, {bowmen} of {capacity.r} bowmen{(men.Count == 0 ? " (empty: it claims no land)" : "")}");
+      text.AppendLine($"Garrison: {swordsmen} of {capacity.Swordsmen} swordsmen, {bowmen} of {capacity.Bowmen} bowmen{(men.Count == 0 ? " (empty: it claims no land)" : "")}");
       return text.ToString().TrimEnd();
     }
     if (building.Type == BuildingType.Dock && !building.IsSite)
