@@ -142,15 +142,15 @@ public sealed class FigureCrowd
         try
         {
             var sheet = FigureSheet.Parse(System.Text.Encoding.UTF8.GetString(Bytes($"{folder}/figure.json")));
-            var recipe = FigureSheet.Required.Where(name => !sheet.Has(name)).ToArray();
+            var missing = FigureSheet.Required.Where(name => !sheet.Has(name)).ToArray();
             // Missing animations only warn, because a sheet without them falls back to idle.
-            if (recipe.Length > 0 && !optional)
-                GD.Print($"--figure-model: {folder} lacks {string.Join(", ", recipe)} (idle is drawn instead)");
+            if (missing.Length > 0 && !optional)
+                GD.Print($"--figure-model: {folder} lacks {string.Join(", ", missing)} (idle is drawn instead)");
             var mesh = Bytes($"{folder}/mesh.bin");
             // mesh.bin starts with the vertex count, then the triangle count, each a little-endian
             // 32-bit integer, followed by nine floats per vertex and three indices per triangle.
             var vertices = BinaryPrimitives.ReadInt32LittleEndian(mesh);
-            var encasing = BinaryPrimitives.ReadInt32LittleEndian(mesh.AsSpan(4));
+            var triangles = BinaryPrimitives.ReadInt32LittleEndian(mesh.AsSpan(4));
             // A file shorter than its counts claim makes this slice throw
             // ArgumentOutOfRangeException, which the catch below takes as an ArgumentException.
             var floats = MemoryMarshal.Cast<byte, float>(mesh.AsSpan(8, vertices * 9 * 4));
@@ -176,7 +176,7 @@ public sealed class FigureCrowd
             arrays[(int)Mesh.ArrayType.TexUV] = uvs;
             arrays[(int)Mesh.ArrayType.TexUV2] = customs;
             arrays[(int)Mesh.ArrayType.Index] = MemoryMarshal.Cast<byte, int>(
-                mesh.AsSpan(8 + vertices * 9 * 4, encasing * 3 * 4)).ToArray();
+                mesh.AsSpan(8 + vertices * 9 * 4, triangles * 3 * 4)).ToArray();
             var model = new ArrayMesh();
             model.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
             // Bigger than the cuboids' bounds, so that off-screen culling holds for it.
