@@ -119,8 +119,8 @@ public partial class MapPreview : VBoxContainer
                 var fold              = 1f;
                 // Clamped to row and column 0, so tiles on the top or left edge take a neighbour
                 // in their own row or column, or themselves at the corner.
-                var tooth             = map.At(Math.Max(0, x - 1), Math.Max(0, y - 1));
-                fold += Math.Clamp((map.AltitudeAt(i) - map.Altitude(tooth)) * 0.06f, -0.25f, 0.25f); // hillshade against the neighbour up and left
+                var neighbour         = map.At(Math.Max(0, x - 1), Math.Max(0, y - 1));
+                fold += Math.Clamp((map.AltitudeAt(i) - map.Altitude(neighbour)) * 0.06f, -0.25f, 0.25f); // hillshade against the neighbour up and left
 
                 // A tile with trees on it reads as forest, which the flat terrain colour would lose.
                 if (world.HasTree(hex))
