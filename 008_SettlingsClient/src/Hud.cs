@@ -890,8 +890,8 @@ public partial class Hud : CanvasLayer {
 			int[] receivers = [.. partners, 255];
 			_giftReceivers = receivers;
 			_giftTo.Clear();
-			foreach (int entity in partners) {
-				_giftTo.AddItem($"player {entity}");
+			foreach (int partner in partners) {
+				_giftTo.AddItem($"player {partner}");
 			}
 			_giftTo.AddItem("anyone");
 			RefreshForm();
