@@ -424,7 +424,7 @@ public partial class WorldView3D : Node3D, IGameView
                 {
                     // The shadow is offset by -4 to 4 in x and -3 to 3 in z from the hash, and
                     // 0.05 up to sit just above the water.
-                    var drift = V(Ground3D.At(tile, map)) + new Vector3((float)((h >> 24) % 9) - 4f, 0.05f, (float)((h >> 4) % 7) - 3f);
+                    var drift = V(Ground3D.At(tile, map)) + new Vector3((h >> 24) % 9 - 4f, 0.05f, (h >> 4) % 7 - 3f);
                     _standing.AddStanding(drift, new Vector3(1.6f, 0.5f, 5.5f), (h >> 16 & 0xFF) / 255f * Mathf.Tau, FishColor, Terrain3D.FogUv(tile, map));
                 }
             }
@@ -444,14 +444,14 @@ public partial class WorldView3D : Node3D, IGameView
         {
             // Rock sprite size ranges from 0.75 to 1.65 times the given scale, chosen by one hash
             // nibble.
-            float rs = scale * (0.75f + (float)(hash >> 20 & 0xF) / 15f * 0.9f);
-            _flora.Add("rock", hash >> 4, foot - Up(0.5f), rs, (hash >> 8 & 0xFF) / 255f * Mathf.Tau, ((float)(hash >> 24 & 0xF) / 15f - ScatterGrows) * 0.35f, 0.78f + (float)(hash >> 16 & 0xF) / 15f * 0.4f, fog);
+            float rs = scale * (0.75f + (hash >> 20 & 0xF) / 15f * 0.9f);
+            _flora.Add("rock", hash >> 4, foot - Up(0.5f), rs, (hash >> 8 & 0xFF) / 255f * Mathf.Tau, ((hash >> 24 & 0xF) / 15f - ScatterGrows) * 0.35f, 0.78f + (hash >> 16 & 0xF) / 15f * 0.4f, fog);
             return;
         }
         // Box boulders turn by at most a quarter turn, which is enough since a box repeats after
         // that.
         float yaw = (hash >> 8 & 0xFF) / 255f * Mathf.Pi / 2f;
-        float gray = 0.5f + (float)(hash >> 16 & 0xF) / 15f * 0.12f;
+        float gray = 0.5f + (hash >> 16 & 0xF) / 15f * 0.12f;
         // Box dimensions are 30, 26 and 24 plus up to 15 each from hash nibbles, times the scale.
         var size = new Vector3(30f + (hash >> 20 & 0xF), 26f + (hash >> 24 & 0xF), 24f + (hash >> 28 & 0xF)) * scale;
         _standing.AddStanding(foot - Up(1f), size, yaw, new Color(gray, gray * 0.985f, gray * 0.96f, 1), fog); // a few percent cool
