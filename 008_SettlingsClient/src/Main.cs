@@ -203,7 +203,6 @@ public partial class Main : Node2D
 		// Each fast-forward step is 14 ticks per frame, so "--fast-forward 3" gives 42. The
 		// default 0 keeps normal speed.
 		int ticksPerFrame = int.Parse(Option("fast-forward", "0")) * 14;
-		var pioneers = autoBuild;
 		bool sandbox = _options.ContainsKey("sandbox");
 		var parsed = default(MatchRules);
 		MatchRules? rules = _options.TryGetValue("mode", out var mode) ? MatchRules.TryParse(mode, out parsed)
@@ -220,7 +219,7 @@ public partial class Main : Node2D
 			? System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(teamsText.Split(',').Select(int.Parse).ToArray())
 			: default(System.Collections.Immutable.ImmutableArray<int>);
 		return Session.Start(new LocalGame(width, height, bots, seed, name, hasSpectate, seats, port, record,
-			ticksPerFrame, pioneers, sandbox, rules, aiLevel, matchLobby, faction, aiFaction, skirmish, teams,
+			ticksPerFrame, autoBuild, sandbox, rules, aiLevel, matchLobby, faction, aiFaction, skirmish, teams,
 			_options.ContainsKey("trade-demo"), _options.ContainsKey("pioneer-demo"), _options.ContainsKey("work-demo"),
 			_options.ContainsKey("hunt-demo"), _options.ContainsKey("siege-demo"), _options.ContainsKey("tower-demo"),
 			Enum.Parse<MapKind>(Option("map", "continent"), ignoreCase: true), _options.ContainsKey("boat-demo"),
