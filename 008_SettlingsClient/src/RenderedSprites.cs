@@ -74,10 +74,8 @@ public sealed class RenderedSprites
         // on this order.
         var rows    = root.GetProperty("rows").EnumerateArray().Select(r => r.GetString()!).ToList();
         var columns = root.GetProperty("columns").EnumerateArray().Select(c => c.GetString()!).ToList();
-        var rowCount = rows.Count;
-        var columnCount = columns.Count;
-        Rows    = rowCount;
-        Columns = columnCount;
+        Rows    = rows.Count;
+        Columns = columns.Count;
 
         // The manifest keys each anchor as "row/column" by name; here it becomes the cell it means. An optional third element of 1 marks the load as
         // drawn backwards.

@@ -74,8 +74,7 @@ public static class SettlerSprites
     public static Godot.Texture2D CreateAtlas()
     {
         // 20 cells of 32 pixels give a 640 by 32 atlas.
-        var width = FrameCount * CellWidth;
-        var image = Godot.Image.CreateEmpty(width, FrameHeight, false, Godot.Image.Format.Rgba8);
+        var image = Godot.Image.CreateEmpty(FrameCount * CellWidth, FrameHeight, false, Godot.Image.Format.Rgba8);
         for (int frame = 0; frame < FrameCount; frame++)
             DrawFrame(image, frame * CellWidth + Padding, frame);
         // Mipmaps are built after every frame is drawn; drawing afterwards would leave the smaller
@@ -86,8 +85,7 @@ public static class SettlerSprites
 
     public static ShaderMaterial CreateMaterial()
     {
-        var shader = new Shader { Code = ShaderCode };
-        var material = new ShaderMaterial { Shader = shader };
+        var material = new ShaderMaterial { Shader = new Shader { Code = ShaderCode } };
         // Sent as a float because the shader divides by it; FrameCount must match the atlas or the
         // UV lookup lands in the wrong cell.
         material.SetShaderParameter("frames", (float)FrameCount);
