@@ -274,10 +274,9 @@ public partial class WorldView3D : Node3D, IGameView
                     {
                         var (motion, tool) = FigureSheet.Motion(soldier.Kind, SettlerTask.Garrisoned, false, false,
                             _shooting.ContainsKey(soldier.Id));
-                        var h = 19.2f;
                         // The id offset puts each soldier at his own point in the motion, so a
                         // garrison doesn't animate in unison.
-                        var shown = _crowd.Add(at, yaw, h, motion, _guardSeconds + soldier.Id * 0.37f, flag,
+                        var shown = _crowd.Add(at, yaw, 19.2f, motion, _guardSeconds + soldier.Id * 0.37f, flag,
                             tool == FigureTool.Bow, _crowd.Sheet.Look(building.Faction, soldier.Kind, soldier.Id));
                         DrawTool(tool, shown, 1.12f);
                         top = 19.2f;
