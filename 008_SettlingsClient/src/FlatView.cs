@@ -98,8 +98,8 @@ public sealed class FlatView : IGameView
     {
         var toWorld = ToWorld();
         var size = _view.GetViewportRect().Size;
-        var left = toWorld * new Vector2(264.0f, 0);
-        var bottom = toWorld * new Vector2(size.X, size.Y - 128.0f);
+        var left = toWorld * new Vector2(HudTheme.ColumnWidth, 0);
+        var bottom = toWorld * new Vector2(size.X, size.Y - HudTheme.BarHeight);
         return new[]
         {
             left,

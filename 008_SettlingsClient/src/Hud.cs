@@ -211,7 +211,7 @@ public partial class Hud : CanvasLayer {
 	private Control BuildSelectionBar() {
 		var holder = new CenterContainer {MouseFilter = Control.MouseFilterEnum.Ignore};
 		holder.SetAnchorsPreset(Control.LayoutPreset.BottomWide);
-		holder.OffsetLeft = 264;
+		holder.OffsetLeft = HudTheme.ColumnWidth;
 		// Sits just above the 128-pixel bottom bar, right of the 264-pixel column.
 		holder.OffsetTop = -184; holder.OffsetBottom = -132;
 		_selectionPanel = new PanelContainer {Visible = false, ThemeTypeVariation = "HudPanel"};
@@ -299,7 +299,7 @@ public partial class Hud : CanvasLayer {
 		var column = new PanelContainer { ThemeTypeVariation = "HudColumn" };
 		column.SetAnchorsPreset(Control.LayoutPreset.LeftWide);
 		// 264 is the column's width; the bar, selection and problems panel start past it.
-		column.OffsetRight = 264;
+		column.OffsetRight = HudTheme.ColumnWidth;
 		var panel = new VBoxContainer();
 		panel.AddThemeConstantOverride("separation", 8);
 		MinimapSlot = new PanelContainer { ThemeTypeVariation = "MinimapFrame",
@@ -371,8 +371,8 @@ public partial class Hud : CanvasLayer {
 
 		var bar = new PanelContainer {ThemeTypeVariation = "HudBar"};
 		bar.SetAnchorsPreset(Control.LayoutPreset.BottomWide);
-		bar.OffsetLeft = 264;
-		bar.OffsetTop = -128;
+		bar.OffsetLeft = HudTheme.ColumnWidth;
+		bar.OffsetTop = -HudTheme.BarHeight;
 		var hud = new VBoxContainer();
 		hud.AddThemeConstantOverride("separation", 2);
 		var topRow = new HBoxContainer();
@@ -1008,7 +1008,7 @@ public partial class Hud : CanvasLayer {
 			_ordersAuto.SetPressedNoSignal(queued.Auto);
 		}
 		// Tall enough for the column, but never past the bar at the bottom.
-		float room = GetViewport().GetVisibleRect().Size.Y - _buildingPanel.OffsetTop - 128 - 16;
+		float room = GetViewport().GetVisibleRect().Size.Y - _buildingPanel.OffsetTop - HudTheme.BarHeight - 16;
 		// Below the viewport's room the scroll box fits the column exactly; past it, it scrolls.
 		_buildingScroll.CustomMinimumSize = new Vector2(0, Mathf.Min(_buildingColumn.GetCombinedMinimumSize().Y, room));
 	}

@@ -18,9 +18,9 @@ public partial class WorldView3D: Node3D, IGameView
         float ground = _orbit.Target.Y;
         return new[]
         {
-            OnPlane(new Vector2(264f, 0), ground), OnPlane(new Vector2(screen.X, 0), ground),
-            OnPlane(new Vector2(screen.X, screen.Y - 128f), ground),
-            OnPlane(new Vector2(264f, screen.Y - 128f), ground)
+            OnPlane(new Vector2(HudTheme.ColumnWidth, 0), ground), OnPlane(new Vector2(screen.X, 0), ground),
+            OnPlane(new Vector2(screen.X, screen.Y - HudTheme.BarHeight), ground),
+            OnPlane(new Vector2(HudTheme.ColumnWidth, screen.Y - HudTheme.BarHeight), ground)
         };
     }
 
