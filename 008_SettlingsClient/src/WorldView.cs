@@ -216,8 +216,8 @@ public partial class WorldView : Node2D
         // The territory's edge: a dot in the owner's colour where his ground meets another's.
         foreach (var (sx, sy) in world.VisibleSectors)
         {
-            for (int y = sy * 16; y < Math.Min(map.Height, (sy + 1) * 16); y++)
-            for (int x = sx * 16; x < Math.Min(map.Columns, (sx + 1) * 16); x++)
+            for (int y = sy * Sectors.Size; y < Math.Min(map.Height, (sy + 1) * Sectors.Size); y++)
+            for (int x = sx * Sectors.Size; x < Math.Min(map.Columns, (sx + 1) * Sectors.Size); x++)
             {
                 var tile = new HexCoord(x, y);
                 int player = world.OwnerOf(tile);

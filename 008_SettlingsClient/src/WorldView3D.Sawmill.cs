@@ -38,10 +38,10 @@ public partial class WorldView3D : Node3D, IGameView
         // only inside the static area.
         foreach ((int sx, int sy) in world.VisibleSectors)
         {
-            int endX = Math.Min(map.Columns, (sx + 1) * 16);
-            int endY = Math.Min(map.Height, (sy + 1) * 16);
-            for (int y = sy * 16; y < endY; y++)
-            for (int x = sx * 16; x < endX; x++)
+            int endX = Math.Min(map.Columns, (sx + 1) * Sectors.Size);
+            int endY = Math.Min(map.Height, (sy + 1) * Sectors.Size);
+            for (int y = sy * Sectors.Size; y < endY; y++)
+            for (int x = sx * Sectors.Size; x < endX; x++)
             {
                 var coord = new HexCoord(x, y);
                 // The sector range is clamped to the map's bounds, but the map may still leave out
