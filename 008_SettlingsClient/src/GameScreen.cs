@@ -1475,7 +1475,7 @@ public partial class GameScreen : Node2D
         int iron = DockRules.Cost(job, Good.Iron);
         text.AppendLine(building.BoatProgress switch
         {
-          127 => $"Waiting for {DockRules.Planks(job)} planks{(iron is > 0 ? $" and {iron} iron" : "")} for a {describe(job)}",
+          DockRules.WaitingForPlanks => $"Waiting for {DockRules.Planks(job)} planks{(iron is > 0 ? $" and {iron} iron" : "")} for a {describe(job)}",
           >= 100 => $"A {describe(job)} is ready: waiting for a carrier to crew it",
           var pct => $"Building a {describe(job)}: {pct}%",
         });

@@ -845,7 +845,7 @@ public partial class Hud : CanvasLayer {
 				Goods.All[_giftReturnGood.Selected], returnAmount));
 		// Receiver 255 is the 'anyone' entry appended last in ShowTrade.
 		bool anyone = _giftTo.Selected >= 0 && _giftTo.Selected < _giftReceivers.Count
-			&& _giftReceivers[_giftTo.Selected] == 255;
+			&& _giftReceivers[_giftTo.Selected] == TradeRules.AnyPlayer;
 		// A free gift to one player is sent as it is; asking something back, or addressing anyone,
 		// makes it an offer.
 		_giftSend.Text = free && !anyone ? "Send" : "Offer";
@@ -887,7 +887,7 @@ public partial class Hud : CanvasLayer {
 		if (!partners.SequenceEqual(_giftPartners)) {
 			_giftPartners = partners;
 			// The last receiver is anyone at all.
-			int[] receivers = [.. partners, 255];
+			int[] receivers = [.. partners, TradeRules.AnyPlayer];
 			_giftReceivers = receivers;
 			_giftTo.Clear();
 			foreach (int partner in partners) {

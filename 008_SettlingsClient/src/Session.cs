@@ -586,7 +586,7 @@ public sealed class Session : IDisposable
             // ...and one proposed by the other side, so both directions are on show.
             PlayerCommand.OfferSwap(1, 4, 0, Good.Bread, 6, Good.Meat, 2),
             // ...and one more from the other side.
-            PlayerCommand.OfferSwap(1, 5, receiver: 255, Good.Coal, 4, Good.Stone, 2)]);
+            PlayerCommand.OfferSwap(1, 5, receiver: TradeRules.AnyPlayer, Good.Coal, 4, Good.Stone, 2)]);
     }
 
     static void SpawnArmies(World world, string armies)
