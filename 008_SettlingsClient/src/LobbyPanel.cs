@@ -198,7 +198,7 @@ public partial class LobbyPanel : CanvasLayer
                 Match = settings.Match with { TargetGood = LobbyChoices.TargetGoods[(int)index] },
             });
             Row(grid, "Race to make", goodPicker);
-            var amount = new SpinBox { MinValue = 1, MaxValue = 100000, Value = settings.Match.TargetCount, Rounded = true, Editable = edit };
+            var amount = new SpinBox { MinValue = 1, MaxValue = MatchRules.MaxTarget, Value = settings.Match.TargetCount, Rounded = true, Editable = edit };
             amount.ValueChanged += v => Change(settings with { Match = settings.Match with { TargetCount = (int)v } });
             Row(grid, "How many", amount);
         }
@@ -305,7 +305,7 @@ public partial class LobbyPanel : CanvasLayer
         if (edit)
         {
             // At most eight seats can be added from here.
-            var addSlot = new Button { Text = "+ Seat", Disabled = settings.Slots.Length >= 8 };
+            var addSlot = new Button { Text = "+ Seat", Disabled = settings.Slots.Length >= GameSettings.MaxSlots };
             addSlot.Pressed += () => Change(LobbyChoices.WithSlotAdded(settings));
             var removeSlot = new Button { Text = "− Seat" };
             removeSlot.Pressed += () => Change(LobbyChoices.WithLastSlotRemoved(settings, lobby));

@@ -292,7 +292,7 @@ public partial class MainMenu(System.Func<string, string> userPath) : CanvasLaye
     {
         var mode = Choice(grid, "To win", [.. LobbyChoices.Modes.Select(m => m.Label)], 0);
         var good = Choice(grid, "Race to make", [.. LobbyChoices.TargetGoods.Select(g => g.ToString())], 0);
-        var count = Number(grid, "How many", 100, 1, 100000);
+        var count = Number(grid, "How many", 100, 1, MatchRules.MaxTarget);
         void ShowGoalFields(long index)
         {
             // Only the Economy mode uses a good and a count; the other modes hide both rows.
