@@ -104,12 +104,12 @@ public sealed class GameData
     /// The length is fixed rather than taken from the Good enum. Any Good value of 36 or more fails
     /// with IndexOutOfRangeException instead of a data error.
     /// </summary>
-    readonly GoodInfo[] _goods = new GoodInfo[36];
+    readonly GoodInfo[] _goods = new GoodInfo[Goods.Count];
     readonly PeopleInfo[] _peoples = new PeopleInfo[Enum.GetValues<Faction>().Length];
     /// <summary>
     /// As with _goods, the size is fixed, so a Spell value of 7 or more falls outside the array.
     /// </summary>
-    readonly SpellInfo[] _spells = new SpellInfo[7];
+    readonly SpellInfo[] _spells = new SpellInfo[SpellRules.Count];
     readonly TerrainInfo[] _terrains = new TerrainInfo[Enum.GetValues<Terrain>().Length];
     readonly BeastInfo[] _beasts = new BeastInfo[Enum.GetValues<Beast>().Length];
 
