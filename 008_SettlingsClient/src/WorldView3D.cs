@@ -333,7 +333,7 @@ public partial class WorldView3D : Node3D, IGameView
         }
         // The 36 goods are laid six to a row 13 units apart near one tile, but each is only drawn
         // when its own computed tile lies on the map.
-        for (int good = 0; good < 36; good++)
+        for (int good = 0; good < Goods.Count; good++)
         {
             HexCoord tile = world.StartTile + from + new HexCoord(-3 + good % 2 + good / 2 / 6, good / 2 % 6 * 2);
             if (world.Map.Contains(tile))
