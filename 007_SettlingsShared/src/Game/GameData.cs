@@ -229,7 +229,7 @@ public sealed class GameData
             if (Flag(t, file, "cosmetic"))
             {
                 Only(t, file, "schema", "cosmetic", "regrowSeconds", "color", "textures");
-                _terrains[(byte)terrain] = new TerrainInfo(-1, BuildRule.None, 0, 0, false, false, false, Color(t, file), 0, false, true, Int(t, file, "regrowSeconds") * TicksPerSecond, GroundTextures(t, file));
+                _terrains[(byte)terrain] = new TerrainInfo(TerrainRules.Impassable, BuildRule.None, 0, 0, false, false, false, Color(t, file), 0, false, true, Int(t, file, "regrowSeconds") * TicksPerSecond, GroundTextures(t, file));
             }
             else
             {
@@ -237,7 +237,7 @@ public sealed class GameData
                 // Walk is either the string "impassable", which is stored as -1, or a tick count.
                 // Any other string fails inside Int as "must be a whole number".
                 var walk = t.TryGetProperty("walk", out var walkProperty) && walkProperty.ValueKind == JsonValueKind.String && walkProperty.GetString() == "impassable"
-                    ? -1
+                    ? TerrainRules.Impassable
                     : Int(t, file, "walk");
                 if (walk == 0)
                     throw Error(file, "\"walk\" must be 1 or more ticks, or \"impassable\"");
