@@ -123,7 +123,7 @@ public sealed class HexMap {
 			int next = _altitude[IndexOf(neighbour)];
 			// A step of exactly three still counts as within. Raising a tile from 5 to 6 beside a
 			// neighbour at 2 turns a step of 3 into 4, so it counts.
-			if (Math.Abs(before - next) > 3 != Math.Abs(altitude - next) > 3) {
+			if (Math.Abs(before - next) > WalkTiming.MaxWalkStep != Math.Abs(altitude - next) > WalkTiming.MaxWalkStep) {
 				Version++;
 				// One crossing is enough, so a single call raises Version by one at most.
 				break;
