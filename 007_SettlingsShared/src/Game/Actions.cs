@@ -149,7 +149,7 @@ public static class WorkAreas
 
     /// <summary>The side a farm's field lies on, turned by <paramref name="turn"/> steps.</summary>
     public static HexDirection Front(BuildingType type, Faction faction, int turn)
-        => (HexDirection)((((byte)Front(type, faction) + turn % 6) + 6) % 6);
+        => (HexDirection)((((byte)Front(type, faction) + turn % HexDirections.Count) + HexDirections.Count) % HexDirections.Count);
 
     /// <summary>The direction whose offset lies farthest from the middle of the building's shape.</summary>
     public static HexDirection Front(BuildingType type, Faction faction) // chooses the direction.

@@ -299,7 +299,7 @@ public static class BuildingData
         }
         // A door whose six neighbours are all in the footprint is shut in; a one-tile footprint is
         // let through because it has no neighbours to check.
-        if (anchored.Count > 1 && Enumerable.All(Enumerable.Range(0, 6), (int d) => anchored.Contains(default(Settlings.Shared.Grid.HexCoord).Neighbor((Settlings.Shared.Grid.HexDirection)d))))
+        if (anchored.Count > 1 && Enumerable.All(Enumerable.Range(0, Settlings.Shared.Grid.HexDirections.Count), (int d) => anchored.Contains(default(Settlings.Shared.Grid.HexCoord).Neighbor((Settlings.Shared.Grid.HexDirection)d))))
         {
             throw new System.InvalidOperationException("the door is not on the footprint's edge");
         }
@@ -386,7 +386,7 @@ public static class BuildingData
         System.Collections.Generic.Queue<Settlings.Shared.Grid.HexCoord> queue = new System.Collections.Generic.Queue<Settlings.Shared.Grid.HexCoord>(new[] { tiles[0] });
         while (queue.TryDequeue(out var tile))
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Settlings.Shared.Grid.HexDirections.Count; i++)
             {
                 Settlings.Shared.Grid.HexCoord next = tile.Neighbor((Settlings.Shared.Grid.HexDirection)i);
                 if (set.Contains(next) && visited.Add(next))

@@ -31,7 +31,7 @@ public static class RockRules
         }
         // Directions 0 to 5 are cast straight to HexDirection, which takes that enum to list all
         // six neighbours in those values.
-        for (byte direction = 0; direction < 6; direction++) yield return tile + HexDirections.Offset((HexDirection)direction);
+        for (byte direction = 0; direction < HexDirections.Count; direction++) yield return tile + HexDirections.Offset((HexDirection)direction);
     }
 
     /// <summary>Which of the <see cref="Stages"/> an outcrop is at, by how much stone is left of how much at first: the more stone left, the higher the stage, 4 when full and 1 at the last ton; 0 when empty.</summary>
