@@ -87,7 +87,7 @@ public sealed class Sky3D
             _material.SetShaderParameter("woods", _woods);
             // The world extent the texture spans, which the shader divides by: a 40 by 30 map
             // covers 800 by about 519.6 world units.
-            _material.SetShaderParameter("woods_size", new Vector2(x: map.Width * 20f, y: map.Height * 17.320507f));
+            _material.SetShaderParameter("woods_size", new Vector2(x: map.Width * HexLayout.TileWidth, y: map.Height * Ground3D.RowDepth));
         }
         else
             _woods.Update(_image);

@@ -442,7 +442,7 @@ public partial class TerrainMesh : Node2D
         _material.SetShaderParameter("rows", _rows);
         // The last tile's centre plus half a tile, in flat x at the shader's TILE_WIDTH of 20: a
         // map 10 wide is cut at 190.
-        _material.SetShaderParameter("right_edge", (map.Width - 0.5f) * 20f);
+        _material.SetShaderParameter("right_edge", (map.Width - 0.5f) * HexLayout.TileWidth);
         // The new chunks are empty, so both versions are forgotten and the next Sync's terrain
         // branch fills every chunk and the tile texture.
         Reset();

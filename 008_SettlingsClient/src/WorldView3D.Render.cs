@@ -29,7 +29,7 @@ public partial class WorldView3D: Node3D, IGameView
     {
         // The depth of the game's plane is scaled by 1.0825317 into world units, the same factor
         // Circle uses.
-        _orbit.Target = new System.Numerics.Vector3(flat.X, 0, flat.Y * 1.0825317f);
+        _orbit.Target = new System.Numerics.Vector3(flat.X, 0, flat.Y * Ground3D.DepthScale);
         PlaceCamera(world.Map);
     }
 
@@ -72,7 +72,7 @@ public partial class WorldView3D: Node3D, IGameView
         _circled += speed / Zoom / 3000 * seconds;
         var (x, y) = HexLayout.Center(round);
         _orbit.Target = new System.Numerics.Vector3(x + MathF.Cos(_circled) * 3000, 0,
-            y * 1.0825317f + MathF.Sin(_circled) * 3000);
+            y * Ground3D.DepthScale + MathF.Sin(_circled) * 3000);
     }
 
     static Vector2 Flat(HexCoord tile) => WorldView.ToVector(HexLayout.Center(tile));
@@ -106,9 +106,9 @@ public partial class WorldView3D: Node3D, IGameView
             _boundsOf = map;
             // Maps other than the sea shape are sheared so rows lean left by half a tile each, so
             // the box starts half the map's height further left.
-            float left = map.Shape == MapShape.Rows ? 0 : -map.Height * 20f / 2;
+            float left = map.Shape == MapShape.Rows ? 0 : -map.Height * HexLayout.TileWidth / 2;
             var bound = new Aabb(new Vector3(left - 100f, -20, -100f),
-                new Vector3(map.Width * 20f - left + 200f, 354.2f, map.Height * 17.320507f + 200f));
+                new Vector3(map.Width * HexLayout.TileWidth - left + 200f, 354.2f, map.Height * Ground3D.RowDepth + 200f));
             foreach (var series in new[] { _standing, _signs, _buildings, _figures, _marks, _dots, _fallen })
                 series.Bounds = bound;
             _scatter.Bounds = bound;

@@ -26,15 +26,15 @@ public partial class WorldView3D : Node3D, IGameView
         var area = _staticArea;
         // Rows are 16 units apart in z; the row range widens by one row each side so tiles whose
         // hexes only partly overlap the area are still drawn.
-        int z0 = System.Math.Max(0, (int)System.MathF.Floor(area.Position.Y / 16f) - 1);
-        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(area.End.Y / 16f) + 1);
+        int z0 = System.Math.Max(0, (int)System.MathF.Floor(area.Position.Y / HexLayout.RowHeight) - 1);
+        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(area.End.Y / HexLayout.RowHeight) + 1);
         for (int z = z0; z <= z1; z++)
         {
             // Each row shifts by half a tile width (20 * 0.5) per z, so the x range is found by
             // undoing that offset; for z = 4 the area's left edge moves by 40 units before
             // dividing by the tile width of 20.
-            int x0 = (int)System.MathF.Floor((area.Position.X + z * 20f * 0.5f) / 20f) - 1;
-            int x1 = (int)System.MathF.Ceiling((area.End.X + z * 20f * 0.5f) / 20f) + 1;
+            int x0 = (int)System.MathF.Floor((area.Position.X + z * HexLayout.TileWidth * 0.5f) / HexLayout.TileWidth) - 1;
+            int x1 = (int)System.MathF.Ceiling((area.End.X + z * HexLayout.TileWidth * 0.5f) / HexLayout.TileWidth) + 1;
             for (int x = x0; x <= x1; x++)
             {
                 var tile = new HexCoord(x, z);
@@ -205,12 +205,12 @@ public partial class WorldView3D : Node3D, IGameView
         var area = _staticArea;
         // The same row and column bounds as the scatter, so bushes cover exactly the tiles the
         // scatter walks.
-        int z0 = System.Math.Max(0, (int)System.MathF.Floor(area.Position.Y / 16f) - 1);
-        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(area.End.Y / 16f) + 1);
+        int z0 = System.Math.Max(0, (int)System.MathF.Floor(area.Position.Y / HexLayout.RowHeight) - 1);
+        int z1 = System.Math.Min(map.Height - 1, (int)System.MathF.Ceiling(area.End.Y / HexLayout.RowHeight) + 1);
         for (int z = z0; z <= z1; z++)
         {
-            int x0 = (int)System.MathF.Floor((area.Position.X + z * 20f * 0.5f) / 20f) - 1;
-            int x1 = (int)System.MathF.Ceiling((area.End.X + z * 20f * 0.5f) / 20f) + 1;
+            int x0 = (int)System.MathF.Floor((area.Position.X + z * HexLayout.TileWidth * 0.5f) / HexLayout.TileWidth) - 1;
+            int x1 = (int)System.MathF.Ceiling((area.End.X + z * HexLayout.TileWidth * 0.5f) / HexLayout.TileWidth) + 1;
             for (int x = x0; x <= x1; x++)
             {
                 var tile = new HexCoord(x, z);
@@ -247,14 +247,14 @@ public partial class WorldView3D : Node3D, IGameView
                 const float jitter = 0.7f;
                 // Offsets use separate hash nibbles and stay within 70 percent of a tile's 20 by
                 // 16 extent around its centre.
-                float px = centre.X + ((h >> 4 & 0xF) / 15f - 0.5f) * 20 * jitter;
-                float pz = centre.Y + ((h >> 28 & 0xF) / 15f - 0.5f) * 16 * jitter;
+                float px = centre.X + ((h >> 4 & 0xF) / 15f - 0.5f) * HexLayout.TileWidth * jitter;
+                float pz = centre.Y + ((h >> 28 & 0xF) / 15f - 0.5f) * HexLayout.RowHeight * jitter;
                 // The z offset is stretched by 1.0825317 both for the height lookup and the placed
                 // position, so the bush stands on the ground where it is drawn.
                 var pos = new Vector3(
                     px,
-                    Ground3D.HeightAt(map, px, pz * 1.0825317f) - 0.3f,
-                    pz * 1.0825317f);
+                    Ground3D.HeightAt(map, px, pz * Ground3D.DepthScale) - 0.3f,
+                    pz * Ground3D.DepthScale);
                 // Dry ground and coast get a fixed lean and light; elsewhere both vary per tile.
                 bool dry = kind is Terrain.Savanna or Terrain.Steppe;
                 float lean = dry ? 0.8f : kind == Terrain.Swamp ? 0.4f : ((h >> 16 & 0xFF) / 255f - 0.5f) * 0.7f;

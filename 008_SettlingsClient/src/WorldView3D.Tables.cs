@@ -137,7 +137,7 @@ public partial class WorldView3D : Node3D, IGameView
     /// The same factor scales both the height lookup and the z coordinate, so the point sits on the
     /// surface that was sampled.
     /// </summary>
-    Vector3 GroundAt(ref ScatterGround ground, float fx, float fy) => new(fx, Ground3D.HeightAt(ground.map, fx, fy * 1.0825317f), fy * 1.0825317f);
+    Vector3 GroundAt(ref ScatterGround ground, float fx, float fy) => new(fx, Ground3D.HeightAt(ground.map, fx, fy * Ground3D.DepthScale), fy * Ground3D.DepthScale);
 
     /// <summary>
     /// Both draws come from one seed, x first and then y. The spot lands within ±10 across and ±8

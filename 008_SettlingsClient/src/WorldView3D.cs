@@ -288,7 +288,7 @@ public partial class WorldView3D : Node3D, IGameView
             int row = i / side - side / 2, column = i % side - side / 2;
             // Spacing is half a hex width across and half a hex height down, so two figures stand
             // on each tile each way.
-            Vector3 at = V(Ground3D.At(start, world.Map)) + new Vector3(column * 20f * 0.5f, 0f, row * 17.320507f * 0.5f);
+            Vector3 at = V(Ground3D.At(start, world.Map)) + new Vector3(column * HexLayout.TileWidth * 0.5f, 0f, row * Ground3D.RowDepth * 0.5f);
             var (animation, tool, kind) = Parade[i % Parade.Length];
             // Each figure's phase is offset by 0.21 per index so the crowd does not move in
             // lockstep.
@@ -481,9 +481,9 @@ public partial class WorldView3D : Node3D, IGameView
         }
         // A pointy-topped map has no shift to undo; otherwise the target may go left of zero by
         // half a hex width per row, e.g. a map 40 rows high lets X reach -400.
-        float near = map.Shape == MapShape.Rows ? 0f : -map.Height * 20f/* HexWidth */ / 2f;
-        _orbit.Target.X = Math.Clamp(_orbit.Target.X, near, map.Width * 20f/* HexWidth */);
-        _orbit.Target.Z = Math.Clamp(_orbit.Target.Z, 0f, map.Height * 17.320507f/* HexHeight */);
+        float near = map.Shape == MapShape.Rows ? 0f : -map.Height * HexLayout.TileWidth / 2f;
+        _orbit.Target.X = Math.Clamp(_orbit.Target.X, near, map.Width * HexLayout.TileWidth);
+        _orbit.Target.Z = Math.Clamp(_orbit.Target.Z, 0f, map.Height * Ground3D.RowDepth);
         // The target rides on the ground, so orbiting and zooming turn about the surface rather
         // than a flat plane at height zero.
         _orbit.Target.Y = Ground3D.HeightAt(map, _orbit.Target.X, _orbit.Target.Z);
@@ -492,7 +492,7 @@ public partial class WorldView3D : Node3D, IGameView
         const float StraightAhead = 9;
         // The eye position is clamped onto the map before sampling height, so a camera swung past
         // the edge still reads the border height instead of asking outside the map.
-        float elevation = Ground3D.HeightAt(map, Math.Clamp(eye.X, near, map.Width * 20f/* HexWidth */), Math.Clamp(eye.Z, 0f, map.Height * 17.320507f/* HexHeight */)) + 5;
+        float elevation = Ground3D.HeightAt(map, Math.Clamp(eye.X, near, map.Width * HexLayout.TileWidth), Math.Clamp(eye.Z, 0f, map.Height * Ground3D.RowDepth)) + 5;
         if (eye.Y < elevation) { eye.Y = elevation; }
         // The look-at point is raised by up to 9 units when the camera is low, falling to 0 once
         // pitch reaches 0.5 radians, so a flat view aims a little above the ground.
@@ -506,7 +506,7 @@ public partial class WorldView3D : Node3D, IGameView
         var eye2 = _camera.Position;
         // A margin of 4 here against 5 for the eye keeps the shifted camera from sinking into
         // slopes between the two samples.
-        float floor = Ground3D.HeightAt(map, Math.Clamp(eye2.X, near, map.Width * 20f/* HexWidth */), Math.Clamp(eye2.Z, 0f, map.Height * 17.320507f/* HexHeight */)) + 4;
+        float floor = Ground3D.HeightAt(map, Math.Clamp(eye2.X, near, map.Width * HexLayout.TileWidth), Math.Clamp(eye2.Z, 0f, map.Height * Ground3D.RowDepth)) + 4;
         if (eye2.Y < floor) { _camera.Position = new(eye2.X, floor, eye2.Z); }
         // The near plane widens with distance to keep depth precision, but stays at 2 when the
         // view is nearly level so nearby hills are not clipped.
@@ -535,7 +535,7 @@ public partial class WorldView3D : Node3D, IGameView
         var hit = origin + normal * t;
         // Z is divided by 1.0825317 to turn world depth back into the map's row units used by the
         // caller's rectangle.
-        return new(hit.X, hit.Z / 1.0825317f);
+        return new(hit.X, hit.Z / Ground3D.DepthScale);
     }
 
     public HexCoord TileAt(ClientWorld world, Vector2 screen)
