@@ -385,8 +385,8 @@ public partial class BuildingEditor : Node2D
         // Rows are 16 units apart and columns 20; each row shifts by half a column, so r/2 is
         // added. Rounding alone can miss near a slanted edge, so the nearest centre among the
         // guess and its six neighbours decides.
-        int r = Mathf.RoundToInt(point.Y / 16f);
-        int q = Mathf.RoundToInt(point.X / 20f + r / 2f);
+        int r = Mathf.RoundToInt(point.Y / HexLayout.RowHeight);
+        int q = Mathf.RoundToInt(point.X / HexLayout.TileWidth + r / 2f);
         HexCoord guess = new(q, r);
         static IEnumerable<HexCoord> Around(HexCoord t) => HexDirections.All.ToArray().Select(t.Neighbor).Append(t);
         return Around(guess).MinBy(t => (Centre(t) - point).LengthSquared());
@@ -404,8 +404,8 @@ public partial class BuildingEditor : Node2D
         // The points stay inside the 20 by 16 spacing: across is half a column (10), and down is
         // two-thirds of a row (about 10.67), so corners meet the next row's. Shrink pulls every
         // corner in to leave a gap.
-        float across = 20f / 2f - shrink;
-        float down = 16f * 2f / 3f - shrink;
+        float across = HexLayout.TileWidth / 2f - shrink;
+        float down = HexLayout.RowHeight * 2f / 3f - shrink;
         return new[]
         {
             c + new Vector2(0, -down), c + new Vector2(across, -down / 2), c + new Vector2(across, down / 2),
