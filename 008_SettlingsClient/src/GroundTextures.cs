@@ -84,7 +84,7 @@ public static class GroundTextures
             {
                 // Each terrain takes four layers; with two names the levels use them as 0, 1, 0,
                 // 1.
-                for (var level = 0; level < 4; level++)
+                for (var level = 0; level < GroundLook.Variants; level++)
                 {
                     var image = Load(textures[level % textures.Count]);
                     loaded[GroundLook.Layer(terrain, level)] = image;
@@ -102,7 +102,7 @@ public static class GroundTextures
         {
             // Layer index is terrain times four plus level, matching the loading loop; each task
             // writes only its own slot, so the array needs no lock.
-            if (loaded[layer] is null) painted[layer] = GroundLook.Paint(terrains[layer / 4], layer % 4, size);
+            if (loaded[layer] is null) painted[layer] = GroundLook.Paint(terrains[layer / GroundLook.Variants], layer % GroundLook.Variants, size);
         });
 
         var images = new Godot.Collections.Array<Godot.Image>();
