@@ -135,7 +135,7 @@ public partial class TerrainMesh : Node2D
                 color *= 1.0 + (noise(p / 240.0) - 0.5) * 0.16;
                 color += vec3(0.02, 0.01, -0.02) * (noise(p / 97.0 + 17.0) - 0.5) * 2.0;
 
-                // Worn ground on the tile nearest this point (user, 2026-11-17): a path (and cleared
+                // Worn ground on the tile nearest this point: a path (and cleared
                 // ground) is sunk a step, with a rim of the higher ground beside it and a lit cut
                 // edge; a road is cobbles laid level with the ground, the stones set into it.
                 vec2 nearest = a;
@@ -217,7 +217,7 @@ public partial class TerrainMesh : Node2D
     private const float FogDim = 0.55f;
 
     /// <summary>How much ground turned toward a light dims (by the slope's pull across its axis) or
-    /// brightens (away) — the slope facing showing at a glance (user, 2026-09-18).</summary>
+    /// brightens (away) — the slope facing showing at a glance.</summary>
     private const float SlopeLight = 0.07f;
 
     /// <summary>
