@@ -319,8 +319,8 @@ public sealed class GameClient : IClientTransportHandler, IDisposable
         var shadow = Shadow != null && _role == ClientRole.Player;
         // Only a player with a shadow asks to resume from where its log ends; everyone else starts fresh.
         var resume = shadow ? Shadow!.ResumeFrom() : -1;
-        // The literal 43 is sent as the first hello field; server and client must agree on it.
-        ProtocolCodec.Write(_writer, new HelloMessage(43, _playerName, _role, _resumeToken, resume));
+        // ProtocolVersion.Current is sent as the first hello field; server and client must agree on it.
+        ProtocolCodec.Write(_writer, new HelloMessage(ProtocolVersion.Current, _playerName, _role, _resumeToken, resume));
         _transport.Send(_writer.WrittenSpan);
     }
 
