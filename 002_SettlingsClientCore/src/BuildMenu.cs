@@ -14,7 +14,7 @@ public static class BuildMenu
     {
         // Sized to the length of a building's input array, so every good index a building can
         // report has a slot here.
-        var stock = new int[36];
+        var stock = new int[Goods.Count];
         foreach (var building in world.Buildings.Values)
         {
             // Construction sites and other players' buildings are skipped; only finished

@@ -112,7 +112,7 @@ public sealed class ClientBuilding
     }
 
     /// <summary>Goods held as this building's inputs.</summary>
-    public int[] Inputs { get; internal set; } = new int[36];
+    public int[] Inputs { get; internal set; } = new int[Goods.Count];
 
     /// <summary>
     /// Goods past the array's end read as zero rather than throwing.

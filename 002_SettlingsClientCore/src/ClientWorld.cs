@@ -829,7 +829,7 @@ public sealed class ClientWorld
         (building.BoatOrders, building.BoatProgress) = DockRules.Unpack(e.Boats);
         building.Expedition = DockRules.ExpeditionOf(e.Boats);
         // With no inputs sent, the building gets a zeroed array of 36 slots rather than null.
-        building.Inputs = e.Inputs ?? new int[36];
+        building.Inputs = e.Inputs ?? new int[Goods.Count];
         building.Output = e.Output;
     }
 

@@ -296,7 +296,7 @@ public static class GoodShapes
         // There is one slot per Good value from 0 to 35, and Of indexes this array by the good's
         // number. A good must therefore number below 36, and any of those without a case gets the
         // magenta cube.
-        var all = new GoodPart[36][];
+        var all = new GoodPart[Goods.Count][];
         // The loop fills slots by casting the index to Good, so the order of the slots follows the
         // numbers of the goods.
         for (int i = 0; i < all.Length; i++)
