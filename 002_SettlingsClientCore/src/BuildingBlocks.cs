@@ -68,7 +68,7 @@ namespace Settlings.Client.Core
                     var (x, z) = HexLayout.Center(cell);
                     // Row depth is scaled by 1.0825317 before the bounds are taken; the width and
                     // depth margins below are added after this scaling.
-                    var depth = z * 1.0825317f;
+                    var depth = z * Ground3D.DepthScale;
                     west = Math.Min(west, x);
                     east = Math.Max(east, x);
                     north = Math.Min(north, depth);

@@ -18,7 +18,7 @@ public static class Ground3D
     /// <summary>Board distance between rows on screen — what the visual model is sized for.</summary>
     public const float RowDepth = 17.320507f; // 10·√3
     /// <summary>Stretch from the flat row spacing to <see cref="RowDepth"/>.</summary>
-    public const float DepthScale = RowDepth / 16f;
+    public const float DepthScale = RowDepth / HexLayout.RowHeight;
     /// <summary>Height per altitude step — the visuals keep the spans they're authored to.</summary>
     public const float AltitudeStep = 3.4f;
     /// <summary>The highest the ground can reach — the ceiling a picking ray is clipped to.</summary>
@@ -65,8 +65,8 @@ public static class Ground3D
     {
         // v counts rows (16 flat units apart), and u shears x by half a 20-unit column per row.
         // For example (30, 16) gives v = 1, u = 2.
-        var v = flatY / 16f;
-        var u = (flatX + v * 20f / 2f) / 20f;
+        var v = flatY / HexLayout.RowHeight;
+        var u = (flatX + v * HexLayout.TileWidth / 2f) / HexLayout.TileWidth;
         int i = (int)MathF.Floor(u), r = (int)MathF.Floor(v);
         float fu = u - i, fv = v - r;
         // The four lattice corners around the cell; indices past the map are clamped to the edge

@@ -39,8 +39,8 @@ public sealed class PlacementMap
         // Rows are 16 units apart; the bottom edge is pushed 157.5 units further out, and both
         // ends are clamped to the map's rows.
         var frame = (firstColumn, lastColumn,
-            Math.Max(0, (int)MathF.Floor(minY / 16)),
-            Math.Min(world.Map.Height - 1, (int)MathF.Ceiling((maxY + 157.5f) / 16)));
+            Math.Max(0, (int)MathF.Floor(minY / HexLayout.RowHeight)),
+            Math.Min(world.Map.Height - 1, (int)MathF.Ceiling((maxY + 157.5f) / HexLayout.RowHeight)));
         bool Outside(HexCoord t) => t.Y < frame.Item3 || t.Y > frame.Item4
             || (HexLayout.Center(t).Item1 is var centre && (centre < minX || centre > maxX));
         // The horizontal extent counts too: a window that moved sideways over the same rows leaves
@@ -122,9 +122,9 @@ public sealed class PlacementMap
     {
         // Rows shift by half a hex (10 units) each, so the window's x range maps to a different
         // run of hex x per row.
-        var lift = y * 20f / 2;
-        var first = Math.Max(map.RowStart(y), (int)MathF.Ceiling((minX + lift) / 20));
-        var last = Math.Min(map.RowStart(y) + map.Width - 1, (int)MathF.Floor((maxX + lift) / 20));
+        var lift = y * HexLayout.TileWidth / 2;
+        var first = Math.Max(map.RowStart(y), (int)MathF.Ceiling((minX + lift) / HexLayout.TileWidth));
+        var last = Math.Min(map.RowStart(y) + map.Width - 1, (int)MathF.Floor((maxX + lift) / HexLayout.TileWidth));
         return (first, last);
     }
 

@@ -218,13 +218,13 @@ public sealed partial class FootprintEditor
 	{
 		// Rows are taken 16 units apart and columns 20, with each row shifted half a column; one
 		// extra row and column on each side absorb rounding.
-		var rowFrom = (int)MathF.Floor(minY / 16f) - 1;
-		var rowTo = (int)MathF.Ceiling(maxY / 16f) + 1;
+		var rowFrom = (int)MathF.Floor(minY / HexLayout.RowHeight) - 1;
+		var rowTo = (int)MathF.Ceiling(maxY / HexLayout.RowHeight) + 1;
 
 		for (var row = rowFrom; row <= rowTo; row++)
 		{
-			var colFrom = (int)MathF.Floor(minX / 20f + row / 2f) - 1;
-			var colTo = (int)MathF.Ceiling(maxX / 20f + row / 2f) + 1;
+			var colFrom = (int)MathF.Floor(minX / HexLayout.TileWidth + row / 2f) - 1;
+			var colTo = (int)MathF.Ceiling(maxX / HexLayout.TileWidth + row / 2f) + 1;
 
 			for (var col = colFrom; col <= colTo; col++)
 			{
