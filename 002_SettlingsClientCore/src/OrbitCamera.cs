@@ -71,7 +71,7 @@ public struct OrbitCamera
     {
         // Zoom runs from 8 pixels down to 0.15 pixels per world unit; a larger zoom means a
         // smaller distance, so DistanceFor(8) is the lower bound.
-        var distance = Math.Clamp(Distance / factor, DistanceFor(8, screenHeight), DistanceFor(0.15f, screenHeight));
+        var distance = Math.Clamp(Distance / factor, DistanceFor(CameraZoom.Max, screenHeight), DistanceFor(CameraZoom.Min, screenHeight));
         var scale = distance / Distance;
         // Scaling the target's offset from the point by the same ratio as the distance keeps the
         // point at the same spot on screen.
