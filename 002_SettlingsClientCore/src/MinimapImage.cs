@@ -45,7 +45,7 @@ public static class MinimapImage
             var colour = Palette.Terrain(map.DrawnAt(i));
             if (!spectator && !sight.SeenAt(i))
             {
-                colour = (colour.R * 0.45f, colour.G * 0.45f, colour.B * 0.45f);
+                colour = (colour.R * Palette.FogLight, colour.G * Palette.FogLight, colour.B * Palette.FogLight);
             }
 
             Set(rgba, i, colour);
