@@ -53,7 +53,7 @@ public static class TradeView
             .Select(a => new TradeRow(a.Id, Describe(a, me, world.Tick), new[] { ("Accept", TradeAction.Accept), ("Turn down", TradeAction.TurnDown) })));
         // Receiver 255 marks an offer to anyone; offers from a player at war with this one are
         // hidden, as are the player's own, which are listed below.
-        rows.AddRange(open.Where(a => a.Receiver == 255 && a.Giver != me && !world.AtWar(me, a.Giver))
+        rows.AddRange(open.Where(a => a.Receiver == TradeRules.AnyPlayer && a.Giver != me && !world.AtWar(me, a.Giver))
             .Select(a => new TradeRow(a.Id, Describe(a, me, world.Tick), new[] { ("Accept", TradeAction.Accept) })));
         rows.AddRange(open.Where(a => a.Giver == me)
             .Select(a => new TradeRow(a.Id, Describe(a, me, world.Tick), new[] { ("Withdraw", TradeAction.Withdraw) })));
@@ -64,7 +64,7 @@ public static class TradeView
     {
         bool mine = a.Giver == me;
         // An offer to anyone reads "anyone" rather than "player 255".
-        string other = a.Receiver == 255 ? "anyone" : $"player {a.Receiver}";
+        string other = a.Receiver == TradeRules.AnyPlayer ? "anyone" : $"player {a.Receiver}";
         string line = a.Open
             ? (mine ? $"Offered to {other}: {a.Amount} {a.Good}" : $"Player {a.Giver} offers {(a.Receiver == me ? "you" : "anyone")}: {a.Amount} {a.Good}")
             : (mine ? $"To player {a.Receiver}: {a.Amount} {a.Good}" : $"From player {a.Giver}: {a.Amount} {a.Good}");
@@ -160,8 +160,8 @@ public static class TradeView
         int traders = world.Settlers.Values.Count(s => s.Home == post.Id && s.Kind == SettlerKind.Trader);
         return new[]
         {
-            Row(BuildingType.Storehouse, $"keeps up to {32} goods ready for its caravans"),
-            Row(BuildingType.Stables, $"{traders} of {3} traders"),
+            Row(BuildingType.Storehouse, $"keeps up to {TradeRules.StorehouseCapacity} goods ready for its caravans"),
+            Row(BuildingType.Stables, $"{traders} of {TradeRules.StablesTraders} traders"),
         };
 
         ExpansionRow Row(BuildingType type, string built)
@@ -211,7 +211,7 @@ public static class TradeView
 
     // Sets how many guards each of this post's caravans carries, from none to three.
     public static void SetGuards(GameClient client, ClientBuilding post, int guards)
-        => client.SetGuards(post.Tile, Math.Clamp(guards, 0, 3));
+        => client.SetGuards(post.Tile, Math.Clamp(guards, 0, TradeRules.MaxGuards));
 
     // Asks for the expansion to be built at the post.
     public static void Expand(GameClient client, ClientBuilding post, BuildingType expansion)
