@@ -153,8 +153,8 @@ public sealed class UnitSelection
         // Capacity is 12 stones and 6 bowmen per ship; two ships holding 5 and 3 stones show
         // "stone 8/24".
         return ships.Count == 0 ? ""
-            : $"stone {ships.Sum(s => s.Ammunition)}/{ships.Count * 12}, " +
-              $"bowmen {ships.Sum(s => s.Bowmen)}/{ships.Count * 6}";
+            : $"stone {ships.Sum(s => s.Ammunition)}/{ships.Count * WarshipRules.MaxAmmunition}, " +
+              $"bowmen {ships.Sum(s => s.Bowmen)}/{ships.Count * WarshipRules.MaxBowmen}";
     }
 
     /// <summary>Each selected settler and the tile it stands on — a stop to order a move to.</summary>
