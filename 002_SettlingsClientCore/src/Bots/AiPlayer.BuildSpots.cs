@@ -159,8 +159,8 @@ public sealed partial class AiPlayer : IBot
         var foresters = view.Own(BuildingType.Forester).ToList();
         // Lumberjacks with the fewest foresters nearby are served first. The forester must stand
         // at least 6 away.
-        foreach (var wood in view.Own(BuildingType.Woodcutter).OrderBy(w => foresters.Count(f => HexCoord.Distance(f, w) <= MinFreshMountain)))
-            foreach (var tile in Spots.Ring(wood, MusterRadius))
+        foreach (var wood in view.Own(BuildingType.Woodcutter).OrderBy(w => foresters.Count(f => HexCoord.Distance(f, w) <= 12)))
+            foreach (var tile in Spots.Ring(wood, 10))
                 if (HexCoord.Distance(tile, wood) >= 6 && Fits(view, BuildingType.Forester, tile)) return tile;
         return null;
     }

@@ -133,7 +133,7 @@ public sealed partial class AiPlayer : IBot
         // entry means the first way.
         if (facing is not 0) _pendingTurn[command.Sequence] = facing;
         LastDecision = $"placing {type} at {tile}";
-        History.Add($"{_client.World.Tick / 14 / SearchRadius}m {type} {tile}");
+        History.Add($"{_client.World.Tick / 14 / 60}m {type} {tile}");
     }
 
     /// <summary>Rests the foresters while the land is overgrown, and sets them working again once it is not.</summary>
@@ -388,7 +388,7 @@ public sealed partial class AiPlayer : IBot
             if (!_threats.Any(t => HexCoord.Distance(t, threat) <= 1))
             {
                 _threats.Add(threat);
-                History.Add($"{world.Tick / 14 / SearchRadius}m rival soldiers at {threat}");
+                History.Add($"{world.Tick / 14 / 60}m rival soldiers at {threat}");
             }
         }
 
@@ -428,7 +428,7 @@ public sealed partial class AiPlayer : IBot
                 {
                     _client.MoveSoldiers(sent, gather);
                     LastDecision = $"mustering {sent.Count} soldiers at {gather}";
-                    History.Add($"{world.Tick / 14 / SearchRadius}m musters {sent.Count} at {gather}");
+                    History.Add($"{world.Tick / 14 / 60}m musters {sent.Count} at {gather}");
                 }
             }
         }
@@ -511,7 +511,7 @@ public sealed partial class AiPlayer : IBot
         _nextAttack = world.Tick + 420;
         Attacks++;
         LastDecision = $"attacking the {target.Building.Type} at {target.Building.Tile} with {army.Count}";
-        History.Add($"{world.Tick / 14 / SearchRadius}m attack {target.Building.Type} {target.Building.Tile} with {army.Count} (defenders {target.Strength})");
+        History.Add($"{world.Tick / 14 / 60}m attack {target.Building.Type} {target.Building.Tile} with {army.Count} (defenders {target.Strength})");
     }
 
     /// <summary>Whether a settler counts as a soldier — a soldier by its role, or the plain soldier kind.</summary>

@@ -113,7 +113,7 @@ public sealed partial class AiPlayer : IBot
                 var taking = view.FreeSoldierIds
                     .Where(id => land.IslandOf(Where(id)) == home)
                     .OrderBy(id => HexCoord.Distance(Where(id), dock.Tile)).ThenBy(id => id)
-                    .Take(MinFreshMountain).ToList();
+                    .Take(DockRules.FerryCapacity).ToList();
                 if (taking.Count < need)
                 {
                     AttackWhy = $"by ferry: {taking.Count} soldiers against {Defenders(world, nearby)} at {nearby.Tile}: {need} needed";
@@ -267,8 +267,8 @@ public sealed partial class AiPlayer : IBot
         public static Profile For(AiLevel level) => level switch
         {
             AiLevel.Easy => new Profile(140, 1, 3, true, false, 4, 35, 3, 2.0, 33600, 3, false, false, false, Keep: 6),
-            AiLevel.Normal => new Profile(56, 2, 4, true, true, PatrolLength, 80, 6, 2.0, 25200, 6, false, true, Keep: 9),
-            _ => new Profile(28, 2, 4, true, true, MinFreshLand, 110, 4, 1.5, ArmyMemoryTicks, 3, true, true, Keep: 9),
+            AiLevel.Normal => new Profile(56, 2, 4, true, true, 30, 80, 6, 2.0, 25200, 6, false, true, Keep: 9),
+            _ => new Profile(28, 2, 4, true, true, 40, 110, 4, 1.5, 8400, 3, true, true, Keep: 9),
         };
     }
 }
