@@ -30,7 +30,7 @@ public sealed partial class AiPlayer : IBot
                             var patch = spot.Value;
                             // The tiles around the patch get a deadline of the current tick plus
                             // 2520.
-                            foreach (var p in Spots.Ring(patch, 1)) _seamAims[p] = world.Tick + 2520;
+                            foreach (var p in Spots.Ring(patch, 1)) _seamAims[p] = world.Tick + SeamAimTicks;
                             return patch;
                         }
                     }
@@ -74,7 +74,7 @@ public sealed partial class AiPlayer : IBot
     {
         var world = view.World;
         // Scouting waits while any enemy building is currently seen rather than remembered.
-        if (!_profile.Scouts || world.Tick < 4200 || world.Tick < world.ScoutReadyTick(world.PlayerId)
+        if (!_profile.Scouts || world.Tick < FirstScoutTicks || world.Tick < world.ScoutReadyTick(world.PlayerId)
             || view.Enemies.Any(b => !b.Remembered)) return;
         var map = world.Map;
         var far = map.At(map.Width - 1 - map.ColumnOf(view.Start), map.Height - 1 - view.Start.Y);
@@ -99,7 +99,7 @@ public sealed partial class AiPlayer : IBot
         if (spot is not HexCoord s) return;
         _client.SendScout(s, false);
         // The tick is divided by 14 and then by 60 to print minutes, so tick 8400 shows as 10m.
-        History.Add($"{world.Tick / 14 / 60}m scout {s}");
+        History.Add($"{world.Tick / TicksPerSecond / 60}m scout {s}");
     }
 
     private HexCoord? Unsurveyed(View view) =>

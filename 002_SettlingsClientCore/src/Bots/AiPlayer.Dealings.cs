@@ -184,7 +184,7 @@ public sealed partial class AiPlayer : IBot
                 // After offering peace, we wait 2520 ticks before offering it to the same player
                 // again. A player not yet in the map reads as tick zero, so they can be offered
                 // peace at once.
-                _proposeAgainAt[other] = world.Tick + 2520;
+                _proposeAgainAt[other] = world.Tick + ProposeEveryTicks;
                 History.Add($"{world.Tick}: proposes peace to player {other} ({strength} against {theirs})");
                 // A player we just offered peace is not also weighed for war in the same pass.
                 continue;
@@ -251,7 +251,7 @@ public sealed partial class AiPlayer : IBot
         var world = _client.World;
         // The refused tile is held back for 840 ticks from the current tick. With no world yet
         // known, the refusal is dropped.
-        if (world is not null) _refusedUntil[placed.Tile] = world.Tick + 840;
+        if (world is not null) _refusedUntil[placed.Tile] = world.Tick + RefusalTicks;
     }
 
     /// <summary>

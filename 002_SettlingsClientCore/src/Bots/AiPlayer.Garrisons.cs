@@ -77,7 +77,7 @@ public sealed partial class AiPlayer : IBot
     }
 
     private AiPosture ChoosePosture(View view)
-        => Level != AiLevel.Easy && view.World.Tick - _threatTick > 3360
+        => Level != AiLevel.Easy && view.World.Tick - _threatTick > DefensiveTicks
             ? AiPosture.Offensive : AiPosture.Defensive;
 
     /// <summary>
@@ -89,7 +89,7 @@ public sealed partial class AiPlayer : IBot
         var world = view.World;
         if (world.Tick < _nextGarrisons) return;
         // Garrisons are reviewed at most once every 140 ticks.
-        _nextGarrisons = world.Tick + 140;
+        _nextGarrisons = world.Tick + GarrisonEveryTicks;
         Posture = ChoosePosture(view);
         foreach (var building in world.Buildings.Values)
         {
@@ -219,7 +219,7 @@ public sealed partial class AiPlayer : IBot
         if (!_profile.Mining || view.World.Tick < _nextSurvey) return;
         var world = view.World;
         // Surveys are looked at at most once every 280 ticks.
-        _nextSurvey = world.Tick + 280;
+        _nextSurvey = world.Tick + SurveyEveryTicks;
         if (NextToSurvey(view) is not { } aim) return;
         if (view.IdleGeologists > 0)
         {
@@ -228,7 +228,7 @@ public sealed partial class AiPlayer : IBot
             foreach (var spot in Spots.Ring(aim, 4))
                 _surveyed.Add(spot);
             // Ticks are turned into minutes at 14 a second: 1680 ticks log as 2m.
-            History.Add($"{world.Tick / 14 / 60}m survey {aim}");
+            History.Add($"{world.Tick / TicksPerSecond / 60}m survey {aim}");
             return;
         }
 
@@ -240,9 +240,9 @@ public sealed partial class AiPlayer : IBot
         // The farthest geologist is stopped where he stands.
         var nearest = far.MaxBy(g => HexCoord.Distance(g.At, aim));
         _client.MoveSoldiers([nearest.Id], nearest.At);
-        History.Add($"{world.Tick / 14 / 60}m geologist {nearest.Id} stopped at {nearest.At} for {aim}");
+        History.Add($"{world.Tick / TicksPerSecond / 60}m geologist {nearest.Id} stopped at {nearest.At} for {aim}");
         // After a stop no other is made for 1680 ticks.
-        _nextRecall = world.Tick + 1680;
+        _nextRecall = world.Tick + RecallEveryTicks;
     }
 
     /// <summary>
@@ -260,10 +260,10 @@ public sealed partial class AiPlayer : IBot
         _pioneerTarget = target;
         // The target is remembered for good, so it is never tried a second time.
         _pioneered.Add(target);
-        _pioneersUntil = view.World.Tick + 5040;
+        _pioneersUntil = view.World.Tick + PioneerTicks;
         // No more than two pioneers, and never more than the carried soldiers in stock.
         _client.MakePioneers(target, Math.Min(2, view.Stock(Good.Shovel)));
-        History.Add($"{view.World.Tick / 14 / 60}m pioneers for {target}");
+        History.Add($"{view.World.Tick / TicksPerSecond / 60}m pioneers for {target}");
         return true;
     }
 
@@ -329,7 +329,7 @@ public sealed partial class AiPlayer : IBot
         }
 
         _client.DismissPioneers([.. pioneers.Select(p => p.Id)]);
-        History.Add($"{world.Tick / 14 / 60}m pioneers back to carrying ({_pioneerTarget})");
+        History.Add($"{world.Tick / TicksPerSecond / 60}m pioneers back to carrying ({_pioneerTarget})");
         _pioneerTarget = null;
         _pioneersSent.Clear();
     }
@@ -379,7 +379,7 @@ public sealed partial class AiPlayer : IBot
         _client.CastSpell(priest, first, target.Value);
         if (first == Spell.Bloom) _bloomed.Add(target.Value);
         // After a cast the next waits at least 420 ticks.
-        _nextCast = world.Tick + 420;
-        History.Add($"{world.Tick / 14 / 60}m cast {first} at {target}");
+        _nextCast = world.Tick + CastEveryTicks;
+        History.Add($"{world.Tick / TicksPerSecond / 60}m cast {first} at {target}");
     }
 }

@@ -133,7 +133,7 @@ public sealed partial class AiPlayer : IBot
         // entry means the first way.
         if (facing is not 0) _pendingTurn[command.Sequence] = facing;
         LastDecision = $"placing {type} at {tile}";
-        History.Add($"{_client.World.Tick / 14 / 60}m {type} {tile}");
+        History.Add($"{_client.World.Tick / TicksPerSecond / 60}m {type} {tile}");
     }
 
     /// <summary>Rests the foresters while the land is overgrown, and sets them working again once it is not.</summary>
@@ -388,7 +388,7 @@ public sealed partial class AiPlayer : IBot
             if (!_threats.Any(t => HexCoord.Distance(t, threat) <= 1))
             {
                 _threats.Add(threat);
-                History.Add($"{world.Tick / 14 / 60}m rival soldiers at {threat}");
+                History.Add($"{world.Tick / TicksPerSecond / 60}m rival soldiers at {threat}");
             }
         }
 
@@ -400,7 +400,7 @@ public sealed partial class AiPlayer : IBot
             _client.MoveSoldiers(defenders, threat);
             _committed.UnionWith(defenders);
             _moved.UnionWith(defenders);
-            _nextDefence = world.Tick + 140;
+            _nextDefence = world.Tick + DefendEveryTicks;
             LastDecision = $"defending against soldiers at {threat}";
             return;
         }
@@ -422,13 +422,13 @@ public sealed partial class AiPlayer : IBot
             // Only now and then, and only while there is a rival tower to face.
             if (view.Enemies.Count > 0 && world.Tick >= _nextMuster)
             {
-                _nextMuster = world.Tick + 280;
+                _nextMuster = world.Tick + MusterEveryTicks;
                 if (view.FreeSoldierIds.Where(id => view.Soldiers.TryGetValue(id, out var soldier)
                         && HexCoord.Distance(soldier.TileAt(world.Map, world.Tick), gather) > MusterRadius).ToList() is { Count: > 0 } sent)
                 {
                     _client.MoveSoldiers(sent, gather);
                     LastDecision = $"mustering {sent.Count} soldiers at {gather}";
-                    History.Add($"{world.Tick / 14 / 60}m musters {sent.Count} at {gather}");
+                    History.Add($"{world.Tick / TicksPerSecond / 60}m musters {sent.Count} at {gather}");
                 }
             }
         }
@@ -508,10 +508,10 @@ public sealed partial class AiPlayer : IBot
         _moved.ExceptWith(army);
         // The attack cooldown starts only once an attack is actually sent. An attack that finds no
         // ranked soldier leaves the cooldown unchanged.
-        _nextAttack = world.Tick + 420;
+        _nextAttack = world.Tick + AttackEveryTicks;
         Attacks++;
         LastDecision = $"attacking the {target.Building.Type} at {target.Building.Tile} with {army.Count}";
-        History.Add($"{world.Tick / 14 / 60}m attack {target.Building.Type} {target.Building.Tile} with {army.Count} (defenders {target.Strength})");
+        History.Add($"{world.Tick / TicksPerSecond / 60}m attack {target.Building.Type} {target.Building.Tile} with {army.Count} (defenders {target.Strength})");
     }
 
     /// <summary>Whether a settler counts as a soldier — a soldier by its role, or the plain soldier kind.</summary>

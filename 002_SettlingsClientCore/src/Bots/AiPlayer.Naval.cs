@@ -143,7 +143,7 @@ public sealed partial class AiPlayer : IBot
         _expeditions++;
         LastDecision = $"sending an expedition to {target}";
         // Ticks are converted to whole minutes at 14 ticks per second; tick 2520 logs as "3m".
-        History.Add($"{world.Tick / 14 / 60}m expedition from {from.Tile} to {target}");
+        History.Add($"{world.Tick / TicksPerSecond / 60}m expedition from {from.Tile} to {target}");
     }
 
     /// <summary>
@@ -196,7 +196,7 @@ public sealed partial class AiPlayer : IBot
         var world = view.World; if (world.Tick < _nextWarships) { return; }
         // Warship handling runs at most once every 280 ticks, which is 20 seconds at 14 ticks per
         // second.
-        _nextWarships = world.Tick + 20 * 14;
+        _nextWarships = world.Tick + WarshipEveryTicks;
         var warships = world.Settlers.Values
             .Where(s => s.Player == world.PlayerId && s.Kind == SettlerKind.Warship)
             .OrderBy(s => s.Id).ToList();
@@ -212,7 +212,7 @@ public sealed partial class AiPlayer : IBot
             if (idle < WarshipsWanted && view.Stock(Good.Plank) >= 4 && dock.BoatOrders.Length < 4)
             {
                 _client.BuildBoat(dock.Tile, SettlerKind.Warship);
-                History.Add($"{world.Tick / 14 / 60}m warship ordered at {dock.Tile}");
+                History.Add($"{world.Tick / TicksPerSecond / 60}m warship ordered at {dock.Tile}");
             }
         }
         if (warships.Count == 0 || DockRules.Berth(world.Map, dock.Tile, world.Faction) is not { } berth)
@@ -278,7 +278,7 @@ public sealed partial class AiPlayer : IBot
                 {
                     _client.Patrol([ship.Id], patrol);
                     _onPatrol.Add(ship.Id);
-                    History.Add($"{world.Tick / 14 / 60}m warship {ship.Id} patrols to {patrol}");
+                    History.Add($"{world.Tick / TicksPerSecond / 60}m warship {ship.Id} patrols to {patrol}");
                 }
             }
         }

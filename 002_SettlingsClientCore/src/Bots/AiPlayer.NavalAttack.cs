@@ -30,9 +30,9 @@ public sealed partial class AiPlayer : IBot
 
         // A run that stays in one phase (not None) for more than 5040 ticks is abandoned; Enter
         // resets the clock, so each phase gets its own 5040 ticks.
-        if (_naval != NavalPhase.None && world.Tick - _navalSince > 5040)
+        if (_naval != NavalPhase.None && world.Tick - _navalSince > NavalStepTicks)
         {
-            History.Add($"{world.Tick / 14 / 60}m gives up an attack by ferry ({_naval})");
+            History.Add($"{world.Tick / TicksPerSecond / 60}m gives up an attack by ferry ({_naval})");
             // Only a loaded or sailing ferry holds the soldiers, so only then is there anything to
             // unload.
             if (_naval is NavalPhase.Loaded or NavalPhase.Sailing && world.Settlers.ContainsKey(_navalFerry))
@@ -41,7 +41,7 @@ public sealed partial class AiPlayer : IBot
             // ferry waits 1680 ticks.
             _committed.ExceptWith(_navalForce);
             _naval = NavalPhase.None;
-            _nextNaval = world.Tick + 1680;
+            _nextNaval = world.Tick + NavalEveryTicks;
             return;
         }
         // muster the soldiers at the dock and load the ferry when they are all there, then sail
@@ -71,8 +71,8 @@ public sealed partial class AiPlayer : IBot
                             : Landing(world.Map, land, land.WaterOf(Where(_navalFerry)), LookPoint(world.Map, view.Start, _looks / 2));
                         _looks++;
                         _client.MoveSoldiers([_navalFerry], look);
-                        _nextLook = world.Tick + 2520;
-                        History.Add($"{world.Tick / 14 / 60}m ferry sent to look about {look}");
+                        _nextLook = world.Tick + LookEveryTicks;
+                        History.Add($"{world.Tick / TicksPerSecond / 60}m ferry sent to look about {look}");
                     }
                     return;
                 }
@@ -99,8 +99,8 @@ public sealed partial class AiPlayer : IBot
                         _committed.UnionWith(party);
                         _lastAttackTarget = aim.Tile;
                         Attacks++;
-                        _nextNaval = world.Tick + 1680;
-                        History.Add($"{world.Tick / 14 / 60}m attack from across the water on {aim.Tile} with {party.Count}");
+                        _nextNaval = world.Tick + NavalEveryTicks;
+                        History.Add($"{world.Tick / TicksPerSecond / 60}m attack from across the water on {aim.Tile} with {party.Count}");
                         LastDecision = $"attacking {aim.Tile} with {party.Count} already across";
                         return;
                     }
@@ -126,13 +126,13 @@ public sealed partial class AiPlayer : IBot
                 var berth = DockRules.Berth(world.Map, dock.Tile, world.Faction, 0);
                 _navalMuster = berth ?? dock.Tile;
                 _client.MoveSoldiers(taking, _navalMuster); // along the quay to the berth they will sail from
-                _nextStragglers = world.Tick + 840;
+                _nextStragglers = world.Tick + StragglerTicks;
                 // The ferry loads only the soldiers standing where it is, so it must wait at the
                 // berth too when that differs from the dock.
                 if (_navalMuster != dock.Tile) { _client.MoveSoldiers([_navalFerry], _navalMuster); } // it collects them as one, but it has to be where they are
                 Enter(NavalPhase.Mustering);
                 LastDecision = $"mustering {taking.Count} at {dock.Tile} to sail against {nearby.Tile}";
-                History.Add($"{world.Tick / 14 / 60}m musters {taking.Count} for an attack by ferry on {nearby.Type} {nearby.Tile}");
+                History.Add($"{world.Tick / TicksPerSecond / 60}m musters {taking.Count} for an attack by ferry on {nearby.Type} {nearby.Tile}");
                 return;
             }
             case NavalPhase.Mustering:
@@ -149,7 +149,7 @@ public sealed partial class AiPlayer : IBot
                     // an earlier move order was lost or overridden.
                     var cut = _navalForce.Where(id => Where(id) != ferryAt).ToList();
                     if (cut.Count > 0) { _client.MoveSoldiers(cut, ferryAt); }
-                    _nextStragglers = world.Tick + 840;
+                    _nextStragglers = world.Tick + StragglerTicks;
                 }
                 var here = _navalForce.Count(id => Where(id) == ferryAt);
                 // Loading starts once three quarters of the living force stand by the ferry, in
@@ -185,9 +185,9 @@ public sealed partial class AiPlayer : IBot
                     _client.AttackBuilding(escort, target);
                     foreach (var id in escort)
                     {
-                        _onPatrol.Remove(id); _warshipBusyUntil[id] = world.Tick + 3360;
+                        _onPatrol.Remove(id); _warshipBusyUntil[id] = world.Tick + BombardTicks;
                     }
-                    History.Add($"{world.Tick / 14 / 60}m {escort.Count} warships against {target}");
+                    History.Add($"{world.Tick / TicksPerSecond / 60}m {escort.Count} warships against {target}");
                 }
                 Enter(NavalPhase.Sailing);
                 LastDecision = $"sailing against {target}";
@@ -212,12 +212,12 @@ public sealed partial class AiPlayer : IBot
                     world.Buildings.Values.FirstOrDefault(b => b.Tile == _navalTarget)?.Id ?? -1;
                 _lastAttackTarget = _navalTarget;
                 Attacks++;
-                History.Add($"{world.Tick / 14 / 60}m attack by ferry on {_navalTarget} with {there.Count}");
+                History.Add($"{world.Tick / TicksPerSecond / 60}m attack by ferry on {_navalTarget} with {there.Count}");
                 LastDecision = $"attacking {_navalTarget} from the sea with {there.Count}";
                 // The phase is cleared directly, so the force stays committed to the attack it was
                 // just sent on.
                 _naval = NavalPhase.None;
-                _nextNaval = world.Tick + 1680;
+                _nextNaval = world.Tick + NavalEveryTicks;
                 return;
             }
         }

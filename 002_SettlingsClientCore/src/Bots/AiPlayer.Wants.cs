@@ -169,7 +169,7 @@ public sealed partial class AiPlayer : IBot
                 continue;
             _client.Demolish(site.Tile);
             // The history stamp divides the tick by 14 and then by 60 to give whole minutes.
-            History.Add($"{view.World.Tick / 14 / 60}m abandon cut-off {site.Type} {site.Tile}");
+            History.Add($"{view.World.Tick / TicksPerSecond / 60}m abandon cut-off {site.Type} {site.Tile}");
         }
     }
 
@@ -191,7 +191,7 @@ public sealed partial class AiPlayer : IBot
             // The worked-out ring is recorded as spent, by the recipe's radius around the mine, so
             // the same spots are tracked after the mine is gone.
             _spent.UnionWith(Spots.Ring(building.Tile, recipe.Radius));
-            History.Add($"{view.World.Tick / 14 / 60}m worked out {building.Type} {building.Tile}");
+            History.Add($"{view.World.Tick / TicksPerSecond / 60}m worked out {building.Type} {building.Tile}");
         }
     }
 }
