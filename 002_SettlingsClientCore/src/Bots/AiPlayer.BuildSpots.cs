@@ -45,7 +45,7 @@ public sealed partial class AiPlayer : IBot
         {
             if (OnBorder(world, tile))
             {
-                var edge = Spots.Ring(tile, 6).Where(t => world.Map.Contains(t) && world.OwnerOf(t) != world.PlayerId).Cast<HexCoord?>().FirstOrDefault();
+                var edge = Spots.Ring(tile, SurveyBeyond).Where(t => world.Map.Contains(t) && world.OwnerOf(t) != world.PlayerId).Cast<HexCoord?>().FirstOrDefault();
                 if(edge.HasValue){return edge;}
             }
         }
@@ -106,7 +106,7 @@ public sealed partial class AiPlayer : IBot
         view.OwnTiles.Where(t => view.World.Map[t] == Terrain.Mountain && !Surveyed(view, t)).Cast<HexCoord?>().FirstOrDefault();
 
     private bool Surveyed(View view, HexCoord tile) =>
-        _surveyed.Contains(tile) || Spots.Ring(tile, 4).Any(t => view.World.Markers.ContainsKey(t));
+        _surveyed.Contains(tile) || Spots.Ring(tile, SurveyRadius).Any(t => view.World.Markers.ContainsKey(t));
 
     private bool Fits(View view, BuildingType type, HexCoord tile)
     {
@@ -192,7 +192,7 @@ public sealed partial class AiPlayer : IBot
         {
             int shore = WorkAreas.FishInReach(view.World.Map, tile, reach).Fish;
             // Fewer than 8 fish tiles rules a site out; 10 tiles at distance 5 scores 15.
-            return shore < 8 ? int.MinValue : shore * 2 - HexCoord.Distance(tile, view.Start);
+            return shore < FishWorthFishing ? int.MinValue : shore * 2 - HexCoord.Distance(tile, view.Start);
         });
     }
     private HexCoord? GameSpot(View view)
@@ -204,11 +204,11 @@ public sealed partial class AiPlayer : IBot
             .Select(s => s.TileAt(world.Map, world.Tick)).Where(world.IsSeen).ToList();
         // With fewer than four seen animals, no site could pass the scoring, so the search is
         // skipped.
-        if (deer.Count < 4) return null;
+        if (deer.Count < GameWorthHunting) return null;
         return Best(view, BuildingType.HunterHut, tile =>
         {
             int near = deer.Count(d => HexCoord.Distance(d, tile) <= reach);
-            return near < 4 ? int.MinValue : near * 3 - HexCoord.Distance(tile, view.Start);
+            return near < GameWorthHunting ? int.MinValue : near * 3 - HexCoord.Distance(tile, view.Start);
         });
     }
     private static HexCoord? NearestFish(View view)

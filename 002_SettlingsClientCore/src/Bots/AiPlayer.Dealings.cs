@@ -44,7 +44,7 @@ public sealed partial class AiPlayer : IBot
         // The threshold applies to the best count found. Every candidate that fits and beats the
         // previous best gets recorded, so when no spot reaches twenty hexes the result is null,
         // even though a fitting spot may exist.
-        return best.Count < 20 ? null : bestSpot;
+        return best.Count < MineTiles ? null : bestSpot;
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public sealed partial class AiPlayer : IBot
         // is remembered for when it drops out of sight.
         return _seenDefenders[building.Id] = Garrisoned(world, building) + world.Settlers.Values.Count(s =>
             s.Player == building.Player && s.Home < 0 && SeemsSoldier(s.Kind)
-            && HexCoord.Distance(s.TileAt(world.Map, world.Tick), building.Tile) <= 16);
+            && HexCoord.Distance(s.TileAt(world.Map, world.Tick), building.Tile) <= GuardRadius);
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public sealed partial class AiPlayer : IBot
         {
             _client.Survey(aim);
             // The ring around the aim counts as surveyed from now on.
-            foreach (var spot in Spots.Ring(aim, 4))
+            foreach (var spot in Spots.Ring(aim, SurveyRadius))
                 _surveyed.Add(spot);
             // Ticks are turned into minutes at 14 a second: 1680 ticks log as 2m.
             History.Add($"{world.Tick / TicksPerSecond / 60}m survey {aim}");
@@ -236,7 +236,7 @@ public sealed partial class AiPlayer : IBot
         var far = world.Settlers.Values.Where(g => g.Player == world.PlayerId && g.Kind == SettlerKind.Geologist)
             .Select(g => (g.Id, At: g.TileAt(world.Map, world.Tick))).OrderBy(g => g.Id).ToList();
         // A geologist is stopped only when every one is more than 16 tiles from the aim.
-        if (far.Count <= 0 || !far.All(g => HexCoord.Distance(g.At, aim) > 16)) return;
+        if (far.Count <= 0 || !far.All(g => HexCoord.Distance(g.At, aim) > RecallDistance)) return;
         // The farthest geologist is stopped where he stands.
         var nearest = far.MaxBy(g => HexCoord.Distance(g.At, aim));
         _client.MoveSoldiers([nearest.Id], nearest.At);
@@ -253,16 +253,16 @@ public sealed partial class AiPlayer : IBot
         // While a target is held any other is refused; a repeat call for the same target reports
         // true without sending again.
         if (_pioneerTarget is { } aimed) return aimed == target;
-        if (_pioneered.Contains(target) || view.Stock(Good.Shovel) == 0 || view.IdleCarriers < 5
+        if (_pioneered.Contains(target) || view.Stock(Good.Shovel) == 0 || view.IdleCarriers < MinIdleCarriers
             // A target for room may lie beyond the own land; any other must be close to it.
-            || !room && !view.OwnTiles.Any(t => HexCoord.Distance(t, target) <= 5))
+            || !room && !view.OwnTiles.Any(t => HexCoord.Distance(t, target) <= PioneerRange))
             return false;
         _pioneerTarget = target;
         // The target is remembered for good, so it is never tried a second time.
         _pioneered.Add(target);
         _pioneersUntil = view.World.Tick + PioneerTicks;
         // No more than two pioneers, and never more than the carried soldiers in stock.
-        _client.MakePioneers(target, Math.Min(2, view.Stock(Good.Shovel)));
+        _client.MakePioneers(target, Math.Min(PioneersSent, view.Stock(Good.Shovel)));
         History.Add($"{view.World.Tick / TicksPerSecond / 60}m pioneers for {target}");
         return true;
     }
@@ -279,7 +279,7 @@ public sealed partial class AiPlayer : IBot
         {
             if (!OnBorder(world, tile) || _pioneered.Contains(tile)) continue;
             var free = 0;
-            foreach (var spot in Spots.Ring(tile, 6))
+            foreach (var spot in Spots.Ring(tile, RoomReach))
                 if (world.Map.Contains(spot) && world.OwnerOf(spot) < 0
                     && TerrainRules.CanBuild(world.Map[spot])) free++;
             if (free > bestFree)

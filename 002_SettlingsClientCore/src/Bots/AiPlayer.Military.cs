@@ -158,7 +158,7 @@ public sealed partial class AiPlayer : IBot
             // The stop and restart levels differ (4 and 1), so a smeltery does not flip on and off
             // when the iron stock hovers around one value. Passing Stopped to SetActive turns a
             // stopped smeltery on and a running one off.
-            if (smeltery.Stopped ? ready <= 1 : ready >= 4) _client.SetActive(smeltery.Tile, smeltery.Stopped);
+            if (smeltery.Stopped ? ready <= IronLow : ready >= IronGlut) _client.SetActive(smeltery.Tile, smeltery.Stopped);
         }
     }
 
@@ -354,7 +354,7 @@ public sealed partial class AiPlayer : IBot
         var world = view.World;
 
         // A barracks takes in carriers only while enough of them stand idle.
-        var recruiting = view.IdleCarriers >= 6;
+        var recruiting = view.IdleCarriers >= RecruitWhileIdleCarriers;
         foreach (var tower in view.OwnBuildings(BuildingType.Barracks))
         {
             // Each barracks is only switched when its state disagrees with the wanted one.

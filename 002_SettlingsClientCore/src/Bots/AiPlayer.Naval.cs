@@ -84,7 +84,7 @@ public sealed partial class AiPlayer : IBot
         // An expedition needs a boat ashore and none on order, because the boat that would carry
         // it must not be one still being built; at most three are ever launched, spaced by
         // ExpeditionEveryTicks.
-        if (world.Tick < _nextExpedition || _expeditions >= 3 || !ashore.Contains(SettlerKind.CargoBoat)
+        if (world.Tick < _nextExpedition || _expeditions >= MaxExpeditions || !ashore.Contains(SettlerKind.CargoBoat)
             || docks.SelectMany(d => d.BoatOrders).Any(o => o == SettlerKind.CargoBoat))
         {
             return;
@@ -239,7 +239,7 @@ public sealed partial class AiPlayer : IBot
 
             // An empty ship always goes home. A partly spent ship, with fewer than 8 shots, goes
             // home only when it is idle and has no patrol.
-            if (ship.Ammunition == 0 || ship.Ammunition < 8 && idle && !_onPatrol.Contains(ship.Id))
+            if (ship.Ammunition == 0 || ship.Ammunition < ShotsToSail && idle && !_onPatrol.Contains(ship.Id))
             {
                 // Only ships that are idle or patrolling are moved, and only when they are more
                 // than two tiles from the berth, so a ship already on its way in is not given the
@@ -250,7 +250,7 @@ public sealed partial class AiPlayer : IBot
                 }
                 _onPatrol.Remove(ship.Id);
             }
-            else if (ship.Ammunition >= 8 && idle && !_onPatrol.Contains(ship.Id) && view.Enemies.Count > 0)
+            else if (ship.Ammunition >= ShotsToSail && idle && !_onPatrol.Contains(ship.Id) && view.Enemies.Count > 0)
             {
                 // A patrol a short way out, towards the foe — through a Sea tile the keel can
                 // cross, so every bay and channel is open to the armada.

@@ -135,7 +135,7 @@ public sealed partial class AiPlayer : IBot
                     // The flood stops at tiles owned by others, at tiles more than 140 steps from
                     // the seed, and where a step cannot be walked, so islands of owned land never
                     // count as reachable.
-                    if (board.Contains(next) && world.OwnerOf(next) == world.PlayerId && HexCoord.Distance(start, next) <= 140 && WalkTiming.CanStep(board, tile, next) && reached.Add(next)) queue.Enqueue(next);
+                    if (board.Contains(next) && world.OwnerOf(next) == world.PlayerId && HexCoord.Distance(start, next) <= LandRadius && WalkTiming.CanStep(board, tile, next) && reached.Add(next)) queue.Enqueue(next);
                 }
             // Sorting by distance, then Y, then X gives the same tile order every cycle, so
             // choices drawn from this list stay deterministic.

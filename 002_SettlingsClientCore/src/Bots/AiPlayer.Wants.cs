@@ -162,7 +162,7 @@ public sealed partial class AiPlayer : IBot
             // A site is kept if it is already being demolished, if it lies more than 140 tiles
             // from the start, or if the roads still reach it. Only sites that are near but
             // unreachable get abandoned.
-            if (site.Demolishing || HexCoord.Distance(site.Tile, view.Start) > 140 || view.Reaches(site.Tile))
+            if (site.Demolishing || HexCoord.Distance(site.Tile, view.Start) > LandRadius || view.Reaches(site.Tile))
                 continue;
             // A site on another island is reached by ship, not by road.
             if (land != null && land.IslandOf(site.Tile) != land.IslandOf(view.Start))

@@ -329,7 +329,7 @@ public sealed partial class AiPlayer : IBot
                         && view.World.Markers.ContainsKey(target))
                     {
                         // No tower can reach it: leave the deposits around it alone for a while.
-                        foreach (var key in view.World.Markers.Where(m => HexCoord.Distance(m.Key, target) <= 16).Select(m => m.Key))
+                        foreach (var key in view.World.Markers.Where(m => HexCoord.Distance(m.Key, target) <= SeamRadius).Select(m => m.Key))
                             _unreachedUntil[key] = view.World.Tick + UnreachedTicks;
                     }
                 }
