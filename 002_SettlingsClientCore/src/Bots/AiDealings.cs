@@ -37,7 +37,7 @@ public static class AiDealings
     {
         int me = world.PlayerId;
         foreach (TradeAgreement agreement in world.Agreements)
-            if (agreement.Open && agreement.Giver != me && (agreement.Receiver == me || agreement.Receiver == 255 && !world.AtWar(me, agreement.Giver)))
+            if (agreement.Open && agreement.Giver != me && (agreement.Receiver == me || agreement.Receiver == TradeRules.AnyPlayer && !world.AtWar(me, agreement.Giver)))
                 yield return agreement;
     }
 
@@ -110,7 +110,7 @@ public static class AiDealings
         int me = world.PlayerId;
         foreach (TradeAgreement agreement in world.Agreements)
             if (agreement.Giver == me && !agreement.Open && !agreement.IsSwap && agreement.Batches == 0
-                && agreement.Receiver != 255
+                && agreement.Receiver != TradeRules.AnyPlayer
                 && (!world.Allied(me, agreement.Receiver) || StockOf(world, agreement.Receiver)[(byte)agreement.Good] >= Plenty))
                 yield return agreement.Id;
     }
@@ -119,7 +119,7 @@ public static class AiDealings
     {
         // Sized to cover every good index; only known, not remembered, storage buildings and piles
         // count.
-        int[] stock = new int[36];
+        int[] stock = new int[Goods.Count];
         foreach (ClientBuilding b in world.Buildings.Values)
             if (b.Player == player && !b.Remembered && b.Type is BuildingType.Storage or BuildingType.Pile)
                 for (int g = 0; g < stock.Length; g++) stock[g] += b.Inputs[g];

@@ -209,7 +209,7 @@ public sealed partial class AiPlayer : IBot
         var agency = view.OwnBuildings(BuildingType.TradePost).FirstOrDefault(b => !b.IsSite);
         if (agency is null) return;
         // The stock array is indexed by the good's numeric value, so every Good must be below 36.
-        var stock = new int[36];
+        var stock = new int[Goods.Count];
         foreach (Good good in Goods.All) stock[(int)good] = view.Stock(good);
 
         // At most one offer is accepted per call, even when several qualify.
@@ -219,7 +219,7 @@ public sealed partial class AiPlayer : IBot
             if (_turnedDown.Add(id)) _client.CancelAgreement(id);
         foreach (int id in AiDealings.OffersToWithdraw(world, stock)) _client.CancelAgreement(id);
         if (AiDealings.OfferToMake(world, stock) is { } swap)
-            _client.OfferSwap(255, swap.Give, swap.GiveAmount, swap.Get, swap.GetAmount, 1, 0, 0);
+            _client.OfferSwap(TradeRules.AnyPlayer, swap.Give, swap.GiveAmount, swap.Get, swap.GetAmount, 1, 0, 0);
         foreach (int id in AiDealings.SuppliesToEnd(world)) _client.CancelAgreement(id);
         foreach (var (ally, good) in AiDealings.AllySupply(world, stock))
             _client.PostOffer(ally, good, 8, 0, 20, 120);

@@ -95,7 +95,7 @@ public sealed partial class AiPlayer : IBot
         var best = 0;
         var bestScore = float.NegativeInfinity;
 
-        for (var turn = 0; turn < 6; turn++)
+        for (var turn = 0; turn < HexCoord.Turns; turn++)
         {
             // The direction of the building's front for this way.
             var (fx, fy) = HexLayout.Center(HexDirections.Offset(WorkAreas.Front(type, world.Faction, turn)));

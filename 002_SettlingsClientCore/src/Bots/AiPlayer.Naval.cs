@@ -47,7 +47,7 @@ public sealed partial class AiPlayer : IBot
             // Each call orders at most one boat and returns, so the port and city work below waits
             // until every wanted boat is ashore or on order. No order is placed once the dock's
             // queue holds four.
-            if (!ashore.Contains(want) && !docks.Any(d => d.BoatOrders.Contains(want)) && dock.BoatOrders.Length < 4)
+            if (!ashore.Contains(want) && !docks.Any(d => d.BoatOrders.Contains(want)) && dock.BoatOrders.Length < DockRules.MaxOrders)
             {
                 _client.BuildBoat(dock.Tile, want);
                 LastDecision = $"ordering a {want} at {dock.Tile}";
@@ -209,7 +209,7 @@ public sealed partial class AiPlayer : IBot
             // past WarshipsWanted.
             var idle = warships.Count + view.OwnBuildings(BuildingType.Dock)
                 .Sum(d => d.BoatOrders.Count(o => o == SettlerKind.Warship));
-            if (idle < WarshipsWanted && view.Stock(Good.Plank) >= 4 && dock.BoatOrders.Length < 4)
+            if (idle < WarshipsWanted && view.Stock(Good.Plank) >= 4 && dock.BoatOrders.Length < DockRules.MaxOrders)
             {
                 _client.BuildBoat(dock.Tile, SettlerKind.Warship);
                 History.Add($"{world.Tick / TicksPerSecond / 60}m warship ordered at {dock.Tile}");

@@ -174,7 +174,7 @@ public sealed partial class AiPlayer : IBot
         private readonly Dictionary<BuildingType, int> _siteCounts = new();
         private readonly HashSet<HexCoord> _reachable;
         /// <summary>Total stock across the storehouses plus the output waiting at finished producers.</summary>
-        private readonly int[] _stock = new int[36];
+        private readonly int[] _stock = new int[Goods.Count];
         private readonly List<ClientBuilding> _own = new();
     }
 }
