@@ -172,8 +172,8 @@ public sealed class ChainBot : IBot
             // The order is kept by sequence so OnResolved and OnLost can find it. Building orders
             // also reserve their footprint in _pending until the building is seen standing.
             _inFlight[result.Sequence] = order;
-            if (order.BuildingType is { } cutback)
-                _pending[result.Sequence] = (cutback, tile);
+            if (order.BuildingType is { } placedType)
+                _pending[result.Sequence] = (placedType, tile);
         }
     }
 
@@ -187,7 +187,7 @@ public sealed class ChainBot : IBot
         // Grid width for chains without a ring centre. For example, 5 chains give ceil(sqrt 5) = 3
         // columns, so chain i sits at ((i%3 - 1)*28, (i/3 - 1)*28) from the start.
         var columns = (int)Math.Ceiling(Math.Sqrt(_chains));
-        var rows = new List<HexCoord>();
+        var centres = new List<HexCoord>();
 
         // With a few chains, look for centres on a ring around the start whose
         // buildings all fit.
@@ -201,15 +201,15 @@ public sealed class ChainBot : IBot
             foreach (var centre in Spots.Ring(start, 36).Where(t => HexCoord.Distance(start, t) >= SearchRadius)
                 .OrderBy(t => Math.Abs(HexCoord.Distance(start, t) - RingDistance)).ThenBy(t => t.Y).ThenBy(t => t.X))
             {
-                if (rows.Count == _chains) break;
+                if (centres.Count == _chains) break;
                 // ChainBuildings is laid out from the headquarters tile, which is the centre
                 // shifted by (-5, 0). The same shift is used for `at` below.
                 var chain = ChainBuildings(centre + new HexCoord(-5, 0)).ToList();
                 // Judged against the whole chain and everything already planned.
-                if (rows.All(r => HexCoord.Distance(r, centre) >= ChainSpacing) &&
+                if (centres.All(r => HexCoord.Distance(r, centre) >= ChainSpacing) &&
                     chain.All(b => GroundFits(world, b.Type, b.Tile, planned)))
                 {
-                    rows.Add(centre);
+                    centres.Add(centre);
                     planned.AddRange(chain);
                 }
             }
@@ -218,7 +218,7 @@ public sealed class ChainBot : IBot
         // Chains without a ring centre fall back to a grid around the start.
         for (var i = 0; i < _chains; i++)
         {
-            var at = i < rows.Count ? rows[i] + new HexCoord(-5, 0)
+            var at = i < centres.Count ? centres[i] + new HexCoord(-5, 0)
                 : start + new HexCoord((i % columns - columns / 2) * CellSize, (i / columns - columns / 2) * CellSize);
             var distance = HexCoord.Distance(start, at + new HexCoord(5, 0));
             // A tower is sent toward any chain centre beyond TowerReach, scaled onto the
@@ -256,16 +256,16 @@ public sealed class ChainBot : IBot
     /// </summary>
     private void Attack(ClientWorld world)
     {
-        var ayes = world.Settlers.Keys.Where(id => UnitSelection.Selectable(world, id)).ToList();
+        var selectable = world.Settlers.Keys.Where(id => UnitSelection.Selectable(world, id)).ToList();
         var target = world.Buildings.Values
             .Where(b => b.Player != world.PlayerId && !b.IsSite && MilitaryRules.IsMilitary(b.Type)
                 && world.AtWar(world.PlayerId, b.Player))
             .OrderBy(b => HexCoord.Distance(world.StartTile, b.Tile)).ThenBy(b => b.Id).FirstOrDefault();
         // Nothing is sent and Attacks is not counted when there are no selectable settlers or no
         // enemy target.
-        if (ayes.Count > 0 && target is not null)
+        if (selectable.Count > 0 && target is not null)
         {
-            _client.AttackBuilding(ayes, target.Tile);
+            _client.AttackBuilding(selectable, target.Tile);
             Attacks++;
         }
     }
