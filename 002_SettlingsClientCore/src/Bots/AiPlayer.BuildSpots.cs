@@ -24,7 +24,7 @@ public sealed partial class AiPlayer : IBot
                     // same on every run.
                     foreach (var m in world.Markers.Where(m => m.Value.Deposit == resource).OrderBy(m => HexCoord.Distance(m.Key, view.Start)).ThenBy(m => m.Key.Y).ThenBy(m => m.Key.X).Select(m => m.Key))
                     {
-                        var spot = Spots.Ring(m, reach).Where(ReachesEasily).Cast<HexCoord?>().FirstOrDefault();
+                        var spot = Spots.Ring(m, reach).Where(WorthSurveying).Cast<HexCoord?>().FirstOrDefault();
                         if (spot.HasValue)
                         {
                             var patch = spot.Value;
@@ -40,7 +40,7 @@ public sealed partial class AiPlayer : IBot
         // Owned tiles come first. Failing those, a tile within six of the border that is on the
         // map and not owned is offered.
         foreach (var tile in view.OwnTiles)
-            if (ReachesEasily(tile)) return tile;
+            if (WorthSurveying(tile)) return tile;
         foreach (var tile in view.OwnTiles)
         {
             if (OnBorder(world, tile))
@@ -53,7 +53,7 @@ public sealed partial class AiPlayer : IBot
     }
 
     /// <summary>Whether a geologist would find something new at a tile: mountain not yet surveyed nor aimed at lately.</summary>
-    private bool ReachesEasily(HexCoord tile)
+    private bool WorthSurveying(HexCoord tile)
     {
         var world = _client.World!;
         return world.Map.Contains(tile) && world.Map[tile] == Terrain.Mountain && !_surveyed.Contains(tile)

@@ -155,11 +155,11 @@ public sealed partial class AiPlayer : IBot
             bool peace = offer.Relation == Relation.Peace;
             // A peace is weighed side against side, allies counted.
             int arrayed = peace ? AiDealings.SideStrength(world, me, b => Garrisoned(world, b)) : strength;
-            int said = peace ? AiDealings.SideStrength(world, offer.From, b => Garrisoned(world, b))
+            int proposerStrength = peace ? AiDealings.SideStrength(world, offer.From, b => Garrisoned(world, b))
                 : AiDealings.Strength(world, offer.From, b => Garrisoned(world, b));
-            bool yes = AiDealings.Accepts(world, offer.From, offer.Relation, Level, arrayed, said);
+            bool yes = AiDealings.Accepts(world, offer.From, offer.Relation, Level, arrayed, proposerStrength);
             _client.AnswerDiplomacy(offer.From, yes);
-            if (peace) History.Add($"{world.Tick}: {(yes ? "takes" : "turns down")} peace from player {offer.From} ({arrayed} against {said}, allies counted)");
+            if (peace) History.Add($"{world.Tick}: {(yes ? "takes" : "turns down")} peace from player {offer.From} ({arrayed} against {proposerStrength}, allies counted)");
         }
 
         for (int other = 0; other < world.PlayerCount; other++)

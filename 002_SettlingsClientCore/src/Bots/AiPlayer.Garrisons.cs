@@ -17,10 +17,10 @@ public sealed partial class AiPlayer : IBot
         if (world.VisibleSectors.Contains(Sectors.Of(building.Tile)))
             return _seenGarrisons[building.Id] = world.Settlers.Values.Count(
                 s => s.Home == building.Id && MilitaryRules.IsSoldier(s.Kind));
-        var (reservists, volunteers) = MilitaryRules.Garrison(building.Type);
-        // A building never seen counts as fully manned, reservists plus volunteers, so the
+        var (swordsmen, bowmen) = MilitaryRules.Garrison(building.Type);
+        // A building never seen counts as fully manned, swordsmen plus bowmen, so the
         // estimate errs toward strength.
-        return _seenGarrisons.GetValueOrDefault(building.Id, reservists + volunteers);
+        return _seenGarrisons.GetValueOrDefault(building.Id, swordsmen + bowmen);
     }
 
     /// <summary>What stands behind a building that may no longer be seen: the soldiers in its reach.</summary>
@@ -125,19 +125,19 @@ public sealed partial class AiPlayer : IBot
 
     private static (int Swordsmen, int Bowmen) Minimum(ClientWorld world, ClientBuilding tower)
     {
-        var reservists = false;
-        var volunteers = false;
+        var swordsmen = false;
+        var bowmen = false;
         foreach (var soldier in world.Settlers.Values)
         {
             // Only soldiers of this tower whose current task is Garrison are looked at.
             if (soldier.Home != tower.Id || soldier.TaskAt(world.Tick) != SettlerTask.Garrisoned) continue;
-            var volunteer = soldier.Kind == SettlerKind.Bowman;
-            volunteers |= volunteer;
-            reservists |= !volunteer;
+            var bowman = soldier.Kind == SettlerKind.Bowman;
+            bowmen |= bowman;
+            swordsmen |= !bowman;
         }
-        // The single soldier kept is a volunteer only when the tower holds volunteers and no
-        // reservists; an empty tower asks for one reservist.
-        return volunteers && !reservists ? (0, 1) : (1, 0);
+        // The single soldier kept is a bowman only when the tower holds bowmen and no
+        // swordsmen; an empty tower asks for one swordsman.
+        return bowmen && !swordsmen ? (0, 1) : (1, 0);
     }
 
     private bool OnBorder(View view, HexCoord tower)
@@ -233,14 +233,14 @@ public sealed partial class AiPlayer : IBot
         }
 
         if (world.Tick < _nextRecall) return;
-        var far = world.Settlers.Values.Where(g => g.Player == world.PlayerId && g.Kind == SettlerKind.Geologist)
+        var geologists = world.Settlers.Values.Where(g => g.Player == world.PlayerId && g.Kind == SettlerKind.Geologist)
             .Select(g => (g.Id, At: g.TileAt(world.Map, world.Tick))).OrderBy(g => g.Id).ToList();
         // A geologist is stopped only when every one is more than 16 tiles from the aim.
-        if (far.Count <= 0 || !far.All(g => HexCoord.Distance(g.At, aim) > RecallDistance)) return;
+        if (geologists.Count <= 0 || !geologists.All(g => HexCoord.Distance(g.At, aim) > RecallDistance)) return;
         // The farthest geologist is stopped where he stands.
-        var nearest = far.MaxBy(g => HexCoord.Distance(g.At, aim));
-        _client.MoveSoldiers([nearest.Id], nearest.At);
-        History.Add($"{world.Tick / TicksPerSecond / 60}m geologist {nearest.Id} stopped at {nearest.At} for {aim}");
+        var farthest = geologists.MaxBy(g => HexCoord.Distance(g.At, aim));
+        _client.MoveSoldiers([farthest.Id], farthest.At);
+        History.Add($"{world.Tick / TicksPerSecond / 60}m geologist {farthest.Id} stopped at {farthest.At} for {aim}");
         // After a stop no other is made for 1680 ticks.
         _nextRecall = world.Tick + RecallEveryTicks;
     }

@@ -292,13 +292,13 @@ public sealed partial class AiPlayer : IBot
 
         // When the best spot is far from the target and a fortress can be afforded, a fortress on a
         // spot close enough to the target is taken instead.
-        var numbers = BuildingRules.ClaimRadius(BuildingType.LargeTower);
+        var fortressClaim = BuildingRules.ClaimRadius(BuildingType.LargeTower);
         // A fortress is tried when the best watchtower spot lies more than claim - 2 from the
         // target.
         if (target is not null && HexCoord.Distance(best.Value, target.Value) > claim - 2
             && view.CanAfford(BuildingType.LargeTower))
         {
-            HexCoord? mine = null;
+            HexCoord? fortressSpot = null;
             var close = int.MaxValue;
             foreach (var spot in view.OwnTiles)
             {
@@ -307,13 +307,13 @@ public sealed partial class AiPlayer : IBot
                 if (HexCoord.Distance(spot, target.Value) >= close
                     || view.Military.Any(t => HexCoord.Distance(t, spot) <= claim)
                     || !Fits(view, BuildingType.LargeTower, spot)) continue;
-                mine = spot;
+                fortressSpot = spot;
                 close = HexCoord.Distance(spot, target.Value);
             }
 
             // The nearest fortress spot must be within the fortress claim minus 4 of the target,
             // otherwise the watchtower spot is kept.
-            if (mine is { } tile && close <= numbers - 4)
+            if (fortressSpot is { } tile && close <= fortressClaim - 4)
                 return (tile, BuildingType.LargeTower);
         }
 
@@ -321,7 +321,7 @@ public sealed partial class AiPlayer : IBot
 
         // A spot that does not take the target in is not worth a tower while one of ours already covers it.
         if (!mountain && !Takes(walk, view.World.Map, best.Value, fight)
-            && view.Military.Any(spot => Louse(view.World, spot, fight)))
+            && view.Military.Any(spot => Covers(view.World, spot, fight)))
             return null;
 
         return (best.Value, TowerFor(view, best.Value));
@@ -533,6 +533,6 @@ public sealed partial class AiPlayer : IBot
         && (walk is null || walk.ContainsKey(spot));
 
     /// <summary>Whether our military building at the spot already holds the target within its claim.</summary>
-    private static bool Louse(ClientWorld world, HexCoord spot, HexCoord target) =>
+    private static bool Covers(ClientWorld world, HexCoord spot, HexCoord target) =>
         HexCoord.Distance(spot, target) <= BuildingRules.ClaimRadius(world.BuildingAt(spot)?.Type ?? BuildingType.SmallTower);
 }

@@ -23,7 +23,7 @@ public sealed partial class AiPlayer : IBot
         var land = Land(world);
         var home = land.IslandOf(view.Start);
 
-        var docks = view.OwnBuildings(BuildingType.Dock).Where(HasSpace).ToList();
+        var docks = view.OwnBuildings(BuildingType.Dock).Where(HasBerth).ToList();
         if (docks.Count == 0)
         {
             return;
@@ -95,14 +95,14 @@ public sealed partial class AiPlayer : IBot
         var sea = land.WaterOf(s);
         var mine = OwnIslands(view, land);
         // Islands where any other player has a building count as taken and are never aimed at.
-        var aim      = world.Buildings.Values.Where(b => b.Player != world.PlayerId).Select(b => land.IslandOf(b.Tile)).ToHashSet();
+        var taken      = world.Buildings.Values.Where(b => b.Player != world.PlayerId).Select(b => land.IslandOf(b.Tile)).ToHashSet();
         HexCoord? nearest = null;
-        var space = int.MaxValue;
-        var good      = false;
+        var nearestDistance = int.MaxValue;
+        var nearestRoomy      = false;
         var bigIsland = land.IslandSize(home);
         for (var n = 1; n <= land.IslandCount; n++)
         {
-            if (mine.Contains(n) || aim.Contains(n) || _expeditionIslands.Contains(n)
+            if (mine.Contains(n) || taken.Contains(n) || _expeditionIslands.Contains(n)
                 || land.IslandSize(n) < IslandWorthSettling || land.IslandSize(n) * 2 > bigIsland)
             {
                 continue;
@@ -117,7 +117,7 @@ public sealed partial class AiPlayer : IBot
                 var d   = HexCoord.Distance(t, from.Tile);
                 // Once a roomy spot is held, nothing at the same or a greater distance can replace
                 // it, so RoomToSettle is not run for it.
-                if (good && d >= space)
+                if (nearestRoomy && d >= nearestDistance)
                 {
                     continue;
                 }
@@ -125,10 +125,10 @@ public sealed partial class AiPlayer : IBot
                 // While the best so far is not roomy, a roomy tile wins at any distance; among
                 // tiles of equal roominess the nearer one wins. Once a roomy tile is found,
                 // farther tiles are skipped before the costlier room check.
-                if (good == roomy ? d < space : roomy)
+                if (nearestRoomy == roomy ? d < nearestDistance : roomy)
                 {
-                    good  = roomy;
-                    space = d;
+                    nearestRoomy  = roomy;
+                    nearestDistance = d;
                     nearest = t;
                 }
             }
@@ -207,9 +207,9 @@ public sealed partial class AiPlayer : IBot
         {
             // Warships on order count alongside those afloat, so the queue never pushes the armada
             // past WarshipsWanted.
-            var idle = warships.Count + view.OwnBuildings(BuildingType.Dock)
+            var armada = warships.Count + view.OwnBuildings(BuildingType.Dock)
                 .Sum(d => d.BoatOrders.Count(o => o == SettlerKind.Warship));
-            if (idle < WarshipsWanted && view.Stock(Good.Plank) >= 4 && dock.BoatOrders.Length < DockRules.MaxOrders)
+            if (armada < WarshipsWanted && view.Stock(Good.Plank) >= 4 && dock.BoatOrders.Length < DockRules.MaxOrders)
             {
                 _client.BuildBoat(dock.Tile, SettlerKind.Warship);
                 History.Add($"{world.Tick / TicksPerSecond / 60}m warship ordered at {dock.Tile}");
@@ -293,7 +293,7 @@ public sealed partial class AiPlayer : IBot
     }
 
     /// <summary>A dock that has a berth on the water to launch from.</summary>
-    private bool HasSpace(ClientBuilding dock) =>
+    private bool HasBerth(ClientBuilding dock) =>
         DockRules.Berth(_client.World!.Map, dock.Tile, dock.Faction, dock.Turn) is not null;
 
     /// <summary>Every island the player owns, completed or still under construction —
@@ -327,7 +327,7 @@ public sealed partial class AiPlayer : IBot
         var anchor = raised[0];
         // Docks are accepted only if their berth lies on the same water as tile (0,0), which keeps
         // new ports on one shared sea.
-        var from     = land.WaterOf(new HexCoord(0, 0));
+        var cornerSea     = land.WaterOf(new HexCoord(0, 0));
         foreach (var tile in Spots.Ring(anchor, 16))
         {
             if (land.IslandOf(tile) != island || world.OwnerOf(tile) != world.PlayerId
@@ -340,7 +340,7 @@ public sealed partial class AiPlayer : IBot
             }
             if (type == BuildingType.Dock)
             {
-                if (DockRules.Berth(world.Map, tile, world.Faction) is not { } s || land.WaterOf(s) != from)
+                if (DockRules.Berth(world.Map, tile, world.Faction) is not { } s || land.WaterOf(s) != cornerSea)
                 {
                     continue;
                 }

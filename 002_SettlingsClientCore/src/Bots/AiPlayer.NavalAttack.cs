@@ -147,8 +147,8 @@ public sealed partial class AiPlayer : IBot
                 {
                     // Soldiers not yet at the ferry are sent there again every 840 ticks, in case
                     // an earlier move order was lost or overridden.
-                    var cut = _navalForce.Where(id => Where(id) != ferryAt).ToList();
-                    if (cut.Count > 0) { _client.MoveSoldiers(cut, ferryAt); }
+                    var stragglers = _navalForce.Where(id => Where(id) != ferryAt).ToList();
+                    if (stragglers.Count > 0) { _client.MoveSoldiers(stragglers, ferryAt); }
                     _nextStragglers = world.Tick + StragglerTicks;
                 }
                 var here = _navalForce.Count(id => Where(id) == ferryAt);

@@ -184,7 +184,7 @@ public sealed partial class AiPlayer : IBot
         }
 
         // Tools are cast automatically only while one can actually be cast somewhere.
-        bool castable = world.Buildings.Values.Any(TryTool);
+        bool castable = world.Buildings.Values.Any(IsOurToolsmith);
         // Send the mode change only when castability flips, not on every think.
         if (castable != _toolsAuto)
         {
@@ -385,7 +385,7 @@ public sealed partial class AiPlayer : IBot
     }
 
     /// <summary>Whether a building is one of ours that can make tools: a finished toolsmith.</summary>
-    private bool TryTool(ClientBuilding building) =>
+    private bool IsOurToolsmith(ClientBuilding building) =>
         building.Player == _client.World!.PlayerId && building.Type == BuildingType.Toolsmith && !building.IsSite;
 
     /// <summary>Whether a settler is one of our soldiers.</summary>
