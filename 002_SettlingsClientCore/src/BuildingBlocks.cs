@@ -369,13 +369,13 @@ namespace Settlings.Client.Core
             // The outermost face, on the chosen side, of every part spanning the
             // point decides where the builder stands; a cylinder's face follows
             // its curve.
-            var drum = float.NaN;
+            var outermost = float.NaN;
             foreach (var part in blocks)
             {
                 var span = faceX ? posX - part.X : posX - part.Z;
                 var reach = (faceX ? part.Width : part.Depth) / 2f;
                 // The chosen part spans the point itself, so at least one part always qualifies
-                // and drum is never left NaN.
+                // and outermost is never left NaN.
                 if (Math.Abs(span) > reach) continue;
                 var half = (faceX ? part.Depth : part.Width) / 2f;
                 if (part.Shape == BlockShape.Cylinder)
@@ -384,11 +384,11 @@ namespace Settlings.Client.Core
                 var edge = face % 2 == 0 ? mass - half : mass + half;
                 // The first qualifying edge is kept, then only edges further out on the chosen
                 // side replace it: lower for even faces, higher for odd ones.
-                if (!float.IsNaN(drum) && (face % 2 == 0 ? edge >= drum : edge <= drum)) continue;
-                drum = edge;
+                if (!float.IsNaN(outermost) && (face % 2 == 0 ? edge >= outermost : edge <= outermost)) continue;
+                outermost = edge;
             }
             // The builder stands BuilderReach outside that outermost edge.
-            var posZ = face % 2 == 0 ? drum - BuilderReach : drum + BuilderReach;
+            var posZ = face % 2 == 0 ? outermost - BuilderReach : outermost + BuilderReach;
             return face switch
             {
                 0 => (posX, posZ, 0),
@@ -561,9 +561,9 @@ namespace Settlings.Client.Core
                         BlockPaint.Trim, BlockShape.Dome);
                 }
                 // A central drum capped by a broader dome.
-                var mast = keepDepth * 0.36f;
-                yield return new Block(x, keepZ, top, mast, 4f, mast, BlockPaint.Stone, BlockShape.Cylinder);
-                yield return new Block(x, keepZ, top + 4f, mast + 1.6f, mast * 0.62f, mast + 1.6f,
+                var drum = keepDepth * 0.36f;
+                yield return new Block(x, keepZ, top, drum, 4f, drum, BlockPaint.Stone, BlockShape.Cylinder);
+                yield return new Block(x, keepZ, top + 4f, drum + 1.6f, drum * 0.62f, drum + 1.6f,
                     BlockPaint.Roof, BlockShape.Dome);
                 // The larger variants' side wings either side of the keep.
                 if (!small)
@@ -586,9 +586,9 @@ namespace Settlings.Client.Core
                     BlockPaint.Trim, BlockShape.Box);
                 yield return new Block(x, front - depth * 0.01f, Slab, DoorWidth, doorHigh, 1.5f, BlockPaint.Door, BlockShape.Box);
                 // A slim banner mast standing on the central dome.
-                var waist = top + 4f + (mast * 0.62f) - 1f;
-                yield return new Block(x, keepZ, waist, Slab, 15f, Slab, BlockPaint.Pole, BlockShape.Box);
-                yield return new Block(x + 4.5f, keepZ, waist + 9f, 8f, 5f, 0.8f, BlockPaint.Owner, BlockShape.Box);
+                var mastBase = top + 4f + (drum * 0.62f) - 1f;
+                yield return new Block(x, keepZ, mastBase, Slab, 15f, Slab, BlockPaint.Pole, BlockShape.Box);
+                yield return new Block(x + 4.5f, keepZ, mastBase + 9f, 8f, 5f, 0.8f, BlockPaint.Owner, BlockShape.Box);
                 yield break;
             }
 

@@ -130,9 +130,9 @@ public sealed class FigureSheet
     /// wears the <c>plain</c> outfit.</summary>
     public int Look(Faction faction, SettlerKind kind, int id)
     {
-        var headwear = faction switch { Faction.Steppe => "steppe", Faction.Desert => "desert", _ => "forest" };
-        var body = faction switch { Faction.Steppe => "fur", Faction.Desert => "turban", _ => "cap" };
-        var (wearing, apron, backing) = kind switch
+        var factionStyle = faction switch { Faction.Steppe => "steppe", Faction.Desert => "desert", _ => "forest" };
+        var hat = faction switch { Faction.Steppe => "fur", Faction.Desert => "turban", _ => "cap" };
+        var (outfit, apron, quiver) = kind switch
         {
             SettlerKind.Woodcutter or SettlerKind.Sawyer => ("woods", false, false),
             SettlerKind.Hunter or SettlerKind.Trapper => ("woods", false, true),
@@ -156,11 +156,11 @@ public sealed class FigureSheet
         };
         // Soldiers, field hands and temple folk override the faction headwear. Only soldiers keep
         // their faction, as a helm.
-        body = wearing switch { "soldier" => "helm-" + headwear, "field" => "straw", "temple" => "bare", _ => body };
+        hat = outfit switch { "soldier" => "helm-" + factionStyle, "field" => "straw", "temple" => "bare", _ => hat };
         // An id divisible by three always gets a beard, id 0 included.
-        var beard = wearing is "forge" or "temple" || id % 3 == 0;
+        var beard = outfit is "forge" or "temple" || id % 3 == 0;
         // Empty strings stand for an absent extra; Look finds no match for them and sets no bit.
-        return Look(body, wearing, apron ? "apron" : "", backing ? "quiver" : "", beard ? "beard" : "");
+        return Look(hat, outfit, apron ? "apron" : "", quiver ? "quiver" : "", beard ? "beard" : "");
     }
 
     /// <summary>Seconds one animation stands – its rows at the sheet's rate – or nothing when

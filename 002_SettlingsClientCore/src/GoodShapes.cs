@@ -72,11 +72,11 @@ public static class GoodShapes
     {
         // The haft is centred at the origin and 0.95 long, so it spans x −0.475 to 0.475. Head
         // parts near x 0.36 to 0.4 sit at its end.
-        var list = Part(BlockShape.CylinderX, 0, 0.1f, 0, 0.95f, 0.08f, 0.08f, Wood);
+        var haft = Part(BlockShape.CylinderX, 0, 0.1f, 0, 0.95f, 0.08f, 0.08f, Wood);
         // The haft always comes first, and the head parts follow in the order they were given. An
         // empty head leaves only the haft.
         var all = new GoodPart[1 + head.Length];
-        all[0] = list;
+        all[0] = haft;
         Array.Copy(head, 0, all, 1, head.Length);
         return all;
     }
@@ -126,7 +126,7 @@ public static class GoodShapes
         var green = (0.3f, 0.52f, 0.2f);
         var petal = (0.98f, 0.8f, 0.1f);
         var studs = (0.93f, 0.62f, 0.06f);
-        var leaf = (0.32f, 0.2f, 0.1f);
+        var centreDisc = (0.32f, 0.2f, 0.1f);
         var list = new List<GoodPart>
         {
             Part(BlockShape.CylinderX, -0.26f, 0.06f, 0, 0.5f, 0.06f, 0.06f, green),
@@ -179,7 +179,7 @@ public static class GoodShapes
         }
         // The centre disc and the dome are at the head's centre, 0.045 apart, and are narrower
         // than the petals' inner ends at 0.17. The rings therefore show all round them.
-        list.Add(OnHead(BlockShape.Cylinder, Vector3.Zero, new Vector3(0.36f, 0.04f, 0.36f), leaf, Quaternion.Identity));
+        list.Add(OnHead(BlockShape.Cylinder, Vector3.Zero, new Vector3(0.36f, 0.04f, 0.36f), centreDisc, Quaternion.Identity));
         list.Add(OnHead(BlockShape.Dome, new Vector3(0, 0.045f, 0), new Vector3(0.3f, 0.06f, 0.3f), (0.22f, 0.13f, 0.07f), Quaternion.Identity));
         return list.ToArray();
     }

@@ -37,13 +37,13 @@ public static class BuildingFile
 				root["peoples"] = people;
 			}
 
-			if (people[faction.ToString()] is not JsonObject peopleOfF)
+			if (people[faction.ToString()] is not JsonObject peopleOfFaction)
 			{
-				peopleOfF = [];
-				people[faction.ToString()] = peopleOfF;
+				peopleOfFaction = [];
+				people[faction.ToString()] = peopleOfFaction;
 			}
 
-			peopleOfF[key] = value;
+			peopleOfFaction[key] = value;
 		}
 		else
 		{
