@@ -16,8 +16,7 @@ public sealed partial class AiPlayer : IBot
             // A seam is looked for only while no mine of that type exists, iron before coal.
             if (_profile.Mining && view.Count(type) <= 0)
             {
-                var ore = MineSpot(view, resource);
-                if (!ore.HasValue)
+                if (!MineSpot(view, resource).HasValue)
                 {
                     int reach = ProductionRules.For(type).Radius;
                     // Ties in distance are broken by Y and then X, so the chosen marker is the

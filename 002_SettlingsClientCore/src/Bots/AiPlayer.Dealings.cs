@@ -86,8 +86,7 @@ public sealed partial class AiPlayer : IBot
     /// </summary>
     private HexCoord? Prospect(View view, Resource resource)
     {
-        var deposit = Deposit(view, resource);
-        if (deposit is { } known) return known;
+        if (Deposit(view, resource) is { } known) return known;
         // One survey at a time.
         var unmapped = view.OwnTiles.Any(t => view.World.Map[t] == Terrain.Mountain && !Surveyed(view, t));
         if (unmapped) return null;

@@ -123,8 +123,7 @@ public sealed partial class AiPlayer : IBot
                 _navalTarget = nearby.Tile;
                 _committed.UnionWith(taking);
                 _moved.ExceptWith(taking);
-                var berth = DockRules.Berth(world.Map, dock.Tile, world.Faction, 0);
-                _navalMuster = berth ?? dock.Tile;
+                _navalMuster = DockRules.Berth(world.Map, dock.Tile, world.Faction, 0) ?? dock.Tile;
                 _client.MoveSoldiers(taking, _navalMuster); // along the quay to the berth they will sail from
                 _nextStragglers = world.Tick + StragglerTicks;
                 // The ferry loads only the soldiers standing where it is, so it must wait at the
@@ -197,10 +196,9 @@ public sealed partial class AiPlayer : IBot
                 // The ferry gets 14 ticks to move off before its position is judged, or it would
                 // still be at the muster point.
                 if (world.Tick - _navalSince < 14 || !Alive(_navalFerry)) { return; }
-                var offA = Where(_navalFerry);
                 // A ferry back within 4 tiles of the muster point never reached the far shore, so
                 // the run is ended through the time limit rather than unloading at home.
-                if (HexCoord.Distance(offA, _navalMuster) <= 4) { _navalSince = int.MinValue / 2; return; } // got round and back to where it left
+                if (HexCoord.Distance(Where(_navalFerry), _navalMuster) <= 4) { _navalSince = int.MinValue / 2; return; } // got round and back to where it left
                 _client.UnloadFerry(_navalFerry);
                 Enter(NavalPhase.Landed);
                 return;

@@ -268,8 +268,7 @@ public sealed partial class AiPlayer : IBot
                 // The small residence is always tried; the other houses only when Plenty allows them.
                 if (house != BuildingType.ResidenceSmall && !Plenty(view, house)) continue;
 
-                var spot = Near(view, house, view.Start);
-                if (spot is { } planned) { Place(house, planned); return; }
+                if (Near(view, house, view.Start) is { } planned) { Place(house, planned); return; }
             }
 
             // No spot for a house: a tower brings in more land for one.
@@ -317,8 +316,7 @@ public sealed partial class AiPlayer : IBot
             if (!KeepsSoldier(view)
                 || want.Type is BuildingType.IronSmelter or BuildingType.IronMine or BuildingType.SmallTower)
             {
-                var toward = want.Toward?.Invoke(view);
-                if (toward is { } target)
+                if (want.Toward?.Invoke(view) is { } target)
                 {
                     (HexCoord Spot, BuildingType Type)? near = TowerSpot(view, target, false, false);
                     if (near is { } beside) { Place(beside.Type, beside.Spot); LastDecision += $" (towards {target} for {want.Type})"; History[^1] += $" towards {target} for {want.Type}"; return; }
@@ -376,11 +374,10 @@ public sealed partial class AiPlayer : IBot
         {
             // With nothing taken, report idleness. Otherwise name each blocked type once, with the
             // tower reason when land was needed or the first "towards" reason.
-            string why = took.Count <= 0
+            LastDecision = took.Count <= 0
                 ? "nothing to do"
                 : "no spot for " + string.Join(", ", took.Distinct())
                     + (needsLand && _towerWhy is { } d ? $" ({d})" : chosenFor is { Length: > 0 } f ? $" (towards it: {f})" : "");
-            LastDecision = why;
         }
     }
 

@@ -329,10 +329,9 @@ public sealed class ChainBot : IBot
         {
             Accepted++;
             // The first accepted sawmill gets priority outside a sandbox.
-            var yard = order.BuildingType == BuildingType.Sawmill && !_sawmillFirst;
             // _sawmillFirst is only set outside a sandbox, so in a sandbox every accepted sawmill
             // checks this again and none gets priority.
-            if (yard && _client.World is { Sandbox: false })
+            if (order.BuildingType == BuildingType.Sawmill && !_sawmillFirst && _client.World is { Sandbox: false })
             {
                 _sawmillFirst = true;
                 _client.SetPriority(order.Tile, priority: true);
