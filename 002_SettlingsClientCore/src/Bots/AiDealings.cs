@@ -126,7 +126,7 @@ public static class AiDealings
         return stock;
     }
 
-    // Settlers a player can put up: every soldier, on the field or in barracks (component 3).
+    // Settlers a player can put up: every soldier, on the field or in barracks.
     public static int Strength(ClientWorld world, int player, System.Func<ClientBuilding, int> defenders)
     {
         int strength = 0;
