@@ -474,7 +474,7 @@ public partial class WorldView3D : Node3D, IGameView
             // work, and then the lower leg follows the stride like the thigh, as on the left.
             var back = side > 0 && !float.IsNaN(swing) ? -swing : -stride * 0.7f * side;
             var calf = facing * new Godot.Basis(Godot.Vector3.Right, back);
-            var knee = foot + Up(Thigh + Shin - ScatterGrows * scale) + facing.X * (3.1f * scale * side);
+            var knee = foot + Up(Thigh + Shin - 0.4f * scale) + facing.X * (3.1f * scale * side);
             _figures.Add(calf, knee - calf.Y * (2.3f * scale), new Godot.Vector3(1.4f * scale, 4.6f * scale, 1.4f * scale), colour.Darkened(0.2f));
         }
         _figures.Add(facing, foot + Up(Thigh + Shin / 2),
@@ -486,12 +486,12 @@ public partial class WorldView3D : Node3D, IGameView
         var top = Thigh + Shin + Bone;
         if (faction == Faction.Forest)
         {
-            _figures.Add(facing, foot + Up(top + 0.7f * scale), new Godot.Vector3(4.6f * scale, 1.4f * scale, 4.6f * scale), new Godot.Color(LargeScatterFrom, 0.68f, 0.48f, 1));
+            _figures.Add(facing, foot + Up(top + 0.7f * scale), new Godot.Vector3(4.6f * scale, 1.4f * scale, 4.6f * scale), new Godot.Color(0.8f, 0.68f, 0.48f, 1));
             return top + 1.4f * scale;
         }
         if (faction == Faction.Desert)
         {
-            _figures.Add(facing, foot + Up(top + LargeScatterFrom * scale), new Godot.Vector3(3.9f * scale, 1.6f * scale, 3.9f * scale), new Godot.Color(0.93f, 0.9f, 0.82f, 1));
+            _figures.Add(facing, foot + Up(top + 0.8f * scale), new Godot.Vector3(3.9f * scale, 1.6f * scale, 3.9f * scale), new Godot.Color(0.93f, 0.9f, 0.82f, 1));
             _figures.Add(facing, foot + Up(top + 2 * scale), new Godot.Vector3(1.8f * scale, 0.9f * scale, 1.8f * scale), new Godot.Color(0.93f, 0.9f, 0.82f, 1));
             return top + 2.4f * scale;
         }

@@ -69,13 +69,13 @@ public partial class WorldView3D : Node3D, IGameView
                         => PlantPiece(ref ground, ref seed, piece, at, size, colour, second, big);
                     // Two drift fields of different scale (85 and 31) are blended so patches of
                     // dense and sparse cover vary both broadly and locally.
-                    float drift = Drift(centre.X, centre.Y, 85f) * 0.6f + Drift(centre.X + 300f, centre.Y, 31f) * ScatterGrows;
+                    float drift = Drift(centre.X, centre.Y, 85f) * 0.6f + Drift(centre.X + 300f, centre.Y, 31f) * 0.4f;
                     float flowers = Drift(centre.X - 500f, centre.Y + 200f, 55f);
                     // The 0.999 factor keeps the index below Petals.Length when the drift reaches
                     // 1.
                     var petal = Petals[(int)(Drift(centre.X + 900f, centre.Y - 400f, 120f) * Petals.Length * 0.999f)];
-                    var grass = new Color(ScatterGrows, 0.57f, 0.19f, 1f);
-                    var stalk = new Color(0.2f, ScatterGrows, 0.15f, 1f);
+                    var grass = new Color(0.4f, 0.57f, 0.19f, 1f);
+                    var stalk = new Color(0.2f, 0.4f, 0.15f, 1f);
 
                     // Treed tiles only get a ring of ferns or grass 3.5 to 7 units from the trunk
                     // and then skip the terrain scatter below.
@@ -85,7 +85,7 @@ public partial class WorldView3D : Node3D, IGameView
                         {
                             float a = Hl() * Mathf.Tau;
                             float r = 3.5f + Hl() * 3.5f;
-                            var o = (centre.X + Mathf.Cos(a) * r, centre.Y + Mathf.Sin(a) * r * LargeScatterFrom);
+                            var o = (centre.X + Mathf.Cos(a) * r, centre.Y + Mathf.Sin(a) * r * 0.8f);
                             if (kind == Terrain.RoughGrass || Hl() < 0.3f)
                                 P(Scatter3D.Piece.Fern, o, 0.75f, new Color(0.24f, 0.44f, 0.17f, 1), default);
                             else
@@ -134,7 +134,7 @@ public partial class WorldView3D : Node3D, IGameView
                     {
                         case Terrain.Meadow:
                             for (int k = 0; k < 4; k++)
-                                if (Hl() < 0.45f + flowers * ScatterGrows)
+                                if (Hl() < 0.45f + flowers * 0.4f)
                                     P(Scatter3D.Piece.Flowers, Hn(), 1f, stalk, Hl() < 0.7f ? petal : Petals[(int)(Hl() * Petals.Length * 0.999f)]);
                                 else
                                     P(Scatter3D.Piece.Grass, Hn(), 1f, new Color(0.44f, 0.6f, 0.21f, 1), default);
@@ -151,18 +151,18 @@ public partial class WorldView3D : Node3D, IGameView
                             break;
                         case Terrain.RoughGrass:
                             for (int k = 0; k < 3; k++)
-                                if (flowers > 0.46f && Hl() < LargeScatterFrom) P(Scatter3D.Piece.Fern, Hn(), 1f, new Color(0.23f, 0.43f, 0.16f, 1), default);
+                                if (flowers > 0.46f && Hl() < 0.8f) P(Scatter3D.Piece.Fern, Hn(), 1f, new Color(0.23f, 0.43f, 0.16f, 1), default);
                                 else if (drift > 0.35f) P(Scatter3D.Piece.TallGrass, Hn(), 0.95f, new Color(0.3f, 0.45f, 0.16f, 1), default);
                             break;
                         case Terrain.Steppe: // ochre loam
                             // Each tuft roll succeeds with chance (drift - 0.28) * 2.6, so higher
                             // drift on loam gives denser tufts.
-                            if (drift > ScatterGrows) for (int k = 0; k < 3; k++) if (Hl() < (drift - 0.28f) * 2.6f) P(Hl() < 0.3f ? Scatter3D.Piece.TallGrass : Scatter3D.Piece.Grass, Hn(), 1f, new Color(0.66f, 0.58f, 0.29f, 1), default);
-                            if (Hl() < 0.05f) P(Scatter3D.Piece.Stones, Hn(), LargeScatterFrom, new Color(0.56f, 0.52f, 0.45f, 1), default);
+                            if (drift > 0.4f) for (int k = 0; k < 3; k++) if (Hl() < (drift - 0.28f) * 2.6f) P(Hl() < 0.3f ? Scatter3D.Piece.TallGrass : Scatter3D.Piece.Grass, Hn(), 1f, new Color(0.66f, 0.58f, 0.29f, 1), default);
+                            if (Hl() < 0.05f) P(Scatter3D.Piece.Stones, Hn(), 0.8f, new Color(0.56f, 0.52f, 0.45f, 1), default);
                             break;
                         case Terrain.Savanna:
                             if (drift > 0.55f && Hl() < 0.45f) P(Scatter3D.Piece.Stones, Hn(), 0.9f, new Color(0.66f, 0.55f, 0.38f, 1), default);
-                            if (drift < 0.3f && Hl() < 0.25f) P(Scatter3D.Piece.Grass, Hn(), LargeScatterFrom, new Color(0.62f, 0.55f, 0.28f, 1), default);
+                            if (drift < 0.3f && Hl() < 0.25f) P(Scatter3D.Piece.Grass, Hn(), 0.8f, new Color(0.62f, 0.55f, 0.28f, 1), default);
                             break;
                         case Terrain.Scree:
                             for (int k = 0; k < 2; k++) if (Hl() < 0.3f + drift * 0.7f) P(Scatter3D.Piece.Stones, Hn(), 1.1f, new Color(0.5f, 0.49f, 0.48f, 1), default);
@@ -170,22 +170,22 @@ public partial class WorldView3D : Node3D, IGameView
                             P(Scatter3D.Piece.TallGrass, Hn(), 0.7f, new Color(0.36f, 0.44f, 0.2f, 1), default);
                             break;
                         case Terrain.Mountain: // break up the peak's flat plane
-                            if (Hl() < drift * LargeScatterFrom) P(Scatter3D.Piece.Stones, Hn(), 1.2f, new Color(0.45f, 0.44f, 0.45f, 1), default);
+                            if (Hl() < drift * 0.8f) P(Scatter3D.Piece.Stones, Hn(), 1.2f, new Color(0.45f, 0.44f, 0.45f, 1), default);
                             break;
                         case Terrain.Desert:
-                            if (Hl() < 0.14f) P(Scatter3D.Piece.Stones, Hn(), 0.6f, Hl() < ScatterGrows ? new Color(0.86f, 0.82f, 0.74f, 1f) : new Color(0.58f, 0.52f, 0.44f, 1f), default); // pale grains over the tawny dust
+                            if (Hl() < 0.14f) P(Scatter3D.Piece.Stones, Hn(), 0.6f, Hl() < 0.4f ? new Color(0.86f, 0.82f, 0.74f, 1f) : new Color(0.58f, 0.52f, 0.44f, 1f), default); // pale grains over the tawny dust
                             if (drift > 0.62f && Hl() < 0.6f)
-                                P(Scatter3D.Piece.TallGrass, Hn(), LargeScatterFrom, new Color(0.58f, 0.62f, 0.32f, 1f), default);
+                                P(Scatter3D.Piece.TallGrass, Hn(), 0.8f, new Color(0.58f, 0.62f, 0.32f, 1f), default);
                             break;
                         case Terrain.Shallows:
                             if (Hl() < 0.45f) P(Scatter3D.Piece.Bullrush, Hn(), 1.17f, new Color(0.28f, 0.44f, 0.18f, 1), new Color(0.34f, 0.21f, 0.12f, 1), true);
-                            if (Hl() < ScatterGrows) P(Scatter3D.Piece.Pads, Hn(), 0.9f, new Color(0.22f, 0.44f, 0.2f, 1), Hl() < 0.5f ? new Color(0.97f, 0.95f, 0.9f, 1f) : new Color(0.94f, 0.62f, 0.72f, 1f));
+                            if (Hl() < 0.4f) P(Scatter3D.Piece.Pads, Hn(), 0.9f, new Color(0.22f, 0.44f, 0.2f, 1), Hl() < 0.5f ? new Color(0.97f, 0.95f, 0.9f, 1f) : new Color(0.94f, 0.62f, 0.72f, 1f));
                             break;
                         case Terrain.Swamp:
                             for (int k = 0; k < 2; k++) if (Hl() < 0.7f)
-                                    P(Scatter3D.Piece.Bullrush, Hn(), 1.23f, new Color(0.3f, ScatterGrows, 0.16f, 1f), new Color(0.3f, 0.19f, 0.11f, 1f), true);
-                            P(Scatter3D.Piece.TallGrass, Hn(), 1f, new Color(0.34f, ScatterGrows, 0.15f, 1f), default); // reeds
-                            if (Hl() < 0.5f) P(Scatter3D.Piece.Pads, Hn(), 1f, new Color(0.24f, ScatterGrows, 0.18f, 1f), new Color(0.95f, 0.92f, 0.7f, 1f));
+                                    P(Scatter3D.Piece.Bullrush, Hn(), 1.23f, new Color(0.3f, 0.4f, 0.16f, 1f), new Color(0.3f, 0.19f, 0.11f, 1f), true);
+                            P(Scatter3D.Piece.TallGrass, Hn(), 1f, new Color(0.34f, 0.4f, 0.15f, 1f), default); // reeds
+                            if (Hl() < 0.5f) P(Scatter3D.Piece.Pads, Hn(), 1f, new Color(0.24f, 0.4f, 0.18f, 1f), new Color(0.95f, 0.92f, 0.7f, 1f));
                             break;
                     }
                 }
@@ -224,7 +224,7 @@ public partial class WorldView3D : Node3D, IGameView
                 uint h2 = unchecked(h * 0x85EBCA77u);
                 var kind = map.DrawnAt(map.IndexOf(tile));
                 var centre = HexLayout.Center(tile);
-                float drift = Drift(centre.X, centre.Y, 85f) * 0.6f + Drift(centre.X + 300f, centre.Y, 31f) * ScatterGrows;
+                float drift = Drift(centre.X, centre.Y, 85f) * 0.6f + Drift(centre.X + 300f, centre.Y, 31f) * 0.4f;
                 float density = kind switch
                 {
                     Terrain.Grass => drift > 0.6f ? 0.035f : 0.01f,
@@ -407,7 +407,7 @@ public partial class WorldView3D : Node3D, IGameView
                 var at = V(Ground3D.At(tile, map));
                 _standing.AddStanding(at, ripe ? new Vector3(12f, 9f, 10f) : new Vector3(12f, 3.5f, 10f), 0f, new Color(0.30f, 0.52f, 0.20f, 1), fog);
                 if (ripe)
-                    _standing.AddStanding(at + Up(9f), new Vector3(13f, 2.4f, 11f), 0f, new Color(0.98f, LargeScatterFrom, 0.10f, 1), fog);
+                    _standing.AddStanding(at + Up(9f), new Vector3(13f, 2.4f, 11f), 0f, new Color(0.98f, 0.8f, 0.10f, 1), fog);
             }
             else _standing.AddStanding(V(Ground3D.At(tile, map)), ripe ? new Vector3(14f, 6f, 12f) : new Vector3(13f, 2.2f, 11f), 0f, ripe ? new Color(0.88f, 0.75f, 0.3f, 1) : new Color(0.5f, 0.72f, 0.32f, 1), fog);
         }
@@ -445,7 +445,7 @@ public partial class WorldView3D : Node3D, IGameView
             // Rock sprite size ranges from 0.75 to 1.65 times the given scale, chosen by one hash
             // nibble.
             float rs = scale * (0.75f + (hash >> 20 & 0xF) / 15f * 0.9f);
-            _flora.Add("rock", hash >> 4, foot - Up(0.5f), rs, (hash >> 8 & 0xFF) / 255f * Mathf.Tau, ((hash >> 24 & 0xF) / 15f - ScatterGrows) * 0.35f, 0.78f + (hash >> 16 & 0xF) / 15f * 0.4f, fog);
+            _flora.Add("rock", hash >> 4, foot - Up(0.5f), rs, (hash >> 8 & 0xFF) / 255f * Mathf.Tau, ((hash >> 24 & 0xF) / 15f - 0.4f) * 0.35f, 0.78f + (hash >> 16 & 0xF) / 15f * 0.4f, fog);
             return;
         }
         // Box boulders turn by at most a quarter turn, which is enough since a box repeats after

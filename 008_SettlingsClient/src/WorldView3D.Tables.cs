@@ -158,7 +158,7 @@ public partial class WorldView3D : Node3D, IGameView
         // Random draws are taken in a fixed order: yaw, size, lighten, darken. Reordering them
         // changes every later piece planted from the same seed.
         _scatter.Add(piece, GroundAt(ref ground, at.Item1, at.Item2), NextRandom(ref seed) * Mathf.Tau,
-            size * request * (LargeScatterFrom + NextRandom(ref seed) * 0.45f),
+            size * request * (0.8f + NextRandom(ref seed) * 0.45f),
             colour.Lightened(NextRandom(ref seed) * 0.14f).Darkened(NextRandom(ref seed) * 0.1f), second, seed.fog);
     }
 }
