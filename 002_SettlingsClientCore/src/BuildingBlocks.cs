@@ -783,7 +783,7 @@ namespace Settlings.Client.Core
                 var round = Math.Min(Math.Max(mainWidth, width * 0.6f), depth * 0.96f) * (0.84f + 0.16f * Hm(1));
                 // The round hall is clamped towards x = 0 while staying inside the body width.
                 var roundX = Math.Clamp(0f, x - width / 2f + round / 2f, x + width / 2f - round / 2f);
-                var wall = Math.Max(21.5f, mainHeight * LargeTowerGirth) + 3f * Hm(3);
+                var wall = Math.Max(21.5f, mainHeight * 0.72f) + 3f * Hm(3);
                 var cone = round * (0.2f + 0.12f * Hm(5));
                 foreach (var block in Tent(roundX, z, round, wall, cone, true))
                     yield return block;
