@@ -154,9 +154,9 @@ public sealed partial class World
     // Passable tiles around a center, ring by ring outward.
     private IEnumerable<HexCoord> FormationSpots(HexCoord center)
     {
-        // Ring 0 is the center itself. Spots reach out to FerryCapacity rings. The square loop is
+        // Ring 0 is the center itself. Spots reach out to 12 rings. The square loop is
         // filtered down to the exact ring.
-        for (var ring = 0; ring <= FerryCapacity; ring++)
+        for (var ring = 0; ring <= 12; ring++)
             for (var dy = -ring; dy <= ring; dy++)
                 for (var dx = -ring; dx <= ring; dx++)
                 {

@@ -338,7 +338,7 @@ public sealed partial class World
 		FindStakesTaken(id, s.Player);
 		(HexCoord Square, HexCoord Stand)? best = null;
 		(int Reach, int First, int Q, int R) bestScore = default;
-		const int Ring = FerryCapacity;
+		const int Ring = Rules.PioneerReach;
 		for (int dr = -Ring - 1; dr <= Ring; dr++)
 		for (int dq = -Ring - 1; dq <= Ring; dq++)
 		{

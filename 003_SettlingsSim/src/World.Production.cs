@@ -104,7 +104,7 @@ public sealed partial class World
         HexCoord workArea = home.WorkAreaCenter;
         int radius = WorkAreas.Radius(home.Type);
         HexCoord? foreign = null;
-        for (int i = 0; i < FerryCapacity; i++)
+        for (int i = 0; i < 12; i++)
         {
             site = workArea + new HexCoord(_random.Next(-radius, radius + 1), _random.Next(-radius, radius + 1));
             if (!_map.Contains(site) || !CanGrow(resource, _map[site])) continue;
@@ -121,7 +121,7 @@ public sealed partial class World
                 foreign ??= site;
             }
         }
-        // Several candidate sites are drawn at random, up to FerryCapacity tries. A tile on the
+        // Several candidate sites are drawn at random, up to 12 tries. A tile on the
         // home player's own land wins at once. A tile that is free but not owned by another player
         // (owner below zero) is kept only as a fallback, and only the first one found is kept.
         site = foreign.GetValueOrDefault();

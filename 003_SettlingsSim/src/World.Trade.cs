@@ -657,7 +657,7 @@ public sealed partial class World
     {
         ref var ship = ref _settlers[id];
         if (ship.Kind != SettlerKind.Warship || ship.Dead) throw new ArgumentException("Not a warship.", nameof(id));
-        ship.Ammunition = Math.Clamp(shots, 0, FerryCapacity);
+        ship.Ammunition = Math.Clamp(shots, 0, WarshipRules.MaxAmmunition);
         LoadChanged(id, in ship);
     }
 
@@ -671,7 +671,7 @@ public sealed partial class World
         {
             ref var ship = ref _settlers[id];
             if (!ship.Dead && ship.Player == dock.Player && ship.State == SettlerState.Idle && HexCoord.Distance(ship.Tile, dock.Berth) <= 2)
-                wanted += FerryCapacity - ship.Ammunition;
+                wanted += WarshipRules.MaxAmmunition - ship.Ammunition;
         }
         // Up to 8 shots are asked for per dock, however many ships are waiting.
         return Math.Min(wanted, 8);
@@ -689,7 +689,7 @@ public sealed partial class World
                 _warships.RemoveAt(i);
                 continue;
             }
-            if (ship.State == SettlerState.Idle && ship.Ammunition < FerryCapacity && Tick >= ship.NextLoad) LoadAmmunition(id, ref ship);
+            if (ship.State == SettlerState.Idle && ship.Ammunition < WarshipRules.MaxAmmunition && Tick >= ship.NextLoad) LoadAmmunition(id, ref ship);
             // Adding id spreads aiming across ticks, so each ship aims once every 7 ticks but not
             // all on the same tick.
             if ((Tick + id) % 7 == 0) TakeAim(id, ref ship);

@@ -211,12 +211,12 @@ public sealed partial class World
             hash.Add(s.Tile.X); hash.Add(s.Tile.Y);
             hash.Add(s.WakeTick | ((int)s.Pace << 29));
             hash.Add(s.DamageCarry); hash.Add(s.Carrying is { } carried ? (byte)carried + 1 : 0); hash.Add(s.Pack);
-            // FerryCapacity, which is 12, is used here only as a shift amount, as it is elsewhere
+            // 12 is used here only as a shift amount, as it is elsewhere
             // in this method.
-            if (s.Kind == SettlerKind.Trader) hash.Add(s.Trade ^ ((byte)s.ReturnGood << 20) ^ (s.ReturnAmount << 26) ^ (s.WaitUntil << 3) ^ (s.Halted ? 1 << 30 : 0) ^ ((int)s.HaltedTask << FerryCapacity));
+            if (s.Kind == SettlerKind.Trader) hash.Add(s.Trade ^ ((byte)s.ReturnGood << 20) ^ (s.ReturnAmount << 26) ^ (s.WaitUntil << 3) ^ (s.Halted ? 1 << 30 : 0) ^ ((int)s.HaltedTask << 12));
             if (MilitaryRules.IsGuard(s.Kind)) hash.Add(s.Escorting);
             if (Boats.IsBoat(s.Kind)) hash.Add(s.DockId);
-            if (s.Kind == SettlerKind.Warship) { hash.Add((s.Ammunition | (s.Patrolling ? 1 << 8 : 0) | (s.PatrolBack ? 1 << 9 : 0) | (s.Halting ? 1 << 10 : 0))); hash.Add(s.NextShot ^ (s.NextVolley << 8) ^ (s.NextLoad << 16)); hash.Add(s.AimUnit ^ (s.AimBuilding << FerryCapacity)); }
+            if (s.Kind == SettlerKind.Warship) { hash.Add((s.Ammunition | (s.Patrolling ? 1 << 8 : 0) | (s.PatrolBack ? 1 << 9 : 0) | (s.Halting ? 1 << 10 : 0))); hash.Add(s.NextShot ^ (s.NextVolley << 8) ^ (s.NextLoad << 16)); hash.Add(s.AimUnit ^ (s.AimBuilding << 12)); }
             // A fixed marker is added only for lost settlers.
             if (s.Lost) hash.Add(-7);
             if (s.ExportTo != -1) hash.Add(s.ExportTo);
@@ -262,7 +262,7 @@ public sealed partial class World
             // _spellCasts is laid out as seven entries per player, indexed as player * 7 + spell.
             for (int spell = 0; spell < SpellRules.Count; spell++) hash.Add(_spellCasts[(player * SpellRules.Count) + spell]);
         }
-        foreach (var (player, spell, tile, ticks) in _effects) hash.Add(player | ((int)spell << 8) | (_map.IndexOf(tile) << FerryCapacity) ^ ticks);
+        foreach (var (player, spell, tile, ticks) in _effects) hash.Add(player | ((int)spell << 8) | (_map.IndexOf(tile) << 12) ^ ticks);
         for (int i = 0; i < _relations.Length; i++) hash.Add((byte)_relations[i]);
         foreach (int team in _teams) hash.Add(team);
         foreach (Notice note in _notices) hash.Add(note.A | (note.B << 8) | ((byte)note.To << 16) ^ (note.Tick << 4));
@@ -281,7 +281,7 @@ public sealed partial class World
         foreach (var (key, (sender, player, shore, fleet)) in _expeditionsAfloat) { hash.Add(key ^ (sender << 16) ^ (player << 20) ^ (_map.IndexOf(shore) << 4)); foreach (int id in fleet) hash.Add(id); }
         foreach (var (sender, boats) in _aboard) { hash.Add(sender); foreach (int boat in boats) hash.Add(boat); }
         hash.Add(Winner);
-        for (int i = 0; i < _deposit.Length; i++) if (_deposit[i] != 0) hash.Add((i << FerryCapacity) | (_deposit[i] << 8) | _depositAmount[i]);
+        for (int i = 0; i < _deposit.Length; i++) if (_deposit[i] != 0) hash.Add((i << 12) | (_deposit[i] << 8) | _depositAmount[i]);
         for (int player = 0; player < PlayerCount; player++)
             foreach ((HexCoord tile, Resource kind, int amount) in Markers(player))
                 hash.Add((player << 24) ^ (_map.IndexOf(tile) << 8) ^ ((int)kind << 4) ^ amount);
