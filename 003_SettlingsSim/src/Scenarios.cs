@@ -121,7 +121,7 @@ public static class Scenarios
             if (map[tile] != Terrain.Grass || NearAStart(tile, clearRadius + 4) || TreesWithin(tile, 4) > 0
             || random.Next(100) >= (NearWater(tile, 12) ? 80 : 40)) continue;
             fieldsMade++;
-            PaintPatch(tile, random.Next(4, StartMountainRadius), false);
+            PaintPatch(tile, random.Next(4, 10), false);
         }
 
         // And one by each start, where the fewest trees are.
@@ -255,7 +255,7 @@ public static class Scenarios
         var mountainRandom = new Pcg32(seed, 17);
         // At least one free-standing range on any map, even one under 28000 tiles.
         for (var i = 0; i < Math.Max(1, area / 28000); i++)
-            Strip(map.At(mountainRandom.Next(width), mountainRandom.Next(height)), mountainRandom.Next(HexDirections.Count), mountainRandom.Next(StartMountainRadius, 28));
+            Strip(map.At(mountainRandom.Next(width), mountainRandom.Next(height)), mountainRandom.Next(HexDirections.Count), mountainRandom.Next(10, 28));
 
         var strips = new List<HexCoord>();
         var ranges = new List<(HexCoord Start, HexDirection Way)>();
@@ -292,8 +292,8 @@ public static class Scenarios
                 center == start + new HexCoord(HexDirections.Offset(d).X * StartMountainDistance, HexDirections.Offset(d).Y * StartMountainDistance));
             // Going two and four steps round from the way to the start keeps both side strips off
             // the line between the start and its mountain.
-            Strip(center, (way + 2) % HexDirections.Count, mountainRandom.Next(5, StartMountainRadius));
-            Strip(center, (way + 4) % HexDirections.Count, mountainRandom.Next(5, StartMountainRadius));
+            Strip(center, (way + 2) % HexDirections.Count, mountainRandom.Next(5, 10));
+            Strip(center, (way + 4) % HexDirections.Count, mountainRandom.Next(5, 10));
             strips.Add(center);
             ranges.Add((start, HexDirections.All[way]));
             // The start's lake lies opposite its mountain.
@@ -366,8 +366,8 @@ public static class Scenarios
         for (int made = 0, tries = 0; made < map.TileCount / StoneFieldTiles && tries < 4 * Math.Max(1, map.TileCount / StoneFieldTiles); tries++)
         {
             var tile = map.At(woodGen.Next(width), woodGen.Next(height));
-            // Stone fields also keep StartLakeDistance clear of every start.
-            if (map[tile] is not (Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass) || NearAStart(tile, StartLakeDistance)) continue;
+            // Stone fields also keep 32 tiles clear of every start.
+            if (map[tile] is not (Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass) || NearAStart(tile, 32)) continue;
             made++;
             var fieldRadius = woodGen.Next(12, 23);
             var spots = TilesWithin(tile, fieldRadius).Where(t => map[t] is Terrain.Meadow or Terrain.Grass or Terrain.RoughGrass
@@ -595,9 +595,9 @@ public static class Scenarios
             var at = from;
             for (var i = 0; i < steps; i++)
             {
-                // One patch in StartMountainRadius is full size and gets scree on top. The others
+                // One patch in 10 is full size and gets scree on top. The others
                 // range from 4 to one under full size.
-                var side = mountainRandom.Next(StartMountainRadius) == 0 ? StartMountainRadius : mountainRandom.Next(4, StartMountainRadius);
+                var side = mountainRandom.Next(10) == 0 ? StartMountainRadius : mountainRandom.Next(4, StartMountainRadius);
                 PaintPatch(at, side, Terrain.Mountain, Terrain.Scree, 4);
                 if (side >= StartMountainRadius) PaintPatch(at, 2, Terrain.Scree);
                 // Turns one step either way with chance 1/6 each, and otherwise keeps the heading.
