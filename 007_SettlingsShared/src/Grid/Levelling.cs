@@ -134,7 +134,7 @@ public static class Levelling {
 		}
 		int target = Target(map, type, faction, tile, turn);
 		foreach (var spot in footprint) {
-			if (!map.Contains(spot) || Math.Abs(map.Altitude(spot) - target) > EasyLevelling) {
+			if (Math.Abs(map.Altitude(spot) - target) > EasyLevelling) {
 				return false;
 			}
 			var directions = HexDirections.All;
