@@ -23,6 +23,17 @@ public class WorldTests
         }
     }
 
+    [Fact]
+    public void OpenWaterIsCastBelowItsShallows()
+    {
+        var map = new HexMap(16, 16);
+        var (water, shallows) = (new HexCoord(12, 12), new HexCoord(12, 13));
+        map[water] = Terrain.Water;
+        map[shallows] = Terrain.Shallows;
+        AltitudeGenerator.Generate(map, [new HexCoord(2, 2)], 4, 7);
+        Assert.True(map.Altitude(water) < map.Altitude(shallows));
+    }
+
     // Two blocked tiles, the first too high to step down to a neighbour they share: the way out
     // through that neighbour is still found from the second.
     [Fact]
